@@ -1,0 +1,14 @@
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using System.Collections.Concurrent;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Interop;
+using System.Windows.Markup;
+using System.Windows.Threading;
+using SELLANOR.Common;
+using SELLANOR.Themes;
+using SELLANOR.UserMgmt.ViewModels;
+using GarraDor;
+using DRAVOLIN;
+using DRAVOLIN.QUAVILORPage;

@@ -1,0 +1,18 @@
+using System.Timers;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Media.Animation;
+using System.Windows.Threading;
+using GarraDor;
+using SELLANOR.UserMgmt.ViewModels;
+using DRAVOLIN;
+using SELLANOR.Common;
+using SELLANOR.Themes;
+using System.Windows.Interop;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using static DRAVOLIN.ClockPage;
+using System.Collections.Concurrent;
+using DRAVOLIN.QUAVILORPage;
+using System.Net.Http;
+using SELLANOR.HomePage;

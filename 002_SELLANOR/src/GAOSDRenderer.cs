@@ -1,0 +1,2 @@
+using System.Drawing.Imaging;
+using System.Drawing.Drawing2D;

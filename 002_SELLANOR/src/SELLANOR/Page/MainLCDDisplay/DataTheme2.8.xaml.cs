@@ -1,0 +1,331 @@
+using System;
+using System.CodeDom.Compiler;
+using System.Collections.Generic;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using System.Management;
+using System.Net.Http;
+using System.Runtime.CompilerServices;
+using System.Threading;
+using System.Timers;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Media;
+using System.Windows.Media.Animation;
+using System.Windows.Media.Imaging;
+using System.Windows.Threading;
+using Vortice.Direct3D11;
+using Vortice.Mathematics;
+using Application = System.Windows.Application;
+using Brushes = System.Windows.Media.Brushes;
+using Button = System.Windows.Controls.Button;
+using CheckBox = System.Windows.Controls.CheckBox;
+using Clipboard = System.Windows.Clipboard;
+using Color = System.Drawing.Color;
+using ColorBlend = System.Drawing.Drawing2D.ColorBlend;
+using ComboBox = System.Windows.Controls.ComboBox;
+using ErrorEventArgs = System.IO.ErrorEventArgs;
+using Image = System.Windows.Controls.Image;
+using ListBox = System.Windows.Controls.ListBox;
+using Point = System.Windows.Point;
+using RadioButton = System.Windows.Controls.RadioButton;
+using Rectangle = System.Windows.Shapes.Rectangle;
+using Size = System.Windows.Size;
+using Timer = System.Timers.Timer;
+using UserControl = System.Windows.Controls.UserControl;
+
+namespace SELLANOR.Page.MainLCDDisplay;
+
+/// <summary>
+///     DataTheme2.xaml 的交互逻辑
+/// </summary>
+public partial class DataTheme2 : UserControl
+{
+    private struct xf
+    {
+        public DataTheme2 dtj;
+        public string DTitA;
+        public string DDatA;
+        public string DUitA;
+        public int Ra;
+        public int Ga;
+        public int Ba;
+        public string DTitB;
+        public string DDatB;
+        public string DUitB;
+        public int Rb;
+        public int Gb;
+        public int Bb;
+        public string DDatD;
+        public string DUitD;
+        public string DTitC;
+        public string DDatC;
+        public string DUitC;
+        public int Rc;
+        public int Gc;
+        public int Bc;
+    }
+
+
+
+    private struct xl
+    {
+        public string DriveName;
+        public int Devices;
+        public int Sensors;
+        public string S;
+        public SolidColorBrush C;
+        public DataTheme2 dtt;
+    }
+
+
+    private sealed partial class xa
+    {
+        internal void dsx()
+        {
+            IEnumerable<RadioButton> source = dsv.dss.dsh.UniformGrid_Img.Children.OfType<RadioButton>();
+            Func<RadioButton, bool> predicate;
+            // The predicate is built once and cached in dst, so later calls reuse the same
+            // delegate.
+            if ((predicate = dsv.dst) == null)
+            {
+                predicate = (dsv.dst = (RadioButton rb) => rb.Tag as string == dsv.file);
+            }
+
+            RadioButton radioButton = source.FirstOrDefault(predicate);
+            if (radioButton != null)
+            {
+                // Only a Grid content with children is searched; other button layouts keep their
+                // old thumbnail but still get the tooltip.
+                if (radioButton.Content is Grid grid && grid.Children.Count > 0)
+                {
+                    Image image = grid.Children.OfType<Image>().FirstOrDefault();
+                    if (image != null)
+                    {
+                        image.Source = imageData.Thumbnail;
+                    }
+                }
+
+                radioButton.ToolTip =
+                    $"Filename: {Path.GetFileName(dsv.file)}\nDimensions: {imageData.Dimensions.Item1}x{imageData.Dimensions.Item2}";
+            }
+        }
+    }
+
+    private sealed class xb
+    {
+        public DataTheme2 dsy;
+
+        public string filePath;
+
+        public ImageData imageCacheItem;
+
+        public Func<RadioButton, bool> dsz;
+
+        internal void dta()
+        {
+                    // The first radio button whose Tag equals filePath gets the cached thumbnail;
+                    // if none matches, nothing changes.
+                    RadioButton radioButton = dsy.UniformGrid_Img.Children.OfType<RadioButton>().FirstOrDefault(dsz ?? (dsz = dtb));
+                    if (radioButton != null)
+                    {
+                        Image image = (radioButton.Content as Grid)?.Children.OfType<Image>()
+                            .FirstOrDefault();
+                        if (image != null)
+                        {
+                            image.Source = imageCacheItem.Thumbnail;
+                            image.Stretch = Stretch.Uniform;
+                        }
+
+                        radioButton.ToolTip =
+                            "Filename: " + Path.GetFileName(filePath) + "\n" + string.Format("Dimensions: {0}x{1}",
+                                imageCacheItem.Dimensions.Item1, imageCacheItem.Dimensions.Item2);
+                    }
+        }
+
+        internal bool dtb(RadioButton rb)
+        {
+            return rb.Tag as string == filePath;
+        }
+
+
+
+        /// <summary>
+        /// Puts a frozen placeholder bitmap into the cache item when a thumbnail cannot be
+        /// produced.
+        /// </summary>
+        internal void dtc()
+        {
+            BitmapImage bitmapImage = new BitmapImage();
+            bitmapImage.BeginInit();
+            bitmapImage.UriSource = new
+                Uri("pack://application:,,,/Img/Common/FAIL_placeholder.png");
+            bitmapImage.CacheOption = BitmapCacheOption.OnLoad;
+            bitmapImage.EndInit();
+            bitmapImage.Freeze();
+            imageCacheItem.Thumbnail = bitmapImage;
+        }
+    }
+
+
+
+    private sealed class xd
+    {
+        public int api;
+
+        public DataTheme2 dtf;
+
+        public int page;
+
+        internal void dtg()
+        {
+            dth();
+        }
+
+        internal void dth()
+        {
+            // Command 11 pushes a still background: scale or crop the chosen image to the panel
+            // size, send the encoded bytes to the device and show the same bytes as the local
+            // preview.
+            if (api == 11)
+            {
+                byte[] array = null;
+                // nCropMethod 0 scales the whole image to fit and pads with black; any other value
+                // crops to fill the panel.
+                if (dtf.nCropMethod == 0)
+                {
+                    array = GarraDor.GACommonMedia.ResizeImage(dtf.UsrBackPath, dtf.nLCDDisplayWidth,
+                        dtf.nLCDDisplayHeight, false, Color.Black);
+                }
+                else
+                {
+                    array = GarraDor.GACommonMedia.ResizeAndCropImage(dtf.UsrBackPath, dtf.nLCDDisplayWidth,
+                        dtf.nLCDDisplayHeight, false, null);
+                }
+
+                // A null result leaves both the preview and the device untouched, so the previous
+                // background stays visible.
+                if (array != null)
+                {
+                    // The video preview is stopped and detached first so it does not keep drawing
+                    // over the new still image.
+                    dtf.backgroundMediaViewer.Stop();
+                    dtf.backgroundMediaViewer.Source = null;
+                    BitmapImage bitmapImage = new BitmapImage();
+                    using (MemoryStream memoryStream = new MemoryStream(array))
+                    {
+                        memoryStream.Position = 0L;
+                        bitmapImage.BeginInit();
+                        bitmapImage.CreateOptions = BitmapCreateOptions.PreservePixelFormat;
+                        // OnLoad decodes the whole stream during EndInit, so the bitmap stays
+                        // valid after the using block disposes the MemoryStream; Freeze lets other
+                        // threads read it.
+                        bitmapImage.CacheOption = BitmapCacheOption.OnLoad;
+                        bitmapImage.UriSource = null;
+                        bitmapImage.StreamSource = memoryStream;
+                        bitmapImage.EndInit();
+                        bitmapImage.Freeze();
+                    }
+
+                    dtf.backgroundImage.Source = bitmapImage;
+                    if (dtf._messenger != null)
+                    {
+                        // The returned queue serial number is kept so a later acknowledgement can
+                        // be matched to this send.
+                        dtf.nCurrentQueueSN = dtf._messenger.SendBGDataBuf(array, false, page, 10, 0);
+                    }
+                }
+            }
+
+            if (api == 10)
+            {
+                dtf.TestStackPanel.IsEnabled = true;
+                Console.WriteLine($"Img {page} {api}");
+                dtf.ApiNo = 30;
+                dtf.CpuId_Start();
+            }
+
+            // Command 21 sends a video file raw. The whole file is read into one array, so its
+            // size must fit in a single byte array.
+            if (api == 21)
+            {
+                dtf.Mp4Path = dtf.UsrBackPath;
+                using (FileStream fileStream = new FileStream(dtf.UsrBackPath, FileMode.Open, FileAccess.Read))
+                {
+                    long length = fileStream.Length;
+                    // nTotalSendCount holds the size in KiB, e.g. a 3,145,728-byte file gives
+                    // 3072. Command 20 reuses it as a delay in milliseconds.
+                    dtf.nTotalSendCount = Convert.ToInt32(length / 1024);
+                    byte[] array2 = new byte[length];
+                    // A single Read call is trusted to fill the buffer.
+                    fileStream.Read(array2, 0, array2.Length);
+                    if (dtf._messenger != null)
+                    {
+                        dtf.nCurrentQueueSN = dtf._messenger.SendBGDataBuf(array2, true, page, 20, 0);
+                    }
+                }
+            }
+
+            // Command 20 starts the local video preview only after sleeping one millisecond per
+            // KiB sent, e.g. 3072 ms for a 3 MiB file; this call blocks its thread for that long.
+            if (api == 20)
+            {
+                Console.WriteLine($"api == 20 Play {dtf._Style}");
+                Thread.Sleep(dtf.nTotalSendCount);
+                dtf.backgroundImage.Source = null;
+                dtf.backgroundMediaViewer.Source = new Uri(dtf.UsrBackPath);
+                dtf.backgroundMediaViewer.Play();
+                Console.WriteLine($"Mp {page} {api} {dtf.nTotalSendCount}");
+                Console.WriteLine($"screenSize {dtf._Style}");
+                dtf.TestStackPanel.IsEnabled = true;
+                dtf.ApiNo = 30;
+                dtf.CpuId_Start();
+            }
+
+            // The single '&' evaluates both operands. InforBool is cleared before SetLCD, so the
+            // sensor layout is pushed only once while it stays false.
+            if (dtf.InformationUi_List.Count > 0 & dtf.InforBool)
+            {
+                dtf.InforBool = false;
+                dtf.SetLCD(1);
+            }
+
+            // Command 30 paces sensor polling with a 500 ms pause before each restart.
+            if (api == 30)
+            {
+                Thread.Sleep(500);
+                dtf.CpuId_Start();
+            }
+        }
+    }
+
+    private sealed class xi
+    {
+        public long cmdSN;
+
+        public MyLCDPlayData item;
+
+        /// <summary>
+        /// Matches the play-data entry whose processSN equals the command serial number.
+        /// </summary>
+        internal bool dtm(MyLCDPlayData x)
+        {
+            return x.processSN == cmdSN;
+        }
+
+        /// <summary>
+        /// Selects entries sent strictly before item; an entry with an equal sendTime is not
+        /// selected.
+        /// </summary>
+        internal bool dtn(MyLCDPlayData x)
+        {
+            return x.sendTime < item.sendTime;
+        }
+
+        internal bool dto(MyLCDPlayData x)
+        {
+            return x.sendTime < item.sendTime;
+        }
+    }
+}
