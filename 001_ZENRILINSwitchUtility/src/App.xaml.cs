@@ -13,7 +13,7 @@ namespace ZENRILIN_Switch_Utility
         {
             // The OEM profile must be set before anything reads OEMManager.Current, since
             // ClassRegeditRun and Log both resolve their names from it.
-            OEMManager.SetCurrent(OEMManager.OEMRegistry.KK);
+            OEMManager.SetCurrent(OEMManager.OEMRegistry.GA);
             int i;
 
             // Ch returns the first byte of this app's StartupApproved entry, or -1 when the entry

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Microsoft.Win32;
 
-namespace ZENRILIN_Switch_Utility
+namespace GallaRo
 {
     /// <summary>
     /// Typed read and write helpers for values directly under one HKCU base key fixed at

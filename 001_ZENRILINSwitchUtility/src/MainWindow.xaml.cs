@@ -10,6 +10,7 @@ using Window = System.Windows.Window;
 using MessageBox = System.Windows.MessageBox;
 using Button = System.Windows.Controls.Button;
 using Path = System.IO.Path;
+using GallaRo;
 
 namespace ZENRILIN_Switch_Utility
 {

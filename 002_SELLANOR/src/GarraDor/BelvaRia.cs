@@ -1,5 +1,4 @@
 using GallaRo;
-using GallaRo.Json;
 using Microsoft.Win32;
 using OpenCvSharp;
 using OpenCvSharp.Extensions;

@@ -9,7 +9,6 @@ using OpenCvSharp.Extensions;
 using System.Diagnostics;
 using System.Threading;
 using System.Linq;
-using LantaRa;
 using GallaRo;
 
 namespace GarraDor

@@ -1,5 +1,4 @@
 using GallaRo;
-using GALibsERROR;
 using GarraDor;
 using Microsoft.Win32;
 using System;
@@ -13,10 +12,6 @@ using System.Windows.Media.Animation;
 using System.Windows.Media.Effects;
 using System.Windows.Threading;
 using SELLANOR.Page;
-using SELLANOR.Setting;
-using SELLANOR.SpecialDisplayPage;
-using SELLANOR.ToolsWindow;
-using SELLANOR.UserControls;
 
 namespace SELLANOR.Class
 {

@@ -10,7 +10,6 @@ using System.Timers;
 using System.Runtime.InteropServices;
 
 using System.Management;
-using HidLibrary;
 using System.Threading;
 using System.Threading.Tasks;
 

@@ -1,8 +1,6 @@
 using GallaRo;
 using DalsaVio;
 using DalsaVio_HeliosP2;
-using HidLibrary;
-using HidTool;
 using Microsoft.Win32;
 using System;
 using System.Collections.Generic;

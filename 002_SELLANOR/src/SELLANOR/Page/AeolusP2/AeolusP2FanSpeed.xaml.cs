@@ -1,5 +1,3 @@
-using _Firmware_Code;
-using _Public_Code;
 using System;
 using System.Collections.Generic;
 using System.Drawing;

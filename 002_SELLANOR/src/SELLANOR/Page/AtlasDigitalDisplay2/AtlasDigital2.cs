@@ -20,13 +20,6 @@ using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using SELLANOR;
 using SELLANOR.Page.AtlasDigitalDisplay2;
-using static DRAVOLIN.DvcTypeDef;
-using static SELLANOR.Page.AtlasPage.AtlasPage;
-using static SELLANOR.Page.ConfigPage.ConfigPage;
-using static SELLANOR.Page.DVC20Ver3.AtlasIkmIot;
-using static SELLANOR.Page.HomePage.HomePage;
-using static SELLANOR.Page.LCDPad2.LCDPad2;
-using static SELLANOR.Page.MediaPage.MediaPage;
 using Image = System.Windows.Controls.Image;
 namespace SELLANOR.Page.AtlasDigitalDisplay2
 {

@@ -1,4 +1,3 @@
-using CHIONE_CAST_LITE.Note;
 using HidSharp;
 using System;
 using System.Collections.Generic;

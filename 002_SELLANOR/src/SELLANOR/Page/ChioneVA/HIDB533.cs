@@ -6,7 +6,6 @@ using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
 using System.Windows;
-using CHIONE_CAST_LITE.Note;
 using GallaRo;
 
 namespace SELLANOR.Page.ChioneVA

@@ -1,4 +1,3 @@
-using AuraServiceLib;
 using GallaRo;
 using HidSharp;
 using System;
@@ -8,18 +7,13 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Security.Cryptography;
 using System.Collections.Generic;
-using SELLANOR.CWPLABS;
-using static SELLANOR.VENUS.CTemperature;
 using static SELLANOR.Class.Class_Temperature;
 using SELLANOR.Class;
-using static SELLANOR.Class.Main_Site;
 using System.Threading;
 using System.Windows.Threading;
 using System.Linq;
-using static SELLANOR.Class.Main_LCDChange;
 using System.Threading.Tasks;
 using System.Net.NetworkInformation;
-using static SELLANOR.Class.Class_Apk_Adb;
 
 namespace SELLANOR.Page.Home
 {

@@ -1,7 +1,6 @@
 using GallaRo;
 using GarraDor;
 using DalsaVio;
-using DRAVOLIN;
 using Microsoft.Win32;
 using Newtonsoft.Json;
 using System;
@@ -23,6 +22,11 @@ using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using SELLANOR.Themes;
 using SELLANOR.Tools;
+using System.Collections.Concurrent;
+using System.Windows.Interop;
+using System.Windows.Markup;
+using SELLANOR.Common;
+using Newtonsoft.Json.Linq;
 
 namespace SELLANOR.Page.MainLCDDisplay
 {

@@ -4,8 +4,6 @@ using GallaRo;
 using GarraDor;
 using DalsaVio;
 using LibVLCSharp.Shared;
-using MediaToolkit;
-using MediaToolkit.Model;
 using Microsoft.Win32;
 using Newtonsoft.Json;
 using System;
@@ -31,8 +29,6 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Media.TextFormatting;
 using System.Windows.Threading;
-using SELLANOR.Localizations;
-using SELLANOR.Media;
 using SELLANOR.Themes;
 
 public partial class AtlasLCDMain : UserControl

@@ -24,9 +24,13 @@ using static DalsaVio.SerialMessenger;
 using Application = System.Windows.Application;
 using Canvas = System.Windows.Controls.Canvas;
 using Color = System.Windows.Media.Color;
-using DataTheme;
 using RadioButton = System.Windows.Controls.RadioButton;
 using Window = System.Windows.Window;
+using Newtonsoft.Json.Linq;
+using System.Collections.Concurrent;
+using System.Windows.Interop;
+using System.Windows.Markup;
+using SELLANOR.Common;
 
 namespace SELLANOR.Page.MainLCDDisplay;
 

@@ -1,9 +1,6 @@
-using ClassLibrary;
 using GallaRo;
 using GarraDor;
 using DalsaVio;
-using DRAVOLIN;
-using DRAVOLIN.Themes;
 using LibVLCSharp.Shared;
 using Microsoft.Win32;
 using Newtonsoft.Json;
@@ -36,6 +33,10 @@ using SELLANOR.Themes;
 using Application = System.Windows.Application;
 using MessageBox = System.Windows.MessageBox;
 using RadioButton = System.Windows.Controls.RadioButton;
+using Newtonsoft.Json.Linq;
+using System.Collections.Concurrent;
+using System.Windows.Interop;
+using SELLANOR.Common;
 
 namespace SELLANOR.Page.MainLCDDisplay
 {

@@ -25,6 +25,12 @@ using GarraDor;
 using DalsaVio;
 using Newtonsoft.Json;
 using SELLANOR.Themes;
+using Newtonsoft.Json.Linq;
+using System.Collections.Concurrent;
+using System.Windows.Interop;
+using System.Windows.Markup;
+using System.Windows.Threading;
+using SELLANOR.Common;
 
 namespace SELLANOR.Page.MainLCDDisplay
 {

@@ -30,15 +30,16 @@ using Newtonsoft.Json;
 using Application = System.Windows.Application;
 using CheckBox = System.Windows.Controls.CheckBox;
 using Image = System.Windows.Controls.Image;
-using OIDELF.APP;
 
 using Microsoft.Win32;
-using static DRAVOLIN.PageSaveLogData;
 using System.Windows.Markup;
 using System.Net.NetworkInformation;
-using static DRAVOLIN.Page.NewVersion_Page.PageNewVerNotification;
 using System.Windows.Media.Effects;
 using static System.Net.Mime.MediaTypeNames;
+using Newtonsoft.Json.Linq;
+using System.Collections.Concurrent;
+using System.Windows.Interop;
+using SELLANOR.Common;
 
 
 

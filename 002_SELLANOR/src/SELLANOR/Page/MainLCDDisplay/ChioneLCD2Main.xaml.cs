@@ -21,7 +21,6 @@ using DalsaVio;
 using Microsoft.Win32;
 using Newtonsoft.Json;
 using SELLANOR.Themes;
-using static SELLANOR.DataTheme;
 
 
 namespace SELLANOR.Page.MainLCDDisplay

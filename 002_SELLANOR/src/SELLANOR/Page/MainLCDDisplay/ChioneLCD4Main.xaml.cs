@@ -22,6 +22,12 @@ using System.Diagnostics;
 using System.ServiceModel;
 using GallaRo;
 using DalsaVio;
+using System.Timers;
+using System.Windows.Media.Animation;
+using SELLANOR.Common;
+using Newtonsoft.Json.Linq;
+using System.Collections.Concurrent;
+using System.Net.Http;
 
 namespace SELLANOR.Page.MainLCDDisplay
 {

@@ -23,6 +23,14 @@ using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using SELLANOR.Themes;
 using static GarraDor.GACommonMedia;
+using System.Timers;
+using System.Windows.Media.Animation;
+using GarraDor;
+using SELLANOR.Common;
+using System.Windows.Interop;
+using Newtonsoft.Json.Linq;
+using System.Collections.Concurrent;
+using System.Net.Http;
 
 namespace SELLANOR.Page.MainLCDDisplay
 {

@@ -3,17 +3,11 @@ using GarraDor;
 using DalsaVio;
 using HidSharp;
 using HidSharp.Utility;
-using DRAVOLIN.Data.Helpers;
-using DRAVOLIN.Data.Models;
-using DRAVOLIN.NativeDll.Helpers;
 using LibVLCSharp.Shared;
 using LibVLCSharp.WPF;
 using Microsoft.Win32;
-using MyClassLibrary;
 using MyClassLibrary.LCD;
-using MyHIDTransfer;
 using Newtonsoft.Json;
-using PoolAPIService;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -35,11 +29,12 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using System.Xml.Linq;
-using VelNet;
 using SELLANOR.Themes;
-using static SELLANOR.Themes.DataTheme;
-using static SELLANOR.Themes.DataTheme.DataDataDisplay.DataFontLeftBottom.DataDisplayFontFamilySetting;
-using static SELLANOR.Themes.MemoTheme;
+using System.Timers;
+using System.Windows.Media.Animation;
+using SELLANOR.Common;
+using Newtonsoft.Json.Linq;
+using System.Net.Http;
 
 namespace SELLANOR.Page.MainLCDDisplay
 {

@@ -21,7 +21,6 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Resources;
 using SELLANOR.Common;
-using SELLANOR.Moudle;
 using WinFormsScreen = System.Windows.Forms.Screen;
 using DrawingPoint = System.Drawing.Point;
 using DrawingSize = System.Drawing.Size;

@@ -26,9 +26,6 @@ using System.Drawing.Imaging;
 using System.Drawing.Drawing2D;
 using System.Windows.Interop;
 using System.Runtime.InteropServices;
-using DRAVOLIN;
-using DRAVOLIN.QUAVILORPage;
-using GAToolKit;
 using System.Drawing.Text;
 
 namespace SELLANOR.Page.MainLCDDisplay

@@ -1,6 +1,5 @@
 using GallaRo;
 using DalsaVio;
-using DRAVOLIN;
 using DRAVOLIN.Common;
 using System;
 using System.Collections.Generic;

@@ -19,7 +19,6 @@ using System.Windows.Media.Imaging;
 using System.Windows.Resources;
 
 using Vortice.Mathematics;
-using static SELLANOR.Page.MainLCDDisplay.BoreasBGMManager;
 
 namespace SELLANOR.Page.MainLCDDisplay
 {

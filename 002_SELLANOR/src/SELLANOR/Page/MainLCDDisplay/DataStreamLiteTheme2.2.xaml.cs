@@ -23,7 +23,6 @@ using Brush = System.Windows.Media.Brush;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Application = System.Windows.Application;
-using HidLibrary;
 
 using SELLANOR.Class;
 using static SELLANOR.Class.ColorRGB;

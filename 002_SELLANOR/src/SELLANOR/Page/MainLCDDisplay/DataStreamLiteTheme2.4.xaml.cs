@@ -1,5 +1,4 @@
 using GarraDor;
-using HidLibrary;
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -14,7 +13,6 @@ using System.Windows.Forms;
 using System.Windows.Media;
 using System.Windows.Shapes;
 using SELLANOR.Lang;
-using static SELLANOR.Page.MainLCDDisplay.PageMediaLcdTheme3_takie;
 using Color = System.Drawing.Color;
 using Font = System.Drawing.Font;
 using Image = System.Drawing.Image;

@@ -8,9 +8,7 @@ using System.Windows.Media.Imaging;
 using System.Text.Json;
 using GallaRo;
 using System.Windows.Shapes;
-using GAJsonIO;
 using Microsoft.Win32;
-using GAWPFUIBase;
 using System.Windows.Threading;
 using System.Windows.Media.Animation;
 

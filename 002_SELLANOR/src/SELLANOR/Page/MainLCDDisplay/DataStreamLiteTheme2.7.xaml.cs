@@ -6,9 +6,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
-using SELLANOR.LCDService;
-using static SELLANOR.GTableData.GTableDef;
-using SELLANOR.GTableData;
 using GallaRo;
 using GarraDor;
 

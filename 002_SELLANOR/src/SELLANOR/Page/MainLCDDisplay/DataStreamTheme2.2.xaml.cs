@@ -1,9 +1,6 @@
 using GallaRo;
-using GAFileFunction;
-using GAHIDFunction;
 using GarraDor;
 using DalsaVio;
-using HidLibrary;
 using HidSharp;
 using Microsoft.Win32;
 using Newtonsoft.Json;

@@ -1,13 +1,9 @@
 using AForge.Video;
 using CommunityToolkit.HighPerformance;
-using FFmpeg.NET;
 using GallaRo;
-using GaLcdLib;
-using HardwareInformationCore;
 using Newtonsoft.Json.Linq;
 using OpenCvSharp;
 using OpenCvSharp.Extensions;
-using SharedMemory;
 using System;
 using System.Buffers;
 using System.Collections.Concurrent;
@@ -29,7 +25,6 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using Vortice.DXGI;
-using Xceed.Wpf.AvalonDock.Controls;
 using SELLANOR.Themes;
 
 namespace SELLANOR.Page.MainLCDDisplay

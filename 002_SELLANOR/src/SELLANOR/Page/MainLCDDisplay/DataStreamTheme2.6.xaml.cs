@@ -1,5 +1,4 @@
 using GallaRo;
-using HidLibrary;
 using Microsoft.Win32;
 using Newtonsoft.Json;
 using System;
@@ -16,12 +15,8 @@ using System.Windows.Media.Imaging;
 using System.Windows.Resources;
 using System.Windows.Shapes;
 using System.Windows.Threading;
-using SELLANOR.Cellect;
 
-using SELLANOR.General;
-using static SELLANOR.Page.MainLCDDisplay.DataStreamTheme1;
 using static SELLANOR.Page.MainLCDDisplay.DataStreamTheme2;
-using static SELLANOR.vmodule.CVMDeviceManage;
 
 using Bitmap = System.Drawing.Bitmap;
 using Graphics = System.Drawing.Graphics;

@@ -17,7 +17,6 @@ using System.Windows.Resources;
 using System.Windows.Threading;
 using GallaRo;
 using DalsaVio;
-using ManagedCommon;
 
 namespace SELLANOR.Page.MainLCDDisplay
 {

@@ -11,7 +11,6 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using SELLANOR.Class;
 using SELLANOR.Common;
-using SELLANOR.Plugin;
 using static System.Net.Mime.MediaTypeNames;
 
 namespace SELLANOR.Page.MainLCDDisplay

@@ -1,5 +1,4 @@
 using GallaRo;
-using GACommonLCD;
 using GarraDor;
 using Microsoft.Win32;
 using OpenCvSharp;

@@ -10,9 +10,7 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.Windows.Controls.Primitives;
 using System.Windows.Threading;
-using HidLibrary;
 using System.Text.Json;
-using SELLANOR.Page.Menu;
 using System.Diagnostics;
 
 namespace SELLANOR.Page.MainLCDDisplay

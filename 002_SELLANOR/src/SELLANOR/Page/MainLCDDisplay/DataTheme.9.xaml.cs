@@ -1,5 +1,3 @@
-using GACommDevFunc;
-using GADevice;
 using GarraDor;
 using Microsoft.Win32;
 using OpenCvSharp;
@@ -23,8 +21,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
-using SELLANOR.View;
-using static SELLANOR.AgreementLcdmessengerClient;
 using Microsoft.Win32.SafeHandles;
 using System.Runtime.Remoting;
 

@@ -1,4 +1,3 @@
-using GAAppMagtFunction;
 using GallaRo;
 using GarraDor;
 using DalsaVio;

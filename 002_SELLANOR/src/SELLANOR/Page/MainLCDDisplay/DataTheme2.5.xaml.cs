@@ -11,7 +11,6 @@ using System.Windows.Threading;
 using SELLANOR.Lang;
 using System.Linq;
 using System.Xml.Linq;
-using GaAndroidAuto_API;
 using GallaRo;
 using GarraDor;
 

@@ -20,7 +20,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Media.Imaging;
-using SELLANOR.Popup;
 
 namespace SELLANOR.Page.MainLCDDisplay
 {

@@ -20,7 +20,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
-using SELLANOR.Setting;
 using SELLANOR.Themes;
 
 namespace SELLANOR.Page.MainLCDDisplay

@@ -8,7 +8,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
-using SELLANOR.GASerialPort;
 using SELLANOR.GASerialProtocol;
 using System.ServiceModel.Syndication;
 using System.Xml;

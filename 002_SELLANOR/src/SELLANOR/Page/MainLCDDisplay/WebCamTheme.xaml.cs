@@ -17,7 +17,6 @@ using System.Collections.Concurrent;
 using System.Collections.ObjectModel;
 using LibVLCSharp.Shared;
 using SELLANOR;
-using SELLANOR.Page.AudioVisualizer;
 using static GallaRo.GADeSerializeProject;
 using System.Collections.Generic;
 using GarraDor;
@@ -26,10 +25,8 @@ using AForge.Video;
 using System.Net.Http;
 using DalsaVio;
 using GallaRo;
-using MediaToolkit.Model;
 using System.Diagnostics.Eventing.Reader;
 using System.Windows.Threading;
-using static SELLANOR.Page.PELRAVEL.BatteryMonitorView;
 using OpenCvSharp;
 using LibVLCSharp.WPF;
 

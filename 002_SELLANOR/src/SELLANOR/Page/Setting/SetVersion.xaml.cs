@@ -15,7 +15,6 @@ using SELLANOR.Page.AtlasDigitalDisplay;
 using SELLANOR.Page.BoreasDigitalDisplay;
 using SELLANOR.Page.ChioneDigitalDisplay;
 using SELLANOR.Page.ChioneVA;
-using SELLANOR.Page.ITE8297;
 using SELLANOR.Page.MainLCDDisplay;
 using SELLANOR.Themes;
 using Microsoft.Win32;

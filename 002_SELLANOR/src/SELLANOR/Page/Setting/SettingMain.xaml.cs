@@ -1,4 +1,3 @@
-using CASE_LCD_BASE2.Class;
 using GallaRo;
 using System;
 using System.IO;

@@ -33,8 +33,6 @@ using Size = System.Windows.Size;
 using Timer = System.Timers.Timer;
 using UserControl = System.Windows.Controls.UserControl;
 using System.Windows.Media;
-using MediaToolkit;
-using MediaToolkit.Model;
 using DalsaVio;
 
 namespace SELLANOR.Page.MainLCDDisplay.LCDP6

@@ -1,4 +1,3 @@
-using AuraServiceLib;
 using GallaRo;
 using HidSharp;
 using Newtonsoft.Json;

@@ -1,2 +1,0 @@
-using System.Drawing.Imaging;
-using System.Drawing.Drawing2D;
