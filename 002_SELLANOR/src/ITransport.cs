@@ -21,8 +21,8 @@ public interface ITransport : IDisposable
 
     int BytesAvailable { get; }
 
-    int Read(byte[] buffer, int offset, int count, int timeoutMs);
-    bool Write(byte[] buffer, int offset, int count, int timeoutMs);
+    int Read(byte[] buffer, int offset, int count, int readTimeoutMs);
+    bool Write(byte[] buffer, int offset, int count, int writeTimeoutMs);
 
     string DisplayName { get; }
     int MaxChunkSize { get; }
