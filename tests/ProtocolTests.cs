@@ -1,0 +1,203 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text;
+using System.Threading;
+using DalsaVio;
+using GallaRo;
+using MyClassLibrary.LCD;
+using Newtonsoft.Json;
+using Xunit;
+
+namespace ProgramTests
+{
+    /// <summary>
+    /// The LCD serial protocol (SerialMessenger) over a test ITransport, and the USB device probe.
+    /// </summary>
+    public class ProtocolTests
+    {
+        static ProtocolTests()
+        {
+            OEMManager.SetCurrent(OEMRegistry.GA);
+        }
+
+        /// <summary>
+        /// A device on the other end of the transport: it records every write and answers each
+        /// complete frame with the reply the test queued (or with nothing, so reads time out).
+        /// </summary>
+        private class TestTransport : ITransport
+        {
+            public readonly List<byte[]> Writes = new List<byte[]>();
+            public readonly Queue<byte[]> Replies = new Queue<byte[]>();
+            private byte[] _pending;
+
+            public TestTransport(TransportKind kind = TransportKind.Serial) { Kind = kind; }
+
+            public bool IsOpen { get; private set; }
+            public bool Open() { IsOpen = true; return true; }
+            public void Close() { IsOpen = false; }
+            public void Dispose() { Close(); }
+            public int BytesAvailable => _pending?.Length ?? 0;
+            public string DisplayName => "test";
+            public int MaxChunkSize => 1024;
+            public TransportKind Kind { get; }
+
+            public bool Write(byte[] buffer, int offset, int count, int writeTimeoutMs)
+            {
+                lock (Writes)
+                {
+                    Writes.Add(buffer.Skip(offset).Take(count).ToArray());
+                    if (_pending == null && Replies.Count > 0) _pending = Replies.Dequeue();
+                }
+                return true;
+            }
+
+            public int Read(byte[] buffer, int offset, int count, int readTimeoutMs)
+            {
+                lock (Writes)
+                {
+                    if (_pending == null) throw new TimeoutException();
+                    Array.Copy(_pending, 0, buffer, offset, _pending.Length);
+                    int n = _pending.Length;
+                    _pending = null;
+                    return n;
+                }
+            }
+        }
+
+        private static byte[] Frame(SerialMessenger m, string text)
+        {
+            m.GetOutputDataBuff(text, out byte[] frame);
+            return frame;
+        }
+
+        /// <summary>Runs one command through a started messenger and collects its events until it ends.</summary>
+        private static List<(int Code, string Message)> RunCommand(TestTransport transport, Func<SerialMessenger, long> send)
+        {
+            var events = new ConcurrentQueue<(int, string)>();
+            var done = new ManualResetEventSlim();
+            var m = new SerialMessenger(transport);
+            m.DataReceived += (code, sn, msg) =>
+            {
+                events.Enqueue((code, msg));
+                if (code >= 989 && code <= 993) done.Set();
+            };
+            Assert.True(m.Start());
+            try
+            {
+                send(m);
+                Assert.True(done.Wait(10000), "command did not finish");
+            }
+            finally
+            {
+                m.Stop();
+            }
+            return events.ToList();
+        }
+
+        [Fact]
+        public void Frame_HasMarkersLengthChecksumAndStuffing()
+        {
+            var m = new SerialMessenger(new TestTransport());
+
+            byte[] plain = Frame(m, "POST conn\r\n\r\n");
+            byte[] body = Encoding.ASCII.GetBytes("POST conn\r\n\r\n");
+            Assert.Equal(body.Length + 5, plain.Length);
+            Assert.Equal(0x5A, plain[0]);
+            Assert.Equal(0x5A, plain[plain.Length - 1]);
+            Assert.Equal(body.Length + 5, (plain[1] << 8) | plain[2]);
+            Assert.Equal(body, plain.Skip(3).Take(body.Length).ToArray());
+            int sum = plain[1] + plain[2] + body.Sum(b => b);
+            Assert.Equal((byte)sum, plain[3 + body.Length]);
+
+            // 'Z' (0x5A) and '[' (0x5B) inside the frame are stuffed; the length field keeps the
+            // unstuffed size.
+            byte[] stuffed = Frame(m, "Z[");
+            Assert.Equal(new byte[] { 0x5A, 0x00, 0x07, 0x5B, 0x01, 0x5B, 0x02 }, stuffed.Take(7).ToArray());
+            Assert.Equal(0x5A, stuffed[stuffed.Length - 1]);
+        }
+
+        [Fact]
+        public void Conn_SendsFrameAndParsesTheFirmwareInfoReply()
+        {
+            const string info = "{\"brightness\":80,\"degree\":90,\"mode\":32775,\"osdState\":0,\"product\":{\"id\":\"907b\",\"os\":\"AP\"},\"space\":2048,\"version\":{\"app\":\"V1.0.12\",\"firmware\":\"F2\",\"hardware\":\"H3\"},\"logo\":2,\"timeout\":30,\"sn\":\"SN01\"}";
+            var transport = new TestTransport();
+            var helper = new SerialMessenger(transport);
+            transport.Replies.Enqueue(Frame(helper, "200\r\n" + info));
+
+            var events = RunCommand(transport, m => m.SendConn());
+
+            Assert.Equal(Frame(helper, "POST conn\r\n\r\n"), transport.Writes.Single());
+            string json = events.Single(e => e.Code == 201).Message;
+            Assert.Contains(events, e => e.Code == 990);
+
+            MyFWInfoData data = JsonConvert.DeserializeObject<MyFWInfoData>(json);
+            Assert.Equal(80, data.Brightness);
+            Assert.Equal(90, data.Degree);
+            Assert.Equal(32775, data.Mode);
+            Assert.Equal(2048, data.Space);
+            Assert.Equal(2, data.Logo);
+            Assert.Equal(30, data.Timeout);
+            Assert.Equal("SN01", data.SN);
+            Assert.Equal(0x907b, data.ProductId);
+            Assert.Equal("AP", data.OS);
+            Assert.Equal("V1.0.12", data.Version.App);
+            Assert.Equal("H3", data.Version.Hardware);
+        }
+
+        [Fact]
+        public void Upload_OverHid_SendsHeaderSlicesAndMd5()
+        {
+            var transport = new TestTransport(TransportKind.Hid);
+            var helper = new SerialMessenger(transport);
+            transport.Replies.Enqueue(Frame(helper, "200\r\n"));
+            transport.Replies.Enqueue(Frame(helper, "200\r\n"));
+            transport.Replies.Enqueue(Frame(helper, "200\r\n{\"state\":\"success\"}"));
+            byte[] file = Enumerable.Range(0, 2500).Select(i => (byte)i).ToArray();
+
+            var events = RunCommand(transport, m => m.SendFileDataBuf(file, "theme.osd"));
+
+            Assert.Contains(events, e => e.Code == 990);
+            Assert.Equal(5, transport.Writes.Count);
+            string header = Encoding.ASCII.GetString(transport.Writes[0]);
+            Assert.Contains("POST transport 1\r\n", header);
+            Assert.Contains("\"fileName\":\"theme.osd\",\"fileSize\":2500", header);
+
+            // Each slice: 0x5C, length (data + 21), version 1, slice total and index, type 2, data at 24.
+            var slices = transport.Writes.Skip(1).Take(3).ToList();
+            Assert.Equal(new[] { 1000, 1000, 500 }, slices.Select(w => w.Length - 24));
+            for (int i = 0; i < 3; i++)
+            {
+                byte[] w = slices[i];
+                Assert.Equal(new byte[] { 0x5C, (byte)((w.Length - 3) >> 8), (byte)(w.Length - 3), 1, 0, 3, 0, (byte)i, 2 }, w.Take(9).ToArray());
+                Assert.Equal(file.Skip(i * 1000).Take(w.Length - 24), w.Skip(24));
+            }
+            Assert.Contains("\"md5\":\"" + SerialMessenger.GetMD5Str(file) + "\"", Encoding.ASCII.GetString(transport.Writes[4]));
+        }
+
+        [Fact]
+        public void Command_BadReplyOrNoReply_EndsAsFailure()
+        {
+            // A 200 reply whose JSON does not parse is a read error (104) and the command fails (993).
+            var transport = new TestTransport();
+            transport.Replies.Enqueue(Frame(new SerialMessenger(transport), "200\r\n{\"state\":}"));
+            var events = RunCommand(transport, m => m.SendBrightness(50));
+            Assert.Contains(events, e => e.Code == 104);
+            Assert.Contains(events, e => e.Code == 993);
+            Assert.DoesNotContain(events, e => e.Code == 990);
+
+            // A reply without the 200 status is reported as 99.
+            transport = new TestTransport();
+            transport.Replies.Enqueue(Frame(new SerialMessenger(transport), "400\r\n{}"));
+            events = RunCommand(transport, m => m.SendBrightness(50));
+            Assert.Contains(events, e => e.Code == 99);
+
+            // No reply at all: the polling gives up after its attempts and the command fails.
+            transport = new TestTransport();
+            events = RunCommand(transport, m => m.SendBrightness(50));
+            Assert.Contains(events, e => e.Code == 10 && e.Message.Contains("Receive Fail"));
+            Assert.Contains(events, e => e.Code == 993);
+        }
+    }
+}
