@@ -694,7 +694,7 @@ namespace SELLANOR.Page
         {
             return _transport.GetFeature(buffer);
         }
-        public byte[] ITSetGet_Feature(byte[] buffer, bool bo = true)
+        public byte[] ITSetGet_Feature(byte[] buffer, bool isSend = true)
         {
             byte[] reback;
 
@@ -703,7 +703,7 @@ namespace SELLANOR.Page
            
             _transport.SetFeature(buffer);
 
-            if (bo)
+            if (isSend)
                 return _transport.GetFeature(reback);
             else
             return _transport.GetFeature(buffer);
