@@ -456,6 +456,35 @@ namespace SELLANOR.Page
 
 
         }
+
+        /// <summary>
+        /// One settings file at a full path (the digital display pages' *Settings.ini), read and
+        /// written through ReadPrivate/WritePrivate.
+        /// </summary>
+        public class IniFile
+        {
+            private readonly HidTool ini = new HidTool();
+
+            public IniFile(string iniPath)
+            {
+                ini.IniName = iniPath;
+            }
+
+            public string Read(string section, string key)
+            {
+                return ini.ReadPrivate(section, key).Item2;
+            }
+
+            public void Write(string section, string key, string value)
+            {
+                ini.WritePrivate(section, key, value);
+            }
+
+            public void Write(string section, string key, int value)
+            {
+                ini.WritePrivate(section, key, value.ToString());
+            }
+        }
         #endregion INI
         #region 傳送介面
 
