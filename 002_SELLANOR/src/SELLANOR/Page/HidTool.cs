@@ -456,6 +456,35 @@ namespace SELLANOR.Page
 
 
         }
+
+        /// <summary>
+        /// One settings file at a full path (the digital display pages' *Settings.ini), read and
+        /// written through ReadPrivate/WritePrivate.
+        /// </summary>
+        public class IniFile
+        {
+            private readonly HidTool ini = new HidTool();
+
+            public IniFile(string iniPath)
+            {
+                ini.IniName = iniPath;
+            }
+
+            public string Read(string section, string key)
+            {
+                return ini.ReadPrivate(section, key).Item2;
+            }
+
+            public void Write(string section, string key, string value)
+            {
+                ini.WritePrivate(section, key, value);
+            }
+
+            public void Write(string section, string key, int value)
+            {
+                ini.WritePrivate(section, key, value.ToString());
+            }
+        }
         #endregion INI
         #region 傳送介面
 
@@ -694,7 +723,7 @@ namespace SELLANOR.Page
         {
             return _transport.GetFeature(buffer);
         }
-        public byte[] ITSetGet_Feature(byte[] buffer, bool bo = true)
+        public byte[] ITSetGet_Feature(byte[] buffer, bool isSend = true)
         {
             byte[] reback;
 
@@ -703,7 +732,7 @@ namespace SELLANOR.Page
            
             _transport.SetFeature(buffer);
 
-            if (bo)
+            if (isSend)
                 return _transport.GetFeature(reback);
             else
             return _transport.GetFeature(buffer);
