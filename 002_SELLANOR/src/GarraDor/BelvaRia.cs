@@ -634,7 +634,7 @@ namespace GarraDor
 
                         using (var bitmap = frame.ToBitmap())
                         {
-                            if (_format == FrameCallbackFormat.Jpeg)
+                            if (_format == FrameCallbackFormat.JpegBuffer)
                             {
                                 byte[] jpeg = CompressToMaxSize(bitmap, _maxJpegSize);
                                 if (jpeg != null)

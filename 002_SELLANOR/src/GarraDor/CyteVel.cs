@@ -138,7 +138,7 @@ namespace GarraDor
                         // it while the cached frame stays intact.
                         _bitmapCallback?.Invoke(this, (Bitmap)frame.Clone());
                     }
-                    else if (_format == FrameCallbackFormat.JPBuffer)
+                    else if (_format == FrameCallbackFormat.JpegBuffer)
                     {
                         _jpegCallback?.Invoke(this, ConvertBitmapToJpeg(frame, 75));
                     }
@@ -274,7 +274,7 @@ namespace GarraDor
                         {
                             _bitmapCallback?.Invoke(this, (Bitmap)frame.Clone());
                         }
-                        else if (_format == FrameCallbackFormat.JPBuffer)
+                        else if (_format == FrameCallbackFormat.JpegBuffer)
                         {
                             _jpegCallback?.Invoke(this, ConvertBitmapToJpeg(frame, 75));
                         }
@@ -343,7 +343,7 @@ namespace GarraDor
                         {
                             _bitmapCallback?.Invoke(this, (Bitmap)frame.Clone());
                         }
-                        else if (_format == FrameCallbackFormat.JPBuffer)
+                        else if (_format == FrameCallbackFormat.JpegBuffer)
                         {
                             _jpegCallback?.Invoke(this, ConvertBitmapToJpeg(frame, 75));
                         }

@@ -226,7 +226,7 @@ namespace GarraDor
 
                     using var bmp = OpenCvSharp.Extensions.BitmapConverter.ToBitmap(frame);
 
-                    if (_format == FrameCallbackFormat.Jpeg)
+                    if (_format == FrameCallbackFormat.JpegBuffer)
                     {
                         // A null result means the frame could not fit under the limit even at
                         // quality 30, and the frame is skipped silently.

@@ -23,7 +23,7 @@ namespace GarraDor
         private bool _isRunning = false;
         private Thread _playThread = null;
         private TimeSpan _pendingSeekTime = TimeSpan.Zero;
-        private FrameCallbackFormat _format = FrameCallbackFormat.Jpeg;
+        private FrameCallbackFormat _format = FrameCallbackFormat.JpegBuffer;
         private JpegFrameHandler _jpegCallback;
         private BitmapFrameHandler _bitmapCallback;
         private volatile bool _pauseRequested = false;
@@ -263,7 +263,7 @@ namespace GarraDor
 
                         using (Bitmap bitmap = BitmapConverter.ToBitmap(frame))
                         {
-                            if (_format == FrameCallbackFormat.Jpeg)
+                            if (_format == FrameCallbackFormat.JpegBuffer)
                             {
                                 byte[] jpeg = CompressToMaxSize(bitmap, _maxJpegSize);
                                 if (jpeg != null)
@@ -730,7 +730,7 @@ namespace GarraDor
                                 // copy it before keeping it.
                                 _bitmapCallback?.Invoke(this, bmp); // 注意：bmp 會被 dispose，若外面要存，請 Clone
                             }
-                            else if (_format == FrameCallbackFormat.Jpeg)
+                            else if (_format == FrameCallbackFormat.JpegBuffer)
                             {
                                 byte[] jpeg = CompressToMaxSize(bmp, _maxJpegSize);
                                 if (jpeg != null)

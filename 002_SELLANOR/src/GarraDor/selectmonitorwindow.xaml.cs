@@ -71,8 +71,8 @@ namespace GarraDor
                 var mapped = DxgiMapper.MapScreenToDxgi(screen.Bounds);
                 if (mapped != null)
                 {
-                    SelectedAdapterIndex = mapped.Value.aIdx;
-                    SelectedOutputIndex = mapped.Value.oIdx;
+                    SelectedAdapterIndex = mapped.Value.adapter;
+                    SelectedOutputIndex = mapped.Value.output;
                 }
                 else
                 {

@@ -1,0 +1,17 @@
+// Stand-in for Vortice.Mathematics (not served for net48): RawRect, the edge rectangle DXGI uses
+// for an output's desktop coordinates.
+namespace Vortice.Mathematics
+{
+    public struct RawRect
+    {
+        public RawRect(int left, int top, int right, int bottom)
+        {
+            Left = left; Top = top; Right = right; Bottom = bottom;
+        }
+
+        public int Left;
+        public int Top;
+        public int Right;
+        public int Bottom;
+    }
+}
