@@ -1138,7 +1138,7 @@ namespace GarraDor
                 FrameCallbackFormat.Bitmap,  //bitmap
                 null,
                 (s, bmp) => OnBitmapFrame(s, bmp),
-                videoBufferLength: 512 * 1024
+                maxJpegSizeBytes: 512 * 1024
             );
 
             OnStatus?.Invoke("Video capture started: " + _videoPath);

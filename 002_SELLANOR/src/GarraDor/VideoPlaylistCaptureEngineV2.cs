@@ -88,9 +88,9 @@ namespace GarraDor
                     _playlist,
                     FrameCallbackFormat.Bitmap,
                     bitmapHandler: OnBitmapFrame,
-                    bufferSize: 1024 * 512,
-                    loopEnabled: _loop,                
-                    playbackSpeed:1.0,
+                    maxJpegSizeBytes: 1024 * 512,
+                    loopPlaylist: _loop,                
+                    speedMultiplier:1.0,
                     autoAdjustSpeed: _autoAdjustSpeed
                 );
 
