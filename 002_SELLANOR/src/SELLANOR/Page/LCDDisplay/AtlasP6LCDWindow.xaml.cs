@@ -1,0 +1,28 @@
+using System.Windows;
+
+namespace SELLANOR.Page.LCDDisplay
+{
+    /// <summary>
+    /// The full-screen window on the Atlas P6 case panel (a 440x1920 USB monitor); the managers in
+    /// SELLANOR.Common place it on the panel and tell it which monitor it is on.
+    /// </summary>
+    public partial class AtlasP6LCDWindow : Window
+    {
+        public string MonitorDeviceName { get; private set; }
+        public int PanelWidth { get; private set; }
+        public int PanelHeight { get; private set; }
+
+        public AtlasP6LCDWindow()
+        {
+            InitializeComponent();
+        }
+
+        public void SetMonitorInfo(string deviceName, int width, int height)
+        {
+            MonitorDeviceName = deviceName;
+            PanelWidth = width;
+            PanelHeight = height;
+            MonitorInfoText.Text = $"{deviceName}  {width} x {height}";
+        }
+    }
+}
