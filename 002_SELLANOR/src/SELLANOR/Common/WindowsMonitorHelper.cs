@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
 
@@ -7,31 +8,19 @@ namespace SELLANOR.Common
 {
     /// <summary>
     /// Lists the monitors of the desktop with their display adapter's name and id, their current
-    /// pixel size and whether they hang on a USB display adapter (as the case panel does) rather
+    /// pixel size, DPI and whether they hang on a USB display adapter (as the case panel does) rather
     /// than on a graphics card.
     /// </summary>
     public static class WindowsMonitorHelper
     {
-        public class MonitorInfo
+        /// <summary>
+        /// One monitor; the debug overlay shows the same fields, so it is that record.
+        /// </summary>
+        public class MonitorInfo : WindowsMonitorDebugInfo
         {
-            public string DeviceName { get; set; }
-            public string DeviceString { get; set; }
-            public string DeviceID { get; set; }
-
-            /// <summary>Desktop bounds as Windows Forms reports them.</summary>
-            public System.Drawing.Rectangle Bounds { get; set; }
-
-            /// <summary>Pixel size of the current display mode; 0 when it could not be read.</summary>
-            public int NativeWidth { get; set; }
-            public int NativeHeight { get; set; }
-
-            public bool IsPrimary { get; set; }
-            public bool IsUsbLike { get; set; }
-
             public override string ToString()
             {
-                return $"{DeviceName} [{DeviceString}] {DeviceID} Bounds={Bounds.X},{Bounds.Y},{Bounds.Width}x{Bounds.Height} " +
-                       $"Native={NativeWidth}x{NativeHeight} Primary={IsPrimary} UsbLike={IsUsbLike}";
+                return ToDisplayText().Replace('\n', ' ');
             }
         }
 
@@ -78,6 +67,15 @@ namespace SELLANOR.Common
                 }
 
                 info.IsUsbLike = IsUsbAdapter(info.DeviceString, info.DeviceID);
+
+                int centerX = screen.Bounds.Left + screen.Bounds.Width / 2;
+                int centerY = screen.Bounds.Top + screen.Bounds.Height / 2;
+                DpiHelper.TryGetMonitorDpi(centerX, centerY, out uint dpiX, out uint dpiY);
+                DpiHelper.TryGetScale(centerX, centerY, out double scaleX, out double scaleY);
+                info.DpiX = dpiX;
+                info.DpiY = dpiY;
+                info.ScaleX = scaleX;
+                info.ScaleY = scaleY;
                 list.Add(info);
             }
             return list;
@@ -85,31 +83,7 @@ namespace SELLANOR.Common
 
         public static List<WindowsMonitorDebugInfo> GetAllMonitorDebugInfos()
         {
-            var list = new List<WindowsMonitorDebugInfo>();
-            foreach (var m in GetAllMonitors())
-            {
-                int centerX = m.Bounds.Left + m.Bounds.Width / 2;
-                int centerY = m.Bounds.Top + m.Bounds.Height / 2;
-                DpiHelper.TryGetMonitorDpi(centerX, centerY, out uint dpiX, out uint dpiY);
-                DpiHelper.TryGetScale(centerX, centerY, out double scaleX, out double scaleY);
-
-                list.Add(new WindowsMonitorDebugInfo
-                {
-                    DeviceName = m.DeviceName,
-                    DeviceString = m.DeviceString,
-                    DeviceID = m.DeviceID,
-                    Bounds = m.Bounds,
-                    NativeWidth = m.NativeWidth,
-                    NativeHeight = m.NativeHeight,
-                    DpiX = dpiX,
-                    DpiY = dpiY,
-                    ScaleX = scaleX,
-                    ScaleY = scaleY,
-                    IsPrimary = m.IsPrimary,
-                    IsUsbLike = m.IsUsbLike
-                });
-            }
-            return list;
+            return GetAllMonitors().Cast<WindowsMonitorDebugInfo>().ToList();
         }
 
         /// <summary>
