@@ -594,7 +594,7 @@ namespace SELLANOR.Page.MainLCDDisplay
 
         private void Button_MouseDownInfor(object sender, RoutedEventArgs e)
         {
-            // sx is passed by ref, so changes apl makes to it are visible here afterwards.
+            // sx is passed by ref, so changes FillUsrData makes to it are visible here afterwards.
             sx sx;
             sx.dfc = this;
             sx.DriveName = InformationUi_List[InformationUi_List_No].DriveName;
@@ -603,26 +603,26 @@ namespace SELLANOR.Page.MainLCDDisplay
             sx.S = TextBox_Infor.Text;
             sx.C = RectangleInfor_RGB.Fill as SolidColorBrush;
             // Only slot A has its title cleared and its colour copied from the preview rectangle
-            // before apl runs.
+            // before FillUsrData runs.
             if (LcdInfor == 1)
             {
                 usrDataSs.usrDataA.Title = "";
                 usrDataSs.usrDataA.R = sx.C.Color.R;
                 usrDataSs.usrDataA.G = sx.C.Color.G;
                 usrDataSs.usrDataA.B = sx.C.Color.B;
-                apl(usrDataSs.usrDataA, ref sx);
+                FillUsrData(usrDataSs.usrDataA, ref sx);
             }
             if (LcdInfor == 2)
             {
-                apl(usrDataSs.usrDataB, ref sx);
+                FillUsrData(usrDataSs.usrDataB, ref sx);
             }
             if (LcdInfor == 3)
             {
-                apl(usrDataSs.usrDataC, ref sx);
+                FillUsrData(usrDataSs.usrDataC, ref sx);
             }
             if (LcdInfor == 4)
             {
-                apl(usrDataSs.usrDataD, ref sx);
+                FillUsrData(usrDataSs.usrDataD, ref sx);
             }
             // The whole classDisplay is saved, so edits to every slot are written, not just the
             // current one.

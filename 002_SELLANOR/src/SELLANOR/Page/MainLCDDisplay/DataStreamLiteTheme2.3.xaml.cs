@@ -19,6 +19,7 @@ using GarraDor;
 using SELLANOR.Themes;
 using OpenFileDialog = System.Windows.Forms.OpenFileDialog;
 using SortSets = System.Collections.Generic.HashSet<string>;
+using DalsaVio;
 
 namespace SELLANOR.Page.MainLCDDisplay
 {

@@ -336,7 +336,19 @@ namespace SELLANOR.Page.MainLCDDisplay
 
         public static bool BenchmarkDesktopScaleOnly = false;
 
-        int LcdInfor = 0;
+        /// <summary>
+        /// The reading picked in the list with its title text and colour, as Button_MouseDownInfor
+        /// gathers it for FillUsrData; dfc is the theme it came from.
+        /// </summary>
+        private struct sx
+        {
+            public DataStreamLiteTheme2 dfc;
+            public string DriveName;
+            public int Devices;
+            public int Sensors;
+            public string S;
+            public SolidColorBrush C;
+        }
         /// <summary>
         /// Copies the chosen tile's sensor selection, title and colour from infor into the stored
         /// user data; only the R, G and B bytes of the colour are kept, not alpha, and the Color

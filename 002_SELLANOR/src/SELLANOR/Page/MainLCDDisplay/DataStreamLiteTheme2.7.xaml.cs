@@ -8,6 +8,7 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using GallaRo;
 using GarraDor;
+using DalsaVio;
 
 namespace SELLANOR.Page.MainLCDDisplay
 {

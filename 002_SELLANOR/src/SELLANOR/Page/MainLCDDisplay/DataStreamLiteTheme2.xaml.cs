@@ -17,6 +17,7 @@ using ColorConverter = System.Windows.Media.ColorConverter;
 using Color = System.Windows.Media.Color;
 using PointF = System.Drawing.PointF;
 using Size = System.Windows.Size;
+using DalsaVio;
 
 namespace SELLANOR.Page.MainLCDDisplay
 {
@@ -274,56 +275,6 @@ namespace SELLANOR.Page.MainLCDDisplay
         double nFPS = 30;
         private System.Drawing.Graphics _desktopG = null;  // 常驻 Graphics
 
-        internal System.Windows.Controls.MediaElement backgroundMediaViewer;
-        internal System.Windows.Controls.Image backgroundImage;
-        internal System.Windows.Controls.Canvas canvas;
-        internal System.Windows.Controls.Image overlayImage;
-        internal System.Windows.Controls.Canvas Data1_4;
-        internal System.Windows.Controls.Grid B1_Data1_4A;
-        internal System.Windows.Controls.Grid GridFrameLCD_1_4A;
-        internal System.Windows.Controls.StackPanel Panel1_4A;
-        internal System.Windows.Controls.TextBlock Data1_4ATexTitle;
-        internal System.Windows.Controls.TextBlock Data1_4ATexData;
-        internal System.Windows.Controls.TextBlock Data1_4ATexDataUnit;
-        internal System.Windows.Controls.Grid B1_Data1_4B;
-        internal System.Windows.Controls.Grid GridFrameLCD_1_4B;
-        internal System.Windows.Controls.StackPanel Panel1_4B;
-        internal System.Windows.Controls.TextBlock Data1_4BTexTitle;
-        internal System.Windows.Controls.TextBlock Data1_4BTexData;
-        internal System.Windows.Controls.TextBlock Data1_4BTexDataUnit;
-        internal System.Windows.Controls.Grid B1_Data1_4C;
-        internal System.Windows.Controls.Grid GridFrameLCD_1_4C;
-        internal System.Windows.Controls.StackPanel Panel1_4C;
-        internal System.Windows.Controls.TextBlock Data1_4CTexTitle;
-        internal System.Windows.Controls.TextBlock Data1_4CTexData;
-        internal System.Windows.Controls.TextBlock Data1_4CTexDataUnit;
-        internal System.Windows.Controls.Grid B1_Data1_4D;
-        internal System.Windows.Controls.Grid GridFrameLCD_1_4D;
-        internal System.Windows.Controls.StackPanel Panel1_4D;
-        internal System.Windows.Controls.TextBlock Data1_4DTexTitle;
-        internal System.Windows.Controls.TextBlock Data1_4DTexData;
-        internal System.Windows.Controls.TextBlock Data1_4DTexDataUnit;
-        internal System.Windows.Controls.Grid GridFrameLCD_Img;
-        internal System.Windows.Controls.TabItem TabItem1;
-        internal System.Windows.Controls.ScrollViewer ScrollViewer_Infor;
-        internal System.Windows.Controls.Primitives.UniformGrid UniformGridCpuId_Data;
-        internal System.Windows.Controls.TextBox TextBox_Infor;
-        internal System.Windows.Shapes.Rectangle RectangleInfor_RGB;
-        internal System.Windows.Controls.Slider Slider_Color2;
-        internal System.Windows.Controls.Slider SliderInfor_R;
-        internal System.Windows.Controls.TextBox TextBoxInfor_R;
-        internal System.Windows.Controls.Slider SliderInfor_G;
-        internal System.Windows.Controls.TextBox TextBoxInfor_G;
-        internal System.Windows.Controls.Slider SliderInfor_B;
-        internal System.Windows.Controls.TextBox TextBoxInfor_B;
-        internal System.Windows.Controls.TabItem TabItem2;
-        internal System.Windows.Controls.TabItem TabItem_BkImg;
-        internal System.Windows.Controls.Primitives.UniformGrid UniformGrid_Img;
-        internal System.Windows.Controls.TabItem TabItem_BkMp4;
-        internal System.Windows.Controls.Primitives.UniformGrid UniformGrid_Mp4;
-        internal System.Windows.Controls.Button Add;
-        internal System.Windows.Controls.TextBlock TextBright;
-        internal System.Windows.Controls.TextBlock TextRotation;
 
         /// <summary>
         /// The preview page for one LCD device. Resources are chosen from the pid first, then

@@ -26,6 +26,7 @@ using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using Vortice.DXGI;
 using SELLANOR.Themes;
+using DalsaVio;
 
 namespace SELLANOR.Page.MainLCDDisplay
 {

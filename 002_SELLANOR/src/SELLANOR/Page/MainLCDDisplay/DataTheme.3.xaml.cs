@@ -739,7 +739,7 @@ namespace SELLANOR.Page.MainLCDDisplay
         /// </summary>
         private void Button_MouseDownInfor(object sender, RoutedEventArgs e)
         {
-            wj infor;
+            InforSelection infor;
             infor.dqc = this;
             infor.DriveName = InformationUi_List[InformationUi_List_No].DriveName;
             infor.Devices = InformationUi_List[InformationUi_List_No].Devices;
@@ -752,19 +752,19 @@ namespace SELLANOR.Page.MainLCDDisplay
                 usrDataSs.usrDataA.R = infor.C.Color.R;
                 usrDataSs.usrDataA.G = infor.C.Color.G;
                 usrDataSs.usrDataA.B = infor.C.Color.B;
-                apz(usrDataSs.usrDataA, ref infor);
+                ApplyInforSelection(usrDataSs.usrDataA, ref infor);
             }
             if (LcdInfor == 2)
             {
-                apz(usrDataSs.usrDataB, ref infor);
+                ApplyInforSelection(usrDataSs.usrDataB, ref infor);
             }
             if (LcdInfor == 3)
             {
-                apz(usrDataSs.usrDataC, ref infor);
+                ApplyInforSelection(usrDataSs.usrDataC, ref infor);
             }
             if (LcdInfor == 4)
             {
-                apz(usrDataSs.usrDataD, ref infor);
+                ApplyInforSelection(usrDataSs.usrDataD, ref infor);
             }
             // The file is written even if LcdInfor is outside 1 to 4, in which case no slot was
             // changed.

@@ -24,6 +24,7 @@ using Path = System.IO.Path;
 using RadioButton = System.Windows.Controls.RadioButton;
 using Size = System.Windows.Size;
 using System.Diagnostics;
+using DalsaVio;
 
 namespace SELLANOR.Page.MainLCDDisplay
 {

@@ -25,245 +25,6 @@ namespace SELLANOR.Page.MainLCDDisplay
         private static readonly long MaxPlayVideoFileSize = 26214400;   // 25 MB 
         private static readonly long MaxConvertFileSize = 524288000;
 
-        public void InitializeComponent()
-        {
-            IsVisibleChanged += UserControl_IsVisibleChanged;
-
-            Grid rootGrid = new Grid();
-            rootGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-            rootGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-
-            StackPanel previewPanel = new StackPanel { Margin = new Thickness(10) };
-
-            TestStackPanel = new StackPanel { Orientation = Orientation.Horizontal };
-            for (int i = 1; i <= 9; i++)
-            {
-                Button testButton = new Button { Content = i.ToString(), Margin = new Thickness(2) };
-                testButton.Click += Button_Click;
-                TestStackPanel.Children.Add(testButton);
-            }
-            previewPanel.Children.Add(TestStackPanel);
-
-            Grid previewGrid = new Grid { Width = 480, Height = 480, ClipToBounds = true };
-
-            backgroundMediaViewer = new MediaElement
-            {
-                LoadedBehavior = MediaState.Manual,
-                UnloadedBehavior = MediaState.Manual,
-                Stretch = Stretch.Fill
-            };
-            backgroundMediaViewer.MediaEnded += backgroundMediaElement_MediaEnded;
-            previewGrid.Children.Add(backgroundMediaViewer);
-
-            backgroundImage = new System.Windows.Controls.Image { Stretch = Stretch.Fill };
-            previewGrid.Children.Add(backgroundImage);
-
-            canvas = new Canvas();
-            previewGrid.Children.Add(canvas);
-
-            overlayImage = new System.Windows.Controls.Image { Stretch = Stretch.Fill };
-            previewGrid.Children.Add(overlayImage);
-
-            // 單一資料版面
-            Data4_4 = new Grid { Background = System.Windows.Media.Brushes.Transparent };
-            Data4_4.MouseDown += MouseDown_GridFrameLCD_4_4;
-            GridFrameLCD_4_4 = new Grid();
-            Data4_4.Children.Add(GridFrameLCD_4_4);
-            StackPanel data4_4TextPanel = new StackPanel
-            {
-                HorizontalAlignment = HorizontalAlignment.Center,
-                VerticalAlignment = VerticalAlignment.Center
-            };
-            Data4_4TexTitle = CreateDataTextBlock(24);
-            Data4_4TexData = CreateDataTextBlock(48);
-            Data4_4TexDataUnit = CreateDataTextBlock(24);
-            data4_4TextPanel.Children.Add(Data4_4TexTitle);
-            data4_4TextPanel.Children.Add(Data4_4TexData);
-            data4_4TextPanel.Children.Add(Data4_4TexDataUnit);
-            Data4_4.Children.Add(data4_4TextPanel);
-            previewGrid.Children.Add(Data4_4);
-
-            // 四格資料版面
-            Data1_4 = new Grid();
-            Data1_4.RowDefinitions.Add(new RowDefinition());
-            Data1_4.RowDefinitions.Add(new RowDefinition());
-            Data1_4.ColumnDefinitions.Add(new ColumnDefinition());
-            Data1_4.ColumnDefinitions.Add(new ColumnDefinition());
-            B1_Data1_4A = CreateDataQuadrant(0, 0, out GridFrameLCD_1_4A, out B2_Data1_4A, out Data1_4ATexTitle, out Data1_4ATexData, out Data1_4ATexDataUnit);
-            Data1_4.Children.Add(B1_Data1_4A);
-            B1_Data1_4B = CreateDataQuadrant(0, 1, out GridFrameLCD_1_4B, out B2_Data1_4B, out Data1_4BTexTitle, out Data1_4BTexData, out Data1_4BTexDataUnit);
-            Data1_4.Children.Add(B1_Data1_4B);
-            B1_Data1_4C = CreateDataQuadrant(1, 0, out GridFrameLCD_1_4C, out B2_Data1_4C, out Data1_4CTexTitle, out Data1_4CTexData, out Data1_4CTexDataUnit);
-            Data1_4.Children.Add(B1_Data1_4C);
-            B1_Data1_4D = CreateDataQuadrant(1, 1, out GridFrameLCD_1_4D, out B2_Data1_4D, out Data1_4DTexTitle, out Data1_4DTexData, out Data1_4DTexDataUnit);
-            Data1_4.Children.Add(B1_Data1_4D);
-            previewGrid.Children.Add(Data1_4);
-
-            GridFrameLCD_Img = new Grid();
-            previewGrid.Children.Add(GridFrameLCD_Img);
-
-            previewPanel.Children.Add(previewGrid);
-            rootGrid.Children.Add(previewPanel);
-
-            StackPanel settingsPanel = new StackPanel { Margin = new Thickness(10) };
-            Grid.SetColumn(settingsPanel, 1);
-
-            TabControl settingsTabControl = new TabControl();
-
-            // 資訊設定
-            TabItem1 = new TabItem { Header = "Information" };
-            TabItem1.PreviewMouseDown += TabItem_PreviewMouseDown;
-            TabItem1.MouseDown += TabItem_MouseDown;
-            StackPanel inforPanel = new StackPanel();
-            ScrollViewer_Infor = new ScrollViewer { Height = 240, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
-            UniformGridCpuId_Data = new UniformGrid { Columns = 2 };
-            RadioButton inforRadioButton = new RadioButton { GroupName = "Infor" };
-            inforRadioButton.Click += RadioButton_ClickInfor;
-            UniformGridCpuId_Data.Children.Add(inforRadioButton);
-            ScrollViewer_Infor.Content = UniformGridCpuId_Data;
-            inforPanel.Children.Add(ScrollViewer_Infor);
-            TextBox_Infor = new TextBox { Margin = new Thickness(0, 5, 0, 5) };
-            inforPanel.Children.Add(TextBox_Infor);
-            RectangleInfor_RGB = new System.Windows.Shapes.Rectangle
-            {
-                Width = 40,
-                Height = 20,
-                HorizontalAlignment = HorizontalAlignment.Left
-            };
-            inforPanel.Children.Add(RectangleInfor_RGB);
-            Slider_Color2 = new Slider { Minimum = 0, Maximum = 360 };
-            Slider_Color2.ValueChanged += Slider_Color3_H_ValueChanged;
-            inforPanel.Children.Add(Slider_Color2);
-            inforPanel.Children.Add(CreateColorRow(out SliderInfor_R, out TextBoxInfor_R));
-            inforPanel.Children.Add(CreateColorRow(out SliderInfor_G, out TextBoxInfor_G));
-            inforPanel.Children.Add(CreateColorRow(out SliderInfor_B, out TextBoxInfor_B));
-            Button inforApplyButton = new Button { Content = "Apply", Margin = new Thickness(0, 5, 0, 0) };
-            inforApplyButton.Click += Button_MouseDownInfor;
-            inforPanel.Children.Add(inforApplyButton);
-            TabItem1.Content = inforPanel;
-            settingsTabControl.Items.Add(TabItem1);
-
-            // 背景設定
-            TabItem2 = new TabItem { Header = "Background" };
-            TabItem2.PreviewMouseDown += TabItem_PreviewMouseDown;
-            TabItem2.MouseDown += TabItem_MouseDown;
-            StackPanel backgroundPanel = new StackPanel();
-            TabControl backgroundTabControl = new TabControl();
-
-            TabItem_BkImg = new TabItem { Header = "Image" };
-            UniformGrid_Img = new UniformGrid { Columns = 3 };
-            RadioButton bkImgRadioButton = new RadioButton { GroupName = "Background" };
-            bkImgRadioButton.Click += RadioButton_Click_BkImg;
-            UniformGrid_Img.Children.Add(bkImgRadioButton);
-            TabItem_BkImg.Content = new ScrollViewer { Height = 240, Content = UniformGrid_Img };
-            backgroundTabControl.Items.Add(TabItem_BkImg);
-
-            TabItem_BkMp4 = new TabItem { Header = "Video" };
-            UniformGrid_Mp4 = new UniformGrid { Columns = 3 };
-            RadioButton bkMp4RadioButton = new RadioButton { GroupName = "Background" };
-            bkMp4RadioButton.Click += RadioButton_Click_BkMp4;
-            UniformGrid_Mp4.Children.Add(bkMp4RadioButton);
-            TabItem_BkMp4.Content = new ScrollViewer { Height = 240, Content = UniformGrid_Mp4 };
-            backgroundTabControl.Items.Add(TabItem_BkMp4);
-
-            backgroundPanel.Children.Add(backgroundTabControl);
-            StackPanel backgroundButtonPanel = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 5, 0, 0) };
-            Add = new Button { Content = "Add", Margin = new Thickness(0, 0, 5, 0) };
-            Add.Click += Button_Click_Add;
-            backgroundButtonPanel.Children.Add(Add);
-            Button backgroundApplyButton = new Button { Content = "Apply" };
-            backgroundApplyButton.Click += Button_Click_Apply;
-            backgroundButtonPanel.Children.Add(backgroundApplyButton);
-            backgroundPanel.Children.Add(backgroundButtonPanel);
-            TabItem2.Content = backgroundPanel;
-            settingsTabControl.Items.Add(TabItem2);
-
-            settingsPanel.Children.Add(settingsTabControl);
-
-            // 亮度與旋轉
-            StackPanel brightnessRotationPanel = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 5, 0, 0) };
-            Border brightnessBorder = new Border { Background = System.Windows.Media.Brushes.Transparent, Padding = new Thickness(5) };
-            brightnessBorder.MouseDown += Border_MouseDownBrightness_Rotation;
-            TextBright = new TextBlock();
-            brightnessBorder.Child = TextBright;
-            brightnessRotationPanel.Children.Add(brightnessBorder);
-            Border rotationBorder = new Border { Background = System.Windows.Media.Brushes.Transparent, Padding = new Thickness(5) };
-            rotationBorder.MouseDown += Border_MouseDownBrightness_Rotation;
-            TextRotation = new TextBlock();
-            rotationBorder.Child = TextRotation;
-            brightnessRotationPanel.Children.Add(rotationBorder);
-            Border extraBorder = new Border { Background = System.Windows.Media.Brushes.Transparent, Width = 24, Height = 24 };
-            extraBorder.MouseDown += Border_MouseDownBrightness_Rotation;
-            brightnessRotationPanel.Children.Add(extraBorder);
-            settingsPanel.Children.Add(brightnessRotationPanel);
-
-            rootGrid.Children.Add(settingsPanel);
-
-            Content = rootGrid;
-        }
-
-        private static TextBlock CreateDataTextBlock(double fontSize)
-        {
-            // All data text uses the Poppins font in white and is centred horizontally.
-            return new TextBlock
-            {
-                FontSize = fontSize,
-                FontFamily = new System.Windows.Media.FontFamily("Poppins"),
-                Foreground = System.Windows.Media.Brushes.White,
-                HorizontalAlignment = HorizontalAlignment.Center
-            };
-        }
-
-        /// <summary>
-        /// Builds one quadrant of the four-value layout. It places the quadrant in the given row
-        /// and column and returns its frame, content grid and text blocks through the out
-        /// parameters.
-        /// </summary>
-        private Grid CreateDataQuadrant(int row, int column, out Grid frameGrid, out Grid contentGrid, out TextBlock titleText, out TextBlock dataText, out TextBlock unitText)
-        {
-            // A transparent background lets clicks anywhere in the quadrant reach the MouseDown
-            // handler, not only clicks on the text.
-            Grid boxGrid = new Grid { Background = System.Windows.Media.Brushes.Transparent };
-            Grid.SetRow(boxGrid, row);
-            Grid.SetColumn(boxGrid, column);
-            boxGrid.MouseDown += MouseDown_GridFrameLCD_1_4;
-
-            frameGrid = new Grid();
-            boxGrid.Children.Add(frameGrid);
-
-            contentGrid = new Grid();
-            StackPanel textPanel = new StackPanel
-            {
-                HorizontalAlignment = HorizontalAlignment.Center,
-                VerticalAlignment = VerticalAlignment.Center
-            };
-            titleText = CreateDataTextBlock(16);
-            dataText = CreateDataTextBlock(32);
-            unitText = CreateDataTextBlock(16);
-            textPanel.Children.Add(titleText);
-            textPanel.Children.Add(dataText);
-            textPanel.Children.Add(unitText);
-            contentGrid.Children.Add(textPanel);
-            boxGrid.Children.Add(contentGrid);
-
-            return boxGrid;
-        }
-
-        /// <summary>
-        /// Builds one colour channel row. The slider covers 0 to 255 and shares a ValueChanged
-        /// handler with the other channels.
-        /// </summary>
-        private DockPanel CreateColorRow(out Slider slider, out TextBox textBox)
-        {
-            DockPanel rowPanel = new DockPanel { Margin = new Thickness(0, 2, 0, 2) };
-            slider = new Slider { Minimum = 0, Maximum = 255, Width = 200 };
-            slider.ValueChanged += SliderInfor_ValueChanged;
-            rowPanel.Children.Add(slider);
-            textBox = new TextBox { Width = 40, Margin = new Thickness(5, 0, 0, 0) };
-            rowPanel.Children.Add(textBox);
-            return rowPanel;
-        }
-
         private void PerformActions(MyLCDPlayData data)
         {
             string fileName = data.fileName;
@@ -403,10 +164,24 @@ namespace SELLANOR.Page.MainLCDDisplay
         }
 
         /// <summary>
+        /// The reading picked in the list with its title text and colour, as Button_MouseDownInfor
+        /// gathers it for ApplyInforSelection; dqc is the theme it came from.
+        /// </summary>
+        private struct InforSelection
+        {
+            public DataTheme dqc;
+            public string DriveName;
+            public int Devices;
+            public int Sensors;
+            public string S;
+            public System.Windows.Media.SolidColorBrush C;
+        }
+
+        /// <summary>
         /// Copies the chosen device, sensor, name, title and colour into usrData. Alpha is not
         /// copied.
         /// </summary>
-        private void ApplyInforSelection(DataTheme.UsrData usrData, ref DataTheme.InforSelection selection)
+        private void ApplyInforSelection(DataTheme.UsrData usrData, ref InforSelection selection)
         {
             usrData.InforName = selection.DriveName;
             usrData.InforDEVICE = selection.Devices;
@@ -418,7 +193,7 @@ namespace SELLANOR.Page.MainLCDDisplay
             Console.WriteLine($"Button_MouseDownInfor {LcdInfor} : {selection.DriveName} : {selection.Devices} : {selection.Sensors}");
         }
 
-        private void UpdateCpuSensorValues(ref DataTheme.SensorDisplayData sensorData)
+        private void UpdateCpuSensorValues(ref TR_CRE_INFO_TABLE sensorData)
         {
             // Each reading is formatted with one decimal place, for example 45.63 becomes "45.6".
             CpuTem = cpuid.sENSORcpuTEM.Value.ToString("0.0");
@@ -428,7 +203,7 @@ namespace SELLANOR.Page.MainLCDDisplay
             CpuVol = cpuid.sENSORcpuVOL.Value.ToString("0.0");
         }
 
-        private void UpdateGpuSensorValues(ref DataTheme.SensorDisplayData sensorData)
+        private void UpdateGpuSensorValues(ref TR_CRE_INFO_TABLE sensorData)
         {
             // Only the first three GPUs are stored. The GPU utilisation, clock and voltage lists
             // must hold at least as many entries as the temperature list.
@@ -460,13 +235,13 @@ namespace SELLANOR.Page.MainLCDDisplay
             }
         }
 
-        private void UpdateMotherboardSensorValues(ref DataTheme.SensorDisplayData sensorData)
+        private void UpdateMotherboardSensorValues(ref TR_CRE_INFO_TABLE sensorData)
         {
             MbTem = cpuid.sENSORmbTEM.Value.ToString("0.0");
             MbUti = cpuid.sENSORmbUTI.Value.ToString("0.0");
         }
 
-        private void UpdateDriveSensorValues(ref DataTheme.SensorDisplayData sensorData)
+        private void UpdateDriveSensorValues(ref TR_CRE_INFO_TABLE sensorData)
         {
             // The drive lists are rebuilt on every update, so removed drives drop out. Temperature
             // and utilisation share the same index.
@@ -479,7 +254,7 @@ namespace SELLANOR.Page.MainLCDDisplay
             }
         }
 
-        private void UpdateMemorySensorValues(ref DataTheme.SensorDisplayData sensorData)
+        private void UpdateMemorySensorValues(ref TR_CRE_INFO_TABLE sensorData)
         {
             MemoryTem = new List<string>();
             for (int i = 0; i < cpuid.ListSensorMemoryTEM.Count; i++)
@@ -488,7 +263,7 @@ namespace SELLANOR.Page.MainLCDDisplay
             }
         }
 
-        private void UpdateFanSensorValues(ref DataTheme.SensorDisplayData sensorData)
+        private void UpdateFanSensorValues(ref TR_CRE_INFO_TABLE sensorData)
         {
             FanValue = new List<string>();
             for (int i = 0; i < cpuid.ListSensorFan.Count; i++)
@@ -499,7 +274,7 @@ namespace SELLANOR.Page.MainLCDDisplay
             }
         }
 
-        private void UpdateFanPwmSensorValues(ref DataTheme.SensorDisplayData sensorData)
+        private void UpdateFanPwmSensorValues(ref TR_CRE_INFO_TABLE sensorData)
         {
             FanValuePWM = new List<string>();
             for (int i = 0; i < cpuid.ListSensorFanPWM.Count; i++)
@@ -512,7 +287,7 @@ namespace SELLANOR.Page.MainLCDDisplay
         /// Returns a two-element array holding the value and the unit. A sensor code that matches
         /// no case gives two empty strings.
         /// </summary>
-        private string[] GetSensorValueAndUnit(DataTheme.UsrData usrData, ref DataTheme.SensorDisplayData sensorData)
+        private string[] GetSensorValueAndUnit(DataTheme.UsrData usrData, ref TR_CRE_INFO_TABLE sensorData)
         {
             string value = "";
             string unit = "";
@@ -759,7 +534,7 @@ namespace SELLANOR.Page.MainLCDDisplay
 
             return new string[2] { value, unit };
         }
-        private void RenderDataOverlay(ref DataTheme.SensorDisplayData sensorData)
+        private void RenderDataOverlay(ref TR_CRE_INFO_TABLE sensorData)
         {
             // The overlay matches the device resolution, not the 480x480 preview grid. The preview
             // image stretches it to fit.
@@ -783,12 +558,12 @@ namespace SELLANOR.Page.MainLCDDisplay
 
                 if (DataTheme_No == 3)
                 {
-                    DrawDataLayout3(graphics, ref sensorData);
+                    pDraw_theme_6_4D(graphics, ref sensorData);
                 }
 
                 if (DataTheme_No == 4)
                 {
-                    DrawDataLayout4(graphics, ref sensorData);
+                    pDraw_theme_6_5D(graphics, ref sensorData);
                 }
 
                 // The overlay is sent and previewed only while both the messenger and the clock
@@ -832,7 +607,7 @@ namespace SELLANOR.Page.MainLCDDisplay
             });
         }
 
-        private void DrawSingleDataLayout(System.Drawing.Graphics g, ref DataTheme.SensorDisplayData sensorData)
+        private void DrawSingleDataLayout(System.Drawing.Graphics g, ref TR_CRE_INFO_TABLE sensorData)
         {
             int canvasWidth = nLCDDisplayWidth;
             int canvasHeight = nLCDDisplayHeight;
@@ -877,9 +652,9 @@ namespace SELLANOR.Page.MainLCDDisplay
             }
         }
 
-        private void DrawQuadDataLayout(System.Drawing.Graphics g, ref DataTheme.SensorDisplayData sensorData)
+        private void DrawQuadDataLayout(System.Drawing.Graphics g, ref TR_CRE_INFO_TABLE sensorData)
         {
-            DataTheme.QuadLayoutData layout = default(DataTheme.QuadLayoutData);
+            TR_CRE_DRAW_4D layout = default(TR_CRE_DRAW_4D);
             layout.g = g;
             int canvasWidth = nLCDDisplayWidth;
             layout.canvasHeight = nLCDDisplayHeight;
@@ -894,8 +669,8 @@ namespace SELLANOR.Page.MainLCDDisplay
             layout.Ctxt1 = sensorData.DTitC;
             layout.Ctxt2 = sensorData.DDatC;
             layout.Ctxt3 = sensorData.DUitC;
-            DrawQuadLayoutFirstPart(ref sensorData, ref layout);
-            DrawQuadLayoutSecondPart(ref sensorData, ref layout);
+            pDraw_theme_1_4D(ref sensorData, ref layout);
+            pDraw_theme_3_4D(ref sensorData, ref layout);
         }
     }
 }

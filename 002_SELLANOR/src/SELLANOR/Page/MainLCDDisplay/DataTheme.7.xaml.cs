@@ -29,6 +29,104 @@ namespace SELLANOR.Page.MainLCDDisplay
             public DataTheme.UsrDataS? usrDataS3 { get; set; } = null;
             public DataTheme.UsrDataS? usrDataS4 { get; set; } = null;
         }
+
+        /// <summary>
+        /// The four readouts of one frame: title, value and unit text of A to D, each with its
+        /// colour as R, G and B from 0 to 255.
+        /// </summary>
+        private struct TR_CRE_INFO_TABLE
+        {
+            public string DTitA;
+            public string DDatA;
+            public string DUitA;
+            public int Ra;
+            public int Ga;
+            public int Ba;
+            public string DTitB;
+            public string DDatB;
+            public string DUitB;
+            public int Rb;
+            public int Gb;
+            public int Bb;
+            public string DTitC;
+            public string DDatC;
+            public string DUitC;
+            public int Rc;
+            public int Gc;
+            public int Bc;
+            public string DTitD;
+            public string DDatD;
+            public string DUitD;
+            public int Rd;
+            public int Gd;
+            public int Bd;
+        }
+
+        /// <summary>
+        /// Where readouts A and C are drawn: the Graphics of the frame, the box that centres each
+        /// line and the canvas height that picks the rows; Xtxt1 to Xtxt3 are title, value, unit.
+        /// </summary>
+        private struct TR_CRE_DRAW_4D
+        {
+            public System.Drawing.Graphics g;
+            public int canvasHeight;
+            public int boxX;
+            public int boxWidth;
+            public string Atxt1;
+            public string Atxt2;
+            public string Atxt3;
+            public string Ctxt1;
+            public string Ctxt2;
+            public string Ctxt3;
+        }
+
+        /// <summary>
+        /// As TR_CRE_DRAW_4D for readouts A, C and D, with the canvas width and wa, the inset of the
+        /// left and right columns from the canvas edge.
+        /// </summary>
+        private struct TR_CRE_DRAW_6_4D
+        {
+            public System.Drawing.Graphics g;
+            public int canvasWidth;
+            public int canvasHeight;
+            public int boxX;
+            public int boxWidth;
+            public int wa;
+            public string Atxt1;
+            public string Atxt2;
+            public string Atxt3;
+            public string Ctxt1;
+            public string Ctxt2;
+            public string Ctxt3;
+            public string Dtxt1;
+            public string Dtxt2;
+            public string Dtxt3;
+        }
+
+        /// <summary>
+        /// As TR_CRE_DRAW_6_4D for all four readouts A to D.
+        /// </summary>
+        private struct TR_CRE_DRAW
+        {
+            public System.Drawing.Graphics g;
+            public int canvasWidth;
+            public int canvasHeight;
+            public int boxX;
+            public int boxWidth;
+            public int wa;
+            public string Atxt1;
+            public string Atxt2;
+            public string Atxt3;
+            public string Btxt1;
+            public string Btxt2;
+            public string Btxt3;
+            public string Ctxt1;
+            public string Ctxt2;
+            public string Ctxt3;
+            public string Dtxt1;
+            public string Dtxt2;
+            public string Dtxt3;
+        }
         /// <summary>
         /// Draws readout A as three horizontally centred lines (title, value, unit) in the upper
         /// part of the canvas, all in A's colour (Ra, Ga, Ba). aRefDraw must already hold g, boxX,
@@ -196,9 +294,9 @@ namespace SELLANOR.Page.MainLCDDisplay
 
             // Called for the A, C and D value/unit controls before any of the per-readout methods
             // below read those controls' FontSize.
-            CreateData_ATS(Data1_4ATexData, Data1_4ATexDataUnit, 0);
-            CreateData_ATS(Data1_4CTexData, Data1_4CTexDataUnit, 0);
-            CreateData_ATS(Data1_4DTexData, Data1_4DTexDataUnit, 0);
+            AlignUnitTextBlock(Data1_4ATexData, Data1_4ATexDataUnit, 0);
+            AlignUnitTextBlock(Data1_4CTexData, Data1_4CTexDataUnit, 0);
+            AlignUnitTextBlock(Data1_4DTexData, Data1_4DTexDataUnit, 0);
 
             //wa
             //0 : 박스기준 중앙 In 그룹

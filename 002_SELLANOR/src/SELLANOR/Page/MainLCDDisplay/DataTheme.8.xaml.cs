@@ -1,4 +1,5 @@
 using GallaRo;
+using DalsaVio;
 using System;
 using System.IO;
 using System.Linq;

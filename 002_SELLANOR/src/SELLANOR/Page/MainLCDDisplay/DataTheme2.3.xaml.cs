@@ -17,23 +17,6 @@ namespace SELLANOR.Page.MainLCDDisplay
 {
     public partial class DataTheme2 : UserControl
     {
-        [System.Serializable]
-        public partial class ClassDisplay
-        {
-            /// <summary>
-            /// The four slot layouts are written to and read back from the user file as JSON, so
-            /// renaming these properties orphans saved data.
-            /// </summary>
-            public UsrDataS usrDataS1 { get; set; }
-            public UsrDataS usrDataS2 { get; set; }
-            public UsrDataS usrDataS3 { get; set; }
-            public UsrDataS usrDataS4 { get; set; }
-            /// <summary>
-            /// Which of the four slot layouts is current; NoteInit takes it from its argument,
-            /// default 1.
-            /// </summary>
-            public int Infor_No { get; set; }
-        }
         /// <summary>
         /// Resets every slot to the same factory layout and then applies slot 0. NoteInitBool is
         /// raised first so that code checking it can tell a reset is in progress.
@@ -744,6 +727,7 @@ namespace SELLANOR.Page.MainLCDDisplay
             var Sensors = InformationUi_List[InformationUi_List_No].Sensors;
             var S = TextBox_Infor.Text;
             SolidColorBrush C = RectangleInfor_RGB.Fill as SolidColorBrush;
+            xl info = new xl { dtt = this, DriveName = DriveName, Devices = Devices, Sensors = Sensors, S = S, C = C };
             if (LcdInfor == 1)
             {
                 // Area 1 has its title cleared and its colour set here before the shared handler
@@ -752,19 +736,19 @@ namespace SELLANOR.Page.MainLCDDisplay
                 usrDataSs.usrDataA.R = C.Color.R;
                 usrDataSs.usrDataA.G = C.Color.G;
                 usrDataSs.usrDataA.B = C.Color.B;
-                DealwithButtonEvent(usrDataSs.usrDataA, DriveName, Devices, Sensors, S, C);
+                SetUsrDataInfor(usrDataSs.usrDataA, ref info);
             }
             if (LcdInfor == 2)
             {
-                DealwithButtonEvent(usrDataSs.usrDataB, DriveName, Devices, Sensors, S, C);
+                SetUsrDataInfor(usrDataSs.usrDataB, ref info);
             }
             if (LcdInfor == 3)
             {
-                DealwithButtonEvent(usrDataSs.usrDataC, DriveName, Devices, Sensors, S, C);
+                SetUsrDataInfor(usrDataSs.usrDataC, ref info);
             }
             if (LcdInfor == 4)
             {
-                DealwithButtonEvent(usrDataSs.usrDataD, DriveName, Devices, Sensors, S, C);
+                SetUsrDataInfor(usrDataSs.usrDataD, ref info);
             }
             // - Save to Custom Function
             this.FileWrite<ClassDisplay>(UsrFile, classDisplay);

@@ -20,6 +20,7 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Media.Imaging;
+using DalsaVio;
 
 namespace SELLANOR.Page.MainLCDDisplay
 {
@@ -66,11 +67,11 @@ namespace SELLANOR.Page.MainLCDDisplay
                 // Order matters here. Index 0, 1 and 2 must match the order of the entries in the
                 // array above.
                 if (i == 0)
-                    UpdateMargin(B1_Data1_4A, x, yPos, cellWidth, cellHeight, ref aren);
+                    AlignCanvasElementToUI(B1_Data1_4A, x, yPos, cellWidth, cellHeight, ref aren);
                 else if (i == 1)
-                    UpdateMargin(B1_Data1_4B, x, yPos, cellWidth, cellHeight, ref aren);
+                    AlignCanvasElementToUI(B1_Data1_4B, x, yPos, cellWidth, cellHeight, ref aren);
                 else if (i == 2)
-                    UpdateMargin(B1_Data1_4C, x, yPos, cellWidth, cellHeight, ref aren);
+                    AlignCanvasElementToUI(B1_Data1_4C, x, yPos, cellWidth, cellHeight, ref aren);
 
                 // false selects the horizontal-row drawing path. The vertical variant below passes
                 // true.
@@ -115,11 +116,11 @@ namespace SELLANOR.Page.MainLCDDisplay
                 var block = dataBlocks1_3[i];
 
                 if (i == 0)
-                    UpdateMargin(B1_Data1_4A, yPos, y, cellWidth, cellHeight, ref aren);
+                    AlignCanvasElementToUI(B1_Data1_4A, yPos, y, cellWidth, cellHeight, ref aren);
                 else if (i == 1)
-                    UpdateMargin(B1_Data1_4B, yPos, y, cellWidth, cellHeight, ref aren);
+                    AlignCanvasElementToUI(B1_Data1_4B, yPos, y, cellWidth, cellHeight, ref aren);
                 else if (i == 2)
-                    UpdateMargin(B1_Data1_4C, yPos, y, cellWidth, cellHeight, ref aren);
+                    AlignCanvasElementToUI(B1_Data1_4C, yPos, y, cellWidth, cellHeight, ref aren);
 
                 // The x and y arguments are the centred column position and the stacked offset, in
                 // that order.

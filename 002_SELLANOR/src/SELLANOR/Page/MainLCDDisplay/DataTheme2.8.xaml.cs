@@ -34,6 +34,7 @@ using Rectangle = System.Windows.Shapes.Rectangle;
 using Size = System.Windows.Size;
 using Timer = System.Timers.Timer;
 using UserControl = System.Windows.Controls.UserControl;
+using DalsaVio;
 
 namespace SELLANOR.Page.MainLCDDisplay;
 
