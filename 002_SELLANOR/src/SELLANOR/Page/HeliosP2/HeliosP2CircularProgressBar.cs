@@ -51,28 +51,28 @@ namespace SELLANOR.Page.HeliosP2
         public double Efficiency
         {
             get { return efficiency; }
-            set { if (Set(ref efficiency, value)) SetProgress(value, $"{value * 100:0.0} %"); }
+            set { Set(ref efficiency, value); SetProgress(value, $"{value * 100:0.0} %"); }
         }
 
         /// <summary>Temperature in hundreds of °C: 0.4 is 40 °C.</summary>
         public double PowerTemp
         {
             get { return powerTemp; }
-            set { if (Set(ref powerTemp, value)) SetProgress(value, $"{value * 100:0.0} °C"); }
+            set { Set(ref powerTemp, value); SetProgress(value, $"{value * 100:0.0} °C"); }
         }
 
         /// <summary>Output power in kW: 0.85 is 850 W.</summary>
         public double Wattage
         {
             get { return wattage; }
-            set { if (Set(ref wattage, value)) SetProgress(value, $"{value * 1000:0} W"); }
+            set { Set(ref wattage, value); SetProgress(value, $"{value * 1000:0} W"); }
         }
 
         /// <summary>Fan speed in thousands of RPM: 1.2 is 1200 RPM.</summary>
         public double FanSpeed
         {
             get { return fanSpeed; }
-            set { if (Set(ref fanSpeed, value)) SetProgress(value, $"{value * 1000:0} RPM"); }
+            set { Set(ref fanSpeed, value); SetProgress(value, $"{value * 1000:0} RPM"); }
         }
 
         public double Voltage12V
@@ -111,15 +111,14 @@ namespace SELLANOR.Page.HeliosP2
             set { Set(ref crueent_3V, value); }
         }
 
-        private bool Set(ref double field, double value, [CallerMemberName] string name = null)
+        private void Set(ref double field, double value, [CallerMemberName] string name = null)
         {
             if (field == value)
             {
-                return false;
+                return;
             }
             field = value;
             PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
-            return true;
         }
 
         /// <summary>
