@@ -174,7 +174,7 @@ namespace SELLANOR.Common
 
         private void SetImageRange(int VideoWidth, int VideoHeight)
         {
-            var (fitWidth, fitHeight) = GACommonMedia.CalculateFitSize(editScreenWidth, editScreenHeight, VideoWidth, VideoHeight);
+            var (fitWidth, fitHeight) = CalculateFitSize(editScreenWidth, editScreenHeight, VideoWidth, VideoHeight);
 
             // 計算縮放比例
             scaleX = (float)VideoWidth / fitWidth;
@@ -191,7 +191,7 @@ namespace SELLANOR.Common
 
         private void SetImage(BitmapImage image)
         {
-            var (fitWidth, fitHeight) = GACommonMedia.CalculateFitSize(editScreenWidth, editScreenHeight, image.PixelWidth, image.PixelHeight);
+            var (fitWidth, fitHeight) = CalculateFitSize(editScreenWidth, editScreenHeight, image.PixelWidth, image.PixelHeight);
 
             // 計算縮放比例
             scaleX = (float)image.PixelWidth / fitWidth;
@@ -214,7 +214,7 @@ namespace SELLANOR.Common
         {
             // 載入背景圖
             BitmapImage bitmap = new BitmapImage(new Uri(imagePath, UriKind.RelativeOrAbsolute));
-            var (fitWidth, fitHeight) = GACommonMedia.CalculateFitSize(editScreenWidth, editScreenHeight, bitmap.PixelWidth, bitmap.PixelHeight);
+            var (fitWidth, fitHeight) = CalculateFitSize(editScreenWidth, editScreenHeight, bitmap.PixelWidth, bitmap.PixelHeight);
 
             // 計算縮放比例
             scaleX = (float)bitmap.PixelWidth / fitWidth;

@@ -1162,7 +1162,7 @@ public partial class AtlasLCDMain : UserControl
                                 int nBrightness = maindata.Brightness;
                                 int nDegree = maindata.Degree;
                                 int nMode = maindata.Mode;
-                                OsdState OsdState = maindata.OsdState;
+                                int OsdState = maindata.OsdState;
                                 int OS = maindata.OS;
                                 int ProductId = maindata.ProductId;
                                 int nSpace = maindata.Space;

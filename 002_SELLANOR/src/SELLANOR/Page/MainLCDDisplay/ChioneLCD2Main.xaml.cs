@@ -173,7 +173,7 @@ namespace SELLANOR.Page.MainLCDDisplay
         public void OnDeviceConnectedSync(string pid)
         {
             string resolution = DeviceResolutionMap.GetResolutionByPid(pid);
-            ResourceManager.EnsureResolutionReadySync(resolution, (Action<int, int, string>?)null);
+            ResourceManager.EnsureResolutionReadySync(resolution, (Action<int>?)null);
 
             string folderVideoPath = System.IO.Path.Combine(AppLocalPaths.ResourceFolder, resolution, "video");
             string folderImagePath = System.IO.Path.Combine(AppLocalPaths.ResourceFolder, resolution, "image");
@@ -185,7 +185,7 @@ namespace SELLANOR.Page.MainLCDDisplay
         public async Task OnDeviceConnectedAsync(string pid)
         {
             string resolution = DeviceResolutionMap.GetResolutionByPid(pid);
-            await ResourceManager.EnsureResolutionReadyAsync(resolution, (Action<int, int, string>?)null);
+            await ResourceManager.EnsureResolutionReadyAsync(resolution, (Action<int>?)null);
 
             string folderVideoPath = System.IO.Path.Combine(AppLocalPaths.ResourceFolder, resolution, "video");
             string folderImagePath = System.IO.Path.Combine(AppLocalPaths.ResourceFolder, resolution, "image");

@@ -820,7 +820,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                         messenger.SendPowerState(PowerState.pw_resume, false);
                         messenger.SendTimeStamp();
                         messenger.SendConn(0);
-                        messenger.SendTimerOut();
+                        messenger.SendTimerOut(0);
                         return true;
                     }
                 }
@@ -869,7 +869,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                         messenger.SendPowerState(PowerState.pw_resume, false);
                         messenger.SendTimeStamp();
                         messenger.SendConn(0);
-                        messenger.SendTimerOut();
+                        messenger.SendTimerOut(0);
                         return true;
                     }
                 }
