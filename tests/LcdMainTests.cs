@@ -1,0 +1,63 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using GallaRo;
+using Xunit;
+
+namespace ProgramTests
+{
+    /// <summary>
+    /// The plain code the LCD main pages rest on: each main first has ResourceManager bring its
+    /// resolution's image and video library into the local Resource folder, then lists that folder.
+    /// </summary>
+    public class LcdMainTests
+    {
+        static LcdMainTests()
+        {
+            OEMManager.SetCurrent(OEMRegistry.GA);
+        }
+
+        [Fact]
+        public void ResourceManager_CopiesAResolutionsLibraryOncePerProcess()
+        {
+            string resolution = "ResourceTest" + Guid.NewGuid().ToString("N");
+            string source = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Resource", resolution);
+            string target = Path.Combine(AppLocalPaths.ResourceFolder, resolution);
+            string missing = "ResourceTest" + Guid.NewGuid().ToString("N");
+            try
+            {
+                Directory.CreateDirectory(Path.Combine(source, "image"));
+                Directory.CreateDirectory(Path.Combine(source, "video"));
+                File.WriteAllText(Path.Combine(source, "image", "Default_wallpaper01.jpg"), "picture");
+                File.WriteAllText(Path.Combine(source, "video", "v1.mp4"), "video");
+                Directory.CreateDirectory(Path.Combine(target, "image"));
+                File.WriteAllText(Path.Combine(target, "image", "p20260101000000.jpg"), "added by the user");
+
+                var progress = new List<int>();
+                ResourceManager.EnsureResolutionReadySync(resolution, progress.Add);
+
+                Assert.Equal(new[] { 50, 100 }, progress);
+                Assert.Equal("picture", File.ReadAllText(Path.Combine(target, "image", "Default_wallpaper01.jpg")));
+                Assert.Equal("video", File.ReadAllText(Path.Combine(target, "video", "v1.mp4")));
+                // The user's own files in the library are left in place.
+                Assert.Equal("added by the user", File.ReadAllText(Path.Combine(target, "image", "p20260101000000.jpg")));
+
+                // A resolution is synced once per process: a later source file is not copied.
+                File.WriteAllText(Path.Combine(source, "video", "v2.mp4"), "later");
+                ResourceManager.EnsureResolutionReadySync(resolution, progress.Add);
+                Assert.False(File.Exists(Path.Combine(target, "video", "v2.mp4")));
+                Assert.Equal(2, progress.Count);
+
+                // Without a source folder nothing is created and no progress is reported.
+                ResourceManager.EnsureResolutionReadyAsync(missing, progress.Add).GetAwaiter().GetResult();
+                Assert.False(Directory.Exists(Path.Combine(AppLocalPaths.ResourceFolder, missing)));
+                Assert.Equal(2, progress.Count);
+            }
+            finally
+            {
+                if (Directory.Exists(source)) Directory.Delete(source, true);
+                if (Directory.Exists(target)) Directory.Delete(target, true);
+            }
+        }
+    }
+}
