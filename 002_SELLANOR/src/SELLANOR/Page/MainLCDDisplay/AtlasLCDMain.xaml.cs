@@ -3,7 +3,6 @@ namespace SELLANOR.Page.MainLCDDisplay;
 using GallaRo;
 using GarraDor;
 using DalsaVio;
-using LibVLCSharp.Shared;
 using Microsoft.Win32;
 using Newtonsoft.Json;
 using System;

@@ -1,7 +1,6 @@
 using GallaRo;
 using GarraDor;
 using DalsaVio;
-using LibVLCSharp.Shared;
 using Microsoft.Win32;
 using Newtonsoft.Json;
 using System;

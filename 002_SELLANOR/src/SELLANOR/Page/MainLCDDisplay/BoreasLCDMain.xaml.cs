@@ -35,7 +35,6 @@ using Microsoft.Win32;
 using System.Windows.Markup;
 using System.Net.NetworkInformation;
 using System.Windows.Media.Effects;
-using static System.Net.Mime.MediaTypeNames;
 using Newtonsoft.Json.Linq;
 using System.Collections.Concurrent;
 using System.Windows.Interop;

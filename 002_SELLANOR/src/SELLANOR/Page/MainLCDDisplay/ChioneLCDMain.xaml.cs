@@ -1,10 +1,6 @@
 using GallaRo;
 using GarraDor;
 using DalsaVio;
-using HidSharp;
-using HidSharp.Utility;
-using LibVLCSharp.Shared;
-using LibVLCSharp.WPF;
 using Microsoft.Win32;
 using MyClassLibrary.LCD;
 using Newtonsoft.Json;
