@@ -192,7 +192,7 @@ public partial class AuraKKLCDMain : System.Windows.Controls.UserControl
 
         #region LoadDataTheme
 
-        ClassDisplay? myData2 = FileRead<ClassDisplay>(UsrFile);
+        DataStreamLiteTheme2.ClassDisplay? myData2 = FileRead<DataStreamLiteTheme2.ClassDisplay>(UsrFile);
         if (myData2 != null)
         {
             UsrBackPath_S1 = myData2.usrDataS1.UsrBackPath;

@@ -193,7 +193,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                 }
             }
 
-            var usrDataA = this.FileRead<DataTheme.ClassDisplay>(UsrFile);
+            var usrDataA = this.FileRead<DataStreamLiteTheme2.ClassDisplay>(UsrFile);
 
             if (usrDataA != null)
             {

@@ -154,7 +154,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                 }
             }
 
-            ClassDisplay theSettings = (ClassDisplay)this.FileRead<ClassDisplay>(UsrFile);
+            DataStreamTheme2.ClassDisplay theSettings = (DataStreamTheme2.ClassDisplay)this.FileRead<DataStreamTheme2.ClassDisplay>(UsrFile);
             if (theSettings != null)
             {
                 UsrBackPath_S1 = theSettings.usrDataS1.UsrBackPath;

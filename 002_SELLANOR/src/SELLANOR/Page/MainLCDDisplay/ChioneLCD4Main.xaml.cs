@@ -205,7 +205,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                 }
             }
 
-            DataTheme.ClassDisplay Display = FileRead<DataTheme.ClassDisplay>(UsrFile);
+            DataStreamTheme2.ClassDisplay Display = FileRead<DataStreamTheme2.ClassDisplay>(UsrFile);
             if (Display != null)
             {
                 UsrBackPath_S1 = Display.usrDataS1.UsrBackPath;

@@ -158,7 +158,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                         break;
                 }
             }
-            DataTheme.ClassDisplay m_classDisplay = FileRead<DataTheme.ClassDisplay>(UsrFile);
+            DataStreamTheme2.ClassDisplay m_classDisplay = FileRead<DataStreamTheme2.ClassDisplay>(UsrFile);
             if (m_classDisplay != null)
             {
                 UsrBackPath_S1 = m_classDisplay.usrDataS1.UsrBackPath;

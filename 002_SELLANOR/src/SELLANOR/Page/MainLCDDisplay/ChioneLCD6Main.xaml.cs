@@ -170,7 +170,7 @@ namespace SELLANOR.Page.MainLCDDisplay
 
 
             }
-            DataTheme.ClassDisplay classDisplay = FileRead<DataTheme.ClassDisplay>(UsrFile);
+            LCDP6.DataTheme_ToAa.ClassDisplay classDisplay = FileRead<LCDP6.DataTheme_ToAa.ClassDisplay>(UsrFile);
             if (classDisplay != null)
             {
                 UsrBackPath_S1 = classDisplay.usrDataS1.UsrBackPath;

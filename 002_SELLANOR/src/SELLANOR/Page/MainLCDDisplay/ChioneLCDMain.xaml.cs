@@ -162,7 +162,7 @@ namespace SELLANOR.Page.MainLCDDisplay
            
             //========================================================
 
-            var UsrDataDisplay = FileRead<ClassDisplay>(UsrFile);
+            var UsrDataDisplay = FileRead<DataTheme.ClassDisplay>(UsrFile);
 
             if (UsrDataDisplay != null)
             {
