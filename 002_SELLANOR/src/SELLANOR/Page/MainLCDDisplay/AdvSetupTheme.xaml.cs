@@ -750,7 +750,7 @@ namespace SELLANOR.Page.MainLCDDisplay
             {
                 if (_messenger.Status())
                 {
-                    _messenger.SendTimerOut(_msg: interval, _bCountDownWhenDisplayOff: false);
+                    _messenger.SendTimerOut(interval, false);
                     _messenger.SendConn();
                 }
             }
@@ -1010,7 +1010,7 @@ namespace SELLANOR.Page.MainLCDDisplay
             {
                 if (_messenger.Status())
                 {
-                    _messenger.SendTimerOut(_msg: interval, _bCountDownWhenDisplayOff: false);
+                    _messenger.SendTimerOut(interval, false);
                     _messenger.SendConn();
                 }
             }

@@ -2345,6 +2345,7 @@ namespace SELLANOR.Page.MainLCDDisplay
             {
                 osdTimer = new System.Windows.Threading.DispatcherTimer();
                 osdTimer.Interval = TimeSpan.FromSeconds(myOSDIntervalTime);            
+                osdTimer.Tick += OSDTimer_Tick;
             }
             if (osdTimer.IsEnabled == false)
             {

@@ -1,4 +1,3 @@
-using AForge.Video.DirectShow;
 using LibVLCSharp.Shared;
 using Microsoft.Win32;
 using System;
@@ -21,7 +20,6 @@ using System.IO;
 using SELLANOR.Common;
 using System.Threading;
 using OpenCvSharp;
-using OpenCvSharp.Extensions;
 using System.Drawing.Imaging;
 using System.Drawing.Drawing2D;
 using System.Windows.Interop;

@@ -1603,6 +1603,7 @@ namespace SELLANOR.Page.MainLCDDisplay
             {
                 this.osdTimer = new DispatcherTimer();
                 this.osdTimer.Interval = TimeSpan.FromSeconds(this.myOSDIntervalTime);
+                this.osdTimer.Tick += OSDTimer_Tick;
 
             }
             if (!this.osdTimer.IsEnabled)

@@ -18,7 +18,6 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Resources;
 
-using Vortice.Mathematics;
 
 namespace SELLANOR.Page.MainLCDDisplay
 {

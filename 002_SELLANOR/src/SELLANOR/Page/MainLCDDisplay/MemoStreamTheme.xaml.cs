@@ -19,8 +19,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
-using AForge.Video;
-using AForge.Video.DirectShow;
 using GallaRo;
 using GarraDor;
 using DalsaVio;

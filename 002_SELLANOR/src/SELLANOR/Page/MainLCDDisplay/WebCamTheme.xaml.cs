@@ -20,15 +20,12 @@ using SELLANOR;
 using static GallaRo.GADeSerializeProject;
 using System.Collections.Generic;
 using GarraDor;
-using AForge.Video.DirectShow;
-using AForge.Video;
 using System.Net.Http;
 using DalsaVio;
 using GallaRo;
 using System.Diagnostics.Eventing.Reader;
 using System.Windows.Threading;
 using OpenCvSharp;
-using LibVLCSharp.WPF;
 
 
 
