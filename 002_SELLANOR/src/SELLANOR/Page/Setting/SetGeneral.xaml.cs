@@ -5,6 +5,7 @@ using System;
 using System.IO;
 using System.Windows;
 using System.Windows.Controls;
+using SELLANOR.Class;
 using SELLANOR.Lang;
 using SELLANOR.Page.MainLCDDisplay;
 using SELLANOR.Themes.LanguageSelect;
@@ -32,6 +33,7 @@ namespace SELLANOR.Page.Setting
         private DataTheme2 dataTheme2;
         private SerialMessenger messenger;
         private int nCurrentDeviceType = 2;
+        private ClassRegeditRun cRegRun = new ClassRegeditRun();
         public SetGeneral()
         {
             InitializeComponent();
@@ -126,6 +128,10 @@ namespace SELLANOR.Page.Setting
         }
         private void CheckBox_Click_Auto(object sender, RoutedEventArgs e)
         {
+            // The choice goes to the machine Run entry and its StartupApproved flag (2 on, 3 off),
+            // which InitUi and SettingMain read back.
+            cRegRun.Init();
+            cRegRun.Init2((byte)(((CheckBox)sender).IsChecked == true ? 2 : 3));
             SetAuto(((CheckBox)sender).IsChecked == true);
         }
         public void SetAuto(bool b, int view = -1)
@@ -365,6 +371,8 @@ namespace SELLANOR.Page.Setting
                                 TextBlock_MenuItem_Lang.Text = "Nederlands(Dutch)";
                                 break;
                         }
+                        // The saved language is put in force at start, as a pick from the menu would.
+                        ChangeInfo.Service.ChangeLanguagePublish(Line);
                     }
                 }
                 catch (Exception exLoad) { Console.WriteLine("Error", exLoad); }
