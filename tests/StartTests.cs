@@ -8,14 +8,23 @@ using Xunit;
 namespace ProgramTests
 {
     /// <summary>
-    /// The start's plain-code rules: the autorun entries the settings page keeps through
-    /// ClassRegeditRun (the machine Run value and its StartupApproved flag).
+    /// The start's plain-code rules: the OEM profile the App sets, and the autorun entries the
+    /// settings page keeps through ClassRegeditRun (the machine Run value and its StartupApproved
+    /// flag).
     /// </summary>
     public class StartTests
     {
         static StartTests()
         {
             OEMManager.SetCurrent(OEMRegistry.GA);
+        }
+
+        [Fact]
+        public void AppProfile_ServesEveryDeviceTheMainWindowCanShow()
+        {
+            // App sets OEMRegistry.GA; Main hands a device on only when the profile lists its PID.
+            Assert.All(DeviceRegistry.All.Keys, pid => Assert.True(OEMManager.IsSupportedPid(pid), pid));
+            Assert.True(OEMManager.IsComFull("VID_1D6B&PID_0111"));
         }
 
         [Fact]

@@ -52,7 +52,7 @@ namespace GallaRo
             SCH_EXEC = "schtasks.exe",
             SCH_CREATE_PARA = @"/RUN /TN ""ZENRILIN Switch Utility""",
             SCH_DELTE_PARA = @"/Delete /TN ""ZENRILIN Switch Utility"" /F",
-            ComPids = new[] { "B53D", "B53B", "B540", "B547", "B548", "B54B", "B54C", "B54F", "B54E" },
+            ComPids = new[] { "B53D", "B53B", "B540", "B547", "0111", "B548", "B54B", "B54C", "B54F", "B54E", "B550", "B551" },
             HidPids = new[] { "B534", "B53A", "B538", "B53C", "B541", "B542", "B533", "B54D" }
         };
 
