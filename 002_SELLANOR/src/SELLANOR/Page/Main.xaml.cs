@@ -250,6 +250,7 @@ namespace SELLANOR.Page
             // check each page for null, so early events are simply ignored.
             RegisterForPowerNotifications();
             Microsoft.Win32.SystemEvents.SessionEnding += new SessionEndingEventHandler(OnSessionEnding);
+            Microsoft.Win32.SystemEvents.SessionEnded += new SessionEndedEventHandler(OnSessionEnded);
             Microsoft.Win32.SystemEvents.SessionSwitch += new SessionSwitchEventHandler(OnSessionSwitch);
             Microsoft.Win32.SystemEvents.PowerModeChanged += new PowerModeChangedEventHandler(SystemEvents_PowerModeChanged);
             
@@ -2299,8 +2300,10 @@ namespace SELLANOR.Page
             // the window be collected and stops callbacks after close. Removing works with a new
             // delegate instance because delegates compare by target and method.
             Microsoft.Win32.SystemEvents.SessionEnding -= new SessionEndingEventHandler(OnSessionEnding);
+            Microsoft.Win32.SystemEvents.SessionEnded -= new SessionEndedEventHandler(OnSessionEnded);
             Microsoft.Win32.SystemEvents.SessionSwitch -= new SessionSwitchEventHandler(OnSessionSwitch);
             Microsoft.Win32.SystemEvents.PowerModeChanged -= new PowerModeChangedEventHandler(SystemEvents_PowerModeChanged);
+            UnregisterPowerNotifications();
         }
 
 
