@@ -7,7 +7,9 @@ using System.Threading;
 using DalsaVio;
 using GallaRo;
 using MyClassLibrary.LCD;
+using HidSharp;
 using Newtonsoft.Json;
+using SELLANOR.Usb;
 using Xunit;
 
 namespace ProgramTests
@@ -199,5 +201,46 @@ namespace ProgramTests
             Assert.Contains(events, e => e.Code == 10 && e.Message.Contains("Receive Fail"));
             Assert.Contains(events, e => e.Code == 993);
         }
-    }
+    
+        private class TestHidDevice : HidDevice
+        {
+            private readonly string _path;
+            private readonly int _vid, _pid, _release;
+            public TestHidDevice(string path, int vid, int pid, int release) { _path = path; _vid = vid; _pid = pid; _release = release; }
+            public override string DevicePath => _path;
+            public override int VendorID => _vid;
+            public override int ProductID => _pid;
+            public override int ReleaseNumberBcd => _release;
+            public override string GetFileSystemName() => _path;
+            public override int GetMaxInputReportLength() => 1025;
+            public override int GetMaxOutputReportLength() => 1025;
+            public override int GetMaxFeatureReportLength() => 0;
+            protected override DeviceStream OpenDeviceDirectly(OpenConfiguration openConfig) => throw new NotSupportedException();
+        }
+
+        private class TestDeviceList : DeviceList
+        {
+            private readonly Device[] _devices;
+            public TestDeviceList(params Device[] devices) { _devices = devices; }
+            public override IEnumerable<Device> GetAllDevices() => _devices;
+            public override bool AreDriversBeingInstalled => false;
+        }
+
+        [Fact]
+        public void UsbOnline_ListsOnlyTheOemsHidDevices()
+        {
+            var online = new USB_Online(new TestDeviceList(
+                new TestHidDevice("path-b534", 0x1B80, 0xB534, 0x0102),
+                new TestHidDevice("path-b53d", 0x1B80, 0xB53D, 0x0100),   // a COM device of the OEM
+                new TestHidDevice("path-other-vid", 0x1234, 0xB538, 0x0100),
+                new TestHidDevice("path-b541", 0x1B80, 0xB541, 0x0A05)));
+
+            online.Find();
+
+            Assert.Equal(new[] { "B534", "B541" }, online.ListHIDPorts.Select(p => p.PID));
+            var b541 = online.ListHIDPorts[1];
+            Assert.Equal("path-b541", b541.DevicePath);
+            Assert.Equal((10, 5), (b541.FimwareVer_H, b541.FimwareVer_L));
+        }
+}
 }
