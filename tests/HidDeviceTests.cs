@@ -129,6 +129,189 @@ namespace ProgramTests
         }
 
         [Fact]
+        public void AeolusP2_LightEffectsFanSpeedsAndTheirSettingsFiles()
+        {
+            Directory.CreateDirectory(AppLocalPaths.ConfigFolder);
+            string lights = Path.Combine(AppLocalPaths.ConfigFolder, "HIDB534II.zus");
+            string speeds = Path.Combine(AppLocalPaths.ConfigFolder, "HIDB534II_Speed.zus");
+            File.Delete(lights);
+            File.Delete(speeds);
+            try
+            {
+                var hid = new HIDB534II("", null);
+                var t = new TestTransport();
+                hid.SetITransport(t);
+                var hooked = new List<(int, byte[])>();
+                hid.hookHidBkData += (fw, setF, setB, bkF, bkB) => hooked.Add((fw, bkF));
+
+                // One port: static effect 3, brightness 4, quantity 3 merged, frame zone on port 3.
+                byte[] co = Reply(65, (1, 0xFF), (2, 0x80), (19, 0xFF));
+                t.Replies.Enqueue(Reply(9, (1, 0x42), (2, 1)));
+                hid.USB_42H(new byte[] { 0x0, 0x42, 0x1, 3, 4, 0x12, 0x33, 0x13, 0x00 }, co);
+                byte[] sent = t.Features.Single();
+                Assert.Equal(new byte[] { 0x0, 0x42, 0x1, 3, 4, 0x12, 0x33, 0x13 }, sent.Take(8));
+                Assert.Equal(0, (byte)sent.Sum(b => b) - 0xFF);
+                Assert.Equal(co, t.Written.Single());
+                Assert.Equal(42, hooked.Single().Item1);
+                Assert.Equal(new byte[] { 0, 0x42, 1 }, hooked.Single().Item2.Take(3));
+
+                // All ports: each gets its quantity beside the merge and its number beside the zone.
+                hid.USB_42HALL(new byte[] { 0x0, 0x42, 0x1, 3, 4, 0x12, 3, 2, 0x00 }, co, 1, 2, 3, 4);
+                Assert.Equal(new byte[] { 0x13, 0x23, 0x33, 0x43 }, t.Features.Skip(1).Select(f => f[6]));
+                Assert.Equal(new byte[] { 0x21, 0x22, 0x23, 0x24 }, t.Features.Skip(1).Select(f => f[7]));
+                Assert.Equal(5, t.Written.Count);
+
+                // Fans: the motherboard's PWM, then a curve on port 0 fed by the CPU at 50 degrees,
+                // halfway between the points (40, 1400) and (60, 2100).
+                HIDB534II.Note speed = hid.FileReadUser_Speed();
+                hid.cpuid = Sensors(50f, 0f);
+                t.Features.Clear();
+                hid.USB_41HAllInOne(0, 240);
+                speed.P0.mode = 2;
+                hid.USB_41HAllInOne(2, 0);
+                Assert.Equal(new byte[] { 0, 0x41, 0, 0, 0, 0, 240, 0 }, t.Features[0].Take(8));
+                Assert.Equal(new byte[] { 0, 0x41, 0, 1, 1750 >> 8, 1750 & 0xFF, 0, 0 }, t.Features[1].Take(8));
+                // Each port its own record; below the curve's first point the fan keeps RPM1.
+                speed.Now_SpeedPort = 2;
+                speed.P2.mode = 2;
+                speed.P2.Gno = 2;
+                hid.cpuid = Sensors(50f, 0f, ("GPU", 10f));
+                hid.USB_41HAllInOne(1, 0);
+                Assert.Equal(new[] { 3000, 875, 3000, 3000 }, t.Features.Skip(2).Select(f => f[4] * 256 + f[5]));
+                Assert.Equal(new byte[] { 1, 2, 3, 4 }, t.Features.Skip(2).Select(f => f[2]));
+
+                // Settings files: the light page's stored arrays are copies, so reusing them for
+                // the next port changes nothing stored; the fan page's records come back too.
+                HIDB534II.Note n = hid.FileReadUser();
+                byte[] fw = { 0x0, 0x42, 0x1, 5, 4, 0x12, 0x33, 0x21, 0x00 };
+                n.lightAl1 = new HIDB534II.Light { Ef = fw, EfBuf = co };
+                fw[7] = 0x22;
+                n.LightPort1 = 0x21;
+                hid.FileWriteUser();
+                speed.P2.RPM3 = 2500;
+                hid.FileWriteUse_Speedr();
+
+                var again = new HIDB534II("", null);
+                HIDB534II.Note n2 = again.FileReadUser();
+                Assert.Equal(0x21, n2.LightPort1);
+                Assert.Equal(0x21, n2.lightAl1.Ef[7]);
+                Assert.Equal(co, n2.lightAl1.EfBuf);
+                Assert.Equal(3, n2.QuantityPort4);
+                HIDB534II.Note speed2 = again.FileReadUser_Speed();
+                Assert.Equal((2, 2, 2500), (speed2.Now_SpeedPort, speed2.P2.mode, speed2.P2.RPM3));
+            }
+            finally
+            {
+                File.Delete(lights);
+                File.Delete(speeds);
+            }
+        }
+
+        [Fact]
+        public void HermesM7_TemperatureLightingAndRepliesOnBothReceivers()
+        {
+            var b541 = new HIDB541("", null, 1, 10);
+            var b542 = new HIDB542("", null, 2, 3);
+            foreach (var (hid, id, battery, fw) in new (HIDB541, byte, byte, int)[] { (b541, 0x09, 0x87, 1), (b542, 0x13, 0x4A, 2) })
+            {
+                var t = new TestTransport();
+                hid.SetITransport(t);
+                var hooked = new List<(int, byte[])>();
+                hid.hookHidBkData += (f, setF, setB, bkF, bkB) => hooked.Add((f, setF));
+
+                // 45.6 from the CPU in °C, then the unit switched to °F for a GPU.
+                hid.USB_090B(45.6f, 1, 2, 1);
+                hid.USB_090B(45.6f, 1, 1, 2);
+                Assert.Equal(new byte[] { id, 0x0B, 1, 2, 1, 0x01, 0xC8 }, t.Written[0].Take(7));
+                Assert.Equal(new byte[] { id, 0x0B, 1, 1, 2, 0x01, 0xC8 }, t.Written[1].Take(7));
+                Assert.Equal(64, t.Written[0].Length);
+
+                hid.LightingEffect(11, 3, 0x10, 7, 0, 0, 10);
+                Assert.Equal(new byte[] { id, 0x04, 11, 3, 0x17, 0, 0, 10 }, t.Written[2].Take(8));
+                hid.USB_0987();
+                Assert.Equal(new byte[] { id, battery }, t.Written[3].Take(2));
+
+                // Bubble hands on the device's own reports only.
+                t.Replies.Enqueue(Reply(128, (0, id), (1, 0x0A)));
+                hid.Bubble();
+                t.Replies.Enqueue(Reply(128, (0, 0x05), (1, 0x0A)));
+                hid.Bubble();
+                Assert.Equal(fw, hooked.Single().Item1);
+                Assert.Equal(new byte[] { id, 0x0A }, hooked.Single().Item2.Take(2));
+            }
+            Assert.Equal("1.A", b541.FimwareVer_H.ToString("X") + "." + b541.FimwareVer_L.ToString("X"));
+
+            // B541 asks for the lighting in one report and reads the reply when told to.
+            var t1 = new TestTransport();
+            b541.SetITransport(t1);
+            t1.Replies.Enqueue(Reply(128, (0, 0x09), (1, 0x84), (18, 5)));
+            var effects = new List<byte>();
+            b541.hookHidBkData = (f, setF, setB, bkF, bkB) => effects.Add(setF[18]);
+            b541.LightingEffect_Get();
+            b541.Get0984(true);
+            Assert.Equal(new byte[] { 0x09, 0x84 }, t1.Written[0].Take(2));
+            Assert.Equal(2, t1.Written.Count);
+            Assert.Equal(new byte[] { 5 }, effects);
+
+            // B542 asks for page 0, then for each next page up to 9.
+            var t2 = new TestTransport();
+            b542.SetITransport(t2);
+            b542.Get1344();
+            b542.LightingEffect(Reply(64, (0, 0x13), (1, 0x44), (2, 10), (3, 4)), 0);
+            b542.LightingEffect(Reply(64, (0, 0x13), (1, 0x44), (2, 10), (3, 9)), 0);
+            Assert.Equal(new[] { 0, 5 }, t2.Written.Select(w => (int)w[3]));
+            Assert.Equal(new byte[] { 0x13, 0x44, 0x0A }, t2.Written[1].Take(3));
+        }
+
+        [Fact]
+        public void AtlasDigital_StepSendsTheReadingsAndReportsTheShownMode()
+        {
+            var hid = new HIDB538II("", null);
+            var t = new TestTransport();
+            hid.SetITransport(t);
+            hid.cpuid = Sensors(45.7f, 0f, ("GPU A", 104.2f), ("GPU B", 60f));
+            var names = new List<string>();
+            var units = new List<int>();
+            byte[] shown = null;
+            hid.GpuNameUpdated += (a, b) => names.Add(a + "|" + b);
+            hid.CheckSetEvent += u => units.Add(u);
+            hid.CpuTempUpdated += (a, b, c, d) => shown = new[] { a, b, c, d };
+            hid.GpuTempUpdated += (a, b, c, d) => shown = new[] { a, b, c, d };
+            hid.AMBUpdated += (a, b, c) => shown = new[] { a, b, c };
+            try
+            {
+                // The panel answers: mode 1, °C, ambient 25.3 with the dot.
+                t.Replies.Enqueue(Reply(65, (6, 1), (7, 1), (8, 2), (9, 5), (10, 3), (11, 1)));
+                hid.Step(1, 1, 0);
+                byte[] sent = t.Written.Single();
+                Assert.Equal(new byte[] { 0, 0x38, 0xB5, 1, 1, 4, 5, 7, 1, 2, 1, 0, 4, 0, 1, 1, 1 }, sent.Take(17));
+                Assert.Equal(hid.GetCSValue(sent, 17), sent[17]);
+                Assert.Equal(new[] { "GPU A|GPU B" }, names);
+                Assert.Equal(new[] { 1 }, units);
+                Assert.Equal(new byte[] { 4, 5, 7, 0 }, shown);
+                Assert.Equal(25.3f, hid.AMBValue, 3);
+
+                // Later passes keep the panel's mode (0xFF); GPU card 2 and ambient shown.
+                hid.SetGpuName(2);
+                hid.Change_UIMode = 1;
+                t.Replies.Enqueue(Reply(65, (7, 1)));
+                hid.GetGpuData();
+                Assert.Equal(new byte[] { 6, 0, 0, 1 }, t.Written[1].Skip(10).Take(4));
+                Assert.Equal(0xFF, t.Written[1][16]);
+                Assert.Equal(new byte[] { 6, 0, 0, 0 }, shown);
+                hid.Change_UIMode = 2;
+                t.Replies.Enqueue(Reply(65, (7, 0), (8, 7), (9, 7), (11, 0)));
+                hid.GetGpuData();
+                Assert.Equal(new byte[] { 7, 7, 0 }, shown);
+                Assert.Equal(new[] { 1, 1, 2 }, units);
+            }
+            finally
+            {
+                hid.Stop();
+            }
+        }
+
+        [Fact]
         public void Cpuid_PollingReadsTheSensorsTheSdkReports()
         {
             CPUIDSDK.Devices.Clear();

@@ -101,11 +101,13 @@ public class HIDB538II : HIDB538III
 
     private void Tick()
     {
-        if (cpuid == null)
-        {
-            cpuid = (CPUID)Application.Current.Properties["cpuid"];
-        }
+        if (cpuid == null) GetCpuid();
         Update();
+    }
+
+    private void GetCpuid()
+    {
+        cpuid = (CPUID)Application.Current.Properties["cpuid"];
     }
 
     /// <summary>
