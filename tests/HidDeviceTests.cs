@@ -311,6 +311,88 @@ namespace ProgramTests
             }
         }
 
+        /// <summary>
+        /// The Helios P2's serial port: keeps what is written and answers reads from the bytes
+        /// queued, timing out when they run out as the COM port does.
+        /// </summary>
+        class TestSerial : ITransport
+        {
+            public readonly List<byte[]> Written = new List<byte[]>();
+            public readonly Queue<byte> Incoming = new Queue<byte>();
+            public bool IsOpen { get; private set; }
+            public bool Open() { return IsOpen = true; }
+            public void Close() { IsOpen = false; }
+            public void Dispose() { Close(); }
+            public int BytesAvailable => Incoming.Count;
+            public string DisplayName => "test";
+            public int MaxChunkSize => 1024;
+            public TransportKind Kind => TransportKind.Serial;
+
+            public int Read(byte[] buffer, int offset, int count, int readTimeoutMs)
+            {
+                if (Incoming.Count == 0) throw new TimeoutException();
+                int n = 0;
+                while (n < count && Incoming.Count > 0) buffer[offset + n++] = Incoming.Dequeue();
+                return n;
+            }
+
+            public bool Write(byte[] buffer, int offset, int count, int writeTimeoutMs)
+            {
+                Written.Add(buffer.Skip(offset).Take(count).ToArray());
+                return true;
+            }
+
+            public void Answer(params byte[] reply)
+            {
+                foreach (byte b in reply) Incoming.Enqueue(b);
+                Incoming.Enqueue((byte)reply.Sum(b => b));
+            }
+        }
+
+        [Fact]
+        public void HeliosSerial_ReadsRegistersAndRejectsBadReplies()
+        {
+            var port = new TestSerial();
+            var helios = new DalsaVio_HeliosP2.HeliosSerial(port);
+            Assert.True(helios.Start());
+            Assert.True(helios.Status());
+
+            // The status word 0x4005: checksums on, unlocked, raw values.
+            port.Answer(0x55, 0x01, 0x0F, 0x05, 0x40);
+            helios.COMPORT_RDWORD(0x0F, out helios.system_status, out helios.flag);
+            Assert.Equal(new byte[] { 0xAA, 0x01, 0x0F, 0xBA }, port.Written.Single());
+            Assert.True(helios.flag);
+            Assert.Equal(0x4005, helios.system_status);
+            helios.checksum_state = true;
+
+            // 12 V as 12034 mV; then the build date block.
+            port.Answer(0x55, 0x01, 0x00, 0x02, 0x2F);
+            helios.COMPORT_RDWORD(0x00, out helios.read_12v, out bool ok);
+            Assert.True(ok);
+            Assert.Equal(12034, helios.read_12v);
+            port.Answer(new byte[] { 0x55, 0x02, 0x21, 8 }.Concat(System.Text.Encoding.ASCII.GetBytes("20250917")).ToArray());
+            helios.COMPORT_RDBLOCK(0x21, out helios.build_date, out ok);
+            Assert.True(ok);
+            Assert.Equal("20250917", helios.build_date);
+
+            // A wrong checksum, a reply for another register and no reply at all.
+            foreach (byte b in new byte[] { 0x55, 0x01, 0x09, 0x33, 0x7A, 0x00 }) port.Incoming.Enqueue(b);
+            helios.COMPORT_RDWORD(0x09, out int temp, out ok);
+            Assert.False(ok);
+            Assert.Equal(0, temp);
+            port.Answer(0x55, 0x01, 0x08, 0x10, 0x00);
+            helios.COMPORT_RDWORD(0x09, out temp, out ok);
+            Assert.False(ok);
+            helios.COMPORT_RDWORD(0x09, out temp, out ok);
+            Assert.False(ok);
+
+            helios.SafeStop(0x71);
+            Assert.False(helios.Status());
+            helios.COMPORT_RDWORD(0x09, out temp, out ok);
+            Assert.False(ok);
+            Assert.Equal(6, port.Written.Count);
+        }
+
         [Fact]
         public void Cpuid_PollingReadsTheSensorsTheSdkReports()
         {
