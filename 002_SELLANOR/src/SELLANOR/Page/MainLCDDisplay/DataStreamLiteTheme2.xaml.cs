@@ -783,7 +783,7 @@ namespace SELLANOR.Page.MainLCDDisplay
             Init_CpuId();
 
 
-            SetLCD(NoLcdUiZusEnum.Video411);
+            SetLCD(411);
 
         }
 

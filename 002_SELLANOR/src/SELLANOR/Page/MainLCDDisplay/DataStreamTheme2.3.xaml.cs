@@ -134,8 +134,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                     // 将 RenderTargetBitmap 对象保存为缩略图文件
                     videoCacheItem.Thumbnail = ConvertRenderTargetBitmapToBitmapImage(renderTargetBitmap);
                     videoCacheItem.Dimensions = (width, height);
-                    // Duration is filled from usrParm.CpuName, not from the media.
-                    videoCacheItem.Duration = "00:" + usrParm.CpuName;
+                    videoCacheItem.Duration = mediaPlayer.NaturalDuration.TimeSpan;
 
                     // 释放资源
                     CleanupMediaPlayer(mediaPlayer);

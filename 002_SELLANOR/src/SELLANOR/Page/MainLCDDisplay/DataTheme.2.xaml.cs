@@ -382,6 +382,17 @@ namespace SELLANOR.Page.MainLCDDisplay
             }
         }
 
+        /// <summary>
+        /// The return codes the messenger reports through DataReceived.
+        /// </summary>
+        private enum MessengerCommandCode
+        {
+            RETURN_LCD_PLAY_END = 989,
+            RETURN_LCD_CLEAR = 991,
+            RETURN_LCD_BRIGHTNESS = 1000,
+            RETURN_LCD_ROTATION = 2000
+        }
+
         public void Messenger_DataReceived(int returncode, long lQueueSN, string ReceivedMessage)
         {
             // Replies can arrive off the UI thread. BeginInvoke queues the handling on the

@@ -848,7 +848,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                         // The size is checked on the original file before conversion, so a file
                         // the converter could make smaller is still rejected when the source is
                         // above MaxConvertFileSize.
-                        if (fileSize > this.MaxConvertFileSize)
+                        if (fileSize > MaxConvertFileSize)
                         {
                             MessageBox.Show($"{OEMManager.Current.APP_NAME}: Failed to load video: Too large");
                             return;

@@ -612,7 +612,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                 try
                 {
                     // LoadImageFile will read dimensions, duration, generate a thumbnail, and update the ImageData object.
-                    await LoadImageFileAsync(file, imageCache[file], GACommonData.ThumbnailSize);
+                    LoadImageFile(file, imageCache[file]);
                 }
                 catch (Exception ex)
                 {
@@ -1003,6 +1003,17 @@ namespace SELLANOR.Page.MainLCDDisplay
 
             // Combine them with the ellipsis in the middle
             return start + "..." + end;
+        }
+
+        /// <summary>
+        /// The display styles whose main page keeps its own video cache, by their _Style number.
+        /// </summary>
+        private enum FormLCDStyle
+        {
+            Boreas = 2,
+            Aura = 3,
+            Atlas = 4,
+            AIAura = 9
         }
 
         /// <summary>

@@ -600,6 +600,7 @@ namespace SELLANOR.Page.MainLCDDisplay
             int Rd = 0;
             int Gd = 0;
             int Bd = 0;
+            TR_CRE_INFO_TABLE sensorData = default;
 
             // Tries to start the sensor source once more; the tick is skipped when it is still
             // missing.
@@ -635,246 +636,13 @@ namespace SELLANOR.Page.MainLCDDisplay
                 return;
             }
 
-            int Pt()
-            {
-
-                return 1800;
-
-            }
-
-            int Pw()
-            {
-                if (DataTheme_No > 0)
-                {
-
-                    // The font sizes of every text block are chosen from slot A's FontSizeF alone:
-                    // 0 gives 550 and a height of 235, any other value gives 400 and a height of
-                    // 200.
-                    if (usrDataSs.usrDataA.FontSizeF == 0)
-                    {
-                        Data4_4TexTitle.FontSize = Pt();
-                        Data4_4TexTitle.Height = 235;
-                        Data4_4TexData.FontSize = Pt();
-                        Data4_4TexData.Height = 235;
-
-                        Data1_4ATexTitle.FontSize = 550;
-                        Data1_4BTexTitle.FontSize = 550;
-                        Data1_4CTexTitle.FontSize = 550;
-                        Data1_4DTexTitle.FontSize = 550;
-                        Data1_4ATexData.FontSize = 550;
-                        Data1_4BTexData.FontSize = 550;
-                        Data1_4CTexData.FontSize = 550;
-                        Data1_4DTexData.FontSize = 550;
-                    }
-                    else
-                    {
-                        Data4_4TexTitle.FontSize = Pt();
-                        Data4_4TexTitle.Height = 200;
-                        Data4_4TexData.FontSize = Pt();
-                        Data4_4TexData.Height = 200;
-
-                        Data1_4ATexTitle.FontSize = 400;
-                        Data1_4BTexTitle.FontSize = 400;
-                        Data1_4CTexTitle.FontSize = 400;
-                        Data1_4DTexTitle.FontSize = 400;
-                        Data1_4ATexData.FontSize = 400;
-                        Data1_4BTexData.FontSize = 400;
-                        Data1_4CTexData.FontSize = 400;
-                        Data1_4DTexData.FontSize = 400;
-                    }
-
-                }
-
-                return 0;
-
-            }
-
-
-            string[] getDataInf(UsrData T1)
-            {
-                // When no reading matches, the value shows "-" with no unit; the "None" branch
-                // sets the same pair again.
-                string[] T1R = new string[2] { "-", "" };
-                if (T1.InforName == null)
-                {
-                    T1.InforName = "";
-                }
-                // A reading matches on device type, sensor type and device name together;
-                // InforName is set to "" just before this so the name comparison never meets a
-                // null.
-                Data Device = cpuid.ListDataPackage.Where(d => d.deviceType == T1.InforDEVICE && d.deviceSensor == T1.InforSENSOR && d.deviceName == T1.InforName).FirstOrDefault();
-
-                if (Device != null)
-                {
-                    // FontSizeF sets the number of decimals here, for example 0 gives "45" and 1
-                    // gives "45.3", even though the field is also used to choose font sizes in Pw.
-                    T1R[0] = Device.deviceData.ToString("F" + T1.FontSizeF);
-                    T1R[1] = T1.Unit;
-                    if (T1.Title == null)
-                    {
-                        T1.Title = "";
-                    }
-                }
-                else
-                {
-                    if (T1.InforName.Equals("None"))
-                    {
-                        T1R[0] = "-";
-                        T1R[1] = "";
-                    }
-
-                }
-                return T1R;
-            }
-
-            int CpuA()
-            {
-                // The four slots go to the screen only when at least one processor temperature
-                // sensor exists; without one nothing in f is updated this tick.
-                if (cpuid.ListSensorCpuTEM.Count > 0)
-                {
-
-                    // A slot with no reading text keeps whatever f.sDataInfor and colour it held
-                    // from an earlier tick instead of being cleared.
-                    if (string.IsNullOrEmpty(DDatA))
-                    {
-                    }
-                    else
-                    {
-
-                        // '&' separates title, value and unit in the string sent to the screen, so
-                        // any '&' inside a field is replaced with a NUL character so the field
-                        // count stays at three.
-                        DTitA = DTitA.Replace("&", "\0");
-                        DDatA = DDatA.Replace("&", "\0");
-                        DUitA = DUitA.Replace("&", "\0");
-
-                        // Only the first character of the unit goes out, for example "RPM" is sent
-                        // as "R" and an empty unit as nothing; Math.Min keeps Substring from
-                        // throwing on an empty unit.
-                        f.sDataInfor[0] = DTitA + "&" + DDatA + "&" + DUitA.Substring(0, Math.Min(DUitA.Length, 1));
-                        f.r[0] = Ra;
-                        f.g[0] = Ga;
-                        f.b[0] = Ba;
-
-                    }
-
-
-                    if (string.IsNullOrEmpty(DDatB))
-                    {
-                    }
-                    else
-                    {
-
-
-                        DTitB = DTitB.Replace("&", "\0");
-                        DDatB = DDatB.Replace("&", "\0");
-                        DUitB = DUitB.Replace("&", "\0");
-                        f.sDataInfor[1] = DTitB + "&" + DDatB + "&" + DUitB.Substring(0, Math.Min(DUitB.Length, 1));
-                        f.r[1] = Rb;
-                        f.g[1] = Gb;
-                        f.b[1] = Bb;
-
-                    }
-
-                    if (string.IsNullOrEmpty(DDatC))
-                    {
-                    }
-                    else
-                    {
-
-
-                        DTitC = DTitC.Replace("&", "\0");
-                        DDatC = DDatC.Replace("&", "\0");
-                        DUitC = DUitC.Replace("&", "\0");
-                        f.sDataInfor[2] = DTitC + "&" + DDatC + "&" + DUitC.Substring(0, Math.Min(DUitC.Length, 1));
-                        f.r[2] = Rc;
-                        f.g[2] = Gc;
-                        f.b[2] = Bc;
-
-
-                    }
-                    if (string.IsNullOrEmpty(DDatD))
-                    {
-                    }
-                    else
-                    {
-
-
-                        DTitD = DTitD.Replace("&", "\0");
-                        DDatD = DDatD.Replace("&", "\0");
-                        DUitD = DUitD.Replace("&", "\0");
-                        f.sDataInfor[3] = DTitD + "&" + DDatD + "&" + DUitD.Substring(0, Math.Min(DUitD.Length, 1));
-                        f.r[3] = Rd;
-                        f.g[3] = Gd;
-                        f.b[3] = Bd;
-
-                    }
-
-                }
-
-                return 0;
-            }
-
-            int GpuA()
-            {
-                try
-                {
-                    if (cpuid.ListSensorGpuTEM.Count > 0)
-                    {
-
-
-                    }
-                }
-                catch (Exception ex)
-                {
-                    Console.WriteLine(ex.Message);
-                }
-
-                return 0;
-
-            }
-
-            int DriveA()
-            {
-                if (cpuid.ListSensorDriveTEM.Count > 0)
-                {
-
-
-                }
-                return 0;
-
-            }
-
-            int MemoryA()
-            {
-                if (cpuid.ListSensorMemoryTEM.Count > 0)
-                {
-
-
-                }
-                return 0;
-
-            }
-
-            int MbA()
-            {
-                if (cpuid.ListSensorMbTEM.Count > 0)
-                {
-
-
-                }
-
-                return 0;
-            }
-
-
-            DriveA();
-            GpuA();
-            GpuA();
-            MemoryA();
-            MbA();
-            Pw();
+            UpdateCpuSensorValues(ref sensorData);
+            UpdateGpuSensorValues(ref sensorData);
+            UpdateMotherboardSensorValues(ref sensorData);
+            UpdateDriveSensorValues(ref sensorData);
+            UpdateMemorySensorValues(ref sensorData);
+            UpdateFanSensorValues(ref sensorData);
+            UpdateFanPwmSensorValues(ref sensorData);
 
 
 
@@ -917,7 +685,7 @@ namespace SELLANOR.Page.MainLCDDisplay
             if (DataTheme_No == 1)
             {
                 string DTit = FindName(usrDataSs.usrDataA);
-                string[] DDat = getDataInf(usrDataSs.usrDataA);
+                string[] DDat = GetSensorValueAndUnit(usrDataSs.usrDataA, ref sensorData);
                 Ra = usrDataSs.usrDataA.R;
                 Ga = usrDataSs.usrDataA.G;
                 Ba = usrDataSs.usrDataA.B;
@@ -935,22 +703,22 @@ namespace SELLANOR.Page.MainLCDDisplay
             if (DataTheme_No > 1)
             {
                 string TitA = FindName(usrDataSs.usrDataA);
-                string[] DatA = getDataInf(usrDataSs.usrDataA);
+                string[] DatA = GetSensorValueAndUnit(usrDataSs.usrDataA, ref sensorData);
                 Ra = usrDataSs.usrDataA.R;
                 Ga = usrDataSs.usrDataA.G;
                 Ba = usrDataSs.usrDataA.B;
                 string TitB = FindName(usrDataSs.usrDataB);
-                string[] DatB = getDataInf(usrDataSs.usrDataB);
+                string[] DatB = GetSensorValueAndUnit(usrDataSs.usrDataB, ref sensorData);
                 Rb = usrDataSs.usrDataB.R;
                 Gb = usrDataSs.usrDataB.G;
                 Bb = usrDataSs.usrDataB.B;
                 string TitC = FindName(usrDataSs.usrDataC);
-                string[] DatC = getDataInf(usrDataSs.usrDataC);
+                string[] DatC = GetSensorValueAndUnit(usrDataSs.usrDataC, ref sensorData);
                 Rc = usrDataSs.usrDataC.R;
                 Gc = usrDataSs.usrDataC.G;
                 Bc = usrDataSs.usrDataC.B;
                 string TitD = FindName(usrDataSs.usrDataD);
-                string[] DatD = getDataInf(usrDataSs.usrDataD);
+                string[] DatD = GetSensorValueAndUnit(usrDataSs.usrDataD, ref sensorData);
                 Rd = usrDataSs.usrDataD.R;
                 Gd = usrDataSs.usrDataD.G;
                 Bd = usrDataSs.usrDataD.B;
@@ -982,7 +750,8 @@ namespace SELLANOR.Page.MainLCDDisplay
             }
 
             // Runs last because it reads the slot strings and colours filled in above.
-            CpuA();
+            sensorData = new TR_CRE_INFO_TABLE { DTitA = DTitA, DDatA = DDatA, DUitA = DUitA, Ra = Ra, Ga = Ga, Ba = Ba, DTitB = DTitB, DDatB = DDatB, DUitB = DUitB, Rb = Rb, Gb = Gb, Bb = Bb, DTitC = DTitC, DDatC = DDatC, DUitC = DUitC, Rc = Rc, Gc = Gc, Bc = Bc, DTitD = DTitD, DDatD = DDatD, DUitD = DUitD, Rd = Rd, Gd = Gd, Bd = Bd };
+            RenderDataOverlay(ref sensorData);
 
 
         }

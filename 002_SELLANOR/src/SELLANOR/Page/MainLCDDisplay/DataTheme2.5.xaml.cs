@@ -186,6 +186,7 @@ namespace SELLANOR.Page.MainLCDDisplay
             string DTitB = ""; string DUitB = ""; string DDatB = ""; int Rb = 00; int Gb = 00; int Bb = 00;
             string DTitC = ""; string DUitC = ""; string DDatC = ""; int Rc = 00; int Gc = 00; int Bc = 00;
             string DUitD = ""; string DDatD = ""; int Rd = 00; int Gd = 00; int Bd = 00;
+            xf state = default;
 
             // Init_CpuId is tried once per pass. If cpuid is still null the pass returns before
             // any sensor list is read, which prevents null dereferences below.
@@ -218,13 +219,13 @@ namespace SELLANOR.Page.MainLCDDisplay
 
             if (!CpuRun) return;
 
-            ThemeDefaultColorA();
-            ThemeDefaultColor1();
-            ThemeDefaultColor2();
-            ThemeDefaultColor3();
-            ThemeDefaultColor4();
-            ThemeDefaultColor5();
-            ThemeDefaultColor6();
+            UpdateCpuValues(ref state);
+            UpdateGpuValues(ref state);
+            UpdateMbValues(ref state);
+            UpdateDriveValues(ref state);
+            UpdateMemoryValues(ref state);
+            UpdateFanValues(ref state);
+            UpdateFanPWMValues(ref state);
 
             // The first pass with an empty list also seeds every stored layout. Slot A is set to
             // the CPU, B and C to the first GPU and D to the board, and NoteInitBool ensures this
@@ -274,9 +275,9 @@ namespace SELLANOR.Page.MainLCDDisplay
             {
                 string TtextD = FindName(usrDataSs.usrDataA);
 
-                // GetDataText is expected to return at least two items, the value and its unit.
+                // GetSensorValue is expected to return at least two items, the value and its unit.
                 // Indexing [1] throws if it returns fewer.
-                string[] TtextAC = GetDataText(usrDataSs.usrDataA);
+                string[] TtextAC = GetSensorValue(usrDataSs.usrDataA, ref state);
 
                 // The colour components are narrowed with (byte) when passed on, so values outside
                 // 0 to 255 wrap.
@@ -296,19 +297,19 @@ namespace SELLANOR.Page.MainLCDDisplay
             if (DataTheme_No > 1)
             {
                 string TtextD = FindName(usrDataSs.usrDataA);
-                string[] TtextAC = GetDataText(usrDataSs.usrDataA);
+                string[] TtextAC = GetSensorValue(usrDataSs.usrDataA, ref state);
                 Ra = usrDataSs.usrDataA.R; Ga = usrDataSs.usrDataA.G; Ba = usrDataSs.usrDataA.B;
 
                 string TtextE = FindName(usrDataSs.usrDataB);
-                string[] TtextBC = GetDataText(usrDataSs.usrDataB);
+                string[] TtextBC = GetSensorValue(usrDataSs.usrDataB, ref state);
                 Rb = usrDataSs.usrDataB.R; Gb = usrDataSs.usrDataB.G; Bb = usrDataSs.usrDataB.B;
 
                 string TtextF = FindName(usrDataSs.usrDataC);
-                string[] TtextCC = GetDataText(usrDataSs.usrDataC);
+                string[] TtextCC = GetSensorValue(usrDataSs.usrDataC, ref state);
                 Rc = usrDataSs.usrDataC.R; Gc = usrDataSs.usrDataC.G; Bc = usrDataSs.usrDataC.B;
 
                 string TtextG = FindName(usrDataSs.usrDataD);
-                string[] TtextDC = GetDataText(usrDataSs.usrDataD);
+                string[] TtextDC = GetSensorValue(usrDataSs.usrDataD, ref state);
                 Rd = usrDataSs.usrDataD.R; Gd = usrDataSs.usrDataD.G; Bd = usrDataSs.usrDataD.B;
 
 
@@ -351,7 +352,8 @@ namespace SELLANOR.Page.MainLCDDisplay
             }
 
 
-            ThemeDefaultColor7();
+            state = new xf { dtj = this, DTitA = DTitA, DDatA = DDatA, DUitA = DUitA, Ra = Ra, Ga = Ga, Ba = Ba, DTitB = DTitB, DDatB = DDatB, DUitB = DUitB, Rb = Rb, Gb = Gb, Bb = Bb, DDatD = DDatD, DUitD = DUitD, DTitC = DTitC, DDatC = DDatC, DUitC = DUitC, Rc = Rc, Gc = Gc, Bc = Bc };
+            RenderDataTheme(ref state);
         }
         void GpuName()
         {

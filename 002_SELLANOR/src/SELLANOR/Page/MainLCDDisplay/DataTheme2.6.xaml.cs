@@ -398,9 +398,9 @@ namespace SELLANOR.Page.MainLCDDisplay
                         break;
                     case 3:
                         if (_Style == 4 || _Style == 5 || _Style == 6)
-                            UpdateDataTheme2_V1_3_Style(g, 24, 72, 24, ref state);
+                            BData(g, 24, 72, 24, ref state);
                         else
-                            UpdateDataTheme2_V1_3(g, 24, 72, 24, ref state);
+                            BData_old(g, 24, 72, 24, ref state);
                         break;
                     case 4:
                         break;

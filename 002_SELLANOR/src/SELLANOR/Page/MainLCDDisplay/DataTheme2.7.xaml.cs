@@ -37,7 +37,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                 new DataBlock(aren.DTitA, aren.DDatA, aren.DUitA,
                     Data1_4ATexTitle.FontSize, Data1_4ATexData.FontSize, Data1_4ATexDataUnit.FontSize, System.Drawing.Color.FromArgb(aren.Ra, aren.Ga, aren.Ba)),
 
-                new DataBlock(aren.DTitB, aren.DDatD, aren.DUitD,
+                new DataBlock(aren.DTitB, aren.DDatB, aren.DUitB,
                     Data1_4BTexTitle.FontSize, Data1_4BTexData.FontSize, Data1_4BTexDataUnit.FontSize, System.Drawing.Color.FromArgb(aren.Rb, aren.Gb, aren.Bb)),
 
                 new DataBlock(aren.DTitC, aren.DDatC, aren.DUitC,
@@ -75,7 +75,7 @@ namespace SELLANOR.Page.MainLCDDisplay
 
                 // false selects the horizontal-row drawing path. The vertical variant below passes
                 // true.
-                DrawTextInCell(g, block, x, yPos, cellWidth, cellHeight, false, ref aren);
+                DrawDataBlock(g, block, x, yPos, cellWidth, cellHeight, false, ref aren);
             }
         }
 
@@ -124,7 +124,7 @@ namespace SELLANOR.Page.MainLCDDisplay
 
                 // The x and y arguments are the centred column position and the stacked offset, in
                 // that order.
-                DrawTextInCell(g, block, yPos, y, cellWidth, cellHeight, true, ref aren);
+                DrawDataBlock(g, block, yPos, y, cellWidth, cellHeight, true, ref aren);
             }
         }
         #endregion

@@ -81,39 +81,6 @@ public partial class DataTheme2 : UserControl
     }
 
 
-    private sealed partial class xa
-    {
-        internal void dsx()
-        {
-            IEnumerable<RadioButton> source = dsv.dss.dsh.UniformGrid_Img.Children.OfType<RadioButton>();
-            Func<RadioButton, bool> predicate;
-            // The predicate is built once and cached in dst, so later calls reuse the same
-            // delegate.
-            if ((predicate = dsv.dst) == null)
-            {
-                predicate = (dsv.dst = (RadioButton rb) => rb.Tag as string == dsv.file);
-            }
-
-            RadioButton radioButton = source.FirstOrDefault(predicate);
-            if (radioButton != null)
-            {
-                // Only a Grid content with children is searched; other button layouts keep their
-                // old thumbnail but still get the tooltip.
-                if (radioButton.Content is Grid grid && grid.Children.Count > 0)
-                {
-                    Image image = grid.Children.OfType<Image>().FirstOrDefault();
-                    if (image != null)
-                    {
-                        image.Source = imageData.Thumbnail;
-                    }
-                }
-
-                radioButton.ToolTip =
-                    $"Filename: {Path.GetFileName(dsv.file)}\nDimensions: {imageData.Dimensions.Item1}x{imageData.Dimensions.Item2}";
-            }
-        }
-    }
-
     private sealed class xb
     {
         public DataTheme2 dsy;
