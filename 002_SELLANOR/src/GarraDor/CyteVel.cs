@@ -138,9 +138,9 @@ namespace GarraDor
                         // it while the cached frame stays intact.
                         _bitmapCallback?.Invoke(this, (Bitmap)frame.Clone());
                     }
-                    else if (_format == FrameCallbackFormat.JPBuffer)
+                    else if (_format == FrameCallbackFormat.JpegBuffer)
                     {
-                        _jpegCallback?.Invoke(this, ConvertBitmapToJpeg(frame, 75));
+                        _jpegCallback?.Invoke(this, GACommonMedia.ConvertBitmapToJpgBuffer(frame, 75));
                     }
                 }
                 catch (Exception ex)
@@ -274,9 +274,9 @@ namespace GarraDor
                         {
                             _bitmapCallback?.Invoke(this, (Bitmap)frame.Clone());
                         }
-                        else if (_format == FrameCallbackFormat.JPBuffer)
+                        else if (_format == FrameCallbackFormat.JpegBuffer)
                         {
-                            _jpegCallback?.Invoke(this, ConvertBitmapToJpeg(frame, 75));
+                            _jpegCallback?.Invoke(this, GACommonMedia.ConvertBitmapToJpgBuffer(frame, 75));
                         }
                     }
                     catch (Exception ex)
@@ -343,9 +343,9 @@ namespace GarraDor
                         {
                             _bitmapCallback?.Invoke(this, (Bitmap)frame.Clone());
                         }
-                        else if (_format == FrameCallbackFormat.JPBuffer)
+                        else if (_format == FrameCallbackFormat.JpegBuffer)
                         {
-                            _jpegCallback?.Invoke(this, ConvertBitmapToJpeg(frame, 75));
+                            _jpegCallback?.Invoke(this, GACommonMedia.ConvertBitmapToJpgBuffer(frame, 75));
                         }
                     }
                     catch (Exception ex)
@@ -426,17 +426,6 @@ namespace GarraDor
         public double GetSpeedMultiplier() => _speedMultiplier;
         public double GetLastFrameDuration() => _lastFrameDuration;
 
-        private byte[] ConvertBitmapToJpeg(Bitmap bitmap, int quality)
-        {
-            using (var ms = new MemoryStream())
-            {
-                var encoder = ImageCodecInfo.GetImageEncoders().FirstOrDefault(c => c.FormatID == ImageFormat.Jpeg.Guid);
-                EncoderParameters encoderParams = new EncoderParameters(1);
-                encoderParams.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.Quality, (long)quality);
-                bitmap.Save(ms, encoder, encoderParams);
-                return ms.ToArray();
-            }
-        }
         public int GetCurrentIndex() => _currentIndex;
         public void PlayIndex(int index)
         {

@@ -23,7 +23,7 @@ namespace GarraDor
         private bool _isRunning = false;
         private Thread _playThread = null;
         private TimeSpan _pendingSeekTime = TimeSpan.Zero;
-        private FrameCallbackFormat _format = FrameCallbackFormat.Jpeg;
+        private FrameCallbackFormat _format = FrameCallbackFormat.JpegBuffer;
         private JpegFrameHandler _jpegCallback;
         private BitmapFrameHandler _bitmapCallback;
         private volatile bool _pauseRequested = false;
@@ -263,7 +263,7 @@ namespace GarraDor
 
                         using (Bitmap bitmap = BitmapConverter.ToBitmap(frame))
                         {
-                            if (_format == FrameCallbackFormat.Jpeg)
+                            if (_format == FrameCallbackFormat.JpegBuffer)
                             {
                                 byte[] jpeg = CompressToMaxSize(bitmap, _maxJpegSize);
                                 if (jpeg != null)
@@ -526,29 +526,13 @@ namespace GarraDor
             // that fits. If none fits, the result is null and the frame is dropped, not sent.
             for (int quality = MaxJpegQuality; quality >= MinJpegQuality; quality -= JpegQualityStep)
             {
-                byte[] jpegBytes = ConvertBitmapToJpeg(bitmap, quality);
+                byte[] jpegBytes = GACommonMedia.ConvertBitmapToJpgBuffer(bitmap, quality);
 
                 if (jpegBytes.Length <= maxBytes)
                     return jpegBytes;
             }
 
             return null;
-        }
-
-        private byte[] ConvertBitmapToJpeg(Bitmap bitmap, int quality)
-        {
-            using (MemoryStream ms = new MemoryStream())
-            {
-                ImageCodecInfo jpegCodec = ImageCodecInfo.GetImageEncoders()
-                    .FirstOrDefault(c => c.FormatID == ImageFormat.Jpeg.Guid);
-
-                EncoderParameters encoderParams = new EncoderParameters(1);
-                encoderParams.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.Quality, (long)quality);
-
-                bitmap.Save(ms, jpegCodec, encoderParams);
-
-                return ms.ToArray();
-            }
         }
 
         public void StartSingleWithFFmpegPipe(
@@ -730,7 +714,7 @@ namespace GarraDor
                                 // copy it before keeping it.
                                 _bitmapCallback?.Invoke(this, bmp); // 注意：bmp 會被 dispose，若外面要存，請 Clone
                             }
-                            else if (_format == FrameCallbackFormat.Jpeg)
+                            else if (_format == FrameCallbackFormat.JpegBuffer)
                             {
                                 byte[] jpeg = CompressToMaxSize(bmp, _maxJpegSize);
                                 if (jpeg != null)

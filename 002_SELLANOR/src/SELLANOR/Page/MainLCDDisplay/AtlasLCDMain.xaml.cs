@@ -3,7 +3,6 @@ namespace SELLANOR.Page.MainLCDDisplay;
 using GallaRo;
 using GarraDor;
 using DalsaVio;
-using LibVLCSharp.Shared;
 using Microsoft.Win32;
 using Newtonsoft.Json;
 using System;
@@ -1162,7 +1161,7 @@ public partial class AtlasLCDMain : UserControl
                                 int nBrightness = maindata.Brightness;
                                 int nDegree = maindata.Degree;
                                 int nMode = maindata.Mode;
-                                OsdState OsdState = maindata.OsdState;
+                                int OsdState = maindata.OsdState;
                                 int OS = maindata.OS;
                                 int ProductId = maindata.ProductId;
                                 int nSpace = maindata.Space;

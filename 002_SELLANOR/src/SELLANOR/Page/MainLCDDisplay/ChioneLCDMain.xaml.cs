@@ -1,10 +1,6 @@
 using GallaRo;
 using GarraDor;
 using DalsaVio;
-using HidSharp;
-using HidSharp.Utility;
-using LibVLCSharp.Shared;
-using LibVLCSharp.WPF;
 using Microsoft.Win32;
 using MyClassLibrary.LCD;
 using Newtonsoft.Json;
@@ -166,7 +162,7 @@ namespace SELLANOR.Page.MainLCDDisplay
            
             //========================================================
 
-            var UsrDataDisplay = FileRead<ClassDisplay>(UsrFile);
+            var UsrDataDisplay = FileRead<DataTheme.ClassDisplay>(UsrFile);
 
             if (UsrDataDisplay != null)
             {
