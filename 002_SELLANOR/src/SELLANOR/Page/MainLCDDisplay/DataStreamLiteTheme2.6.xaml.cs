@@ -221,7 +221,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                 {
                     bStreamImage = true;
                     imageFileCam.StartSingle(filePath, FrameCallbackFormat.Bitmap,
-                        null, VideoCallbackVideo_NewFrame, onNeedLog: true, targetFps: 1000, rotation: 0,mode: GarraDor.ImagePlayMode.ContinuousClock );
+                        null, VideoCallbackVideo_NewFrame, intervalMilliseconds: 1000, playMode: GarraDor.ImagePlayMode.ContinuousClock );
                     UsrBackPath = filePath;
                     overlayImage.Source = new BitmapImage(new System.Uri($"pack://application:,,,/Img/LCDDisplay/OSD_Clear{nProcessWidth}.png"));
                     backgroundImage.Source = new BitmapImage(new System.Uri(UsrBackPath, UriKind.Absolute));
@@ -263,9 +263,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                         null,
                         VideoCallbackVideo_NewFrame,
                         524288,
-                        onNeedLog: true,
-                        targetFps: 1,
-                        onGif: true
+                        speedMultiplier: 1
                     );
                     videoFileCam.SetSpeedMultiplier(1); // 1:正常播放   2：2倍速播放
 

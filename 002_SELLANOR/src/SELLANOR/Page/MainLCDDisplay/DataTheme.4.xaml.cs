@@ -212,7 +212,7 @@ namespace SELLANOR.Page.MainLCDDisplay
 
                 // Output the video path (fullPath) and the video data (dimensions, duration, isDataLoaded)
                 Console.WriteLine($"File: {fileKey}");
-                Console.WriteLine($"  Dimensions: {videoData.Dimensions.width}x{videoData.Dimensions.height}");
+                Console.WriteLine($"  Dimensions: {videoData.Dimensions.Width}x{videoData.Dimensions.Height}");
                 Console.WriteLine($"  Duration: {videoData.Duration}");
                 Console.WriteLine($"  IsDataLoaded: {videoData.IsDataLoaded}");
             }
@@ -236,7 +236,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                 if (!videoData.IsDataLoaded)
                 {
                     // Reload the video data
-                    Console.WriteLine($"{OEMManager.Current.APP_NAME}: ReloadNoIsDataLoadedVideoCache({fileKey}) : ({videoData.Dimensions.width}x{videoData.Dimensions.height} / {videoData.Duration})");
+                    Console.WriteLine($"{OEMManager.Current.APP_NAME}: ReloadNoIsDataLoadedVideoCache({fileKey}) : ({videoData.Dimensions.Width}x{videoData.Dimensions.Height} / {videoData.Duration})");
                     // Frame position stays 100 ms, the same as the first pass.
                     LoadVideosFile(fileKey, videoData, 100); // Reload using existing path and position
                     // A one-second gap between retries, longer than the 360 ms used in the first
@@ -351,7 +351,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                             }
 
                             // Update the ToolTip with video metadata
-                            radioButton.ToolTip = $"Filename: {Path.GetFileName(filePath)}\nDimensions: {videoCacheItem.Dimensions.width}x{videoCacheItem.Dimensions.height}\nDuration: {videoCacheItem.Duration}";
+                            radioButton.ToolTip = $"Filename: {Path.GetFileName(filePath)}\nDimensions: {videoCacheItem.Dimensions.Width}x{videoCacheItem.Dimensions.Height}\nDuration: {videoCacheItem.Duration}";
                         }
 
                         // The player is closed only after the frame is captured and the UI
@@ -445,7 +445,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                         }
 
                         // Update the ToolTip with video metadata
-                        radioButton.ToolTip = $"Filename: {System.IO.Path.GetFileName(filePath)}\nDimensions: {videoCacheItem.Dimensions.width}x{videoCacheItem.Dimensions.height}\nDuration: {videoCacheItem.Duration}";
+                        radioButton.ToolTip = $"Filename: {System.IO.Path.GetFileName(filePath)}\nDimensions: {videoCacheItem.Dimensions.Width}x{videoCacheItem.Dimensions.Height}\nDuration: {videoCacheItem.Duration}";
                     }
 
                     mediaPlayer.Close();
@@ -777,7 +777,7 @@ namespace SELLANOR.Page.MainLCDDisplay
 
                         // Update the ToolTip with image metadata
                         radioButton.ToolTip = $"Filename: {System.IO.Path.GetFileName(filePath)}\n" +
-                                              $"Dimensions: {imageCacheItem.Dimensions.width}x{imageCacheItem.Dimensions.height}";
+                                              $"Dimensions: {imageCacheItem.Dimensions.Width}x{imageCacheItem.Dimensions.Height}";
                     }
                 });
             }
@@ -862,7 +862,7 @@ namespace SELLANOR.Page.MainLCDDisplay
 
                         // Update the ToolTip with image metadata
                         radioButton.ToolTip = $"Filename: {System.IO.Path.GetFileName(filePath)}\n" +
-                                              $"Dimensions: {imageCacheItem.Dimensions.width}x{imageCacheItem.Dimensions.height}";
+                                              $"Dimensions: {imageCacheItem.Dimensions.Width}x{imageCacheItem.Dimensions.Height}";
                     }
                 });
             }
@@ -945,7 +945,7 @@ namespace SELLANOR.Page.MainLCDDisplay
 
                         // Update the ToolTip with image metadata
                         radioButton.ToolTip = $"Filename: {System.IO.Path.GetFileName(filePath)}\n" +
-                                              $"Dimensions: {imageCacheItem.Dimensions.width}x{imageCacheItem.Dimensions.height}";
+                                              $"Dimensions: {imageCacheItem.Dimensions.Width}x{imageCacheItem.Dimensions.Height}";
                     }
                 });
             }

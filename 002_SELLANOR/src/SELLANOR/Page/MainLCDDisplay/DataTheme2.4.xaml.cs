@@ -247,9 +247,7 @@ namespace SELLANOR.Page.MainLCDDisplay
 
                     videoCacheItem.Thumbnail = thumbnail;
                     videoCacheItem.Dimensions = ((int)originalWidth, (int)originalHeight);
-                    // Duration holds the file size in MB, not playing time: 3,145,728 bytes gives
-                    // 3.0.
-                    videoCacheItem.Duration = (double)videoCacheItem.FileSize / 1024 / 1024; //視頻大小
+                    videoCacheItem.Duration = mediaPlayer.NaturalDuration.TimeSpan;
                     // Set last, so other code sees IsDataLoaded only once Thumbnail and Dimensions
                     // are filled in.
                     videoCacheItem.IsDataLoaded = true;
