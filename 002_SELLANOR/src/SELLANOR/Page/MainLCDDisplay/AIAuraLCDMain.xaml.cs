@@ -27,6 +27,7 @@ using System.Windows.Interop;
 using System.Windows.Markup;
 using SELLANOR.Common;
 using Newtonsoft.Json.Linq;
+using MyClassLibrary.LCD;
 
 namespace SELLANOR.Page.MainLCDDisplay
 {

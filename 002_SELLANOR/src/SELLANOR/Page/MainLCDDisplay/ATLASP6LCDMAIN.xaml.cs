@@ -15,6 +15,8 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
+using DalsaVio;
+using MyClassLibrary.LCD;
 
 namespace SELLANOR.Page.MainLCDDisplay
 {
@@ -1040,7 +1042,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                                 int rotation = myFwData.Degree;
                                 int mode = myFwData.Mode;
                                 int osdStats = myFwData.OsdState;
-                                int os = myFwData.OS;
+                                var os = myFwData.OS;
                                 int pid = myFwData.ProductId;
                                 int space = myFwData.Space;
                                 int logo = myFwData.Logo;

@@ -29,6 +29,7 @@ using System.Windows.Media.Imaging;
 using System.Windows.Media.TextFormatting;
 using System.Windows.Threading;
 using SELLANOR.Themes;
+using MyClassLibrary.LCD;
 
 public partial class AtlasLCDMain : UserControl
 {
@@ -1162,7 +1163,7 @@ public partial class AtlasLCDMain : UserControl
                                 int nDegree = maindata.Degree;
                                 int nMode = maindata.Mode;
                                 int OsdState = maindata.OsdState;
-                                int OS = maindata.OS;
+                                var OS = maindata.OS;
                                 int ProductId = maindata.ProductId;
                                 int nSpace = maindata.Space;
                                 int nLogo = maindata.Logo;

@@ -31,6 +31,8 @@ using System.Collections.Concurrent;
 using System.Windows.Interop;
 using System.Windows.Markup;
 using SELLANOR.Common;
+using DalsaVio;
+using MyClassLibrary.LCD;
 
 namespace SELLANOR.Page.MainLCDDisplay;
 
@@ -972,7 +974,7 @@ public partial class AuraKKLCDMain : System.Windows.Controls.UserControl
                             int nDegree = data.Degree;
                             int nMode = data.Mode;
                             int nOsdState = data.OsdState;
-                            int nOS = data.OS;
+                            var nOS = data.OS;
                             int nVid = data.ProductId;
                             int nSpace = data.Space;
                             int nLogo = data.Logo;
@@ -1094,7 +1096,7 @@ public partial class AuraKKLCDMain : System.Windows.Controls.UserControl
                                 }
                             }
 
-                            int nAttribute = data.Attribute;
+                            var nAttribute = data.Attribute;
                         }
                     }
 

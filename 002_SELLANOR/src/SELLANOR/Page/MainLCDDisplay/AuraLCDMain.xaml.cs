@@ -36,6 +36,7 @@ using Newtonsoft.Json.Linq;
 using System.Collections.Concurrent;
 using System.Windows.Interop;
 using SELLANOR.Common;
+using MyClassLibrary.LCD;
 
 namespace SELLANOR.Page.MainLCDDisplay
 {

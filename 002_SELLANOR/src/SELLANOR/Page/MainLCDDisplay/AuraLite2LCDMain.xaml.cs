@@ -31,6 +31,7 @@ using System.Windows.Interop;
 using System.Windows.Markup;
 using System.Windows.Threading;
 using SELLANOR.Common;
+using MyClassLibrary.LCD;
 
 namespace SELLANOR.Page.MainLCDDisplay
 {

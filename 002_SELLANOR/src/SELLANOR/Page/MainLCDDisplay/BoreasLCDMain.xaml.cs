@@ -39,6 +39,7 @@ using Newtonsoft.Json.Linq;
 using System.Collections.Concurrent;
 using System.Windows.Interop;
 using SELLANOR.Common;
+using MyClassLibrary.LCD;
 
 
 
@@ -1460,9 +1461,9 @@ namespace SELLANOR.Page.MainLCDDisplay
 										int Brightness = g.Brightness;
 										int Degree = g.Degree;
 										int Mode = g.Mode;
-										string OsdState = g.OsdState;
+										var OsdState = g.OsdState;
 										string OS = g.OS;
-										string ProductId = g.ProductId;
+										var ProductId = g.ProductId;
 										int Space = g.Space;
 										int Logo = g.Logo;
 										int Timeout = g.Timeout;

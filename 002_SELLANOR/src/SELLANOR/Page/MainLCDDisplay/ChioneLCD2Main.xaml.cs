@@ -21,6 +21,7 @@ using DalsaVio;
 using Microsoft.Win32;
 using Newtonsoft.Json;
 using SELLANOR.Themes;
+using MyClassLibrary.LCD;
 
 
 namespace SELLANOR.Page.MainLCDDisplay
@@ -1036,7 +1037,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                                 int nMode = p.Mode;
                                 int nOSD = p.OsdState;
                                 string nOS = p.OS;
-                                string nPid = p.ProductId;
+                                var nPid = p.ProductId;
                                 int nSpace = p.Space;
                                 int nLogo = p.Logo;
                                 int nTimeout = p.Timeout;

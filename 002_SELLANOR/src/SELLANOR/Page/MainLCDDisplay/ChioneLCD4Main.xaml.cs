@@ -28,6 +28,7 @@ using SELLANOR.Common;
 using Newtonsoft.Json.Linq;
 using System.Collections.Concurrent;
 using System.Net.Http;
+using MyClassLibrary.LCD;
 
 namespace SELLANOR.Page.MainLCDDisplay
 {
@@ -919,7 +920,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                                 int nDegree = Fw_Info.Degree;
                                 int nMode = Fw_Info.Mode;
                                 int nOsdState = Fw_Info.OsdState;
-                                int nOS = Fw_Info.OS;
+                                var nOS = Fw_Info.OS;
                                 int nProductId = Fw_Info.ProductId;
                                 int nSpace = Fw_Info.Space;
                                 int nLogo = Fw_Info.Logo;

@@ -31,6 +31,7 @@ using System.Windows.Interop;
 using Newtonsoft.Json.Linq;
 using System.Collections.Concurrent;
 using System.Net.Http;
+using MyClassLibrary.LCD;
 
 namespace SELLANOR.Page.MainLCDDisplay
 {
@@ -996,7 +997,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                                     int rotateDeg = info.Degree;
                                     int mode = info.Mode;
                                     int osdState = info.OsdState;
-                                    int os = info.OS;
+                                    var os = info.OS;
                                     int productId = info.ProductId;
                                     int space = info.Space;
                                     int logo = info.Logo;
@@ -1135,7 +1136,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                                         }
                                     }
 
-                                    int attribute = info.Attribute;
+                                    var attribute = info.Attribute;
                                 }
                             }
                         }

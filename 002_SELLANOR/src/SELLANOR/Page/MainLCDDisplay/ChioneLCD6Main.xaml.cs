@@ -28,6 +28,8 @@ using Newtonsoft.Json.Linq;
 using System.Collections.Concurrent;
 using System.Windows.Markup;
 using SELLANOR.Common;
+using DalsaVio;
+using MyClassLibrary.LCD;
 
 
 namespace SELLANOR.Page.MainLCDDisplay
@@ -998,7 +1000,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                                 int MachineRotation = jsonData.Degree;
                                 int Mode = jsonData.Mode;
                                 int OSD = jsonData.OsdState;
-                                int Operation = jsonData.OS;
+                                var Operation = jsonData.OS;
                                 int Product = jsonData.ProductId;
                                 int SpaceFree = jsonData.Space;
                                 int Logo = jsonData.Logo;
@@ -1684,7 +1686,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                 }
 
                 imageCacheItem.IsDataLoaded = true;
-                Console.WriteLine($"ChioneLCD6Main:LoadImageFile({filePath}) : Success to get image data ({imageCacheItem.Dimensions.width}x{imageCacheItem.Dimensions.height})");
+                Console.WriteLine($"ChioneLCD6Main:LoadImageFile({filePath}) : Success to get image data ({imageCacheItem.Dimensions.Width}x{imageCacheItem.Dimensions.Height})");
             }
             catch (Exception ex)
             {

@@ -53,7 +53,7 @@ namespace SELLANOR.Page.MainLCDDisplay
         private GallaRo.GACommonRegSettingsManager settingsManager;
         private DeviceNotificationListener deviceNotificationListener;
         private int nTryCount = 0;
-        private GAHomeKey.Themes.Main window;
+        private Main window;
         private long lCurrentQueueSN = 0;
         private long lProcessQueueSN = 0;
         private int nDemoMode = 0;
@@ -135,7 +135,7 @@ namespace SELLANOR.Page.MainLCDDisplay
 
             OnDeviceConnectedSync(strUSB_pid);
 
-            window = (GAHomeKey.Themes.Main)win;
+            window = (Main)win;
 
             this.Loaded += MainWindow_Loaded;
 
