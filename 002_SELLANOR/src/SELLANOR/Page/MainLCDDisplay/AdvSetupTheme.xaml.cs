@@ -12,6 +12,7 @@ using System.Collections.ObjectModel;
 using SELLANOR.Page.MainLCDDisplay;
 using GallaRo;
 using DalsaVio;
+using MyClassLibrary.LCD;
 
 namespace SELLANOR.Page.MainLCDDisplay
 {
@@ -821,7 +822,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                                 int Degree = obj.Degree;
                                 int Mode = obj.Mode;
                                 int OsdState = obj.OsdState;
-                                int OS = obj.OS;
+                                string OS = obj.OS;
                                 int ProductId = obj.ProductId;
                                 int Space = obj.Space;
                                 int Logo = obj.Logo;
@@ -887,7 +888,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                                     HWVerText.Text = hardwareVersion;
                                 }
 
-                                int attribute = obj.Attribute;
+                                string attribute = obj.Attribute;
 
                             }
                         }

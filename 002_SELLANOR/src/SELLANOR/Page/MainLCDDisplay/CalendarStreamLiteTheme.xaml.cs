@@ -22,6 +22,7 @@ using System.Windows.Input;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Diagnostics;
+using DalsaVio;
 
 namespace SELLANOR.Page.MainLCDDisplay
 {
@@ -3645,7 +3646,7 @@ namespace SELLANOR.Page.MainLCDDisplay
 
                                 // 設置 Tooltip
                                 radioButton.ToolTip = $"Filename: {Path.GetFileName(file)}\n" +
-                                                      $"Dimensions: {imageData.Dimensions.width}x{imageData.Dimensions.height}";
+                                                      $"Dimensions: {imageData.Dimensions.Width}x{imageData.Dimensions.Height}";
                             }
                         });
 
@@ -3726,7 +3727,7 @@ namespace SELLANOR.Page.MainLCDDisplay
 
                         // 設置 Tooltip
                         radioButton.ToolTip = $"Filename: {Path.GetFileName(filePath)}\n" +
-                                              $"Dimensions: {imageCacheItem.Dimensions.width}x{imageCacheItem.Dimensions.height}";
+                                              $"Dimensions: {imageCacheItem.Dimensions.Width}x{imageCacheItem.Dimensions.Height}";
                     }
                 });
 

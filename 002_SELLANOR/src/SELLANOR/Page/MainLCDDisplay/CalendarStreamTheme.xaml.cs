@@ -25,6 +25,7 @@ using System.Windows.Threading;
 using SELLANOR.Class;
 using SELLANOR.Common;
 using SELLANOR.Themes;
+using DalsaVio;
 
 using Color = System.Windows.Media.Color;
 using ColorConverter = System.Windows.Media.ColorConverter;

@@ -18,6 +18,7 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using SELLANOR.Themes;
+using DalsaVio;
 using static SELLANOR.Class.ColorRGB;
 
 namespace SELLANOR.Page.MainLCDDisplay

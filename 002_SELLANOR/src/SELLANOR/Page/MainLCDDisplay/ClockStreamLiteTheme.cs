@@ -21,6 +21,7 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Resources;
 using SELLANOR.Common;
+using DalsaVio;
 using WinFormsScreen = System.Windows.Forms.Screen;
 using DrawingPoint = System.Drawing.Point;
 using DrawingSize = System.Drawing.Size;

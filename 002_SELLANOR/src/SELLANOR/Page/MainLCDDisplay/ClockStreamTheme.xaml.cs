@@ -25,6 +25,7 @@ using System.Drawing.Drawing2D;
 using System.Windows.Interop;
 using System.Runtime.InteropServices;
 using System.Drawing.Text;
+using DalsaVio;
 
 namespace SELLANOR.Page.MainLCDDisplay
 {

@@ -21,6 +21,7 @@ using System.Windows.Threading;
 using SELLANOR.Class;
 using SELLANOR.Common;
 using SELLANOR.Themes;
+using DalsaVio;
 
 namespace SELLANOR.Page.MainLCDDisplay
 {

@@ -1,6 +1,7 @@
 using GallaRo;
 using GarraDor;
 using DalsaVio;
+using MyClassLibrary.LCD;
 using HidSharp;
 using Microsoft.Win32;
 using Newtonsoft.Json;

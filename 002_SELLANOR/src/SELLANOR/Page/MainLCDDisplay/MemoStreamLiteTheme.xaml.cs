@@ -23,6 +23,7 @@ using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using SELLANOR.Common;
 using SELLANOR.Themes;
+using DalsaVio;
 using Path = System.IO.Path;
 using Color = System.Windows.Media.Color;
 using Brushes = System.Windows.Media.Brushes;
@@ -2347,7 +2348,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                                         actualImage.Source = imageData.Thumbnail;
                                     }
                                 }
-                                existingRadioButton.ToolTip = $"Filename: {Path.GetFileName(file)}\nDimensions: {imageData.Dimensions.width}x{imageData.Dimensions.height}";
+                                existingRadioButton.ToolTip = $"Filename: {Path.GetFileName(file)}\nDimensions: {imageData.Dimensions.Width}x{imageData.Dimensions.Height}";
                             }
                         });
                     }
@@ -2412,7 +2413,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                         }
 
                         matchedRadioButton.ToolTip = $"Filename: {System.IO.Path.GetFileName(filePath)}\n" +
-                                                     $"Dimensions: {imageCacheItem.Dimensions.width}x{imageCacheItem.Dimensions.height}";
+                                                     $"Dimensions: {imageCacheItem.Dimensions.Width}x{imageCacheItem.Dimensions.Height}";
                     }
                 });
             }

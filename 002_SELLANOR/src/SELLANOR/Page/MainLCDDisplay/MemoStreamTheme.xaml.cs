@@ -27,7 +27,6 @@ using Microsoft.Win32;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using SELLANOR.Common;
-using SELLANOR.Page.Setting;
 using SELLANOR.Themes;
 using Brushes = System.Windows.Media.Brushes;
 using Color = System.Windows.Media.Color;

@@ -15,6 +15,7 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
 using GallaRo;
+using DalsaVio;
 
 namespace SELLANOR.Page.MainLCDDisplay
 {

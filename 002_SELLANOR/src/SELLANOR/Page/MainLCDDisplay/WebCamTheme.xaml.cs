@@ -17,7 +17,6 @@ using System.Collections.Concurrent;
 using System.Collections.ObjectModel;
 using LibVLCSharp.Shared;
 using SELLANOR;
-using static GallaRo.GADeSerializeProject;
 using System.Collections.Generic;
 using GarraDor;
 using System.Net.Http;
@@ -72,11 +71,11 @@ namespace SELLANOR.Page.MainLCDDisplay
 
 
 
-        public Dictionary<string, GADeSerializeProject.VideoData> _LcdUIVideoCache_now = new Dictionary<string, GADeSerializeProject.VideoData>();
+        public Dictionary<string, VideoData> _LcdUIVideoCache_now = new Dictionary<string, VideoData>();
 
-        public ObservableCollection<GADeSerializeProject.VideoData> _LcdUIVideoCollection_now = new ObservableCollection<GADeSerializeProject.VideoData>();
-        public Dictionary<string, GADeSerializeProject.ImageData> _LcdUIImageCache_now = new Dictionary<string, GADeSerializeProject.ImageData>();
-        public ObservableCollection<GADeSerializeProject.ImageData> _LcdUIImageCollection_now = new ObservableCollection<GADeSerializeProject.ImageData>();
+        public ObservableCollection<VideoData> _LcdUIVideoCollection_now = new ObservableCollection<VideoData>();
+        public Dictionary<string, ImageData> _LcdUIImageCache_now = new Dictionary<string, ImageData>();
+        public ObservableCollection<ImageData> _LcdUIImageCollection_now = new ObservableCollection<ImageData>();
         private string strMainName = "";
 
         /// <summary>
