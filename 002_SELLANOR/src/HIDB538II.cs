@@ -14,6 +14,16 @@ public class HIDB538II : HIDB538III
     {
         UsbFileName = FileName;
         this.hookHidToMain = hookHidToMain;
+        SELLANOR.Lang.ChangeInfoClick.OnLanguageChange += Localized;
+    }
+
+    /// <summary>
+    /// Hands the unit names of the new language to the page.
+    /// </summary>
+    private void Localized(string lang)
+    {
+        var texts = SELLANOR.Lang.LanguageManager.Instance;
+        LocalizedEvent?.Invoke(texts.GetLocalizedString("CelsiusText"), texts.GetLocalizedString("FahrenheitText"));
     }
 
     public CPUID cpuid;
@@ -96,6 +106,7 @@ public class HIDB538II : HIDB538III
     public new void StopThread()
     {
         Stop();
+        SELLANOR.Lang.ChangeInfoClick.OnLanguageChange -= Localized;
         ITClose();
     }
 

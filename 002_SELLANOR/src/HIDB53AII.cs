@@ -16,6 +16,16 @@ public class HIDB53AII : SELLANOR.Page.HidTool
         UsbFileName = FileName;
         this.hookHidToMain = hookHidToMain;
         SetITransport(new HidTransport64X(7040, pid, "", 64));
+        SELLANOR.Lang.ChangeInfoClick.OnLanguageChange += Localized;
+    }
+
+    /// <summary>
+    /// Hands the unit names of the new language to the page.
+    /// </summary>
+    private void Localized(string lang)
+    {
+        var texts = SELLANOR.Lang.LanguageManager.Instance;
+        LocalizedEvent?.Invoke(texts.GetLocalizedString("CelsiusText"), texts.GetLocalizedString("FahrenheitText"));
     }
 
     private readonly byte RPT_HEADER_1;
@@ -69,6 +79,7 @@ public class HIDB53AII : SELLANOR.Page.HidTool
     public void StopThread()
     {
         bRunThread = false;
+        SELLANOR.Lang.ChangeInfoClick.OnLanguageChange -= Localized;
         ResetNumber();
         ITClose();
     }
