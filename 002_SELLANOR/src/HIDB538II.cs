@@ -107,7 +107,7 @@ public class HIDB538II : HIDB538III
     {
         Stop();
         SELLANOR.Lang.ChangeInfoClick.OnLanguageChange -= Localized;
-        ITClose();
+        base.StopThread();
     }
 
     private void Tick()

@@ -36,7 +36,7 @@ public class HIDB538III : SELLANOR.Page.HidTool
     public byte SetMode = 0xFF;
     public byte GetMode = 0xFF;
 
-    public void StopThread() { }
+    public void StopThread() { ITClose(); }
 
     public async void HookCpuIdUp(int h) { }
 
