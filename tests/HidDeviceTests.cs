@@ -432,7 +432,6 @@ namespace ProgramTests
             finally
             {
                 cpuid.CloseWork();
-                CPUIDSDK.Devices.Clear();
             }
         }
     }
