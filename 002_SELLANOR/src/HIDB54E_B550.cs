@@ -110,18 +110,15 @@ public class HIDB54E_B550 : SELLANOR.Page.HidTool
     public long SendReboot(bool bEnable = true) { return messenger?.SendReboot(bEnable) ?? 0; }
     public long RealTimeDisplayMode(bool bEnable) { return messenger?.RealTimeDisplayMode(bEnable) ?? 0; }
     public long SendFirmwareByFile(string filePath) { return messenger?.SendFirmwareByFile(filePath) ?? 0; }
-    public long SendOSDDataBuf(byte[] pFileData, int page = 0, int api = 0, int id = 0) { return messenger?.SendOSDDataBuf(pFileData, page, api, id) ?? 0; }
-    public long SendBGDataBuf(byte[] pFileData, bool isVideo = false, int page = 0, int api = 0, int id = 0) { return messenger?.SendBGDataBuf(pFileData, isVideo, page, api, id) ?? 0; }
+    public long SendOSDDataBuf(byte[] pFileData, int page = 0, int api = 0, int id = 0) { Awake(); return messenger?.SendOSDDataBuf(pFileData, page, api, id) ?? 0; }
+    public long SendBGDataBuf(byte[] pFileData, bool isVideo = false, int page = 0, int api = 0, int id = 0) { Awake(); return messenger?.SendBGDataBuf(pFileData, isVideo, page, api, id) ?? 0; }
 
     /// <summary>
-    /// One stream frame, sent as JPEG. A panel put to sleep by SendSleepTimerOut is woken first.
+    /// A picture is on its way: the sleep countdown starts again, and a panel that
+    /// SendSleepTimerOut put to sleep is woken first.
     /// </summary>
-    public long SendRealTimeDataBitmapBuf(Bitmap frame)
+    private void Awake()
     {
-        if (messenger == null)
-        {
-            return 0;
-        }
         if (sleepTimer != null)
         {
             sleepTimer.Stop();
@@ -130,8 +127,20 @@ public class HIDB54E_B550 : SELLANOR.Page.HidTool
         if (asleep)
         {
             asleep = false;
-            messenger.SendPowerState(PowerState.pw_resume);
+            messenger?.SendPowerState(PowerState.pw_resume);
         }
+    }
+
+    /// <summary>
+    /// One stream frame, sent as JPEG.
+    /// </summary>
+    public long SendRealTimeDataBitmapBuf(Bitmap frame)
+    {
+        if (messenger == null)
+        {
+            return 0;
+        }
+        Awake();
         using (var ms = new MemoryStream())
         {
             frame.Save(ms, ImageFormat.Jpeg);
@@ -140,7 +149,7 @@ public class HIDB54E_B550 : SELLANOR.Page.HidTool
     }
 
     /// <summary>
-    /// Puts the panel to sleep (suspend) once no stream frame has come for the given minutes.
+    /// Puts the panel to sleep (suspend) once no picture has been sent for the given minutes.
     /// </summary>
     public void SendSleepTimerOut(int minutes)
     {
