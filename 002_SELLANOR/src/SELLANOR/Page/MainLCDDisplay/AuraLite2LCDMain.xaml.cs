@@ -25,12 +25,10 @@ using GarraDor;
 using DalsaVio;
 using Newtonsoft.Json;
 using SELLANOR.Themes;
-using Newtonsoft.Json.Linq;
 using System.Collections.Concurrent;
 using System.Windows.Interop;
 using System.Windows.Markup;
 using System.Windows.Threading;
-using SELLANOR.Common;
 using MyClassLibrary.LCD;
 
 namespace SELLANOR.Page.MainLCDDisplay

@@ -24,7 +24,6 @@ using System.Media;
 using SELLANOR.Themes;
 
 using GallaRo;
-using GarraDor;
 using DalsaVio;
 using Newtonsoft.Json;
 using Application = System.Windows.Application;
