@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using System.Threading;
+using DalsaVio;
 using GallaRo;
 using Xunit;
 
@@ -8,7 +11,8 @@ namespace ProgramTests
 {
     /// <summary>
     /// The plain code the LCD main pages rest on: each main first has ResourceManager bring its
-    /// resolution's image and video library into the local Resource folder, then lists that folder.
+    /// resolution's image and video library into the local Resource folder, then lists that folder;
+    /// the stream themes send their frames through SerialMessenger's real-time path.
     /// </summary>
     public class LcdMainTests
     {
@@ -57,6 +61,66 @@ namespace ProgramTests
             {
                 if (Directory.Exists(source)) Directory.Delete(source, true);
                 if (Directory.Exists(target)) Directory.Delete(target, true);
+            }
+        }
+
+        /// <summary>A serial port on which the device only listens: writes are recorded, nothing is read.</summary>
+        private class ListeningTransport : ITransport
+        {
+            public readonly List<byte[]> Writes = new List<byte[]>();
+            public bool IsOpen { get; private set; }
+            public bool Open() { IsOpen = true; return true; }
+            public void Close() { IsOpen = false; }
+            public void Dispose() { Close(); }
+            public int BytesAvailable => 0;
+            public string DisplayName => "listening";
+            public int MaxChunkSize => 1024;
+            public TransportKind Kind => TransportKind.Serial;
+
+            public bool Write(byte[] buffer, int offset, int count, int writeTimeoutMs)
+            {
+                lock (Writes) Writes.Add(buffer.Skip(offset).Take(count).ToArray());
+                return true;
+            }
+
+            public int Read(byte[] buffer, int offset, int count, int readTimeoutMs)
+            {
+                throw new TimeoutException();
+            }
+        }
+
+        [Fact]
+        public void StreamFrame_GoesOutRawInChunks_AndStreamOnlyDevicesRefuseBackgrounds()
+        {
+            var transport = new ListeningTransport();
+            var messenger = new SerialMessenger(transport, 1000);
+            var finished = new ManualResetEventSlim();
+            long finishedSN = 0;
+            messenger.DataReceived += (code, sn, msg) =>
+            {
+                if (code == 60) { finishedSN = sn; finished.Set(); }
+            };
+            Assert.True(messenger.Start());
+            try
+            {
+                byte[] jpeg = Enumerable.Range(0, 2500).Select(i => (byte)(i * 7)).ToArray();
+                long sn = messenger.SendRealTimeDataBuf(jpeg);
+
+                Assert.True(finished.Wait(10000), "the frame was not sent");
+                Assert.Equal(sn, finishedSN);
+                // No frame markers, header or reply: the bytes themselves, in pieces of the chunk size.
+                Assert.Equal(new[] { 1000, 1000, 500 }, transport.Writes.Select(w => w.Length));
+                Assert.Equal(jpeg, transport.Writes.SelectMany(w => w));
+
+                // A device that only takes the stream refuses a background upload before anything is sent.
+                messenger.bOnlySupportStream = true;
+                Assert.Equal(-1, messenger.SendBGDataBuf(jpeg, true));
+                Thread.Sleep(300);
+                Assert.Equal(3, transport.Writes.Count);
+            }
+            finally
+            {
+                messenger.Stop();
             }
         }
     }
