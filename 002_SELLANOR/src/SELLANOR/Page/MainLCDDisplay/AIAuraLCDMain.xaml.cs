@@ -22,7 +22,6 @@ using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using SELLANOR.Themes;
 using SELLANOR.Tools;
-using System.Collections.Concurrent;
 using System.Windows.Interop;
 using System.Windows.Markup;
 using SELLANOR.Common;

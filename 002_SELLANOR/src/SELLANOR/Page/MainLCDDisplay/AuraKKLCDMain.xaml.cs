@@ -25,7 +25,6 @@ using Canvas = System.Windows.Controls.Canvas;
 using Color = System.Windows.Media.Color;
 using RadioButton = System.Windows.Controls.RadioButton;
 using Window = System.Windows.Window;
-using System.Collections.Concurrent;
 using System.Windows.Interop;
 using System.Windows.Markup;
 using SELLANOR.Common;

@@ -25,7 +25,6 @@ using GarraDor;
 using DalsaVio;
 using Newtonsoft.Json;
 using SELLANOR.Themes;
-using System.Collections.Concurrent;
 using System.Windows.Interop;
 using System.Windows.Markup;
 using System.Windows.Threading;

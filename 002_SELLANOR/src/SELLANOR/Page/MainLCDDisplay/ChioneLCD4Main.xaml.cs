@@ -22,7 +22,6 @@ using System.Diagnostics;
 using System.ServiceModel;
 using GallaRo;
 using DalsaVio;
-using System.Timers;
 using System.Windows.Media.Animation;
 using SELLANOR.Common;
 using Newtonsoft.Json.Linq;

@@ -23,7 +23,6 @@ using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using SELLANOR.Themes;
 using static GarraDor.GACommonMedia;
-using System.Timers;
 using System.Windows.Media.Animation;
 using GarraDor;
 using SELLANOR.Common;

@@ -29,7 +29,6 @@ using SELLANOR.Themes;
 using System.Timers;
 using System.Windows.Media.Animation;
 using SELLANOR.Common;
-using System.Net.Http;
 
 namespace SELLANOR.Page.MainLCDDisplay
 {
