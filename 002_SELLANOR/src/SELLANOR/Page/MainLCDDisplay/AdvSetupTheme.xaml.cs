@@ -1137,7 +1137,7 @@ namespace SELLANOR.Page.MainLCDDisplay
 
         private void Border_MouseDownBrightness_Rotation(object sender, MouseButtonEventArgs e)
         {
-            // The Tag on each border selects the action: 0 is brightness, 1 is rotation and 2 is
+            // The Tag on each border selects the action: 1 is brightness, 2 is rotation and 3 is
             // the "..." entry. Tag must be numeric text or Convert throws.
             int i = Convert.ToInt32(((Border)sender).Tag);
 

@@ -3560,7 +3560,7 @@ namespace SELLANOR.Page.MainLCDDisplay
         }
         private void Border_MouseDownBrightness_Rotation(object sender, System.Windows.Input.MouseButtonEventArgs e)
         {
-            // Border Tags in the XAML: 1 brightness, 2 rotation, 0 close.
+            // Border Tags in the XAML: 1 brightness, 2 rotation, 4 close.
             int iTag = System.Convert.ToInt32((sender as Border).Tag);
             SetOpen_Brightness_Rotation(iTag);
         }

@@ -786,7 +786,7 @@ namespace SELLANOR.Page.MainLCDDisplay
 
         private void Border_MouseDownBrightness_Rotation(object sender, MouseButtonEventArgs e)
         {
-            // The border Tag chooses the action: 0 is brightness, 1 rotation and 2 settings,
+            // The border Tag chooses the action: 1 is brightness, 2 rotation and 3 settings,
             // passed on unchanged.
             int i = Convert.ToInt32(((Border)sender).Tag);
             SetOpen_Brightness_Rotation(i);

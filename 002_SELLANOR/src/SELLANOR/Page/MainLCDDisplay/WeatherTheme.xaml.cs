@@ -890,8 +890,8 @@ namespace SELLANOR.Page.MainLCDDisplay
 
         private void Border_MouseDownBrightness_Rotation(object sender, System.Windows.Input.MouseButtonEventArgs e)
         {
-            // The Tag on each border gives the value passed on: 0 for brightness, 1 for rotation
-            // and 2 for more.
+            // The Tag on each border gives the value passed on: 1 for brightness, 2 for rotation
+            // and 3 for more.
             int rotation = Convert.ToInt32(((Border)sender).Tag); // Retrieve the tag
             SetOpen_Brightness_Rotation(rotation);
         }
