@@ -20,17 +20,17 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using SELLANOR.Themes;
-using static DalsaVio.SerialMessenger;
 using Application = System.Windows.Application;
 using Canvas = System.Windows.Controls.Canvas;
 using Color = System.Windows.Media.Color;
 using RadioButton = System.Windows.Controls.RadioButton;
 using Window = System.Windows.Window;
-using Newtonsoft.Json.Linq;
 using System.Collections.Concurrent;
 using System.Windows.Interop;
 using System.Windows.Markup;
 using SELLANOR.Common;
+using DalsaVio;
+using MyClassLibrary.LCD;
 
 namespace SELLANOR.Page.MainLCDDisplay;
 
@@ -972,7 +972,7 @@ public partial class AuraKKLCDMain : System.Windows.Controls.UserControl
                             int nDegree = data.Degree;
                             int nMode = data.Mode;
                             int nOsdState = data.OsdState;
-                            int nOS = data.OS;
+                            var nOS = data.OS;
                             int nVid = data.ProductId;
                             int nSpace = data.Space;
                             int nLogo = data.Logo;
@@ -1094,7 +1094,7 @@ public partial class AuraKKLCDMain : System.Windows.Controls.UserControl
                                 }
                             }
 
-                            int nAttribute = data.Attribute;
+                            var nAttribute = data.Attribute;
                         }
                     }
 

@@ -24,7 +24,6 @@ using System.Media;
 using SELLANOR.Themes;
 
 using GallaRo;
-using GarraDor;
 using DalsaVio;
 using Newtonsoft.Json;
 using Application = System.Windows.Application;
@@ -39,6 +38,7 @@ using Newtonsoft.Json.Linq;
 using System.Collections.Concurrent;
 using System.Windows.Interop;
 using SELLANOR.Common;
+using MyClassLibrary.LCD;
 
 
 
@@ -1460,9 +1460,9 @@ namespace SELLANOR.Page.MainLCDDisplay
 										int Brightness = g.Brightness;
 										int Degree = g.Degree;
 										int Mode = g.Mode;
-										string OsdState = g.OsdState;
+										var OsdState = g.OsdState;
 										string OS = g.OS;
-										string ProductId = g.ProductId;
+										var ProductId = g.ProductId;
 										int Space = g.Space;
 										int Logo = g.Logo;
 										int Timeout = g.Timeout;
