@@ -8,9 +8,9 @@ using Xunit;
 namespace ProgramTests
 {
     /// <summary>
-    /// The start's plain-code rules: the OEM profile the App sets, and the autorun entries the
-    /// settings page keeps through ClassRegeditRun (the machine Run value and its StartupApproved
-    /// flag).
+    /// The start's plain-code rules: the OEM profile the App sets, the autorun entries the settings
+    /// page keeps through ClassRegeditRun (the machine Run value and its StartupApproved flag), and
+    /// the SELLANOR.Class helpers behind the HOME tiles and the colour pickers.
     /// </summary>
     public class StartTests
     {
@@ -68,6 +68,52 @@ namespace ProgramTests
                 Restore(Registry.LocalMachine, run.path_StartupApprovedRun, name, savedApproved);
                 Restore(Registry.CurrentUser, run.path_CurrentVersionRun, name, savedUserRun);
             }
+        }
+
+        [Fact]
+        public void Home_TemperatureUnitAndDriveUsage()
+        {
+            // The HOME tiles show °F through Class_Temperature's integer conversion.
+            var temperature = new Class_Temperature();
+            Assert.Equal(98, temperature.cTof(37));
+            Assert.Equal(212, temperature.cTof(100));
+            Assert.Equal(-40, temperature.cTof(-40));
+
+            // The drive bars: nothing is picked before Updata, nor past the last drive.
+            var drives = new Class_DriveInfo();
+            Assert.Null(drives.GetNo(0));
+            int count = drives.Updata();
+            Assert.Equal(System.IO.DriveInfo.GetDrives().Length, count);
+            Assert.Null(drives.GetNo(count));
+            if (count > 0)
+            {
+                Assert.Equal(drives.allDrives[0].Name, drives.GetNo(0).Name);
+                Assert.InRange(drives.Load, 0, 100);
+            }
+            Assert.Equal(1.5, Class_DriveInfo.FormatBytes(1536));
+            Assert.Equal(3.5, Class_DriveInfo.FormatBytes(3758096384));
+        }
+
+        [Fact]
+        public void ColorRGB_HsvConversionsRoundTrip()
+        {
+            // The light and theme colour pickers go RGB -> HSV for their sliders and back.
+            var orange = ColorRGB.RGBToHSV(new ColorRGB.RGB(255, 128, 0));
+            Assert.Equal(30.1, orange.H, 1);
+            Assert.Equal(1.0, orange.S);
+            Assert.Equal(1.0, orange.V);
+            var back = ColorRGB.HSVToRGB(orange);
+            Assert.Equal(255, back.R);
+            Assert.InRange((int)back.G, 127, 128);
+            Assert.Equal(0, back.B);
+
+            Assert.Equal(329.9, ColorRGB.RGBToHSV(new ColorRGB.RGB(255, 0, 128)).H, 1);
+            var grey = ColorRGB.RGBToHSV(new ColorRGB.RGB(128, 128, 128));
+            Assert.Equal(0.0, grey.H);
+            Assert.Equal(0.0, grey.S);
+            Assert.True(ColorRGB.HSVToRGB(new ColorRGB.HSV(330, 1, 1)).Equals(new ColorRGB.RGB(255, 0, 127)));
+            Assert.True(ColorRGB.HSLToRGB(new ColorRGB.HSL(120, 1, 0.5f)).Equals(new ColorRGB.RGB(0, 255, 0)));
+            Assert.Equal(240, ColorRGB.RGBToHSL(new ColorRGB.RGB(0, 0, 255)).H);
         }
 
         static void Restore(RegistryKey hive, string path, string name, object value)
