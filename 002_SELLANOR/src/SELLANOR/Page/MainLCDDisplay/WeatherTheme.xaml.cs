@@ -496,6 +496,8 @@ namespace SELLANOR.Page.MainLCDDisplay
 
             SetLCDSize(width2, height2);
 
+            LoadCities();
+
             return;
         }
 
