@@ -657,18 +657,24 @@ namespace SELLANOR.Page.MainLCDDisplay
 
         public void StopTheme()
         {
-
+            if (_messenger != null) _messenger.DataReceived -= Messenger_DataReceived;
         }
 
         /// <summary>
-        /// A null messenger keeps the current one. LoadSettings then restores the saved radios and
-        /// resends the timeout.
+        /// A null messenger keeps the current one. The theme takes the device's replies (the
+        /// firmware information) from it while started; LoadSettings then restores the saved radios
+        /// and resends the timeout.
         /// </summary>
         public void StartTheme(SerialMessenger messenger)
         {
             if (messenger != null)
             {
                 _messenger = messenger;
+            }
+            if (_messenger != null)
+            {
+                _messenger.DataReceived -= Messenger_DataReceived;
+                _messenger.DataReceived += Messenger_DataReceived;
             }
 
             LoadSettings();
