@@ -258,59 +258,5 @@ namespace SELLANOR.Page.ChioneVA
             string filePath = Path.Combine(AppLocalPaths.ConfigFolder, "User.uo");
             return this.FileWrite<User.Control>(filePath, user.c);
         }
-
-        /// <summary>
-        /// Wraps the Win32 profile string calls for a single INI file path.
-        /// </summary>
-        public class IniFile
-        {
-            private string path;
-
-            [DllImport("kernel32")]
-            private static extern long WritePrivateProfileString(string section, string key, string val, string filePath);
-
-            [DllImport("kernel32")]
-            private static extern int GetPrivateProfileString(string section, string key, string def,
-                StringBuilder retVal,
-                int size, string filePath);
-
-            public IniFile(string iniPath)
-            {
-                path = iniPath;
-            }
-
-            public string? Read(string section, string key)
-            {
-                // Values longer than 254 characters are cut off, because the buffer size of 255
-                // includes the terminating null.
-                StringBuilder sb = new StringBuilder(255);
-                GetPrivateProfileString(section, key, "", sb, 255, path);
-                return sb.ToString();
-            }
-
-            public void Write(string section, string key, string value)
-            {
-                WritePrivateProfileString(section, key, value, path);
-            }
-
-            public void Write(string section, string key, int value)
-            {
-                WritePrivateProfileString(section, key, value.ToString(), path);
-            }
-
-            /// <summary>
-            /// Returns 0 both for a missing key and for text that is not an integer, so a stored 0
-            /// cannot be told apart from an absent one.
-            /// </summary>
-            public int ReadInt(string section, string key)
-            {
-                if (int.TryParse(Read(section, key), out var result))
-                {
-                    return result;
-                }
-
-                return 0;
-            }
-        }
     }
 }
