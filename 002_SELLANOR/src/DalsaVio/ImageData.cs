@@ -16,12 +16,5 @@ namespace DalsaVio
         public bool IsDataLoaded { get; set; }
 
         public (int Width, int Height) Dimensions { get; set; }
-
-        // 解碼完成（或換成佔位圖）後更新縮圖，之後不再重新解碼
-        public void UpdateImage(ImageSource image)
-        {
-            Thumbnail = image;
-            IsDataLoaded = true;
-        }
     }
 }
