@@ -140,7 +140,7 @@ namespace GarraDor
                     }
                     else if (_format == FrameCallbackFormat.JpegBuffer)
                     {
-                        _jpegCallback?.Invoke(this, GACommonMedia.ConvertBitmapToJpgBuffer(frame, 75));
+                        _jpegCallback?.Invoke(this, ConvertBitmapToJpeg(frame, 75));
                     }
                 }
                 catch (Exception ex)
@@ -276,7 +276,7 @@ namespace GarraDor
                         }
                         else if (_format == FrameCallbackFormat.JpegBuffer)
                         {
-                            _jpegCallback?.Invoke(this, GACommonMedia.ConvertBitmapToJpgBuffer(frame, 75));
+                            _jpegCallback?.Invoke(this, ConvertBitmapToJpeg(frame, 75));
                         }
                     }
                     catch (Exception ex)
@@ -345,7 +345,7 @@ namespace GarraDor
                         }
                         else if (_format == FrameCallbackFormat.JpegBuffer)
                         {
-                            _jpegCallback?.Invoke(this, GACommonMedia.ConvertBitmapToJpgBuffer(frame, 75));
+                            _jpegCallback?.Invoke(this, ConvertBitmapToJpeg(frame, 75));
                         }
                     }
                     catch (Exception ex)
@@ -426,6 +426,17 @@ namespace GarraDor
         public double GetSpeedMultiplier() => _speedMultiplier;
         public double GetLastFrameDuration() => _lastFrameDuration;
 
+        private byte[] ConvertBitmapToJpeg(Bitmap bitmap, int quality)
+        {
+            using (var ms = new MemoryStream())
+            {
+                var encoder = ImageCodecInfo.GetImageEncoders().FirstOrDefault(c => c.FormatID == ImageFormat.Jpeg.Guid);
+                EncoderParameters encoderParams = new EncoderParameters(1);
+                encoderParams.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.Quality, (long)quality);
+                bitmap.Save(ms, encoder, encoderParams);
+                return ms.ToArray();
+            }
+        }
         public int GetCurrentIndex() => _currentIndex;
         public void PlayIndex(int index)
         {

@@ -255,10 +255,20 @@ namespace GarraDor
             // first result within maxBytes.
             for (int quality = 90; quality >= 30; quality -= 10)
             {
-                byte[] jpeg = GACommonMedia.ConvertBitmapToJpgBuffer(bitmap, quality);
+                byte[] jpeg = ConvertBitmapToJpeg(bitmap, quality);
                 if (jpeg.Length <= maxBytes) return jpeg;
             }
             return null; // 太大，跳過
+        }
+
+        private byte[] ConvertBitmapToJpeg(Bitmap bitmap, int quality)
+        {
+            using var ms = new MemoryStream();
+            var encoder = ImageCodecInfo.GetImageEncoders().FirstOrDefault(c => c.FormatID == ImageFormat.Jpeg.Guid);
+            var encoderParams = new EncoderParameters(1);
+            encoderParams.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.Quality, quality);
+            bitmap.Save(ms, encoder!, encoderParams);
+            return ms.ToArray();
         }
 
         public void StopRTSP()

@@ -526,13 +526,29 @@ namespace GarraDor
             // that fits. If none fits, the result is null and the frame is dropped, not sent.
             for (int quality = MaxJpegQuality; quality >= MinJpegQuality; quality -= JpegQualityStep)
             {
-                byte[] jpegBytes = GACommonMedia.ConvertBitmapToJpgBuffer(bitmap, quality);
+                byte[] jpegBytes = ConvertBitmapToJpeg(bitmap, quality);
 
                 if (jpegBytes.Length <= maxBytes)
                     return jpegBytes;
             }
 
             return null;
+        }
+
+        internal static byte[] ConvertBitmapToJpeg(Bitmap bitmap, int quality)
+        {
+            using (MemoryStream ms = new MemoryStream())
+            {
+                ImageCodecInfo jpegCodec = ImageCodecInfo.GetImageEncoders()
+                    .FirstOrDefault(c => c.FormatID == ImageFormat.Jpeg.Guid);
+
+                EncoderParameters encoderParams = new EncoderParameters(1);
+                encoderParams.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.Quality, (long)quality);
+
+                bitmap.Save(ms, jpegCodec, encoderParams);
+
+                return ms.ToArray();
+            }
         }
 
         public void StartSingleWithFFmpegPipe(
