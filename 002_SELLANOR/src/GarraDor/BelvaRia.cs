@@ -186,7 +186,7 @@ namespace GarraDor
         }
 
         // 將參數加上引號，並移除其中的引號
-        private static string QuoteArgument(string value)
+        internal static string QuoteArgument(string value)
         {
             // Quotes are stripped, not escaped, and trailing backslashes are trimmed so they
             // cannot escape the closing quote. For example, a\b\ becomes "a\b". Null becomes "".
