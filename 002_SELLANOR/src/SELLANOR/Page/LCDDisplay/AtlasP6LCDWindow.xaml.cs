@@ -8,10 +8,6 @@ namespace SELLANOR.Page.LCDDisplay
     /// </summary>
     public partial class AtlasP6LCDWindow : Window
     {
-        public string MonitorDeviceName { get; private set; }
-        public int PanelWidth { get; private set; }
-        public int PanelHeight { get; private set; }
-
         public AtlasP6LCDWindow()
         {
             InitializeComponent();
@@ -19,9 +15,6 @@ namespace SELLANOR.Page.LCDDisplay
 
         public void SetMonitorInfo(string deviceName, int width, int height)
         {
-            MonitorDeviceName = deviceName;
-            PanelWidth = width;
-            PanelHeight = height;
             MonitorInfoText.Text = $"{deviceName}  {width} x {height}";
         }
     }
