@@ -6,13 +6,12 @@ namespace GarraDor
     /// Lays a month out for an OSD of the given size, as the calendar themes' SetLCDSize does:
     /// eight cell widths across the calendar width, which is two thirds of the panel on the wide
     /// 960 and 2240 panels; small panels (under 480) keep 150 px for the title rows and use
-    /// two-letter weekday names, the others keep 100 px. The canvas is the whole OSD, so the
-    /// renderer centres the grid on it.
+    /// two-letter weekday names, the others keep 100 px and the renderer's SUN..SAT. The canvas is
+    /// the whole OSD, so the renderer centres the grid on it.
     /// </summary>
     public static class CalendarLayoutEngine
     {
         private static readonly string[] DaysOfWeekShort = { "Su", "Mo", "Tu", "We", "Th", "Fr", "Sa" };
-        private static readonly string[] DaysOfWeekLong = { "SUN", "MON", "TUE", "WED", "THU", "FRI", "SAT" };
 
         public static CalendarRenderOptions CreateDefaultOptions(
             int width,
@@ -37,7 +36,7 @@ namespace GarraDor
                 CellWidth = calendarWidth / 8,
                 CellHeight = small ? (height - 150) / 7 : (height - 100) / 8,
                 DpiX = dpiX,
-                DaysOfWeek = small ? DaysOfWeekShort : DaysOfWeekLong,
+                DaysOfWeek = small ? DaysOfWeekShort : null,
                 MonthBrush = monthBrush,
                 YearBrush = yearBrush,
                 WeekBrush = weekBrush,
