@@ -8,18 +8,18 @@ namespace SELLANOR.Page.MainLCDDisplay
     /// </summary>
     public class AlbumStreamLiteTheme : AlbumStreamTheme
     {
-        private HIDB54E_B550 _messenger;
+        private HIDB54E_B550 _hidMessenger;
 
-        public AlbumStreamLiteTheme(HIDB54E_B550 messenger, int Style, int mode = 0, string szPID = "") : base(Style, mode, szPID)
+        public AlbumStreamLiteTheme(HIDB54E_B550 messenger, int Style, int mode = 0, string szPID = "") : base(szPID)
         {
-            _messenger = messenger;
+            _hidMessenger = messenger;
         }
 
         public void StartTheme(HIDB54E_B550 messenger)
         {
             if (messenger != null)
             {
-                _messenger = messenger;
+                _hidMessenger = messenger;
             }
             StartAlbum();
         }
@@ -37,36 +37,36 @@ namespace SELLANOR.Page.MainLCDDisplay
 
         protected override bool DeviceReady()
         {
-            return _messenger != null && _messenger.Status();
+            return _hidMessenger != null && _hidMessenger.Status();
         }
 
         protected override bool OnlySupportStream()
         {
-            return _messenger.bOnlySupportStream;
+            return _hidMessenger.bOnlySupportStream;
         }
 
         protected override int QueueCount()
         {
-            return _messenger.GetQueueCount();
+            return _hidMessenger.GetQueueCount();
         }
 
         protected override void PrepareDevice()
         {
-            if (_messenger.bOnlySupportStream)
+            if (_hidMessenger.bOnlySupportStream)
             {
-                _messenger.SendPowerState(PowerState.pw_resume);
-                lCurrentQueueSN = _messenger.RealTimeDisplayMode(true);
+                _hidMessenger.SendPowerState(PowerState.pw_resume);
+                _hidMessenger.RealTimeDisplayMode(true);
             }
         }
 
-        protected override long SendStreamFrame(Bitmap frame)
+        protected override void SendStreamFrame(Bitmap frame)
         {
-            return _messenger.SendRealTimeDataBitmapBuf(frame);
+            _hidMessenger.SendRealTimeDataBitmapBuf(frame);
         }
 
-        protected override long SendBackground(byte[] data, bool isVideo)
+        protected override void SendBackground(byte[] data, bool isVideo)
         {
-            return _messenger.SendBGDataBuf(data, isVideo, 0, 0, 0);
+            _hidMessenger.SendBGDataBuf(data, isVideo, 0, 0, 0);
         }
 
         protected override bool IsTransferDone(int returncode)

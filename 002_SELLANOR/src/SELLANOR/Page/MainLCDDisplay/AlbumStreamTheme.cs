@@ -15,7 +15,6 @@ namespace SELLANOR.Page.MainLCDDisplay
     /// </summary>
     public class AlbumStreamTheme : AlbumTheme
     {
-        private readonly DalsaVio.SerialMessenger _streamMessenger;
         // JPEG quality of the streamed frames, as in ClockStreamTheme.
         private int nLCDJpegQuality = 30;
         private TorraRex videoFileCam = new TorraRex();
@@ -24,29 +23,28 @@ namespace SELLANOR.Page.MainLCDDisplay
 
         public AlbumStreamTheme(DalsaVio.SerialMessenger messenger, int Style, int mode = 0, string szPID = "") : base(messenger, Style, mode, szPID)
         {
-            _streamMessenger = messenger;
         }
 
         /// <summary>
         /// For AlbumStreamLiteTheme, which talks to its device through its own messenger.
         /// </summary>
-        protected AlbumStreamTheme(int Style, int mode, string szPID) : base(Style, mode, szPID)
+        protected AlbumStreamTheme(string szPID) : base(szPID)
         {
         }
 
         protected virtual bool OnlySupportStream()
         {
-            return _streamMessenger.bOnlySupportStream;
+            return _messenger.bOnlySupportStream;
         }
 
         protected virtual int QueueCount()
         {
-            return _streamMessenger.GetQueueCount();
+            return _messenger.GetQueueCount();
         }
 
-        protected virtual long SendStreamFrame(Bitmap frame)
+        protected virtual void SendStreamFrame(Bitmap frame)
         {
-            return _streamMessenger.SendRealTimeDataBuf(GACommonMedia.ConvertBitmapToJpgBuffer(frame, nLCDJpegQuality));
+            _messenger.SendRealTimeDataBuf(GACommonMedia.ConvertBitmapToJpgBuffer(frame, nLCDJpegQuality));
         }
 
         /// <summary>
@@ -56,8 +54,8 @@ namespace SELLANOR.Page.MainLCDDisplay
         {
             if (OnlySupportStream())
             {
-                _streamMessenger.SendPowerState(PowerState.pw_resume, false);
-                lCurrentQueueSN = _streamMessenger.RealTimeDisplayMode(true);
+                _messenger.SendPowerState(PowerState.pw_resume, false);
+                _messenger.RealTimeDisplayMode(true);
             }
         }
 
@@ -110,7 +108,7 @@ namespace SELLANOR.Page.MainLCDDisplay
             {
                 if (DeviceReady() && QueueCount() < 1)
                 {
-                    lCurrentQueueSN = SendStreamFrame(frame);
+                    SendStreamFrame(frame);
                 }
             }
             catch (Exception ex)

@@ -34,14 +34,11 @@ namespace SELLANOR.Page.MainLCDDisplay
         private static readonly string[] ImageExtensions = { ".png", ".jpg", ".jpeg", ".bmp" };
         private string DialogOpenFile_Image = "Image/Video Files(*.PNG;*.JPG;*.JPEG;*.GIF;*.MP4)|*.PNG;*.JPG;*.JPEG;*.GIF;*.MP4;*.MOV;*.AVI";
 
-        private DalsaVio.SerialMessenger _messenger;
-        protected int _Style;
-        protected int _Mode;
+        protected DalsaVio.SerialMessenger _messenger;
         protected string strUSB_pid = "";
         protected int nLCDDisplayWidth = 480;
         protected int nLCDDisplayHeight = 480;
         protected int nFPS = 30;
-        protected long lCurrentQueueSN = 0;
         private int nCropMethod = 1;
         private string _ImagePath_now;
         private string _VideoPath_now;
@@ -55,7 +52,7 @@ namespace SELLANOR.Page.MainLCDDisplay
         private Dictionary<string, ImageData> _LcdUIImageCache_now = new Dictionary<string, ImageData>();
         private Dictionary<string, VideoData> _LcdUIVideoCache_now = new Dictionary<string, VideoData>();
 
-        public AlbumTheme(DalsaVio.SerialMessenger messenger, int Style, int mode = 0, string szPID = "") : this(Style, mode, szPID)
+        public AlbumTheme(DalsaVio.SerialMessenger messenger, int Style, int mode = 0, string szPID = "") : this(szPID)
         {
             _messenger = messenger;
         }
@@ -64,11 +61,9 @@ namespace SELLANOR.Page.MainLCDDisplay
         /// The part every album theme shares. The main page is found under the name the device
         /// registry gives its PID (the key each main stores itself under in Application.Current.Properties).
         /// </summary>
-        protected AlbumTheme(int Style, int mode, string szPID)
+        protected AlbumTheme(string szPID)
         {
             InitializeComponent();
-            _Style = Style;
-            _Mode = mode;
             strUSB_pid = szPID;
 
             string szResulution = DeviceResolutionMap.GetResolutionByPid(strUSB_pid);
@@ -326,7 +321,7 @@ namespace SELLANOR.Page.MainLCDDisplay
             }
             // Size in KiB, rounded up.
             PacketText.Text = $"{Math.Ceiling((double)data.Length / 1024)}";
-            lCurrentQueueSN = SendBackground(data, isVideo);
+            SendBackground(data, isVideo);
             return true;
         }
 
@@ -355,9 +350,9 @@ namespace SELLANOR.Page.MainLCDDisplay
             return _messenger != null && _messenger.Status();
         }
 
-        protected virtual long SendBackground(byte[] data, bool isVideo)
+        protected virtual void SendBackground(byte[] data, bool isVideo)
         {
-            return _messenger.SendBGDataBuf(data, isVideo);
+            _messenger.SendBGDataBuf(data, isVideo);
         }
 
         /// <summary>
