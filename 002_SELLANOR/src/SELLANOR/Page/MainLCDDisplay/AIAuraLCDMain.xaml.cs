@@ -22,10 +22,7 @@ using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using SELLANOR.Themes;
 using SELLANOR.Tools;
-using System.Windows.Interop;
-using System.Windows.Markup;
 using SELLANOR.Common;
-using Newtonsoft.Json.Linq;
 using MyClassLibrary.LCD;
 
 namespace SELLANOR.Page.MainLCDDisplay

@@ -25,8 +25,6 @@ using Canvas = System.Windows.Controls.Canvas;
 using Color = System.Windows.Media.Color;
 using RadioButton = System.Windows.Controls.RadioButton;
 using Window = System.Windows.Window;
-using System.Windows.Interop;
-using System.Windows.Markup;
 using SELLANOR.Common;
 using DalsaVio;
 using MyClassLibrary.LCD;

@@ -32,9 +32,6 @@ using SELLANOR.Themes;
 using Application = System.Windows.Application;
 using MessageBox = System.Windows.MessageBox;
 using RadioButton = System.Windows.Controls.RadioButton;
-using Newtonsoft.Json.Linq;
-using System.Collections.Concurrent;
-using System.Windows.Interop;
 using SELLANOR.Common;
 using MyClassLibrary.LCD;
 

@@ -25,9 +25,6 @@ using GarraDor;
 using DalsaVio;
 using Newtonsoft.Json;
 using SELLANOR.Themes;
-using System.Windows.Interop;
-using System.Windows.Markup;
-using System.Windows.Threading;
 using MyClassLibrary.LCD;
 
 namespace SELLANOR.Page.MainLCDDisplay

@@ -34,9 +34,6 @@ using Microsoft.Win32;
 using System.Windows.Markup;
 using System.Net.NetworkInformation;
 using System.Windows.Media.Effects;
-using Newtonsoft.Json.Linq;
-using System.Collections.Concurrent;
-using System.Windows.Interop;
 using SELLANOR.Common;
 using MyClassLibrary.LCD;
 

@@ -22,11 +22,7 @@ using System.Diagnostics;
 using System.ServiceModel;
 using GallaRo;
 using DalsaVio;
-using System.Windows.Media.Animation;
 using SELLANOR.Common;
-using Newtonsoft.Json.Linq;
-using System.Collections.Concurrent;
-using System.Net.Http;
 using MyClassLibrary.LCD;
 
 namespace SELLANOR.Page.MainLCDDisplay

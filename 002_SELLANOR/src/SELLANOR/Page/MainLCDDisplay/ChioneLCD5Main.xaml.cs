@@ -23,13 +23,7 @@ using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using SELLANOR.Themes;
 using static GarraDor.GACommonMedia;
-using System.Windows.Media.Animation;
-using GarraDor;
 using SELLANOR.Common;
-using System.Windows.Interop;
-using Newtonsoft.Json.Linq;
-using System.Collections.Concurrent;
-using System.Net.Http;
 using MyClassLibrary.LCD;
 
 namespace SELLANOR.Page.MainLCDDisplay

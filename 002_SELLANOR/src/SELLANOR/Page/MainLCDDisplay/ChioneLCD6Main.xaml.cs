@@ -24,7 +24,6 @@ using System.Drawing;
 using Microsoft.Win32;
 using System.Windows.Interop;
 using Newtonsoft.Json;
-using System.Windows.Markup;
 using SELLANOR.Common;
 using DalsaVio;
 using MyClassLibrary.LCD;

@@ -26,8 +26,6 @@ using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using System.Xml.Linq;
 using SELLANOR.Themes;
-using System.Timers;
-using System.Windows.Media.Animation;
 using SELLANOR.Common;
 
 namespace SELLANOR.Page.MainLCDDisplay
