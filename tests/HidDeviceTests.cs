@@ -26,7 +26,7 @@ namespace ProgramTests
         /// Stands where the USB device is: keeps every report sent and answers reads with the
         /// replies queued for it.
         /// </summary>
-        class TestTransport : HidTool.ITransport
+        class TestHidTransport : HidTool.ITransport
         {
             public readonly List<byte[]> Written = new List<byte[]>();
             public readonly List<byte[]> Features = new List<byte[]>();
@@ -88,7 +88,7 @@ namespace ProgramTests
         {
             foreach (var hid in new HIDB53AII[] { new HIDB53AII("", null), new HIDB53CII("", null) })
             {
-                var t = new TestTransport();
+                var t = new TestHidTransport();
                 hid.SetITransport(t);
                 hid.cpuid = Sensors(45.6f, 1250f);
                 byte header = hid is HIDB53CII ? (byte)0x3C : (byte)0x3A;
@@ -139,7 +139,7 @@ namespace ProgramTests
             try
             {
                 var hid = new HIDB534II("", null);
-                var t = new TestTransport();
+                var t = new TestHidTransport();
                 hid.SetITransport(t);
                 var hooked = new List<(int, byte[])>();
                 hid.hookHidBkData += (fw, setF, setB, bkF, bkB) => hooked.Add((fw, bkF));
@@ -214,7 +214,7 @@ namespace ProgramTests
             var b542 = new HIDB542("", null, 2, 3);
             foreach (var (hid, id, battery, fw) in new (HIDB541, byte, byte, int)[] { (b541, 0x09, 0x87, 1), (b542, 0x13, 0x4A, 2) })
             {
-                var t = new TestTransport();
+                var t = new TestHidTransport();
                 hid.SetITransport(t);
                 var hooked = new List<(int, byte[])>();
                 hid.hookHidBkData += (f, setF, setB, bkF, bkB) => hooked.Add((f, setF));
@@ -242,7 +242,7 @@ namespace ProgramTests
             Assert.Equal("1.A", b541.FimwareVer_H.ToString("X") + "." + b541.FimwareVer_L.ToString("X"));
 
             // B541 asks for the lighting in one report and reads the reply when told to.
-            var t1 = new TestTransport();
+            var t1 = new TestHidTransport();
             b541.SetITransport(t1);
             t1.Replies.Enqueue(Reply(128, (0, 0x09), (1, 0x84), (18, 5)));
             var effects = new List<byte>();
@@ -254,7 +254,7 @@ namespace ProgramTests
             Assert.Equal(new byte[] { 5 }, effects);
 
             // B542 asks for page 0, then for each next page up to 9.
-            var t2 = new TestTransport();
+            var t2 = new TestHidTransport();
             b542.SetITransport(t2);
             b542.Get1344();
             b542.LightingEffect(Reply(64, (0, 0x13), (1, 0x44), (2, 10), (3, 4)), 0);
@@ -267,7 +267,7 @@ namespace ProgramTests
         public void AtlasDigital_StepSendsTheReadingsAndReportsTheShownMode()
         {
             var hid = new HIDB538II("", null);
-            var t = new TestTransport();
+            var t = new TestHidTransport();
             hid.SetITransport(t);
             hid.cpuid = Sensors(45.7f, 0f, ("GPU A", 104.2f), ("GPU B", 60f));
             var names = new List<string>();
@@ -311,76 +311,44 @@ namespace ProgramTests
             }
         }
 
-        /// <summary>
-        /// The Helios P2's serial port: keeps what is written and answers reads from the bytes
-        /// queued, timing out when they run out as the COM port does.
-        /// </summary>
-        class TestSerial : ITransport
+        /// <summary>A Helios P2 reply with its checksum byte.</summary>
+        static byte[] Answer(params byte[] reply)
         {
-            public readonly List<byte[]> Written = new List<byte[]>();
-            public readonly Queue<byte> Incoming = new Queue<byte>();
-            public bool IsOpen { get; private set; }
-            public bool Open() { return IsOpen = true; }
-            public void Close() { IsOpen = false; }
-            public void Dispose() { Close(); }
-            public int BytesAvailable => Incoming.Count;
-            public string DisplayName => "test";
-            public int MaxChunkSize => 1024;
-            public TransportKind Kind => TransportKind.Serial;
-
-            public int Read(byte[] buffer, int offset, int count, int readTimeoutMs)
-            {
-                if (Incoming.Count == 0) throw new TimeoutException();
-                int n = 0;
-                while (n < count && Incoming.Count > 0) buffer[offset + n++] = Incoming.Dequeue();
-                return n;
-            }
-
-            public bool Write(byte[] buffer, int offset, int count, int writeTimeoutMs)
-            {
-                Written.Add(buffer.Skip(offset).Take(count).ToArray());
-                return true;
-            }
-
-            public void Answer(params byte[] reply)
-            {
-                foreach (byte b in reply) Incoming.Enqueue(b);
-                Incoming.Enqueue((byte)reply.Sum(b => b));
-            }
+            return reply.Concat(new[] { (byte)reply.Sum(b => b) }).ToArray();
         }
 
         [Fact]
         public void HeliosSerial_ReadsRegistersAndRejectsBadReplies()
         {
-            var port = new TestSerial();
+            var port = new TestTransport();
             var helios = new DalsaVio_HeliosP2.HeliosSerial(port);
             Assert.True(helios.Start());
             Assert.True(helios.Status());
 
             // The status word 0x4005: checksums on, unlocked, raw values.
-            port.Answer(0x55, 0x01, 0x0F, 0x05, 0x40);
+            port.Replies.Enqueue(Answer(0x55, 0x01, 0x0F, 0x05, 0x40));
             helios.COMPORT_RDWORD(0x0F, out helios.system_status, out helios.flag);
-            Assert.Equal(new byte[] { 0xAA, 0x01, 0x0F, 0xBA }, port.Written.Single());
+            Assert.Equal(new byte[] { 0xAA, 0x01, 0x0F, 0xBA }, port.Writes.Single());
             Assert.True(helios.flag);
             Assert.Equal(0x4005, helios.system_status);
             helios.checksum_state = true;
 
             // 12 V as 12034 mV; then the build date block.
-            port.Answer(0x55, 0x01, 0x00, 0x02, 0x2F);
+            port.Replies.Enqueue(Answer(0x55, 0x01, 0x00, 0x02, 0x2F));
             helios.COMPORT_RDWORD(0x00, out helios.read_12v, out bool ok);
             Assert.True(ok);
             Assert.Equal(12034, helios.read_12v);
-            port.Answer(new byte[] { 0x55, 0x02, 0x21, 8 }.Concat(System.Text.Encoding.ASCII.GetBytes("20250917")).ToArray());
+            port.Replies.Enqueue(Answer(new byte[] { 0x55, 0x02, 0x21, 8 }.Concat(System.Text.Encoding.ASCII.GetBytes("20250917")).ToArray()));
             helios.COMPORT_RDBLOCK(0x21, out helios.build_date, out ok);
             Assert.True(ok);
             Assert.Equal("20250917", helios.build_date);
 
             // A wrong checksum, a reply for another register and no reply at all.
-            foreach (byte b in new byte[] { 0x55, 0x01, 0x09, 0x33, 0x7A, 0x00 }) port.Incoming.Enqueue(b);
+            port.Replies.Enqueue(new byte[] { 0x55, 0x01, 0x09, 0x33, 0x7A, 0x00 });
             helios.COMPORT_RDWORD(0x09, out int temp, out ok);
             Assert.False(ok);
             Assert.Equal(0, temp);
-            port.Answer(0x55, 0x01, 0x08, 0x10, 0x00);
+            port.Replies.Enqueue(Answer(0x55, 0x01, 0x08, 0x10, 0x00));
             helios.COMPORT_RDWORD(0x09, out temp, out ok);
             Assert.False(ok);
             helios.COMPORT_RDWORD(0x09, out temp, out ok);
@@ -390,7 +358,7 @@ namespace ProgramTests
             Assert.False(helios.Status());
             helios.COMPORT_RDWORD(0x09, out temp, out ok);
             Assert.False(ok);
-            Assert.Equal(6, port.Written.Count);
+            Assert.Equal(6, port.Writes.Count);
         }
 
         [Fact]

@@ -64,35 +64,10 @@ namespace ProgramTests
             }
         }
 
-        /// <summary>A serial port on which the device only listens: writes are recorded, nothing is read.</summary>
-        private class ListeningTransport : ITransport
-        {
-            public readonly List<byte[]> Writes = new List<byte[]>();
-            public bool IsOpen { get; private set; }
-            public bool Open() { IsOpen = true; return true; }
-            public void Close() { IsOpen = false; }
-            public void Dispose() { Close(); }
-            public int BytesAvailable => 0;
-            public string DisplayName => "listening";
-            public int MaxChunkSize => 1024;
-            public TransportKind Kind => TransportKind.Serial;
-
-            public bool Write(byte[] buffer, int offset, int count, int writeTimeoutMs)
-            {
-                lock (Writes) Writes.Add(buffer.Skip(offset).Take(count).ToArray());
-                return true;
-            }
-
-            public int Read(byte[] buffer, int offset, int count, int readTimeoutMs)
-            {
-                throw new TimeoutException();
-            }
-        }
-
         [Fact]
         public void StreamFrame_GoesOutRawInChunks_AndStreamOnlyDevicesRefuseBackgrounds()
         {
-            var transport = new ListeningTransport();
+            var transport = new TestTransport();
             var messenger = new SerialMessenger(transport, 1000);
             var finished = new ManualResetEventSlim();
             long finishedSN = 0;

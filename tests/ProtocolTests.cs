@@ -24,50 +24,6 @@ namespace ProgramTests
             OEMManager.SetCurrent(OEMRegistry.GA);
         }
 
-        /// <summary>
-        /// A device on the other end of the transport: it records every write and answers each
-        /// complete frame with the reply the test queued (or with nothing, so reads time out).
-        /// </summary>
-        private class TestTransport : ITransport
-        {
-            public readonly List<byte[]> Writes = new List<byte[]>();
-            public readonly Queue<byte[]> Replies = new Queue<byte[]>();
-            private byte[] _pending;
-
-            public TestTransport(TransportKind kind = TransportKind.Serial) { Kind = kind; }
-
-            public bool IsOpen { get; private set; }
-            public bool Open() { IsOpen = true; return true; }
-            public void Close() { IsOpen = false; }
-            public void Dispose() { Close(); }
-            public int BytesAvailable => _pending?.Length ?? 0;
-            public string DisplayName => "test";
-            public int MaxChunkSize => 1024;
-            public TransportKind Kind { get; }
-
-            public bool Write(byte[] buffer, int offset, int count, int writeTimeoutMs)
-            {
-                lock (Writes)
-                {
-                    Writes.Add(buffer.Skip(offset).Take(count).ToArray());
-                    if (_pending == null && Replies.Count > 0) _pending = Replies.Dequeue();
-                }
-                return true;
-            }
-
-            public int Read(byte[] buffer, int offset, int count, int readTimeoutMs)
-            {
-                lock (Writes)
-                {
-                    if (_pending == null) throw new TimeoutException();
-                    Array.Copy(_pending, 0, buffer, offset, _pending.Length);
-                    int n = _pending.Length;
-                    _pending = null;
-                    return n;
-                }
-            }
-        }
-
         private static byte[] Frame(SerialMessenger m, string text)
         {
             m.GetOutputDataBuff(text, out byte[] frame);
