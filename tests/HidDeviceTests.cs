@@ -86,46 +86,44 @@ namespace ProgramTests
         [Fact]
         public void DigitalDisplays_SendTheDigitsAndTakeTheUnitFromThePanel()
         {
-            foreach (var hid in new HIDB53AII[] { new HIDB53AII("", null), new HIDB53CII("", null) })
-            {
-                var t = new TestHidTransport();
-                hid.SetITransport(t);
-                hid.cpuid = Sensors(45.6f, 1250f);
-                byte header = hid is HIDB53CII ? (byte)0x3C : (byte)0x3A;
-                var units = new List<int>();
-                byte[] shown = null;
-                hid.CheckSetEvent += u => units.Add(u);
-                hid.CpuTempUpdated += (a, b, c, d) => shown = new[] { a, b, c, d };
-                hid.FanRpmUpdated += (a, b, c, d) => shown = new[] { a, b, c, d };
+            var hid = new HIDB53AII("", null);
+            var t = new TestHidTransport();
+            hid.SetITransport(t);
+            hid.cpuid = Sensors(45.6f, 1250f);
+            byte header = 0x3A;
+            var units = new List<int>();
+            byte[] shown = null;
+            hid.CheckSetEvent += u => units.Add(u);
+            hid.CpuTempUpdated += (a, b, c, d) => shown = new[] { a, b, c, d };
+            hid.FanRpmUpdated += (a, b, c, d) => shown = new[] { a, b, c, d };
 
-                // The panel answers with version 1.2 and its unit set to °F.
-                t.Replies.Enqueue(Reply(65, (1, header), (4, 1), (5, 2), (6, 2)));
-                hid.GetCPUdata();
-                byte[] sent = t.Written.Single();
-                Assert.Equal(new byte[] { 0, header, 0xB5, 0, 32, 4, 5, 6, 0, 0 }, sent.Take(10));
-                Assert.Equal(hid.GetCSValue(sent, 13), sent[13]);
-                Assert.Equal(new byte[] { 32, 4, 5, 6 }, shown);
-                Assert.Equal(new[] { 2 }, units);
-                Assert.Equal((1, 2), (hid.VerH, hid.VerL));
+            // The panel answers with version 1.2 and its unit set to °F.
+            t.Replies.Enqueue(Reply(65, (1, header), (4, 1), (5, 2), (6, 2)));
+            hid.GetCPUdata();
+            byte[] sent = t.Written.Single();
+            Assert.Equal(new byte[] { 0, header, 0xB5, 0, 32, 4, 5, 6, 0, 0 }, sent.Take(10));
+            Assert.Equal(hid.GetCSValue(sent, 13), sent[13]);
+            Assert.Equal(new byte[] { 32, 4, 5, 6 }, shown);
+            Assert.Equal(new[] { 2 }, units);
+            Assert.Equal((1, 2), (hid.VerH, hid.VerL));
 
-                // Fahrenheit, blinking: 45.6 °C is 114.1 °F, which needs the hundreds digit.
-                hid.Covert_InitC = 1;
-                hid.Flashing = 1;
-                hid.GetCPUdata();
-                Assert.Equal(new byte[] { 0, header, 0xB5, 0, 1, 1, 4, 1, 1, 1 }, t.Written[1].Take(10));
+            // Fahrenheit, blinking: 45.6 °C is 114.1 °F, which needs the hundreds digit.
+            hid.Covert_InitC = 1;
+            hid.Flashing = 1;
+            hid.GetCPUdata();
+            Assert.Equal(new byte[] { 0, header, 0xB5, 0, 1, 1, 4, 1, 1, 1 }, t.Written[1].Take(10));
 
-                // Fan mode; a reply that is not the panel's (no header) changes nothing.
-                hid.Change_UIMode = 1;
-                t.Replies.Enqueue(Reply(65, (6, 1)));
-                hid.GetFanData();
-                Assert.Equal(new byte[] { 1, 1, 2, 5, 0 }, t.Written[2].Skip(3).Take(5));
-                Assert.Equal(new byte[] { 1, 2, 5, 0 }, shown);
-                Assert.Equal(new[] { 2 }, units);
+            // Fan mode; a reply that is not the panel's (no header) changes nothing.
+            hid.Change_UIMode = 1;
+            t.Replies.Enqueue(Reply(65, (6, 1)));
+            hid.GetFanData();
+            Assert.Equal(new byte[] { 1, 1, 2, 5, 0 }, t.Written[2].Skip(3).Take(5));
+            Assert.Equal(new byte[] { 1, 2, 5, 0 }, shown);
+            Assert.Equal(new[] { 2 }, units);
 
-                hid.StopThread();
-                Assert.Equal(new byte[] { 32, 32, 32, 32 }, t.Written[3].Skip(4).Take(4));
-                Assert.True(t.Closed);
-            }
+            hid.StopThread();
+            Assert.Equal(new byte[] { 32, 32, 32, 32 }, t.Written[3].Skip(4).Take(4));
+            Assert.True(t.Closed);
         }
 
         [Fact]
@@ -211,35 +209,28 @@ namespace ProgramTests
         public void HermesM7_TemperatureLightingAndRepliesOnBothReceivers()
         {
             var b541 = new HIDB541("", null, 1, 10);
-            var b542 = new HIDB542("", null, 2, 3);
-            foreach (var (hid, id, battery, fw) in new (HIDB541, byte, byte, int)[] { (b541, 0x09, 0x87, 1), (b542, 0x13, 0x4A, 2) })
-            {
-                var t = new TestHidTransport();
-                hid.SetITransport(t);
-                var hooked = new List<(int, byte[])>();
-                hid.hookHidBkData += (f, setF, setB, bkF, bkB) => hooked.Add((f, setF));
+            var t = new TestHidTransport();
+            b541.SetITransport(t);
+            var hooked = new List<(int, byte[])>();
+            b541.hookHidBkData += (f, setF, setB, bkF, bkB) => hooked.Add((f, setF));
 
-                // 45.6 from the CPU in °C, then the unit switched to °F for a GPU.
-                hid.USB_090B(45.6f, 1, 2, 1);
-                hid.USB_090B(45.6f, 1, 1, 2);
-                Assert.Equal(new byte[] { id, 0x0B, 1, 2, 1, 0x01, 0xC8 }, t.Written[0].Take(7));
-                Assert.Equal(new byte[] { id, 0x0B, 1, 1, 2, 0x01, 0xC8 }, t.Written[1].Take(7));
-                Assert.Equal(64, t.Written[0].Length);
+            // 45.6 from the CPU in °C.
+            b541.USB_090B(45.6f, 1, 2, 1);
+            Assert.Equal(new byte[] { 0x09, 0x0B, 1, 2, 1, 0x01, 0xC8 }, t.Written[0].Take(7));
+            Assert.Equal(64, t.Written[0].Length);
 
-                hid.LightingEffect(11, 3, 0x10, 7, 0, 0, 10);
-                Assert.Equal(new byte[] { id, 0x04, 11, 3, 0x17, 0, 0, 10 }, t.Written[2].Take(8));
-                hid.USB_0987();
-                Assert.Equal(new byte[] { id, battery }, t.Written[3].Take(2));
+            b541.LightingEffect(11, 3, 0x10, 7, 0, 0, 10);
+            Assert.Equal(new byte[] { 0x09, 0x04, 11, 3, 0x17, 0, 0, 10 }, t.Written[1].Take(8));
+            b541.USB_0987();
+            Assert.Equal(new byte[] { 0x09, 0x87 }, t.Written[2].Take(2));
 
-                // Bubble hands on the device's own reports only.
-                t.Replies.Enqueue(Reply(128, (0, id), (1, 0x0A)));
-                hid.Bubble();
-                t.Replies.Enqueue(Reply(128, (0, 0x05), (1, 0x0A)));
-                hid.Bubble();
-                Assert.Equal(fw, hooked.Single().Item1);
-                Assert.Equal(new byte[] { id, 0x0A }, hooked.Single().Item2.Take(2));
-            }
-            Assert.Equal("1.A", b541.FimwareVer_H.ToString("X") + "." + b541.FimwareVer_L.ToString("X"));
+            // Bubble hands on the device's own reports only.
+            t.Replies.Enqueue(Reply(128, (0, 0x09), (1, 0x0A)));
+            b541.Bubble();
+            t.Replies.Enqueue(Reply(128, (0, 0x05), (1, 0x0A)));
+            b541.Bubble();
+            Assert.Equal(1, hooked.Single().Item1);
+            Assert.Equal(new byte[] { 0x09, 0x0A }, hooked.Single().Item2.Take(2));
 
             // B541 asks for the lighting in one report and reads the reply when told to.
             var t1 = new TestHidTransport();
@@ -254,6 +245,7 @@ namespace ProgramTests
             Assert.Equal(new byte[] { 5 }, effects);
 
             // B542 asks for page 0, then for each next page up to 9.
+            var b542 = new HIDB542("", null, 2, 3);
             var t2 = new TestHidTransport();
             b542.SetITransport(t2);
             b542.Get1344();

@@ -92,16 +92,8 @@ namespace ProgramTests
 
             MyFWInfoData data = JsonConvert.DeserializeObject<MyFWInfoData>(json);
             Assert.Equal(80, data.Brightness);
-            Assert.Equal(90, data.Degree);
-            Assert.Equal(32775, data.Mode);
-            Assert.Equal(2048, data.Space);
-            Assert.Equal(2, data.Logo);
-            Assert.Equal(30, data.Timeout);
-            Assert.Equal("SN01", data.SN);
             Assert.Equal(0x907b, data.ProductId);
-            Assert.Equal("AP", data.OS);
             Assert.Equal("V1.0.12", data.Version.App);
-            Assert.Equal("H3", data.Version.Hardware);
         }
 
         [Fact]

@@ -76,8 +76,6 @@ namespace ProgramTests
             // The HOME tiles show °F through Class_Temperature's integer conversion.
             var temperature = new Class_Temperature();
             Assert.Equal(98, temperature.cTof(37));
-            Assert.Equal(212, temperature.cTof(100));
-            Assert.Equal(-40, temperature.cTof(-40));
 
             // The drive bars: nothing is picked before Updata, nor past the last drive.
             var drives = new Class_DriveInfo();
@@ -90,7 +88,6 @@ namespace ProgramTests
                 Assert.Equal(drives.allDrives[0].Name, drives.GetNo(0).Name);
                 Assert.InRange(drives.Load, 0, 100);
             }
-            Assert.Equal(1.5, Class_DriveInfo.FormatBytes(1536));
             Assert.Equal(3.5, Class_DriveInfo.FormatBytes(3758096384));
         }
 

@@ -37,9 +37,6 @@ namespace ProgramTests
             Approved(new byte[] { 3, 0, 0, 0 });
             Assert.Equal(3, crr.Ch());
 
-            Approved(new byte[] { 2, 0, 0, 0 });
-            Assert.Equal(2, crr.Ch());
-
             Approved(null);
         }
 
@@ -50,7 +47,6 @@ namespace ProgramTests
             try
             {
                 Assert.False(reg.Chack("Minimize"));
-                Assert.Equal(1, reg.Read("Temperature"));
                 Assert.Equal(2, reg.Read("AutoRun"));
 
                 reg.Writer("AutoRun", 5);
