@@ -18,12 +18,6 @@ namespace AForge.Video.DirectShow
 
     public class FilterInfo
     {
-        public FilterInfo(string name, string monikerString)
-        {
-            Name = name;
-            MonikerString = monikerString;
-        }
-
         public string Name { get; }
         public string MonikerString { get; }
     }
@@ -35,25 +29,15 @@ namespace AForge.Video.DirectShow
 
         public FilterInfoCollection(Guid category)
         {
-            Category = category;
         }
 
-        public Guid Category { get; }
-        public int Count => _filters.Count;
         public FilterInfo this[int index] => _filters[index];
         public IEnumerator GetEnumerator() => _filters.GetEnumerator();
     }
 
     public class VideoCapabilities
     {
-        public VideoCapabilities(Size frameSize, int averageFrameRate)
-        {
-            FrameSize = frameSize;
-            AverageFrameRate = averageFrameRate;
-        }
-
         public Size FrameSize { get; }
-        public int AverageFrameRate { get; }
     }
 
     public class VideoCaptureDevice
@@ -62,10 +46,8 @@ namespace AForge.Video.DirectShow
 
         public VideoCaptureDevice(string deviceMoniker)
         {
-            Source = deviceMoniker;
         }
 
-        public string Source { get; }
         public VideoCapabilities[] VideoCapabilities { get; } = new VideoCapabilities[0];
         public VideoCapabilities VideoResolution { get; set; }
         public bool IsRunning { get; private set; }

@@ -9,8 +9,6 @@ namespace AForge.Video
 
     public class NewFrameEventArgs : EventArgs
     {
-        public NewFrameEventArgs(Bitmap frame) { Frame = frame; }
-
         /// <summary>The new frame; the source disposes it after the handlers return.</summary>
         public Bitmap Frame { get; }
     }

@@ -25,16 +25,12 @@ namespace SharpGen.Runtime
     public class SharpGenException : Exception
     {
         public SharpGenException(Result result)
-            : base($"HRESULT: [0x{result.Code:X8}]") { ResultCode = result; }
-
-        public Result ResultCode { get; }
+            : base($"HRESULT: [0x{result.Code:X8}]") { }
     }
 
     /// <summary>A COM interface pointer; here a plain object, as no DirectX runtime stands behind it.</summary>
     public abstract class ComObject : IDisposable
     {
-        public bool IsDisposed { get; private set; }
-
         public T QueryInterface<T>() where T : ComObject
         {
             if (this is T same)
@@ -42,6 +38,6 @@ namespace SharpGen.Runtime
             throw new InvalidCastException($"{GetType().Name} does not implement {typeof(T).Name}");
         }
 
-        public void Dispose() { IsDisposed = true; }
+        public void Dispose() { }
     }
 }

@@ -46,22 +46,20 @@ namespace Vortice.DXGI
 
     public class IDXGIAdapter1 : IDXGIAdapter
     {
-        public AdapterDescription1 Description1 { get; set; }
+        public AdapterDescription1 Description1 { get; }
     }
 
     public struct AdapterDescription1
     {
-        public string Description;
     }
 
     public class IDXGIOutput : ComObject
     {
-        public OutputDescription Description { get; set; }
+        public OutputDescription Description { get; }
     }
 
     public struct OutputDescription
     {
-        public string DeviceName;
         public RawRect DesktopCoordinates;
     }
 
@@ -103,8 +101,6 @@ namespace Vortice.DXGI
 
     public enum Format
     {
-        Unknown = 0,
-        B8G8R8A8_UNorm = 87,
     }
 
     public struct SampleDescription

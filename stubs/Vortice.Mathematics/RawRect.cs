@@ -4,11 +4,6 @@ namespace Vortice.Mathematics
 {
     public struct RawRect
     {
-        public RawRect(int left, int top, int right, int bottom)
-        {
-            Left = left; Top = top; Right = right; Bottom = bottom;
-        }
-
         public int Left;
         public int Top;
         public int Right;
