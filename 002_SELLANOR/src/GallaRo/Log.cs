@@ -23,11 +23,6 @@ namespace GallaRo
             WriteLog("INFO", message);
         }
 
-        public static void Warning(string message)
-        {
-            WriteLog("WARNING", message);
-        }
-
         public static void Error(string message, Exception ex = null)
         {
             string logMessage = message;
