@@ -12,12 +12,8 @@ namespace ZENRILIN_Switch_Utility
     /// </summary>
     public class ProcessCmd
     {
-        private readonly Window owner;
-
         public ProcessCmd(Window owner)
         {
-            this.owner = owner;
-
             if (MainWindow.FindWindow(null, OEMManager.Current.APP_WINDOWSNAME) != IntPtr.Zero)
             {
                 owner.Close();
