@@ -1,3 +1,5 @@
+using GADeviceControl;
+
 namespace GallaRo
 {
     /// <summary>
@@ -8,23 +10,22 @@ namespace GallaRo
         public static class RetrunValueFlag
         {
             /// <summary>
-            /// Reply codes of the read-back panel settings (as ReceiveCode.UPDATE_BRIGHTNESS and
-            /// UPDATE_ROTATION).
+            /// Reply codes of the read-back panel settings.
             /// </summary>
             public static class getParam
             {
-                public const int get_backlight = 1000;
-                public const int get_degree = 2000;
+                public const int get_backlight = (int)ReceiveCode.UPDATE_BRIGHTNESS;
+                public const int get_degree = (int)ReceiveCode.UPDATE_ROTATION;
             }
 
             /// <summary>
             /// Why a messenger was stopped, as SafeStop hands it to the listeners: the user closed
-            /// the link (101), or the panel was told to reboot (999, as ReceiveCode.RESPONSE_REBOOT).
+            /// the link, or the panel was told to reboot.
             /// </summary>
             public static class Disconnect
             {
-                public const int UserDisconnect = 101;
-                public const int RebootDisconnect = 999;
+                public const int UserDisconnect = (int)ReceiveCode.DEVICE_DISCONNECT;
+                public const int RebootDisconnect = (int)ReceiveCode.RESPONSE_REBOOT;
             }
         }
     }

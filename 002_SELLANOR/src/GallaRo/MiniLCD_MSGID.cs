@@ -1,15 +1,16 @@
+using GADeviceControl;
+
 namespace GallaRo
 {
     /// <summary>
-    /// Codes a theme gets through Messenger_DataReceived: 989 when a file sent to the LCD was
-    /// played, 991 when it failed, and 1000 / 2000 for the brightness and rotation its main page
-    /// passes on.
+    /// Codes a theme gets through Messenger_DataReceived: a file sent to the LCD was played, or it
+    /// failed; the brightness and rotation its main page passes on.
     /// </summary>
     public enum MiniLCD_MSGID
     {
-        LCD_PLAY_CALLBACK = 989,
-        APM_ENTER_CB = 991,
-        QUERY_BRIGHTNESS = 1000,
-        QUERY_ROTATION = 2000,
+        LCD_PLAY_CALLBACK = (int)ReceiveCode.RETURN_SAVE_WRITE_FILE,
+        APM_ENTER_CB = (int)ReceiveCode.DATA_SENT_ABORT,
+        QUERY_BRIGHTNESS = (int)ReceiveCode.UPDATE_BRIGHTNESS,
+        QUERY_ROTATION = (int)ReceiveCode.UPDATE_ROTATION,
     }
 }

@@ -1,11 +1,12 @@
+using GADeviceControl;
+
 namespace GallaRo
 {
     /// <summary>
-    /// Status reply codes of the LCD messengers; 201 carries the panel's version JSON (as
-    /// ReceiveCode.DEVICE_INFO).
+    /// Status reply codes of the LCD messengers; UI_Version carries the panel's version JSON.
     /// </summary>
     public enum StatusReturnFlag
     {
-        UI_Version = 201,
+        UI_Version = (int)ReceiveCode.DEVICE_INFO,
     }
 }
