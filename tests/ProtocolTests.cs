@@ -149,7 +149,7 @@ namespace ProgramTests
             Assert.Contains(events, e => e.Code == 10 && e.Message.Contains("Receive Fail"));
             Assert.Contains(events, e => e.Code == 993);
         }
-    
+
         private class TestHidDevice : HidDevice
         {
             private readonly string _path;
@@ -190,5 +190,5 @@ namespace ProgramTests
             Assert.Equal("path-b541", b541.DevicePath);
             Assert.Equal((10, 5), (b541.FimwareVer_H, b541.FimwareVer_L));
         }
-}
+    }
 }
