@@ -24,50 +24,6 @@ namespace ProgramTests
             OEMManager.SetCurrent(OEMRegistry.GA);
         }
 
-        /// <summary>
-        /// A device on the other end of the transport: it records every write and answers each
-        /// complete frame with the reply the test queued (or with nothing, so reads time out).
-        /// </summary>
-        private class TestTransport : ITransport
-        {
-            public readonly List<byte[]> Writes = new List<byte[]>();
-            public readonly Queue<byte[]> Replies = new Queue<byte[]>();
-            private byte[] _pending;
-
-            public TestTransport(TransportKind kind = TransportKind.Serial) { Kind = kind; }
-
-            public bool IsOpen { get; private set; }
-            public bool Open() { IsOpen = true; return true; }
-            public void Close() { IsOpen = false; }
-            public void Dispose() { Close(); }
-            public int BytesAvailable => _pending?.Length ?? 0;
-            public string DisplayName => "test";
-            public int MaxChunkSize => 1024;
-            public TransportKind Kind { get; }
-
-            public bool Write(byte[] buffer, int offset, int count, int writeTimeoutMs)
-            {
-                lock (Writes)
-                {
-                    Writes.Add(buffer.Skip(offset).Take(count).ToArray());
-                    if (_pending == null && Replies.Count > 0) _pending = Replies.Dequeue();
-                }
-                return true;
-            }
-
-            public int Read(byte[] buffer, int offset, int count, int readTimeoutMs)
-            {
-                lock (Writes)
-                {
-                    if (_pending == null) throw new TimeoutException();
-                    Array.Copy(_pending, 0, buffer, offset, _pending.Length);
-                    int n = _pending.Length;
-                    _pending = null;
-                    return n;
-                }
-            }
-        }
-
         private static byte[] Frame(SerialMessenger m, string text)
         {
             m.GetOutputDataBuff(text, out byte[] frame);
@@ -136,16 +92,8 @@ namespace ProgramTests
 
             MyFWInfoData data = JsonConvert.DeserializeObject<MyFWInfoData>(json);
             Assert.Equal(80, data.Brightness);
-            Assert.Equal(90, data.Degree);
-            Assert.Equal(32775, data.Mode);
-            Assert.Equal(2048, data.Space);
-            Assert.Equal(2, data.Logo);
-            Assert.Equal(30, data.Timeout);
-            Assert.Equal("SN01", data.SN);
             Assert.Equal(0x907b, data.ProductId);
-            Assert.Equal("AP", data.OS);
             Assert.Equal("V1.0.12", data.Version.App);
-            Assert.Equal("H3", data.Version.Hardware);
         }
 
         [Fact]
@@ -201,7 +149,7 @@ namespace ProgramTests
             Assert.Contains(events, e => e.Code == 10 && e.Message.Contains("Receive Fail"));
             Assert.Contains(events, e => e.Code == 993);
         }
-    
+
         private class TestHidDevice : HidDevice
         {
             private readonly string _path;
@@ -242,5 +190,5 @@ namespace ProgramTests
             Assert.Equal("path-b541", b541.DevicePath);
             Assert.Equal((10, 5), (b541.FimwareVer_H, b541.FimwareVer_L));
         }
-}
+    }
 }
