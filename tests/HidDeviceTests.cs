@@ -132,6 +132,9 @@ namespace ProgramTests
             Directory.CreateDirectory(AppLocalPaths.ConfigFolder);
             string lights = Path.Combine(AppLocalPaths.ConfigFolder, "HIDB534II.zus");
             string speeds = Path.Combine(AppLocalPaths.ConfigFolder, "HIDB534II_Speed.zus");
+            // The user's own settings are put back afterwards.
+            byte[] savedLights = File.Exists(lights) ? File.ReadAllBytes(lights) : null;
+            byte[] savedSpeeds = File.Exists(speeds) ? File.ReadAllBytes(speeds) : null;
             File.Delete(lights);
             File.Delete(speeds);
             try
@@ -202,6 +205,8 @@ namespace ProgramTests
             {
                 File.Delete(lights);
                 File.Delete(speeds);
+                if (savedLights != null) File.WriteAllBytes(lights, savedLights);
+                if (savedSpeeds != null) File.WriteAllBytes(speeds, savedSpeeds);
             }
         }
 
