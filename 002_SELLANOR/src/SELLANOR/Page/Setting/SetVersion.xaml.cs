@@ -199,7 +199,7 @@ namespace SELLANOR.Page.Setting
                     }
 
                 }
-                catch (WebException ex)
+                catch (Exception ex) when (ex is WebException || ex is HttpRequestException)
                 {
                     MessageBox.Show($"{OEMManager.Current.APP_NAME}: Unable to download remote version information.：" + ex.Message, "Connection Error", MessageBoxButton.OK, MessageBoxImage.Hand);
 
