@@ -226,8 +226,12 @@ namespace ProgramTests
 
             b541.LightingEffect(11, 3, 0x10, 7, 0, 0, 10);
             Assert.Equal(new byte[] { 0x09, 0x04, 11, 3, 0x17, 0, 0, 10 }, t.Written[1].Take(8));
+            // The battery reply is read and handed on.
+            t.Replies.Enqueue(Reply(128, (0, 0x09), (1, 0x87)));
             b541.USB_0987();
             Assert.Equal(new byte[] { 0x09, 0x87 }, t.Written[2].Take(2));
+            Assert.Equal(new byte[] { 0x09, 0x87 }, hooked.Single().Item2.Take(2));
+            hooked.Clear();
 
             // Bubble hands on the device's own reports only.
             t.Replies.Enqueue(Reply(128, (0, 0x09), (1, 0x0A)));

@@ -66,6 +66,7 @@ public class HIDB541 : SELLANOR.Page.HidTool
     public async void USB_0987()
     {
         await Send(CmdBattery);
+        Bubble();
     }
 
     /// <summary>

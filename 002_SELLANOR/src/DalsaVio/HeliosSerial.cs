@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Text;
 using GallaRo;
 
@@ -40,7 +41,14 @@ namespace DalsaVio_HeliosP2
 
         public bool Start()
         {
-            return transport.Open();
+            try
+            {
+                return transport.Open();
+            }
+            catch (Exception e) when (e is IOException || e is InvalidOperationException || e is UnauthorizedAccessException)
+            {
+                return false;
+            }
         }
 
         public bool Status()
@@ -72,7 +80,7 @@ namespace DalsaVio_HeliosP2
 
         /// <summary>
         /// Sends one request and reads its reply; null when the port is closed, nothing or the
-        /// wrong reply comes back, or a checked checksum is wrong.
+        /// wrong reply comes back, the port refuses, or a checked checksum is wrong.
         /// </summary>
         private byte[] Request(byte command, int reg)
         {
@@ -82,7 +90,6 @@ namespace DalsaVio_HeliosP2
             }
             byte[] request = { REQUEST, command, (byte)reg, 0 };
             request[3] = Sum(request, 3);
-            transport.Write(request, 0, request.Length, TimeoutMs);
 
             byte[] reply = new byte[4 + 255 + 1];
             int got = 0;
@@ -90,6 +97,7 @@ namespace DalsaVio_HeliosP2
             int need = command == RDWORD ? 6 : 5;
             try
             {
+                transport.Write(request, 0, request.Length, TimeoutMs);
                 while (got < need)
                 {
                     int n = transport.Read(reply, got, need - got, TimeoutMs);
@@ -98,7 +106,7 @@ namespace DalsaVio_HeliosP2
                     if (command == RDBLOCK && got >= 4) need = 5 + reply[3];
                 }
             }
-            catch (TimeoutException)
+            catch (Exception e) when (e is TimeoutException || e is IOException || e is InvalidOperationException || e is UnauthorizedAccessException)
             {
                 return null;
             }
