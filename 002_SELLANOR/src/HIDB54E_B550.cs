@@ -26,10 +26,9 @@ public class HIDB54E_B550 : SELLANOR.Page.HidTool
         RETURN_TO_ROTATION_VALUE = 2000,
     }
 
-    private static readonly int[] PIDs = { 0xB54E, 0xB550 };
     private const int VID = 0x1B80;
 
-    private readonly int commMode;
+    private readonly int commMode, pid;
     private SerialMessenger messenger;
     private bool useOldProtocol = true, onlySupportStream;
     private System.Timers.Timer sleepTimer;
@@ -40,11 +39,13 @@ public class HIDB54E_B550 : SELLANOR.Page.HidTool
     public event SerialMessenger.DataReceivedEventHandler DataReceived;
 
     /// <summary>
-    /// commMode cm_Message: the device is driven by messages (SerialMessenger).
+    /// commMode cm_Message: the device is driven by messages (SerialMessenger). pid: the panel's
+    /// PID (0xB54E or 0xB550); only devices of that PID are found and opened.
     /// </summary>
-    public HIDB54E_B550(int commMode)
+    public HIDB54E_B550(int commMode, int pid)
     {
         this.commMode = commMode;
+        this.pid = pid;
     }
 
     public bool bUseOldProtocol
@@ -69,7 +70,7 @@ public class HIDB54E_B550 : SELLANOR.Page.HidTool
 
     public int _GetDevices()
     {
-        devices = DeviceList.Local.GetHidDevices(VID).Where(d => PIDs.Contains(d.ProductID)).ToList();
+        devices = DeviceList.Local.GetHidDevices(VID).Where(d => d.ProductID == pid).ToList();
         return devices.Count;
     }
 

@@ -42,7 +42,7 @@ namespace SELLANOR.Page.MainLCDDisplay
 
         protected override bool OnlySupportStream()
         {
-            return _hidMessenger.bOnlySupportStream;
+            return true;
         }
 
         protected override int QueueCount()

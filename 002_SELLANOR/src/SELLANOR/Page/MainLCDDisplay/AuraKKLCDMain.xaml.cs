@@ -791,7 +791,7 @@ public partial class AuraKKLCDMain : System.Windows.Controls.UserControl
 
             if (messenger == null)
             {
-                messenger = new HIDB54E_B550(2);
+                messenger = new HIDB54E_B550(2, 0xB550);
                 messenger.DataReceived += Messenger_DataReceived;
                 messenger._UsbDeviceEvent();
                 messenger._GetDevices();
@@ -847,7 +847,7 @@ public partial class AuraKKLCDMain : System.Windows.Controls.UserControl
 
             if (messenger == null)
             {
-                messenger = new HIDB54E_B550(2);
+                messenger = new HIDB54E_B550(2, 0xB550);
                 messenger.DataReceived += Messenger_DataReceived;
                 messenger._UsbDeviceEvent();
                 messenger._GetDevices();

@@ -861,7 +861,7 @@ namespace SELLANOR.Page.MainLCDDisplay
 
                 if (messenger == null)
                 {
-                    messenger = new HIDB54E_B550((int)CommMode.cm_Message);
+                    messenger = new HIDB54E_B550((int)CommMode.cm_Message, 0xB54E);
                     messenger.DataReceived += Messenger_DataReceived;
 
                     messenger._UsbDeviceEvent();
@@ -913,7 +913,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                 });
                 if (messenger == null)
                 {
-                    messenger = new HIDB54E_B550((int)CommMode.cm_Message);
+                    messenger = new HIDB54E_B550((int)CommMode.cm_Message, 0xB54E);
                     messenger.DataReceived += Messenger_DataReceived;
                     messenger._UsbDeviceEvent();
                     messenger._GetDevices();
