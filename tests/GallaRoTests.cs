@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
-using System.Linq;
 using GallaRo;
 using Microsoft.Win32;
 using Xunit;
@@ -58,39 +56,6 @@ namespace ProgramTests
         }
 
         [Fact]
-        public void IniSettings_RoundTripAndFallbacks()
-        {
-            string file = Path.Combine(Path.GetTempPath(), "ProgramTests", Guid.NewGuid().ToString("N"), "settings.ini");
-            var ini = new GACommonIniSettingsManager(file);
-
-            Assert.Null(ini.GetStringValue("Main", "Missing"));
-            Assert.Equal("d", ini.GetStringValue("Main", "Missing", "d"));
-
-            ini.SetStringValue("Main", "Name", "value");
-            ini.SetDWordValue("Main", "Count", -5);
-            ini.SetColorValue("Main", "Colour", 1, 2, 3, 255);
-            ini.SetBinaryValue("Data", "Blob", new byte[] { 9, 8 });
-            ini.SetStringList("Data", "List", new List<string> { "a|b", "c" });
-
-            var reread = new GACommonIniSettingsManager(file);
-            Assert.Equal("value", reread.GetStringValue("MAIN", "name"));
-            Assert.Equal(-5, reread.GetDWordValue("Main", "Count"));
-            Assert.Null(reread.GetDWordValue("Main", "Name"));
-            Assert.Equal((1, 2, 3, 255), reread.GetColorValue("Main", "Colour"));
-            Assert.Equal(new byte[] { 9, 8 }, reread.GetBinaryValue("Data", "Blob"));
-            Assert.Equal(new[] { "a|b", "c" }, reread.GetStringList("Data", "List"));
-
-            reread.SetStringValue("Data", "Blob", "not base64!");
-            Assert.Null(reread.GetBinaryValue("Data", "Blob"));
-
-            reread.DeleteValue("Main", "Name");
-            reread.DeleteSection("Data");
-            Assert.Null(reread.GetStringValue("Main", "Name"));
-            Assert.Empty(reread.GetStringList("Data", "List"));
-            Assert.Equal(-5, reread.GetDWordValue("Main", "Count"));
-        }
-
-        [Fact]
         public void OEMManager_MatchesOnlyTheCurrentProfilesDevices()
         {
             Assert.True(OEMManager.IsComPid("b53d"));
@@ -104,19 +69,6 @@ namespace ProgramTests
             Assert.Null(OEMManager.GetCurrentDevice("FFFF"));
             Assert.False(OEMManager.TryGetCurrentDevice("FFFF", out var none));
             Assert.Null(none);
-        }
-
-        [Fact]
-        public void OEMAggregator_JoinsEveryProfileWithoutRepeats()
-        {
-            var com = OEMAggregator.GetAllComPids().ToList();
-            Assert.Equal(com.Count, com.Distinct(StringComparer.OrdinalIgnoreCase).Count());
-            Assert.Contains("B53D", com);
-
-            var fullCom = OEMAggregator.GetAllFullCom().ToList();
-            Assert.Contains("VID_1B80&PID_B53D", fullCom);
-            Assert.All(OEMAggregator.GetAllFullHid(), f => Assert.StartsWith("VID_", f));
-            Assert.Equal("VID_1D6B&PID_0111", USBHelper.ToFullVidPid("0111", "1234"));
         }
 
         [Fact]

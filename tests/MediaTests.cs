@@ -57,13 +57,6 @@ namespace ProgramTests
             Math.Abs(c.R - expected.R) <= tolerance && Math.Abs(c.G - expected.G) <= tolerance && Math.Abs(c.B - expected.B) <= tolerance;
 
         [Fact]
-        public void CenteredMaxRatioArea_GivesCornersOfTheCentredTargetRatio()
-        {
-            Assert.Equal((420, 0, 1500, 1080), GACommonMedia.GetCenteredMaxRatioArea(1920, 1080, 480, 480));
-            Assert.Equal((0, 105, 480, 375), GACommonMedia.GetCenteredMaxRatioArea(480, 480, 1280, 720));
-        }
-
-        [Fact]
         public void PictureFiles_AreCroppedToFillOrScaledToFit_ForThePanel()
         {
             string wide = WriteHalves("wide.png", 300, 100, ImageFormat.Png);

@@ -31,13 +31,20 @@ namespace ProgramTests
                 }
             }
 
-            Approved(null);
-            Assert.Equal(-1, crr.Ch());
+            object saved;
+            using (var key = Registry.CurrentUser.CreateSubKey(crr.pathTy)) saved = key.GetValue(OEMManager.Current.SWITCH_NAME);
+            try
+            {
+                Approved(null);
+                Assert.Equal(-1, crr.Ch());
 
-            Approved(new byte[] { 3, 0, 0, 0 });
-            Assert.Equal(3, crr.Ch());
-
-            Approved(null);
+                Approved(new byte[] { 3, 0, 0, 0 });
+                Assert.Equal(3, crr.Ch());
+            }
+            finally
+            {
+                Approved((byte[])saved);
+            }
         }
 
         [Fact]

@@ -1,3 +1,5 @@
+using GACommDevFunc;
+using GADevice;
 using GarraDor;
 using Microsoft.Win32;
 using OpenCvSharp;
@@ -21,9 +23,10 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
+using SELLANOR.View;
+using static SELLANOR.AgreementLcdmessengerClient;
 using Microsoft.Win32.SafeHandles;
 using System.Runtime.Remoting;
-using DalsaVio;
 
 namespace SELLANOR.Page.MainLCDDisplay
 {
@@ -207,6 +210,50 @@ namespace SELLANOR.Page.MainLCDDisplay
                     imageCollection.Add(item);
                 }
         }
+        }
+
+        /// <summary>
+        /// Decodes only the first frame of the file, so an animated gif yields a still thumbnail.
+        /// Failures are stored as the placeholder rather than thrown.
+        /// </summary>
+        private void LoadImageFile(string path, ImageData imageData, int targetSize) 
+        {
+            try
+            {
+                if (File.Exists(path))
+                {
+                    // OnLoad reads the whole file during Create, so no file handle stays open
+                    // after this call.
+                    var decoder = BitmapDecoder.Create(new Uri(path), BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.OnLoad);
+                    var originalImage = decoder.Frames[0];
+                    originalDimensions = (originalImage.PixelWidth, originalImage.PixelHeight);
+                    // Calculate thumbnail dimensions, maintaining aspect ratio
+                    double aspectRatio = (double)originalImage.PixelWidth / originalImage.PixelHeight;
+                    int thumbnailWidth = targetSize;
+                    int thumbnailHeight = (int)(targetSize / aspectRatio);                    
+                    var thumbnail = new TransformedBitmap(originalImage,
+                        new ScaleTransform((double)thumbnailWidth / originalImage.PixelWidth,
+                        (double)thumbnailHeight / originalImage.PixelHeight));
+                    // The thumbnail is built on a worker thread. Freezing it lets the UI thread
+                    // use it as an Image source.
+                    thumbnail.Freeze();
+                    imageData.UpdateImage(thumbnail);
+                }
+                else
+                {
+                    Debug.WriteLine($"Image file not found: {path}");
+                    // A path that disappeared between enumeration and loading also gets the
+                    // placeholder, so its button still shows an image.
+                    imageData.UpdateImage(placeholderImageSource);
+                }
+            }
+            catch (Exception ex)
+            {
+                Debug.WriteLine($"Error loading image file: {path}, {ex.Message}");
+                // Any decode error leaves this entry showing the shared placeholder instead of
+                // throwing into the Task.WhenAll above.
+                imageData.UpdateImage(placeholderImageSource);
+            }
         }
     }
 }
