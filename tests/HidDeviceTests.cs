@@ -355,6 +355,13 @@ namespace ProgramTests
             helios.COMPORT_RDWORD(0x09, out temp, out ok);
             Assert.False(ok);
 
+            // The port removed: the request ends as a timed-out one; a busy port doesn't start.
+            port.Refusal = new IOException();
+            helios.COMPORT_RDWORD(0x09, out temp, out ok);
+            Assert.False(ok);
+            port.Refusal = null;
+            Assert.False(new DalsaVio_HeliosP2.HeliosSerial(new TestTransport { Refusal = new UnauthorizedAccessException() }).Start());
+
             helios.SafeStop(0x71);
             Assert.False(helios.Status());
             helios.COMPORT_RDWORD(0x09, out temp, out ok);

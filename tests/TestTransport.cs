@@ -6,18 +6,20 @@ namespace ProgramTests
 {
     /// <summary>
     /// A device on the other end of an ITransport: it records every write and, on a write, makes the
-    /// next queued reply readable; a read with nothing to read times out as the port does.
+    /// next queued reply readable; a read with nothing to read times out as the port does. With
+    /// Refusal set, opening and writing throw it, as a removed or busy port does.
     /// </summary>
     class TestTransport : ITransport
     {
         public readonly List<byte[]> Writes = new List<byte[]>();
         public readonly Queue<byte[]> Replies = new Queue<byte[]>();
+        public Exception Refusal;
         private readonly Queue<byte> _incoming = new Queue<byte>();
 
         public TestTransport(TransportKind kind = TransportKind.Serial) { Kind = kind; }
 
         public bool IsOpen { get; private set; }
-        public bool Open() { IsOpen = true; return true; }
+        public bool Open() { if (Refusal != null) throw Refusal; IsOpen = true; return true; }
         public void Close() { IsOpen = false; }
         public void Dispose() { Close(); }
         public int BytesAvailable { get { lock (Writes) return _incoming.Count; } }
@@ -27,6 +29,7 @@ namespace ProgramTests
 
         public bool Write(byte[] buffer, int offset, int count, int writeTimeoutMs)
         {
+            if (Refusal != null) throw Refusal;
             lock (Writes)
             {
                 Writes.Add(buffer.Skip(offset).Take(count).ToArray());
