@@ -154,8 +154,7 @@ namespace ZENRILIN_Switch_Utility
             List<string> pths = new List<string>();
             pths.Clear();
 
-            // Throws when the directory does not exist; CreateDesktopQuick's default empty
-            // desktopPath reaches here.
+            // Throws when the directory does not exist.
             string[] files = Directory.GetFiles(directory, "*.lnk");
             if (files==null || files.Length < 1)
             {
@@ -214,6 +213,9 @@ namespace ZENRILIN_Switch_Utility
         /// </summary>
         public void CreateDesktopQuick(string desktopPath="", string quickName="", string appPath="")
         {
+            if (string.IsNullOrEmpty(desktopPath)) desktopPath = this.desktopPath;
+            if (string.IsNullOrEmpty(quickName)) quickName = QuickName;
+            if (string.IsNullOrEmpty(appPath)) appPath = appAllPath;
             // Creates a desktop shortcut only when none in desktopPath already targets appPath.
             if (GetQuickFromFolder(desktopPath, appPath).Count < 1)
             {
