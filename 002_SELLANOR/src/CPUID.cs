@@ -137,13 +137,14 @@ public class CPUID
     }
 
     /// <summary>
-    /// pSDK is static, so closing it here affects every CPUID instance. For pSDK2 the loop flag is
-    /// cleared before Close so that no new pass starts on a closed SDK.
+    /// pSDK is static, so closing it here affects every CPUID instance. For either SDK the loop flag
+    /// is cleared before Close so that no new pass starts on a closed SDK.
     /// </summary>
     public void Close()
     {
         if (pSDK != null)
         {
+            bRunThread = false;
             pSDK.Close();
             pSDK.Dispose();
         }
@@ -491,8 +492,8 @@ public class CPUID
             Get_SENSORWorkII_VALUE_LIST_WorkCSharp(sENSORcpuCLO2, ref L);
             Get_SENSORWorkII_VALUE_LIST_WorkCSharp(sENSORcpuVOL2, ref L);
 
-            // Must run before the GPU loops, which rely on getGlobalStr and getGlobalVal set here
-            // in this pass.
+            // Must run before the GPU loops, which rely on getGlobalStr and getGpuStr set here in
+            // this pass.
             foreach (cpuidDevice c in cpuidDevices)
             {
                 CPUID_C(c);
@@ -1846,26 +1847,23 @@ public class CPUID
             {
                 if (L.sensorname.ToLower().Equals(w.ToLower()) && L.result_3 && L.fValue > -CPUIDSDK.MAX_FLOAT)
                 {
-                    // A sensor named exactly "GPU" keeps its own value. For any other match, once
-                    // a "Global" reading was seen in this pass, that global value is shown
-                    // instead.
+                    // A sensor named exactly "GPU" keeps its own value. Any other match, including
+                    // a sensor named "Global", also shows its own reading.
                     if (L.sensorname == "GPU")
                     {
                         s.sensorName = getGpuStr;
                         s.Value = L.fValue;
                     }
-                    else if (getGlobalStr == "Global")
+                    else if (L.sensorname == "Global")
                     {
                         s.sensorName = getGlobalStr;
-                        s.Value = getGlobalVal;
+                        s.Value = L.fValue;
                     }
                     else
                     {
                         s.sensorName = L.sensorname;
                         s.Value = L.fValue;
                     }
-                    // Returns the matched sensor's reading, which can differ from s.Value when the
-                    // global value was used.
                     return L.fValue;
                 }
             }
@@ -1893,10 +1891,10 @@ public class CPUID
                         s.sensorName = getGpuStr;
                         s.Value = L.fValue;
                     }
-                    else if (getGlobalStr == "Global")
+                    else if (L.sensorname == "Global")
                     {
                         s.sensorName = getGlobalStr;
-                        s.Value = getGlobalVal;
+                        s.Value = L.fValue;
                     }
                     else
                     {
