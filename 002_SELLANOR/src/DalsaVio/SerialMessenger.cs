@@ -362,7 +362,7 @@ namespace DalsaVio
                 else
                 {
                     DataReceived?.Invoke(0, commandFinishSN, "(F1)Received FileHeader Respond fail3========\n" + "(" + resultString + ")");
-                    return true;
+                    return false;
                 }
             }
             else
@@ -2162,11 +2162,12 @@ namespace DalsaVio
             string msg = msgU + header;
             byte[] headerData;
             GetOutputDataBuff(msg, out headerData);
+            commandQueueSN += 1;
             SerialPortCommand(commandQueueSN, "REQUEST_Timestamp_STATE", headerData);
 
-            // The post-increment returns the SN used for this command, then moves the counter on.
-            // Unlike the other senders, header and queue entry share the same number.
-            return commandQueueSN++;
+            // Like the other senders, the header carries the SN before the increment and the
+            // queue entry and return value use SN + 1.
+            return commandQueueSN;
         }
 
         public long SendHeartbeat(double nHeartbeat)
