@@ -87,15 +87,14 @@ namespace GallaRo
                 Directory.CreateDirectory(AppLocalPaths.ResourceFolder);
 
                 var sourceVersionFile = Path.Combine(APP_PATH, VERSION_FILE);
-                var targetVersionFile = Path.Combine(AppLocalPaths.ResourceFolder, VERSION_FILE);
+                var targetVersionFile = Path.Combine(AppLocalPaths.ResourceFolder, resolution + "_" + VERSION_FILE);
 
                 bool sourceVersionExists = File.Exists(sourceVersionFile);
                 // When there is no source version file, "1" is used. needsSync is then forced true
                 // below anyway, so every resolution is copied again in each process run.
                 var sourceVersion = sourceVersionExists ? File.ReadAllText(sourceVersionFile).Trim() : "1";
-                // One version file is shared by all resolutions. Syncing one resolution updates
-                // the stored version, so any other resolution depends on the folder-exists check
-                // below.
+                // Each resolution has its own stored version file, so syncing one resolution does
+                // not mark any other resolution as up to date.
                 var localVersion = File.Exists(targetVersionFile) ? File.ReadAllText(targetVersionFile).Trim() : "";
 
                 // Versions are compared as plain trimmed strings. Any difference at all, not only
