@@ -95,6 +95,10 @@ namespace GarraDor
             // it stays set and that later finally block raises Idle instead of Ended.
             Stop();
 
+            // A previous PlaylistLoop is allowed to unwind before the shared fields are reset.
+            if (_playlistThread != null && _playlistThread != Thread.CurrentThread)
+                _playlistThread.Join();
+
             // Returns before any field changes, so a missing tool leaves the previous (now
             // stopped) settings in place and no thread starts.
             if (!EnsureExternalTools())
@@ -111,8 +115,7 @@ namespace GarraDor
             _isRunning = true;
             _isPaused = false;
 
-            // This is a background thread, so it never keeps the process alive on exit. No join is
-            // done, and a previous PlaylistLoop may still be unwinding when this one starts.
+            // This is a background thread, so it never keeps the process alive on exit.
             _playlistThread = new Thread(PlaylistLoop) { IsBackground = true };
             _playlistThread.Start();
         }
@@ -589,9 +592,11 @@ namespace GarraDor
                 OnDownloadProgressChanged?.Invoke(100);
                 while (_isRunning)
                 {
-                    // Waits for more than 2 MiB (2,097,152 bytes) before opening, so that the
-                    // container header is likely to be present.
+                    // Waits for more than 2 MiB (2,097,152 bytes), or for the downloader to exit,
+                    // before opening, so that the container header is likely to be present.
                     if (File.Exists(tempFileName) && new FileInfo(tempFileName).Length > 2 * 1024 * 1024)
+                        break;
+                    if (downloadCompleted)
                         break;
                     Thread.Sleep(300);
                 }
