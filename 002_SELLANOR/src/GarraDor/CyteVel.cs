@@ -262,7 +262,7 @@ namespace GarraDor
                 }
 
                 // The bounds check on the cache matters because the image list and the cache can
-                // differ in order or length, for example after Shuffle.
+                // differ in length.
                 Bitmap frame = (_currentIndex >= 0 && _currentIndex < _bitmapCache.Count)
                                ? _bitmapCache[_currentIndex]
                                : null;
@@ -386,10 +386,14 @@ namespace GarraDor
                 Monitor.Pulse(_lock);
             }
 
+            // The play thread is joined so its exit cannot clear a later run's flag and it no longer
+            // touches the cached frames when they are disposed.
+            if (_playThread != null && _playThread != Thread.CurrentThread)
+                _playThread.Join();
+
             if (_bitmapCache != null)
             {
-                // Cached bitmaps are disposed here while the play thread may still be running; it
-                // is not joined.
+                // Cached bitmaps are disposed here after the play thread has ended.
                 foreach (var bmp in _bitmapCache) bmp?.Dispose();
                 _bitmapCache.Clear();
             }
@@ -412,9 +416,12 @@ namespace GarraDor
         public void Shuffle()
         {
             var rng = new Random();
-            // Only the path list is reordered; the bitmap cache keeps its order, so the index
-            // selects the image at the old position.
-            _imageList = _imageList.OrderBy(x => rng.Next()).ToList();
+            // The path list and the bitmap cache are reordered together, so the index selects the
+            // matching image.
+            var order = Enumerable.Range(0, _imageList.Count).OrderBy(x => rng.Next()).ToList();
+            if (_bitmapCache != null && _bitmapCache.Count == order.Count)
+                _bitmapCache = order.Select(i => _bitmapCache[i]).ToList();
+            _imageList = order.Select(i => _imageList[i]).ToList();
             _currentIndex = 0;
         }
 
