@@ -43,9 +43,8 @@ namespace GarraDor
         // ========================================================================
         private void InitializeDuplication()
         {
-            // Returns early when duplication exists, so the rebuild after access loss works only
-            // because TryGetFrame callers reach this with _duplication still set; DisposeAll below
-            // clears it on a fresh build.
+            // Returns early when duplication exists; after access loss TryGetFrame disposes the
+            // old duplication first, and DisposeAll below clears any leftovers on a fresh build.
             if (_duplication != null)
                 return;
 
@@ -159,7 +158,11 @@ namespace GarraDor
             dxgiTimestamp = 0;
 
             if (!_initialized)
-                return false;
+            {
+                // Rebuilt here after access loss; it fails while the secure desktop is shown, so
+                // it is tried again on the next call.
+                try { InitializeDuplication(); } catch { return false; }
+            }
 
             lock (_sync) // <-- ⛔ 避免多執行緒重用 AcquireNextFrame
             {
@@ -184,7 +187,7 @@ namespace GarraDor
                     if (code == DXGI_ERROR_DEVICE_HUNG ||
                         code == DXGI_ERROR_ACCESS_LOST)
                     {
-                        InitializeDuplication();     // 重建 duplication
+                        DisposeAll();                // 重建 duplication on the next call
                         return false;
                     }
 
@@ -355,8 +358,10 @@ namespace GarraDor
             DateTime ts;
             try
             {
-                ts = DateTime.FromFileTimeUtc(ft); // DXGI 是 FILETIME (UTC)
-                ts = ts.ToLocalTime();
+                // DXGI present time is a performance counter value; it is offset from local now.
+                QueryPerformanceFrequency(out long freq);
+                QueryPerformanceCounter(out long now);
+                ts = DateTime.Now - TimeSpan.FromSeconds((double)(now - ft) / freq);
             }
             catch
             {
