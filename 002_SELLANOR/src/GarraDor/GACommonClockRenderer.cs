@@ -160,8 +160,8 @@ namespace GarraDor
             PointF[] points = new PointF[6];
 
             // 反方向延長（optional）
-            points[0] = new PointF(cx - sin * startWidth - backX, cy + cos * startWidth - backY);
-            points[1] = new PointF(cx + sin * startWidth - backX, cy - cos * startWidth - backY);
+            points[0] = new PointF(cx - sin * startWidth + backX, cy + cos * startWidth + backY);
+            points[1] = new PointF(cx + sin * startWidth + backX, cy - cos * startWidth + backY);
 
             // 主幹方向（起點）
             points[2] = new PointF(cx + sin * startWidth, cy - cos * startWidth);
