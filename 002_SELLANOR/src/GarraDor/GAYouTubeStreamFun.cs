@@ -197,6 +197,7 @@ namespace GarraDor
 
                 using (var p = Process.Start(psi))
                 {
+                    var stdoutTask = p.StandardOutput.ReadToEndAsync();
                     // The probe gets only 800 ms. Anything slower is killed and treated as VOD, so
                     // a slow live probe picks the VOD format selector and never enables live
                     // quality switching.
@@ -207,9 +208,9 @@ namespace GarraDor
                         return false;
                     }
 
-                    // Standard output is read only after the process has exited. If the JSON is
-                    // larger than the pipe buffer, the child blocks and the wait above times out.
-                    string json = p.StandardOutput.ReadToEnd();
+                    // Standard output is drained while the process runs, so a large JSON dump
+                    // cannot fill the pipe and block the child.
+                    string json = stdoutTask.Result;
                     // This is a plain substring match on the exact spacing of the JSON output. A
                     // compact JSON form would not match and would be reported as VOD.
                     return json.Contains("\"is_live\": true")
@@ -349,13 +350,14 @@ namespace GarraDor
             };
 
             _ytdlpProc = Process.Start(psi);
+            var ytdlpProc = _ytdlpProc;
             // === 读取 yt-dlp stderr：解析视频源质量 ===
             Task.Run(() =>
             {
                 string line;
                 // Each stderr line updates QualityInfo. This loop runs on a pool thread, alongside
                 // the reader.
-                while ((line = _ytdlpProc.StandardError.ReadLine()) != null)
+                while ((line = ytdlpProc.StandardError.ReadLine()) != null)
                 {
                     ParseYtDlpInfoLine(line);   
                     if (DiagnosticMode)
@@ -363,6 +365,7 @@ namespace GarraDor
                 }
             });
 
+            var ffmpegProc = _ffmpegProc;
             // === 把 yt-dlp 的标准输出直接喂给 ffmpeg ===
             Task.Run(() =>
             {
@@ -370,8 +373,8 @@ namespace GarraDor
                 {
                     // Streams the raw container bytes from yt-dlp into ffmpeg stdin until either
                     // side closes.
-                    _ytdlpProc.StandardOutput.BaseStream
-                              .CopyTo(_ffmpegProc.StandardInput.BaseStream);
+                    ytdlpProc.StandardOutput.BaseStream
+                              .CopyTo(ffmpegProc.StandardInput.BaseStream);
                 }
                 catch (IOException ex)
                 {
@@ -391,7 +394,7 @@ namespace GarraDor
                 {
                     // Closing ffmpeg stdin lets it flush and end its stdout, which the reader sees
                     // as EOF.
-                    try { _ffmpegProc.StandardInput.Close(); } catch { }
+                    try { ffmpegProc.StandardInput.Close(); } catch { }
                 }
             });
         }
@@ -479,13 +482,13 @@ namespace GarraDor
             };
 
             _ffmpegProc = Process.Start(psi);
+            var ffmpegProc = _ffmpegProc;
             // === 读取 ffmpeg stderr：解析真实 fps / 状态 ===
             Task.Run(() =>
             {
                 string line;
-                // Reads _ffmpegProc on every line. After a restart this field points at the new
-                // process, not the one this task started with.
-                while ((line = _ffmpegProc.StandardError.ReadLine()) != null)
+                // Reads the process this task started with, not the one a restart puts in the field.
+                while ((line = ffmpegProc.StandardError.ReadLine()) != null)
                 {
                     ParseFfmpegStreamLine(line);
                     if (DiagnosticMode)
@@ -539,8 +542,8 @@ namespace GarraDor
 
             Stream stdout = proc.StandardOutput.BaseStream;
             // ffmpeg writes bgr24, 3 bytes per pixel with no row padding. For example, 1920x1080
-            // gives 6,220,800 bytes per frame. Width must keep width*3 a multiple of 4, or the
-            // bitmap stride will not match and the single Marshal.Copy below will misalign rows.
+            // gives 6,220,800 bytes per frame. Rows are copied one by one below, so any bitmap
+            // stride padding is respected.
             int frameSize = _width * _height * 3;
             byte[] buffer = new byte[frameSize];
 
@@ -559,6 +562,8 @@ namespace GarraDor
                         if (r <= 0)
                         {
                             Diag("ffmpeg stdout EOF");
+                            if (proc != _ffmpegProc)
+                                return;
                             if (_internalRestart)
                             {
                                 // 内部 dst FPS / 分辨率调整
@@ -609,11 +614,13 @@ namespace GarraDor
                         );
 
                         // v2026-0118
-                        System.Runtime.InteropServices.Marshal.Copy(
-                            buffer, 0,
-                            data.Scan0,//不要副作用
-                            buffer.Length
-                        );
+                        int rowBytes = _width * 3;
+                        for (int y = 0; y < _height; y++)
+                            System.Runtime.InteropServices.Marshal.Copy(
+                                buffer, y * rowBytes,
+                                IntPtr.Add(data.Scan0, y * data.Stride),//不要副作用
+                                rowBytes
+                            );
                         bmp.UnlockBits(data);
 
                         using (var g = Graphics.FromImage(bmp))
@@ -629,6 +636,8 @@ namespace GarraDor
                     _frameCount++;
 
                     UpdateAdaptiveFps();
+                    if (proc != _ffmpegProc)
+                        return;
                 }
 
             }
@@ -637,7 +646,7 @@ namespace GarraDor
             {
                 OnLog?.Invoke("ReadLoop error: " + ex.Message);
                 // 只有“异常”才算异常终止
-                if (!_internalRestart && !_stopping)
+                if (!_internalRestart && !_stopping && proc == _ffmpegProc)
                 {
                     RaiseStreamEnded(StreamEndReason.ProcessError);
                 }
@@ -646,7 +655,8 @@ namespace GarraDor
             {
                 // Runs after any reason-specific raise. _endedFlag makes this a no-op if an end
                 // was already raised, and it is skipped entirely during an internal restart.
-                RaiseStreamEnded();
+                if (proc == _ffmpegProc)
+                    RaiseStreamEnded();
             }
         }
 
@@ -790,7 +800,8 @@ namespace GarraDor
             {
                 // Waits up to 300 ms for the old reader to see _running=false. It may still be
                 // blocked in Read until the kill below closes its pipe.
-                _readThread?.Join(300);
+                if (_readThread != Thread.CurrentThread)
+                    _readThread?.Join(300);
             }
             catch { }
             try { _ytdlpProc?.Kill(); } catch { }
@@ -832,8 +843,8 @@ namespace GarraDor
                 Name = "GAYouTubeStreamFun_ReadLoop"
             };
             _readThread.Start();
-            // Cleared right after the new reader starts. A late EOF from the old reader after this
-            // point would be reported as EndOfStream.
+            // Cleared right after the new reader starts. A late EOF from the old reader is ignored,
+            // because its process is no longer the current one.
             _internalRestart = false;
         }
 
