@@ -58,9 +58,12 @@ namespace GarraDor
 
             try
             {
+                RefreshCounters();
                 float total = 0f;
                 foreach (var c in _counters)
-                    total += c.NextValue();
+                {
+                    try { total += c.NextValue(); } catch { }
+                }
 
                 // The per-instance values are summed, so several busy engines can add up past 100;
                 // the result is clamped to the 0 to 100 range.
@@ -70,9 +73,47 @@ namespace GarraDor
             }
             catch
             {
-                // A counter that fails mid-read, for example because its instance has gone away,
-                // makes the whole reading 0 rather than throwing.
+                // If the instance list cannot be read, the whole reading is 0 rather than throwing;
+                // a single counter whose instance has gone away is skipped above.
                 return 0f;
+            }
+        }
+
+        private void RefreshCounters()
+        {
+            var names = new HashSet<string>(
+                new PerformanceCounterCategory("GPU Engine").GetInstanceNames());
+
+            for (int i = _counters.Count - 1; i >= 0; i--)
+            {
+                if (!names.Contains(_counters[i].InstanceName))
+                {
+                    try { _counters[i].Dispose(); } catch { }
+                    _counters.RemoveAt(i);
+                }
+            }
+
+            var known = new HashSet<string>();
+            foreach (var c in _counters)
+                known.Add(c.InstanceName);
+
+            foreach (var name in names)
+            {
+                if (name.IndexOf("engtype_3D", StringComparison.OrdinalIgnoreCase) < 0 ||
+                    known.Contains(name))
+                    continue;
+
+                var c = new PerformanceCounter("GPU Engine", "Utilization Percentage",
+                                               name, readOnly: true);
+                try
+                {
+                    c.NextValue();
+                    _counters.Add(c);
+                }
+                catch
+                {
+                    try { c.Dispose(); } catch { }
+                }
             }
         }
 
