@@ -276,6 +276,8 @@ namespace GarraDor
             // The loop sees the flag only at its next check, so a read or sleep already in
             // progress finishes first.
             _isRunning = false;
+            if (_captureThread != null && _captureThread != Thread.CurrentThread)
+                _captureThread.Join();
             _capture?.Release();
             _capture = null;
         }
@@ -405,14 +407,15 @@ namespace GarraDor
 
         public async Task StopAsync()
         {
-            if (videoSource != null && videoSource.IsRunning)
+            var source = videoSource;
+            if (source != null && source.IsRunning)
             {
-                await Task.Run(() => videoSource.SignalToStop());
+                await Task.Run(() => source.SignalToStop());
                 // 等待相機停止
-                await Task.Run(() => videoSource.WaitForStop());
+                await Task.Run(() => source.WaitForStop());
 
                 // 如果視訊來源不再需要，將其設為null
-                videoSource = null;
+                if (videoSource == source) videoSource = null;
             }
         }
 
@@ -422,14 +425,15 @@ namespace GarraDor
         /// </summary>
         public async void Stop()
         {
-            if (videoSource != null && videoSource.IsRunning)
+            var source = videoSource;
+            if (source != null && source.IsRunning)
             {
-                await Task.Run(() => videoSource.SignalToStop());
+                await Task.Run(() => source.SignalToStop());
                 // 等待相機停止
-                await Task.Run(() => videoSource.WaitForStop());
+                await Task.Run(() => source.WaitForStop());
 
                 // 如果視訊來源不再需要，將其設為null
-                videoSource = null;
+                if (videoSource == source) videoSource = null;
             }
         }
         public bool IsRunning() { return (videoSource != null && videoSource.IsRunning); }
