@@ -51,7 +51,7 @@ namespace GarraDor
 
             ResolutionListBox.ItemsSource = items;
 
-            this.KeyDown += ResolutionSelectionWindow_KeyDown;
+            this.AddHandler(KeyDownEvent, new KeyEventHandler(ResolutionSelectionWindow_KeyDown), true);
             this.PreviewKeyDown += ResolutionSelectionWindow_PreviewKeyDown;
         }
 
