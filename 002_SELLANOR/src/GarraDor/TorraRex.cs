@@ -149,6 +149,7 @@ namespace GarraDor
             // The floor of 0.1 stops the timing division from blowing up or reaching zero.
             _speedMultiplier = Math.Max(0.1, speedMultiplier);
             _autoAdjustSpeed = autoAdjustSpeed;
+            _pauseRequested = false;
             _currentIndex = 0;
             _isRunning = true;
 
@@ -171,9 +172,9 @@ namespace GarraDor
                     // An index past the end means the list is finished. With looping it wraps to
                     // 0; otherwise the thread ends. Removing files while playing relies on this
                     // check.
-                    if (_currentIndex >= _playlist.Count)
+                    if (_currentIndex >= _playlist.Count || _currentIndex < 0)
                     {
-                        if (_loopPlaylist)
+                        if (_loopPlaylist && _playlist.Count > 0)
                             _currentIndex = 0;
                         else
                             break;
@@ -208,9 +209,8 @@ namespace GarraDor
                     {
 
                         // Leaving the decode loop here skips OnVideoFinished below and moves to
-                        // the next open. Note that _pendingSeekTime is cleared after this loop, so
-                        // a seek on the current file takes effect only when it is read before
-                        // that.
+                        // the next open. Note that _pendingSeekTime is kept after this loop, so
+                        // the next open applies it.
                         if (_seekRequested)
                         {
                             // 跳轉需求在解碼迴圈內被看到 → 立刻跳出，讓外層用 _pendingSeekTime 重新 Seek
@@ -296,12 +296,16 @@ namespace GarraDor
 
                 _capture?.Release();
 
-                if (!_seekRequested)
+                bool switched = _seekRequested;
+                if (!switched)
                     OnVideoFinished?.Invoke(videoPath);
 
                 _seekRequested = false;
-                _pendingSeekTime = TimeSpan.Zero;
-                _currentIndex++;
+                if (!switched)
+                {
+                    _pendingSeekTime = TimeSpan.Zero;
+                    _currentIndex++;
+                }
             }
 
             _isRunning = false;
@@ -356,8 +360,8 @@ namespace GarraDor
             }
         }
 
-        public void Pause() => _pauseRequested = true;
-        public void Resume() => _pauseRequested = false;
+        public void Pause() { _pauseRequested = true; _pauseEvent.Reset(); }
+        public void Resume() { _pauseRequested = false; _pauseEvent.Set(); }
         public void Stop()
         {
             _isRunning = false;
@@ -624,9 +628,9 @@ namespace GarraDor
 
                 lock (_playlistLock)
                 {
-                    if (_currentIndex >= _playlist.Count)
+                    if (_currentIndex >= _playlist.Count || _currentIndex < 0)
                     {
-                        if (_loopPlaylist)
+                        if (_loopPlaylist && _playlist.Count > 0)
                             _currentIndex = 0;
                         else
                             break;
@@ -645,7 +649,8 @@ namespace GarraDor
                     OnVideoFinished?.Invoke(videoPath);
 
                 _seekRequested = false;
-                _pendingSeekTime = TimeSpan.Zero;
+                if (playedOk)
+                    _pendingSeekTime = TimeSpan.Zero;
 
                 // When playback is interrupted, the index was already moved by whoever requested
                 // the switch, so only a normal end advances to the next file.
@@ -693,6 +698,7 @@ namespace GarraDor
                 Console.WriteLine(OEMManager.Current.APP_NAME + ": 硬解失敗，fallback 軟解");
                 StartFFmpegProcess(videoPath, _pendingSeekTime, false);
             }
+            _pendingSeekTime = TimeSpan.Zero;
 
             try
             {
@@ -743,6 +749,7 @@ namespace GarraDor
             catch (Exception ex)
             {
                 Console.WriteLine(OEMManager.Current.APP_NAME + ": FFmpeg Pipe 播放例外: " + ex.Message);
+                _isRunning = false;
             }
             finally
             {
@@ -852,9 +859,11 @@ namespace GarraDor
                     "-hide_banner -loglevel error " +
                     hw +
                     seekArg +
+                    "-re " +
                     $"-i \"{inputPath}\" " +
                     "-an -sn " +
                     $"-vf \"{vf}\" " +
+                    $"-r {_pipeFps} " +
                     "-pix_fmt bgr24 -f rawvideo pipe:1";
 
                 var psi = new ProcessStartInfo
