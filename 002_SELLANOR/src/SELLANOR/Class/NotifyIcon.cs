@@ -157,7 +157,6 @@ namespace SELLANOR.Class
         public void Exit()
         {
             notifyIcon.Dispose();
-            System.Windows.Forms.Application.Restart();
             GallaRo.Log.Info($"{GallaRo.OEMManager.Current.APP_NAME}: Exit: Shutdown");
             Console.WriteLine($"{GallaRo.OEMManager.Current.APP_NAME}: Exit: Shutdown");
             System.Windows.Application.Current.Shutdown();
