@@ -66,6 +66,8 @@ namespace SELLANOR.Common
 
         private bool _isAutoFitMode = false;
 
+        private bool _isReloadingForLoop = false;
+
         private TimeSpan _videoDuration = TimeSpan.Zero;
 
         private static readonly HashSet<string> SupportedVideoFormats = new HashSet<string> { ".mp4", ".gif", ".mov", ".avi" };
@@ -466,11 +468,11 @@ namespace SELLANOR.Common
         private void SetOutputFolder_Click(object sender, RoutedEventArgs e)
         {
 
-            outputVideosPath = settingsManager.GetStringValue("OutputFolder"); 
+            string lastOutputPath = settingsManager.GetStringValue("OutputFolder"); 
 
             System.Windows.Forms.FolderBrowserDialog folderBrowserDialog = new System.Windows.Forms.FolderBrowserDialog
             {
-                SelectedPath = outputVideosPath
+                SelectedPath = string.IsNullOrEmpty(lastOutputPath) ? outputVideosPath : lastOutputPath
             };
 
             if (folderBrowserDialog.ShowDialog() == System.Windows.Forms.DialogResult.OK)
@@ -559,7 +561,9 @@ namespace SELLANOR.Common
 
             // The default crop needs the canvas already sized by SetImageRange, so this call must
             // stay after it.
-            GetCutDefault_Click(null, null);
+            if (!_isReloadingForLoop)
+                GetCutDefault_Click(null, null);
+            _isReloadingForLoop = false;
 
         }
 
@@ -672,6 +676,7 @@ namespace SELLANOR.Common
                     orgMP4File = filePath;
 
                     // 停止並清除先前資源
+                    _isReloadingForLoop = false;
                     backgroundMediaViewer.Stop();
 
                     // 設置新影片
@@ -1275,8 +1280,9 @@ namespace SELLANOR.Common
         private void backgroundMediaElement_MediaEnded(object sender, RoutedEventArgs e)
         {
             backgroundMediaViewer.Position = TimeSpan.Zero;
-            // Setting Source again reloads the media to loop it, which raises MediaOpened again
-            // and reapplies the default crop.
+            // Setting Source again reloads the media to loop it, which raises MediaOpened again;
+            // the current crop is kept for that reload.
+            _isReloadingForLoop = true;
             backgroundMediaViewer.Source = new Uri(orgMP4File, UriKind.RelativeOrAbsolute);
 
             backgroundMediaViewer.Play();
