@@ -106,14 +106,14 @@ namespace SELLANOR.Common
             if (!(mode.dmPelsWidth == portraitHeight && mode.dmPelsHeight == portraitWidth))
                 return false;
 
-            // The target orientation is always 90 or 270, chosen from the current one.
+            // The target orientation is chosen from the current one.
             var portraitOrientation = GetPortraitOrientation(mode.dmDisplayOrientation);
             var orientationWasPortrait = mode.dmDisplayOrientation == DMDO_DEFAULT ||
                                          mode.dmDisplayOrientation == DMDO_180;
             var targetIsPortrait = portraitOrientation == DMDO_DEFAULT ||
                                    portraitOrientation == DMDO_180;
 
-            // Pixel sizes are swapped only when moving from 0 or 180 to 90 or 270. For example,
+            // Pixel sizes are swapped only when moving between 0 or 180 and 90 or 270. For example,
             // 1920x440 at DMDO_DEFAULT becomes 440x1920 at DMDO_270.
             if (orientationWasPortrait != targetIsPortrait)
             {
@@ -140,8 +140,8 @@ namespace SELLANOR.Common
         }
 
         /// <summary>
-        /// From 0 the panel turns to 270 and from 180 to 90; 90 and 270 stay as they are, and
-        /// unknown values map to 270.
+        /// From 0 the panel turns to 270 and from 180 to 90; from 90 it turns to 0 and from 270
+        /// to 180, and unknown values map to 270.
         /// </summary>
         private static int GetPortraitOrientation(int currentOrientation)
         {
@@ -150,11 +150,11 @@ namespace SELLANOR.Common
                 case DMDO_DEFAULT:
                     return DMDO_270;
                 case DMDO_90:
-                    return DMDO_90;
+                    return DMDO_DEFAULT;
                 case DMDO_180:
                     return DMDO_90;
                 case DMDO_270:
-                    return DMDO_270;
+                    return DMDO_180;
                 default:
                     return DMDO_270;
             }
