@@ -2,6 +2,7 @@ using System;
 using System.Collections.ObjectModel;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Shapes;
@@ -160,6 +161,7 @@ namespace SELLANOR.Page.AURA_LITE_II_Digital
 
         public void ExitControl()
         {
+            StopClock();
         }
 
         public int DeviceNotifyCallback(IntPtr context, int type, IntPtr setting)
@@ -217,13 +219,13 @@ namespace SELLANOR.Page.AURA_LITE_II_Digital
             {
                 return;
             }
-            // HookNo 0 means the sensor path is set but readings may not be ready yet, so there is
-            // a short wait before starting. -1 means no path, and the clock stays off.
+            // HookNo 0 means the sensor path is set but readings may not be ready yet, so StartClock
+            // is tried again after a short wait. -1 means no path, and the clock stays off.
             switch (cpuid.HookNo)
             {
                 case 0:
                     // 設置了路徑但沒錯誤 防調用太快
-                    Thread.Sleep(500); StartClock();
+                    CpuRun = false; Task.Delay(500).ContinueWith(t => Dispatcher.BeginInvoke(new Action(StartClock)));
                     break;
                 case -1:
                     // 沒讀取路徑
@@ -362,12 +364,12 @@ namespace SELLANOR.Page.AURA_LITE_II_Digital
                     LED_Display_Sw(Loop_LEDcpugpufan);
                     break;
                 case 1:
-                    temp = cpuid.ListSensorGpuTEM[GPU_Selection].Value;
+                    temp = cpuid.ListSensorGpuTEM.Count > 0 ? cpuid.ListSensorGpuTEM[GPU_Selection].Value : 0.0f;
                     Loop_LEDcpugpufan = LEDcpugpufan;
                     LED_Display_Sw(Loop_LEDcpugpufan);
                     break;
                 case 2:
-                    temp = cpuid.ListSensorFan[FAN_Selection].Value;
+                    temp = cpuid.ListSensorFan.Count > 0 ? cpuid.ListSensorFan[FAN_Selection].Value : 0.0f;
                     Loop_LEDcpugpufan = LEDcpugpufan;
                     LED_Display_Sw(Loop_LEDcpugpufan);
                     break;
@@ -387,13 +389,13 @@ namespace SELLANOR.Page.AURA_LITE_II_Digital
                     if (Loop_Count == 1)
                     {
                         Loop_LEDcpugpufan = 1;
-                        temp = cpuid.ListSensorGpuTEM[GPU_Selection].Value;
+                        temp = cpuid.ListSensorGpuTEM.Count > 0 ? cpuid.ListSensorGpuTEM[GPU_Selection].Value : 0.0f;
                         LED_Display_Sw(Loop_LEDcpugpufan);
                     }
                     if (Loop_Count == 2)
                     {
                         Loop_LEDcpugpufan = 2;
-                        temp = cpuid.ListSensorFan[FAN_Selection].Value;
+                        temp = cpuid.ListSensorFan.Count > 0 ? cpuid.ListSensorFan[FAN_Selection].Value : 0.0f;
                         LED_Display_Sw(Loop_LEDcpugpufan);
                     }
                     // The timer ticks once a second, so Loop_S counts seconds within the current
@@ -413,8 +415,8 @@ namespace SELLANOR.Page.AURA_LITE_II_Digital
                     data2 = cpuid.sENSORcpuUTI.Value;
                     break;
                 case 1:
-                    data1 = cpuid.ListSensorGpuPOW[GPU_Selection].Value;
-                    data2 = cpuid.ListSensorGpuUTI[GPU_Selection].Value;
+                    data1 = cpuid.ListSensorGpuPOW.Count > 0 ? cpuid.ListSensorGpuPOW[GPU_Selection].Value : 0.0f;
+                    data2 = cpuid.ListSensorGpuUTI.Count > 0 ? cpuid.ListSensorGpuUTI[GPU_Selection].Value : 0.0f;
                     break;
             }
 
