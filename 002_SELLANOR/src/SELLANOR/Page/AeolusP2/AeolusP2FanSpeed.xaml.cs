@@ -552,6 +552,8 @@ namespace SELLANOR.Page.AeolusP2
             this.G_BtnDown = false;
             this.ellipseMV.Background = null;
             this.ellipseMV = new Grid();
+            this.hid.FileWriteUse_Speedr();
+            this.hid.USB_41HAllInOne(2, 0);
             this.EllipseInt = 0;
             this.Ellipse_1_Dl.Visibility = Visibility.Collapsed;
             this.Ellipse_1_Dg.Visibility = Visibility.Collapsed;
@@ -1742,8 +1744,9 @@ namespace SELLANOR.Page.AeolusP2
                     this.Grid_Graph.Visibility = Visibility.Visible;
                     this.StackPanel_GraphList.Visibility = Visibility.Visible;
                     this.SetHubPortData((int)this.BeforePort, 2, -1);
+                    this.Set_FwNt(22);
                     // Selects the stored sensor of the current port. That choice reaches Set_FwNt
-                    // through SetCpu and is saved before this call records mode 2.
+                    // through SetCpu and is saved after mode 2 is recorded above.
                     if (this.BeforePort == 0)
                     {
                         this.SetCpu(this.P0.Gno, 0);
@@ -1764,7 +1767,6 @@ namespace SELLANOR.Page.AeolusP2
                     {
                         this.SetCpu(this.P4.Gno, 0);
                     }
-                    this.Set_FwNt(22);
                     return;
                 case 31:
                     this.Set_FwNt(31);
