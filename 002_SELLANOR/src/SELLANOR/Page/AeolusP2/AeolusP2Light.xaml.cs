@@ -1454,6 +1454,7 @@ namespace SELLANOR.Page.AeolusP2
             Set_HubPort_Data(3, Get_HidNo_ToTxt(n.lightIn3.Ef[3]), Get_HidNo_ToTxt(n.lightOu3.Ef[3]), Get_HidNo_ToTxt(n.lightAl3.Ef[3]));
             Set_HubPort_Data(4, Get_HidNo_ToTxt(n.lightIn4.Ef[3]), Get_HidNo_ToTxt(n.lightOu4.Ef[3]), Get_HidNo_ToTxt(n.lightAl4.Ef[3]));
 
+            Init_SetFw_Off = false;
             Print();
         }
 
