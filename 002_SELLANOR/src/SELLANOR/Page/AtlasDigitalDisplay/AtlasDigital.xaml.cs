@@ -131,12 +131,13 @@ namespace SELLANOR.Page.AtlasDigitalDisplay
         }
 
         /// <summary>
-        /// Standalone constructor. It opens AtlasSettings.ini under the app folder itself and never
-        /// assigns hid, so it must not be used where the Init steps dereference hid.
+        /// Standalone constructor. It opens AtlasSettings.ini under the app folder itself instead of
+        /// taking the ini file from hid.
         /// </summary>
         public AtlasDigital(HIDB538II hIDB538, Window win, bool b)
         {
             InitializeComponent();
+            hid = hIDB538;
 
             string iniPath = Path.Combine(AppLocalPaths.BaseFolder, "AtlasSettings.ini");
             this.ini = new HIDB538II.IniFile(iniPath);
@@ -165,6 +166,12 @@ namespace SELLANOR.Page.AtlasDigitalDisplay
         /// </summary>
         public void Re()
         {
+            if (flashTimer == null)
+            {
+                flashTimer = new DispatcherTimer();
+                flashTimer.Interval = TimeSpan.FromMilliseconds(380);
+                flashTimer.Tick += FlashTimer_Tick;
+            }
             flashTimer.Start();
             hid.Start();
         }
