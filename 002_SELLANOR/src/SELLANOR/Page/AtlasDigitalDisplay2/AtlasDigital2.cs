@@ -63,10 +63,12 @@ namespace SELLANOR.Page.AtlasDigitalDisplay2
                 {
 
                     case PBT_APMSUSPEND:
+                        // Suspend stops the timer and resume restarts it; both skip a timer that
+                        // was never created.
+                        clockTimer?.Stop();
+                        break;
                     case PBT_APMRESUMEAUTOMATIC:
-                        // Both suspend and resume restart the timer; a suspend arriving before the
-                        // timer exists fails here.
-                        clockTimer.Start();
+                        clockTimer?.Start();
                         break;
                 }
             });
@@ -76,7 +78,7 @@ namespace SELLANOR.Page.AtlasDigitalDisplay2
         {
             // Stops the device before the timer so no further tick writes after shutdown begins.
             hid.B538_SetStop();
-            clockTimer.Stop();
+            clockTimer?.Stop();
         }
         public void Re()//#1
         {
@@ -84,7 +86,7 @@ namespace SELLANOR.Page.AtlasDigitalDisplay2
 
         public void ExitControl()//#1
         {
-
+            clockTimer?.Stop();
         }
 
 
@@ -100,7 +102,7 @@ namespace SELLANOR.Page.AtlasDigitalDisplay2
             Init_CpuId();
 
             // Without a running sensor source the timer is never created, so clockTimer stays null
-            // and the suspend, resume and session-end handlers would fail on it.
+            // and the suspend, resume and session-end handlers skip it.
             if (!CpuRun)
                 return;
 
@@ -166,14 +168,14 @@ namespace SELLANOR.Page.AtlasDigitalDisplay2
             }
             if (cpuid == null)
                 return;
-            // HookNo 0 is treated as the sensor source not being ready: this waits half a second
-            // on the UI thread and retries StartClock, which calls back here, so it repeats until
+            // HookNo 0 is treated as the sensor source not being ready: this schedules StartClock
+            // to run again after half a second without blocking the UI thread, so it repeats until
             // HookNo changes.
             switch (cpuid.HookNo)
             {
                 case 0:
-                    Thread.Sleep(500);
-                    StartClock();
+                    CpuRun = false;
+                    Task.Delay(500).ContinueWith(t => Dispatcher.BeginInvoke(new Action(StartClock)));
                     return;
                 case -1:
                     CpuRun = false;
@@ -291,9 +293,9 @@ namespace SELLANOR.Page.AtlasDigitalDisplay2
             byte num1 = (byte)((number / 100) % 10);
             byte num2 = (byte)((number / 10) % 10);
             byte num3 = (byte)(number % 10);
-            // Zero with show false is the blank state used for OFF mode; a zero reading of the
+            // OFF mode with show false is the blank state; a zero reading of the
             // shown source still gets digits drawn.
-            if (number == 0f && !show)
+            if (BufferMod == 0 && !show)
             {
                 Img_num1.Visibility = Visibility.Hidden;
                 Img_num3.Visibility = Visibility.Hidden;
@@ -482,11 +484,11 @@ namespace SELLANOR.Page.AtlasDigitalDisplay2
                     UpdateUI_Mode(hid.GetMode);
                 }
             }
-            // Reads the GPU sensor at hid.Setting_GPU_Index with no bounds check, so the index
-            // must stay within cpuid.ListSensorGpuTEM; StartClock clamps it through
+            // Reads the GPU sensor at hid.Setting_GPU_Index, or 0 when the index is past the end
+            // of cpuid.ListSensorGpuTEM; StartClock clamps it through
             // GetList_CpuIDGpu before the timer starts.
             float num1 = cpuid.sENSORcpuTEM.Value;
-            float num2 = cpuid.ListSensorGpuTEM[hid.Setting_GPU_Index].Value;
+            float num2 = cpuid.ListSensorGpuTEM.Count() > hid.Setting_GPU_Index ? cpuid.ListSensorGpuTEM[hid.Setting_GPU_Index].Value : 0f;
             var (c1, c2, c3, d1) = UpdateUI_Temp(num1, BufferMod == 1);
 
             hid.CpuH = c1;
@@ -502,8 +504,7 @@ namespace SELLANOR.Page.AtlasDigitalDisplay2
             hid.SetGpuDot = d2 ? (byte)1 : (byte)0;
 
             var (a1, a2, a3, d3) = UpdateUI_Temp(num4, BufferMod == 3);
-            // The ambient call above may already have made the digits visible, so OFF needs this
-            // extra blank call after it.
+            // In OFF mode this extra blank call repeats the blank state after the ambient call.
             if (BufferMod == 0)
             {
                 UpdateUI_Temp(0, false);
