@@ -214,8 +214,9 @@ namespace SELLANOR.Page.ChioneDigitalDisplay
 
             else if (hid.Covert_InitC == 1)// F convert
             {
-                // All three leading digits are always concatenated here, so (1,7,6) gives 176.
-                tempStrF = $"{digit3}{digit4}{digit5}";
+                // Three leading digits are concatenated, so (1,7,6) gives 176; a blank leading
+                // position (0 or 32) leaves only digit4 and digit5.
+                tempStrF = (digit3 != 0 && digit3 != 32) ? $"{digit3}{digit4}{digit5}" : $"{digit4}{digit5}";
                 numValF = Convert.ToInt32(tempStrF);
 
                 
