@@ -341,10 +341,14 @@ namespace SELLANOR.Page.ChioneVA
 
                 a = Convert.ToInt32(tnInt / 100);
                 b = Convert.ToInt32((tnInt % 100) / 10);
-                // The remainder of the float product is rounded here. Unlike SetGpuTemp, this
-                // method has no check folding 10 back to 0, so a value that rounds up to 10 falls
-                // to the default pattern in NoToBy.
+                // The remainder of the float product is rounded here. As in SetGpuTemp, a value
+                // that rounds up to 10 is folded back to 0.
                 c = Convert.ToInt32((t * 10) % 10);
+
+                if (c == 10)
+                {
+                    c = 0;
+                }
 
                 // Readings of 99 and above show 9, 9, 9 because three digits cannot hold them with
                 // a decimal place.
