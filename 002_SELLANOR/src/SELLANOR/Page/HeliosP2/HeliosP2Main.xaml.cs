@@ -23,6 +23,7 @@ namespace SELLANOR.Page.HeliosP2
         private HeliosP2CircularProgressBar _viewModelFanSpeed;
 
         HeliosSerial messenger = null;
+        private DispatcherTimer timer;
         private static string strUSB_vid = "1B80";
         private static string strUSB_pid = "B540";
 
@@ -64,17 +65,18 @@ namespace SELLANOR.Page.HeliosP2
             Voltage3V3Gauge.DataContext = _viewModelVoltage3V3;
 
             // Timer for updating AIO info
-            DispatcherTimer timer = new DispatcherTimer
+            timer = new DispatcherTimer
             {
                 Interval = TimeSpan.FromSeconds(1)
             };
-            // The timer is local and never stopped here, so it keeps ticking for as long as the
-            // dispatcher holds it, even after ExitControl.
+            // The timer is stopped by ExitControl and on Unloaded, and started again on Loaded.
             timer.Tick += (sender, args) =>
             {
                 UpdateData();
             };
             timer.Start();
+            Loaded += (sender, args) => timer.Start();
+            Unloaded += (sender, args) => timer.Stop();
         }
         /// <summary>
         /// Sends the 0x71 stop code but keeps messenger, so a later startConnect restarts the same
@@ -82,6 +84,7 @@ namespace SELLANOR.Page.HeliosP2
         /// </summary>
         public void ExitControl()
         {
+            timer?.Stop();
             if (messenger != null)
                 messenger.SafeStop(0x71);
         }
