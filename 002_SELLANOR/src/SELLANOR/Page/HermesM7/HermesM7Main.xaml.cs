@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -181,8 +182,8 @@ namespace SELLANOR.Page.HermesM7
 
         /// <summary>
         /// This waits for the CPUID source stored in App.Current.Properties. HookNo 0 means it is
-        /// still loading, so the method sleeps 500 ms and retries. -1 means no sensor data, and the
-        /// clock stays stopped. Any other value starts the clock.
+        /// still loading, so the method runs again after 500 ms without blocking. -1 means no
+        /// sensor data, and the clock stays stopped. Any other value starts the clock.
         /// </summary>
         public void CPUID()
         {
@@ -197,13 +198,13 @@ namespace SELLANOR.Page.HermesM7
 
             int HookNo = cpuid.HookNo;
 
-            // The retry blocks the calling thread and recurses for as long as HookNo stays 0.
+            // The retry repeats for as long as HookNo stays 0. It stops the clock first, so a clock
+            // started meanwhile is not given a second Tick handler by StartClock.
             if (HookNo == 0)
             {
                 // 讀取中
-                Thread.Sleep(500);
-
-                CPUID();
+                CpuRun = false;
+                Task.Delay(500).ContinueWith(t => Dispatcher.BeginInvoke(new Action(() => { StopClock(); CPUID(); })));
                 return;
             }
 
@@ -765,7 +766,8 @@ namespace SELLANOR.Page.HermesM7
                 }
 
                 // The counter a starts at zero on each call and is never reset inside Show. If no
-                // saved name matches any of the three GPUs, the first GPU's name is shown.
+                // saved name matches any of the three GPUs outside CPU mode, the first GPU's name
+                // is shown.
                 if (GpuName1.Equals(user.DataName))
                 {
                     a++;
@@ -781,7 +783,7 @@ namespace SELLANOR.Page.HermesM7
                     a++;
                     DisplayGpu_Selected.Text = GpuName3;
                 }
-                if (a == 0)
+                if (a == 0 && userData != 1)
                 {
                     DisplayGpu_Selected.Text = GpuName1;
                 }
