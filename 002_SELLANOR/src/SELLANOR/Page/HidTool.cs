@@ -212,7 +212,7 @@ namespace SELLANOR.Page
         public bool Create()
         {
 
-            if (HidIntPtr != IntPtr.Zero)
+            if (HidIntPtr != IntPtr.Zero && HidIntPtr != ((IntPtr)INVALID_HANDLE_VALUE))
             {
                 return true;
             }
@@ -694,6 +694,7 @@ namespace SELLANOR.Page
                     await _stream.WriteAsync(buffer, 0, buffer.Length);
                 }catch
                 {
+                    return false;
                 }
                 return true;
             }
