@@ -130,11 +130,13 @@ namespace SELLANOR.Page.Home
         /// </summary>
         private async void network()
         {
+            ManualResetEvent sEvent = SEventNetwork;
+            ManualResetEvent pEvent = PEventNetwork;
             bool run = true;
             do
             {
-                PEventNetwork.WaitOne(Timeout.Infinite);
-                if (SEventNetwork.WaitOne(0))
+                pEvent.WaitOne(Timeout.Infinite);
+                if (sEvent.WaitOne(0))
                 {
                     run = false;
                     break;
@@ -199,17 +201,20 @@ namespace SELLANOR.Page.Home
 
             if (b)
             {
+                Scpu.Set();
                 Scpu = new ManualResetEvent(false);
                 Pcpu = new ManualResetEvent(true);
+                ManualResetEvent sEvent = Scpu;
+                ManualResetEvent pEvent = Pcpu;
                 ThreadCpuid = new Thread(async () =>
                 {
                     bool run = true;
                     do
                     {
-                        Pcpu.WaitOne(Timeout.Infinite);
+                        pEvent.WaitOne(Timeout.Infinite);
                         // Stop is checked after the pause gate, the same order as the network
                         // loop.
-                        if (Scpu.WaitOne(0)) break;
+                        if (sEvent.WaitOne(0)) break;
 
                         if (null == winmain)
                         {
