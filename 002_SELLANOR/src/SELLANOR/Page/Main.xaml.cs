@@ -1793,10 +1793,9 @@ namespace SELLANOR.Page
                 if (boolB541 == false) { hIDB541 = null; }
                 if (boolB542 == false) { hIDB542 = null; }
 
-                if (boolB541 & hIDB541 == null) { hIDB541 = new HIDB541(devicePathB541, HookHidToMain, VerH, VerL); }
-                // The VerH and VerL passed here are those of the PID that triggered the call, for
-                // both handles.
-                if (boolB542 & hIDB542 == null) { hIDB542 = new HIDB542(devicePathB542, HookHidToMain, VerH, VerL); }
+                if (boolB541 & hIDB541 == null) { hIDB541 = new HIDB541(devicePathB541, HookHidToMain, firmware_H541, firmware_L541); }
+                // Each handle receives the firmware version probed for its own device.
+                if (boolB542 & hIDB542 == null) { hIDB542 = new HIDB542(devicePathB542, HookHidToMain, firmware_H542, firmware_L542); }
 
 
                 // An existing page is first given mode 0 with the current handles. The mode that
@@ -1900,6 +1899,8 @@ namespace SELLANOR.Page
                         // A new CPUID upload hook is added on every arrival, and nothing in this
                         // switch removes it when the device goes offline.
                         cpuid.hookup += new CPUID.HookUp(hIDB53A.HookCpuIdUp);
+                        boreasM2?.ExitControl();
+                        boreasM2 = null;
 
                         if (boreasM2 == null)
                         {
@@ -1920,6 +1921,8 @@ namespace SELLANOR.Page
                     {
 
                         hIDB538III = new HIDB538III();
+                        atlasDigital2?.ExitControl();
+                        atlasDigital2 = null;
                         if (atlasDigital2 == null)
                         {
                             atlasDigital2 = new AtlasDigital2(hIDB538III);
@@ -1938,6 +1941,8 @@ namespace SELLANOR.Page
                     {
                         hIDB53C = new HIDB53CII(sDevPath, HookHidToMain);
                         cpuid.hookup += new CPUID.HookUp(hIDB53C.HookCpuIdUp);
+                        chioneDigital?.ExitControl();
+                        chioneDigital = null;
                         if (chioneDigital == null)
                         {
                             chioneDigital = new ChioneDigital(hIDB53C, this);
@@ -2160,6 +2165,8 @@ namespace SELLANOR.Page
                     {
                         hIDB533 = new HIDB533(sDevPath, HookHidToMain);
                         cpuid.hookup += new CPUID.HookUp(hIDB533.HookCpuIdUp);
+                        chioneVa?.ExitControl();
+                        chioneVa = null;
 
                         if (chioneVa == null)
                         {
@@ -2177,6 +2184,8 @@ namespace SELLANOR.Page
                     else
                     {
                         hIDB54D = new HIDB54D();
+                        _auraLiteIIdigital?.ExitControl();
+                        _auraLiteIIdigital = null;
                         if (_auraLiteIIdigital == null)
                         {
                             _auraLiteIIdigital = new auraLiteIIdigital(hIDB54D);
