@@ -1843,12 +1843,15 @@ namespace SELLANOR.Page.MainLCDDisplay
                                 {
                                     try
                                     {
-                                        destroyConnect();
-                                        startConnect();
-
-                                        if (messenger != null && messenger.Status())
+                                        connected = this.Dispatcher.Invoke(() =>
                                         {
-                                            connected = true;
+                                            destroyConnect();
+                                            startConnect();
+                                            return messenger != null && messenger.Status();
+                                        });
+
+                                        if (connected)
+                                        {
                                             break;
                                         }
                                     }
@@ -1859,6 +1862,8 @@ namespace SELLANOR.Page.MainLCDDisplay
 
                                 if (connected)
                                 {
+                                    this.Dispatcher.Invoke(() =>
+                                    {
                                     switch (nCurrentStartTheme)
                                     {
                                         case (int)LCDStartTheme.DataTheme_1:
@@ -1880,6 +1885,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                                             break;
                                     }
                                     this.messenger.SendTimerOut((uint)0, false);
+                                    });
                                 }
                             }
                             finally
@@ -2012,6 +2018,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                 languageResource.Source = new Uri(@"..\Lang\Zenrilin-Cast.en.xaml", UriKind.Relative);
             }
 
+            Lang.LanguageManager.Instance.ChangeLanguage(lang);
         }
     }
 }
