@@ -5,6 +5,8 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Management;
+using System.Reflection;
+using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Threading;
 using System.Threading.Tasks;
@@ -191,6 +193,7 @@ namespace SELLANOR.Page.MainLCDDisplay
             using (FileStream stream = File.OpenRead(file))
             {
                 BinaryFormatter bf = new BinaryFormatter();
+                bf.Binder = new ThemeFileBinder(typeof(T).Assembly);
 
                 try
                 {
@@ -204,6 +207,36 @@ namespace SELLANOR.Page.MainLCDDisplay
             }
 
             return UsrClassDisplay;
+        }
+
+        private sealed class ThemeFileBinder : SerializationBinder
+        {
+            private readonly Assembly _allowed;
+
+            public ThemeFileBinder(Assembly allowed) { _allowed = allowed; }
+
+            public override Type? BindToType(string assemblyName, string typeName)
+            {
+                Type? type = Type.GetType($"{typeName}, {assemblyName}");
+                if (type == null || !IsAllowed(type))
+                    throw new SerializationException($"Type not permitted: {typeName}");
+                return type;
+            }
+
+            private bool IsAllowed(Type t)
+            {
+                if (t.IsArray) return IsAllowed(t.GetElementType()!);
+                if (t.IsGenericType)
+                {
+                    Type def = t.GetGenericTypeDefinition();
+                    bool okDef = def == typeof(List<>) || def == typeof(Dictionary<,>) || def == typeof(KeyValuePair<,>)
+                        || def.Assembly == _allowed
+                        || (t.BaseType != null && t.BaseType.IsGenericType && t.BaseType.GetGenericTypeDefinition() == typeof(EqualityComparer<>));
+                    return okDef && t.GetGenericArguments().All(IsAllowed);
+                }
+                return t.Assembly == _allowed || t.IsPrimitive || t.IsEnum || t == typeof(string) || t == typeof(decimal)
+                    || t == typeof(DateTime) || t == typeof(TimeSpan) || t == typeof(Guid);
+            }
         }
 
         public void ExitControl()
