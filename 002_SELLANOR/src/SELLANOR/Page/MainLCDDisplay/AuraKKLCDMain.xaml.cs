@@ -1802,10 +1802,11 @@ public partial class AuraKKLCDMain : System.Windows.Controls.UserControl
                                 case AuraKKLCDMain.THEME_ID02:
                                 case AuraKKLCDMain.THEME_ID03:
                                     {
+                                        int nResumeBlockMode = nCurrentStartTheme;
                                         if (nCurrentStartTheme == AuraKKLCDMain.THEME_ID03)
-                                            nCurrentStartTheme = AuraKKLCDMain.THEME_ID04;
+                                            nResumeBlockMode = AuraKKLCDMain.THEME_ID04;
                                         if (DataThemeA != null)
-                                            DataThemeA.ReturnFromAPM_RESUMEAUTOMATIC(messenger, nCurrentStartTheme);
+                                            DataThemeA.ReturnFromAPM_RESUMEAUTOMATIC(messenger, nResumeBlockMode);
                                     }
                                     break;
                                 case AuraKKLCDMain.THEME_ID04:
@@ -1972,6 +1973,7 @@ public partial class AuraKKLCDMain : System.Windows.Controls.UserControl
         {
             dictionaryList.Source = new Uri("..\\Lang\\Zenrilin-Cast.en.xaml", UriKind.Relative);
         }
+        Lang.LanguageManager.Instance.ChangeLanguage(lang);
     }
     #endregion Changed Language
 
