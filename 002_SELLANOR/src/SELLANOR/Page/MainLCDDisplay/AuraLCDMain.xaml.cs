@@ -965,7 +965,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                                 Console.WriteLine(ReceivedMessage);
                                 string cleanedInput = ExtractFirstJsonObject(ReceivedMessage);
 
-                                MyFWInfoData myFWInfoData = JsonConvert.DeserializeObject<MyFWInfoData>(cleanedInput);
+                                MyFWInfoData myFWInfoData = cleanedInput == null ? null : JsonConvert.DeserializeObject<MyFWInfoData>(cleanedInput);
                                 if (myFWInfoData != null)
                                 {
                                     var Brightness = myFWInfoData.Brightness;
@@ -1925,6 +1925,7 @@ namespace SELLANOR.Page.MainLCDDisplay
             {
                 temp.Source = new Uri(@"..\Lang\Zenrilin-Cast.en.xaml", UriKind.Relative);
             }
+            Lang.LanguageManager.Instance.ChangeLanguage(lang);
         }
 	}
 }
