@@ -2170,6 +2170,7 @@ namespace SELLANOR.Page.MainLCDDisplay
             {
                 languageResource.Source = new Uri("..\\Lang\\Zenrilin-Cast.en.xaml", UriKind.Relative);
             }
+            Lang.LanguageManager.Instance.ChangeLanguage(lang);
         }
     }
 }
