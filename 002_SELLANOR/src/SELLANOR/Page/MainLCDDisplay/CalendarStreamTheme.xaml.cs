@@ -394,7 +394,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                 case 8:
                     {
                         bEnableChatGPT = false;
-                        switch (_Mode)
+                        switch (mode)
                         {
                             case 1:
                                 {
@@ -2529,7 +2529,6 @@ namespace SELLANOR.Page.MainLCDDisplay
                         // 不是文件路徑
                         strImageVideoFolder = imagePath;
                     }
-                    settingsManager.SetStringValue("CalendarBGImageFile", imagePath);
                     settingsManager.SetStringValue("ImageVideoFolder", strImageVideoFolder);
                     long fileSize = 0;
                     try
@@ -2991,10 +2990,10 @@ namespace SELLANOR.Page.MainLCDDisplay
         int BkInt = 0;
         RadioButton radioButtonOd;
         /// <summary>
-        /// Starts as a detached RadioButton so the null check in Button_Click_Apply passes before
-        /// any thumbnail is clicked.
+        /// Stays null until a thumbnail is clicked, so Button_Click_Apply then leaves the
+        /// background and its lock alone.
         /// </summary>
-        RadioButton radioButtonNw = new RadioButton();
+        RadioButton radioButtonNw = null;
         private void RadioButton_Click_BkImg(object sender, RoutedEventArgs e)
         {
             BkInt = 1;
@@ -3094,7 +3093,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                 radioButtonOd = r;
             }
 
-            if (i == 1)
+            if (i == 1 && radioButtonOd != r)
             {
                 r1.Click += RadioButton_Click_DeleteImg;//選擇RadioButton刪除
             }
@@ -3550,7 +3549,9 @@ namespace SELLANOR.Page.MainLCDDisplay
                     if (i == 1)
                     {
                         R.IsChecked = false;
-                        rs.Style = (Style)FindResource("RadioButton-LCD-LISTImageDelete");
+                        rs.Style = (Style)FindResource(rs.Tag.ToString().IndexOf("Default_") != -1 ? "RadioButton-LCD-LISTImageDeleteNull" : "RadioButton-LCD-LISTImageDelete");
+                        rs.Click -= RadioButton_Click_DeleteImg;
+                        rs.Click += RadioButton_Click_DeleteImg;
                     }
                     else if (i == 2)
                     {
