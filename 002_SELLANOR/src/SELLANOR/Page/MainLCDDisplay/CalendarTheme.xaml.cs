@@ -280,7 +280,7 @@ namespace SELLANOR.Page.MainLCDDisplay
 
         /// <summary>
         /// Same binding as GetResouceAndHandle_By_PID but keyed on style; style 8 further splits on
-        /// _Mode (1 or 2), which must be set first.
+        /// mode (1 or 2).
         /// </summary>
         public void GetResouceAndHandle_By_StyleAndID(int style, int mode, string pid)
         {
@@ -417,9 +417,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                 case 8:
                     {
                         bEnableChatGPT = false;
-                        // Reads the field _Mode, not the mode parameter, so the constructor's
-                        // value applies.
-                        switch (_Mode)
+                        switch (mode)
                         {
                             case 1:
                                 strMainName = "AuraLite2LCDMain";
@@ -498,7 +496,7 @@ namespace SELLANOR.Page.MainLCDDisplay
         private static readonly SolidColorBrush Red = new SolidColorBrush(Colors.Red);
         private double scale = 1;
         RadioButton radioButtonOd;
-        RadioButton radioButtonNw = new RadioButton();
+        RadioButton radioButtonNw = null;
         int BkInt = 0;
         TabItem tabItem = new TabItem();
 
@@ -720,10 +718,10 @@ namespace SELLANOR.Page.MainLCDDisplay
 
             if (strCalendarBGImageFile != null)
             {
-                // If the device is not connected, PlayBGFile fails and the saved path is cleared
-                // to "", so the preview background is not loaded on that start. settingsManager
-                // must not be null here.
-                if (!PlayBGFile(strCalendarBGImageFile, nLCDDisplayWidth, nLCDDisplayHeight))
+                // The saved path is cleared to "" only when the device is ready and the send
+                // fails; with no device the path is kept and only the preview is loaded.
+                // settingsManager must not be null here.
+                if (_messenger != null && _messenger.Status() && !PlayBGFile(strCalendarBGImageFile, nLCDDisplayWidth, nLCDDisplayHeight))
                 {
                     strCalendarBGImageFile = "";
                     settingsManager.SetStringValue("CalendarBGImageFile", strCalendarBGImageFile);
@@ -2570,7 +2568,7 @@ namespace SELLANOR.Page.MainLCDDisplay
         {
         }
         /// <summary>
-        /// Lets the user pick an image, saves it and its folder, passes it through ConvertDialog,
+        /// Lets the user pick an image, saves its folder, passes it through ConvertDialog,
         /// then shows the converted file as the background and adds it to the gallery.
         /// </summary>
         private void Button_Click_Add(object sender, RoutedEventArgs e)
@@ -2620,7 +2618,6 @@ namespace SELLANOR.Page.MainLCDDisplay
                         }
 
                         //寫入註冊檔
-                        settingsManager.SetStringValue("CalendarBGImageFile", imagePath);
                         settingsManager.SetStringValue("ImageVideoFolder", strImageVideoFolder);
 
                         // 檢查檔案大小是否超過500MB (500*1024*1024 bytes)
@@ -2875,8 +2872,8 @@ namespace SELLANOR.Page.MainLCDDisplay
                 return;
             }
 
-            // Clicking "None" in the XAML also sets radioButtonNw, so this guard only stops a null
-            // sender from a direct call.
+            // radioButtonNw stays null until a gallery tile is clicked, so Apply then leaves the
+            // background and lock state alone; clicking "None" in the XAML also sets it.
             if (radioButtonNw == null)
                 return;
 
@@ -2925,7 +2922,9 @@ namespace SELLANOR.Page.MainLCDDisplay
                     if (i == 1)
                     {
                         R.IsChecked = false;
-                        temp.Style = (Style)FindResource("RadioButton-LCD-LISTImageDelete");
+                        temp.Style = (Style)FindResource(temp.Tag.ToString().IndexOf("Default_") != -1 ? "RadioButton-LCD-LISTImageDeleteNull" : "RadioButton-LCD-LISTImageDelete");
+                        temp.Click -= RadioButton_Click_DeleteImg;
+                        temp.Click += RadioButton_Click_DeleteImg;
                     }
                     else if (i == 2)
                     {
@@ -3399,7 +3398,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                 R.Style = (Style)FindResource("RadioButton-LCD-LISTImageLock");
                 radioButtonOd = r;
             }
-            if (i == 1)
+            if (i == 1 && radioButtonOd != r)
             {
                 R.Click += RadioButton_Click_DeleteImg;
             }
