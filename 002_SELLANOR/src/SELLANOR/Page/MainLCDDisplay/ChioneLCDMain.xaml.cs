@@ -1918,7 +1918,7 @@ namespace SELLANOR.Page.MainLCDDisplay
             {
                 dict.Source = new Uri("..\\Lang\\Zenrilin-Cast.en.xaml", UriKind.Relative);
             }
-
+            Lang.LanguageManager.Instance.ChangeLanguage(lang);
         }
 
 
