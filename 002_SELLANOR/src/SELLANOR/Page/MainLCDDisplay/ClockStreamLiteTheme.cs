@@ -379,7 +379,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                     break;
                 case 8:
                     bEnableChatGPT = false;
-                    switch (_Mode)
+                    switch (mode)
                     {
                         case 1:
                             strMainName = nameof(AuraLite2LCDMain);//12
@@ -2906,6 +2906,8 @@ namespace SELLANOR.Page.MainLCDDisplay
             if (rbDelete.Tag.ToString().Trim().Equals(strClockBGImageFile.Trim(), StringComparison.OrdinalIgnoreCase))
             {
                 rbDelete.Style = (Style)FindResource("RadioButton-LCD-LISTImageLock");
+                rbDelete.Click -= RadioButton_Click_DeleteImg;
+                rbDelete.Click -= RadioButton_Click_DeleteMp4;
                 radioButtonOd = radioButton;
             }
 
@@ -3216,7 +3218,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                 return;
             }
 
-            if (radioButtonNw == null)
+            if (radioButtonNw == null || radioButtonNw.Tag == null)
             {
                 return;
             }
@@ -3249,7 +3251,17 @@ namespace SELLANOR.Page.MainLCDDisplay
             if (i == 1)
             {
                 R.IsChecked = false;
-                myR.Style = (Style)this.FindResource("RadioButton-LCD-LISTImageDelete");
+                myR.Style = (Style)this.FindResource(Path.GetFileName(myR.Tag.ToString()).StartsWith("Default_") ? "RadioButton-LCD-LISTImageDeleteNull" : "RadioButton-LCD-LISTImageDelete");
+                if (R.Parent == UniformGrid_Mp4)
+                {
+                    myR.Click -= RadioButton_Click_DeleteMp4;
+                    myR.Click += RadioButton_Click_DeleteMp4;
+                }
+                else
+                {
+                    myR.Click -= RadioButton_Click_DeleteImg;
+                    myR.Click += RadioButton_Click_DeleteImg;
+                }
             }
             if (i == 2)
             {
@@ -3627,7 +3639,7 @@ namespace SELLANOR.Page.MainLCDDisplay
         }
         private async void ReloadNoIsDataLoadedVideoCache(Dictionary<string, VideoData> videoCache)
         {
-            foreach (var kvp in videoCache)
+            foreach (var kvp in videoCache.ToList())
             {
                 string filePath = kvp.Key;
                 VideoData videoData = kvp.Value;
