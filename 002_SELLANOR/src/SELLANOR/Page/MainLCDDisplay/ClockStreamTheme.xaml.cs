@@ -414,7 +414,7 @@ namespace SELLANOR.Page.MainLCDDisplay
 
         /// <summary>
         /// Same binding as GetResouceAndHandle_By_PID, but keyed by style. Style 8 also depends on
-        /// _Mode, and any other mode leaves the collections unchanged.
+        /// mode, and any other mode leaves the collections unchanged.
         /// </summary>
         public void GetResouceAndHandle_By_StyleAndID(int style, int mode, string pid)
         {
@@ -510,7 +510,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                     break;
                 case 8:
                     bEnableChatGPT = false;
-                    switch (_Mode)
+                    switch (mode)
                     {
                         case 1:
                             strMainName = "AuraLite2LCDMain";
@@ -1266,7 +1266,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                 {
                     latestStreamBitmap?.Dispose();
                     // The scaled frame becomes the latest bitmap, and a clone is kept for sending.
-                    latestStreamBitmap = RenderFrameForLcd(source, nLCDDisplayWidth, nLCDDisplayHeight, _videoScaleMode);
+                    latestStreamBitmap = RenderFrameForLcd(source, nLCDStreamWidth, nLCDStreamHeight, _videoScaleMode);
                     sendFrame = (System.Drawing.Bitmap)latestStreamBitmap.Clone();
                 }
 
@@ -1500,7 +1500,7 @@ namespace SELLANOR.Page.MainLCDDisplay
         }
 
         /// <summary>
-        /// Scales a bitmap to the display size. It always returns a new bitmap.
+        /// Scales a bitmap to the target size. It always returns a new bitmap.
         /// </summary>
         private System.Drawing.Bitmap RenderFrameForLcd(System.Drawing.Bitmap originalBitmap, int targetW, int targetH, VideoScaleMode mode)
         {
@@ -2452,10 +2452,10 @@ namespace SELLANOR.Page.MainLCDDisplay
                 case 4: videoCache = atlasLCDMain._LcdUIVideoCache; break;
                 case 5: videoCache = chioneLCD5Main._LcdUIVideoCache; break;
                 case 6: videoCache = chioneLCD6Main._LcdUIVideoCache; break;
-                // Style 8 reads from chioneLCD2Main, which this class only fills in
-                // SetOpen_Brightness_Rotation.
-                case 8: videoCache = chioneLCD2Main._LcdUIVideoCache; break;
-                default: videoCache = chioneLCDMain._LcdUIVideoCache; break;
+                // Style 8 and any unlisted style read the cache the thumbnail list was built
+                // from.
+                case 8: videoCache = _LcdUIVideoCache_now; break;
+                default: videoCache = _LcdUIVideoCache_now; break;
             }
 
             // Only unloaded entries trigger a load. Entries that are already loaded just log the
@@ -2511,6 +2511,10 @@ namespace SELLANOR.Page.MainLCDDisplay
             if (deleteButton.Tag.ToString().Trim().Equals(strClockBGImageFile.Trim(), StringComparison.OrdinalIgnoreCase))
             {
                 deleteButton.Style = (Style)FindResource("RadioButton-LCD-LISTImageLock");
+                if (i == 1)
+                    deleteButton.Click -= RadioButton_Click_DeleteImg;
+                if (i == 2)
+                    deleteButton.Click -= RadioButton_Click_DeleteMp4;
                 radioButtonOd = itemButton;
             }
 
@@ -2830,7 +2834,7 @@ namespace SELLANOR.Page.MainLCDDisplay
             // Applying the item that is already active does nothing.
             if (radioButtonOd == radioButtonNw)
                 return;
-            if (radioButtonNw == null)
+            if (radioButtonNw == null || radioButtonNw.Tag == null)
                 return;
 
             // The previous selection is unlocked before the new one is locked, so only one item
@@ -2870,7 +2874,17 @@ namespace SELLANOR.Page.MainLCDDisplay
             {
                 // Unlocking also unchecks the button.
                 R.IsChecked = false;
-                deleteButton.Style = (Style)FindResource("RadioButton-LCD-LISTImageDelete");
+                deleteButton.Style = (Style)FindResource(System.IO.Path.GetFileName(deleteButton.Tag.ToString()).StartsWith("Default_") ? "RadioButton-LCD-LISTImageDeleteNull" : "RadioButton-LCD-LISTImageDelete");
+                if (R.Parent == UniformGrid_Mp4)
+                {
+                    deleteButton.Click -= RadioButton_Click_DeleteMp4;
+                    deleteButton.Click += RadioButton_Click_DeleteMp4;
+                }
+                else
+                {
+                    deleteButton.Click -= RadioButton_Click_DeleteImg;
+                    deleteButton.Click += RadioButton_Click_DeleteImg;
+                }
             }
             // i 1 unchecks the button and restores deletion. i 2 locks it.
             if (i == 2)
@@ -3231,9 +3245,9 @@ namespace SELLANOR.Page.MainLCDDisplay
         /// </summary>
         private async void ReloadNoIsDataLoadedVideoCache(Dictionary<string, VideoData> videoCache)
         {
-            // This loops over the live dictionary. Loads that finish later only change the values,
-            // not the keys.
-            foreach (KeyValuePair<string, VideoData> entry in videoCache)
+            // This loops over a snapshot of the dictionary, so keys added by a rescan during the
+            // waits do not affect the loop.
+            foreach (KeyValuePair<string, VideoData> entry in videoCache.ToList())
             {
                 string file = entry.Key;
                 VideoData videoData = entry.Value;
