@@ -276,7 +276,7 @@ namespace SELLANOR.Page.MainLCDDisplay
             }
         }
         /// <summary>
-        /// Same mapping keyed by style. For style 8, _Mode picks the device: 1 and 2 each select
+        /// Same mapping keyed by style. For style 8, mode picks the device: 1 and 2 each select
         /// one, and any other mode leaves the collections unchanged.
         /// </summary>
         public void GetResouceAndHandle_By_StyleAndID(int style, int mode, string pid)
@@ -390,7 +390,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                 case 8:
                     bEnableChatGPT = false;
                     // DDR5B54E_AuraLite2LCDMain or DDR5B550_AuraKKLCDMain,
-                    switch (_Mode)
+                    switch (mode)
                     {
                         case 1: // DDR5B54E_AuraLite2LCDMain,
                             strMainName = "AuraLite2LCDMain";
@@ -909,6 +909,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                 int nMinuteHandLengthProportion = 140; // PercentMinuteLength
                 int nSecondHandLengthProportion = 160; // PercentSecondLength
                 int nClockCircleLength = 10; // CircleDiameter
+                int nBaseExtension = this.nBaseExtension;
 
                 if (this._Style == 2)
                 {
@@ -920,7 +921,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                     nSecondHandLengthProportion = 95;
                     nClockCircleLength = 5;
 
-                    this.nBaseExtension /= 2;
+                    nBaseExtension /= 2;
                     // Worked example: a font size of 24 at scale 1.0 gives 24 / 2 / 96 × 84 =
                     // 10.5, which is truncated to 10 when passed on. A higher DPI scale makes the
                     // number text smaller.
@@ -997,30 +998,30 @@ namespace SELLANOR.Page.MainLCDDisplay
                     {
                         if (this._Style == 5)
                         {
-                            GACommonClockRenderer.DrawClockHands(g, nHourHandLengthProportion, this.BrushHourHand, nMinuteHandLengthProportion, this.BrushMinuteHand, nSecondHandLengthProportion, this.BrushSecondHand, this.nLCDDisplayWidth * 2 / 3, this.nLCDDisplayHeight, this.nBaseExtension, 1);
+                            GACommonClockRenderer.DrawClockHands(g, nHourHandLengthProportion, this.BrushHourHand, nMinuteHandLengthProportion, this.BrushMinuteHand, nSecondHandLengthProportion, this.BrushSecondHand, this.nLCDDisplayWidth * 2 / 3, this.nLCDDisplayHeight, nBaseExtension, 1);
                         }
                         else if (this._Style == 6)
                         {
-                            GACommonClockRenderer.DrawClockHands(g, nHourHandLengthProportion, this.BrushHourHand, nMinuteHandLengthProportion, this.BrushMinuteHand, nSecondHandLengthProportion, this.BrushSecondHand, this.nLCDDisplayWidth * 2 / 3, this.nLCDDisplayHeight, this.nBaseExtension, 1);
+                            GACommonClockRenderer.DrawClockHands(g, nHourHandLengthProportion, this.BrushHourHand, nMinuteHandLengthProportion, this.BrushMinuteHand, nSecondHandLengthProportion, this.BrushSecondHand, this.nLCDDisplayWidth * 2 / 3, this.nLCDDisplayHeight, nBaseExtension, 1);
                         }
                         else
                         {
-                            GACommonClockRenderer.DrawClockHands(g, nHourHandLengthProportion, this.BrushHourHand, nMinuteHandLengthProportion, this.BrushMinuteHand, nSecondHandLengthProportion, this.BrushSecondHand, this.nLCDDisplayWidth, this.nLCDDisplayHeight, this.nBaseExtension, 1);
+                            GACommonClockRenderer.DrawClockHands(g, nHourHandLengthProportion, this.BrushHourHand, nMinuteHandLengthProportion, this.BrushMinuteHand, nSecondHandLengthProportion, this.BrushSecondHand, this.nLCDDisplayWidth, this.nLCDDisplayHeight, nBaseExtension, 1);
                         }
                     }
                     else
                     {
                         if (this._Style == 5)
                         {
-                            GACommonClockRenderer.DrawClockHands(g, nHourHandLengthProportion, this.BrushHourHand, nMinuteHandLengthProportion, this.BrushMinuteHand, nSecondHandLengthProportion, this.BrushSecondHand, this.nLCDDisplayWidth * 2 / 3, this.nLCDDisplayHeight, this.nBaseExtension, 0);
+                            GACommonClockRenderer.DrawClockHands(g, nHourHandLengthProportion, this.BrushHourHand, nMinuteHandLengthProportion, this.BrushMinuteHand, nSecondHandLengthProportion, this.BrushSecondHand, this.nLCDDisplayWidth * 2 / 3, this.nLCDDisplayHeight, nBaseExtension, 0);
                         }
                         else if (this._Style == 6)
                         {
-                            GACommonClockRenderer.DrawClockHands(g, nHourHandLengthProportion, this.BrushHourHand, nMinuteHandLengthProportion, this.BrushMinuteHand, nSecondHandLengthProportion, this.BrushSecondHand, this.nLCDDisplayWidth * 2 / 3, this.nLCDDisplayHeight, this.nBaseExtension, 0);
+                            GACommonClockRenderer.DrawClockHands(g, nHourHandLengthProportion, this.BrushHourHand, nMinuteHandLengthProportion, this.BrushMinuteHand, nSecondHandLengthProportion, this.BrushSecondHand, this.nLCDDisplayWidth * 2 / 3, this.nLCDDisplayHeight, nBaseExtension, 0);
                         }
                         else
                         {
-                            GACommonClockRenderer.DrawClockHands(g, nHourHandLengthProportion, this.BrushHourHand, nMinuteHandLengthProportion, this.BrushMinuteHand, nSecondHandLengthProportion, this.BrushSecondHand, this.nLCDDisplayWidth, this.nLCDDisplayHeight, this.nBaseExtension, 0);
+                            GACommonClockRenderer.DrawClockHands(g, nHourHandLengthProportion, this.BrushHourHand, nMinuteHandLengthProportion, this.BrushMinuteHand, nSecondHandLengthProportion, this.BrushSecondHand, this.nLCDDisplayWidth, this.nLCDDisplayHeight, nBaseExtension, 0);
                         }
                     }
                     this.lERPCount += 1L;
@@ -1029,15 +1030,15 @@ namespace SELLANOR.Page.MainLCDDisplay
                 {
                     if (this._Style == 5)
                     {
-                        GACommonClockRenderer.DrawClockHands(g, nHourHandLengthProportion, this.BrushHourHand, nMinuteHandLengthProportion, this.BrushMinuteHand, nSecondHandLengthProportion, this.BrushSecondHand, this.nLCDDisplayWidth * 2 / 3, this.nLCDDisplayHeight, this.nBaseExtension, 0);
+                        GACommonClockRenderer.DrawClockHands(g, nHourHandLengthProportion, this.BrushHourHand, nMinuteHandLengthProportion, this.BrushMinuteHand, nSecondHandLengthProportion, this.BrushSecondHand, this.nLCDDisplayWidth * 2 / 3, this.nLCDDisplayHeight, nBaseExtension, 0);
                     }
                     else if (this._Style == 6)
                     {
-                        GACommonClockRenderer.DrawClockHands(g, nHourHandLengthProportion, this.BrushHourHand, nMinuteHandLengthProportion, this.BrushMinuteHand, nSecondHandLengthProportion, this.BrushSecondHand, this.nLCDDisplayWidth * 2 / 3, this.nLCDDisplayHeight, this.nBaseExtension, 0);
+                        GACommonClockRenderer.DrawClockHands(g, nHourHandLengthProportion, this.BrushHourHand, nMinuteHandLengthProportion, this.BrushMinuteHand, nSecondHandLengthProportion, this.BrushSecondHand, this.nLCDDisplayWidth * 2 / 3, this.nLCDDisplayHeight, nBaseExtension, 0);
                     }
                     else
                     {
-                        GACommonClockRenderer.DrawClockHands(g, nHourHandLengthProportion, this.BrushHourHand, nMinuteHandLengthProportion, this.BrushMinuteHand, nSecondHandLengthProportion, this.BrushSecondHand, this.nLCDDisplayWidth, this.nLCDDisplayHeight, this.nBaseExtension, 0);
+                        GACommonClockRenderer.DrawClockHands(g, nHourHandLengthProportion, this.BrushHourHand, nMinuteHandLengthProportion, this.BrushMinuteHand, nSecondHandLengthProportion, this.BrushSecondHand, this.nLCDDisplayWidth, this.nLCDDisplayHeight, nBaseExtension, 0);
                     }
                 }
                 if (this._Style == 5)
@@ -1259,10 +1260,9 @@ namespace SELLANOR.Page.MainLCDDisplay
                     if (fileExtension == ".jpg" || fileExtension == ".jpeg" || fileExtension == ".png" || fileExtension == ".bmp")
                     {
                         byte[] bgCacheImageBuffer = null;
-                        // Here a CropMethod of 1 scales the image to fit on a black fill, and any
-                        // other value crops it to fill. PlayBGFile0 and PerformActions test for 0
-                        // instead.
-                        if (this.nCropMethod == 1)
+                        // A CropMethod of 0 scales the image to fit on a black fill, and any
+                        // other value crops it to fill, as in PlayBGFile0 and PerformActions.
+                        if (this.nCropMethod == 0)
                         {
                             bgCacheImageBuffer = GACommonMedia.ResizeImage(filePath, newWidth, newHeight, false, System.Drawing.Color.Black);
                         }
@@ -2173,6 +2173,8 @@ namespace SELLANOR.Page.MainLCDDisplay
             if (D.Tag.ToString().Trim().Equals(this.strClockBGImageFile.Trim(), StringComparison.OrdinalIgnoreCase))
             {
                 D.Style = (Style)FindResource("RadioButton-LCD-LISTImageLock"); // 使用 FindResource 获取样式
+                D.Click -= RadioButton_Click_DeleteImg;
+                D.Click -= RadioButton_Click_DeleteMp4;
                 this.radioButtonOd = R;
             }
             image.MouseLeftButtonUp += (sender, e) => Image_Click(sender, e, Pn);
@@ -2470,7 +2472,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                 return;
             }
 
-            if (this.radioButtonNw == null)
+            if (this.radioButtonNw == null || this.radioButtonNw.Tag == null)
             {
                 return;
             }
@@ -2503,7 +2505,24 @@ namespace SELLANOR.Page.MainLCDDisplay
             if (i == 1)
             {
                 R.IsChecked = false;
-                row.Style = (Style)FindResource("RadioButton-LCD-LISTImageDelete");
+                if (System.IO.Path.GetFileName(row.Tag.ToString()).StartsWith("Default_"))
+                {
+                    row.Style = (Style)FindResource("RadioButton-LCD-LISTImageDeleteNull");
+                }
+                else
+                {
+                    row.Style = (Style)FindResource("RadioButton-LCD-LISTImageDelete");
+                }
+                if (R.Parent == this.UniformGrid_Mp4)
+                {
+                    row.Click -= this.RadioButton_Click_DeleteMp4;
+                    row.Click += this.RadioButton_Click_DeleteMp4;
+                }
+                else
+                {
+                    row.Click -= this.RadioButton_Click_DeleteImg;
+                    row.Click += this.RadioButton_Click_DeleteImg;
+                }
             }
             if (i == 2)
             {
@@ -2921,7 +2940,7 @@ namespace SELLANOR.Page.MainLCDDisplay
         /// </summary>
         private async void ReloadNoIsDataLoadedVideoCache(Dictionary<string, VideoData> videoCache)
         {
-            foreach (var entry in videoCache)
+            foreach (var entry in videoCache.ToList())
             {
                 string filePath = entry.Key;
                 VideoData videoData = entry.Value;
