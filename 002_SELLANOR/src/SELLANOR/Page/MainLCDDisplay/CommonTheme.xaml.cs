@@ -290,10 +290,10 @@ namespace SELLANOR.Page.MainLCDDisplay
                 case (int)eDevieType.SysInfoStyleChioLCD_Common:
                     {
                         bEnableChatGPT = false;
-                        // For the common style, the device page is chosen by the _Mode field, not
-                        // by the mode parameter. A mode other than 1 or 2 picks no page and does
+                        // For the common style, the device page is chosen by the mode parameter.
+                        // A mode other than 1 or 2 picks no page and does
                         // not change strMainName.
-                        switch (_Mode)
+                        switch (mode)
                         {
                             case 1:
                                 strMainName = "AuraLite2LCDMain";
