@@ -284,7 +284,7 @@ namespace SELLANOR.Page.MainLCDDisplay
         }
         /// <summary>
         /// Same binding as GetResouceAndHandle_By_PID, but chosen by LCD style and, for AuraLite,
-        /// by _Mode.
+        /// by mode.
         /// </summary>
         public void GetResouceAndHandle_By_StyleAndID(int style, int mode, string pid)
         {
@@ -424,7 +424,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                         bEnableChatGPT = false;
                         // For AuraLite, only modes 1 and 2 bind a main object. Modes 0 and 3 leave
                         // the current collections as they are.
-                        switch (_Mode)
+                        switch (mode)
                         {
                             case 1:
                                 {
@@ -959,10 +959,10 @@ namespace SELLANOR.Page.MainLCDDisplay
                                     mp.Close();
                                     string outPath = GarraDor.GACommonMedia.GenerateOutputFileName_Video();
                                     (int cropX, int cropY, int cropWidth, int cropHeight) = GarraDor.GACommonMedia.GetCenteredMaxRatioArea(videoWidth, videoHeight, nLCDDisplayWidth, nLCDDisplayHeight);
-                                    // The conversion reads videoFilePath, the field set by the
-                                    // last file dialog, not the FileName argument.
+                                    // The conversion reads the FileName argument, the same
+                                    // file the dimensions were taken from.
                                     if (true == GarraDor.GACommonMedia.CropAndScaleVideoX
-                                        (videoFilePath,
+                                        (FileName,
                                         outPath,
                                         cropX, cropY,
                                         cropWidth, cropHeight,
