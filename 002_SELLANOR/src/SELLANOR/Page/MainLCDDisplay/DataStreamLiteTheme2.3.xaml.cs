@@ -67,14 +67,15 @@ namespace SELLANOR.Page.MainLCDDisplay
                     string f = Path.GetFileName(srcFilePath);
                     string e = Path.GetExtension(srcFilePath);
                     destFilePath = Path.Combine(folder, fileName + e);
-                    // If the copy fails, destFilePath stays empty. For n == 1 the Uri built from
-                    // it then throws, because only the copy itself sits inside the try.
+                    // If the copy fails, the import of this file stops in the catch below, so
+                    // no thumbnail is made for a file that was not copied.
                     System.IO.File.Copy(srcFilePath, destFilePath, true);
                     Console.WriteLine("Image copied successfully.");
                 }
                 catch (Exception ex)
                 {
                     Console.WriteLine("Error: " + ex.Message);
+                    return;
                 }
 
                 if (n == 2)
@@ -366,7 +367,7 @@ namespace SELLANOR.Page.MainLCDDisplay
         {
             // Each unloaded entry is retried once per call, with a one-second gap between retries.
             // A retry only updates the cache; the grid is not touched.
-            foreach (var entry in videoCache)
+            foreach (var entry in videoCache.ToList())
             {
                 string videoPath = entry.Key;
                 VideoData videoData = entry.Value;
@@ -773,8 +774,8 @@ namespace SELLANOR.Page.MainLCDDisplay
             }
 
             // The entry that matches the current background gets a lock instead of a delete
-            // button, and becomes radioButtonOd so Apply can unlock it later. Its delete handler
-            // is still attached below.
+            // button, and becomes radioButtonOd so Apply can unlock it later. It gets no delete
+            // handler below.
             if (_RadioButtonUi_D.Tag.ToString().Trim().Equals(UsrBackPath.Trim(), StringComparison.OrdinalIgnoreCase))
             {
                 _RadioButtonUi_D.Style = (Style)FindResource("RadioButton-LCD-LISTImageLock");
@@ -782,11 +783,11 @@ namespace SELLANOR.Page.MainLCDDisplay
             }
 
             // Add delete handler
-            if (i == 1)
+            if (i == 1 && radioButtonOd != _RadioButtonUi)
             {
                 _RadioButtonUi_D.Click += RadioButton_Click_DeleteImg;
             }
-            else if (i == 2)
+            else if (i == 2 && radioButtonOd != _RadioButtonUi)
             {
                 _RadioButtonUi_D.Click += RadioButton_Click_DeleteMp4;
             }
@@ -889,6 +890,16 @@ namespace SELLANOR.Page.MainLCDDisplay
             {
                 R.IsChecked = false;
                 o.Style = (Style)FindResource("RadioButton-LCD-LISTImageDelete");
+                if (System.IO.Path.GetExtension(R.Tag.ToString()).ToLower().Equals(".mp4"))
+                {
+                    o.Click -= RadioButton_Click_DeleteMp4;
+                    o.Click += RadioButton_Click_DeleteMp4;
+                }
+                else
+                {
+                    o.Click -= RadioButton_Click_DeleteImg;
+                    o.Click += RadioButton_Click_DeleteImg;
+                }
             }
             else
             {
