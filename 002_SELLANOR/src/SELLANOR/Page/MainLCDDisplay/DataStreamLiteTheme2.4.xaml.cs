@@ -408,19 +408,20 @@ namespace SELLANOR.Page.MainLCDDisplay
 					{
 						FindData = "";
 					}
-					// Any match assigns the matched string itself, and that string already equals
-					// FindData's candidate value. In effect the first drive's value is used unless
-					// a value string happens to equal InforName.
+					// A match on the drive name picks the value at the same index. Otherwise the
+					// first drive's value is used.
 					if (DriveTem.Count > 0)
 					{
 						var rsl4 = DriveTem[0];
 						FindData = rsl4;
-						foreach (string x in DriveTem)
+						int i = 0;
+						foreach (string x in DriveName)
 						{
-							if (usrData.InforName.Equals(x))
+							if (usrData.InforName.Equals(x) && i < DriveTem.Count)
 							{
-								FindData = x;
+								FindData = DriveTem[i];
 							}
+							i++;
 						}
 					}
 				}
@@ -434,12 +435,14 @@ namespace SELLANOR.Page.MainLCDDisplay
 					{
 						var rsl2 = MemoryTem[0];
 						FindData = rsl2;
-						foreach (string x in MemoryTem)
+						int i = 0;
+						foreach (string x in MemoryName)
 						{
-							if (usrData.InforName.Equals(x))
+							if (usrData.InforName.Equals(x) && i < MemoryTem.Count)
 							{
-								FindData = x;
+								FindData = MemoryTem[i];
 							}
+							i++;
 						}
 					}
 				}
@@ -449,9 +452,10 @@ namespace SELLANOR.Page.MainLCDDisplay
 					FindData2 = "°F";
 					// Works on the Celsius text only and truncates toward zero after scaling, so
 					// 45.6 °C becomes (int)82.08 + 32 = 114 °F. It throws a FormatException if
-					// FindData is not numeric, and an empty string from the branches above reaches
-					// here.
-					FindData = ((int)(Convert.ToDouble(FindData) * 9 / 5) + 32).ToString();
+					// FindData is not numeric. An empty string from the branches above is left
+					// as it is.
+					if (FindData != "")
+						FindData = ((int)(Convert.ToDouble(FindData) * 9 / 5) + 32).ToString();
 				}
 			}
 			if (Sensor == 32)
@@ -476,12 +480,14 @@ namespace SELLANOR.Page.MainLCDDisplay
 					{
 						var rsl4 = DriveUti[0];
 						FindData = rsl4;
-						foreach (string x in DriveUti)
+						int i = 0;
+						foreach (string x in DriveName)
 						{
-							if (usrData.InforName.Equals(x))
+							if (usrData.InforName.Equals(x) && i < DriveUti.Count)
 							{
-								FindData = x;
+								FindData = DriveUti[i];
 							}
+							i++;
 						}
 					}
 				}
