@@ -42,7 +42,7 @@ namespace SELLANOR.Page.MainLCDDisplay
         /// </summary>
         private async void ReloadNoIsDataLoadedVideoCache(Dictionary<string, VideoData> videoCache)
         {
-            foreach (KeyValuePair<string, VideoData> cache in videoCache)
+            foreach (KeyValuePair<string, VideoData> cache in videoCache.ToList())
             {
                 string filePath = cache.Key;
                 VideoData videoData = cache.Value;
@@ -503,11 +503,11 @@ namespace SELLANOR.Page.MainLCDDisplay
                 radioButtonD.Style = (Style)FindResource("RadioButton-LCD-LISTImageLock");
                 radioButtonOd = radioButtonN;
             }
-            if (i == 1)
+            if (i == 1 && radioButtonOd != radioButtonN)
             {
                 radioButtonD.Click += RadioButton_Click_DeleteImg;
             }
-            if (i == 2)
+            if (i == 2 && radioButtonOd != radioButtonN)
             {
                 radioButtonD.Click += RadioButton_Click_DeleteMp4;
             }
@@ -607,6 +607,16 @@ namespace SELLANOR.Page.MainLCDDisplay
             {
                 R.IsChecked = false;
                 radioButtonD.Style = (Style)FindResource("RadioButton-LCD-LISTImageDelete");
+                if (System.IO.Path.GetExtension(R.Tag.ToString()).ToLower().Equals(".mp4"))
+                {
+                    radioButtonD.Click -= RadioButton_Click_DeleteMp4;
+                    radioButtonD.Click += RadioButton_Click_DeleteMp4;
+                }
+                else
+                {
+                    radioButtonD.Click -= RadioButton_Click_DeleteImg;
+                    radioButtonD.Click += RadioButton_Click_DeleteImg;
+                }
             }
             else
             {
