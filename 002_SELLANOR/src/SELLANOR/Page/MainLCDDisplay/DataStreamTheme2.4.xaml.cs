@@ -225,12 +225,13 @@ namespace SELLANOR.Page.MainLCDDisplay
                         if (DriveTem.Count > 0)
                         {
                             RtS1 = DriveTem[0];
-                            // This loop compares InforName with the formatted readings, not with
-                            // drive names, so in practice the first drive's value is the one
-                            // shown.
-                            foreach (string tem in DriveTem)
+                            // A match on the drive name picks the value at the same index.
+                            // Otherwise the first drive's value is used.
+                            int driveNo = 0;
+                            foreach (string name in DriveName)
                             {
-                                if (usrData.InforName.Equals(tem)) RtS1 = tem;
+                                if (usrData.InforName.Equals(name) && driveNo < DriveTem.Count) RtS1 = DriveTem[driveNo];
+                                driveNo++;
                             }
                         }
                     }
@@ -240,9 +241,11 @@ namespace SELLANOR.Page.MainLCDDisplay
                         if (MemoryTem.Count > 0)
                         {
                             RtS1 = MemoryTem[0];
-                            foreach (string tem2 in MemoryTem)
+                            int memoryNo = 0;
+                            foreach (string name in MemoryName)
                             {
-                                if (usrData.InforName.Equals(tem2)) RtS1 = tem2;
+                                if (usrData.InforName.Equals(name) && memoryNo < MemoryTem.Count) RtS1 = MemoryTem[memoryNo];
+                                memoryNo++;
                             }
                         }
                     }
@@ -250,7 +253,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                     if (winmain.Temperature == 2)
                     {
                         RtS2 = "°F";
-                        RtS1 = ((int)(Convert.ToDouble(RtS1) * 9.0 / 5.0) + 32).ToString();
+                        if (RtS1 != "") RtS1 = ((int)(Convert.ToDouble(RtS1) * 9.0 / 5.0) + 32).ToString();
                     }
                     break;
                 case 32:
@@ -269,9 +272,11 @@ namespace SELLANOR.Page.MainLCDDisplay
                         if (DriveUti.Count > 0)
                         {
                             RtS1 = DriveUti[0];
-                            foreach (string uti in DriveUti)
+                            int driveNo = 0;
+                            foreach (string name in DriveName)
                             {
-                                if (usrData.InforName.Equals(uti)) RtS1 = uti;
+                                if (usrData.InforName.Equals(name) && driveNo < DriveUti.Count) RtS1 = DriveUti[driveNo];
+                                driveNo++;
                             }
                         }
                     }
