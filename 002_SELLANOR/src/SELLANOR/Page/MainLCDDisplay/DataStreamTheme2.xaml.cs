@@ -46,10 +46,9 @@ namespace SELLANOR.Page.MainLCDDisplay
             // position set, so A keeps the values left by an earlier call or by the markup.
             switch (DataTheme_No)
             {
-                // With one readout chosen, block B is still shown, so cases 1 and 2 show the same
-                // two blocks and differ only in the values passed below.
+                // With one readout chosen, only block A is shown and block B stays collapsed.
                 case 1:
-                    B1_Data1_4B.Visibility = Visibility.Visible;
+                    B1_Data1_4B.Visibility = Visibility.Collapsed;
 
                     // In the centred layouts the value sits on the vertical centre. The title is
                     // lifted by a top margin of -148 and the unit pushed down by 135, which places
@@ -129,8 +128,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                     }
                     break;
 
-                // The two-readout case uses the same visibility as case 1, so only the font sizes
-                // tell the two apart.
+                // The two-readout case shows blocks A and B.
                 case 2:
                     B1_Data1_4B.Visibility = Visibility.Visible;
                     if (_Style == 1 || _Style == 3 || _Style == 7)
