@@ -238,7 +238,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                                 B3(Data1_4CTexTitle, 32, new Thickness(14, 13, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
                                 B3(Data1_4CTexData, 80, new Thickness(14, 37, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
                                 B3(Data1_4CTexDataUnit, 32, new Thickness(168, 80, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
-                                B1_Data1_4C.Margin = new Thickness(0, 0, 0, 0);
+                                B1_Data1_4C.Margin = new Thickness(30, 324, 0, 0);
                                 #endregion
                             }
                             #endregion
@@ -495,11 +495,16 @@ namespace SELLANOR.Page.MainLCDDisplay
             int tHookNo = cpuid.HookNo;
             if (tHookNo == 0)
             {
-                // HookNo 0 means the sensor hook is not ready yet. This waits 500 ms on the
-                // calling thread and tries again. There is no retry limit, so the caller stays
-                // blocked for as long as HookNo stays 0.
-                Thread.Sleep(500);
-                Init_CpuId();
+                // HookNo 0 means the sensor hook is not ready yet. The saved note is loaded now
+                // for the layout, and a timer tries again 500 ms later without blocking the
+                // calling thread; StopClock cancels it.
+                GetUserNote(DataTheme_No);
+                if (MediaTimer == null)
+                {
+                    MediaTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(500) };
+                    MediaTimer.Tick += (s, e) => { ((DispatcherTimer)s).Stop(); MediaTimer = null; Init_CpuId(); };
+                    MediaTimer.Start();
+                }
                 return;
             }
             else if (tHookNo == -1)
