@@ -968,10 +968,10 @@ namespace SELLANOR.Page.MainLCDDisplay
                 }
                 catch (Exception ex)
                 {
-                    // A failed copy is only logged, and the thumbnail below is still built from
-                    // destFilePath, which may then point to a file that does not exist or is still
-                    // empty.
+                    // A failed copy is logged and nothing is registered, so no thumbnail is built
+                    // from a file that does not exist or is still empty.
                     Console.WriteLine("Error: " + ex.Message);
+                    return;
                 }
                 if (n == 2)
                 {
