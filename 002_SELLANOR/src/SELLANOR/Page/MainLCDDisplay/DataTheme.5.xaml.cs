@@ -114,6 +114,16 @@ namespace SELLANOR.Page.MainLCDDisplay
 
                 R.IsChecked = false;
                 subR.Style = (Style)FindResource("RadioButton-LCD-LISTImageDelete");
+                if (System.IO.Path.GetExtension(R.Tag.ToString()).ToLower().Equals(".mp4"))
+                {
+                    subR.Click -= RadioButton_Click_DeleteMp4;
+                    subR.Click += RadioButton_Click_DeleteMp4;
+                }
+                else
+                {
+                    subR.Click -= RadioButton_Click_DeleteImg;
+                    subR.Click += RadioButton_Click_DeleteImg;
+                }
 
 
             }
@@ -557,7 +567,7 @@ namespace SELLANOR.Page.MainLCDDisplay
         {
             string FindName(UsrData usrData)
             {
-                return usrData.Title;
+                return usrData.Title ?? "";
             }
 
             void SetTextBlock(TextBlock T1t, string T1s, byte R, byte G, byte B)
