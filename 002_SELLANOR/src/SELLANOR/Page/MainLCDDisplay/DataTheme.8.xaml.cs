@@ -149,6 +149,12 @@ namespace SELLANOR.Page.MainLCDDisplay
                 return;
             }
 
+            if (videoWidth <= 0 || videoHeight <= 0)
+            {
+                mediaPlayer.Close();
+                return;
+            }
+
             // Step 2: Get video duration
             TimeSpan videoDuration = mediaPlayer.NaturalDuration.HasTimeSpan ?
                 mediaPlayer.NaturalDuration.TimeSpan : TimeSpan.Zero;
@@ -158,7 +164,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                                          (double)maxDimension / videoHeight);
             // The smaller of the two ratios keeps the aspect ratio inside a maxDimension square.
             // For example, 1920x1080 with maxDimension 160 scales by 0.0833 to 160x90. A width or
-            // height of 0 divides to infinity and the cast gives an invalid size.
+            // height of 0 returns earlier and never reaches this division.
             int scaledWidth = (int)(videoWidth * scaleFactor);
             int scaledHeight = (int)(videoHeight * scaleFactor);
 
@@ -273,8 +279,8 @@ namespace SELLANOR.Page.MainLCDDisplay
 
         /// <summary>
         /// Variant of the thumbnail loader with no decode delay, no size filter and no style 4
-        /// case. Size is read at once, so a zero width or height from an early read goes straight
-        /// into the scale.
+        /// case. Size is read at once, so a zero width or height from an early read skips the
+        /// thumbnail.
         /// </summary>
         private async void CTL_MEDIAELEMENT_MEDIAOPENED5(MediaPlayer mediaPlayer, string filePath, VideoData videoCacheItem, int maxDimension)
         {
@@ -304,6 +310,12 @@ namespace SELLANOR.Page.MainLCDDisplay
                 }
             }
 
+            if (videoWidth <= 0 || videoHeight <= 0)
+            {
+                mediaPlayer.Close();
+                return;
+            }
+
             TimeSpan videoDuration = mediaPlayer.NaturalDuration.HasTimeSpan ?
                 mediaPlayer.NaturalDuration.TimeSpan : TimeSpan.Zero;
 
@@ -320,7 +332,7 @@ namespace SELLANOR.Page.MainLCDDisplay
             // Wait for seek and rendering operation
             await Task.Delay(200);
 
-            // Width and height come straight from the scale. A very large or zero source size
+            // Width and height come straight from the scale. A very large source size
             // gives an unusable bitmap size here, since there is no filter before this.
             var renderTargetBitmap = new RenderTargetBitmap(
             scaledWidth, scaledHeight, 96, 96, PixelFormats.Default
