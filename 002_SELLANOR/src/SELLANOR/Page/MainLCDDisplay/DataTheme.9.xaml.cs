@@ -420,7 +420,7 @@ namespace SELLANOR.Page.MainLCDDisplay
             try
             {
                 // Start all file operations on background thread
-                Task.Run(() =>
+                Task.Run(async () =>
                 {
                     var supportedExtensions = LoadSupportedExtensions();
                     foreach (var kvPath in supportedExtensions)
@@ -428,7 +428,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                         string folderPath = System.IO.Path.Combine(Environment.CurrentDirectory, $"{kvPath}");
                         if (Directory.Exists(folderPath))
                         {
-                            LoadImagesFromFolder(folderPath);
+                            await LoadImagesFromFolder(folderPath);
                         }
                     }
                     // Then update UI parts back on UI thread
@@ -493,10 +493,10 @@ namespace SELLANOR.Page.MainLCDDisplay
             var mg = new FileInfo(mgBase);
             if (mg.Exists)
             {
-                string extension = System.IO.Path.GetExtension(mgBase);
-                // The comparison is case-sensitive, so only lowercase extensions take this branch
-                // or the video branch. .gif is not in either list.
-                if (extension == ".jpg" || extension == ".png" || extension == ".jpeg" || extension == ".bmp")
+                string extension = System.IO.Path.GetExtension(mgBase).ToLowerInvariant();
+                // The extension is lowercased first, so any casing takes this branch or the
+                // video branch.
+                if (extension == ".jpg" || extension == ".png" || extension == ".jpeg" || extension == ".bmp" || extension == ".gif")
                 {
                     MediaPlayer mediaPlayerBase = new MediaPlayer();
                     mediaPlayerBase.Open(new Uri(mgBase, UriKind.Absolute));
@@ -564,7 +564,9 @@ namespace SELLANOR.Page.MainLCDDisplay
                     MediaPlayer mediaPlayerBase = new MediaPlayer();
                     mediaPlayerBase.Open(new Uri(mgBase, UriKind.Absolute));
                     backgroundMediaPlayerPath = mgBase;
-                    if (mediaPlayerBase.HasVideo)
+                    // Open completes asynchronously, so the extension decides that this is a video.
+                    bool isVideoFile = extension == ".mp4" || extension == ".webm";
+                    if (isVideoFile)
                     {
                         WipeoutMediaPlayer.Source = new Uri(mgBase, UriKind.Absolute);
                         WipeoutMediaPlayer.Play();
@@ -591,7 +593,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                     // Mp4Path takes UsrBackPath before the fallback below. If UsrBackPath names a
                     // missing file, Mp4Path keeps that missing path.
                     Mp4Path = UsrBackPath;                    
-                    if (mediaPlayerBase.HasVideo)
+                    if (isVideoFile)
                     {
                         // If the clicked path no longer exists, the file just opened is sent
                         // instead.
