@@ -452,9 +452,9 @@ namespace SELLANOR.Page.MainLCDDisplay
                     break;
                 case 8:
                     bEnableChatGPT = false;
-                    // This inner switch reads the _Mode field, which the constructor sets, and not
-                    // the mode argument of this method.
-                    switch(_Mode)
+                    // This inner switch reads the mode argument of this method, and not the _Mode
+                    // field that the constructor sets.
+                    switch(mode)
                     {
                         // Modes 0 and 3 change neither the main page nor the lists. Only the
                         // default background path above and bEnableChatGPT are affected.
