@@ -372,12 +372,17 @@ namespace SELLANOR.Page.MainLCDDisplay
 
             if (nHookNo == 0)
             {
-                // While the hook number is still 0 this sleeps half a second and calls itself
-                // again, blocking the calling thread; each retry adds a stack frame, so a hook
-                // that stays at 0 keeps the UI thread frozen and the stack growing.
-                System.Threading.Thread.Sleep(500);
-                // 直到成功开启HOOK才初始化
-                Init_CpuId();
+                // While the hook number is still 0 the saved note is loaded for the layout, and a
+                // one-shot timer checks again half a second later without blocking the calling
+                // thread; StopClock cancels it.
+                GetUserNote(DataTheme_No);
+                if (MediaTimer == null)
+                {
+                    MediaTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(500) };
+                    // 直到成功开启HOOK才初始化
+                    MediaTimer.Tick += (s, args) => { ((DispatcherTimer)s).Stop(); MediaTimer = null; Init_CpuId(); };
+                    MediaTimer.Start();
+                }
                 return;
             }
             else if (nHookNo == -1)
