@@ -699,15 +699,21 @@ namespace SELLANOR.Page.MainLCDDisplay
                 }
                 if (from == 21)
                 {
+                    SliderInfor_R.ValueChanged -= SliderInfor_ValueChanged;
                     SliderInfor_R.Value = InforColorR;
+                    SliderInfor_R.ValueChanged += SliderInfor_ValueChanged;
                 }
                 if (from == 22)
                 {
+                    SliderInfor_G.ValueChanged -= SliderInfor_ValueChanged;
                     SliderInfor_G.Value = InforColorG;
+                    SliderInfor_G.ValueChanged += SliderInfor_ValueChanged;
                 }
                 if (from == 23)
                 {
+                    SliderInfor_B.ValueChanged -= SliderInfor_ValueChanged;
                     SliderInfor_B.Value = InforColorB;
+                    SliderInfor_B.ValueChanged += SliderInfor_ValueChanged;
                 }
                 // Keeps the hue slider in step with the new RGB. S and V are dropped, so the
                 // slider shows hue only.
@@ -836,9 +842,10 @@ namespace SELLANOR.Page.MainLCDDisplay
                 }
                 catch (Exception ex)
                 {
-                    // A failed copy is only logged. The tab switch and thumbnail below still run
-                    // with the target path that was built.
+                    // A failed copy is logged and the import of this file stops here, so no
+                    // thumbnail is made for a file that was not copied.
                     Console.WriteLine("Error: " + ex.Message);
+                    return;
                 }
                 if (n == 2)
                 {
