@@ -171,7 +171,7 @@ namespace SELLANOR.Page.MainLCDDisplay
         /// </summary>
         private async void ReloadNoIsDataLoadedVideoCache(Dictionary<string, VideoData> videoCache)
         {
-            foreach (var pair in videoCache)
+            foreach (var pair in videoCache.ToList())
             {
                 string filePath = pair.Key;
                 VideoData videoData = pair.Value;
@@ -179,9 +179,8 @@ namespace SELLANOR.Page.MainLCDDisplay
                 {
                     Console.WriteLine($"{GallaRo.OEMManager.Current.APP_NAME}: ReloadNoIsDataLoadedVideoCache({filePath}) : ({videoData.Dimensions.Width}x{videoData.Dimensions.Height} / {videoData.Duration})");
                     LoadVideosFile(filePath, videoData, maxDimension: 100);
-                    // This await hands control back inside a foreach over the dictionary; adding
-                    // to the cache from elsewhere before the loop resumes makes the next MoveNext
-                    // throw.
+                    // This await hands control back inside a foreach over a snapshot of the
+                    // dictionary; entries added to the cache meanwhile are not visited here.
                     await Task.Delay(1000);
                 }
             }
@@ -591,11 +590,11 @@ namespace SELLANOR.Page.MainLCDDisplay
                 newRBT.Style = (Style)FindResource("RadioButton-LCD-LISTImageLock");
                 radioButtonOd = R;
             }
-            if (i == 1)
+            if (i == 1 && radioButtonOd != R)
             {
                 newRBT.Click += RadioButton_Click_DeleteImg;
             }
-            if (i == 2)
+            if (i == 2 && radioButtonOd != R)
             {
                 newRBT.Click += RadioButton_Click_DeleteMp4;
             }
@@ -697,6 +696,16 @@ namespace SELLANOR.Page.MainLCDDisplay
             {
                 R.IsChecked = false;
                 R1.Style = (Style)FindResource("RadioButton-LCD-LISTImageDelete");
+                if (Path.GetExtension(R.Tag.ToString()).ToLower().Equals(".mp4"))
+                {
+                    R1.Click -= RadioButton_Click_DeleteMp4;
+                    R1.Click += RadioButton_Click_DeleteMp4;
+                }
+                else
+                {
+                    R1.Click -= RadioButton_Click_DeleteImg;
+                    R1.Click += RadioButton_Click_DeleteImg;
+                }
             }
             else
             {
