@@ -8,6 +8,7 @@ using System.Management;
 using System.Net.Http;
 using System.Runtime.CompilerServices;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Timers;
 using System.Windows;
 using System.Windows.Controls;
@@ -151,7 +152,7 @@ public partial class DataTheme2 : UserControl
             dth();
         }
 
-        internal void dth()
+        internal async void dth()
         {
             // Command 11 pushes a still background: scale or crop the chosen image to the panel
             // size, send the encoded bytes to the device and show the same bytes as the local
@@ -235,12 +236,12 @@ public partial class DataTheme2 : UserControl
                 }
             }
 
-            // Command 20 starts the local video preview only after sleeping one millisecond per
-            // KiB sent, e.g. 3072 ms for a 3 MiB file; this call blocks its thread for that long.
+            // Command 20 starts the local video preview only after waiting one millisecond per
+            // KiB sent, e.g. 3072 ms for a 3 MiB file; the wait does not block its thread.
             if (api == 20)
             {
                 Console.WriteLine($"api == 20 Play {dtf._Style}");
-                Thread.Sleep(dtf.nTotalSendCount);
+                await Task.Delay(dtf.nTotalSendCount);
                 dtf.backgroundImage.Source = null;
                 dtf.backgroundMediaViewer.Source = new Uri(dtf.UsrBackPath);
                 dtf.backgroundMediaViewer.Play();
