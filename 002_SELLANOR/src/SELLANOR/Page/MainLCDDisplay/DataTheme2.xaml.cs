@@ -477,10 +477,9 @@ namespace SELLANOR.Page.MainLCDDisplay
                     break;
                 case 8:
                     bEnableChatGPT = false;
-                    // Style 8 branches on the _Mode field set in the constructor, not on the mode
-                    // argument. Modes 0 and 3 keep the previous strMainName and collections. Only
-                    // 1 and 2 select a controller.
-                    switch (_Mode)
+                    // Style 8 branches on the mode argument. Modes 0 and 3 keep the previous
+                    // strMainName and collections. Only 1 and 2 select a controller.
+                    switch (mode)
                     {
                         case 0:
                             break;
