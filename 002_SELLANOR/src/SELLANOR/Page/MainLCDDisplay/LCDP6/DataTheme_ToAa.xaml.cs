@@ -337,7 +337,7 @@ namespace SELLANOR.Page.MainLCDDisplay.LCDP6
 
         /// <summary>
         /// Same lookup as GetResouceAndHandle_By_PID, but keyed by style number. Style 8 also
-        /// branches on _Mode, which comes from the constructor, not from the mode parameter.
+        /// branches on the mode parameter.
         /// </summary>
         public void GetResouceAndHandle_By_StyleAndID(int style, int mode, string pid)
         {
@@ -433,7 +433,7 @@ namespace SELLANOR.Page.MainLCDDisplay.LCDP6
                     break;
                 case 8:
                     bEnableChatGPT = false;
-                    switch (_Mode)
+                    switch (mode)
                     {
                         case 1:
                             strMainName = "AuraLite2LCDMain";
@@ -698,7 +698,7 @@ namespace SELLANOR.Page.MainLCDDisplay.LCDP6
 
         /// <summary>
         /// The overlay host can have only one visual parent. It is taken out of myGrid before the
-        /// editor window is given it. It is put back only when the dialog returns true.
+        /// editor window is given it. It is put back when the dialog closes.
         /// </summary>
         private void Border_MouseDown_EditLCD(object sender, MouseButtonEventArgs e)
         {
@@ -730,7 +730,7 @@ namespace SELLANOR.Page.MainLCDDisplay.LCDP6
                 // of activating a closed window.
                 secondaryScreen.Closed += (s, args) => { secondaryScreen = null; };
 
-                if (secondaryScreen.ShowDialog() ?? false)
+                secondaryScreen.ShowDialog();
                 {
                     StartBackgroundMedia();
                     myGrid.Children.Add(multiVisualHostLCDP6);
@@ -857,6 +857,16 @@ namespace SELLANOR.Page.MainLCDDisplay.LCDP6
             { // Delete button
                 R.IsChecked = false;
                 deleteButton.Style = (Style)FindResource("RadioButton-LCD-LISTImageDelete");
+                if (Path.GetExtension(tag).ToLower().Equals(".mp4"))
+                {
+                    deleteButton.Click -= RadioButton_Click_DeleteMp4;
+                    deleteButton.Click += RadioButton_Click_DeleteMp4;
+                }
+                else
+                {
+                    deleteButton.Click -= RadioButton_Click_DeleteImg;
+                    deleteButton.Click += RadioButton_Click_DeleteImg;
+                }
             }
             else
             { // Default
@@ -1143,7 +1153,7 @@ namespace SELLANOR.Page.MainLCDDisplay.LCDP6
         /// </summary>
         private async void ReloadNoIsDataLoadedVideoCache(Dictionary<string, VideoData> videoCache)
         {
-            foreach (var kvp in videoCache)
+            foreach (var kvp in videoCache.ToList())
             {
                 string key = kvp.Key;
                 VideoData data = kvp.Value;
@@ -1444,11 +1454,11 @@ namespace SELLANOR.Page.MainLCDDisplay.LCDP6
                 radioButtonClear.Style = (Style)FindResource("RadioButton-LCD-LISTImageLock");
                 radioButtonOd = radioButton;
             }
-            if (i == 1)
+            if (i == 1 && radioButtonOd != radioButton)
             { // Image
                 radioButtonClear.Click += RadioButton_Click_DeleteImg;
             }
-            if (i == 2)
+            if (i == 2 && radioButtonOd != radioButton)
             { // Mp4
                 radioButtonClear.Click += RadioButton_Click_DeleteMp4;
             }
@@ -1952,6 +1962,7 @@ namespace SELLANOR.Page.MainLCDDisplay.LCDP6
                 catch (Exception ex)
                 {
                     Console.WriteLine($"Error: {ex.Message}");
+                    return;
                 }
 
                 if (n == 2)
@@ -2141,8 +2152,8 @@ namespace SELLANOR.Page.MainLCDDisplay.LCDP6
         }
 
         /// <summary>
-        /// HookNo 0 means the sensor source is not ready. It waits 500 ms on the calling thread,
-        /// then starts again through StartClock. A value of -1 turns sensor updates off.
+        /// HookNo 0 means the sensor source is not ready. A timer retries StartClock after 500 ms.
+        /// A value of -1 turns sensor updates off.
         /// </summary>
         public void Init_CpuId()
         {
@@ -2153,8 +2164,13 @@ namespace SELLANOR.Page.MainLCDDisplay.LCDP6
             int hookNo = cpuid.HookNo;
             if (hookNo == 0)
             {
-                Thread.Sleep(500);
-                StartClock();
+                CpuRun = false;
+                if (MediaTimer == null)
+                {
+                    MediaTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(500) };
+                    MediaTimer.Tick += (s, e) => { ((DispatcherTimer)s).Stop(); MediaTimer = null; StartClock(); };
+                    MediaTimer.Start();
+                }
                 return;
             }
             if (hookNo == -1)
@@ -2185,8 +2201,8 @@ namespace SELLANOR.Page.MainLCDDisplay.LCDP6
             List<CPUID.SENSOR> SetUiText(List<CPUID.SENSOR> sensors, int deviceIndex, string prefix)
             {
                 // Sensors are grouped by device name in sorted order. The group index becomes
-                // deviceNo. Inside a group, labels read "GPU Temp ", "GPU Temp -1", "GPU Temp -2"
-                // and so on.
+                // deviceNo. Inside a group, labels read prefix + " ", then prefix + " -1",
+                // prefix + " -2" and so on.
                 var groupedSensors = sensors
                     .OrderBy(s => s.deviceName) // 依 deviceName 排序，相同的會連在一起
                     .GroupBy(s => s.deviceName) // 按 deviceName 分組
@@ -2199,7 +2215,7 @@ namespace SELLANOR.Page.MainLCDDisplay.LCDP6
                     int innerIndex = 0;
                     foreach (var sensor in item.group)
                     {
-                        sensor.UiText = "GPU Temp " + (innerIndex == 0 ? "" : "-" + innerIndex);
+                        sensor.UiText = prefix + " " + (innerIndex == 0 ? "" : "-" + innerIndex);
                         sensor.deviceNo = item.groupIndex;
                         innerIndex++;
                     }
@@ -2214,7 +2230,7 @@ namespace SELLANOR.Page.MainLCDDisplay.LCDP6
             cpuid.sENSORcpuUTI.UiText = "CPU Utilization";
             sourceScrollViewer.Add(cpuid.sENSORcpuUTI);
 
-            sourceScrollViewer.AddRange(SetUiText(cpuid.ListSensorGpuUTI, 20, "GPU Temperature"));
+            sourceScrollViewer.AddRange(SetUiText(cpuid.ListSensorGpuUTI, 20, "GPU Utilization"));
             cpuid.sENSORmbUTI.UiText = "MB Utilization";
             sourceScrollViewer.Add(cpuid.sENSORmbUTI);
 
@@ -2238,11 +2254,11 @@ namespace SELLANOR.Page.MainLCDDisplay.LCDP6
         public void Thread_FanIDxAll()
         {
             string szUnit = "";
-            List<CPUID.SENSOR> sensors = null;
             foreach (var item in multiVisualHostLCDP6.Layers)
             {
                 if (item is MultiVisualHostLCDP6.InfoItem ii)
                 {
+                    List<CPUID.SENSOR> sensors = null;
                     if (ii.Sensor == 1) szUnit = "V";
                     if (ii.Sensor == 11) szUnit = "W";
                     if (ii.Sensor == 32) szUnit = "%";
@@ -2280,6 +2296,11 @@ namespace SELLANOR.Page.MainLCDDisplay.LCDP6
                     if (ii.Device == 12) // Fan PWM
                     {
                         sensors = cpuid.ListSensorFanPWM;
+                    }
+                    if (sensors == null)
+                    {
+                        ii.DeviceName = ""; ii.SensorName = ""; ii.Data = 0; ii.Unit = szUnit;
+                        continue;
                     }
                     // DeviceId counts from 1. An index out of range falls back to the first sensor
                     // in the list.
