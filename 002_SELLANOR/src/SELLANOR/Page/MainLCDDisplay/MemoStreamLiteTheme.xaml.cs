@@ -233,7 +233,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                     break;
                 case 8:
                     bEnableChatGPT = false;
-                    switch (_Mode)
+                    switch (mode)
                     {
                         case 1:
                             strMainName = "AuraLite2LCDMain";
@@ -632,9 +632,9 @@ namespace SELLANOR.Page.MainLCDDisplay
                 settingsManager = new GallaRo.GACommonRegSettingsManager(@"Software\" + GallaRo.OEMManager.Current.APP_NAME + @"\" + strUSB_pid + @"_LCD_Display\MemoTheme");
                 strMemoBGImageFile = settingsManager.GetStringValue("MemoBGImageFile");
                 // A saved background that no longer exists is replaced by the default wallpaper
-                // and written back, so strMemoBGImageFile is never an empty path after the first
-                // load.
-                if (!File.Exists(strMemoBGImageFile))
+                // and written back, unless a background colour is saved, in which case the empty
+                // path is kept.
+                if (!File.Exists(strMemoBGImageFile) && string.IsNullOrEmpty(settingsManager.GetStringValue("MemoBackGroundColor")))
                 {
                     strMemoBGImageFile = Path.Combine(_ImagePath_now, "Default_wallpaper05.jpg");
                     settingsManager.SetStringValue("MemoBGImageFile", strMemoBGImageFile);
@@ -711,8 +711,9 @@ namespace SELLANOR.Page.MainLCDDisplay
                 else
                 {
                     using (var MemoStream = new MemoryStream(MemoOSDimageBuffer))
+                    using (var MemoSource = new Bitmap(MemoStream))
                     {
-                        bitmapMemo = new Bitmap(MemoStream);
+                        bitmapMemo = new Bitmap(MemoSource);
                     }
                 }
                 ProcessStreamVideo_NewFrame(bitmapMemo);
@@ -1470,8 +1471,15 @@ namespace SELLANOR.Page.MainLCDDisplay
                     catch
                     {
                         // 失敗則回退到舊格式 RTF
-                        fileStream.Position = 0;
-                        range.Load(fileStream, DataFormats.Rtf);
+                        try
+                        {
+                            fileStream.Position = 0;
+                            range.Load(fileStream, DataFormats.Rtf);
+                        }
+                        catch (Exception ex)
+                        {
+                            MessageBox.Show($"{GallaRo.OEMManager.Current.APP_NAME}: Error loading memo: " + ex.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                        }
                     }
                 }
             }
@@ -1521,7 +1529,7 @@ namespace SELLANOR.Page.MainLCDDisplay
             SaveAndSendMemoImage();
         }
         private RadioButton radioButtonOd;
-        private RadioButton radioButtonNw = new RadioButton();
+        private RadioButton radioButtonNw = null;
         /// <summary>
         /// Unchecks the previous library item and sets its badge back to delete, then locks the
         /// newly chosen one, before rendering the preview.
@@ -1530,17 +1538,18 @@ namespace SELLANOR.Page.MainLCDDisplay
         {
             try
             {
-                // radioButtonNw starts as a detached RadioButton, so Apply before any library
-                // click still runs; S does nothing for it because it has no Grid content.
-                if (radioButtonNw == null) return;
+                // radioButtonNw stays null until a library click, so Apply before it leaves the
+                // lock alone and still sends the memo.
+                if (radioButtonNw != null)
+                {
+                    if (radioButtonOd != null)
+                        S(radioButtonOd, 1);
 
-                if (radioButtonOd != null)
-                    S(radioButtonOd, 1);
+                    S(radioButtonNw, 2);
 
-                S(radioButtonNw, 2);
-
-                // 記錄這一次的 radio 當「上一個」
-                radioButtonOd = radioButtonNw;
+                    // 記錄這一次的 radio 當「上一個」
+                    radioButtonOd = radioButtonNw;
+                }
                 RichTextBoxReview();
             }
             catch (Exception ex)
@@ -1666,7 +1675,9 @@ namespace SELLANOR.Page.MainLCDDisplay
                     if (i == 1)
                     {
                         R.IsChecked = false;
-                        rbtn.Style = (Style)FindResource("RadioButton-LCD-LISTImageDelete");
+                        rbtn.Style = (Style)FindResource(rbtn.Tag.ToString().IndexOf("Default_") != -1 ? "RadioButton-LCD-LISTImageDeleteNull" : "RadioButton-LCD-LISTImageDelete");
+                        rbtn.Click -= RadioButton_Click_DeleteImg;
+                        rbtn.Click += RadioButton_Click_DeleteImg;
                     }
                     else if (i == 2)
                     {
@@ -1744,6 +1755,7 @@ namespace SELLANOR.Page.MainLCDDisplay
             richTextBoxEditorPreview.Background = Brushes.Transparent;
             richTextBoxBorderPreview.Background = new SolidColorBrush(color);
 
+            strMemoBGImageFile = "";
             if (settingsManager != null)
             {
                 settingsManager.SetStringValue("MemoBackGroundColor", selectedColor);
@@ -2037,6 +2049,7 @@ namespace SELLANOR.Page.MainLCDDisplay
             if (button.Tag.ToString().Trim().Equals(strMemoBGImageFile.Trim(), StringComparison.OrdinalIgnoreCase))
             {
                 button.Style = (Style)FindResource("RadioButton-LCD-LISTImageLock");
+                button.Click -= RadioButton_Click_DeleteImg;
                 radioButtonOd = tp; // 记住当前选择
             }
             image.HorizontalAlignment = HorizontalAlignment.Center;
