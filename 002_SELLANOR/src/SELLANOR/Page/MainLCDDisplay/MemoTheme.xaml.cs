@@ -289,10 +289,9 @@ namespace SELLANOR.Page.MainLCDDisplay
 
                 case 8: // DRAVOLIN style - differentiate by mode
                     bEnableChatGPT = false;
-                    // This switch reads the _Mode field, not a mode parameter, so _Mode must be
-                    // set before the call. Modes 0 and 3 leave strMainName and the video
-                    // collections unchanged.
-                    switch (_Mode)
+                    // This switch reads the mode parameter. Modes 0 and 3 leave strMainName and
+                    // the video collections unchanged.
+                    switch (mode)
                     {
                         case 0:
                         case 3:
@@ -660,9 +659,9 @@ namespace SELLANOR.Page.MainLCDDisplay
             {
                 strMemoBGImageFile = settingsManager.GetStringValue("MemoBGImageFile");
                 // A missing or stale path falls back to the bundled Default_wallpaper05.jpg in the
-                // current resolution's image folder, so strMemoBGImageFile is never empty after
-                // this point.
-                if (!File.Exists(strMemoBGImageFile))
+                // current resolution's image folder, unless a background colour is saved, in which
+                // case the empty path is kept.
+                if (!File.Exists(strMemoBGImageFile) && string.IsNullOrEmpty(settingsManager.GetStringValue("MemoBackGroundColor")))
                 {
                     strMemoBGImageFile = Path.Combine(_ImagePath_now, "Default_wallpaper05.jpg");
                 }
@@ -1279,8 +1278,15 @@ namespace SELLANOR.Page.MainLCDDisplay
                     catch
                     {
                         // 若失敗（檔案不是 XamlPackage），改試 RTF
-                        fileStream.Position = 0; // 重置位置
-                        textRange.Load(fileStream, DataFormats.Rtf);
+                        try
+                        {
+                            fileStream.Position = 0; // 重置位置
+                            textRange.Load(fileStream, DataFormats.Rtf);
+                        }
+                        catch (Exception ex)
+                        {
+                            MessageBox.Show(GallaRo.OEMManager.Current.APP_NAME + ": Error opening memo: " + ex.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                        }
                     }
                 }
             }
@@ -1323,27 +1329,25 @@ namespace SELLANOR.Page.MainLCDDisplay
         }
 
         /// <summary>
-        /// radioButtonNw starts as a new RadioButton, not null, so the null check only stops the
-        /// code after something sets it to null.
+        /// radioButtonNw stays null until a library entry is clicked, so the lock is left alone
+        /// until then; the memo is sent either way.
         /// </summary>
         private void SaveAndSendMemoImage()
         {
             try
             {
-                if (radioButtonNw == null)
+                if (radioButtonNw != null)
                 {
-                    return;
+                    // The previously locked library entry goes back to the delete style and is
+                    // unchecked before the new one is marked as locked.
+                    if (radioButtonOd != null)
+                    {
+                        S(radioButtonOd, 1);//red remove
+                    }
+                    S(radioButtonNw, 2);//green lock
+                    // radioButtonOd tracks which library entry is currently shown as locked.
+                    radioButtonOd = radioButtonNw;
                 }
-
-                // The previously locked library entry goes back to the delete style and is
-                // unchecked before the new one is marked as locked.
-                if (radioButtonOd != null)
-                {
-                    S(radioButtonOd, 1);//red remove
-                }
-                S(radioButtonNw, 2);//green lock
-                // radioButtonOd tracks which library entry is currently shown as locked.
-                radioButtonOd = radioButtonNw;
 
                 RichTextBoxReview();
             }
@@ -1554,13 +1558,15 @@ namespace SELLANOR.Page.MainLCDDisplay
                 if (i == 1)
                 {
                     R.IsChecked = false;
-                    radioButtond.Style = (Style)(this.FindResource("RadioButton-LCD-LISTImageDelete"));
+                    radioButtond.Style = (Style)(this.FindResource(radioButtond.Tag.ToString().IndexOf("Default_") != -1 ? "RadioButton-LCD-LISTImageDeleteNull" : "RadioButton-LCD-LISTImageDelete"));
+                    radioButtond.Click -= RadioButton_Click_DeleteImg;
+                    radioButtond.Click += RadioButton_Click_DeleteImg;
                 }
                 else if (i == 2)
                 {
                     radioButtond.Style = (Style)(this.FindResource("RadioButton-LCD-LISTImageLock"));
                     // When the source is an image (BkInt 1), the delete handler is removed so a
-                    // locked entry cannot be deleted. S(..., 1) does not add it back.
+                    // locked entry cannot be deleted. S(..., 1) adds it back.
                     if (BkInt == 1)
                     {
                         radioButtond.Click -= RadioButton_Click_DeleteImg;
@@ -2104,6 +2110,7 @@ namespace SELLANOR.Page.MainLCDDisplay
             if (radioButtond.Tag.ToString().Trim().Equals(strMemoBGImageFile.Trim(), StringComparison.OrdinalIgnoreCase))
             {
                 radioButtond.Style = (Style)(this.FindResource("RadioButton-LCD-LISTImageLock"));
+                radioButtond.Click -= RadioButton_Click_DeleteImg;
                 radioButtonOd = radioButton;
             }
 
@@ -2148,7 +2155,7 @@ namespace SELLANOR.Page.MainLCDDisplay
 
         #endregion
         private string[] imageFiles = new string[] { };
-        private RadioButton radioButtonNw = new RadioButton();
+        private RadioButton radioButtonNw = null;
         private RadioButton radioButtonOd;
         public void FindPage_Img()
         {
