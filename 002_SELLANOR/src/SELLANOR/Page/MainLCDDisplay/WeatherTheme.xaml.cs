@@ -11,6 +11,7 @@ using System.Linq;
 using System.Windows.Media.Imaging;
 using System.Runtime.CompilerServices;
 using System.Windows.Input;
+using System.Globalization;
 
 using Application = System.Windows.Application;
 using DalsaVio;
@@ -431,10 +432,9 @@ namespace SELLANOR.Page.MainLCDDisplay
                     {
                         {
                             bEnableChatGPT = false;
-                            // Style 8 covers two devices, told apart by _Mode, which the
-                            // constructor sets. A mode other than 1 or 2 leaves strMainName and
-                            // the collections as they were.
-                            switch (_Mode)
+                            // Style 8 covers two devices, told apart by mode. A mode other than
+                            // 1 or 2 leaves strMainName and the collections as they were.
+                            switch (mode)
                             {
 
                                 case 1:
@@ -752,9 +752,9 @@ namespace SELLANOR.Page.MainLCDDisplay
 
         public async Task<string> GetWeatherDataAsync(string apiKey, double lat, double lon)
         {
-            // lat and lon are formatted with the current culture, since the interpolation names no
-            // culture.
-            string url = $"https://api.openweathermap.org/data/2.5/weather?lat={lat}&lon={lon}&appid={apiKey}&units=metric";
+            // lat and lon are formatted with the invariant culture, so the decimal point is always
+            // a dot.
+            string url = $"https://api.openweathermap.org/data/2.5/weather?lat={lat.ToString(CultureInfo.InvariantCulture)}&lon={lon.ToString(CultureInfo.InvariantCulture)}&appid={apiKey}&units=metric";
             using (HttpClient client = new HttpClient())
             {
                 try
@@ -900,8 +900,8 @@ namespace SELLANOR.Page.MainLCDDisplay
 
         private void SetOpen_Brightness_Rotation(int i)
         {
-            // The main window is picked by _Style, not by pid. Styles 1, 7 and 8, and any unlisted
-            // value, fall to the default case.
+            // The main window is picked by _Style, not by pid. Style 1, and any unlisted value, fall
+            // to the default case.
             switch (_Style)
             {
                 case 4:
@@ -992,6 +992,50 @@ namespace SELLANOR.Page.MainLCDDisplay
                     {
                         chioneLCD6Main.Open_Brightness_Rotation_Waiting(i);
 
+                    }
+
+                    break;
+
+                case 7:
+
+                    if (chioneLCD4Main == null)
+                    {
+                        chioneLCD4Main = (ChioneLCD4Main)System.Windows.Application.Current.Properties["ChioneLCD4Main"];
+                    }
+
+                    if (chioneLCD4Main != null)
+                    {
+                        chioneLCD4Main.Open_Brightness_Rotation_Waiting(i);
+
+                    }
+
+                    break;
+
+                case 8:
+
+                    if (_Mode == 2)
+                    {
+                        if (auraKKLCDMain == null)
+                        {
+                            auraKKLCDMain = (AuraKKLCDMain)System.Windows.Application.Current.Properties["AuraKKLCDMain"];
+                        }
+
+                        if (auraKKLCDMain != null)
+                        {
+                            auraKKLCDMain.Open_Brightness_Rotation_Waiting(i);
+                        }
+                    }
+                    else if (_Mode == 1)
+                    {
+                        if (auraLite2LCDMain == null)
+                        {
+                            auraLite2LCDMain = (AuraLite2LCDMain)System.Windows.Application.Current.Properties["AuraLite2LCDMain"];
+                        }
+
+                        if (auraLite2LCDMain != null)
+                        {
+                            auraLite2LCDMain.Open_Brightness_Rotation_Waiting(i);
+                        }
                     }
 
                     break;
