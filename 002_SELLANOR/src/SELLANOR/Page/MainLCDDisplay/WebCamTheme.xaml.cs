@@ -259,7 +259,7 @@ namespace SELLANOR.Page.MainLCDDisplay
             _ImagePath_now = Path.Combine(GallaRo.AppLocalPaths.ResourceFolder, strResolution, "image");
 
 
-            // In the style-based lookup, style 8 further depends on _Mode. Modes 0 and 3 leave the
+            // In the style-based lookup, style 8 further depends on mode. Modes 0 and 3 leave the
             // collections unchanged.
             switch (style)
             {
@@ -367,9 +367,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                     break;
                 case 8:
                     bEnableChatGPT = false;
-                    // _Mode is read from the field, not from the mode parameter, so the value
-                    // given to the constructor is the one that decides this.
-                    switch (_Mode)
+                    switch (mode)
                     {
                         case 0://AuraLite2LCD(L28/L30)
                             break;
@@ -588,6 +586,17 @@ namespace SELLANOR.Page.MainLCDDisplay
         /// </summary>
         public void StopTheme()
         {
+            if (videoFileCam != null && videoFileCam.IsRunning())
+            {
+                bStreamVideo = false;
+                videoFileCam.Stop();
+
+                if (_messenger != null && _messenger.Status())
+                {
+                    lCurrentQueueSN = _messenger.RealTimeDisplayMode(false);
+                }
+            }
+
             if (usbCamFun != null)
             {
                 usbCamFun.Stop();
@@ -816,7 +825,7 @@ namespace SELLANOR.Page.MainLCDDisplay
         /// </summary>
         private void SetOpen_Brightness_Rotation(int i)
         {
-            // Styles not listed here, including 7 and 8, fall back to the ChioneLCDMain handler.
+            // Styles not listed here, including 8, fall back to the ChioneLCDMain handler.
             switch (_Style)
             {
                 default:
@@ -887,6 +896,16 @@ namespace SELLANOR.Page.MainLCDDisplay
                     if (chioneLCD6Main != null)
                     {
                         chioneLCD6Main.Open_Brightness_Rotation_Waiting(i);
+                    }
+                    break;
+                case 7:
+                    if (chioneLCD4Main == null)
+                    {
+                        chioneLCD4Main = (ChioneLCD4Main)Application.Current.Properties["ChioneLCD4Main"];
+                    }
+                    if (chioneLCD4Main != null)
+                    {
+                        chioneLCD4Main.Open_Brightness_Rotation_Waiting(i);
                     }
                     break;
             }
