@@ -75,6 +75,7 @@ namespace SELLANOR.Page.Setting.Oem
                 List<SetVersion.SerVer> items = JsonConvert.DeserializeObject<List<SetVersion.SerVer>>(json);
                 // ButtonVer_Click opens whatever Tag holds.
                 ZenrilinVer.Tag = Download_php;
+                ZenrilinVer.Click -= ButtonVer_Click;
                 ZenrilinVer.Click += ButtonVer_Click;
                 foreach (SetVersion.SerVer x in items)
                 {
