@@ -28,8 +28,13 @@ namespace ProgramTests
             string source = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Resource", resolution);
             string target = Path.Combine(AppLocalPaths.ResourceFolder, resolution);
             string missing = "ResourceTest" + Guid.NewGuid().ToString("N");
+            string other = "ResourceTest" + Guid.NewGuid().ToString("N");
+            string otherSource = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Resource", other);
+            string otherTarget = Path.Combine(AppLocalPaths.ResourceFolder, other);
+            string version = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ResourceVersion.txt");
             try
             {
+                File.WriteAllText(version, Guid.NewGuid().ToString("N"));
                 Directory.CreateDirectory(Path.Combine(source, "image"));
                 Directory.CreateDirectory(Path.Combine(source, "video"));
                 File.WriteAllText(Path.Combine(source, "image", "Default_wallpaper01.jpg"), "picture");
@@ -56,11 +61,23 @@ namespace ProgramTests
                 ResourceManager.EnsureResolutionReadyAsync(missing, progress.Add).GetAwaiter().GetResult();
                 Assert.False(Directory.Exists(Path.Combine(AppLocalPaths.ResourceFolder, missing)));
                 Assert.Equal(2, progress.Count);
+
+                // Another resolution left from an earlier version is brought up to date as well.
+                Directory.CreateDirectory(Path.Combine(otherSource, "image"));
+                File.WriteAllText(Path.Combine(otherSource, "image", "Default_wallpaper01.jpg"), "new");
+                Directory.CreateDirectory(Path.Combine(otherTarget, "image"));
+                File.WriteAllText(Path.Combine(otherTarget, "image", "Default_wallpaper01.jpg"), "old");
+                ResourceManager.EnsureResolutionReadySync(other);
+                Assert.Equal("new", File.ReadAllText(Path.Combine(otherTarget, "image", "Default_wallpaper01.jpg")));
             }
             finally
             {
+                File.Delete(version);
+                foreach (string f in Directory.GetFiles(AppLocalPaths.ResourceFolder, "ResourceTest*")) File.Delete(f);
                 if (Directory.Exists(source)) Directory.Delete(source, true);
                 if (Directory.Exists(target)) Directory.Delete(target, true);
+                if (Directory.Exists(otherSource)) Directory.Delete(otherSource, true);
+                if (Directory.Exists(otherTarget)) Directory.Delete(otherTarget, true);
             }
         }
 

@@ -124,6 +124,13 @@ namespace ProgramTests
                 Assert.Equal(file.Skip(i * 1000).Take(w.Length - 24), w.Skip(24));
             }
             Assert.Contains("\"md5\":\"" + SerialMessenger.GetMD5Str(file) + "\"", Encoding.ASCII.GetString(transport.Writes[4]));
+
+            // A header the device refuses ends the upload before any file data is sent.
+            transport = new TestTransport(TransportKind.Hid);
+            transport.Replies.Enqueue(Frame(helper, "400\r\n"));
+            events = RunCommand(transport, m => m.SendFileDataBuf(file, "theme.osd"));
+            Assert.DoesNotContain(events, e => e.Code == 990);
+            Assert.Single(transport.Writes);
         }
 
         [Fact]
