@@ -219,6 +219,16 @@ namespace ProgramTests
                 Assert.Equal(Color.Yellow.ToArgb(), bmp.GetPixel(240 - 195, 240).ToArgb());
                 Assert.Equal(0, bmp.GetPixel(240 - 120, 240 + 120).A);
             }
+
+            // A base extension draws a tail behind the centre, opposite the tip.
+            using (var bmp = new Bitmap(480, 480, PixelFormat.Format32bppArgb))
+            using (var g = Graphics.FromImage(bmp))
+            {
+                g.Clear(Color.Transparent);
+                GACommonClockRenderer.DrawTaperedHand(g, 0.25, 100, Brushes.Red, 6, 1, 480, 480, 30);
+                Assert.Equal(Color.Red.ToArgb(), bmp.GetPixel(240 - 20, 240).ToArgb());
+                Assert.Equal(Color.Red.ToArgb(), bmp.GetPixel(240 + 80, 240).ToArgb());
+            }
             Assert.Equal("MCMXCIV", GACommonClockRenderer.ToRoman(1994));
         }
 
@@ -270,6 +280,28 @@ namespace ProgramTests
             }
             Assert.Equal(new[] { Color.Blue.ToArgb(), Color.Red.ToArgb() }, order.Select(c => c.ToArgb()));
 
+            // Stop then Start again leaves a single play thread handing on frames.
+            var threads = new HashSet<int>();
+            bool restarted = false;
+            var firstFrame = new ManualResetEventSlim();
+            using (var playlist = new ImagePlaylistCaptureEngineV2(new List<string> { blue, red }, 300, true, ImagePlayMode.OneShot))
+            {
+                playlist.OnFrame += bmp =>
+                {
+                    using (bmp)
+                        lock (threads)
+                            if (restarted) threads.Add(Thread.CurrentThread.ManagedThreadId);
+                    firstFrame.Set();
+                };
+                Assert.True(playlist.Start());
+                Assert.True(firstFrame.Wait(5000));
+                playlist.Stop();
+                lock (threads) restarted = true;
+                Assert.True(playlist.Start());
+                Thread.Sleep(700);
+            }
+            Assert.Single(threads);
+
             var empty = new ImagePlaylistCaptureEngineV2(new List<string>(), 100, true, ImagePlayMode.ContinuousClock);
             string emptyStatus = null;
             empty.OnStatus += s => emptyStatus = s;
@@ -278,11 +310,11 @@ namespace ProgramTests
         }
 
         /// <summary>Makes a small test video (or GIF) with ffmpeg.</summary>
-        private string MakeVideo(string name, int width, int height, int seconds = 1)
+        private string MakeVideo(string name, int width, int height, int seconds = 1, int rate = 10)
         {
             string path = Path.Combine(_dir, name);
             var psi = new ProcessStartInfo("ffmpeg",
-                $"-hide_banner -loglevel error -y -f lavfi -i testsrc=size={width}x{height}:rate=10:duration={seconds} -pix_fmt {(name.EndsWith(".gif") ? "rgb8" : "yuv420p")} \"{path}\"")
+                $"-hide_banner -loglevel error -y -f lavfi -i testsrc=size={width}x{height}:rate={rate}:duration={seconds} -pix_fmt {(name.EndsWith(".gif") ? "rgb8" : "yuv420p")} \"{path}\"")
             {
                 UseShellExecute = false,
                 CreateNoWindow = true
@@ -297,6 +329,54 @@ namespace ProgramTests
         {
             Assert.True(GACommonMedia.TryGetVideoInfoWithProbe(path, out int w, out int h, out TimeSpan d));
             return (w, h, d);
+        }
+
+        [Fact]
+        public void VideoPipePlayer_PacesFramesSeeksAndEndsOnAnEmptyList()
+        {
+            var player = new TorraRex();
+            // The player runs ffmpeg.exe beside the program; here ffmpeg is on PATH.
+            typeof(TorraRex).GetField("_ffmpegPath", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(player, "ffmpeg");
+            int frames = 0;
+            var done = new ManualResetEventSlim();
+            player.OnPlaylistFinished += () => done.Set();
+            try
+            {
+                // 1 s at 50 fps, asked for at 25 fps: fewer than its 50 frames, over about a second.
+                string video = MakeVideo("pipe.mp4", 32, 24, 1, 50);
+                var watch = Stopwatch.StartNew();
+                player.StartSingleWithFFmpegPipe(video, 32, 24, 25, FrameCallbackFormat.Bitmap, null, (s, bmp) => Interlocked.Increment(ref frames), loopPlaylist: false);
+                Assert.True(done.Wait(5000));
+                Assert.InRange(frames, 20, 35);
+                Assert.True(watch.ElapsedMilliseconds >= 700, watch.ElapsedMilliseconds + " ms");
+
+                // A seek to 1.5 s of a 2 s video plays on from there, not from the start.
+                string longer = MakeVideo("seek.mp4", 32, 24, 2, 50);
+                done.Reset();
+                int afterSeek = -1;
+                player.StartSingleWithFFmpegPipe(longer, 32, 24, 50, FrameCallbackFormat.Bitmap, null, (s, bmp) =>
+                {
+                    if (Interlocked.Increment(ref afterSeek) == 0)
+                        player.SeekTo(TimeSpan.FromSeconds(1.5));
+                }, loopPlaylist: false);
+                Assert.True(done.Wait(5000));
+                Assert.InRange(afterSeek, 1, 40);
+
+                // Clearing the list while it loops ends playback.
+                var cleared = new ManualResetEventSlim();
+                player.StartSingleWithFFmpegPipe(longer, 32, 24, 50, FrameCallbackFormat.Bitmap, null, (s, bmp) =>
+                {
+                    if (!cleared.IsSet) { cleared.Set(); player.ClearPlaylist(); }
+                });
+                Assert.True(cleared.Wait(5000));
+                for (int i = 0; i < 50 && player.IsRunning(); i++)
+                    Thread.Sleep(50);
+                Assert.False(player.IsRunning());
+            }
+            finally
+            {
+                player.Stop();
+            }
         }
 
         [Fact]
