@@ -389,6 +389,16 @@ namespace ProgramTests
                 Class = 1024,
                 Sensors = { new CPUIDSDK.Sensor { Class = 12288, Name = "Fan #1", Value = 1250f } }
             });
+            CPUIDSDK.Devices.Add(new CPUIDSDK.Device
+            {
+                Name = "Test GPU",
+                Class = 32,
+                Sensors =
+                {
+                    new CPUIDSDK.Sensor { Class = 8192, Name = "Hot Spot", Value = 70f },
+                    new CPUIDSDK.Sensor { Class = 57344, Name = "Global", Value = 35f },
+                }
+            });
 
             var cpuid = new CPUID();
             var pass = new ManualResetEventSlim();
@@ -404,6 +414,9 @@ namespace ProgramTests
                 // The temperature is taken from the sensor named "package", not the first one.
                 Assert.Equal(47.5f, cpuid.sENSORcpuTEM.Value);
                 Assert.Equal(new[] { 1250f }, cpuid.ListSensorFan.Select(f => f.Value));
+                // Each GPU reading is its own sensor's, not the "Global" one of another class.
+                Assert.Equal(70f, cpuid.ListSensorGpuTEM.Single().Value);
+                Assert.Equal(35f, cpuid.ListSensorGpuUTI.Single().Value);
             }
             finally
             {
