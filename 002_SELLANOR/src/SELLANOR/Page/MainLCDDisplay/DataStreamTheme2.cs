@@ -482,10 +482,9 @@ namespace SELLANOR.Page.MainLCDDisplay
                     break;
                 case 8:
                     bEnableChatGPT = false;
-                    // Style 8 is split by the _Mode field set in the constructor, not by the mode
-                    // argument of this method. Any other _Mode value leaves the collections
-                    // unchanged.
-                    switch (_Mode)
+                    // Style 8 is split by the mode argument of this method. Any other mode value
+                    // leaves the collections unchanged.
+                    switch (mode)
                     {
                         case 1:
                             // Claymore220
