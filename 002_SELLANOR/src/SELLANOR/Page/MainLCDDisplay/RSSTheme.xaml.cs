@@ -278,8 +278,8 @@ namespace SELLANOR.Page.MainLCDDisplay
                 //480x480
                 case 8:
                     bEnableChatGPT = false;
-                    // Style 8 covers two devices, told apart by _Mode; other modes set nothing.
-                    switch (_Mode)
+                    // Style 8 covers two devices, told apart by mode; other modes set nothing.
+                    switch (mode)
                     {
                         case (int)SerialKGM.TargetMode.Aura_Lite2_Stream:
                             strMainName = "AuraLite2LCDMain";
@@ -821,6 +821,10 @@ namespace SELLANOR.Page.MainLCDDisplay
                 case (int)SerialKGM.TargetMode.CHIONE_V4:
                     if (chioneLCD6Main == null) chioneLCD6Main = (ChioneLCD6Main)Application.Current.Properties["ChioneLCD6Main"];
                     if (chioneLCD6Main != null) chioneLCD6Main.Open_Brightness_Rotation_Waiting(i);
+                    break;
+                case 7:
+                    if (chioneLCD4Main == null) chioneLCD4Main = (ChioneLCD4Main)Application.Current.Properties["ChioneLCD4Main"];
+                    if (chioneLCD4Main != null) chioneLCD4Main.Open_Brightness_Rotation_Waiting(i);
                     break;
                 default:
                     if (chioneLCDMain == null) chioneLCDMain = (ChioneLCDMain)Application.Current.Properties["ChioneLCDMain"];
