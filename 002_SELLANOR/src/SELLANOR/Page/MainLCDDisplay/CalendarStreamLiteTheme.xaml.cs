@@ -205,7 +205,7 @@ namespace SELLANOR.Page.MainLCDDisplay
 
             _VideoPath_now = System.IO.Path.Combine(AppLocalPaths.ResourceFolder, resolution, "video");
             _ImagePath_now = System.IO.Path.Combine(AppLocalPaths.ResourceFolder, resolution, "image");
-            // Same mapping keyed by style. Style 8 defers to _Mode, and modes 0 and 3 select no
+            // Same mapping keyed by style. Style 8 defers to mode, and modes 0 and 3 select no
             // main object.
             switch (style)
             {
@@ -311,7 +311,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                     break;
                 case 8:
                     bEnableChatGPT = false;
-                    switch (_Mode)
+                    switch (mode)
                     {
                         case 0:
                             break;
@@ -2584,9 +2584,8 @@ namespace SELLANOR.Page.MainLCDDisplay
                         {
                             StrImageFolder = imagePath;
                         }
-                        // The chosen file and its folder are saved before conversion, so they stay
-                        // saved even if the dialog is cancelled.
-                        settingsManager.SetStringValue("CalendarBGImageFile", imagePath);
+                        // The chosen folder is saved before conversion, so it stays saved even if
+                        // the dialog is cancelled.
                         settingsManager.SetStringValue("ImageVideoFolder", StrImageFolder);
 
                         long fileSize = 0;
@@ -2839,7 +2838,9 @@ namespace SELLANOR.Page.MainLCDDisplay
                     if (i == 1)
                     {
                         R.IsChecked = false;
-                        radioButton.Style = (Style)FindResource("RadioButton-LCD-LISTImageDelete");
+                        radioButton.Style = (Style)FindResource(radioButton.Tag.ToString().IndexOf("Default_") != -1 ? "RadioButton-LCD-LISTImageDeleteNull" : "RadioButton-LCD-LISTImageDelete");
+                        radioButton.Click -= RadioButton_Click_DeleteImg;
+                        radioButton.Click += RadioButton_Click_DeleteImg;
                     }
                     else if (i == 2)
                     {
@@ -3285,7 +3286,7 @@ namespace SELLANOR.Page.MainLCDDisplay
         /// <summary>
         /// The thumbnail that Apply will switch to.
         /// </summary>
-        RadioButton radioButtonNw = new RadioButton();
+        RadioButton radioButtonNw = null;
 
         /// <summary>
         /// Builds one thumbnail item. The Tag holds the full path, which identifies the item for
@@ -3323,7 +3324,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                 radioButtonOd = c;
             }
 
-            if (i == 1)
+            if (i == 1 && radioButtonOd != c)
             {
                 K.Click += RadioButton_Click_DeleteImg;
             }
