@@ -264,8 +264,7 @@ namespace SELLANOR.Page.MainLCDDisplay
 
         /// <summary>
         /// Does the same lookup as GetResouceAndHandle_By_PID but keyed on style number. Style 8
-        /// also branches on the _Mode field rather than the mode argument, so _Mode must already be
-        /// set.
+        /// also branches on the mode argument.
         /// </summary>
         public void GetResouceAndHandle_By_StyleAndID(int style, int mode, string pid)
         {
@@ -403,7 +402,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                     {
                         bEnableChatGPT = false;
 
-                        switch (_Mode)
+                        switch (mode)
                         {
                             // Modes 0 and 3 of style 8 bind no main page, so strMainName and the
                             // collections keep their earlier values.
@@ -1151,7 +1150,7 @@ namespace SELLANOR.Page.MainLCDDisplay
         }
 
         /// <summary>
-        /// Sends the request to the main page for the current style. Styles 7, 8 and unknown styles
+        /// Sends the request to the main page for the current style. Style 8 and unknown styles
         /// fall to the ChioneLCDMain page. A missing page is looked up again on the next click.
         /// </summary>
         void SetOpen_Brightness_Rotation(int i)
@@ -1229,6 +1228,18 @@ namespace SELLANOR.Page.MainLCDDisplay
                         if (chioneLCD6Main != null)
                         {
                             chioneLCD6Main.Open_Brightness_Rotation_Waiting(i);
+                        }
+                    }
+                    break;
+                case 7:
+                    {
+                        if (chioneLCD4Main == null)
+                        {
+                            chioneLCD4Main = (ChioneLCD4Main)System.Windows.Application.Current.Properties[nameof(ChioneLCD4Main)];
+                        }
+                        if (chioneLCD4Main != null)
+                        {
+                            chioneLCD4Main.Open_Brightness_Rotation_Waiting(i);
                         }
                     }
                     break;
