@@ -29,7 +29,7 @@ namespace SELLANOR.Page.MainLCDDisplay
         /// </summary>
         int _Style;
         /// <summary>
-        /// Device variant used for the constructor's page lookup and for style 8: 1 selects
+        /// Device variant used for the constructor's page lookup: 1 selects
         /// AuraLite2LCDMain, 2 selects AuraKKLCDMain, and 0 or 3 select nothing.
         /// </summary>
         int _Mode;
@@ -595,11 +595,11 @@ namespace SELLANOR.Page.MainLCDDisplay
                         _LcdUIVideoCache_now = chioneLCD4Main._LcdUIVideoCache;
                     }
                     break;
-                // Style 8 needs _Mode to choose between two pages. Any other mode leaves the page
+                // Style 8 needs mode to choose between two pages. Any other mode leaves the page
                 // name and collections untouched.
                 case 8:
                     bEnableChatGPT = false;
-                    switch (_Mode)
+                    switch (mode)
                     {
                         case 1:
                             strMainName = "AuraLite2LCDMain";
