@@ -298,7 +298,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                     break;
                 case 8:
                     bEnableChatGPT = false;
-                    switch (_Mode)
+                    switch (mode)
                     {
                         case 0:
                         case 3:
@@ -699,11 +699,11 @@ namespace SELLANOR.Page.MainLCDDisplay
             {
                 strMemoBGImageFile = settingsManager.GetStringValue("MemoBGImageFile");
                 // (1) 檢查檔案是否存在，若不存在就改回預設
-                if (!System.IO.File.Exists(strMemoBGImageFile))
+                if (!System.IO.File.Exists(strMemoBGImageFile) && string.IsNullOrEmpty(settingsManager.GetStringValue("MemoBackGroundColor")))
                 {
                     // A missing or stale saved path falls back to the bundled default wallpaper
                     // for this resolution and is written back, so the next start finds a real
-                    // file.
+                    // file. A saved background colour keeps the empty path instead.
                     strMemoBGImageFile = System.IO.Path.Combine(_ImagePath_now, "Default_wallpaper05.jpg");
                     settingsManager.SetStringValue("MemoBGImageFile", strMemoBGImageFile);
                 }
@@ -1648,8 +1648,15 @@ namespace SELLANOR.Page.MainLCDDisplay
                     catch
                     {
                         // 若加载失败，则尝试以 RTF 格式加载
-                        fileStream.Position = 0;
-                        textRange.Load(fileStream, DataFormats.Rtf);
+                        try
+                        {
+                            fileStream.Position = 0;
+                            textRange.Load(fileStream, DataFormats.Rtf);
+                        }
+                        catch (Exception ex)
+                        {
+                            MessageBox.Show($"{OEMManager.Current.APP_NAME}: Error opening memo: " + ex.Message, $"{OEMManager.Current.APP_NAME}", MessageBoxButton.OK, MessageBoxImage.Error);
+                        }
                     }
                 }
             }
@@ -1699,18 +1706,19 @@ namespace SELLANOR.Page.MainLCDDisplay
         {
             try
             {
-                // Nothing is applied unless a tile has been picked. radioButtonNw starts as a
-                // detached button that S ignores because its content is not a grid.
-                if (radioButtonNw == null)
-                    return;
-                if (radioButtonOd != null)
+                // The lock moves only once a tile has been picked; radioButtonNw stays null until
+                // then, and the memo is sent either way.
+                if (radioButtonNw != null)
                 {
-                    S(radioButtonOd, 1);
+                    if (radioButtonOd != null)
+                    {
+                        S(radioButtonOd, 1);
+                    }
+                    S(radioButtonNw, 2);
+                    // The applied tile becomes the previous one, so the next apply or colour pick
+                    // can unlock it.
+                    radioButtonOd = radioButtonNw;
                 }
-                S(radioButtonNw, 2);
-                // The applied tile becomes the previous one, so the next apply or colour pick can
-                // unlock it.
-                radioButtonOd = radioButtonNw;
                 RichTextBoxReview();
             }
             catch (Exception ex)
@@ -1843,7 +1851,9 @@ namespace SELLANOR.Page.MainLCDDisplay
                     if (i == 1)
                     {
                         R.IsChecked = false;
-                        R3.Style = (Style)FindResource("RadioButton-LCD-LISTImageDelete");
+                        R3.Style = (Style)FindResource(R3.Tag.ToString().IndexOf("Default_") != -1 ? "RadioButton-LCD-LISTImageDeleteNull" : "RadioButton-LCD-LISTImageDelete");
+                        R3.Click -= RadioButton_Click_DeleteImg;
+                        R3.Click += RadioButton_Click_DeleteImg;
                     }
                     else if (i == 2)
                     {
@@ -1862,7 +1872,7 @@ namespace SELLANOR.Page.MainLCDDisplay
 
         int BkInt = 0;
         string imagePath = "";
-        RadioButton radioButtonNw = new RadioButton();
+        RadioButton radioButtonNw = null;
         RadioButton radioButtonOd;
 
 
@@ -1940,6 +1950,7 @@ namespace SELLANOR.Page.MainLCDDisplay
             richTextBoxBorderPreview.Background = new SolidColorBrush(c);
 
 
+            strMemoBGImageFile = "";
             if (settingsManager != null)
             {
                 settingsManager.SetStringValue("MemoBackGroundColor", X);
@@ -2119,6 +2130,16 @@ namespace SELLANOR.Page.MainLCDDisplay
                     if (chioneLCD6Main != null)
                     {
                         chioneLCD6Main.Open_Brightness_Rotation_Waiting(i);
+                    }
+                    break;
+                case 7:
+                    if (chioneLCD4Main == null)
+                    {
+                        chioneLCD4Main = (ChioneLCD4Main)Application.Current.Properties["ChioneLCD4Main"];
+                    }
+                    if (chioneLCD4Main != null)
+                    {
+                        chioneLCD4Main.Open_Brightness_Rotation_Waiting(i);
                     }
                     break;
                 case 8:
@@ -2315,6 +2336,7 @@ namespace SELLANOR.Page.MainLCDDisplay
             if (R2.Tag.ToString().Trim().Equals(strMemoBGImageFile.Trim(), StringComparison.OrdinalIgnoreCase))
             {
                 R2.Style = (Style)FindResource("RadioButton-LCD-LISTImageLock");
+                R2.Click -= RadioButton_Click_DeleteImg;
                 radioButtonOd = R1;
             }
             image.HorizontalAlignment = System.Windows.HorizontalAlignment.Center; // 水平置中
