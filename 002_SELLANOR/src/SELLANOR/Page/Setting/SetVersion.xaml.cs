@@ -335,8 +335,9 @@ namespace SELLANOR.Page.Setting
 
             ZenrilinVer.Verno = appVersion;
             ZenrilinVer.Tag = OEMManager.Current.APP_UPDATE_URL;
-            // This handler is added every time the page becomes visible. ZenrilinVer is declared in
-            // XAML and is never recreated, so the subscription is not reset between visits.
+            // ZenrilinVer is declared in XAML and is never recreated, so the handler is removed
+            // before it is added again on each visit.
+            ZenrilinVer.Click -= ButtonVer_Click;
             ZenrilinVer.Click += ButtonVer_Click;
             if (isLatest)
             {
