@@ -208,9 +208,9 @@ namespace SELLANOR.Page.BoreasDigitalDisplay
 
             else if (hid.Covert_InitC == 1)
             {
-                // Unlike the Celsius path, digit3 is always included here. Digits 1,0,4 give 104.
-                // Digits 0,9,8 give "098", which is 98, so a leading zero does no harm.
-                tempStrF = $"{digit3}{digit4}{digit5}";
+                // As in the Celsius path, a blank leading position (0 or 32) leaves only digit4
+                // and digit5. Digits 1,0,4 give 104; digits 32,9,8 give 98.
+                tempStrF = (digit3 != 0 && digit3 != 32) ? $"{digit3}{digit4}{digit5}" : $"{digit4}{digit5}";
                 numValF = Convert.ToInt32(tempStrF);
 
                 if (bNeedUpdateUI == false)
@@ -221,9 +221,8 @@ namespace SELLANOR.Page.BoreasDigitalDisplay
                     if (digit3 == 32 || digit3 == 0)
                     {
                         Img_num0.Visibility = Visibility.Collapsed;
-                        // This only runs when the UI is being updated, so while the control is
-                        // hidden numValF keeps the full three-digit value. For example, 32,9,8
-                        // gives "3298", and taking % 100 gives 98.
+                        // With a blank leading position numValF already holds only the last
+                        // two places, so taking % 100 leaves it unchanged.
                         numValF = numValF % 100;
 
                         UpdateDigitImage(Img_num1, digit4);
