@@ -224,10 +224,9 @@ namespace SELLANOR.Page.MainLCDDisplay
         /// </summary>
         private async void ReloadNoIsDataLoadedVideoCache(Dictionary<string, VideoData> videoCache)
         {
-            // IsDataLoaded is set later by the MediaOpened handler and does not change the
-            // dictionary itself, so enumerating while loads complete does not alter the
-            // collection.
-            foreach (var entry in videoCache)
+            // The loop walks a snapshot of the dictionary, so entries added to the cache
+            // during the awaits below are not visited here.
+            foreach (var entry in videoCache.ToList())
             {
                 var fileKey = entry.Key;
                 var videoData = entry.Value;
@@ -1141,9 +1140,9 @@ namespace SELLANOR.Page.MainLCDDisplay
                 radioButtonOd = radioButton;
             }
 
-            // The delete handler is attached whatever style was applied.
-            if (i == 1) radioButton_close.Click += RadioButton_Click_DeleteImg;
-            if (i == 2) radioButton_close.Click += RadioButton_Click_DeleteMp4;
+            // The lock-styled button of the current background gets no delete handler.
+            if (i == 1 && radioButtonOd != radioButton) radioButton_close.Click += RadioButton_Click_DeleteImg;
+            if (i == 2 && radioButtonOd != radioButton) radioButton_close.Click += RadioButton_Click_DeleteMp4;
 
             // Add mouse down event here
             image.MouseLeftButtonUp += (sender, e) => Image_Click(sender, e, Pn);
