@@ -367,15 +367,17 @@ namespace SELLANOR.Page.MainLCDDisplay
 
                         if (DriveTem.Count > 0)
                         {
-                            // The first entry is the fallback. The loop compares the name with the
-                            // reading strings themselves, not with drive names.
+                            // The first entry is the fallback. A match on the drive name picks the
+                            // value at the same index.
                             value = DriveTem[0];
-                            foreach (string driveTemperature in DriveTem)
+                            int driveNo = 0;
+                            foreach (string driveName in DriveName)
                             {
-                                if (usrData.InforName.Equals(driveTemperature))
+                                if (usrData.InforName.Equals(driveName) && driveNo < DriveTem.Count)
                                 {
-                                    value = driveTemperature;
+                                    value = DriveTem[driveNo];
                                 }
+                                driveNo++;
                             }
                         }
                     }
@@ -390,12 +392,14 @@ namespace SELLANOR.Page.MainLCDDisplay
                         if (MemoryTem.Count > 0)
                         {
                             value = MemoryTem[0];
-                            foreach (string memoryTemperature in MemoryTem)
+                            int memoryNo = 0;
+                            foreach (string memoryName in MemoryName)
                             {
-                                if (usrData.InforName.Equals(memoryTemperature))
+                                if (usrData.InforName.Equals(memoryName) && memoryNo < MemoryTem.Count)
                                 {
-                                    value = memoryTemperature;
+                                    value = MemoryTem[memoryNo];
                                 }
+                                memoryNo++;
                             }
                         }
                     }
@@ -404,7 +408,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                     if (winmain.Temperature == 2)
                     {
                         unit = "°F";
-                        value = ((int)(System.Convert.ToDouble(value) * 9.0 / 5.0) + 32).ToString();
+                        if (value != "") value = ((int)(System.Convert.ToDouble(value) * 9.0 / 5.0) + 32).ToString();
                     }
 
                     break;
@@ -448,12 +452,14 @@ namespace SELLANOR.Page.MainLCDDisplay
                         if (DriveUti.Count > 0)
                         {
                             value = DriveUti[0];
-                            foreach (string driveUtilization in DriveUti)
+                            int driveNo = 0;
+                            foreach (string driveName in DriveName)
                             {
-                                if (usrData.InforName.Equals(driveUtilization))
+                                if (usrData.InforName.Equals(driveName) && driveNo < DriveUti.Count)
                                 {
-                                    value = driveUtilization;
+                                    value = DriveUti[driveNo];
                                 }
+                                driveNo++;
                             }
                         }
                     }
