@@ -215,12 +215,14 @@ namespace SELLANOR.Page.MainLCDDisplay
                             if (DriveTem.Count > 0)
                             {
                                 sValue = DriveTem[0];
-                                foreach (string sss in DriveTem)
+                                int driveNo = 0;
+                                foreach (string sss in DriveName)
                                 {
-                                    if (usrData.InforName.Equals(sss))
+                                    if (usrData.InforName.Equals(sss) && driveNo < DriveTem.Count)
                                     {
-                                        sValue = sss;
+                                        sValue = DriveTem[driveNo];
                                     }
+                                    driveNo++;
                                 }
                             }
                         }
@@ -230,12 +232,14 @@ namespace SELLANOR.Page.MainLCDDisplay
                             if (MemoryTem.Count > 0)
                             {
                                 sValue = MemoryTem[0];
-                                foreach (string sss in MemoryTem)
+                                int memoryNo = 0;
+                                foreach (string sss in MemoryName)
                                 {
-                                    if (usrData.InforName.Equals(sss))
+                                    if (usrData.InforName.Equals(sss) && memoryNo < MemoryTem.Count)
                                     {
-                                        sValue = sss;
+                                        sValue = MemoryTem[memoryNo];
                                     }
+                                    memoryNo++;
                                 }
                             }
                         }
@@ -246,8 +250,9 @@ namespace SELLANOR.Page.MainLCDDisplay
                             // Fahrenheit is computed from the Celsius text, and the product is
                             // truncated to an int before 32 is added. For example, "45.6" becomes
                             // 82.08, which truncates to 82, giving 114. Both formatting and
-                            // parsing use the current culture, so the "0.0" text parses back.
-                            sValue = ((int) (Convert.ToDouble(sValue) * 9.0 / 5.0) + 32).ToString();
+                            // parsing use the current culture, so the "0.0" text parses back. An
+                            // empty value is left as it is.
+                            if (sValue != "") sValue = ((int) (Convert.ToDouble(sValue) * 9.0 / 5.0) + 32).ToString();
                         }
                     }
                     break;
@@ -285,12 +290,14 @@ namespace SELLANOR.Page.MainLCDDisplay
                             if (DriveUti.Count > 0)
                             {
                                 sValue = DriveUti[0];
-                                foreach (string sss in DriveUti)
+                                int driveNo = 0;
+                                foreach (string sss in DriveName)
                                 {
-                                    if (usrData.InforName.Equals(sss))
+                                    if (usrData.InforName.Equals(sss) && driveNo < DriveUti.Count)
                                     {
-                                        sValue = sss;
+                                        sValue = DriveUti[driveNo];
                                     }
+                                    driveNo++;
                                 }
                             }
                         }
