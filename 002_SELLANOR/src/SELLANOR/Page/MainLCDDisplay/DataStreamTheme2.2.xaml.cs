@@ -45,9 +45,9 @@ namespace SELLANOR.Page.MainLCDDisplay
         }
 
         /// <summary>
-        /// Waits for the sensor hook. HookNo 0 means it is not ready: the method sleeps 500 ms on
-        /// the calling thread and retries with no upper bound, adding one stack frame per retry.
-        /// HookNo -1 stops the page with CpuRun false.
+        /// Waits for the sensor hook. HookNo 0 means it is not ready: the saved note is loaded once
+        /// and a one-shot timer retries 500 ms later without blocking the calling thread;
+        /// StopClock cancels it. HookNo -1 stops the page with CpuRun false.
         /// </summary>
         public void Init_CpuId()
         {
@@ -60,8 +60,13 @@ namespace SELLANOR.Page.MainLCDDisplay
             int hookNo = cpuid.HookNo;
             if (hookNo == 0)
             {
-                Thread.Sleep(500);
-                Init_CpuId();
+                if (usrDataSs == null) GetUserNote(DataTheme_No);
+                if (MediaTimer == null)
+                {
+                    MediaTimer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromMilliseconds(500) };
+                    MediaTimer.Tick += (s, args) => { ((System.Windows.Threading.DispatcherTimer)s).Stop(); MediaTimer = null; Init_CpuId(); };
+                    MediaTimer.Start();
+                }
                 return;
             }
             if (hookNo == -1)
@@ -835,6 +840,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                 catch (Exception ex)
                 {
                     Console.WriteLine("Error: " + ex.Message);
+                    return;
                 }
                 #region 0.GridFrameLCD 底圖
 
