@@ -37,8 +37,8 @@ namespace SELLANOR.Page.MainLCDDisplay
         private void Set_LcdDisplay2()
         {
             // Block A is always shown and B to D are hidden first. Each theme case then shows only
-            // the extra blocks it uses, so DataTheme_No 1 and 2 show two blocks, 3 shows three and
-            // 4 shows four.
+            // the extra blocks it uses, so DataTheme_No 1 shows one block, 2 shows two, 3 shows
+            // three and 4 shows four.
             Data1_4.Visibility = Visibility.Visible;
             Data1_4.Width = 480;
 
@@ -50,7 +50,7 @@ namespace SELLANOR.Page.MainLCDDisplay
             {
                 case 1:
                 case 2:
-                    B1_Data1_4B.Visibility = Visibility.Visible;
+                    if (DataTheme_No == 2) B1_Data1_4B.Visibility = Visibility.Visible;
                     if (DataTheme_No == 1) {
                         B3(Data1_4ATexTitle, 16, new Thickness(0, -148, 0, 0), System.Windows.HorizontalAlignment.Center, System.Windows.VerticalAlignment.Center);
                         B3(Data1_4ATexData, 64, new Thickness(0, 0, 0, 0), System.Windows.HorizontalAlignment.Center, System.Windows.VerticalAlignment.Center);
@@ -142,11 +142,16 @@ namespace SELLANOR.Page.MainLCDDisplay
             int hookStatus = cpuid.HookNo;
             if (hookStatus == 0)
             {
-                // HookNo 0 means the sensor hook is not ready yet: wait 500 ms and re-enter this
-                // method. Each retry blocks the calling thread and adds a stack frame until HookNo
-                // changes.
-                Thread.Sleep(500);
-                Init_CpuId();
+                // HookNo 0 means the sensor hook is not ready yet: the saved note is loaded once
+                // for the layout, and a one-shot timer re-enters this method 500 ms later without
+                // blocking the calling thread; StopClock cancels it.
+                if (usrDataSs == null) GetUserNote(DataTheme_No);
+                if (MediaTimer == null)
+                {
+                    MediaTimer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromMilliseconds(500) };
+                    MediaTimer.Tick += (s, args) => { ((System.Windows.Threading.DispatcherTimer)s).Stop(); MediaTimer = null; Init_CpuId(); };
+                    MediaTimer.Start();
+                }
                 return;
             }
             // HookNo -1 stops the setup with CpuRun false, so no names are read and CpuId_Start is
