@@ -2798,9 +2798,9 @@ namespace SELLANOR.Page.MainLCDDisplay
             // shows the lock style.
             if (radioButtonOd != null)
             {
-                S(radioButtonOd, 1);
+                SetTileLockState(radioButtonOd, 1);
             }
-            S(radioButtonNw, 2);
+            SetTileLockState(radioButtonNw, 2);
             radioButtonOd = radioButtonNw;
             if (radioButtonOd.Tag != null)
             {
@@ -2826,9 +2826,9 @@ namespace SELLANOR.Page.MainLCDDisplay
         /// and, for background items, removes the delete handler so the current background cannot
         /// be deleted.
         /// </summary>
-        private void S(RadioButton R, int i)
+        private void SetTileLockState(RadioButton R, int i)
         {
-            // The content is expected to be the 88x88 Grid built by BkUi, with the image at index
+            // The content is expected to be the 88x88 Grid built by AddBackgroundTile, with the image at index
             // 0 and the delete button at index 1.
             if (R.Content is Grid grid && grid.Children.Count >= 2)
             {
@@ -3270,7 +3270,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                 _BitmapImage.EndInit();
                 image.Source = _BitmapImage;
             }
-            BkUi(UniformGrid_Img, image, 1, destinationPath, false);
+            AddBackgroundTile(UniformGrid_Img, image, 1, destinationPath, false);
 
             sw_Add_Mp4Img.Stop();
             System.Console.WriteLine(String.Format("Add_Mp4Img({0}) Execution time: {1} Milliseconds", i, sw_Add_Mp4Img.ElapsedMilliseconds));
@@ -3292,7 +3292,7 @@ namespace SELLANOR.Page.MainLCDDisplay
         /// Builds one thumbnail item. The Tag holds the full path, which identifies the item for
         /// selection, lookup and deletion.
         /// </summary>
-        private void BkUi(System.Windows.Controls.Primitives.UniformGrid u, System.Windows.Controls.Image image, int i, string Pn, bool b = false)
+        private void AddBackgroundTile(System.Windows.Controls.Primitives.UniformGrid u, System.Windows.Controls.Image image, int i, string Pn, bool b = false)
         {
             RadioButton c = new RadioButton();
             c.Style = (Style)FindResource("RadioButton-LCD-LISTImage");
@@ -3571,7 +3571,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                                 Stretch = System.Windows.Media.Stretch.Uniform
                             };
 
-                            BkUi(UniformGrid_Img, image, 1, file, false);
+                            AddBackgroundTile(UniformGrid_Img, image, 1, file, false);
                         }
                         else
                         {
@@ -3759,14 +3759,14 @@ namespace SELLANOR.Page.MainLCDDisplay
         public void BkListIsChecked(string s) {
             if (radioButtonOd != null)
             {
-                S(radioButtonOd, 1);
+                SetTileLockState(radioButtonOd, 1);
             }
             foreach (RadioButton newChild in this.UniformGrid_Img.Children)
             {
                 Console.WriteLine("UniformGrid_Img " + newChild.Tag);
                 if (newChild.Tag.Equals(s))
                 {
-                    S(newChild, 2);
+                    SetTileLockState(newChild, 2);
                 }
             }
         }

@@ -2736,9 +2736,9 @@ namespace SELLANOR.Page.MainLCDDisplay
             
             if (radioButtonOd != null)
             {
-                S(radioButtonOd, 1);
+                SetTileLockState(radioButtonOd, 1);
             }
-            S(radioButtonNw, 2);
+            SetTileLockState(radioButtonNw, 2);
             radioButtonOd = radioButtonNw;
             if (radioButtonOd.Tag != null)
             {
@@ -3056,12 +3056,12 @@ namespace SELLANOR.Page.MainLCDDisplay
             }
 
             //Canvas UI
-            BkUi(UniformGrid_Img, image, 1, targetfilePath);
+            AddBackgroundTile(UniformGrid_Img, image, 1, targetfilePath);
 
             stopwatch.Stop();
             Console.WriteLine($"Add_Mp4Img({i}) Execution time: {stopwatch.ElapsedMilliseconds} Milliseconds");
         }
-        private void BkUi(System.Windows.Controls.Primitives.UniformGrid u, Image image, int i, string Pn, bool b=false)
+        private void AddBackgroundTile(System.Windows.Controls.Primitives.UniformGrid u, Image image, int i, string Pn, bool b=false)
         {
             RadioButton r = new RadioButton();
             r.Style = (Style)FindResource("RadioButton-LCD-LISTImage");
@@ -3392,7 +3392,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                         if (existingRadioButton == null)
                         {
                             var image = new Image { Source = imageData.IsDataLoaded ? imageData.Thumbnail : placeholderImageSource, Stretch = Stretch.Uniform };
-                            BkUi(UniformGrid_Img, image, 1, file);
+                            AddBackgroundTile(UniformGrid_Img, image, 1, file);
                         }
                         else if (imageData.IsDataLoaded)
                         {
@@ -3524,7 +3524,7 @@ namespace SELLANOR.Page.MainLCDDisplay
         {
             if (radioButtonOd != null)
             {
-                S(radioButtonOd, 1);
+                SetTileLockState(radioButtonOd, 1);
             }
 
             foreach (var child in UniformGrid_Img.Children)
@@ -3535,12 +3535,12 @@ namespace SELLANOR.Page.MainLCDDisplay
                 Console.WriteLine($"UniformGrid_Img {rs.Tag}");
                 if (rs.Tag.Equals(s))
                 {
-                    S(rs, 2);
+                    SetTileLockState(rs, 2);
                 }
             }
         }
 
-        private void S(RadioButton R, int i)
+        private void SetTileLockState(RadioButton R, int i)
         {
             if (R.Content is Grid grid && grid.Children.Count >= 2)
             {

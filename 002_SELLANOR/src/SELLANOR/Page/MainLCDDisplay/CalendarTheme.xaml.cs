@@ -2880,12 +2880,12 @@ namespace SELLANOR.Page.MainLCDDisplay
             // The old thumbnail is set back to its delete style before the new one gets the lock
             // style, so only one tile shows the lock.
             if (radioButtonOd != null)
-                S(radioButtonOd, 1);
+                SetTileLockState(radioButtonOd, 1);
 
-            S(radioButtonNw, 2);
+            SetTileLockState(radioButtonNw, 2);
             radioButtonOd = radioButtonNw; 
 
-            // The Tag holds the full image path set by BkUi; it is saved to the registry and sent
+            // The Tag holds the full image path set by AddBackgroundTile; it is saved to the registry and sent
             // to the device as the new background.
             if (radioButtonOd.Tag != null)
             {
@@ -2909,10 +2909,10 @@ namespace SELLANOR.Page.MainLCDDisplay
         /// Switches a gallery tile's overlay button: i == 1 marks it deletable and unchecks the
         /// tile; i == 2 marks it locked (the active background).
         /// </summary>
-        private void S(RadioButton R, int i)
+        private void SetTileLockState(RadioButton R, int i)
         {
             var g = R.Content as Grid;
-            // Tiles built by BkUi hold a Grid whose second child is the overlay RadioButton; any
+            // Tiles built by AddBackgroundTile hold a Grid whose second child is the overlay RadioButton; any
             // other content is left untouched.
             if (g != null && g.Children.Count >= 2)
             {
@@ -3356,7 +3356,7 @@ namespace SELLANOR.Page.MainLCDDisplay
 
                 p0.Source = bitimg;
             }
-            BkUi(UniformGrid_Img, p0, 1, strPhotoSourse);
+            AddBackgroundTile(UniformGrid_Img, p0, 1, strPhotoSourse);
 
             stopwatch.Stop();
             Console.WriteLine($"Add_Mp4Img({i}) Execution time: {stopwatch.ElapsedMilliseconds} Milliseconds");
@@ -3366,7 +3366,7 @@ namespace SELLANOR.Page.MainLCDDisplay
         /// background, holding an 88x88 grid with the thumbnail and an overlay button for delete or
         /// lock.
         /// </summary>
-        private void BkUi(UniformGrid u, System.Windows.Controls.Image image, int i, string Pn, bool b = false)
+        private void AddBackgroundTile(UniformGrid u, System.Windows.Controls.Image image, int i, string Pn, bool b = false)
         {
             RadioButton r = new RadioButton();
             r.Style = (Style)FindResource("RadioButton-LCD-LISTImage");
@@ -3730,7 +3730,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                             Source = imageData.IsDataLoaded ? imageData.Thumbnail : placeholderImageSource,
                             Stretch = System.Windows.Media.Stretch.Uniform
                         };
-                        BkUi(UniformGrid_Img, newImage, 1, file);
+                        AddBackgroundTile(UniformGrid_Img, newImage, 1, file);
                     }
                     else
                     {
@@ -3829,7 +3829,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                 if (!imageCache[file].IsDataLoaded)
                 {
                     var newImage = new System.Windows.Controls.Image { Source = new BitmapImage(new Uri("pack://application:,,,/Img/Common/IMG_placeholder.png")) };
-                    BkUi(UniformGrid_Img, newImage, 1, file);
+                    AddBackgroundTile(UniformGrid_Img, newImage, 1, file);
                 }
 
                 await Dispatcher.InvokeAsync(() =>
@@ -3845,7 +3845,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                 else
                 {
                     var newImage = new System.Windows.Controls.Image { Source = imageCache[file].Thumbnail };
-                    BkUi(UniformGrid_Img, newImage, 1, file);
+                    AddBackgroundTile(UniformGrid_Img, newImage, 1, file);
                 }
             }
         }
@@ -4139,7 +4139,7 @@ namespace SELLANOR.Page.MainLCDDisplay
         {
             if (radioButtonOd != null)
             {
-                S(radioButtonOd, 1);
+                SetTileLockState(radioButtonOd, 1);
             }
 
             foreach (RadioButton childRadioButton in UniformGrid_Img.Children)
@@ -4147,7 +4147,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                 Console.WriteLine($"UniformGrid_Img {childRadioButton.Tag}");
                 if (childRadioButton.Tag.Equals(s))
                 {
-                    S(childRadioButton, 2);
+                    SetTileLockState(childRadioButton, 2);
                 }
             }
         }

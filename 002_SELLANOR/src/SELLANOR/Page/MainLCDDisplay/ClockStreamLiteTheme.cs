@@ -2867,7 +2867,7 @@ namespace SELLANOR.Page.MainLCDDisplay
             }
         }
 
-        private void BkUi(UniformGrid u, System.Windows.Controls.Image image, int i, string Pn, bool b = false)
+        private void AddBackgroundTile(UniformGrid u, System.Windows.Controls.Image image, int i, string Pn, bool b = false)
         {
             RadioButton radioButton = new RadioButton();
             radioButton.Style = (Style)FindResource("RadioButton-LCD-LISTImage");
@@ -3078,11 +3078,11 @@ namespace SELLANOR.Page.MainLCDDisplay
                 System.Windows.Controls.Image image = new System.Windows.Controls.Image();
                 if (n == 2)
                 {
-                    BkUi(UniformGrid_Mp4, image, 2, filePath2);
+                    AddBackgroundTile(UniformGrid_Mp4, image, 2, filePath2);
                 }
                 else
                 {
-                    BkUi(UniformGrid_Img, image, 1, filePath2);
+                    AddBackgroundTile(UniformGrid_Img, image, 1, filePath2);
                 }
             }
 
@@ -3224,9 +3224,9 @@ namespace SELLANOR.Page.MainLCDDisplay
             }
             if (radioButtonOd != null)
             {
-                S(radioButtonOd, 1);
+                SetTileLockState(radioButtonOd, 1);
             }
-            S(radioButtonNw, 2);
+            SetTileLockState(radioButtonNw, 2);
             radioButtonOd = radioButtonNw;
 
             string file = radioButtonOd.Tag.ToString();
@@ -3238,14 +3238,14 @@ namespace SELLANOR.Page.MainLCDDisplay
                 settingsManager.SetStringValue("ClockBGImageFile", strClockBGImageFile);
             }
         }
-        private void S(RadioButton R, int i)
+        private void SetTileLockState(RadioButton R, int i)
         {
             Grid grid = (Grid)R.Content;
             if (grid == null)
             {
                 return;
             }
-            // The grid's second child is the delete/lock button added by BkUi after the image, so
+            // The grid's second child is the delete/lock button added by AddBackgroundTile after the image, so
             // the order there must be kept.
             RadioButton myR = (RadioButton)(object)grid.Children[1];
             if (i == 1)
@@ -3590,7 +3590,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                         {
                             Source = new BitmapImage(new Uri("pack://application:,,,/Img/Common/VDO_placeholder.png"))
                         };
-                        BkUi(UniformGrid_Mp4, image, 2, file);
+                        AddBackgroundTile(UniformGrid_Mp4, image, 2, file);
                     }
                     await this.Dispatcher.InvokeAsync(() =>
                     {
@@ -3609,7 +3609,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                         {
                             Source = videoCache[file].Thumbnail
                         };
-                        BkUi(UniformGrid_Mp4, image, 2, file);
+                        AddBackgroundTile(UniformGrid_Mp4, image, 2, file);
                     }
                 }
             }
@@ -3908,13 +3908,13 @@ namespace SELLANOR.Page.MainLCDDisplay
                                         .FirstOrDefault(rb => rb.Tag as string == file);
                     if (radioButton == null)
                     {
-                        // 建立預設Image並呼叫BkUi
+                        // 建立預設Image並呼叫AddBackgroundTile
                         var image = new System.Windows.Controls.Image
                         {
                             Source = imageData.IsDataLoaded ? imageData.Thumbnail : placeholderImageSource,
                             Stretch = Stretch.Uniform
                         };
-                        BkUi(UniformGrid_Img, image, 1, file, false);
+                        AddBackgroundTile(UniformGrid_Img, image, 1, file, false);
                     }
                     else
                     {
@@ -4070,7 +4070,7 @@ namespace SELLANOR.Page.MainLCDDisplay
         {
             if (radioButtonOd != null)
             {
-                S(radioButtonOd, 1);
+                SetTileLockState(radioButtonOd, 1);
             }
 
             foreach (var item in UniformGrid_Img.Children)
@@ -4085,16 +4085,16 @@ namespace SELLANOR.Page.MainLCDDisplay
                         if (radioButton.Tag.ToString().Trim().Equals(s.Trim(), StringComparison.OrdinalIgnoreCase))
                         {
                             Console.WriteLine(String.Format("{0}: UniformGrid_Img {1} same as(1)", GallaRo.OEMManager.Current.APP_NAME, radioButton.Tag));
-                            S(radioButton, 2);
+                            SetTileLockState(radioButton, 2);
                         }
                         else if (radioButton.Tag.ToString().Equals(s, StringComparison.OrdinalIgnoreCase))
                         {
                             Console.WriteLine(String.Format("{0}: UniformGrid_Img {1} same as(2)", GallaRo.OEMManager.Current.APP_NAME, radioButton.Tag));
-                            S(radioButton, 2);
+                            SetTileLockState(radioButton, 2);
                         }
                         else
                         {
-                            S(radioButton, 1);
+                            SetTileLockState(radioButton, 1);
                         }
                     }
                 }
@@ -4109,11 +4109,11 @@ namespace SELLANOR.Page.MainLCDDisplay
                         Console.WriteLine(String.Format("{0}: UniformGrid_Mp4 {1}", GallaRo.OEMManager.Current.APP_NAME, radioButton.Tag));
                         if (radioButton.Tag.ToString().Trim().Equals(s.Trim(), StringComparison.OrdinalIgnoreCase))
                         {
-                            S(radioButton, 2);
+                            SetTileLockState(radioButton, 2);
                         }
                         else
                         {
-                            S(radioButton, 1);
+                            SetTileLockState(radioButton, 1);
                         }
                     }
                 }

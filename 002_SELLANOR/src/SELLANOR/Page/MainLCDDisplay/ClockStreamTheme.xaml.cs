@@ -2472,7 +2472,7 @@ namespace SELLANOR.Page.MainLCDDisplay
         /// <summary>
         /// Builds one list item for the image or video grid.
         /// </summary>
-        private void BkUi(UniformGrid u, Image image, int i, string Pn, bool b = false)
+        private void AddBackgroundTile(UniformGrid u, Image image, int i, string Pn, bool b = false)
         {
             // Each list item is a radio button whose content is a grid: thumbnail first, delete
             // button second.
@@ -2528,7 +2528,7 @@ namespace SELLANOR.Page.MainLCDDisplay
             image.MaxWidth = 80.0;
             image.MaxHeight = 80.0;
 
-            // Child order matters: S reads the delete button at index 1.
+            // Child order matters: SetTileLockState reads the delete button at index 1.
             var grid = new Grid();
             grid.Width = 88.0;
             grid.Height = 88.0;
@@ -2606,7 +2606,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                 imageFiles = new string[0];
                 UniformGrid_Img.Children.Clear();
                 Console.WriteLine(GallaRo.OEMManager.Current.APP_NAME + ": DeleteImg " + file);
-                // Deleting the active background is blocked only by removing its handler in S.
+                // Deleting the active background is blocked only by removing its handler in SetTileLockState.
                 File.Delete(file);
                 FindPage_Img();
             }
@@ -2703,10 +2703,10 @@ namespace SELLANOR.Page.MainLCDDisplay
                 if (m == 2)
                 {
                     // The video item is added with the target path even if the copy failed.
-                    BkUi(UniformGrid_Mp4, image, 2, targetPath, false);
+                    AddBackgroundTile(UniformGrid_Mp4, image, 2, targetPath, false);
                     return;
                 }
-                BkUi(UniformGrid_Img, image, 1, targetPath, false);
+                AddBackgroundTile(UniformGrid_Img, image, 1, targetPath, false);
             }
 
             string extension = string.Empty;
@@ -2840,12 +2840,12 @@ namespace SELLANOR.Page.MainLCDDisplay
             // The previous selection is unlocked before the new one is locked, so only one item
             // shows the lock.
             if (radioButtonOd != null)
-                S(radioButtonOd, 1);
-            S(radioButtonNw, 2);
+                SetTileLockState(radioButtonOd, 1);
+            SetTileLockState(radioButtonNw, 2);
             // The new selection becomes the active one.
             radioButtonOd = radioButtonNw;
 
-            // The tag holds the full file path set by BkUi.
+            // The tag holds the full file path set by AddBackgroundTile.
             string file = radioButtonOd.Tag.ToString();
             Console.WriteLine(GallaRo.OEMManager.Current.APP_NAME + ": radioButtonOd " + file);
             if (File.Exists(file))
@@ -2860,14 +2860,14 @@ namespace SELLANOR.Page.MainLCDDisplay
         /// <summary>
         /// Locks or unlocks a list item's delete button.
         /// </summary>
-        private void S(RadioButton R, int i)
+        private void SetTileLockState(RadioButton R, int i)
         {
             var grid = (Grid)R.Content;
-            // Buttons built by BkUi always hold a Grid.
+            // Buttons built by AddBackgroundTile always hold a Grid.
             if (grid == null)
                 return;
 
-            // Index 1 is the delete button, because BkUi always adds the image first and the
+            // Index 1 is the delete button, because AddBackgroundTile always adds the image first and the
             // delete button second.
             var deleteButton = (RadioButton)grid.Children[1];
             if (i == 1)
@@ -3206,7 +3206,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                 {
                     // Unloaded videos show a placeholder until their thumbnail arrives.
                     var placeholder = new Image { Source = new BitmapImage(new Uri("pack://application:,,,/Img/Common/VDO_placeholder.png")) };
-                    BkUi(UniformGrid_Mp4, placeholder, 2, file, false);
+                    AddBackgroundTile(UniformGrid_Mp4, placeholder, 2, file, false);
                 }
 
                 await Dispatcher.InvokeAsync(() => videoCollection.Add(videoData));
@@ -3222,7 +3222,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                 {
                     // Loaded videos reuse the cached thumbnail.
                     var thumbnail = new Image { Source = videoCache[file].Thumbnail };
-                    BkUi(UniformGrid_Mp4, thumbnail, 2, file, false);
+                    AddBackgroundTile(UniformGrid_Mp4, thumbnail, 2, file, false);
                 }
             }
 
@@ -3517,7 +3517,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                             Source = imageData.IsDataLoaded ? imageData.Thumbnail : placeholderImageSource,
                             Stretch = Stretch.Uniform
                         };
-                        BkUi(UniformGrid_Img, image, 1, file, false);
+                        AddBackgroundTile(UniformGrid_Img, image, 1, file, false);
                     }
                     else if (imageData.IsDataLoaded)
                     {
@@ -3668,7 +3668,7 @@ namespace SELLANOR.Page.MainLCDDisplay
         {
             // The previous active item is unlocked before the lists are scanned.
             if (radioButtonOd != null)
-                S(radioButtonOd, 1);
+                SetTileLockState(radioButtonOd, 1);
 
             // Only radio buttons with a tag are compared.
             foreach (object child in UniformGrid_Img.Children)
@@ -3682,16 +3682,16 @@ namespace SELLANOR.Page.MainLCDDisplay
                     if (radioButton.Tag.ToString().Trim().Equals(s.Trim(), StringComparison.OrdinalIgnoreCase))
                     {
                         Console.WriteLine(string.Format("{0}: UniformGrid_Img {1} same as(1)", GallaRo.OEMManager.Current.APP_NAME, radioButton.Tag));
-                        S(radioButton, 2);
+                        SetTileLockState(radioButton, 2);
                     }
                     else if (radioButton.Tag.ToString().Equals(s, StringComparison.OrdinalIgnoreCase))
                     {
                         Console.WriteLine(string.Format("{0}: UniformGrid_Img {1} same as(2)", GallaRo.OEMManager.Current.APP_NAME, radioButton.Tag));
-                        S(radioButton, 2);
+                        SetTileLockState(radioButton, 2);
                     }
                     else
                     {
-                        S(radioButton, 1);
+                        SetTileLockState(radioButton, 1);
                     }
                 }
             }
@@ -3709,9 +3709,9 @@ namespace SELLANOR.Page.MainLCDDisplay
                         Console.WriteLine(string.Format("{0}: UniformGrid_Mp4 {1}", GallaRo.OEMManager.Current.APP_NAME, radioButton.Tag));
                         // Video buttons use only the trimmed comparison.
                         if (radioButton.Tag.ToString().Trim().Equals(s.Trim(), StringComparison.OrdinalIgnoreCase))
-                            S(radioButton, 2);
+                            SetTileLockState(radioButton, 2);
                         else
-                            S(radioButton, 1);
+                            SetTileLockState(radioButton, 1);
                     }
                 }
             }

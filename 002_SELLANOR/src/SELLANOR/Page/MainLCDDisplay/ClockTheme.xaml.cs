@@ -2131,11 +2131,11 @@ namespace SELLANOR.Page.MainLCDDisplay
         }
         /// <summary>
         /// Builds one thumbnail tile. i is 1 for images and 2 for videos. Child 0 of the tile grid
-        /// is the image and child 1 is the delete button, and S relies on that order. Files named
+        /// is the image and child 1 is the delete button, and SetTileLockState relies on that order. Files named
         /// Default_ get a non-deleting style. The file that is the current background gets the lock
         /// style and becomes radioButtonOd.
         /// </summary>
-        private void BkUi(System.Windows.Controls.Primitives.UniformGrid u, System.Windows.Controls.Image image, int i, string Pn, bool b = false)
+        private void AddBackgroundTile(System.Windows.Controls.Primitives.UniformGrid u, System.Windows.Controls.Image image, int i, string Pn, bool b = false)
         {
             RadioButton R = new RadioButton();
             R.Style = (Style)FindResource("RadioButton-LCD-LISTImage"); // 使用 FindResource 获取样式
@@ -2336,11 +2336,11 @@ namespace SELLANOR.Page.MainLCDDisplay
                 System.Windows.Controls.Image timage = new System.Windows.Controls.Image();
                 if (m == 2)
                 {
-                    this.BkUi(UniformGrid_Mp4, timage, 2, outputFilePath);
+                    this.AddBackgroundTile(UniformGrid_Mp4, timage, 2, outputFilePath);
                 }
                 else
                 {
-                    this.BkUi(UniformGrid_Img, timage, 1, outputFilePath);
+                    this.AddBackgroundTile(UniformGrid_Img, timage, 1, outputFilePath);
                 }
             }
 
@@ -2478,9 +2478,9 @@ namespace SELLANOR.Page.MainLCDDisplay
             }
             if (this.radioButtonOd != null)
             {
-                this.S(this.radioButtonOd, 1);
+                this.SetTileLockState(this.radioButtonOd, 1);
             }
-            this.S(this.radioButtonNw, 2);
+            this.SetTileLockState(this.radioButtonNw, 2);
             this.radioButtonOd = this.radioButtonNw;
             string str = radioButtonOd.Tag.ToString();
             Console.WriteLine($"{OEMManager.Current.APP_NAME}: radioButtonOd {str}");
@@ -2494,7 +2494,7 @@ namespace SELLANOR.Page.MainLCDDisplay
         /// i 1 unchecks the tile and restores the delete style. i 2 locks it and unhooks the delete
         /// handler for the current BkInt, so that the file in use cannot be deleted.
         /// </summary>
-        private void S(RadioButton R, int i)
+        private void SetTileLockState(RadioButton R, int i)
         {
             Grid g = (Grid)R.Content;
             if (g == null)
@@ -2886,7 +2886,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                     {
                         Source = new BitmapImage(new Uri($"pack://application:,,,/Img/Common/VDO_placeholder.png"))
                     };
-                    this.BkUi(UniformGrid_Mp4, image, 2, file);
+                    this.AddBackgroundTile(UniformGrid_Mp4, image, 2, file);
                 }
                 // 将 VideoData 实例添加到 ObservableCollection 中
                 await this.Dispatcher.InvokeAsync(() =>
@@ -2905,7 +2905,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                     {
                         Source = videoCache[file].Thumbnail
                     };
-                    this.BkUi(UniformGrid_Mp4, image, 2, file);
+                    this.AddBackgroundTile(UniformGrid_Mp4, image, 2, file);
                 }
             }
 
@@ -3258,7 +3258,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                                 Source = imageData.IsDataLoaded ? imageData.Thumbnail : placeholderImageSource,  // 使用 placeholder
                                 Stretch = Stretch.Uniform
                             };
-                            this.BkUi(this.UniformGrid_Img, image, 1, file, false); // 显示占位符
+                            this.AddBackgroundTile(this.UniformGrid_Img, image, 1, file, false); // 显示占位符
                         }
                         else
                         {
@@ -3413,7 +3413,7 @@ namespace SELLANOR.Page.MainLCDDisplay
         {
             if (this.radioButtonOd != null)
             {
-                this.S(this.radioButtonOd, 1);
+                this.SetTileLockState(this.radioButtonOd, 1);
             }
             foreach (var child in this.UniformGrid_Img.Children)
             {
@@ -3424,16 +3424,16 @@ namespace SELLANOR.Page.MainLCDDisplay
                     if (rb.Tag.ToString().Trim().Equals(s.Trim(), StringComparison.OrdinalIgnoreCase))
                     {
                         Console.WriteLine($"{OEMManager.Current.APP_NAME}: UniformGrid_Img {rb.Tag} same as(1)");
-                        S(rb, 2);
+                        SetTileLockState(rb, 2);
                     }
                     else if (rb.Tag.ToString().Equals(s, StringComparison.OrdinalIgnoreCase)) // 使用 equals 方法进行等价性比较
                     {
                         Console.WriteLine($"{OEMManager.Current.APP_NAME}: UniformGrid_Img {rb.Tag} same as(2)");
-                        S(rb, 2);
+                        SetTileLockState(rb, 2);
                     }
                     else
                     {
-                        S(rb, 1);
+                        SetTileLockState(rb, 1);
                     }
                 }
             }
@@ -3449,11 +3449,11 @@ namespace SELLANOR.Page.MainLCDDisplay
                         // 使用 string.Equals 方法比较字符串，忽略大小写和多余空格
                         if (rb.Tag.ToString().Trim().Equals(s.Trim(), StringComparison.OrdinalIgnoreCase))
                         {
-                            S(rb, 2);
+                            SetTileLockState(rb, 2);
                         }
                         else
                         {
-                            S(rb, 1);
+                            SetTileLockState(rb, 1);
                         }
                     }
                 }

@@ -105,11 +105,11 @@ namespace SELLANOR.Page.MainLCDDisplay
                 }
                 if (n == 2)
                 {
-                    BkUi(UniformGrid_Mp4, image, 2, destFilePath);
+                    AddBackgroundTile(UniformGrid_Mp4, image, 2, destFilePath);
                 }
                 else
                 {
-                    BkUi(UniformGrid_Img, image, 1, destFilePath);
+                    AddBackgroundTile(UniformGrid_Img, image, 1, destFilePath);
                 }
             }
 
@@ -306,7 +306,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                     {
                         Source = new BitmapImage(new Uri("pack://application:,,,/Img/Common/VDO_placeholder.png"))
                     };
-                    BkUi(UniformGrid_Mp4, _MyPicturesImageVDO, 2, file);
+                    AddBackgroundTile(UniformGrid_Mp4, _MyPicturesImageVDO, 2, file);
                 }
                 await this.Dispatcher.InvokeAsync(() =>
                 {
@@ -328,7 +328,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                     {
                         Source = videoCache[file].Thumbnail
                     };
-                    BkUi(UniformGrid_Mp4, _MyPicturesImageVDO, 2, file);
+                    AddBackgroundTile(UniformGrid_Mp4, _MyPicturesImageVDO, 2, file);
                 }
             }
 
@@ -741,7 +741,7 @@ namespace SELLANOR.Page.MainLCDDisplay
         }
 
         //Add a thumbnail button to the grid
-        private void BkUi(UniformGrid u, Image image, int i, String Pn, bool b = false)
+        private void AddBackgroundTile(UniformGrid u, Image image, int i, String Pn, bool b = false)
         {
             RadioButton _RadioButtonUi = new RadioButton();
             _RadioButtonUi.Style = (Style)FindResource("RadioButton-LCD-LISTImage");
@@ -838,9 +838,9 @@ namespace SELLANOR.Page.MainLCDDisplay
             // shows the lock.
             if (radioButtonOd != null)
             {
-                S(radioButtonOd, 1);
+                SetTileLockState(radioButtonOd, 1);
             }
-            S(radioButtonNw, 2);
+            SetTileLockState(radioButtonNw, 2);
             radioButtonOd = radioButtonNw;
             string path = radioButtonOd.Tag.ToString();
 
@@ -878,7 +878,7 @@ namespace SELLANOR.Page.MainLCDDisplay
         /// "Default". i == 2 locks R and removes the delete handler picked by BkInt. A Content that
         /// isn't a Grid with at least two children makes this return without changes.
         /// </summary>
-        public void S(RadioButton R, int i)
+        public void SetTileLockState(RadioButton R, int i)
         {
             bool f = R.Tag.ToString().IndexOf("Default") != -1;  //basic
             Grid g;

@@ -528,7 +528,7 @@ namespace SELLANOR.Page.MainLCDDisplay
         public void BkListIsChecked(String s)
         {
             if (radioButtonOd != null)
-                S(radioButtonOd, 1);
+                SetTileLockState(radioButtonOd, 1);
 
             // 迴圈 UniformGrid_Img 的子元素
             foreach (var childElement in UniformGrid_Img.Children)
@@ -544,16 +544,16 @@ namespace SELLANOR.Page.MainLCDDisplay
                         if (radioButton.Tag.ToString().Trim().Equals(s.Trim(), StringComparison.OrdinalIgnoreCase))
                         {
                             Console.WriteLine($"UniformGrid_Img {radioButton.Tag} same as(1)");
-                            S(radioButton, 2);
+                            SetTileLockState(radioButton, 2);
                         }
                         else if (radioButton.Tag.ToString().Equals(s, StringComparison.OrdinalIgnoreCase))
                         {
                             Console.WriteLine($"UniformGrid_Img {radioButton.Tag} same as(2)");
-                            S(radioButton, 2);
+                            SetTileLockState(radioButton, 2);
                         }
                         else
                         {
-                            S(radioButton, 1);
+                            SetTileLockState(radioButton, 1);
                         }
                         
                     }
@@ -571,11 +571,11 @@ namespace SELLANOR.Page.MainLCDDisplay
                         Console.WriteLine($"UniformGrid_Mp4 {radioButton.Tag}");
                         if (radioButton.Tag.ToString().Trim().Equals(s.Trim(), StringComparison.OrdinalIgnoreCase))
                         {
-                            S(radioButton, 2);
+                            SetTileLockState(radioButton, 2);
                         }
                         else
                         {
-                            S(radioButton, 1);
+                            SetTileLockState(radioButton, 1);
                         }
                         
                     }

@@ -874,11 +874,11 @@ namespace SELLANOR.Page.MainLCDDisplay
 
                 if (n == 2)
                 {
-                    BkUi(UniformGrid_Mp4, Image1_TMP, 2, destinationFilePath, false);
+                    AddBackgroundTile(UniformGrid_Mp4, Image1_TMP, 2, destinationFilePath, false);
                 }
                 else
                 {
-                    BkUi(UniformGrid_Img, Image1_TMP, 1, destinationFilePath, false);
+                    AddBackgroundTile(UniformGrid_Img, Image1_TMP, 1, destinationFilePath, false);
                 }
 
             }
@@ -1103,7 +1103,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                 {
                     var tmpImg = new System.Windows.Controls.Image { Source = new System.Windows.Media.Imaging.BitmapImage(new Uri("pack://application:,,,/Img/Common/VDO_placeholder.png")) };
 
-                    BkUi(UniformGrid_Mp4, tmpImg, 2, file, false);
+                    AddBackgroundTile(UniformGrid_Mp4, tmpImg, 2, file, false);
                 }
 
                 await this.Dispatcher.InvokeAsync(() =>
@@ -1123,7 +1123,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                     // Entries already loaded reuse their cached thumbnail rather than the
                     // placeholder.
                     var tmpImg = new System.Windows.Controls.Image { Source = videoCache[file].Thumbnail };
-                    BkUi(UniformGrid_Mp4, tmpImg, 2, file, false);
+                    AddBackgroundTile(UniformGrid_Mp4, tmpImg, 2, file, false);
                 }
 
 

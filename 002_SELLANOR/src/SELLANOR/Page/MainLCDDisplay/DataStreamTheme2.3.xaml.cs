@@ -470,7 +470,7 @@ namespace SELLANOR.Page.MainLCDDisplay
         /// image and a second RadioButton used as the delete badge. i selects the handlers, 1 for
         /// images and 2 for mp4; other values attach none.
         /// </summary>
-        private void BkUi(UniformGrid u, System.Windows.Controls.Image image, int i, string Pn, bool b = false)
+        private void AddBackgroundTile(UniformGrid u, System.Windows.Controls.Image image, int i, string Pn, bool b = false)
         {
             RadioButton radioButtonN = new RadioButton
             {
@@ -525,7 +525,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                 Height = 88
             };
             grid.Children.Add(image);
-            // S reads the delete badge as grid.Children[1], so the image must be added first.
+            // SetTileLockState reads the delete badge as grid.Children[1], so the image must be added first.
             grid.Children.Add(radioButtonD);
             radioButtonN.Content = grid;
             if (string.IsNullOrEmpty(radioButtonN.ToolTip?.ToString()))
@@ -554,8 +554,8 @@ namespace SELLANOR.Page.MainLCDDisplay
                 return;
             }
             if ((radioButtonOd != null))
-                S(radioButtonOd, 1);
-            S(radioButtonNw, 0b10);
+                SetTileLockState(radioButtonOd, 1);
+            SetTileLockState(radioButtonNw, 0b10);
             radioButtonOd = radioButtonNw;
             string str = radioButtonOd.Tag.ToString();
             Console.WriteLine("radioButtonOd " + str);
@@ -592,7 +592,7 @@ namespace SELLANOR.Page.MainLCDDisplay
         /// hides it first, and i == 2 (0b10) then locks it and unhooks the delete handler for the
         /// current BkInt, so the badge can no longer delete the applied file.
         /// </summary>
-        public void S(RadioButton R, int i)
+        public void SetTileLockState(RadioButton R, int i)
         {
             // This checks "Default" without the underscore, looser than the "Default_" checks used
             // elsewhere.

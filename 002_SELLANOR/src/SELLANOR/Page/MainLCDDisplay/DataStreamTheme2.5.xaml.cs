@@ -216,7 +216,7 @@ namespace SELLANOR.Page.MainLCDDisplay
         {
             if (radioButtonOd != null)
             {
-                S(radioButtonOd, 1);
+                SetTileLockState(radioButtonOd, 1);
             }
 
             // Image buttons without a Tag are skipped and keep their current state.
@@ -228,16 +228,16 @@ namespace SELLANOR.Page.MainLCDDisplay
                     if (radioButton.Tag.ToString().Trim().Equals(s.Trim(), StringComparison.OrdinalIgnoreCase))
                     {
                         Console.WriteLine($"UniformGrid_Img {radioButton.Tag} same as(1)");
-                        S(radioButton, 2);
+                        SetTileLockState(radioButton, 2);
                     }
                     else if (radioButton.Tag.ToString().Equals(s, StringComparison.OrdinalIgnoreCase)) // 忽略大小寫
                     {
                         Console.WriteLine($"UniformGrid_Img {radioButton.Tag} same as(2)");
-                        S(radioButton, 2);
+                        SetTileLockState(radioButton, 2);
                     }
                     else
                     {
-                        S(radioButton, 1);
+                        SetTileLockState(radioButton, 1);
                     }
                 }
             }
@@ -253,11 +253,11 @@ namespace SELLANOR.Page.MainLCDDisplay
                         Console.WriteLine($"UniformGrid_Mp4 {radioButton.Tag}");
                         if (radioButton.Tag.ToString().Trim().Equals(s.Trim(), StringComparison.OrdinalIgnoreCase))
                         {
-                            S(radioButton, 2);
+                            SetTileLockState(radioButton, 2);
                         }
                         else
                         {
-                            S(radioButton, 1);
+                            SetTileLockState(radioButton, 1);
                         }
                     }
                 }

@@ -997,11 +997,11 @@ namespace SELLANOR.Page.MainLCDDisplay
                 }
                 if (n == 2)
                 {
-                    BkUi(this.UniformGrid_Mp4, image, 2, destFilePath, false);
+                    AddBackgroundTile(this.UniformGrid_Mp4, image, 2, destFilePath, false);
                 }
                 else
                 {
-                    BkUi(this.UniformGrid_Img, image, 1, destFilePath, false);
+                    AddBackgroundTile(this.UniformGrid_Img, image, 1, destFilePath, false);
                 }
             }
             void Mp4T()

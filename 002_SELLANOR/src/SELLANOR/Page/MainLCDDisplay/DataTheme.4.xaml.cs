@@ -150,8 +150,8 @@ namespace SELLANOR.Page.MainLCDDisplay
                                 Source = new BitmapImage(new Uri("pack://application:,,,/Img/Common/VDO_placeholder.png"))
                             };
                             // Type 2 wires the video click, double-click and delete handlers in
-                            // BkUi.
-                            BkUi(UniformGrid_Mp4, image, 2, file, false);
+                            // AddBackgroundTile.
+                            AddBackgroundTile(UniformGrid_Mp4, image, 2, file, false);
                         }
 
                         // Awaiting each add keeps the collection order the same as the file order.
@@ -176,7 +176,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                             {
                                 Source = videoCache[file].Thumbnail
                             };
-                            BkUi(UniformGrid_Mp4, image, 2, file, false);
+                            AddBackgroundTile(UniformGrid_Mp4, image, 2, file, false);
                         }
                     }
                 }
@@ -334,7 +334,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                         var radioButton = UniformGrid_Mp4.Children.OfType<RadioButton>()
                                      .FirstOrDefault(rb => rb.Tag as string == filePath);
 
-                        // The lookup matches the exact path stored in BkUi's Tag. If no button
+                        // The lookup matches the exact path stored in AddBackgroundTile's Tag. If no button
                         // matches, for example after the grid was cleared by a rescan, only the
                         // cache entry is updated.
                         if (radioButton != null)
@@ -640,7 +640,7 @@ namespace SELLANOR.Page.MainLCDDisplay
             // List all .bmp, .jpg, .jpeg, .png image files in the specified folder
             var supportedExtensions = new[] { "*.png", "*.jpg", "*.jpeg", "*.bmp" };
             // Synchronous predecessor of StartCreateImageThumbnailList. It builds grid buttons
-            // itself through BkUi and loads each image on the calling thread.
+            // itself through AddBackgroundTile and loads each image on the calling thread.
             var files = supportedExtensions
                         .SelectMany(ext => Directory.EnumerateFiles(folderPath, ext, SearchOption.TopDirectoryOnly))
                         .ToList();
@@ -673,7 +673,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                     {
                         Source = new BitmapImage(new Uri("pack://application:,,,/Img/Common/IMG_placeholder.png")) // Placeholder thumbnail
                     };
-                    BkUi(UniformGrid_Img, image, 1, file, false);
+                    AddBackgroundTile(UniformGrid_Img, image, 1, file, false);
                 }
 
                 await Dispatcher.InvokeAsync(() =>
@@ -692,7 +692,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                     {
                         Source = imageCache[file].Thumbnail
                     };
-                    BkUi(UniformGrid_Img, image, 1, file, false);
+                    AddBackgroundTile(UniformGrid_Img, image, 1, file, false);
                 }
             }
         }
@@ -1100,7 +1100,7 @@ namespace SELLANOR.Page.MainLCDDisplay
         /// and any other value wires none. Tag carries the full path, which later lookups match
         /// exactly.
         /// </summary>
-        private void BkUi(UniformGrid u, Image image, int i, String Pn, bool b = false)
+        private void AddBackgroundTile(UniformGrid u, Image image, int i, String Pn, bool b = false)
         {
             var radioButton = new RadioButton();
             radioButton.Style = FindResource("RadioButton-LCD-LISTImage") as Style;

@@ -29,12 +29,12 @@ namespace SELLANOR.Page.MainLCDDisplay
             {
 
 
-                S(radioButtonOd, 1);
+                SetTileLockState(radioButtonOd, 1);
 
 
             }
 
-            S(radioButtonNw, 2);
+            SetTileLockState(radioButtonNw, 2);
 
 
             radioButtonOd = radioButtonNw;
@@ -78,7 +78,7 @@ namespace SELLANOR.Page.MainLCDDisplay
 
 
 
-        public void S(RadioButton R, int i)
+        public void SetTileLockState(RadioButton R, int i)
         {
 
             // A tag with "Default" in its path marks a built-in background, and its item always

@@ -105,7 +105,7 @@ namespace SELLANOR.Page.MainLCDDisplay
 
             // 清除原有選中
             if (radioButtonOd != null)
-            { S(radioButtonOd, 1); }
+            { SetTileLockState(radioButtonOd, 1); }
 
 
             // 勾選圖片
@@ -119,16 +119,16 @@ namespace SELLANOR.Page.MainLCDDisplay
                     if (radioButton.Tag.ToString().Trim().Equals(s.Trim(), StringComparison.OrdinalIgnoreCase))
                     {
                         Console.WriteLine($"UniformGrid_Img {radioButton.Tag} same as(1)");
-                        S(radioButton, 2);
+                        SetTileLockState(radioButton, 2);
                     }
                     else if (radioButton.Tag.ToString().Equals(s, StringComparison.OrdinalIgnoreCase))
                     {
                         Console.WriteLine($"UniformGrid_Img {radioButton.Tag} same as(2)");
-                        S(radioButton, 2);
+                        SetTileLockState(radioButton, 2);
                     }
                     else
                     {
-                        S(radioButton, 1);
+                        SetTileLockState(radioButton, 1);
                     }
                 }
             }
@@ -146,11 +146,11 @@ namespace SELLANOR.Page.MainLCDDisplay
                         // 比較忽略大小寫及空白
                         if (radioButton.Tag.ToString().Trim().Equals(s.Trim(), StringComparison.OrdinalIgnoreCase))
                         {
-                            S(radioButton, 2);
+                            SetTileLockState(radioButton, 2);
                         }
                         else
                         {
-                            S(radioButton, 1);
+                            SetTileLockState(radioButton, 1);
                         }
                     }
                 }

@@ -143,7 +143,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                                 Source = imageData.IsDataLoaded ? imageData.Thumbnail : placeholderImageSource
                             };
 
-                            BkUi(UniformGrid_Img, image, 1, file, false);
+                            AddBackgroundTile(UniformGrid_Img, image, 1, file, false);
                         }
                         else if (imageData.IsDataLoaded)
                         {
@@ -187,7 +187,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                         Source = item.IsDataLoaded ? item.Thumbnail : placeholderImageSource
                     };
 
-                    BkUi(UniformGrid_Img, imgDisplay, 1, key, false);
+                    AddBackgroundTile(UniformGrid_Img, imgDisplay, 1, key, false);
                 }
                 else
                 {

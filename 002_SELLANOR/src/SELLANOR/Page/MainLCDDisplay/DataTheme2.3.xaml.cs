@@ -859,7 +859,7 @@ namespace SELLANOR.Page.MainLCDDisplay
 
                 System.Windows.Controls.Image img = new System.Windows.Controls.Image();
                 // Only pictures get a bitmap here. Videos pass an empty Image and leave the
-                // thumbnail to BkUi.
+                // thumbnail to AddBackgroundTile.
                 if (n == 1)
                 {
                     BitmapImage bitmap = new BitmapImage();
@@ -873,11 +873,11 @@ namespace SELLANOR.Page.MainLCDDisplay
                 }
                 if (n == 2)
                 {
-                    BkUi(UniformGrid_Mp4, img, 2, targetPath, false);
+                    AddBackgroundTile(UniformGrid_Mp4, img, 2, targetPath, false);
                 }
                 else
                 {
-                    BkUi(UniformGrid_Img, img, 1, targetPath, false);
+                    AddBackgroundTile(UniformGrid_Img, img, 1, targetPath, false);
                 }
             };
             string extension = "";

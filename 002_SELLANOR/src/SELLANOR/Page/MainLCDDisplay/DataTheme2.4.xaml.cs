@@ -110,7 +110,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                     // ==========================================
                     var imageStack = new Image { Source = new BitmapImage(new Uri("pack://application:,,,/Img/Common/VDO_placeholder.png")) };
 
-                    BkUi(UniformGrid_Mp4, imageStack, 2, file);
+                    AddBackgroundTile(UniformGrid_Mp4, imageStack, 2, file);
                 }
 
                 // 切換回 UI 執行緒顯示佔位符
@@ -132,7 +132,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                 else
                 {
                     var imageStack = new Image { Source = videoCache[file].Thumbnail };
-                    BkUi(UniformGrid_Mp4, imageStack, 2, file);
+                    AddBackgroundTile(UniformGrid_Mp4, imageStack, 2, file);
                 }
             }
 
@@ -376,7 +376,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                         await this.Dispatcher.InvokeAsync(() =>
                         {
                             var imageStack = new Image { Source = imageCache[file].Thumbnail };
-                            BkUi(UniformGrid_Img, imageStack, 1, file);
+                            AddBackgroundTile(UniformGrid_Img, imageStack, 1, file);
                         });
                     }
                 }
@@ -438,7 +438,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                 this.Dispatcher.InvokeAsync(() =>
                 {
                     var imageStack = new Image { Source = imageCacheItem.Thumbnail };
-                    BkUi(UniformGrid_Img, imageStack, 1, filePath);
+                    AddBackgroundTile(UniformGrid_Img, imageStack, 1, filePath);
                 });
             }
             catch (Exception ex)
@@ -555,7 +555,7 @@ namespace SELLANOR.Page.MainLCDDisplay
             }
         }                
 
-        private void BkUi(UniformGrid u, Image image, int i, string Pn, bool b = false)
+        private void AddBackgroundTile(UniformGrid u, Image image, int i, string Pn, bool b = false)
         {
             // 創建背景
             RadioButton R = new RadioButton();
@@ -643,8 +643,8 @@ namespace SELLANOR.Page.MainLCDDisplay
             if (radioButtonNw is null)
                 return;
             if (!(radioButtonOd is null))
-                S(radioButtonOd, 1);
-            S(radioButtonNw, 2);
+                SetTileLockState(radioButtonOd, 1);
+            SetTileLockState(radioButtonNw, 2);
             radioButtonOd = radioButtonNw;
 
             string s = radioButtonOd.Tag.ToString();
@@ -681,15 +681,15 @@ namespace SELLANOR.Page.MainLCDDisplay
             FileWrite(UsrFile, classDisplay);
         }
 
-        public void S(RadioButton R, int i)
+        public void SetTileLockState(RadioButton R, int i)
         {
-            // Here "Default" is matched without the underscore, a broader test than in BkUi.
+            // Here "Default" is matched without the underscore, a broader test than in AddBackgroundTile.
             bool bl = !(R.Tag.ToString().IndexOf("Default") == -1);
             Grid G = (Grid)R.Content;
             if (G is null || G.Children.Count <= 1)
                 return;
             // The second child of the tile's Grid is taken as the delete button, following the
-            // order BkUi adds them.
+            // order AddBackgroundTile adds them.
             RadioButton R1 = (RadioButton)G.Children[1];
             // The non-short-circuit & tests both operands; for bool the result matches &&.
             if (i == 1 & !bl)

@@ -565,7 +565,7 @@ namespace SELLANOR.Page.MainLCDDisplay
         public void BkListIsChecked(string s)
         {
             // The previously tracked button is reset to state 1 before the grids are rescanned.
-            if (radioButtonOd != null) S(radioButtonOd, 1);
+            if (radioButtonOd != null) SetTileLockState(radioButtonOd, 1);
 
             foreach (var child in UniformGrid_Img.Children)
             {
@@ -579,16 +579,16 @@ namespace SELLANOR.Page.MainLCDDisplay
                     if (r.Tag.ToString().Trim().Equals(s.Trim(), StringComparison.OrdinalIgnoreCase))
                     {
                         Console.WriteLine($"UniformGrid_Img {r.Tag} same as(1)");
-                        S(r, 2);
+                        SetTileLockState(r, 2);
                     }
                     else if (r.Tag.ToString().Equals(s, StringComparison.OrdinalIgnoreCase))
                     {
                         Console.WriteLine($"UniformGrid_Img {r.Tag} same as(2)");
-                        S(r, 2);
+                        SetTileLockState(r, 2);
                     }
                     else
                     {
-                        S(r, 1);
+                        SetTileLockState(r, 1);
                     }
                 }
             }
@@ -606,11 +606,11 @@ namespace SELLANOR.Page.MainLCDDisplay
 
                         if (r.Tag.ToString().Trim().Equals(s.Trim(), StringComparison.OrdinalIgnoreCase))
                         {
-                            S(r, 2);
+                            SetTileLockState(r, 2);
                         }
                         else
                         {
-                            S(r, 1);
+                            SetTileLockState(r, 1);
                         }
                     }
                 }

@@ -476,7 +476,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                             {
                                 Source = imageData.IsDataLoaded ? imageData.Thumbnail : placeholderImageSource
                             };
-                            BkUi(UniformGrid_Img, img, 1, file, false);
+                            AddBackgroundTile(UniformGrid_Img, img, 1, file, false);
                         }
                         else if (imageData.IsDataLoaded)
                         {

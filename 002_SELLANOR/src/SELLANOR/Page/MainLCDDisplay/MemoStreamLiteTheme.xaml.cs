@@ -1543,9 +1543,9 @@ namespace SELLANOR.Page.MainLCDDisplay
                 if (radioButtonNw != null)
                 {
                     if (radioButtonOd != null)
-                        S(radioButtonOd, 1);
+                        SetTileLockState(radioButtonOd, 1);
 
-                    S(radioButtonNw, 2);
+                    SetTileLockState(radioButtonNw, 2);
 
                     // 記錄這一次的 radio 當「上一個」
                     radioButtonOd = radioButtonNw;
@@ -1667,7 +1667,7 @@ namespace SELLANOR.Page.MainLCDDisplay
             }
             return false;
         }
-        private void S(RadioButton R, int i)
+        private void SetTileLockState(RadioButton R, int i)
         {
             if (R.Content is Grid grid && grid.Children.Count > 1)
                 if (grid.Children[1] is RadioButton rbtn)
@@ -1765,7 +1765,7 @@ namespace SELLANOR.Page.MainLCDDisplay
             }
             // Choosing a colour only unchecks the locked library item and sets its badge back; it
             // does not send to the device until Apply.
-            if (radioButtonOd != null) S(radioButtonOd, 1);
+            if (radioButtonOd != null) SetTileLockState(radioButtonOd, 1);
         }
         private void CopyRichTextBoxContent(RichTextBox source, RichTextBox target)
         {
@@ -2018,10 +2018,10 @@ namespace SELLANOR.Page.MainLCDDisplay
                 image.Source = bmp;
             }
 
-            BkUi(UniformGrid_Img, image, 1, destinationPath);
+            AddBackgroundTile(UniformGrid_Img, image, 1, destinationPath);
         }
 
-        private void BkUi(UniformGrid u, Image image, int i, string Pn, bool b = false)
+        private void AddBackgroundTile(UniformGrid u, Image image, int i, string Pn, bool b = false)
         {
             RadioButton tp = new RadioButton();
             tp.Style = (Style)FindResource("RadioButton-LCD-LISTImage");
@@ -2301,7 +2301,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                                 Source = imageData.IsDataLoaded ? imageData.Thumbnail : placeholderImageSource,
                                 Stretch = System.Windows.Media.Stretch.Uniform,
                             };
-                            BkUi(UniformGrid_Img, image, 1, file); // 放入UI
+                            AddBackgroundTile(UniformGrid_Img, image, 1, file); // 放入UI
                         }
                         else
                         {

@@ -1712,9 +1712,9 @@ namespace SELLANOR.Page.MainLCDDisplay
                 {
                     if (radioButtonOd != null)
                     {
-                        S(radioButtonOd, 1);
+                        SetTileLockState(radioButtonOd, 1);
                     }
-                    S(radioButtonNw, 2);
+                    SetTileLockState(radioButtonNw, 2);
                     // The applied tile becomes the previous one, so the next apply or colour pick
                     // can unlock it.
                     radioButtonOd = radioButtonNw;
@@ -1837,7 +1837,7 @@ namespace SELLANOR.Page.MainLCDDisplay
             return false;
         }
 
-        private void S(System.Windows.Controls.RadioButton R, int i)
+        private void SetTileLockState(System.Windows.Controls.RadioButton R, int i)
         {
             // Mode 1 unchecks the tile and restores its delete button. Mode 2 shows the lock style
             // on the newly applied tile.
@@ -1960,7 +1960,7 @@ namespace SELLANOR.Page.MainLCDDisplay
             }
             if (radioButtonOd != null)
             {
-                S(radioButtonOd, 1);
+                SetTileLockState(radioButtonOd, 1);
             }
         }
 
@@ -2302,9 +2302,9 @@ namespace SELLANOR.Page.MainLCDDisplay
             }
             // If the copy failed, destFilePath is still the library path and the tile refers to a
             // file that may not exist.
-            BkUi(UniformGrid_Img, Img, 1, destFilePath);
+            AddBackgroundTile(UniformGrid_Img, Img, 1, destFilePath);
         }
-        private void BkUi(System.Windows.Controls.Primitives.UniformGrid u, System.Windows.Controls.Image image, int i, string Pn, bool b = false)
+        private void AddBackgroundTile(System.Windows.Controls.Primitives.UniformGrid u, System.Windows.Controls.Image image, int i, string Pn, bool b = false)
         {
             RadioButton R1 = new RadioButton();
             // Every tile shares this style. The grid built below replaces its content.
@@ -2346,7 +2346,7 @@ namespace SELLANOR.Page.MainLCDDisplay
             image.MaxWidth = 80;  // 最大寬度
             image.MaxHeight = 80; // 最大高度
             // Layout of each tile: an 88x88 grid holding an 80x80 max thumbnail plus the
-            // delete/lock button. S relies on that button being child index 1.
+            // delete/lock button. SetTileLockState relies on that button being child index 1.
             Grid g = new Grid();
             g.Width = 88;
             g.Height = 88;
@@ -2364,7 +2364,7 @@ namespace SELLANOR.Page.MainLCDDisplay
             string path = ((RadioButton)sender).Tag.ToString();
             string filename = System.IO.Path.GetFileName(path);
             // Files whose name starts with "Default_" are never deleted. Their delete button is
-            // also given the DeleteNull style in BkUi.
+            // also given the DeleteNull style in AddBackgroundTile.
             if (filename.StartsWith("Default_") == false)
             {
                 imageFiles = new string[] { };
@@ -2581,7 +2581,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                             Stretch = Stretch.Uniform
                         };
 
-                        BkUi(UniformGrid_Img, placeholderImage, 1, file);
+                        AddBackgroundTile(UniformGrid_Img, placeholderImage, 1, file);
                     }
                     else
                     {

@@ -1342,9 +1342,9 @@ namespace SELLANOR.Page.MainLCDDisplay
                     // unchecked before the new one is marked as locked.
                     if (radioButtonOd != null)
                     {
-                        S(radioButtonOd, 1);//red remove
+                        SetTileLockState(radioButtonOd, 1);//red remove
                     }
-                    S(radioButtonNw, 2);//green lock
+                    SetTileLockState(radioButtonNw, 2);//green lock
                     // radioButtonOd tracks which library entry is currently shown as locked.
                     radioButtonOd = radioButtonNw;
                 }
@@ -1545,9 +1545,9 @@ namespace SELLANOR.Page.MainLCDDisplay
 
         /// <summary>
         /// The library entry's content is expected to be a Grid whose second child is the small
-        /// delete or lock RadioButton built by BkUi. Any other layout is ignored.
+        /// delete or lock RadioButton built by AddBackgroundTile. Any other layout is ignored.
         /// </summary>
-        private void S(RadioButton R, int i)
+        private void SetTileLockState(RadioButton R, int i)
         {
             if (R.Content is Grid grid &&
                 grid.Children.Count > 1 &&
@@ -1566,7 +1566,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                 {
                     radioButtond.Style = (Style)(this.FindResource("RadioButton-LCD-LISTImageLock"));
                     // When the source is an image (BkInt 1), the delete handler is removed so a
-                    // locked entry cannot be deleted. S(..., 1) adds it back.
+                    // locked entry cannot be deleted. SetTileLockState(..., 1) adds it back.
                     if (BkInt == 1)
                     {
                         radioButtond.Click -= RadioButton_Click_DeleteImg;
@@ -1655,7 +1655,7 @@ namespace SELLANOR.Page.MainLCDDisplay
             // pressed.
             if (radioButtonOd != null)
             {
-                S(radioButtonOd, 1);//red remove
+                SetTileLockState(radioButtonOd, 1);//red remove
             }
         }
 
@@ -2029,7 +2029,7 @@ namespace SELLANOR.Page.MainLCDDisplay
 
         /// <summary>
         /// BkInt records the source type of the last library click: 1 for an image, 2 for video, 0
-        /// for none. It only affects whether S detaches the delete handler.
+        /// for none. It only affects whether SetTileLockState detaches the delete handler.
         /// </summary>
         private int BkInt = 0;
         private void Add_Mp4Img(int i)
@@ -2077,10 +2077,10 @@ namespace SELLANOR.Page.MainLCDDisplay
                 image.Source = bitmap;
             }
 
-            BkUi(UniformGrid_Img, image, 1, Destinationpath);
+            AddBackgroundTile(UniformGrid_Img, image, 1, Destinationpath);
         }
 
-        private void BkUi(UniformGrid u, Image image, int i, string Pn, bool b = false)
+        private void AddBackgroundTile(UniformGrid u, Image image, int i, string Pn, bool b = false)
         {
             RadioButton radioButton = new RadioButton();
             radioButton.Style = (Style)(this.FindResource("RadioButton-LCD-LISTImage"));
@@ -2436,7 +2436,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                         image.Source = imageData.IsDataLoaded ? imageData.Thumbnail : placeholderImageSource; // <--- 使用佔位符
                         image.Stretch = System.Windows.Media.Stretch.Uniform;
 
-                        BkUi(UniformGrid_Img, image, 1, file);
+                        AddBackgroundTile(UniformGrid_Img, image, 1, file);
                     }
                     else if (imageData.IsDataLoaded)
                     {
@@ -2560,7 +2560,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                     // 使用一個預設的縮略圖作為佔位符（例如從應用程式資源中載入）
                     image.Source = new BitmapImage(new Uri("pack://application:,,,/Img/Common/IMG_placeholder.png"));
 
-                    BkUi(UniformGrid_Img, image, 1, file);
+                    AddBackgroundTile(UniformGrid_Img, image, 1, file);
                 }
 
                 await Dispatcher.InvokeAsync(() =>
@@ -2576,7 +2576,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                 {
                     var image = new Image();
                     image.Source = imageCache[file].Thumbnail;
-                    BkUi(UniformGrid_Img, image, 1, file);
+                    AddBackgroundTile(UniformGrid_Img, image, 1, file);
                 }
             }
         }
@@ -2850,7 +2850,7 @@ namespace SELLANOR.Page.MainLCDDisplay
         {
             if (radioButtonOd != null)
             {
-                S(radioButtonOd, 1);//red remove
+                SetTileLockState(radioButtonOd, 1);//red remove
             }
             // Every child of UniformGrid_Img must be a RadioButton, or the cast in this foreach
             // throws.
@@ -2858,10 +2858,10 @@ namespace SELLANOR.Page.MainLCDDisplay
             {
                 System.Console.WriteLine($"UniformGrid_Img {item.Tag}");
                 // The match is an exact, case-sensitive path comparison, unlike the
-                // case-insensitive check in BkUi.
+                // case-insensitive check in AddBackgroundTile.
                 if (item.Tag.Equals(s))
                 {
-                    S(item, 2);//green lock
+                    SetTileLockState(item, 2);//green lock
                 }
             }
         }

@@ -810,8 +810,8 @@ namespace SELLANOR.Page.MainLCDDisplay.LCDP6
         private void Button_Click_Apply(object sender, RoutedEventArgs e)
         {
             if (radioButtonNw == null || radioButtonNw.Tag == null) return;
-            if (radioButtonOd != null) S(radioButtonOd, 1);
-            S(radioButtonNw, 2);
+            if (radioButtonOd != null) SetTileLockState(radioButtonOd, 1);
+            SetTileLockState(radioButtonNw, 2);
             radioButtonOd = radioButtonNw;
 
             string backPath = radioButtonOd.Tag.ToString();
@@ -844,12 +844,12 @@ namespace SELLANOR.Page.MainLCDDisplay.LCDP6
         /// background: it shows a lock and removes the delete handler, so the file in use cannot be
         /// deleted from this button.
         /// </summary>
-        public void S(RadioButton R, int i)
+        public void SetTileLockState(RadioButton R, int i)
         {
             string tag = R.Tag.ToString();
             bool isDefault = tag.IndexOf("Default") != -1;
             Grid grid = (Grid)R.Content;
-            // Thumbnails built by BkUi hold a Grid with the image at index 0 and the delete button
+            // Thumbnails built by AddBackgroundTile hold a Grid with the image at index 0 and the delete button
             // at index 1. Anything else is left alone.
             if (grid == null || grid.Children.Count <= 1) return;
             RadioButton deleteButton = (RadioButton)grid.Children[1];
@@ -1099,7 +1099,7 @@ namespace SELLANOR.Page.MainLCDDisplay.LCDP6
                     {
                         Source = new BitmapImage(new Uri("pack://application:,,,/Img/Common/VDO_placeholder.png"))
                     };
-                    BkUi(UniformGrid_Mp4, image, 2, file);
+                    AddBackgroundTile(UniformGrid_Mp4, image, 2, file);
                 }
                 await Dispatcher.InvokeAsync(() =>
                 {
@@ -1119,7 +1119,7 @@ namespace SELLANOR.Page.MainLCDDisplay.LCDP6
                     {
                         Source = videoCache[file].Thumbnail
                     };
-                    BkUi(UniformGrid_Mp4, image, 2, file);
+                    AddBackgroundTile(UniformGrid_Mp4, image, 2, file);
                 }
             }
             var (totalCount, loadedCount) = GetVideoCacheStatistics(videoCache);
@@ -1421,7 +1421,7 @@ namespace SELLANOR.Page.MainLCDDisplay.LCDP6
         /// Builds one thumbnail tile. Argument i is 1 for an image and 2 for a video. Pn is the
         /// file path, stored in both Tags. Argument b is not read.
         /// </summary>
-        private void BkUi(UniformGrid u, Image image, int i, string Pn, bool b = false)
+        private void AddBackgroundTile(UniformGrid u, Image image, int i, string Pn, bool b = false)
         {
             var radioButton = new System.Windows.Controls.RadioButton();
             radioButton.Style = (Style)FindResource("RadioButton-LCD-LISTImage");
@@ -1615,7 +1615,7 @@ namespace SELLANOR.Page.MainLCDDisplay.LCDP6
                         if (radioButton == null)
                         {
                             var image = new Image { Source = imageData.IsDataLoaded ? imageData.Thumbnail : placeholderImageSource };
-                            BkUi(UniformGrid_Img, image, 1, file);
+                            AddBackgroundTile(UniformGrid_Img, image, 1, file);
                         }
                         else if (imageData.IsDataLoaded)
                         {
@@ -1983,9 +1983,9 @@ namespace SELLANOR.Page.MainLCDDisplay.LCDP6
                 }
                 if (n == 2)
                 {
-                    BkUi(UniformGrid_Mp4, image, 2, destinationFile);
+                    AddBackgroundTile(UniformGrid_Mp4, image, 2, destinationFile);
                 }
-                else BkUi(UniformGrid_Img, image, 1, destinationFile);
+                else AddBackgroundTile(UniformGrid_Img, image, 1, destinationFile);
             }
             string extension = string.Empty;
             if (s.Length > 0) MyPictures = s;
