@@ -334,9 +334,9 @@ namespace ProgramTests
         [Fact]
         public void VideoPipePlayer_PacesFramesSeeksAndEndsOnAnEmptyList()
         {
-            var player = new TorraRex();
+            var player = new GAVideoFileFun();
             // The player runs ffmpeg.exe beside the program; here ffmpeg is on PATH.
-            typeof(TorraRex).GetField("_ffmpegPath", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(player, "ffmpeg");
+            typeof(GAVideoFileFun).GetField("_ffmpegPath", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(player, "ffmpeg");
             int frames = 0;
             var done = new ManualResetEventSlim();
             player.OnPlaylistFinished += () => done.Set();

@@ -1119,7 +1119,7 @@ namespace GarraDor
     }
     public sealed class VideoCaptureEngineV2 : IStreamCaptureEngine, IDisposable
     {
-        private readonly TorraRex _video;
+        private readonly GAVideoFileFun _video;
         private readonly string _videoPath;
         private readonly Stopwatch _fpsWatch = Stopwatch.StartNew();
         private int _frameCount;
@@ -1135,7 +1135,7 @@ namespace GarraDor
         public VideoCaptureEngineV2(string videoPath)
         {
             _videoPath = videoPath;
-            _video = new TorraRex();
+            _video = new GAVideoFileFun();
         }
         public bool Start()
         {

@@ -8,7 +8,7 @@ namespace GarraDor
 {
     public sealed class VideoPlaylistCaptureEngineV2 : IStreamCaptureEngine, IDisposable, IStreamPlaybackControl
     {
-        private readonly TorraRex _video = new TorraRex();
+        private readonly GAVideoFileFun _video = new GAVideoFileFun();
         private readonly List<string> _playlist;
         private readonly Stopwatch _fpsWatch = Stopwatch.StartNew();
 

@@ -11,13 +11,13 @@ namespace SELLANOR.Page.MainLCDDisplay
     /// The gallery theme of the LCDs that may only take a real-time stream (ChioneLCD2/4/5). It shows
     /// the AlbumTheme view. While the device supports backgrounds it sends files as AlbumTheme does;
     /// in stream-only mode a picture is streamed as one frame sent once a second, and a video is
-    /// decoded to panel-sized frames by the TorraRex player.
+    /// decoded to panel-sized frames by the GAVideoFileFun player.
     /// </summary>
     public class AlbumStreamTheme : AlbumTheme
     {
         // JPEG quality of the streamed frames, as in ClockStreamTheme.
         private int nLCDJpegQuality = 30;
-        private TorraRex videoFileCam = new TorraRex();
+        private GAVideoFileFun videoFileCam = new GAVideoFileFun();
         private DispatcherTimer imageStreamTimer;
         private Bitmap streamImage;
 

@@ -44,7 +44,7 @@ namespace SELLANOR.Page.MainLCDDisplay
         int _Style;
         int _Mode;
         private GallaRo.GACommonRegSettingsManager settingsManager;
-        private GarraDor.TorraRex videoFileCam = new GarraDor.TorraRex();
+        private GarraDor.GAVideoFileFun videoFileCam = new GarraDor.GAVideoFileFun();
         private GarraDor.CyteVel imageFileCam = new GarraDor.CyteVel();
         private bool isDragging;
         private System.Windows.Point anchorPoint;

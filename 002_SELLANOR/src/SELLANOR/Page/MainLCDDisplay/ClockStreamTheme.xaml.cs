@@ -147,7 +147,7 @@ namespace SELLANOR.Page.MainLCDDisplay
         /// </summary>
         private RadioButton radioButtonOd;
 
-        private TorraRex videoFileCam = new TorraRex();
+        private GAVideoFileFun videoFileCam = new GAVideoFileFun();
         private CyteVel imageFileCam = new CyteVel();
         private List<MyLCDPlayData> MyLCDPlayDataList = new List<MyLCDPlayData>();
         /// <summary>

@@ -36,7 +36,7 @@ namespace SELLANOR.Page.MainLCDDisplay
         int DataTheme_No;
         VideoScaleMode _videoScaleMode;
 
-        TorraRex videoFileCam = new TorraRex();
+        GAVideoFileFun videoFileCam = new GAVideoFileFun();
         CyteVel imageFileCam = new CyteVel();
         private double scale = 1;
 

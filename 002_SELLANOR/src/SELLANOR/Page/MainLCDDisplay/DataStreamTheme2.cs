@@ -69,7 +69,7 @@ namespace SELLANOR.Page.MainLCDDisplay
         double nProcessHeighy;      //伺服器運算影片大小切割高度
         double nFPS;                //當前運作的FPS數值
         
-        TorraRex videoFileCam = new TorraRex();       // 用於表示《LCD》視訊播放器的類別
+        GAVideoFileFun videoFileCam = new GAVideoFileFun();       // 用於表示《LCD》視訊播放器的類別
         CyteVel imageFileCam = new CyteVel();       // 用於表示《LCD》影像圖片的類別
         private double scale = 1;
 

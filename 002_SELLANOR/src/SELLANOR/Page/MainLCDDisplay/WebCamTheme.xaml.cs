@@ -38,7 +38,7 @@ namespace SELLANOR.Page.MainLCDDisplay
         int _Style;
         int _Mode = 0;
 
-        private GarraDor.TorraRex videoFileCam = new GarraDor.TorraRex();
+        private GarraDor.GAVideoFileFun videoFileCam = new GarraDor.GAVideoFileFun();
         private GarraDor.BelvaRia youTubeCam = new GarraDor.BelvaRia();
 
         DalsaVio.SerialMessenger _messenger;
@@ -934,7 +934,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                 if (videoFileCam.IsRunning() == false)
                 {
                     // 從指定資料夾載入影片檔案清單
-                    List<string> videoFileList = TorraRex.LoadMp4FromFolder();
+                    List<string> videoFileList = GAVideoFileFun.LoadMp4FromFolder();
 
                     // 開始檔案影片循環播放
                     videoFileCam.Start(videoFileList, FrameCallbackFormat.Bitmap, null, new BitmapFrameHandler(VideoCallbackVideo_NewFrame), 524288, true, 1, true);

@@ -13,7 +13,7 @@ using GallaRo;
 
 namespace GarraDor
 {
-    public class TorraRex
+    public class GAVideoFileFun
     {
         private List<string> _playlist = new List<string>();
         private int _currentIndex = 0;
