@@ -10,7 +10,7 @@ namespace SELLANOR.Common
     /// </summary>
     public sealed class ImageCaptureEngineV2 : IStreamCaptureEngine
     {
-        private readonly CyteVel _image;
+        private readonly GAImageFileFun _image;
         private readonly List<string> _images;
         private readonly ImagePlayMode _playMode;
         private readonly int _intervalMs;
@@ -30,7 +30,7 @@ namespace SELLANOR.Common
             _playMode = playMode;
             _intervalMs = intervalMs;
 
-            _image = new CyteVel();
+            _image = new GAImageFileFun();
         }
 
         public bool Start()

@@ -12,7 +12,7 @@ namespace SELLANOR.Common
     /// </summary>
     public sealed class ImagePlaylistCaptureEngineV2 : IStreamCaptureEngine, IStreamPlaybackControl
     {
-        private readonly CyteVel _image = new CyteVel();
+        private readonly GAImageFileFun _image = new GAImageFileFun();
         private readonly List<string> _images;
         private readonly int _intervalMs;
         private readonly bool _loop;

@@ -45,7 +45,7 @@ namespace SELLANOR.Page.MainLCDDisplay
         int _Mode;
         private GallaRo.GACommonRegSettingsManager settingsManager;
         private GarraDor.GAVideoFileFun videoFileCam = new GarraDor.GAVideoFileFun();
-        private GarraDor.CyteVel imageFileCam = new GarraDor.CyteVel();
+        private GarraDor.GAImageFileFun imageFileCam = new GarraDor.GAImageFileFun();
         private bool isDragging;
         private System.Windows.Point anchorPoint;
         private int myTextX;

@@ -148,7 +148,7 @@ namespace SELLANOR.Page.MainLCDDisplay
         private RadioButton radioButtonOd;
 
         private GAVideoFileFun videoFileCam = new GAVideoFileFun();
-        private CyteVel imageFileCam = new CyteVel();
+        private GAImageFileFun imageFileCam = new GAImageFileFun();
         private List<MyLCDPlayData> MyLCDPlayDataList = new List<MyLCDPlayData>();
         /// <summary>
         /// JPEG quality for every frame sent to the device. A lower value means smaller packets.

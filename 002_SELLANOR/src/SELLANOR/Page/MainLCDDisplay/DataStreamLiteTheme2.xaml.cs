@@ -37,7 +37,7 @@ namespace SELLANOR.Page.MainLCDDisplay
         VideoScaleMode _videoScaleMode;
 
         GAVideoFileFun videoFileCam = new GAVideoFileFun();
-        CyteVel imageFileCam = new CyteVel();
+        GAImageFileFun imageFileCam = new GAImageFileFun();
         private double scale = 1;
 
         private int nCropMethod = 1;

@@ -70,7 +70,7 @@ namespace SELLANOR.Page.MainLCDDisplay
         double nFPS;                //當前運作的FPS數值
         
         GAVideoFileFun videoFileCam = new GAVideoFileFun();       // 用於表示《LCD》視訊播放器的類別
-        CyteVel imageFileCam = new CyteVel();       // 用於表示《LCD》影像圖片的類別
+        GAImageFileFun imageFileCam = new GAImageFileFun();       // 用於表示《LCD》影像圖片的類別
         private double scale = 1;
 
         /// <summary>

@@ -13,7 +13,7 @@ namespace GarraDor
     /// <summary>
     /// 圖檔播放模組，支援 JPBuffer 與 Bitmap 輸出
     /// </summary>
-    public class CyteVel
+    public class GAImageFileFun
     {
         private List<string> _imageList = new List<string>();
         private List<Bitmap> _bitmapCache = new List<Bitmap>();
