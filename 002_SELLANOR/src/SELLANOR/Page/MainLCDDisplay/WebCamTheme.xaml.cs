@@ -39,7 +39,7 @@ namespace SELLANOR.Page.MainLCDDisplay
         int _Mode = 0;
 
         private GarraDor.GAVideoFileFun videoFileCam = new GarraDor.GAVideoFileFun();
-        private GarraDor.BelvaRia youTubeCam = new GarraDor.BelvaRia();
+        private GarraDor.GAYouTubeDownloadFun youTubeCam = new GarraDor.GAYouTubeDownloadFun();
 
         DalsaVio.SerialMessenger _messenger;
 

@@ -25,7 +25,7 @@ namespace GarraDor
     /// frames from the growing file with OpenCV. Each frame is delivered as a JPEG or a Bitmap. One
     /// instance runs one playlist thread at a time.
     /// </summary>
-    public class BelvaRia
+    public class GAYouTubeDownloadFun
     {
         private Queue<string> _urlQueue = new Queue<string>();
         private bool _loopQueue;
