@@ -21,7 +21,7 @@ namespace GarraDor
 
         private int _width, _height;
         private ScaleMode _scaleMode;
-        private Rotation _rotatio;
+        private Rotation _rotation;
 
         // === 新增：统一时间基准（毫秒）===
         private readonly Stopwatch _clock = Stopwatch.StartNew();
@@ -80,7 +80,7 @@ namespace GarraDor
         {
             get { return _running; }
         }
-        public void Start(string url, int width, int height, int fps = 30,ScaleMode scaleMode = ScaleMode.Fit, Rotation rotatio = Rotation.None)
+        public void Start(string url, int width, int height, int fps = 30,ScaleMode scaleMode = ScaleMode.Fit, Rotation rotation = Rotation.None)
         {
             // Stopping first means a second Start never leaves the earlier processes running. Stop
             // raises UserStop for the earlier session only if one was running.
@@ -89,7 +89,7 @@ namespace GarraDor
             _width = width;
             _height = height;
             _scaleMode = scaleMode;
-            _rotatio = rotatio;
+            _rotation = rotation;
 
             // ===== FPS 初始化 =====
             _targetFps = Math.Max(1, fps);
@@ -119,7 +119,7 @@ namespace GarraDor
 
             // ffmpeg must exist before yt-dlp starts, because the pipe task copies into
             // _ffmpegProc.StandardInput.
-            StartFFmpeg(width, height, _isLive, _scaleMode, _rotatio);
+            StartFFmpeg(width, height, _isLive, _scaleMode, _rotation);
             StartYtDlp(url, formatSelector);
 
             _readThread = new Thread(ReadLoop) { IsBackground = true ,Name = "GAYouTubeStreamFun_ReadLoop"};
@@ -153,7 +153,7 @@ namespace GarraDor
             }
             catch { }
 
-            StartFFmpeg(width, height, _isLive, _scaleMode, _rotatio);
+            StartFFmpeg(width, height, _isLive, _scaleMode, _rotation);
 
             if (_readThread == null || !_readThread.IsAlive)
             {
@@ -450,10 +450,10 @@ namespace GarraDor
             return string.Join(",", sb);
         }
 
-        private void StartFFmpeg(int width, int height, bool isLive, ScaleMode scaleMode = ScaleMode.Fit, Rotation rotatio = Rotation.None)
+        private void StartFFmpeg(int width, int height, bool isLive, ScaleMode scaleMode = ScaleMode.Fit, Rotation rotation = Rotation.None)
         {
             //旋转前 → 缩放 → 校准 → 输出(匹配_alignedH)
-            string ffmpegFilter = BuildFfmpegFilter(width, height, scaleMode, rotatio);
+            string ffmpegFilter = BuildFfmpegFilter(width, height, scaleMode, rotation);
 
             string args =
                 "-loglevel error " +
@@ -832,7 +832,7 @@ namespace GarraDor
 
             // ffmpeg has to be started before yt-dlp, because the copy task in StartYtDlp writes
             // into _ffmpegProc's stdin.
-            StartFFmpeg(_width, _height, _isLive, _scaleMode, _rotatio);
+            StartFFmpeg(_width, _height, _isLive, _scaleMode, _rotation);
             // The live selector caps the source height at the new output height, so the source is
             // never larger than needed.
             StartYtDlp(_currentUrl, BuildLiveFormatSelector(_height));
