@@ -190,7 +190,7 @@ namespace ProgramTests
                 n.LightPort1 = 0x21;
                 hid.FileWriteUser();
                 speed.P2.RPM3 = 2500;
-                hid.FileWriteUse_Speedr();
+                hid.FileWriteUser_Speed();
 
                 var again = new HIDB534II("", null);
                 HIDB534II.Note n2 = again.FileReadUser();

@@ -149,12 +149,12 @@ public class HIDB534II : SELLANOR.Page.HidTool
         if (UinoteSpeed == null)
         {
             UinoteSpeed = new Note();
-            FileWriteUse_Speedr();
+            FileWriteUser_Speed();
         }
         return UinoteSpeed;
     }
 
-    public bool FileWriteUse_Speedr()
+    public bool FileWriteUser_Speed()
     {
         return this.FileWrite<Note>(UnoteSpeedNm, UinoteSpeed);
     }

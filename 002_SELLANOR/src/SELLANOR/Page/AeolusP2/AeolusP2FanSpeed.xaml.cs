@@ -552,7 +552,7 @@ namespace SELLANOR.Page.AeolusP2
             this.G_BtnDown = false;
             this.ellipseMV.Background = null;
             this.ellipseMV = new Grid();
-            this.hid.FileWriteUse_Speedr();
+            this.hid.FileWriteUser_Speed();
             this.hid.USB_41HAllInOne(2, 0);
             this.EllipseInt = 0;
             this.Ellipse_1_Dl.Visibility = Visibility.Collapsed;
@@ -1450,13 +1450,13 @@ namespace SELLANOR.Page.AeolusP2
             if (mod == 5)
             {
                 this.n.Now_PWM = true;
-                this.hid.FileWriteUse_Speedr();
+                this.hid.FileWriteUser_Speed();
                 this.hid.USB_41HAllInOne(0, 240);
             }
             if (mod == 6)
             {
                 this.n.Now_PWM = false;
-                this.hid.FileWriteUse_Speedr();
+                this.hid.FileWriteUser_Speed();
                 this.hid.USB_41HAllInOne(1, 0);
             }
             if (mod == 21)
@@ -1481,7 +1481,7 @@ namespace SELLANOR.Page.AeolusP2
                 {
                     this.P4.mode = 1;
                 }
-                this.hid.FileWriteUse_Speedr();
+                this.hid.FileWriteUser_Speed();
                 this.hid.USB_41HAllInOne(1, 0);
             }
             // Mode 22 only records the mode here. The save and send come with the sensor choice.
@@ -1537,7 +1537,7 @@ namespace SELLANOR.Page.AeolusP2
                     action(this.P4, 1, this.cpuNm);
                     this.P4.Gno = 1;
                 }
-                this.hid.FileWriteUse_Speedr();
+                this.hid.FileWriteUser_Speed();
                 this.hid.USB_41HAllInOne(2, 0);
             }
             if (mod == 32)
@@ -1567,7 +1567,7 @@ namespace SELLANOR.Page.AeolusP2
                     action(this.P4, 2, this.gpuNm1);
                     this.P4.Gno = 2;
                 }
-                this.hid.FileWriteUse_Speedr();
+                this.hid.FileWriteUser_Speed();
                 this.hid.USB_41HAllInOne(2, 0);
             }
             if (mod == 33)
@@ -1597,7 +1597,7 @@ namespace SELLANOR.Page.AeolusP2
                     action(this.P4, 2, this.gpuNm2);
                     this.P4.Gno = 3;
                 }
-                this.hid.FileWriteUse_Speedr();
+                this.hid.FileWriteUser_Speed();
                 this.hid.USB_41HAllInOne(2, 0);
             }
             if (mod == 34)
@@ -1627,7 +1627,7 @@ namespace SELLANOR.Page.AeolusP2
                     action(this.P4, 2, this.gpuNm3);
                     this.P4.Gno = 4;
                 }
-                this.hid.FileWriteUse_Speedr();
+                this.hid.FileWriteUser_Speed();
                 this.hid.USB_41HAllInOne(2, 0);
             }
         }
