@@ -753,7 +753,7 @@ namespace GarraDor
             }
 
             // 连续 2 秒过载 → 降档
-            if (_liveOverloadCount >= 2 &&
+            if (_liveOverloadCount >= LIVE_DOWN_THRESHOLD &&
                 _currentProfileIndex < _profiles.Count - 1)
             {
                 _liveOverloadCount = 0;
@@ -764,7 +764,7 @@ namespace GarraDor
             }
 
             // 连续 5 秒空闲 → 升档
-            if (_liveUnderloadCount >= 5 &&
+            if (_liveUnderloadCount >= LIVE_UP_THRESHOLD &&
                 _currentProfileIndex > 0)
             {
                 _liveOverloadCount = 0;
