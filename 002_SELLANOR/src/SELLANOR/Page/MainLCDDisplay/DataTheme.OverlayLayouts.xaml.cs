@@ -243,7 +243,7 @@ namespace SELLANOR.Page.MainLCDDisplay
 
             System.Drawing.SizeF size3 = aRefDraw.g.MeasureString(aRefDraw.Ctxt3, myFont4CTe3);
             float textWidth3 = size3.Width; // In pixels
-            float textHeight3 = (float)(size3.Height / 2f);  // In pixels
+            float textHeight3 = size3.Height / 2f;  // In pixels
 
             int boxCenterX1 = aRefDraw.boxX + (aRefDraw.boxWidth - (int)aRefDraw.g.MeasureString(aRefDraw.Ctxt1, myFont4CTe1).Width) / 2;
             int boxCenterX2 = aRefDraw.boxX + (aRefDraw.boxWidth - (int)aRefDraw.g.MeasureString(aRefDraw.Ctxt2, myFont4CTe2).Width) / 2;
@@ -474,10 +474,10 @@ namespace SELLANOR.Page.MainLCDDisplay
             float textHeight1 = (float)(size1.Height / 1.5);  // In pixels
 
             float textWidth2 = size2.Width; // In pixels
-            float textHeight2 = (float)(size2.Height / 2);  // In pixels
+            float textHeight2 = size2.Height / 2;  // In pixels
 
             float textWidth3 = size3.Width; // In pixels
-            float textHeight3 = (float)(size3.Height / 2);  // In pixels
+            float textHeight3 = size3.Height / 2;  // In pixels
             int textX1 = (int)(((aRefDraw.boxWidth - textWidth1) / 2) + 36);
             int textX2 = (int)(((aRefDraw.boxWidth - textWidth2) / 2) + 36);
             int textX3 = (int)(((aRefDraw.boxWidth - textWidth3) / 2) + 36);
@@ -579,10 +579,10 @@ namespace SELLANOR.Page.MainLCDDisplay
             float textHeight1 = (float)(size1.Height / 1.5);  // In pixels
 
             float textWidth2 = size2.Width; // In pixels
-            float textHeight2 = (float)(size2.Height / 2);  // In pixels
+            float textHeight2 = size2.Height / 2;  // In pixels
 
             float textWidth3 = size3.Width; // In pixels
-            float textHeight3 = (float)(size3.Height / 2);  // In pixels
+            float textHeight3 = size3.Height / 2;  // In pixels
             float maxWidths = Math.Max(textWidth1, Math.Max(textWidth2, textWidth3));
             if (_Style == 1 || _Style == 3 || _Style == 9)
             {

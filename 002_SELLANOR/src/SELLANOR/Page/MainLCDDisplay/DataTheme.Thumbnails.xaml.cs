@@ -316,7 +316,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                 {
                     // Natural size and duration are valid only once MediaOpened has fired. This is
                     // why all metadata is read inside the handler.
-                    videoCacheItem.Dimensions = ((int)mediaPlayer.NaturalVideoWidth, (int)mediaPlayer.NaturalVideoHeight);
+                    videoCacheItem.Dimensions = (mediaPlayer.NaturalVideoWidth, mediaPlayer.NaturalVideoHeight);
                     videoCacheItem.Duration = mediaPlayer.NaturalDuration.TimeSpan;
 
                     // Generate thumbnail by setting the position and rendering a frame (first frame in this case)
@@ -415,7 +415,7 @@ namespace SELLANOR.Page.MainLCDDisplay
             // Wait until media is opened to access NaturalVideoWidth and NaturalVideoHeight
             mediaPlayer.MediaOpened += async (s, e) =>
             {
-                videoCacheItem.Dimensions = ((int)mediaPlayer.NaturalVideoWidth, (int)mediaPlayer.NaturalVideoHeight);
+                videoCacheItem.Dimensions = (mediaPlayer.NaturalVideoWidth, mediaPlayer.NaturalVideoHeight);
                 videoCacheItem.Duration = mediaPlayer.NaturalDuration.TimeSpan;
                 videoCacheItem.IsDataLoaded = true;
 
@@ -914,8 +914,8 @@ namespace SELLANOR.Page.MainLCDDisplay
                 scaledImage.DecodePixelHeight = (int)(originalHeight * ratio); // Set decoding height to thumbnail size
                 scaledImage.EndInit();
                 scaledImage.Freeze(); // Freeze for performance
-                int newWidth = (int)scaledImage.PixelWidth;
-                int newHeight = (int)scaledImage.PixelHeight;
+                int newWidth = scaledImage.PixelWidth;
+                int newHeight = scaledImage.PixelHeight;
 
                 // Update the cache metadata and thumbnail
                 imageCacheItem.Thumbnail = scaledImage; // Set the thumbnail
