@@ -178,8 +178,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                 }
                 else if (ext == ".mp4")
                 {
-                    var fi = new FileInfo(fileName);
-                    long fileSize = fi.Length;
+                    long fileSize = new FileInfo(fileName).Length;
                     // Videos above MaxPlayVideoFileSize are skipped before anything is cleared or
                     // read, so the current background stays on screen; the log text says 20MB but
                     // the limit comes from the field.
@@ -254,8 +253,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                 {
                     // The thread state is printed both by name and as its numeric flag value, so
                     // combined states such as a stopped and background thread can be read.
-                    var state = Cthread.ThreadState;
-                    int nn = (int)state;
+                    int nn = (int)Cthread.ThreadState;
                     Console.WriteLine($"Cthread.ThreadState {Cthread.ThreadState} {nn}");
                 }
             }
@@ -320,8 +318,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                 DataContractSerializer serializer = new DataContractSerializer(typeof(T));
                 try
                 {
-                    T data = serializer.ReadObject(fs) as T;
-                    return data;
+                    return serializer.ReadObject(fs) as T;
                 }
                 catch (Exception)
                 {
@@ -906,8 +903,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                         if (convertDialog.ShowDialog() == true)
                         {
                             // Use the output file name for the downstream process: 
-                            string outFile = convertDialog.OutputFileName;
-                            filePath = outFile;
+                            filePath = convertDialog.OutputFileName;
                             extension = Path.GetExtension(filePath).ToLower();
                         }
                         else
@@ -957,7 +953,6 @@ namespace SELLANOR.Page.MainLCDDisplay
                         Directory.CreateDirectory(dPath);
                     }
                     // 提取文件名和擴展名
-                    string fileNameWithoutExtension = Path.GetFileName(sourceFilePath);
                     string ext = Path.GetExtension(sourceFilePath);
                     //
                     destFilePath = Path.Combine(dPath, fileName + ext);

@@ -463,10 +463,6 @@ namespace SELLANOR.Page.MainLCDDisplay
             var myFont4CTe2 = new System.Drawing.Font("Poppins", Data1_4TexDataSizeScaled, System.Drawing.FontStyle.Regular);
             var myFont4CTe3 = new System.Drawing.Font("Poppins", Data1_4TexDataUnitSizeScaled, System.Drawing.FontStyle.Regular);
 
-            int totalTextCenterHeight = (int)myFont4CTe1.GetHeight() + (int)myFont4CTe2.GetHeight() + (int)myFont4CTe3.GetHeight();
-            int maxWidth = (int)aRefDraw.g.MeasureString(aRefDraw.Ctxt2, myFont4CTe2).Width;
-            int boxCenterX = (aRefDraw.boxWidth - maxWidth) / 2;
-
             System.Drawing.SizeF size1 = aRefDraw.g.MeasureString(aRefDraw.Ctxt1, myFont4CTe1);
             System.Drawing.SizeF size2 = aRefDraw.g.MeasureString(aRefDraw.Ctxt2, myFont4CTe2);
             System.Drawing.SizeF size3 = aRefDraw.g.MeasureString(aRefDraw.Ctxt3, myFont4CTe3);
@@ -567,10 +563,6 @@ namespace SELLANOR.Page.MainLCDDisplay
             var myFont4DTe1 = new System.Drawing.Font("Poppins", Data1_4TexTitleSizeScaled, System.Drawing.FontStyle.Regular);
             var myFont4DTe2 = new System.Drawing.Font("Poppins", Data1_4TexDataSizeScaled, System.Drawing.FontStyle.Regular);
             var myFont4DTe3 = new System.Drawing.Font("Poppins", Data1_4TexDataUnitSizeScaled, System.Drawing.FontStyle.Regular);
-
-            int totalTextCenterHeight = (int)myFont4DTe1.GetHeight() + (int)myFont4DTe2.GetHeight() + (int)myFont4DTe3.GetHeight();
-            int maxWidth = (int)aRefDraw.g.MeasureString(aRefDraw.Dtxt2, myFont4DTe2).Width;
-            int boxCenterX = (aRefDraw.boxWidth - maxWidth) / 2;
 
             System.Drawing.SizeF size1 = aRefDraw.g.MeasureString(aRefDraw.Dtxt1, myFont4DTe1);
             System.Drawing.SizeF size2 = aRefDraw.g.MeasureString(aRefDraw.Dtxt2, myFont4DTe2);
@@ -847,10 +839,6 @@ namespace SELLANOR.Page.MainLCDDisplay
             var myFont4CTe2 = new System.Drawing.Font("Poppins", Data1_4TexDataSizeScaled, System.Drawing.FontStyle.Regular);
             var myFont4CTe3 = new System.Drawing.Font("Poppins", Data1_4TexDataUnitSizeScaled, System.Drawing.FontStyle.Regular);
 
-            int totalTextCenterHeight = (int)myFont4CTe1.GetHeight() + (int)myFont4CTe2.GetHeight() + (int)myFont4CTe3.GetHeight();
-            int maxWidth = (int)aRefDraw.g.MeasureString(aRefDraw.Ctxt2, myFont4CTe2).Width;
-            int boxCenterX = (aRefDraw.boxWidth - maxWidth) / 2;
-
             System.Drawing.SizeF size1 = aRefDraw.g.MeasureString(aRefDraw.Ctxt1, myFont4CTe1);
             System.Drawing.SizeF size2 = aRefDraw.g.MeasureString(aRefDraw.Ctxt2, myFont4CTe2);
             System.Drawing.SizeF size3 = aRefDraw.g.MeasureString(aRefDraw.Ctxt3, myFont4CTe3);
@@ -907,10 +895,6 @@ namespace SELLANOR.Page.MainLCDDisplay
             var myFont4DTe1 = new System.Drawing.Font("Poppins", Data1_4DTexTitleSizeScaled, System.Drawing.FontStyle.Regular);
             var myFont4DTe2 = new System.Drawing.Font("Poppins", Data1_4DTexDataSizeScaled, System.Drawing.FontStyle.Regular);
             var myFont4DTe3 = new System.Drawing.Font("Poppins", Data1_4DTexDataUnitSizeScaled, System.Drawing.FontStyle.Regular);
-
-            int totalTextCenterHeight = (int)myFont4DTe1.GetHeight() + (int)myFont4DTe2.GetHeight() + (int)myFont4DTe3.GetHeight();
-            int maxWidth = (int)aRefDraw.g.MeasureString(aRefDraw.Dtxt2, myFont4DTe2).Width;
-            int boxCenterX = (aRefDraw.boxWidth - maxWidth) / 2;
 
             System.Drawing.SizeF size1 = aRefDraw.g.MeasureString(aRefDraw.Dtxt1, myFont4DTe1);
             System.Drawing.SizeF size2 = aRefDraw.g.MeasureString(aRefDraw.Dtxt2, myFont4DTe2);

@@ -45,17 +45,12 @@ namespace SELLANOR.Page.MainLCDDisplay
             //--- Decide LCDDisplay Resolution settings ---
             (int lcdW, int lcdH, int mUi, int vUi, int hUi) =
                 DeviceResolutionMap.GetLCDUIResourceByPid(strUSB_pid);
-            double width = lcdW;
-            double height = lcdH;
-            double m = mUi;
-            double v = vUi;
-            double h = hUi;
-            this.SetLCDSize(width, height);
+            this.SetLCDSize(lcdW, lcdH);
 
-            // m is formatted into the resource name, so an m of 2 loads "BG_Black2.png". A
+            // mUi is formatted into the resource name, so an mUi of 2 loads "BG_Black2.png". A
             // matching file must exist for every value the resolution map returns.
-            this.backgroundImage.Source = new BitmapImage(new Uri(string.Format("pack://application:,,,/Img/LCDDisplay/BG_Black{0}.png", m)));
-            this.clearImagePath = string.Format("pack://application:,,,/Img/LCDDisplay/OSD_Clear{0}.png", m);
+            this.backgroundImage.Source = new BitmapImage(new Uri(string.Format("pack://application:,,,/Img/LCDDisplay/BG_Black{0}.png", mUi)));
+            this.clearImagePath = string.Format("pack://application:,,,/Img/LCDDisplay/OSD_Clear{0}.png", mUi);
 
             // The order matters. LoadSettings fills the media folder before BackgroundInit.
             // SetLCDSize has already stored the panel size that GetUserNote later passes to

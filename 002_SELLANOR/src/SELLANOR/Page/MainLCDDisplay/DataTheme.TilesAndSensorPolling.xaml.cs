@@ -289,13 +289,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                     if (Devnice.Equals(list.DriveName))
                     {
 
-                        string U = usrData.Title;
-
-                        byte R = usrData.R;
-                        byte G = usrData.G;
-                        byte H = usrData.B;
-
-                        SetUiInfor(list.No, U, R, G, H);
+                        SetUiInfor(list.No, usrData.Title, usrData.R, usrData.G, usrData.B);
 
                         // Scrolls so the chosen entry shows, with three entries per row at 45
                         // each; for example No 7 gives 45 * 2 = 90. The first row's 0 becomes 1.
