@@ -253,8 +253,8 @@ namespace SELLANOR.Page.MainLCDDisplay
                 {
                     // The thread state is printed both by name and as its numeric flag value, so
                     // combined states such as a stopped and background thread can be read.
-                    int nn = (int)Cthread.ThreadState;
-                    Console.WriteLine($"Cthread.ThreadState {Cthread.ThreadState} {nn}");
+                    int stateValue = (int)Cthread.ThreadState;
+                    Console.WriteLine($"Cthread.ThreadState {Cthread.ThreadState} {stateValue}");
                 }
             }
             else

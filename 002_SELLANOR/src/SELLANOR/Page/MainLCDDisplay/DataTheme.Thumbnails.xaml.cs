@@ -1106,9 +1106,9 @@ namespace SELLANOR.Page.MainLCDDisplay
             radioButton.Style = FindResource("RadioButton-LCD-LISTImage") as Style;
             radioButton.Tag = Pn;
 
-            var PS1 = false;
+            var isDefault = false;
             // Paths containing "Default_" get the delete-hidden style.
-            if (Pn.IndexOf("Default_") != -1) PS1 = true;
+            if (Pn.IndexOf("Default_") != -1) isDefault = true;
 
             if (i == 1)
             {
@@ -1130,7 +1130,7 @@ namespace SELLANOR.Page.MainLCDDisplay
             // The style is assigned in this order: the lock check runs after the default check, so
             // the item currently in use always shows the lock style, even when it is also a
             // default.
-            if (PS1 == true) radioButton_close.Style = FindResource("RadioButton-LCD-LISTImageDeleteNull") as Style;
+            if (isDefault == true) radioButton_close.Style = FindResource("RadioButton-LCD-LISTImageDeleteNull") as Style;
 
             // The comparison ignores case and surrounding spaces. The matching button is
             // remembered in radioButtonOd as the current selection.

@@ -83,7 +83,7 @@ namespace SELLANOR.Page.MainLCDDisplay
 
             // A tag with "Default" in its path marks a built-in background, and its item always
             // gets the empty delete style, never the active delete button.
-            bool vai = !(R.Tag.ToString().IndexOf("Default") == -1);
+            bool isDefault = !(R.Tag.ToString().IndexOf("Default") == -1);
 
 
             Grid g = (Grid)R.Content;
@@ -109,7 +109,7 @@ namespace SELLANOR.Page.MainLCDDisplay
 
             // i is 1 when an item is deselected and 2 when it is applied; the applied item ends up
             // with the lock style even after the deselect branch above runs.
-            if (i == 1 & !vai)
+            if (i == 1 & !isDefault)
             {
 
                 R.IsChecked = false;
@@ -191,8 +191,8 @@ namespace SELLANOR.Page.MainLCDDisplay
 
             // Built-in files named "Default_" are never deleted; for other files the list and grid
             // are emptied first and then filled again from disk.
-            bool vai = !(System.IO.Path.GetFileName(path).StartsWith("Default_"));
-            if (vai)
+            bool canDelete = !(System.IO.Path.GetFileName(path).StartsWith("Default_"));
+            if (canDelete)
             {
                 imageFiles = new string[0];
                 UniformGrid_Img.Children.Clear();
@@ -207,8 +207,8 @@ namespace SELLANOR.Page.MainLCDDisplay
         public void RadioButton_Click_DeleteMp4(object sender, System.Windows.RoutedEventArgs e)
         {
             string path = ((RadioButton)sender).Tag.ToString();
-            bool vai = !(System.IO.Path.GetFileName(path).StartsWith("Default_"));
-            if (vai)
+            bool canDelete = !(System.IO.Path.GetFileName(path).StartsWith("Default_"));
+            if (canDelete)
             {
                 mp4Files = new string[0];
                 UniformGrid_Mp4.Children.Clear();
@@ -232,7 +232,7 @@ namespace SELLANOR.Page.MainLCDDisplay
 
         void SetInforNo(UsrData usrData)
         {
-            void SetUiInfor(int i, string s, byte r, byte g, byte h)
+            void SetUiInfor(int i, string s, byte r, byte g, byte b)
             {
 
 
@@ -253,8 +253,8 @@ namespace SELLANOR.Page.MainLCDDisplay
                 SliderInfor_G.Value = g;
                 TextBoxInfor_G.Text = g.ToString();
 
-                SliderInfor_B.Value = h;
-                TextBoxInfor_B.Text = h.ToString();
+                SliderInfor_B.Value = b;
+                TextBoxInfor_B.Text = b.ToString();
                 InformationUi_List_No = i;
                 if (InformationUi_List.Count > 0)
                 {
@@ -265,7 +265,7 @@ namespace SELLANOR.Page.MainLCDDisplay
             }
 
 
-            string Devnice = usrData.InforName;
+            string deviceName = usrData.InforName;
             int DEVICE = usrData.InforDEVICE;
             int SENSOR = usrData.InforSENSOR;
 
@@ -275,29 +275,29 @@ namespace SELLANOR.Page.MainLCDDisplay
                 {
                     // A saved slot with no device name takes the name of the first entry with the
                     // same device and sensor, or "---" when that entry has no name.
-                    if (Devnice == null)
+                    if (deviceName == null)
                     {
                         if (list.DriveName != null)
                         {
-                            Devnice = list.DriveName;
+                            deviceName = list.DriveName;
                         }
                         else
                         {
-                            Devnice = "---";
+                            deviceName = "---";
                         }
                     }
-                    if (Devnice.Equals(list.DriveName))
+                    if (deviceName.Equals(list.DriveName))
                     {
 
                         SetUiInfor(list.No, usrData.Title, usrData.R, usrData.G, usrData.B);
 
                         // Scrolls so the chosen entry shows, with three entries per row at 45
                         // each; for example No 7 gives 45 * 2 = 90. The first row's 0 becomes 1.
-                        int Temp = 45 * (list.No / 3);
+                        int scrollOffset = 45 * (list.No / 3);
 
-                        if (Temp <= 0)
-                            Temp = 1;
-                        ScrollViewer_Infor.ScrollToVerticalOffset(Temp);
+                        if (scrollOffset <= 0)
+                            scrollOffset = 1;
+                        ScrollViewer_Infor.ScrollToVerticalOffset(scrollOffset);
                         return;
                     }
 

@@ -126,10 +126,10 @@ namespace SELLANOR.Page.MainLCDDisplay
 
                     // Buttons are matched by Tag equal to the full path. If the button is gone,
                     // only the cache item is updated.
-                    var radioButon = UniformGrid_Mp4.Children.OfType<RadioButton>().FirstOrDefault(rb => rb.Tag as string == filePath);
-                    if (radioButon != null)
+                    var radioButton = UniformGrid_Mp4.Children.OfType<RadioButton>().FirstOrDefault(rb => rb.Tag as string == filePath);
+                    if (radioButton != null)
                     {
-                        var grid = radioButon.Content as Grid;
+                        var grid = radioButton.Content as Grid;
                         if (grid != null && grid.Children.Count > 0)
                         {
                             var image = grid.Children.OfType<Image>().FirstOrDefault();
@@ -138,7 +138,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                                 image.Source = videoCacheItem.Thumbnail;
                             }
                         }
-                        radioButon.ToolTip = "Filename: " + System.IO.Path.GetFileName(filePath) +
+                        radioButton.ToolTip = "Filename: " + System.IO.Path.GetFileName(filePath) +
                                              "\n" +
                                              $"Resolution too large: {videoWidth}x{videoHeight} (skipped)";
                     }
@@ -209,11 +209,11 @@ namespace SELLANOR.Page.MainLCDDisplay
                     Console.WriteLine($"{OEMManager.Current.APP_NAME}: Album:LoadVideosFile({filePath}) : Success ({scaledWidth}x{scaledHeight} : {videoDuration})");
 
                     // Update corresponding RadioButton
-                    var radioButon = UniformGrid_Mp4.Children.OfType<RadioButton>().FirstOrDefault(rb => rb.Tag as string == filePath);
-                    if (radioButon != null)
+                    var radioButton = UniformGrid_Mp4.Children.OfType<RadioButton>().FirstOrDefault(rb => rb.Tag as string == filePath);
+                    if (radioButton != null)
                     {
                         // Update video background
-                        var grid = radioButon.Content as Grid;
+                        var grid = radioButton.Content as Grid;
                         if (grid != null && grid.Children.Count > 0)
                         {
                             var image = grid.Children.OfType<Image>().FirstOrDefault();
@@ -224,7 +224,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                         }
 
                         // Set tooltip
-                        radioButon.ToolTip = "Filename: " + System.IO.Path.GetFileName(filePath) +
+                        radioButton.ToolTip = "Filename: " + System.IO.Path.GetFileName(filePath) +
                                              "\n" +
                                              $"Dimensions: {videoCacheItem.Dimensions.Item1}x{videoCacheItem.Dimensions.Item2}\n" +
                                              $"Duration: {videoCacheItem.Duration}";
@@ -257,11 +257,11 @@ namespace SELLANOR.Page.MainLCDDisplay
                 videoCacheItem.Thumbnail = bitmapImage;
                 videoCacheItem.IsDataLoaded = true;
 
-                var radioButon = UniformGrid_Mp4.Children.OfType<RadioButton>().FirstOrDefault(rb => rb.Tag as string == filePath);
-                if (radioButon != null)
+                var radioButton = UniformGrid_Mp4.Children.OfType<RadioButton>().FirstOrDefault(rb => rb.Tag as string == filePath);
+                if (radioButton != null)
                 {
                     // Update video background
-                    var grid = radioButon.Content as Grid;
+                    var grid = radioButton.Content as Grid;
                     if (grid != null && grid.Children.Count > 0)
                     {
                         var image = grid.Children.OfType<Image>().FirstOrDefault();
@@ -359,11 +359,11 @@ namespace SELLANOR.Page.MainLCDDisplay
                     Console.WriteLine($"{OEMManager.Current.APP_NAME}: Data:LoadVideosFile({filePath}) : Success to get video data({scaledWidth}x{scaledHeight} : {videoDuration})");
 
                     // update corresponding RadioButton
-                    var radioButon = UniformGrid_Mp4.Children.OfType<RadioButton>().FirstOrDefault(rb => rb.Tag as string == filePath);
-                    if (radioButon != null)
+                    var radioButton = UniformGrid_Mp4.Children.OfType<RadioButton>().FirstOrDefault(rb => rb.Tag as string == filePath);
+                    if (radioButton != null)
                     {
                         // update video background
-                        var grid = radioButon.Content as Grid;
+                        var grid = radioButton.Content as Grid;
                         if (grid != null && grid.Children.Count > 0)
                         {
                             var image = grid.Children.OfType<Image>().FirstOrDefault();
@@ -374,7 +374,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                         }
 
                         // Set tooltip
-                        radioButon.ToolTip = "Filename: " + System.IO.Path.GetFileName(filePath) +
+                        radioButton.ToolTip = "Filename: " + System.IO.Path.GetFileName(filePath) +
                                              "\n" +
                                              $"Dimensions: {videoCacheItem.Dimensions.Item1}x{videoCacheItem.Dimensions.Item2}\n" +
                                              $"Duration: {videoCacheItem.Duration}";
@@ -402,10 +402,10 @@ namespace SELLANOR.Page.MainLCDDisplay
                 bitmapImage.EndInit();
                 videoCacheItem.Thumbnail = bitmapImage;
 
-                var radioButon = UniformGrid_Mp4.Children.OfType<RadioButton>().FirstOrDefault(rb => rb.Tag as string == filePath);
-                if (radioButon != null)
+                var radioButton = UniformGrid_Mp4.Children.OfType<RadioButton>().FirstOrDefault(rb => rb.Tag as string == filePath);
+                if (radioButton != null)
                 {
-                    var grid = radioButon.Content as Grid;
+                    var grid = radioButton.Content as Grid;
                     if (grid != null && grid.Children.Count > 0)
                     {
                         var image = grid.Children.OfType<Image>().FirstOrDefault();
