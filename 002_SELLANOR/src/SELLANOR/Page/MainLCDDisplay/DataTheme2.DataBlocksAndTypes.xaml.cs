@@ -30,18 +30,18 @@ namespace SELLANOR.Page.MainLCDDisplay
     public partial class DataTheme2 : System.Windows.Controls.UserControl
     {
         #region DATA
-        private void BData(Graphics g, [Optional, DefaultParameterValue(24d)] double TitleFontSize, [Optional, DefaultParameterValue(72d)] double DataFontSize, [Optional, DefaultParameterValue(24d)] double UnitFontSize, ref xf aren)
+        private void BData(Graphics g, [Optional, DefaultParameterValue(24d)] double TitleFontSize, [Optional, DefaultParameterValue(72d)] double DataFontSize, [Optional, DefaultParameterValue(24d)] double UnitFontSize, ref OverlayState state)
         {
             var dataBlocks = new DataBlock[]
             {
-                new DataBlock(aren.DTitA, aren.DDatA, aren.DUitA,
-                    Data1_4ATexTitle.FontSize, Data1_4ATexData.FontSize, Data1_4ATexDataUnit.FontSize, System.Drawing.Color.FromArgb(aren.Ra, aren.Ga, aren.Ba)),
+                new DataBlock(state.DTitA, state.DDatA, state.DUitA,
+                    Data1_4ATexTitle.FontSize, Data1_4ATexData.FontSize, Data1_4ATexDataUnit.FontSize, System.Drawing.Color.FromArgb(state.Ra, state.Ga, state.Ba)),
 
-                new DataBlock(aren.DTitB, aren.DDatB, aren.DUitB,
-                    Data1_4BTexTitle.FontSize, Data1_4BTexData.FontSize, Data1_4BTexDataUnit.FontSize, System.Drawing.Color.FromArgb(aren.Rb, aren.Gb, aren.Bb)),
+                new DataBlock(state.DTitB, state.DDatB, state.DUitB,
+                    Data1_4BTexTitle.FontSize, Data1_4BTexData.FontSize, Data1_4BTexDataUnit.FontSize, System.Drawing.Color.FromArgb(state.Rb, state.Gb, state.Bb)),
 
-                new DataBlock(aren.DTitC, aren.DDatC, aren.DUitC,
-                    Data1_4CTexTitle.FontSize, Data1_4CTexData.FontSize, Data1_4CTexDataUnit.FontSize, System.Drawing.Color.FromArgb(aren.Rc, aren.Gc, aren.Bc))
+                new DataBlock(state.DTitC, state.DDatC, state.DUitC,
+                    Data1_4CTexTitle.FontSize, Data1_4CTexData.FontSize, Data1_4CTexDataUnit.FontSize, System.Drawing.Color.FromArgb(state.Rc, state.Gc, state.Bc))
             };
 
             int cellWidth = 186;
@@ -67,15 +67,15 @@ namespace SELLANOR.Page.MainLCDDisplay
                 // Order matters here. Index 0, 1 and 2 must match the order of the entries in the
                 // array above.
                 if (i == 0)
-                    AlignCanvasElementToUI(B1_Data1_4A, x, yPos, cellWidth, cellHeight, ref aren);
+                    AlignCanvasElementToUI(B1_Data1_4A, x, yPos, cellWidth, cellHeight, ref state);
                 else if (i == 1)
-                    AlignCanvasElementToUI(B1_Data1_4B, x, yPos, cellWidth, cellHeight, ref aren);
+                    AlignCanvasElementToUI(B1_Data1_4B, x, yPos, cellWidth, cellHeight, ref state);
                 else if (i == 2)
-                    AlignCanvasElementToUI(B1_Data1_4C, x, yPos, cellWidth, cellHeight, ref aren);
+                    AlignCanvasElementToUI(B1_Data1_4C, x, yPos, cellWidth, cellHeight, ref state);
 
                 // false selects the horizontal-row drawing path. The vertical variant below passes
                 // true.
-                DrawDataBlock(g, block, x, yPos, cellWidth, cellHeight, false, ref aren);
+                DrawDataBlock(g, block, x, yPos, cellWidth, cellHeight, false, ref state);
             }
         }
 
@@ -83,18 +83,18 @@ namespace SELLANOR.Page.MainLCDDisplay
         /// Vertical variant. The three cells stack in a column centred horizontally, using a
         /// shorter cell height of 120.
         /// </summary>
-        private void BData_old(Graphics g, [Optional, DefaultParameterValue(24d)] double TitleFontSize, [Optional, DefaultParameterValue(72d)] double DataFontSize, [Optional, DefaultParameterValue(24d)] double UnitFontSize, ref xf aren)
+        private void BData_old(Graphics g, [Optional, DefaultParameterValue(24d)] double TitleFontSize, [Optional, DefaultParameterValue(72d)] double DataFontSize, [Optional, DefaultParameterValue(24d)] double UnitFontSize, ref OverlayState state)
         {
             var dataBlocks1_3 = new DataBlock[]
             {
-                new DataBlock(aren.DTitA, aren.DDatA, aren.DUitA,
-                    Data1_4ATexTitle.FontSize, Data1_4ATexData.FontSize, Data1_4ATexDataUnit.FontSize, System.Drawing.Color.FromArgb(aren.Ra, aren.Ga, aren.Ba)),
+                new DataBlock(state.DTitA, state.DDatA, state.DUitA,
+                    Data1_4ATexTitle.FontSize, Data1_4ATexData.FontSize, Data1_4ATexDataUnit.FontSize, System.Drawing.Color.FromArgb(state.Ra, state.Ga, state.Ba)),
 
-                new DataBlock(aren.DTitB, aren.DDatB, aren.DUitB,
-                    Data1_4BTexTitle.FontSize, Data1_4BTexData.FontSize, Data1_4BTexDataUnit.FontSize, System.Drawing.Color.FromArgb(aren.Rb, aren.Gb, aren.Bb)),
+                new DataBlock(state.DTitB, state.DDatB, state.DUitB,
+                    Data1_4BTexTitle.FontSize, Data1_4BTexData.FontSize, Data1_4BTexDataUnit.FontSize, System.Drawing.Color.FromArgb(state.Rb, state.Gb, state.Bb)),
 
-                new DataBlock(aren.DTitC, aren.DDatC, aren.DUitC,
-                    Data1_4CTexTitle.FontSize, Data1_4CTexData.FontSize, Data1_4CTexDataUnit.FontSize, System.Drawing.Color.FromArgb(aren.Rc, aren.Gc, aren.Bc))
+                new DataBlock(state.DTitC, state.DDatC, state.DUitC,
+                    Data1_4CTexTitle.FontSize, Data1_4CTexData.FontSize, Data1_4CTexDataUnit.FontSize, System.Drawing.Color.FromArgb(state.Rc, state.Gc, state.Bc))
             };
 
             int cellWidth = 186;
@@ -116,15 +116,15 @@ namespace SELLANOR.Page.MainLCDDisplay
                 var block = dataBlocks1_3[i];
 
                 if (i == 0)
-                    AlignCanvasElementToUI(B1_Data1_4A, yPos, y, cellWidth, cellHeight, ref aren);
+                    AlignCanvasElementToUI(B1_Data1_4A, yPos, y, cellWidth, cellHeight, ref state);
                 else if (i == 1)
-                    AlignCanvasElementToUI(B1_Data1_4B, yPos, y, cellWidth, cellHeight, ref aren);
+                    AlignCanvasElementToUI(B1_Data1_4B, yPos, y, cellWidth, cellHeight, ref state);
                 else if (i == 2)
-                    AlignCanvasElementToUI(B1_Data1_4C, yPos, y, cellWidth, cellHeight, ref aren);
+                    AlignCanvasElementToUI(B1_Data1_4C, yPos, y, cellWidth, cellHeight, ref state);
 
                 // The x and y arguments are the centred column position and the stacked offset, in
                 // that order.
-                DrawDataBlock(g, block, yPos, y, cellWidth, cellHeight, true, ref aren);
+                DrawDataBlock(g, block, yPos, y, cellWidth, cellHeight, true, ref state);
             }
         }
         #endregion

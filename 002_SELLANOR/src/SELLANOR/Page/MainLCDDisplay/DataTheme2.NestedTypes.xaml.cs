@@ -44,9 +44,9 @@ namespace SELLANOR.Page.MainLCDDisplay;
 /// </summary>
 public partial class DataTheme2 : UserControl
 {
-    private struct xf
+    private struct OverlayState
     {
-        public DataTheme2 dtj;
+        public DataTheme2 owner;
         public string DTitA;
         public string DDatA;
         public string DUitA;

@@ -42,7 +42,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                 LcdInfor, info.DriveName, info.Devices, info.Sensors));
         }
 
-        private void UpdateCpuValues(ref xf state)
+        private void UpdateCpuValues(ref OverlayState state)
         {
             CpuTem = cpuid.sENSORcpuTEM.Value.ToString("0.0");
             CpuUti = cpuid.sENSORcpuUTI.Value.ToString("0.0");
@@ -50,7 +50,7 @@ namespace SELLANOR.Page.MainLCDDisplay
             CpuClo = cpuid.sENSORcpuCLO.Value.ToString("0.0");
             CpuVol = cpuid.sENSORcpuVOL.Value.ToString("0.0");
         }
-        private void UpdateGpuValues(ref xf state)
+        private void UpdateGpuValues(ref OverlayState state)
         {
             // The count is taken from the temperature list, and the utilisation, clock and voltage
             // lists are indexed with it, so all four lists must be at least that long. Only the
@@ -81,13 +81,13 @@ namespace SELLANOR.Page.MainLCDDisplay
                 }
             }
         }
-        private void UpdateMbValues(ref xf state)
+        private void UpdateMbValues(ref OverlayState state)
         {
             MbTem = cpuid.sENSORmbTEM.Value.ToString("0.0");
             MbUti = cpuid.sENSORmbUTI.Value.ToString("0.0");
         }
 
-        private void UpdateDriveValues(ref xf state)
+        private void UpdateDriveValues(ref OverlayState state)
         {
             // The lists are rebuilt on every update, so a drive that disappears from the sensor
             // lists also disappears from the display instead of keeping a stale value.
@@ -100,7 +100,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                 DriveUti.Add(cpuid.ListSensorDriveUTI[i].Value.ToString("0.0"));
             }
         }
-        private void UpdateMemoryValues(ref xf state)
+        private void UpdateMemoryValues(ref OverlayState state)
         {
             MemoryTem = new List<string>();
             int countMemory = cpuid.ListSensorMemoryTEM.Count;
@@ -109,7 +109,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                 MemoryTem.Add(cpuid.ListSensorMemoryTEM[i].Value.ToString("0.0"));
             }
         }
-        private void UpdateFanValues(ref xf state)
+        private void UpdateFanValues(ref OverlayState state)
         {
             FanValue = new List<string>();
             int countFan = cpuid.ListSensorFan.Count;
@@ -120,7 +120,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                 FanValue.Add(cpuid.ListSensorFan[i].Value.ToString("0"));
             }
         }
-        private void UpdateFanPWMValues(ref xf state)
+        private void UpdateFanPWMValues(ref OverlayState state)
         {
             FanValuePWM = new List<string>();
             int countFan = cpuid.ListSensorFanPWM.Count;
@@ -130,7 +130,7 @@ namespace SELLANOR.Page.MainLCDDisplay
             }
         }
 
-        private string[] GetSensorValue(UsrData usrData, ref xf state)
+        private string[] GetSensorValue(UsrData usrData, ref OverlayState state)
         {
             string sValue = "";
             // Any sensor code not handled below returns empty value and unit strings, so the
@@ -381,7 +381,7 @@ namespace SELLANOR.Page.MainLCDDisplay
             return new string[] { sValue, sUnit };
         }
 
-        private void RenderDataTheme(ref xf state)
+        private void RenderDataTheme(ref OverlayState state)
         {
             Bitmap OSDBmp = new Bitmap(this.nLCDDisplayWidth, this.nLCDDisplayHeight);
 
@@ -457,7 +457,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                 Tb3.Margin = new Thickness(Tb2.ActualWidth + 30, oldMargin.Top, oldMargin.Right, oldMargin.Bottom);
             });
         }
-        private void DrawDataBlock(Graphics g, DataBlock blk, int x, int y, int w, int h, bool isVertical, ref xf state)
+        private void DrawDataBlock(Graphics g, DataBlock blk, int x, int y, int w, int h, bool isVertical, ref OverlayState state)
         {
             DrawStackedBlock(
                 g, x, y, w, h,
@@ -470,7 +470,7 @@ namespace SELLANOR.Page.MainLCDDisplay
         private void DrawStackedBlock(Graphics g,
                 int x, int y, int w, int h,
                 string title, string data, string unit,
-                double fTitle, double fData, double fUnit, System.Drawing.Color color, bool isVertical, ref xf state)
+                double fTitle, double fData, double fUnit, System.Drawing.Color color, bool isVertical, ref OverlayState state)
         {
             // The WPF font size is scaled by 80/96 and divided by scale to get the GDI+ font size.
             // For example, a size of 72 with scale 1 gives 72 / 96 * 80 = 60.
@@ -540,7 +540,7 @@ namespace SELLANOR.Page.MainLCDDisplay
             }
         }
 
-        private void AlignCanvasElementToUI(Grid target, double x, double y, double width, double height, ref xf state)
+        private void AlignCanvasElementToUI(Grid target, double x, double y, double width, double height, ref OverlayState state)
         {
             if (target == null) return;
 
@@ -578,7 +578,7 @@ namespace SELLANOR.Page.MainLCDDisplay
         private void UpdateDataTheme2_V1_1(Graphics g,
                       double TitleFontSize,
                       double DataFontSize,
-                      double UnitFontSize, ref xf state)
+                      double UnitFontSize, ref OverlayState state)
         {
             var block = new DataBlock(
                   title: state.DTitA,
@@ -611,7 +611,7 @@ namespace SELLANOR.Page.MainLCDDisplay
         private void UpdateDataTheme2_V1_2(Graphics g,
                       double TitleFontSize,
                       double DataFontSize,
-                      double UnitFontSize, ref xf state)
+                      double UnitFontSize, ref OverlayState state)
         {
             int blockOuterWidth = this.nLCDDisplayBoxWidth;
             int blockOuterHeight = this.nLCDDisplayBoxHeight;
@@ -653,7 +653,7 @@ namespace SELLANOR.Page.MainLCDDisplay
         private void UpdateDataTheme2_V1(Graphics g,
                                 double TitleFontSize,
                                 double DataFontSize,
-                                double UnitFontSize, ref xf state)
+                                double UnitFontSize, ref OverlayState state)
         {
 
             int blockOuterWidth = this.nLCDDisplayBoxWidth;

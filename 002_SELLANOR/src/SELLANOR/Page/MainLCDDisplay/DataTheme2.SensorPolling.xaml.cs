@@ -186,7 +186,7 @@ namespace SELLANOR.Page.MainLCDDisplay
             string DTitB = ""; string DUitB = ""; string DDatB = ""; int Rb = 00; int Gb = 00; int Bb = 00;
             string DTitC = ""; string DUitC = ""; string DDatC = ""; int Rc = 00; int Gc = 00; int Bc = 00;
             string DUitD = ""; string DDatD = ""; int Rd = 00; int Gd = 00; int Bd = 00;
-            xf state = default;
+            OverlayState state = default;
 
             // Init_CpuId is tried once per pass. If cpuid is still null the pass returns before
             // any sensor list is read, which prevents null dereferences below.
@@ -352,7 +352,7 @@ namespace SELLANOR.Page.MainLCDDisplay
             }
 
 
-            state = new xf { dtj = this, DTitA = DTitA, DDatA = DDatA, DUitA = DUitA, Ra = Ra, Ga = Ga, Ba = Ba, DTitB = DTitB, DDatB = DDatB, DUitB = DUitB, Rb = Rb, Gb = Gb, Bb = Bb, DDatD = DDatD, DUitD = DUitD, DTitC = DTitC, DDatC = DDatC, DUitC = DUitC, Rc = Rc, Gc = Gc, Bc = Bc };
+            state = new OverlayState { owner = this, DTitA = DTitA, DDatA = DDatA, DUitA = DUitA, Ra = Ra, Ga = Ga, Ba = Ba, DTitB = DTitB, DDatB = DDatB, DUitB = DUitB, Rb = Rb, Gb = Gb, Bb = Bb, DDatD = DDatD, DUitD = DUitD, DTitC = DTitC, DDatC = DDatC, DUitC = DUitC, Rc = Rc, Gc = Gc, Bc = Bc };
             RenderDataTheme(ref state);
         }
         void GpuName()
