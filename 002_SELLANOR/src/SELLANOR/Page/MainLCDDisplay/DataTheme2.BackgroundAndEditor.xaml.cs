@@ -733,7 +733,7 @@ namespace SELLANOR.Page.MainLCDDisplay
             var Sensors = InformationUi_List[InformationUi_List_No].Sensors;
             var S = TextBox_Infor.Text;
             SolidColorBrush C = RectangleInfor_RGB.Fill as SolidColorBrush;
-            xl info = new xl { dtt = this, DriveName = DriveName, Devices = Devices, Sensors = Sensors, S = S, C = C };
+            InforSelection info = new InforSelection { owner = this, DriveName = DriveName, Devices = Devices, Sensors = Sensors, S = S, C = C };
             if (LcdInfor == 1)
             {
                 // Area 1 has its title cleared and its colour set here before the shared handler

@@ -71,14 +71,14 @@ public partial class DataTheme2 : UserControl
 
 
 
-    private struct xl
+    private struct InforSelection
     {
         public string DriveName;
         public int Devices;
         public int Sensors;
         public string S;
         public SolidColorBrush C;
-        public DataTheme2 dtt;
+        public DataTheme2 owner;
     }
 
 

@@ -26,7 +26,7 @@ namespace SELLANOR.Page.MainLCDDisplay
         /// </summary>
         private static readonly long MaxConvertFileSize = 1024L * 1024L * 500L; // 500MB
 
-        private void SetUsrDataInfor(UsrData usrData, ref xl info)
+        private void SetUsrDataInfor(UsrData usrData, ref InforSelection info)
         {
             usrData.InforName = info.DriveName;
             usrData.InforDEVICE = info.Devices;
