@@ -82,21 +82,21 @@ public partial class DataTheme2 : UserControl
     }
 
 
-    private sealed class xb
+    private sealed class ImageThumbnailUpdater
     {
-        public DataTheme2 dsy;
+        public DataTheme2 owner;
 
         public string filePath;
 
         public ImageData imageCacheItem;
 
-        public Func<RadioButton, bool> dsz;
+        public Func<RadioButton, bool> isTileForFile;
 
-        internal void dta()
+        internal void ShowThumbnailOnTile()
         {
                     // The first radio button whose Tag equals filePath gets the cached thumbnail;
                     // if none matches, nothing changes.
-                    RadioButton radioButton = dsy.UniformGrid_Img.Children.OfType<RadioButton>().FirstOrDefault(dsz ?? (dsz = dtb));
+                    RadioButton radioButton = owner.UniformGrid_Img.Children.OfType<RadioButton>().FirstOrDefault(isTileForFile ?? (isTileForFile = IsTileForFile));
                     if (radioButton != null)
                     {
                         Image image = (radioButton.Content as Grid)?.Children.OfType<Image>()
@@ -113,7 +113,7 @@ public partial class DataTheme2 : UserControl
                     }
         }
 
-        internal bool dtb(RadioButton rb)
+        internal bool IsTileForFile(RadioButton rb)
         {
             return rb.Tag as string == filePath;
         }
@@ -124,7 +124,7 @@ public partial class DataTheme2 : UserControl
         /// Puts a frozen placeholder bitmap into the cache item when a thumbnail cannot be
         /// produced.
         /// </summary>
-        internal void dtc()
+        internal void UsePlaceholderThumbnail()
         {
             BitmapImage bitmapImage = new BitmapImage();
             bitmapImage.BeginInit();
