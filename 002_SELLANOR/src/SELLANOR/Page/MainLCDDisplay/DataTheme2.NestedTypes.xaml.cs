@@ -139,20 +139,20 @@ public partial class DataTheme2 : UserControl
 
 
 
-    private sealed class xd
+    private sealed class HookApiCommand
     {
         public int api;
 
-        public DataTheme2 dtf;
+        public DataTheme2 owner;
 
         public int page;
 
-        internal void dtg()
+        internal void Run()
         {
-            dth();
+            ProcessApi();
         }
 
-        internal async void dth()
+        internal async void ProcessApi()
         {
             // Command 11 pushes a still background: scale or crop the chosen image to the panel
             // size, send the encoded bytes to the device and show the same bytes as the local
@@ -162,15 +162,15 @@ public partial class DataTheme2 : UserControl
                 byte[] array = null;
                 // nCropMethod 0 scales the whole image to fit and pads with black; any other value
                 // crops to fill the panel.
-                if (dtf.nCropMethod == 0)
+                if (owner.nCropMethod == 0)
                 {
-                    array = GarraDor.GACommonMedia.ResizeImage(dtf.UsrBackPath, dtf.nLCDDisplayWidth,
-                        dtf.nLCDDisplayHeight, false, Color.Black);
+                    array = GarraDor.GACommonMedia.ResizeImage(owner.UsrBackPath, owner.nLCDDisplayWidth,
+                        owner.nLCDDisplayHeight, false, Color.Black);
                 }
                 else
                 {
-                    array = GarraDor.GACommonMedia.ResizeAndCropImage(dtf.UsrBackPath, dtf.nLCDDisplayWidth,
-                        dtf.nLCDDisplayHeight, false, null);
+                    array = GarraDor.GACommonMedia.ResizeAndCropImage(owner.UsrBackPath, owner.nLCDDisplayWidth,
+                        owner.nLCDDisplayHeight, false, null);
                 }
 
                 // A null result leaves both the preview and the device untouched, so the previous
@@ -179,8 +179,8 @@ public partial class DataTheme2 : UserControl
                 {
                     // The video preview is stopped and detached first so it does not keep drawing
                     // over the new still image.
-                    dtf.backgroundMediaViewer.Stop();
-                    dtf.backgroundMediaViewer.Source = null;
+                    owner.backgroundMediaViewer.Stop();
+                    owner.backgroundMediaViewer.Source = null;
                     BitmapImage bitmapImage = new BitmapImage();
                     using (MemoryStream memoryStream = new MemoryStream(array))
                     {
@@ -197,41 +197,41 @@ public partial class DataTheme2 : UserControl
                         bitmapImage.Freeze();
                     }
 
-                    dtf.backgroundImage.Source = bitmapImage;
-                    if (dtf._messenger != null)
+                    owner.backgroundImage.Source = bitmapImage;
+                    if (owner._messenger != null)
                     {
                         // The returned queue serial number is kept so a later acknowledgement can
                         // be matched to this send.
-                        dtf.nCurrentQueueSN = dtf._messenger.SendBGDataBuf(array, false, page, 10, 0);
+                        owner.nCurrentQueueSN = owner._messenger.SendBGDataBuf(array, false, page, 10, 0);
                     }
                 }
             }
 
             if (api == 10)
             {
-                dtf.TestStackPanel.IsEnabled = true;
+                owner.TestStackPanel.IsEnabled = true;
                 Console.WriteLine($"Img {page} {api}");
-                dtf.ApiNo = 30;
-                dtf.CpuId_Start();
+                owner.ApiNo = 30;
+                owner.CpuId_Start();
             }
 
             // Command 21 sends a video file raw. The whole file is read into one array, so its
             // size must fit in a single byte array.
             if (api == 21)
             {
-                dtf.Mp4Path = dtf.UsrBackPath;
-                using (FileStream fileStream = new FileStream(dtf.UsrBackPath, FileMode.Open, FileAccess.Read))
+                owner.Mp4Path = owner.UsrBackPath;
+                using (FileStream fileStream = new FileStream(owner.UsrBackPath, FileMode.Open, FileAccess.Read))
                 {
                     long length = fileStream.Length;
                     // nTotalSendCount holds the size in KiB, e.g. a 3,145,728-byte file gives
                     // 3072. Command 20 reuses it as a delay in milliseconds.
-                    dtf.nTotalSendCount = Convert.ToInt32(length / 1024);
+                    owner.nTotalSendCount = Convert.ToInt32(length / 1024);
                     byte[] array2 = new byte[length];
                     // A single Read call is trusted to fill the buffer.
                     fileStream.Read(array2, 0, array2.Length);
-                    if (dtf._messenger != null)
+                    if (owner._messenger != null)
                     {
-                        dtf.nCurrentQueueSN = dtf._messenger.SendBGDataBuf(array2, true, page, 20, 0);
+                        owner.nCurrentQueueSN = owner._messenger.SendBGDataBuf(array2, true, page, 20, 0);
                     }
                 }
             }
@@ -240,31 +240,31 @@ public partial class DataTheme2 : UserControl
             // KiB sent, e.g. 3072 ms for a 3 MiB file; the wait does not block its thread.
             if (api == 20)
             {
-                Console.WriteLine($"api == 20 Play {dtf._Style}");
-                await Task.Delay(dtf.nTotalSendCount);
-                dtf.backgroundImage.Source = null;
-                dtf.backgroundMediaViewer.Source = new Uri(dtf.UsrBackPath);
-                dtf.backgroundMediaViewer.Play();
-                Console.WriteLine($"Mp {page} {api} {dtf.nTotalSendCount}");
-                Console.WriteLine($"screenSize {dtf._Style}");
-                dtf.TestStackPanel.IsEnabled = true;
-                dtf.ApiNo = 30;
-                dtf.CpuId_Start();
+                Console.WriteLine($"api == 20 Play {owner._Style}");
+                await Task.Delay(owner.nTotalSendCount);
+                owner.backgroundImage.Source = null;
+                owner.backgroundMediaViewer.Source = new Uri(owner.UsrBackPath);
+                owner.backgroundMediaViewer.Play();
+                Console.WriteLine($"Mp {page} {api} {owner.nTotalSendCount}");
+                Console.WriteLine($"screenSize {owner._Style}");
+                owner.TestStackPanel.IsEnabled = true;
+                owner.ApiNo = 30;
+                owner.CpuId_Start();
             }
 
             // The single '&' evaluates both operands. InforBool is cleared before SetLCD, so the
             // sensor layout is pushed only once while it stays false.
-            if (dtf.InformationUi_List.Count > 0 & dtf.InforBool)
+            if (owner.InformationUi_List.Count > 0 & owner.InforBool)
             {
-                dtf.InforBool = false;
-                dtf.SetLCD(1);
+                owner.InforBool = false;
+                owner.SetLCD(1);
             }
 
             // Command 30 paces sensor polling with a 500 ms pause before each restart.
             if (api == 30)
             {
                 Thread.Sleep(500);
-                dtf.CpuId_Start();
+                owner.CpuId_Start();
             }
         }
     }
