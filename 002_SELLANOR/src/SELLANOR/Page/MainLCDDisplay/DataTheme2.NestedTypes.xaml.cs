@@ -159,30 +159,30 @@ public partial class DataTheme2 : UserControl
             // preview.
             if (api == 11)
             {
-                byte[] array = null;
+                byte[] imageBytes = null;
                 // nCropMethod 0 scales the whole image to fit and pads with black; any other value
                 // crops to fill the panel.
                 if (owner.nCropMethod == 0)
                 {
-                    array = GarraDor.GACommonMedia.ResizeImage(owner.UsrBackPath, owner.nLCDDisplayWidth,
+                    imageBytes = GarraDor.GACommonMedia.ResizeImage(owner.UsrBackPath, owner.nLCDDisplayWidth,
                         owner.nLCDDisplayHeight, false, Color.Black);
                 }
                 else
                 {
-                    array = GarraDor.GACommonMedia.ResizeAndCropImage(owner.UsrBackPath, owner.nLCDDisplayWidth,
+                    imageBytes = GarraDor.GACommonMedia.ResizeAndCropImage(owner.UsrBackPath, owner.nLCDDisplayWidth,
                         owner.nLCDDisplayHeight, false, null);
                 }
 
                 // A null result leaves both the preview and the device untouched, so the previous
                 // background stays visible.
-                if (array != null)
+                if (imageBytes != null)
                 {
                     // The video preview is stopped and detached first so it does not keep drawing
                     // over the new still image.
                     owner.backgroundMediaViewer.Stop();
                     owner.backgroundMediaViewer.Source = null;
                     BitmapImage bitmapImage = new BitmapImage();
-                    using (MemoryStream memoryStream = new MemoryStream(array))
+                    using (MemoryStream memoryStream = new MemoryStream(imageBytes))
                     {
                         memoryStream.Position = 0L;
                         bitmapImage.BeginInit();
@@ -202,7 +202,7 @@ public partial class DataTheme2 : UserControl
                     {
                         // The returned queue serial number is kept so a later acknowledgement can
                         // be matched to this send.
-                        owner.nCurrentQueueSN = owner._messenger.SendBGDataBuf(array, false, page, 10, 0);
+                        owner.nCurrentQueueSN = owner._messenger.SendBGDataBuf(imageBytes, false, page, 10, 0);
                     }
                 }
             }
@@ -226,12 +226,12 @@ public partial class DataTheme2 : UserControl
                     // nTotalSendCount holds the size in KiB, e.g. a 3,145,728-byte file gives
                     // 3072. Command 20 reuses it as a delay in milliseconds.
                     owner.nTotalSendCount = Convert.ToInt32(length / 1024);
-                    byte[] array2 = new byte[length];
+                    byte[] videoBytes = new byte[length];
                     // A single Read call is trusted to fill the buffer.
-                    fileStream.Read(array2, 0, array2.Length);
+                    fileStream.Read(videoBytes, 0, videoBytes.Length);
                     if (owner._messenger != null)
                     {
-                        owner.nCurrentQueueSN = owner._messenger.SendBGDataBuf(array2, true, page, 20, 0);
+                        owner.nCurrentQueueSN = owner._messenger.SendBGDataBuf(videoBytes, true, page, 20, 0);
                     }
                 }
             }
