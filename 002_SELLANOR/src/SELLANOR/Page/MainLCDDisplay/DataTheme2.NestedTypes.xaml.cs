@@ -269,7 +269,7 @@ public partial class DataTheme2 : UserControl
         }
     }
 
-    private sealed class xi
+    private sealed class PlayCallbackFilter
     {
         public long cmdSN;
 
@@ -278,7 +278,7 @@ public partial class DataTheme2 : UserControl
         /// <summary>
         /// Matches the play-data entry whose processSN equals the command serial number.
         /// </summary>
-        internal bool dtm(MyLCDPlayData x)
+        internal bool MatchesCmdSN(MyLCDPlayData x)
         {
             return x.processSN == cmdSN;
         }
@@ -287,12 +287,12 @@ public partial class DataTheme2 : UserControl
         /// Selects entries sent strictly before item; an entry with an equal sendTime is not
         /// selected.
         /// </summary>
-        internal bool dtn(MyLCDPlayData x)
+        internal bool IsSentBeforeItem(MyLCDPlayData x)
         {
             return x.sendTime < item.sendTime;
         }
 
-        internal bool dto(MyLCDPlayData x)
+        internal bool IsSentBeforeItemToRemove(MyLCDPlayData x)
         {
             return x.sendTime < item.sendTime;
         }
