@@ -200,7 +200,7 @@ namespace SELLANOR.Page.MainLCDDisplay
 
             // Variables for video loading
             public System.Windows.Media.MediaPlayer mediaPlayer;
-            public DataTheme2 drt;
+            public DataTheme2 owner;
             public VideoData videoCacheItem;
             public int maxDimension;
 
@@ -209,7 +209,7 @@ namespace SELLANOR.Page.MainLCDDisplay
             {
                 // The cache item and the grid's controls belong to the UI thread, so all updates
                 // are marshalled to the dispatcher.
-                drt.Dispatcher.Invoke(() =>
+                owner.Dispatcher.Invoke(() =>
                 {
                     // Create a placeholder thumbnail instead of loading the actual video
                     Console.WriteLine($"{OEMManager.Current.APP_NAME}: Album:LoadVideosFile({filePath}) : Failed to load video: {args.ErrorException.Message}");
@@ -224,7 +224,7 @@ namespace SELLANOR.Page.MainLCDDisplay
 
                     // Buttons are matched to files by their Tag, which holds the full path. A
                     // button that is not found is skipped without error.
-                    var radioButton = drt.UniformGrid_Mp4.Children.OfType<RadioButton>().FirstOrDefault(rb => rb.Tag as string == filePath);
+                    var radioButton = owner.UniformGrid_Mp4.Children.OfType<RadioButton>().FirstOrDefault(rb => rb.Tag as string == filePath);
                     if (radioButton != null)
                     {
                         var grid = radioButton.Content as Grid;
@@ -239,7 +239,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                     }
 
                     // Releases the player even on failure, so a broken file does not keep it open.
-                    drt.CleanupMediaPlayer(mediaPlayer);
+                    owner.CleanupMediaPlayer(mediaPlayer);
                 });
             }
 
@@ -259,7 +259,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                 {
                     if (videoHeight == 480)
                     {
-                        switch (drt._Style)
+                        switch (owner._Style)
                         {
                             case 1:
                                 {
@@ -313,7 +313,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                 {
                     Console.WriteLine($"{OEMManager.Current.APP_NAME}: Album:LoadVideosFile({filePath}) : Resolution too large ({videoWidth}x{videoHeight}), skip thumbnail.");
 
-                    await drt.Dispatcher.InvokeAsync(() =>
+                    await owner.Dispatcher.InvokeAsync(() =>
                     {
                         // Create a placeholder thumbnail instead of loading the actual video
                         var placeholderBitmap = new BitmapImage();
@@ -329,7 +329,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                         videoCacheItem.IsDataLoaded = true;
                         videoCacheItem.IsResolutionTooLarge = true;
 
-                        var radioButton = drt.UniformGrid_Mp4.Children.OfType<RadioButton>().FirstOrDefault(rb => rb.Tag as string == filePath);
+                        var radioButton = owner.UniformGrid_Mp4.Children.OfType<RadioButton>().FirstOrDefault(rb => rb.Tag as string == filePath);
                         if (radioButton != null)
                         {
                             var grid = radioButton.Content as Grid;
@@ -389,11 +389,11 @@ namespace SELLANOR.Page.MainLCDDisplay
                 // below.
                 renderTargetBitmap.Freeze();
 
-                await drt.Dispatcher.InvokeAsync(() =>
+                await owner.Dispatcher.InvokeAsync(() =>
                 {
                     try
                     {
-                        videoCacheItem.Thumbnail = drt.ConvertRenderTargetBitmapToBitmapImage(renderTargetBitmap);
+                        videoCacheItem.Thumbnail = owner.ConvertRenderTargetBitmapToBitmapImage(renderTargetBitmap);
                         videoCacheItem.Dimensions = (videoWidth, videoHeight);
                         videoCacheItem.Duration = videoDuration;
                         videoCacheItem.IsDataLoaded = true;
@@ -403,7 +403,7 @@ namespace SELLANOR.Page.MainLCDDisplay
 
                         Console.WriteLine($"{OEMManager.Current.APP_NAME}: Album:LoadVideosFile({filePath}) : Success ({scaledWidth}x{scaledHeight} : {videoDuration})");
 
-                        var radioButton = drt.UniformGrid_Mp4.Children.OfType<RadioButton>().FirstOrDefault(rb => rb.Tag as string == filePath);
+                        var radioButton = owner.UniformGrid_Mp4.Children.OfType<RadioButton>().FirstOrDefault(rb => rb.Tag as string == filePath);
                         if (radioButton != null)
                         {
                             var grid = radioButton.Content as Grid;
