@@ -251,7 +251,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                 {
                     // Logs the thread state as text and as its number.
                     int aa = (int)Cthread.ThreadState;
-                    Console.WriteLine($"Cthread.ThreadState {Cthread.ThreadState} {(int)aa}");
+                    Console.WriteLine($"Cthread.ThreadState {Cthread.ThreadState} {aa}");
                 }
                 return;
             }
@@ -659,7 +659,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                 TextBoxInfor_R.Text = $"{InforColorR}";
                 TextBoxInfor_G.Text = $"{InforColorG}";
                 TextBoxInfor_B.Text = $"{InforColorB}";
-                RectangleInfor_RGB.Fill = new SolidColorBrush(Color.FromArgb(255, (byte)InforColorR, (byte)InforColorG, (byte)InforColorB));
+                RectangleInfor_RGB.Fill = new SolidColorBrush(Color.FromArgb(255, InforColorR, InforColorG, InforColorB));
                 SliderInfor_R.ValueChanged += SliderInfor_ValueChanged;
                 SliderInfor_G.ValueChanged += SliderInfor_ValueChanged;
                 SliderInfor_B.ValueChanged += SliderInfor_ValueChanged;
@@ -682,7 +682,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                 {
                     InforColorB = (byte)v;
                 }
-                RectangleInfor_RGB.Fill = new SolidColorBrush(Color.FromArgb(255, (byte)InforColorR, (byte)InforColorG, (byte)InforColorB));
+                RectangleInfor_RGB.Fill = new SolidColorBrush(Color.FromArgb(255, InforColorR, InforColorG, InforColorB));
                 // Only the control that did not cause the change is updated. A slider change
                 // refreshes its text box, and a text box change moves its slider.
                 if (from == 11)

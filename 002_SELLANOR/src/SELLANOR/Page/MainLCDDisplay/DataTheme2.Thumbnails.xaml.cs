@@ -245,7 +245,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                     int originalHeight = renderTargetBitmap.PixelHeight;
 
                     videoCacheItem.Thumbnail = thumbnail;
-                    videoCacheItem.Dimensions = ((int)originalWidth, (int)originalHeight);
+                    videoCacheItem.Dimensions = (originalWidth, originalHeight);
                     videoCacheItem.Duration = mediaPlayer.NaturalDuration.TimeSpan;
                     // Set last, so other code sees IsDataLoaded only once Thumbnail and Dimensions
                     // are filled in.
@@ -847,11 +847,11 @@ namespace SELLANOR.Page.MainLCDDisplay
 
                 ((RadioButton)UniformGridCpuId_Data.Children[i]).IsChecked = true;
                 TextBox_Infor.Text = s;
-                SliderInfor_R.Value = (float)r;
+                SliderInfor_R.Value = r;
                 TextBoxInfor_R.Text = r.ToString();
-                SliderInfor_G.Value = (float)g;
+                SliderInfor_G.Value = g;
                 TextBoxInfor_G.Text = g.ToString();
-                SliderInfor_B.Value = (float)h;
+                SliderInfor_B.Value = h;
                 TextBoxInfor_B.Text = h.ToString();
                 InformationUi_List_No = i;
 
