@@ -32,22 +32,15 @@ namespace SELLANOR.Page.MainLCDDisplay
 
             // The USB pid must already be set before this call; it picks both the resolution and
             // the settings file and registry key names.
-            var resolution = GallaRo.DeviceResolutionMap.GetLCDUIResourceByPid(strUSB_pid);
-            var (W, H, LCD_Img_Size, Img_Size, LCDDisplay) = resolution;
-            double set_width;
-            double set_height;
-            double set_img_size;
-            set_width = W;
-            set_height = H;
-            set_img_size = LCD_Img_Size;
+            var (W, H, LCD_Img_Size, Img_Size, LCDDisplay) = GallaRo.DeviceResolutionMap.GetLCDUIResourceByPid(strUSB_pid);
 
             // 設定LCD解析度
-            SetLCDSize(set_width, set_height);
+            SetLCDSize(W, H);
 
             // 设置背景图片
-            backgroundImage.Source = new BitmapImage(new Uri($"pack://application:,,,/Img/LCDDisplay/BG_Black{set_img_size}.png"));
+            backgroundImage.Source = new BitmapImage(new Uri($"pack://application:,,,/Img/LCDDisplay/BG_Black{LCD_Img_Size}.png"));
             // 设置情报清除图标
-            clearImagePath = $"pack://application:,,,/Img/LCDDisplay/OSD_Clear{set_img_size}.png";
+            clearImagePath = $"pack://application:,,,/Img/LCDDisplay/OSD_Clear{LCD_Img_Size}.png";
 
             // The order matters: the registry folder and background setup come first, layout
             // after, and Init_CpuId last because it loads the saved background using the size that
