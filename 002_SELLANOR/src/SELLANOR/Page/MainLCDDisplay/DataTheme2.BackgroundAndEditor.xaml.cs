@@ -250,8 +250,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                 if (no == 9)
                 {
                     // Logs the thread state as text and as its number.
-                    int aa = (int)Cthread.ThreadState;
-                    Console.WriteLine($"Cthread.ThreadState {Cthread.ThreadState} {aa}");
+                    Console.WriteLine($"Cthread.ThreadState {Cthread.ThreadState} {(int)Cthread.ThreadState}");
                 }
                 return;
             }
@@ -957,8 +956,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                         // and the state goes back to 4.
                         if (de.ShowDialog() ?? false)
                         {
-                            string sFile = de.OutputFileName;
-                            filePath = sFile;
+                            filePath = de.OutputFileName;
                             // After conversion the output file decides the branch below, so a
                             // converted mov or avi is treated as mp4.
                             extension = Path.GetExtension(filePath).ToLower();

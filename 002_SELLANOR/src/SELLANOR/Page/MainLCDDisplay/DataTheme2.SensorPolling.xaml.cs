@@ -536,8 +536,6 @@ namespace SELLANOR.Page.MainLCDDisplay
             {
                 Uri fileUri = new Uri(filePath);
 
-                string clearImagePath = this.clearImagePath;
-
                 // The image layer is replaced with clearImagePath so the video underneath shows
                 // through.
                 backgroundImage.Source = new BitmapImage(new Uri(clearImagePath, UriKind.RelativeOrAbsolute));
