@@ -501,8 +501,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                     // The title plus the data row are centred vertically inside the h-tall box.
                     // The block's total height is the title height + 8 + the taller of the data
                     // and unit heights.
-                    float startY = y + (h - blockH) / 2f;
-                    float ty = startY;
+                    float ty = y + (h - blockH) / 2f;
                     float dy = ty + szT.Height + gap;
                     // The unit is centred vertically against the data text, so a smaller unit font
                     // sits mid-height beside the number.
@@ -524,8 +523,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                     float dataH = Math.Max(szD.Height, szU.Height);
                     float blockH = szT.Height + gap + dataH;
 
-                    float startY = y + (h - blockH) / 2f;
-                    float ty = startY;
+                    float ty = y + (h - blockH) / 2f;
                     float dy = ty + szT.Height + gap;
                     float uy = dy + (szD.Height - szU.Height) / 2f;
 
@@ -619,9 +617,8 @@ namespace SELLANOR.Page.MainLCDDisplay
             // Block A starts one-sixth in from the left, and block B is mirrored the same distance
             // from the right edge. For example, a width of 480 with a box 160 wide gives x = 80
             // and x = 480 - 80 - 160 = 240.
-            int leftMargin = this.nLCDDisplayWidth / 6;
-            int leftX = leftMargin;
-            int rightMargin = this.nLCDDisplayWidth - leftMargin - blockOuterWidth;
+            int leftX = this.nLCDDisplayWidth / 6;
+            int rightMargin = this.nLCDDisplayWidth - leftX - blockOuterWidth;
 
             var blockA = new DataBlock(
                   title: state.DTitA,
