@@ -618,7 +618,7 @@ namespace SELLANOR.Page.MainLCDDisplay
             // from the right edge. For example, a width of 480 with a box 160 wide gives x = 80
             // and x = 480 - 80 - 160 = 240.
             int leftX = this.nLCDDisplayWidth / 6;
-            int rightMargin = this.nLCDDisplayWidth - leftX - blockOuterWidth;
+            int rightX = this.nLCDDisplayWidth - leftX - blockOuterWidth;
 
             var blockA = new DataBlock(
                   title: state.DTitA,
@@ -641,10 +641,10 @@ namespace SELLANOR.Page.MainLCDDisplay
             );
 
             AlignCanvasElementToUI(this.B1_Data1_4A, leftX, startY, blockOuterWidth, blockOuterHeight, ref state);
-            AlignCanvasElementToUI(this.B1_Data1_4B, rightMargin, startY, blockOuterWidth, blockOuterHeight, ref state);
+            AlignCanvasElementToUI(this.B1_Data1_4B, rightX, startY, blockOuterWidth, blockOuterHeight, ref state);
 
             DrawDataBlock(g, blockA, leftX, startY, blockOuterWidth, blockOuterHeight, false, ref state);
-            DrawDataBlock(g, blockB, rightMargin, startY, blockOuterWidth, blockOuterHeight, false, ref state);
+            DrawDataBlock(g, blockB, rightX, startY, blockOuterWidth, blockOuterHeight, false, ref state);
         }
 
         private void UpdateDataTheme2_V1(Graphics g,
