@@ -103,28 +103,28 @@ namespace SELLANOR.Page.MainLCDDisplay
 
             // Same equal-gap rule as the row layout, applied to the height. For example, with a
             // height of 480 the gap is (480 - 3*120) / 4 = 30, so cells start at 30, 180 and 330.
-            int x1I4 = (nLCDDisplayHeight - (dataBlocks1_3.Length * cellHeight)) / spacing;
+            int yPos = (nLCDDisplayHeight - (dataBlocks1_3.Length * cellHeight)) / spacing;
             // Centres the column horizontally. For example, with a width of 272 this gives (272 -
             // 186) / 2 = 43.
-            int yPos = (nLCDDisplayWidth - cellWidth) / 2;
+            int xPos = (nLCDDisplayWidth - cellWidth) / 2;
 
             for (int i = 0; i < dataBlocks1_3.Length; i++)
             {
                 // The step is one cell height plus one gap.
-                int y = x1I4 + (i * (cellHeight + x1I4));
+                int y = yPos + (i * (cellHeight + yPos));
 
                 var block = dataBlocks1_3[i];
 
                 if (i == 0)
-                    AlignCanvasElementToUI(B1_Data1_4A, yPos, y, cellWidth, cellHeight, ref state);
+                    AlignCanvasElementToUI(B1_Data1_4A, xPos, y, cellWidth, cellHeight, ref state);
                 else if (i == 1)
-                    AlignCanvasElementToUI(B1_Data1_4B, yPos, y, cellWidth, cellHeight, ref state);
+                    AlignCanvasElementToUI(B1_Data1_4B, xPos, y, cellWidth, cellHeight, ref state);
                 else if (i == 2)
-                    AlignCanvasElementToUI(B1_Data1_4C, yPos, y, cellWidth, cellHeight, ref state);
+                    AlignCanvasElementToUI(B1_Data1_4C, xPos, y, cellWidth, cellHeight, ref state);
 
                 // The x and y arguments are the centred column position and the stacked offset, in
                 // that order.
-                DrawDataBlock(g, block, yPos, y, cellWidth, cellHeight, true, ref state);
+                DrawDataBlock(g, block, xPos, y, cellWidth, cellHeight, true, ref state);
             }
         }
         #endregion
