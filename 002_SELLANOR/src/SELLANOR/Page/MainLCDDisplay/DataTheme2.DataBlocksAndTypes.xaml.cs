@@ -46,13 +46,13 @@ namespace SELLANOR.Page.MainLCDDisplay
 
             int cellWidth = 186;
             int cellHeight = 186;
-            int spacing = 4;
+            int gapCount = 4;
 
             // Three cells share the width with four equal gaps: two outside the row and two
             // between cells. For example, with a width of 960 the gap is (960 - 3*186) / 4 = 100,
             // so cells start at 100, 386 and 672. Integer division can leave the last gap a few
             // pixels wider. A display narrower than 558 gives a negative gap.
-            int xPos = (nLCDDisplayWidth - (dataBlocks.Length * cellWidth)) / spacing;
+            int xPos = (nLCDDisplayWidth - (dataBlocks.Length * cellWidth)) / gapCount;
             // Centres the single row vertically. For example, (480 - 186) / 2 = 147.
             int yPos = (nLCDDisplayHeight - cellHeight) / 2;
 
@@ -99,11 +99,11 @@ namespace SELLANOR.Page.MainLCDDisplay
 
             int cellWidth = 186;
             int cellHeight = 120;
-            int spacing = 4;
+            int gapCount = 4;
 
             // Same equal-gap rule as the row layout, applied to the height. For example, with a
             // height of 480 the gap is (480 - 3*120) / 4 = 30, so cells start at 30, 180 and 330.
-            int yPos = (nLCDDisplayHeight - (dataBlocks1_3.Length * cellHeight)) / spacing;
+            int yPos = (nLCDDisplayHeight - (dataBlocks1_3.Length * cellHeight)) / gapCount;
             // Centres the column horizontally. For example, with a width of 272 this gives (272 -
             // 186) / 2 = 43.
             int xPos = (nLCDDisplayWidth - cellWidth) / 2;
