@@ -144,11 +144,11 @@ namespace SELLANOR.Page.MainLCDDisplay
                     {
                         double titleSize = _Style == 4 ? 32 : 64;
                         double dataSize = _Style == 4 ? 80 : 160;
-                        B3(Data1_4ATexTitle, titleSize, new Thickness(0), HorizontalAlignment.Left, VerticalAlignment.Top);
-                        B3(Data1_4ATexData, dataSize, new Thickness(0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4ATexTitle, titleSize, new Thickness(0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4ATexData, dataSize, new Thickness(0), HorizontalAlignment.Left, VerticalAlignment.Top);
                         // The unit offset of 168,80 is fixed, so it does not move with the larger
                         // fonts of styles 5 and 6.
-                        B3(Data1_4ATexDataUnit, titleSize, new Thickness(168, 80, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4ATexDataUnit, titleSize, new Thickness(168, 80, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
                         SetData1_4Top(Data1_4BTexTitle, Data1_4BTexData, Data1_4BTexDataUnit, titleSize, dataSize);
                     }
                 }
@@ -198,19 +198,19 @@ namespace SELLANOR.Page.MainLCDDisplay
             {
                 // The title sits 148 above and the unit 135 below the centred reading, giving a
                 // vertically stacked title, value and unit.
-                B3(title, 24, new Thickness(0, -148, 0, 0), HorizontalAlignment.Center, VerticalAlignment.Center);
-                B3(data, 72, new Thickness(0), HorizontalAlignment.Center, VerticalAlignment.Center);
-                B3(unit, 24, new Thickness(0, 135, 0, 0), HorizontalAlignment.Center, VerticalAlignment.Center);
+                SetTextLayout(title, 24, new Thickness(0, -148, 0, 0), HorizontalAlignment.Center, VerticalAlignment.Center);
+                SetTextLayout(data, 72, new Thickness(0), HorizontalAlignment.Center, VerticalAlignment.Center);
+                SetTextLayout(unit, 24, new Thickness(0, 135, 0, 0), HorizontalAlignment.Center, VerticalAlignment.Center);
             }
 
             void SetData1_4Top(TextBlock title, TextBlock data, TextBlock unit, double titleSize, double dataSize)
             {
-                B3(title, titleSize, new Thickness(14, 13, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
-                B3(data, dataSize, new Thickness(14, 37, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
-                B3(unit, titleSize, new Thickness(168, 80, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                SetTextLayout(title, titleSize, new Thickness(14, 13, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                SetTextLayout(data, dataSize, new Thickness(14, 37, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                SetTextLayout(unit, titleSize, new Thickness(168, 80, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
             }
 
-            void B3(TextBlock Tb, double Fs, Thickness t, HorizontalAlignment hor, VerticalAlignment ver)
+            void SetTextLayout(TextBlock Tb, double Fs, Thickness t, HorizontalAlignment hor, VerticalAlignment ver)
             {
                 Tb.FontSize = Fs;
                 Tb.Margin = t;
