@@ -357,10 +357,9 @@ namespace SELLANOR.Page.MainLCDDisplay
             else
             {
                 Uri filePath = new Uri(fileName);
-                string path = clearImagePath;
                 // For video the still layer is replaced by the clear image so the video below
                 // shows through.
-                backgroundImage.Source = new BitmapImage(new Uri(path, UriKind.RelativeOrAbsolute));
+                backgroundImage.Source = new BitmapImage(new Uri(clearImagePath, UriKind.RelativeOrAbsolute));
                 backgroundMediaViewer.Source = filePath;
                 // Detaching before attaching keeps exactly one MediaEnded handler no matter how
                 // often a video is played.

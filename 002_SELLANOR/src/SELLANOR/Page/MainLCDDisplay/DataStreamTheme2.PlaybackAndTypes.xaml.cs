@@ -78,7 +78,6 @@ namespace SELLANOR.Page.MainLCDDisplay
 
 
                     Uri source = new Uri(filePath);
-                    string clearImagePath = this.clearImagePath;
                     backgroundImage.Source = new BitmapImage(new Uri(clearImagePath, UriKind.Absolute));
 
                     // Both Mp4Path and UsrBackPath point at the file that is playing, so a later

@@ -796,7 +796,6 @@ namespace SELLANOR.Page.MainLCDDisplay
             // the second copy overwrites the first.
             void Add_Mp4Img(int n)
             {
-                string strFileName = filePath;
                 string destinationFilePath = string.Empty;
                 string destFilePath = n switch
                 {
@@ -823,17 +822,14 @@ namespace SELLANOR.Page.MainLCDDisplay
                         Directory.CreateDirectory(destFilePath);
                     }
 
-                    // Get the filename (including extension) from the source file path
-                    string fileName = Path.GetFileName(strFileName);
-
                     // Get the file extension from the source file path
-                    string fileExtension = Path.GetExtension(strFileName);
+                    string fileExtension = Path.GetExtension(filePath);
 
                     // Combine the destination directory and the filename to get the full destination file path
                     destinationFilePath = Path.Combine(destFilePath, urlTitleText + fileExtension);
 
                     // Copy the file to the destination path, overwriting any existing file
-                    File.Copy(strFileName, destinationFilePath, true);
+                    File.Copy(filePath, destinationFilePath, true);
 
                     Console.WriteLine("Image copied successfully.");
                 }
@@ -969,8 +965,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                         // the checks below apply to the converted file's extension.
                         if (cvd.ShowDialog() == true)
                         {
-                            var fileName = cvd.OutputFileName;
-                            filePath = fileName;
+                            filePath = cvd.OutputFileName;
                             extension = Path.GetExtension(filePath).ToLower();
                         }
                         else
@@ -1131,9 +1126,7 @@ namespace SELLANOR.Page.MainLCDDisplay
 
             }
 
-            var stats = GetVideoCacheStatistics(videoCache);
-            var totalCount = stats.count;
-            var loadedCount = stats.trueCount;
+            var (totalCount, loadedCount) = GetVideoCacheStatistics(videoCache);
             Console.WriteLine($"{OEMManager.Current.APP_NAME}: GetVideoCacheStatistics(): {strMainName}: totalCount:{totalCount} : loadedCount: {loadedCount}");
 
 
@@ -1142,9 +1135,7 @@ namespace SELLANOR.Page.MainLCDDisplay
             if (totalCount > loadedCount)
             {
                 ReloadNoIsDataLoadedVideoCache(videoCache);
-                var stats2 = GetVideoCacheStatistics(videoCache);
-                var totalCount2 = stats2.count;
-                var loadedCount2 = stats2.trueCount;
+                var (totalCount2, loadedCount2) = GetVideoCacheStatistics(videoCache);
                 Console.WriteLine($"{OEMManager.Current.APP_NAME}: GetVideoCacheStatistics(): {strMainName}: totalCount:{totalCount2} : loadedCount: {loadedCount2}");
             }
 

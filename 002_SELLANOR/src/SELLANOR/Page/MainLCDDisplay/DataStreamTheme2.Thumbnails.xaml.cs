@@ -87,7 +87,6 @@ namespace SELLANOR.Page.MainLCDDisplay
         }
         private void LoadVideosFile(string filePath, VideoData videoCacheItem, int maxDimension = 100)
         {
-            string fileExtension = System.IO.Path.GetExtension(filePath).ToLower();
             // 讀取視頻數據
             // 檢查檔案是否存在
             if (!System.IO.File.Exists(filePath))
@@ -106,12 +105,10 @@ namespace SELLANOR.Page.MainLCDDisplay
                 try
                 {
                     Console.WriteLine($"{OEMManager.Current.APP_NAME}: LoadVideosFile(" + filePath + ")");
-                    int width = 0, height = 0;
                     // Natural size is read here, inside MediaOpened, because before the media
                     // opens MediaPlayer reports zero for both dimensions.
-                    System.Windows.Size size = new System.Windows.Size(mediaPlayer.NaturalVideoWidth, mediaPlayer.NaturalVideoHeight);
-                    width = (int)size.Width;
-                    height = (int)size.Height;
+                    int width = mediaPlayer.NaturalVideoWidth;
+                    int height = mediaPlayer.NaturalVideoHeight;
                     Console.WriteLine($"{OEMManager.Current.APP_NAME}: " + " (" + width + ", " + height + ")");
                     // The frame is grabbed at one second; GetFrameAtPositionAsync seeks and then
                     // waits a fixed 200 ms, so a clip shorter than that may yield a blank frame.
@@ -710,8 +707,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                 SliderInfor_B.Value = h;
                 TextBoxInfor_B.Text = h.ToString();
                 InformationUi_List_No = i;
-                var value = InformationUi_List.Count > 0;
-                if (value)
+                if (InformationUi_List.Count > 0)
                     InformationUi_List[i].UiName = s;
             }
 
