@@ -488,10 +488,9 @@ namespace SELLANOR.Page.MainLCDDisplay
             else
             {
                 Uri source = new Uri(filePath);
-                string imagePath = clearImagePath;
                 // For video, clearImagePath is loaded as the still background while the media
                 // element plays the file on top of it.
-                backgroundImage.Source = new BitmapImage(new Uri(imagePath, UriKind.RelativeOrAbsolute));
+                backgroundImage.Source = new BitmapImage(new Uri(clearImagePath, UriKind.RelativeOrAbsolute));
                 backgroundMediaViewer.Source = source;
 
                 // The handler is removed before it is added, so repeated selections never stack
@@ -939,9 +938,8 @@ namespace SELLANOR.Page.MainLCDDisplay
                     if (_messenger.GetQueueCount() < 1)
                     {
 
-                        // osdBytes2 is not used; the send below takes the bitmap, not this JPEG
-                        // buffer.
-                        var osdBytes2 = GarraDor.GACommonMedia.ConvertBitmapToJpgBuffer(clonedBitmap, nLCDJpegQuality);
+                        // The JPEG buffer made here is not used; the send below takes the bitmap.
+                        GarraDor.GACommonMedia.ConvertBitmapToJpgBuffer(clonedBitmap, nLCDJpegQuality);
                         try
                         {
                             lCurrentQueueSN = _messenger.SendRealTimeDataBitmapBuf(clonedBitmap);

@@ -177,8 +177,6 @@ namespace SELLANOR.Page.MainLCDDisplay
 				No = ++InforNo,
 				UiText = "MB Temp.",
 			});
-			int j;
-			j = 1;
 			// Fan entries depend on FanName and FanNamePWM, so _FanName and _FanNamePWM must have
 			// run before this. Otherwise the foreach throws on a null list.
 			foreach (string x in FanName)
@@ -192,7 +190,6 @@ namespace SELLANOR.Page.MainLCDDisplay
 					No = ++InforNo,
 					UiText = "FAN " + x,
 				});
-				j++;
 			}
 			foreach (string x in FanNamePWM)
 			{
@@ -205,7 +202,6 @@ namespace SELLANOR.Page.MainLCDDisplay
 					No = ++InforNo,
 					UiText = "FAN " + x,
 				});
-				j++;
 			}
 		}
 		private void UpNickName()
@@ -377,8 +373,7 @@ namespace SELLANOR.Page.MainLCDDisplay
 				{
 					// If InforName matches none of the three GPU names, the value falls back to
 					// the first GPU.
-					var rsl29 = GpuVol1;
-					FindData = rsl29;
+					FindData = GpuVol1;
 					if (usrData.InforName.Equals(GpuName1)) FindData = GpuVol1;
 					if (usrData.InforName.Equals(GpuName2)) FindData = GpuVol2;
 					if (usrData.InforName.Equals(GpuName3)) FindData = GpuVol3;
@@ -396,8 +391,7 @@ namespace SELLANOR.Page.MainLCDDisplay
 				if (Device == 4) FindData = CpuTem;
 				if (Device == 20)
 				{
-					var rsl21 = GpuTem1;
-					FindData = rsl21;
+					FindData = GpuTem1;
 					if (usrData.InforName.Equals(GpuName1)) FindData = GpuTem1;
 					if (usrData.InforName.Equals(GpuName2)) FindData = GpuTem2;
 					if (usrData.InforName.Equals(GpuName3)) FindData = GpuTem3;
@@ -412,8 +406,7 @@ namespace SELLANOR.Page.MainLCDDisplay
 					// first drive's value is used.
 					if (DriveTem.Count > 0)
 					{
-						var rsl4 = DriveTem[0];
-						FindData = rsl4;
+						FindData = DriveTem[0];
 						int i = 0;
 						foreach (string x in DriveName)
 						{
@@ -433,8 +426,7 @@ namespace SELLANOR.Page.MainLCDDisplay
 					}
 					if (MemoryTem.Count > 0)
 					{
-						var rsl2 = MemoryTem[0];
-						FindData = rsl2;
+						FindData = MemoryTem[0];
 						int i = 0;
 						foreach (string x in MemoryName)
 						{
@@ -464,8 +456,7 @@ namespace SELLANOR.Page.MainLCDDisplay
 				if (Device == 4) FindData = CpuUti;
 				if (Device == 20)
 				{
-					var rsl26 = GpuUti1;
-					FindData = rsl26;
+					FindData = GpuUti1;
 					if (usrData.InforName.Equals(GpuName1)) FindData = GpuUti1;
 					if (usrData.InforName.Equals(GpuName2)) FindData = GpuUti2;
 					if (usrData.InforName.Equals(GpuName3)) FindData = GpuUti3;
@@ -478,8 +469,7 @@ namespace SELLANOR.Page.MainLCDDisplay
 					}
 					if (DriveUti.Count > 0)
 					{
-						var rsl4 = DriveUti[0];
-						FindData = rsl4;
+						FindData = DriveUti[0];
 						int i = 0;
 						foreach (string x in DriveName)
 						{
@@ -498,8 +488,7 @@ namespace SELLANOR.Page.MainLCDDisplay
 				if (Device == 4) FindData = CpuClo;
 				if (Device == 20)
 				{
-					var rsl25 = GpuClo1;
-					FindData = rsl25;
+					FindData = GpuClo1;
 					if (usrData.InforName.Equals(GpuName1)) FindData = GpuClo1;
 					if (usrData.InforName.Equals(GpuName2)) FindData = GpuClo2;
 					if (usrData.InforName.Equals(GpuName3)) FindData = GpuClo3;
@@ -514,8 +503,7 @@ namespace SELLANOR.Page.MainLCDDisplay
 					int i = 0;
 					if (FanValue.Count > 0)
 					{
-						var rsl4 = FanValue[0];
-						FindData = rsl4;
+						FindData = FanValue[0];
 
 						// FanName and FanValue are walked in parallel by index i. This relies on
 						// both being built from ListSensorFan in the same order. If FanName is
@@ -536,8 +524,7 @@ namespace SELLANOR.Page.MainLCDDisplay
 					int i = 0;
 					if (FanValuePWM.Count > 0)
 					{
-						var rsl14 = FanValuePWM[0];
-						FindData = rsl14;
+						FindData = FanValuePWM[0];
 
 						foreach (string x in FanNamePWM)
 						{
@@ -659,9 +646,8 @@ namespace SELLANOR.Page.MainLCDDisplay
 					float lineHeight = Math.Max(sizeData.Height, sizeUnit.Height);
 					float totalHeight = sizeTitle.Height + gapTitle + lineHeight;
 					// Centres the title line plus data line vertically in the block. If the text
-					// is taller than h, startY goes above y.
-					float startY = y + (h - totalHeight) / 2f;
-					float titleY = startY;
+					// is taller than h, titleY goes above y.
+					float titleY = y + (h - totalHeight) / 2f;
 					float dataY = titleY + sizeTitle.Height + gapTitle;
 					// Centres the smaller unit text on the data line's height.
 					float unitY = dataY + (sizeData.Height - sizeUnit.Height) / 2f;
@@ -677,8 +663,7 @@ namespace SELLANOR.Page.MainLCDDisplay
 				{
 					float gapTitle = 8f;
 					float totalHeight = sizeTitle.Height + gapTitle + Math.Max(sizeData.Height, sizeUnit.Height);
-					float startY = y + (h - totalHeight) / 2f;
-					float titleY = startY;
+					float titleY = y + (h - totalHeight) / 2f;
 					float dataY = titleY + sizeTitle.Height + gapTitle;
 					float unitY = dataY + (sizeData.Height - sizeUnit.Height) / 2f;
 					float gapData = 8f;

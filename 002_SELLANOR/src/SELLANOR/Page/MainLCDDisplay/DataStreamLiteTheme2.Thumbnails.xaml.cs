@@ -49,7 +49,6 @@ namespace SELLANOR.Page.MainLCDDisplay
             // copy overwrites the first.
             void Add_Mp4Img(int n)
             {
-                string srcFilePath = filePath;
                 string destFilePath = "";
                 // EnsureDirectoryExists runs before the try block, so a failure there is not
                 // caught by the handler below. The Directory.Exists check inside the try covers
@@ -64,12 +63,11 @@ namespace SELLANOR.Page.MainLCDDisplay
                     {
                         Directory.CreateDirectory(folder);
                     }
-                    string f = Path.GetFileName(srcFilePath);
-                    string e = Path.GetExtension(srcFilePath);
+                    string e = Path.GetExtension(filePath);
                     destFilePath = Path.Combine(folder, fileName + e);
                     // If the copy fails, the import of this file stops in the catch below, so
                     // no thumbnail is made for a file that was not copied.
-                    System.IO.File.Copy(srcFilePath, destFilePath, true);
+                    System.IO.File.Copy(filePath, destFilePath, true);
                     Console.WriteLine("Image copied successfully.");
                 }
                 catch (Exception ex)
@@ -201,8 +199,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                         {
                             // From here on, filePath and extension describe the converted output,
                             // not the file the user picked.
-                            string outPutfile = converter.OutputFileName;
-                            filePath = outPutfile;
+                            filePath = converter.OutputFileName;
                             extension = Path.GetExtension(filePath).ToLower();
                         }
                         else
@@ -411,7 +408,6 @@ namespace SELLANOR.Page.MainLCDDisplay
         /// </summary>
         private void LoadVideosFile(string filePath, VideoData videoCacheItem, int maxDimension = 100)
         {
-            string extension = Path.GetExtension(filePath).ToLower();
             if (!File.Exists(filePath))
             {
                 Console.WriteLine($"{OEMManager.Current.APP_NAME}: File not found.");
@@ -453,8 +449,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                         var newHeight = (int)(originalHeight * scale);
 
                         // Save the thumbnail in the cache   
-                        BitmapImage _BitmapImage_content = ConvertRenderTargetBitmapToBitmapImage(renderTargetBitmap);
-                        videoCacheItem.Thumbnail = _BitmapImage_content;
+                        videoCacheItem.Thumbnail = ConvertRenderTargetBitmapToBitmapImage(renderTargetBitmap);
                         videoCacheItem.Dimensions = (newWidth, newHeight);
                         videoCacheItem.Duration = duration;
                         // IsDataLoaded is set last, so readers that see true can count on the
@@ -677,7 +672,7 @@ namespace SELLANOR.Page.MainLCDDisplay
 
         private void UpdateTextBlockWithVideoPath(string fullPath)
         {
-            string displayPath = CondensePath(fullPath, 36);
+            CondensePath(fullPath, 36);
         }
 
         /// <summary>

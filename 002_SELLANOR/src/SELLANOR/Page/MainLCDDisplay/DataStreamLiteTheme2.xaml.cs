@@ -695,25 +695,23 @@ namespace SELLANOR.Page.MainLCDDisplay
 
             // Every preview layer takes the same box size, so the video, the image, the overlay
             // and the data canvas stay aligned pixel for pixel.
-            double BoxWidth = boxWidth;
-            double BoxHeight = boxHeight;
-            this.previewWidth = BoxWidth;
-            this.previewHeight = BoxHeight;
+            this.previewWidth = boxWidth;
+            this.previewHeight = boxHeight;
 
-            backgroundMediaViewer.Width = BoxWidth;
-            backgroundMediaViewer.Height = BoxHeight;
+            backgroundMediaViewer.Width = boxWidth;
+            backgroundMediaViewer.Height = boxHeight;
 
-            backgroundImage.Width = BoxWidth;
-            backgroundImage.Height = BoxHeight;
+            backgroundImage.Width = boxWidth;
+            backgroundImage.Height = boxHeight;
 
-            canvas.Width = BoxWidth;
-            canvas.Height = BoxHeight;
+            canvas.Width = boxWidth;
+            canvas.Height = boxHeight;
 
-            overlayImage.Width = BoxWidth;
-            overlayImage.Height = BoxHeight;
+            overlayImage.Width = boxWidth;
+            overlayImage.Height = boxHeight;
 
-            Data1_4.Width = BoxWidth;
-            Data1_4.Height = BoxHeight;
+            Data1_4.Width = boxWidth;
+            Data1_4.Height = boxHeight;
 
         }
 
@@ -749,19 +747,7 @@ namespace SELLANOR.Page.MainLCDDisplay
 
             DataTheme_No = Infor_No;
 
-            (int Rwidth,int Rheight,int Pwidth,int Pheight,int FPS) = DeviceResolutionMap.GetLCDUIResourceByPid(strUSB_pid);
-
-            double width = Rwidth;
-            double height = Rheight;
-            double Pwidth2 = Pwidth;
-            double Pheight2 = Pheight;
-            double FPS2 = FPS;
-
-            nRealLCDWidth = width;
-            nRealLCDHeight = height;
-            nProcessWidth = Pwidth2;
-            nProcessHeighy = Pheight2;
-            nFPS = FPS2;
+            (nRealLCDWidth, nRealLCDHeight, nProcessWidth, nProcessHeighy, nFPS) = DeviceResolutionMap.GetLCDUIResourceByPid(strUSB_pid);
 
 
             // Has to run before the images below, which use nProcessWidth to pick their files. For
