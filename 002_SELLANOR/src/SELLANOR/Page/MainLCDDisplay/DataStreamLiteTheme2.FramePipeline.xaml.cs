@@ -346,7 +346,7 @@ namespace SELLANOR.Page.MainLCDDisplay
 
         private void UserControl_IsVisibleChanged(object sender, DependencyPropertyChangedEventArgs e)
         {
-            Console.WriteLine(OEMManager.Current.APP_NAME + ": AlbumStreamTheme: VisibleChanged {0} -> {1}", (bool)e.OldValue, (bool)e.NewValue);
+            Console.WriteLine(OEMManager.Current.APP_NAME + ": AlbumStreamTheme: VisibleChanged {0} -> {1}", e.OldValue, e.NewValue);
 
             bool ov, nv;
             ov = (bool)e.OldValue;

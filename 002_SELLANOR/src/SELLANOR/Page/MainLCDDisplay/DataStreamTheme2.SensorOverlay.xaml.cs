@@ -430,7 +430,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                 SizeF sizeTitle = g.MeasureString(title, fTitleObj);
                 SizeF sizeData = g.MeasureString(data, fDataObj);
                 SizeF sizeUnit = g.MeasureString(unit, fUnitObj);
-                float centerX = (float)x + (float)w / 2f;
+                float centerX = x + w / 2f;
 
                 // Both branches compute the same layout: the title is centred on top, with data
                 // and unit side by side and 8 px apart, vertically centred as one group.
@@ -439,14 +439,14 @@ namespace SELLANOR.Page.MainLCDDisplay
                     float spacing = 8f;
                     float height = Math.Max(sizeData.Height, sizeUnit.Height);
                     float totalH = sizeTitle.Height + spacing + height;
-                    float titleY = (float)y + ((float)h - totalH) / 2f;
+                    float titleY = y + (h - totalH) / 2f;
                     float dataY = titleY + sizeTitle.Height + spacing;
                     // The unit is centred vertically against the data line, so smaller unit text
                     // sits midway beside the number.
                     float unitY = dataY + (sizeData.Height - sizeUnit.Height) / 2f;
 
                     float totalW = sizeData.Width + sizeUnit.Width + 8f;
-                    float dataX = (float)x + ((float)w - totalW) / 2f;
+                    float dataX = x + (w - totalW) / 2f;
                     float unitX = dataX + sizeData.Width + 8f;
 
                     g.DrawString(title, fTitleObj, br, centerX - sizeTitle.Width / 2f, titleY);
@@ -457,12 +457,12 @@ namespace SELLANOR.Page.MainLCDDisplay
 
                 float spacing2 = 8f;
                 float height2 = sizeTitle.Height + spacing2 + Math.Max(sizeData.Height, sizeUnit.Height);
-                float titleY2 = (float)y + ((float)h - height2) / 2f;
+                float titleY2 = y + (h - height2) / 2f;
                 float dataY2 = titleY2 + sizeTitle.Height + spacing2;
                 float unitY2 = dataY2 + (sizeData.Height - sizeUnit.Height) / 2f;
 
                 float totalW2 = sizeData.Width + sizeUnit.Width + 8f;
-                float dataX2 = (float)x + ((float)w - totalW2) / 2f;
+                float dataX2 = x + (w - totalW2) / 2f;
                 float unitX2 = dataX2 + sizeData.Width + 8f;
 
                 g.DrawString(title, fTitleObj, br, centerX - sizeTitle.Width / 2f, titleY2);
