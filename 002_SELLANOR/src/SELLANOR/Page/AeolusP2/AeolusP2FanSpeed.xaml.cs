@@ -126,7 +126,7 @@ namespace SELLANOR.Page.AeolusP2
             if ((bool)e.NewValue)
             {
                 this.hid.USB_30H();
-                Set_UdUx(-1);
+                Set_UiState(-1);
                 if (this.window.Temperature == 1)
                 {
                     this.TemC.Visibility = System.Windows.Visibility.Visible;
@@ -297,7 +297,7 @@ namespace SELLANOR.Page.AeolusP2
         {
             // Code 5 hands control to the motherboard and code 6 takes it back. view -1 means the
             // call came from the checkbox itself, so its state is not set again.
-            this.Set_UdUx(b ? 5 : 6);
+            this.Set_UiState(b ? 5 : 6);
             if (view == -1)
             {
                 return;
@@ -339,7 +339,7 @@ namespace SELLANOR.Page.AeolusP2
                     this.RadioButton_Hub4.IsChecked = true;
                 }
             }
-            this.Set_UdUx(i);
+            this.Set_UiState(i);
             // After switching port, that port's saved mode is applied, and this redraws the plot
             // from its saved points.
             this.Note_Port_ToCustomize();
@@ -366,7 +366,7 @@ namespace SELLANOR.Page.AeolusP2
             // The saved points are redrawn before the mode switch, so the plot already shows this
             // port's curve when it becomes visible.
             this.Note_Customize_ToXY();
-            this.Set_UdUx(20 + i);
+            this.Set_UiState(20 + i);
         }
 
         private void RadioButton_Click_Cpu(object sender, System.Windows.RoutedEventArgs e)
@@ -402,7 +402,7 @@ namespace SELLANOR.Page.AeolusP2
                     this.RadioButton_Gpu3.IsChecked = true;
                 }
             }
-            this.Set_UdUx(30 + i);
+            this.Set_UiState(30 + i);
         }
 
         /// <summary>
@@ -500,7 +500,7 @@ namespace SELLANOR.Page.AeolusP2
             this.Ellipse_F.Background = null;
             // Releasing the flat knob goes through mode 21, which writes the settings file and
             // sends them to the device.
-            this.Set_UdUx(21);
+            this.Set_UiState(21);
         }
 
         private void Ellipse_MouseMove(object sender, System.Windows.Input.MouseEventArgs e)
@@ -1632,7 +1632,7 @@ namespace SELLANOR.Page.AeolusP2
             }
         }
 
-        public void Set_UdUx(int mod)
+        public void Set_UiState(int mod)
         {
             Action action = delegate
             {
@@ -1723,7 +1723,7 @@ namespace SELLANOR.Page.AeolusP2
                     this.Border_MBSyncBottom.Visibility = Visibility.Collapsed;
                     // Turning PWM off re-applies the current port to restore its highlights, then
                     // saves and sends.
-                    this.Set_UdUx((int)this.BeforePort);
+                    this.Set_UiState((int)this.BeforePort);
                     this.Set_FwNt(6);
                     break;
             }

@@ -226,7 +226,7 @@ namespace SELLANOR.Page.AeolusP2
             {
                 CheckBox_MBSync.IsChecked = (b);
             }
-            Set_UdUx(b ? 10 : 11);
+            Set_UiState(b ? 10 : 11);
         }
 
 
@@ -262,7 +262,7 @@ namespace SELLANOR.Page.AeolusP2
                 }
             }
 
-            Set_UdUx(i);
+            Set_UiState(i);
             NoteToUI_HubBtn(i);
         }
 
@@ -384,8 +384,8 @@ namespace SELLANOR.Page.AeolusP2
                 }
             }
 
-            // Set_UdUx(20 + i) sets BeforeCircle before the branches below read it.
-            Set_UdUx(20 + i);
+            // Set_UiState(20 + i) sets BeforeCircle before the branches below read it.
+            Set_UiState(20 + i);
 
 
             // These calls refresh the text of every port. They also run Get_HidNo_ToTxt, which
@@ -538,7 +538,7 @@ namespace SELLANOR.Page.AeolusP2
 
         public void SetMerge(bool b, int view = -1)
         {
-            Set_UdUx(b ? 12 : 13);
+            Set_UiState(b ? 12 : 13);
             if (view == -1)
             {
                 return;
@@ -566,13 +566,13 @@ namespace SELLANOR.Page.AeolusP2
             {
                 ((LockImgIcon)UniformGrid_Effects.Children[i]).IsChecked = true;
             }
-            Set_UdUx(30 + i);
+            Set_UiState(30 + i);
         }
 
         void SetEfCoTo(HIDB534II.Light light)
         {
             // Init_SetFw_Off is raised for the whole restore, so the SetMerge and
-            // SetRainbowPattern calls below cannot trigger SetApply through Set_UdUx. It is
+            // SetRainbowPattern calls below cannot trigger SetApply through Set_UiState. It is
             // cleared at the end.
             Init_SetFw_Off = true;
 
@@ -638,7 +638,7 @@ namespace SELLANOR.Page.AeolusP2
 
             SetMode(Init_Mode, 0);
 
-            // The effect is selected last, because Set_UdUx for effects 30 and up resets the
+            // The effect is selected last, because Set_UiState for effects 30 and up resets the
             // visibility of the rainbow, speed, direction and colour controls. It also takes the
             // flags that Get_HidNo_ToTxt set through the Set_HubPort_Data calls made earlier.
             SetEffect(Init_EfBtn, 0);
@@ -664,7 +664,7 @@ namespace SELLANOR.Page.AeolusP2
 
         public void SetRainbowPattern(bool b, int view = -1)
         {
-            Set_UdUx(b ? 14 : 15);
+            Set_UiState(b ? 14 : 15);
             if (view == -1)
             {
                 return;
@@ -967,7 +967,7 @@ namespace SELLANOR.Page.AeolusP2
 
             byte[] Co = new byte[65];
             bool MB = CheckBox_MBSync.IsChecked.GetValueOrDefault();
-            // Merge is true only when BeforeMerge is 3. Set_UdUx case 12 sets BeforeMerge to 3,
+            // Merge is true only when BeforeMerge is 3. Set_UiState case 12 sets BeforeMerge to 3,
             // and case 13 sets it back to 0.
             bool Merge = BeforeMerge == 3 ? true : false;
             BeforeRainbowPattern = CheckBox_Rainbow.IsChecked.GetValueOrDefault();
@@ -1434,14 +1434,14 @@ namespace SELLANOR.Page.AeolusP2
 
             if (LightPort == 0)
             {
-                Set_UdUx(5, n.LightPort0 == 0x20 ? true : false);
+                Set_UiState(5, n.LightPort0 == 0x20 ? true : false);
             }
             else
             {
-                Set_UdUx(6, n.LightPort1 == 0x21 ? true : false);
-                Set_UdUx(7, n.LightPort2 == 0x22 ? true : false);
-                Set_UdUx(8, n.LightPort3 == 0x23 ? true : false);
-                Set_UdUx(9, n.LightPort4 == 0x24 ? true : false);
+                Set_UiState(6, n.LightPort1 == 0x21 ? true : false);
+                Set_UiState(7, n.LightPort2 == 0x22 ? true : false);
+                Set_UiState(8, n.LightPort3 == 0x23 ? true : false);
+                Set_UiState(9, n.LightPort4 == 0x24 ? true : false);
             }
             LightPort0 = n.LightPort0;
             LightPort1 = n.LightPort1;
@@ -2017,9 +2017,9 @@ namespace SELLANOR.Page.AeolusP2
         }
 
         /// <summary>
-        /// This duplicates the 10/11 and 20 to 22 branches of Set_UdUx.
+        /// This duplicates the 10/11 and 20 to 22 branches of Set_UiState.
         /// </summary>
-        public void Set_UdUx2(int mod, bool over = false)
+        public void Set_UiState2(int mod, bool over = false)
         {
             switch (mod)
             {
@@ -2044,23 +2044,23 @@ namespace SELLANOR.Page.AeolusP2
 
                         if (BeforePort == 0)
                         {
-                            Set_UdUx(5);
+                            Set_UiState(5);
                         }
                         if (BeforePort == 1)
                         {
-                            Set_UdUx(6);
+                            Set_UiState(6);
                         }
                         if (BeforePort == 2)
                         {
-                            Set_UdUx(7);
+                            Set_UiState(7);
                         }
                         if (BeforePort == 3)
                         {
-                            Set_UdUx(8);
+                            Set_UiState(8);
                         }
                         if (BeforePort == 4)
                         {
-                            Set_UdUx(9);
+                            Set_UiState(9);
                         }
                         StackPanelMerge.Visibility = Visibility.Hidden;
                         break;
@@ -2070,23 +2070,23 @@ namespace SELLANOR.Page.AeolusP2
                         BeforeCircle = 1;
                         if (BeforePort == 0)
                         {
-                            Set_UdUx(5);
+                            Set_UiState(5);
                         }
                         if (BeforePort == 1)
                         {
-                            Set_UdUx(6);
+                            Set_UiState(6);
                         }
                         if (BeforePort == 2)
                         {
-                            Set_UdUx(7);
+                            Set_UiState(7);
                         }
                         if (BeforePort == 3)
                         {
-                            Set_UdUx(8);
+                            Set_UiState(8);
                         }
                         if (BeforePort == 4)
                         {
-                            Set_UdUx(9);
+                            Set_UiState(9);
                         }
                         StackPanelMerge.Visibility = Visibility.Hidden;
                         break;
@@ -2096,23 +2096,23 @@ namespace SELLANOR.Page.AeolusP2
                         BeforeCircle = 2;
                         if (BeforePort == 0)
                         {
-                            Set_UdUx(5, true);
+                            Set_UiState(5, true);
                         }
                         if (BeforePort == 1)
                         {
-                            Set_UdUx(6, true);
+                            Set_UiState(6, true);
                         }
                         if (BeforePort == 2)
                         {
-                            Set_UdUx(7, true);
+                            Set_UiState(7, true);
                         }
                         if (BeforePort == 3)
                         {
-                            Set_UdUx(8, true);
+                            Set_UiState(8, true);
                         }
                         if (BeforePort == 4)
                         {
-                            Set_UdUx(9, true);
+                            Set_UiState(9, true);
                         }
 
                         StackPanelMerge.Visibility = BeforePort == 0 ? Visibility.Visible : Visibility.Hidden;
@@ -2122,7 +2122,7 @@ namespace SELLANOR.Page.AeolusP2
             }
         }
 
-        public void Set_UdUx(int mod, bool over = false)
+        public void Set_UiState(int mod, bool over = false)
         {
 
             void CircleP1()
@@ -2416,10 +2416,10 @@ namespace SELLANOR.Page.AeolusP2
                         {
                             ((LockImgIcon)item).LockVisibility = Visibility.Hidden;
                         }
-                        // Set_UdUx(BeforePort) assumes the port is 0 to 4, because only values
+                        // Set_UiState(BeforePort) assumes the port is 0 to 4, because only values
                         // below 5 select a port.
-                        Set_UdUx(BeforePort);
-                        Set_UdUx(30 + BeforeUiEf);
+                        Set_UiState(BeforePort);
+                        Set_UiState(30 + BeforeUiEf);
 
                         BeforeMerge = 0;
                         // The device is only told to unmerge when the saved profile is still
@@ -2450,23 +2450,23 @@ namespace SELLANOR.Page.AeolusP2
 
                         if (BeforePort == 0)
                         {
-                            Set_UdUx(5);
+                            Set_UiState(5);
                         }
                         if (BeforePort == 1)
                         {
-                            Set_UdUx(6);
+                            Set_UiState(6);
                         }
                         if (BeforePort == 2)
                         {
-                            Set_UdUx(7);
+                            Set_UiState(7);
                         }
                         if (BeforePort == 3)
                         {
-                            Set_UdUx(8);
+                            Set_UiState(8);
                         }
                         if (BeforePort == 4)
                         {
-                            Set_UdUx(9);
+                            Set_UiState(9);
                         }
                         StackPanelMerge.Visibility = Visibility.Hidden;
                         break;
@@ -2476,23 +2476,23 @@ namespace SELLANOR.Page.AeolusP2
                         BeforeCircle = 1;
                         if (BeforePort == 0)
                         {
-                            Set_UdUx(5);
+                            Set_UiState(5);
                         }
                         if (BeforePort == 1)
                         {
-                            Set_UdUx(6);
+                            Set_UiState(6);
                         }
                         if (BeforePort == 2)
                         {
-                            Set_UdUx(7);
+                            Set_UiState(7);
                         }
                         if (BeforePort == 3)
                         {
-                            Set_UdUx(8);
+                            Set_UiState(8);
                         }
                         if (BeforePort == 4)
                         {
-                            Set_UdUx(9);
+                            Set_UiState(9);
                         }
                         StackPanelMerge.Visibility = Visibility.Hidden;
                         break;
@@ -2502,23 +2502,23 @@ namespace SELLANOR.Page.AeolusP2
                         BeforeCircle = 2;
                         if (BeforePort == 0)
                         {
-                            Set_UdUx(5, true);
+                            Set_UiState(5, true);
                         }
                         if (BeforePort == 1)
                         {
-                            Set_UdUx(6, true);
+                            Set_UiState(6, true);
                         }
                         if (BeforePort == 2)
                         {
-                            Set_UdUx(7, true);
+                            Set_UiState(7, true);
                         }
                         if (BeforePort == 3)
                         {
-                            Set_UdUx(8, true);
+                            Set_UiState(8, true);
                         }
                         if (BeforePort == 4)
                         {
-                            Set_UdUx(9, true);
+                            Set_UiState(9, true);
                         }
 
                         StackPanelMerge.Visibility = BeforePort == 0 ? Visibility.Visible : Visibility.Hidden;
