@@ -101,7 +101,7 @@ namespace SELLANOR.Page.AeolusP2
         /// Cleared while the page restores its saved state, so that UI updates are not saved or
         /// sent back.
         /// </summary>
-        private bool Set_FwNt_Bool = true;
+        private bool SaveAndSendEnabled = true;
 
         public AeolusP2FanSpeed()
         {
@@ -276,11 +276,11 @@ namespace SELLANOR.Page.AeolusP2
             this.P2 = this.n.P2;
             this.P3 = this.n.P3;
             this.P4 = this.n.P4;
-            // Set_FwNt_Bool is cleared so that restoring the saved port goes through the normal UI
-            // path without writing the file or sending to the device.
-            this.Set_FwNt_Bool = false;
+            // SaveAndSendEnabled is cleared so that restoring the saved port goes through the normal
+            // UI path without writing the file or sending to the device.
+            this.SaveAndSendEnabled = false;
             this.SetHubPort_Btn(this.n.Now_SpeedPort, 0);
-            this.Set_FwNt_Bool = true;
+            this.SaveAndSendEnabled = true;
             // This flag is set before the PWM state is applied, and that step does send, because
             // the guard is back on.
             this.hid.USB_41HAllInOne_Init = true;
@@ -1429,16 +1429,16 @@ namespace SELLANOR.Page.AeolusP2
 
         /// <summary>
         /// Codes: 0..4 port, 5/6 PWM on/off, 21/22 flat/curve, 31..34 CPU/GPU1..3. Nothing is
-        /// written while Set_FwNt_Bool is false.
+        /// written while SaveAndSendEnabled is false.
         /// </summary>
-        public void Set_FwNt(int mod)
+        public void SaveAndSend(int mod)
         {
             Action<HIDB534II.PortFanRpm, int, string> action = delegate (HIDB534II.PortFanRpm p, int Ty, string Nm)
             {
                 p.DriveTy = Ty;
                 p.DriveNM = Nm;
             };
-            if (!this.Set_FwNt_Bool)
+            if (!this.SaveAndSendEnabled)
             {
                 return;
             }
@@ -1674,9 +1674,9 @@ namespace SELLANOR.Page.AeolusP2
             if ((mod >= 0 & mod < 5))
             {
                 action();
-                // BeforePort must be set before Set_FwNt, which stores it as the current port.
+                // BeforePort must be set before SaveAndSend, which stores it as the current port.
                 this.BeforePort = Convert.ToByte(mod);
-                this.Set_FwNt(this.BeforePort);
+                this.SaveAndSend(this.BeforePort);
             }
             switch (mod)
             {
@@ -1716,7 +1716,7 @@ namespace SELLANOR.Page.AeolusP2
                     this.PortLine_2.Visibility = Visibility.Collapsed;
                     this.PortLine_3.Visibility = Visibility.Collapsed;
                     this.PortLine_4.Visibility = Visibility.Collapsed;
-                    this.Set_FwNt(5);
+                    this.SaveAndSend(5);
                     break;
                 case 6:
                     this.Border_MBSync.Visibility = Visibility.Collapsed;
@@ -1724,7 +1724,7 @@ namespace SELLANOR.Page.AeolusP2
                     // Turning PWM off re-applies the current port to restore its highlights, then
                     // saves and sends.
                     this.Set_UiState((int)this.BeforePort);
-                    this.Set_FwNt(6);
+                    this.SaveAndSend(6);
                     break;
             }
             switch (mod)
@@ -1736,7 +1736,7 @@ namespace SELLANOR.Page.AeolusP2
                     this.StackPanel_GraphList.Visibility = Visibility.Hidden;
                     // rpm -1 updates only the mode icon and label, not the RPM text.
                     this.SetHubPortData((int)this.BeforePort, 1, -1);
-                    this.Set_FwNt(21);
+                    this.SaveAndSend(21);
                     return;
                 case 22:
                     this.BeforeCustomize = 2;
@@ -1744,9 +1744,9 @@ namespace SELLANOR.Page.AeolusP2
                     this.Grid_Graph.Visibility = Visibility.Visible;
                     this.StackPanel_GraphList.Visibility = Visibility.Visible;
                     this.SetHubPortData((int)this.BeforePort, 2, -1);
-                    this.Set_FwNt(22);
-                    // Selects the stored sensor of the current port. That choice reaches Set_FwNt
-                    // through SetCpu and is saved after mode 2 is recorded above.
+                    this.SaveAndSend(22);
+                    // Selects the stored sensor of the current port. That choice reaches
+                    // SaveAndSend through SetCpu and is saved after mode 2 is recorded above.
                     if (this.BeforePort == 0)
                     {
                         this.SetCpu(this.P0.Gno, 0);
@@ -1769,16 +1769,16 @@ namespace SELLANOR.Page.AeolusP2
                     }
                     return;
                 case 31:
-                    this.Set_FwNt(31);
+                    this.SaveAndSend(31);
                     return;
                 case 32:
-                    this.Set_FwNt(32);
+                    this.SaveAndSend(32);
                     return;
                 case 33:
-                    this.Set_FwNt(33);
+                    this.SaveAndSend(33);
                     return;
                 case 34:
-                    this.Set_FwNt(34);
+                    this.SaveAndSend(34);
                     return;
                 default:
                     return;
