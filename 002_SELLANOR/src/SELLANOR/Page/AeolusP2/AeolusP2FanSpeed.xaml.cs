@@ -1288,7 +1288,7 @@ namespace SELLANOR.Page.AeolusP2
             if (this.BeforePort == 0)
             {
                 this.point_F_A = this.P0.XYf;
-                this.atu(this.point_F_A.X, this.point_F_A.Y, 0);
+                this.PlaceFlatKnob(this.point_F_A.X, this.point_F_A.Y, 0);
                 this.point_1 = this.P0.XY1;
                 action4(this.point_1.X, this.point_1.Y);
                 this.point_2 = this.P0.XY2;
@@ -1301,7 +1301,7 @@ namespace SELLANOR.Page.AeolusP2
             if (this.BeforePort == 1)
             {
                 this.point_F_A = this.P1.XYf;
-                this.atu(this.point_F_A.X, this.point_F_A.Y, 0);
+                this.PlaceFlatKnob(this.point_F_A.X, this.point_F_A.Y, 0);
                 this.point_1 = this.P1.XY1;
                 action4(this.point_1.X, this.point_1.Y);
                 this.point_2 = this.P1.XY2;
@@ -1314,7 +1314,7 @@ namespace SELLANOR.Page.AeolusP2
             if (this.BeforePort == 2)
             {
                 this.point_F_A = this.P2.XYf;
-                this.atu(this.point_F_A.X, this.point_F_A.Y, 0);
+                this.PlaceFlatKnob(this.point_F_A.X, this.point_F_A.Y, 0);
                 this.point_1 = this.P2.XY1;
                 action4(this.point_1.X, this.point_1.Y);
                 this.point_2 = this.P2.XY2;
@@ -1327,7 +1327,7 @@ namespace SELLANOR.Page.AeolusP2
             if (this.BeforePort == 3)
             {
                 this.point_F_A = this.P3.XYf;
-                this.atu(this.point_F_A.X, this.point_F_A.Y, 0);
+                this.PlaceFlatKnob(this.point_F_A.X, this.point_F_A.Y, 0);
                 this.point_1 = this.P3.XY1;
                 action4(this.point_1.X, this.point_1.Y);
                 this.point_2 = this.P3.XY2;
@@ -1340,7 +1340,7 @@ namespace SELLANOR.Page.AeolusP2
             if (this.BeforePort == 4)
             {
                 this.point_F_A = this.P4.XYf;
-                this.atu(this.point_F_A.X, this.point_F_A.Y, 0);
+                this.PlaceFlatKnob(this.point_F_A.X, this.point_F_A.Y, 0);
                 this.point_1 = this.P4.XY1;
                 action4(this.point_1.X, this.point_1.Y);
                 this.point_2 = this.P4.XY2;
@@ -1350,8 +1350,8 @@ namespace SELLANOR.Page.AeolusP2
                 this.point_4 = this.P4.XY4;
                 action(this.point_4.X, this.point_4.Y);
             }
-            // The readouts are set directly here because atu and the Point_ calls do not refresh
-            // the texts.
+            // The readouts are set directly here because PlaceFlatKnob and the Point_ calls do not
+            // refresh the texts.
             this.Grid_FlatD.Margin = new System.Windows.Thickness(this.point_F_A.X - 44.0, -58.0, 0.0, 0.0);
             this.Line_F1D.X1 = this.point_F_A.X;
             this.Line_F1D.X2 = this.point_F_A.X;
@@ -1789,7 +1789,7 @@ namespace SELLANOR.Page.AeolusP2
         /// Places the flat knob and the horizontal line only. Unlike FlatXY it writes nothing into
         /// a port, so restoring saved positions does not change the port data.
         /// </summary>
-        private void atu(double X, double Y, int Mv = 0)
+        private void PlaceFlatKnob(double X, double Y, int Mv = 0)
         {
             // Same centring as FlatXY: Br (96) is half of Ellipse_F's 192-unit size, so the knob
             // lands centred on (X, Y).
