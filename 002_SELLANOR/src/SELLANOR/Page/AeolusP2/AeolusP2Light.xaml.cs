@@ -402,21 +402,21 @@ namespace SELLANOR.Page.AeolusP2
             {
                 if (i == 0)
                 {
-                    SetEfCoTo(n.lightIn1);
+                    SetEffectAndColors(n.lightIn1);
                     Print_Light(n.lightIn1);
                     LightPort1 = 0x1;
                 }
 
                 if (i == 1)
                 {
-                    SetEfCoTo(n.lightOu1);
+                    SetEffectAndColors(n.lightOu1);
                     Print_Light(n.lightOu1);
                     LightPort1 = 0x11;
                 }
 
                 if (i == 2)
                 {
-                    SetEfCoTo(n.lightAl1);
+                    SetEffectAndColors(n.lightAl1);
                     Print_Light(n.lightAl1);
                     LightPort1 = 0x21;
                 }
@@ -426,19 +426,19 @@ namespace SELLANOR.Page.AeolusP2
             {
                 if (i == 0)
                 {
-                    SetEfCoTo(n.lightIn2);
+                    SetEffectAndColors(n.lightIn2);
                     Print_Light(n.lightIn2);
                     LightPort2 = 0x2;
                 }
                 if (i == 1)
                 {
-                    SetEfCoTo(n.lightOu2);
+                    SetEffectAndColors(n.lightOu2);
                     Print_Light(n.lightOu2);
                     LightPort2 = 0x12;
                 }
                 if (i == 2)
                 {
-                    SetEfCoTo(n.lightAl2);
+                    SetEffectAndColors(n.lightAl2);
                     Print_Light(n.lightAl2);
                     LightPort2 = 0x22;
                 }
@@ -448,20 +448,20 @@ namespace SELLANOR.Page.AeolusP2
             {
                 if (i == 0)
                 {
-                    SetEfCoTo(n.lightIn3);
+                    SetEffectAndColors(n.lightIn3);
                     Print_Light(n.lightIn3);
                     LightPort3 = 0x3;
                 }
                 if (i == 1)
                 {
-                    SetEfCoTo(n.lightOu3);
+                    SetEffectAndColors(n.lightOu3);
                     Print_Light(n.lightOu3);
                     LightPort3 = 0x13;
                 }
 
                 if (i == 2)
                 {
-                    SetEfCoTo(n.lightAl3);
+                    SetEffectAndColors(n.lightAl3);
                     Print_Light(n.lightAl3);
                     LightPort3 = 0x23;
                 }
@@ -471,20 +471,20 @@ namespace SELLANOR.Page.AeolusP2
             {
                 if (i == 0)
                 {
-                    SetEfCoTo(n.lightIn4);
+                    SetEffectAndColors(n.lightIn4);
                     Print_Light(n.lightIn4);
                     LightPort4 = 0x4;
                 }
                 if (i == 1)
                 {
-                    SetEfCoTo(n.lightOu4);
+                    SetEffectAndColors(n.lightOu4);
                     Print_Light(n.lightOu4);
                     LightPort4 = 0x14;
                 }
 
                 if (i == 2)
                 {
-                    SetEfCoTo(n.lightAl4);
+                    SetEffectAndColors(n.lightAl4);
                     Print_Light(n.lightAl4);
                     LightPort4 = 0x24;
                 }
@@ -495,7 +495,7 @@ namespace SELLANOR.Page.AeolusP2
                 Set_HubPort_Data(0, Get_HidNo_ToTxt(n.lightIn0.Ef[3]), Get_HidNo_ToTxt(n.lightOu0.Ef[3]), Get_HidNo_ToTxt(n.lightAl0.Ef[3]));
                 if (i == 0)
                 {
-                    SetEfCoTo(n.lightIn0);
+                    SetEffectAndColors(n.lightIn0);
                     Print_Light(n.lightIn0);
                     LightPort0 = 0x0; 
                     LightPort1 = 0x1; 
@@ -505,7 +505,7 @@ namespace SELLANOR.Page.AeolusP2
                 }
                 if (i == 1)
                 {
-                    SetEfCoTo(n.lightOu0);
+                    SetEffectAndColors(n.lightOu0);
                     Print_Light(n.lightOu0);
                     LightPort0 = 0x10;
                     LightPort1 = 0x11;
@@ -515,7 +515,7 @@ namespace SELLANOR.Page.AeolusP2
                 }
                 if (i == 2)
                 {
-                    SetEfCoTo(n.lightAl0);
+                    SetEffectAndColors(n.lightAl0);
                     Print_Light(n.lightAl0);
                     LightPort0 = 0x20;
                     LightPort1 = 0x21;
@@ -569,7 +569,7 @@ namespace SELLANOR.Page.AeolusP2
             Set_UiState(30 + i);
         }
 
-        void SetEfCoTo(HIDB534II.Light light)
+        void SetEffectAndColors(HIDB534II.Light light)
         {
             // Init_SetFw_Off is raised for the whole restore, so the SetMerge and
             // SetRainbowPattern calls below cannot trigger SetApply through Set_UiState. It is
@@ -591,7 +591,7 @@ namespace SELLANOR.Page.AeolusP2
             Init_Merge = Merge == 3 ? true : false;
             SetMerge(Init_Merge, 0);
 
-            Console.WriteLine("-003---SetEfCoTo-----{0}-{1}-", Merge, BeforeUiEf);
+            Console.WriteLine("-003---SetEffectAndColors-----{0}-{1}-", Merge, BeforeUiEf);
 
             // The colour buffer holds six RGB triples at offsets 1, 4, 7, 10, 13 and 16. SetApply
             // writes them back using the same layout.
@@ -948,8 +948,9 @@ namespace SELLANOR.Page.AeolusP2
         {
 
             // Nothing is sent before the first visible load reads the profile, and nothing is sent
-            // while SetEfCoTo or Get_NoteSetUI is pushing stored values into the controls. Without
-            // these checks, every control set during a restore would send a packet to the device.
+            // while SetEffectAndColors or Get_NoteSetUI is pushing stored values into the controls.
+            // Without these checks, every control set during a restore would send a packet to the
+            // device.
             if (Init_AeolusP2Light)
             {
                 return;
@@ -1744,14 +1745,15 @@ namespace SELLANOR.Page.AeolusP2
             Init_RainbowLook = false;
             Ch_Merge = 0;
             Init_Merge = false;
-            // Ch_Direction = 1 tells SetEfCoTo to take the direction stored in the saved byte.
-            // Codes that clear it use Init_Direction instead, which is 0, or 2 for codes 3 and 7.
+            // Ch_Direction = 1 tells SetEffectAndColors to take the direction stored in the saved
+            // byte. Codes that clear it use Init_Direction instead, which is 0, or 2 for codes 3
+            // and 7.
             Ch_Direction = 1;
             Init_Direction = 0;
             Init_Mode = 1;
 
             // Codes above 12 set Ch_Merge = 1. Ch_Merge is only reported in the log output of
-            // SetEfCoTo.
+            // SetEffectAndColors.
             if (b > 0xC)
             {
                 Ch_Merge = 1;
