@@ -1422,7 +1422,7 @@ namespace SELLANOR.Page
                         aeolusP2Tool = new AeolusP2Tool();
                         // The tool page needs aeolusP2Light to exist. It is created when B534
                         // arrives, or on the first visit to the light page.
-                        aeolusP2Tool.hook = new AeolusP2Tool.HoolQuantity(aeolusP2Light.HoolQuantity);
+                        aeolusP2Tool.hook = new AeolusP2Tool.HookQuantity(aeolusP2Light.HookQuantity);
                     }
                     contentControl2.Content = aeolusP2Tool;
                     break;

@@ -187,7 +187,7 @@ namespace SELLANOR.Page.AeolusP2
             winmain.ToolPage(0);
         }
 
-        public void HoolQuantity(int port, byte quantity)
+        public void HookQuantity(int port, byte quantity)
         {
             // A quantity is saved and sent only when it changes for that port. SetApply itself
             // skips sending until the page has loaded.

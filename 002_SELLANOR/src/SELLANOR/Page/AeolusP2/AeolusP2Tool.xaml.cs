@@ -14,8 +14,8 @@ namespace SELLANOR.Page.AeolusP2
         private AeolusP2Light aeolusP2Light;
         private Main winmain;
         //---------------風扇事件---
-        public HoolQuantity hook;
-        public delegate void HoolQuantity(int port, byte quantity);
+        public HookQuantity hook;
+        public delegate void HookQuantity(int port, byte quantity);
 
         /*讀出記錄*/
         public byte BeforeFanQuantity1 = 3;
