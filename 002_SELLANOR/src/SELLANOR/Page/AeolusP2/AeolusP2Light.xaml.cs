@@ -274,17 +274,17 @@ namespace SELLANOR.Page.AeolusP2
             {
                 if (n.LightPort0 == 0x20)
                 {
-                    SetCirvle(2, 0);
+                    SetCircle(2, 0);
                 }
 
                 if (n.LightPort0 == 0x10)
                 {
-                    SetCirvle(1, 0);
+                    SetCircle(1, 0);
                 }
 
                 if (n.LightPort0 == 0x0)
                 {
-                    SetCirvle(0, 0);
+                    SetCircle(0, 0);
                 }
             }
 
@@ -292,17 +292,17 @@ namespace SELLANOR.Page.AeolusP2
             {
                 if (n.LightPort1 == 0x21)
                 {
-                    SetCirvle(2, 0);
+                    SetCircle(2, 0);
                 }
 
                 if (n.LightPort1 == 0x11)
                 {
-                    SetCirvle(1, 0);
+                    SetCircle(1, 0);
                 }
 
                 if (n.LightPort1 == 0x1)
                 {
-                    SetCirvle(0, 0);
+                    SetCircle(0, 0);
                 }
             }
 
@@ -310,15 +310,15 @@ namespace SELLANOR.Page.AeolusP2
             {
                 if (n.LightPort2 == 0x22)
                 {
-                    SetCirvle(2, 0);
+                    SetCircle(2, 0);
                 }
                 if (n.LightPort2 == 0x12)
                 {
-                    SetCirvle(1, 0);
+                    SetCircle(1, 0);
                 }
                 if (n.LightPort2 == 0x2)
                 {
-                    SetCirvle(0, 0);
+                    SetCircle(0, 0);
                 }
             }
 
@@ -326,17 +326,17 @@ namespace SELLANOR.Page.AeolusP2
             {
                 if (n.LightPort3 == 0x23)
                 {
-                    SetCirvle(2, 0);
+                    SetCircle(2, 0);
                 }
 
                 if (n.LightPort3 == 0x13)
                 {
-                    SetCirvle(1, 0);
+                    SetCircle(1, 0);
                 }
 
                 if (n.LightPort3 == 0x3)
                 {
-                    SetCirvle(0, 0);
+                    SetCircle(0, 0);
                 }
             }
 
@@ -344,16 +344,16 @@ namespace SELLANOR.Page.AeolusP2
             {
                 if (n.LightPort4 == 0x24)
                 {
-                    SetCirvle(2, 0);
+                    SetCircle(2, 0);
                 }
                 if (n.LightPort4 == 0x14)
                 {
-                    SetCirvle(1, 0);
+                    SetCircle(1, 0);
                 }
 
                 if (n.LightPort4 == 0x4)
                 {
-                    SetCirvle(0, 0);
+                    SetCircle(0, 0);
                 }
             }
         }
@@ -361,10 +361,10 @@ namespace SELLANOR.Page.AeolusP2
         private void LockImgIcon_Click_Circle(object sender, RoutedEventArgs e)
         {
             var custs = Convert.ToInt32(((LockImgIcon)sender).Tag);
-            SetCirvle(custs, -1);
+            SetCircle(custs, -1);
         }
 
-        public void SetCirvle(int i, int view = -1)
+        public void SetCircle(int i, int view = -1)
         {
             if (view > -1)
             {
@@ -396,7 +396,7 @@ namespace SELLANOR.Page.AeolusP2
             Set_HubPort_Data(3, Get_HidNo_ToTxt(n.lightIn3.Ef[3]), Get_HidNo_ToTxt(n.lightOu3.Ef[3]), Get_HidNo_ToTxt(n.lightAl3.Ef[3]));
             Set_HubPort_Data(4, Get_HidNo_ToTxt(n.lightIn4.Ef[3]), Get_HidNo_ToTxt(n.lightOu4.Ef[3]), Get_HidNo_ToTxt(n.lightAl4.Ef[3]));
 
-            Console.WriteLine("-002---SetCirvle----{0}-{1}--", BeforePort, i);
+            Console.WriteLine("-002---SetCircle----{0}-{1}--", BeforePort, i);
 
             if (BeforePort == 1)
             {
