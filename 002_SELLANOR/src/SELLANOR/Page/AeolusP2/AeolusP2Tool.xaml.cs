@@ -82,7 +82,7 @@ namespace SELLANOR.Page.AeolusP2
         private void SetFan(int port,int Q, bool b = true)
         {
             StackPanel spane = new StackPanel();
-            void Louck()
+            void CheckRow()
             {
                 if (port == 1)
                 {
@@ -165,7 +165,7 @@ namespace SELLANOR.Page.AeolusP2
                 
 
             }
-            Louck();
+            CheckRow();
             if (!b)
             {
                 return;
