@@ -178,7 +178,7 @@ namespace SELLANOR.Page.AeolusP2
                     byte b = SetF[7];
                     // The RPM is a big-endian 16-bit value. For example, bytes 0x04, 0xB0 give
                     // 4*256 + 176 = 1200.
-                    int num = (int)BkF[2] * 256 + (int)BkF[3];
+                    int num = BkF[2] * 256 + BkF[3];
                     if (b == 1)
                     {
                         this.TextBlockRPM_Port1.Text = num.ToString();
@@ -575,16 +575,16 @@ namespace SELLANOR.Page.AeolusP2
             // 160-unit handle grids, and Ellipse_F is 192 wide, so this offset does not centre the
             // flat knob.
             int num = 80;
-            this.point_F_A.X = this.Ellipse_F.Margin.Left + (double)((float)num);
-            this.point_F_A.Y = this.Ellipse_F.Margin.Top + (double)((float)num);
-            this.point_1.X = this.Ellipse_1.Margin.Left + (double)((float)num);
-            this.point_1.Y = this.Ellipse_1.Margin.Top + (double)((float)num);
-            this.point_2.X = this.Ellipse_2.Margin.Left + (double)((float)num);
-            this.point_2.Y = this.Ellipse_2.Margin.Top + (double)((float)num);
-            this.point_3.X = this.Ellipse_3.Margin.Left + (double)((float)num);
-            this.point_3.Y = this.Ellipse_3.Margin.Top + (double)((float)num);
-            this.point_4.X = this.Ellipse_4.Margin.Left + (double)((float)num);
-            this.point_4.Y = this.Ellipse_4.Margin.Top + (double)((float)num);
+            this.point_F_A.X = this.Ellipse_F.Margin.Left + num;
+            this.point_F_A.Y = this.Ellipse_F.Margin.Top + num;
+            this.point_1.X = this.Ellipse_1.Margin.Left + num;
+            this.point_1.Y = this.Ellipse_1.Margin.Top + num;
+            this.point_2.X = this.Ellipse_2.Margin.Left + num;
+            this.point_2.Y = this.Ellipse_2.Margin.Top + num;
+            this.point_3.X = this.Ellipse_3.Margin.Left + num;
+            this.point_3.Y = this.Ellipse_3.Margin.Top + num;
+            this.point_4.X = this.Ellipse_4.Margin.Left + num;
+            this.point_4.Y = this.Ellipse_4.Margin.Top + num;
         }
 
         private int PointToRPMUI(System.Windows.Point p)
@@ -646,19 +646,19 @@ namespace SELLANOR.Page.AeolusP2
             double point2 = this.point_F_B.Y;
             // The knob is dropped silently, not clamped, when the pointer leaves the 8..508 by
             // 8..208 plot. A fast drag can therefore stop short of the edge.
-            if (point < (double)((float)num))
+            if (point < num)
             {
                 return;
             }
-            if (point > (double)((float)(this.Mw + num)))
+            if (point > this.Mw + num)
             {
                 return;
             }
-            if (point2 < (double)((float)num))
+            if (point2 < num)
             {
                 return;
             }
-            if (point2 > (double)((float)(this.Mh + num)))
+            if (point2 > this.Mh + num)
             {
                 return;
             }
@@ -669,7 +669,7 @@ namespace SELLANOR.Page.AeolusP2
         {
             // Ellipse_F is a 192-unit square, so subtracting Br (96) centres it on (X, Y); Br must
             // stay half of that size.
-            this.Ellipse_F.Margin = new System.Windows.Thickness(X - (double)((float)this.Br), Y - (double)((float)this.Br), 0.0, 0.0);
+            this.Ellipse_F.Margin = new System.Windows.Thickness(X - this.Br, Y - this.Br, 0.0, 0.0);
             this.point_F_A.X = X;
             this.point_F_A.Y = Y;
             this.Line_F1.Y1 = Y;
@@ -703,11 +703,11 @@ namespace SELLANOR.Page.AeolusP2
             Action<HIDB534II.PortFanRpm> action = delegate (HIDB534II.PortFanRpm portFan)
             {
                 portFan.mode = 1;
-                portFan.RPMf = (float)this.PointToRPM(this.point_F_A);
+                portFan.RPMf = this.PointToRPM(this.point_F_A);
                 portFan.XYf = this.point_F_A;
                 // Grpm is captured in the closure so the readout below can use the value computed
                 // inside the action.
-                Grpm = (double)this.PointToRPMUI(this.point_F_A) / 1.75;
+                Grpm = this.PointToRPMUI(this.point_F_A) / 1.75;
             };
             // Only the record of the currently selected port takes the new flat point.
             if (this.BeforePort == 0)
@@ -745,19 +745,19 @@ namespace SELLANOR.Page.AeolusP2
             // Mw + 8), and Y must stay inside 8..208. Any move outside these limits is ignored.
             if (this.EllipseInt == 1)
             {
-                if (point < (double)((float)num3))
+                if (point < num3)
                 {
                     return;
                 }
-                if (point > this.point_2.X - (double)num)
+                if (point > this.point_2.X - num)
                 {
                     return;
                 }
-                if (point2 < (double)((float)num3))
+                if (point2 < num3)
                 {
                     return;
                 }
-                if (point2 > (double)((float)(this.Mh + num2)))
+                if (point2 > this.Mh + num2)
                 {
                     return;
                 }
@@ -781,19 +781,19 @@ namespace SELLANOR.Page.AeolusP2
             }
             if (this.EllipseInt == 2)
             {
-                if (point < this.point_1.X + (double)num3)
+                if (point < this.point_1.X + num3)
                 {
                     return;
                 }
-                if (point > this.point_3.X - (double)num)
+                if (point > this.point_3.X - num)
                 {
                     return;
                 }
-                if (point2 < (double)((float)num3))
+                if (point2 < num3)
                 {
                     return;
                 }
-                if (point2 > (double)((float)(this.Mh + num2)))
+                if (point2 > this.Mh + num2)
                 {
                     return;
                 }
@@ -815,19 +815,19 @@ namespace SELLANOR.Page.AeolusP2
             }
             if (this.EllipseInt == 3)
             {
-                if (point < this.point_2.X + (double)num3)
+                if (point < this.point_2.X + num3)
                 {
                     return;
                 }
-                if (point > this.point_4.X - (double)num)
+                if (point > this.point_4.X - num)
                 {
                     return;
                 }
-                if (point2 < (double)((float)num3))
+                if (point2 < num3)
                 {
                     return;
                 }
-                if (point2 > (double)((float)(this.Mh + num2)))
+                if (point2 > this.Mh + num2)
                 {
                     return;
                 }
@@ -849,19 +849,19 @@ namespace SELLANOR.Page.AeolusP2
             }
             if (this.EllipseInt == 4)
             {
-                if (point < this.point_3.X + (double)num3)
+                if (point < this.point_3.X + num3)
                 {
                     return;
                 }
-                if (point > (double)((float)(this.Mw + 8)))
+                if (point > this.Mw + 8)
                 {
                     return;
                 }
-                if (point2 < (double)((float)num3))
+                if (point2 < num3)
                 {
                     return;
                 }
-                if (point2 > (double)((float)(this.Mh + num2)))
+                if (point2 > this.Mh + num2)
                 {
                     return;
                 }
@@ -897,14 +897,14 @@ namespace SELLANOR.Page.AeolusP2
             {
                 // Mv == 2 is a push from a neighbouring point. Only the height follows, and the
                 // point keeps its own X, so the temperature it stands for does not change.
-                this.Ellipse_1.Margin = new System.Windows.Thickness(this.point_1.X - (double)((float)num), Y - (double)((float)num), 0.0, 0.0);
+                this.Ellipse_1.Margin = new System.Windows.Thickness(this.point_1.X - num, Y - num, 0.0, 0.0);
                 this.point_1.Y = Y;
                 this.Line_1.Y1 = Y;
                 this.Line_1.Y2 = Y;
                 this.Line_2.Y1 = Y;
                 return;
             }
-            this.Ellipse_1.Margin = new System.Windows.Thickness(X - (double)((float)num), Y - (double)((float)num), 0.0, 0.0);
+            this.Ellipse_1.Margin = new System.Windows.Thickness(X - num, Y - num, 0.0, 0.0);
             this.point_1.X = X;
             this.point_1.Y = Y;
             this.Line_1.Y1 = Y;
@@ -922,13 +922,13 @@ namespace SELLANOR.Page.AeolusP2
             int num = 80;
             if (Mv == 2)
             {
-                this.Ellipse_2.Margin = new System.Windows.Thickness(this.point_2.X - (double)((float)num), Y - (double)((float)num), 0.0, 0.0);
+                this.Ellipse_2.Margin = new System.Windows.Thickness(this.point_2.X - num, Y - num, 0.0, 0.0);
                 this.point_2.Y = Y;
                 this.Line_2.Y2 = Y;
                 this.Line_3.Y1 = Y;
                 return;
             }
-            this.Ellipse_2.Margin = new System.Windows.Thickness(X - (double)((float)num), Y - (double)((float)num), 0.0, 0.0);
+            this.Ellipse_2.Margin = new System.Windows.Thickness(X - num, Y - num, 0.0, 0.0);
             this.point_2.X = X;
             this.point_2.Y = Y;
             this.Line_2.X2 = X;
@@ -945,13 +945,13 @@ namespace SELLANOR.Page.AeolusP2
             int num = 80;
             if (Mv == 2)
             {
-                this.Ellipse_3.Margin = new System.Windows.Thickness(this.point_3.X - (double)((float)num), Y - (double)((float)num), 0.0, 0.0);
+                this.Ellipse_3.Margin = new System.Windows.Thickness(this.point_3.X - num, Y - num, 0.0, 0.0);
                 this.point_3.Y = Y;
                 this.Line_3.Y2 = Y;
                 this.Line_4.Y1 = Y;
                 return;
             }
-            this.Ellipse_3.Margin = new System.Windows.Thickness(X - (double)((float)num), Y - (double)((float)num), 0.0, 0.0);
+            this.Ellipse_3.Margin = new System.Windows.Thickness(X - num, Y - num, 0.0, 0.0);
             this.point_3.X = X;
             this.point_3.Y = Y;
             this.Line_3.X2 = X;
@@ -968,13 +968,13 @@ namespace SELLANOR.Page.AeolusP2
             int num = 80;
             if (Mv == 2)
             {
-                this.Ellipse_4.Margin = new System.Windows.Thickness(this.point_4.X - (double)((float)num), Y - (double)((float)num), 0.0, 0.0);
+                this.Ellipse_4.Margin = new System.Windows.Thickness(this.point_4.X - num, Y - num, 0.0, 0.0);
                 this.point_4.Y = Y;
                 this.Line_4.Y2 = Y;
                 this.Line_5.Y1 = Y;
                 return;
             }
-            this.Ellipse_4.Margin = new System.Windows.Thickness(X - (double)((float)num), Y - (double)((float)num), 0.0, 0.0);
+            this.Ellipse_4.Margin = new System.Windows.Thickness(X - num, Y - num, 0.0, 0.0);
             this.point_4.X = X;
             this.point_4.Y = Y;
             this.Line_4.X2 = X;
@@ -1009,14 +1009,14 @@ namespace SELLANOR.Page.AeolusP2
                 portFan.Te4 = this.PointToTEM(this.point_4);
                 // The readouts use PointToRPMUI / 1.75, while the stored RPM1..RPM4 use the banded
                 // PointToRPM. The text shown can therefore differ from the value that is saved.
-                Grpm = (double)this.PointToRPMUI(this.point_1) / 1.75;
-                Grpm2 = (double)this.PointToRPMUI(this.point_2) / 1.75;
-                Grpm3 = (double)this.PointToRPMUI(this.point_3) / 1.75;
-                Grpm4 = (double)this.PointToRPMUI(this.point_4) / 1.75;
-                Gtem = (double)portFan.Te1;
-                Gtem2 = (double)portFan.Te2;
-                Gtem3 = (double)portFan.Te3;
-                Gtem4 = (double)portFan.Te4;
+                Grpm = this.PointToRPMUI(this.point_1) / 1.75;
+                Grpm2 = this.PointToRPMUI(this.point_2) / 1.75;
+                Grpm3 = this.PointToRPMUI(this.point_3) / 1.75;
+                Grpm4 = this.PointToRPMUI(this.point_4) / 1.75;
+                Gtem = portFan.Te1;
+                Gtem2 = portFan.Te2;
+                Gtem3 = portFan.Te3;
+                Gtem4 = portFan.Te4;
                 portFan.XY1 = this.point_1;
                 portFan.XY2 = this.point_2;
                 portFan.XY3 = this.point_3;
@@ -1195,23 +1195,23 @@ namespace SELLANOR.Page.AeolusP2
         {
             if (this.BeforePort == 0)
             {
-                this.SetCustomize((int)this.P0.mode, 0);
+                this.SetCustomize(this.P0.mode, 0);
             }
             if (this.BeforePort == 1)
             {
-                this.SetCustomize((int)this.P1.mode, 0);
+                this.SetCustomize(this.P1.mode, 0);
             }
             if (this.BeforePort == 2)
             {
-                this.SetCustomize((int)this.P2.mode, 0);
+                this.SetCustomize(this.P2.mode, 0);
             }
             if (this.BeforePort == 3)
             {
-                this.SetCustomize((int)this.P3.mode, 0);
+                this.SetCustomize(this.P3.mode, 0);
             }
             if (this.BeforePort == 4)
             {
-                this.SetCustomize((int)this.P4.mode, 0);
+                this.SetCustomize(this.P4.mode, 0);
             }
         }
 
@@ -1356,29 +1356,29 @@ namespace SELLANOR.Page.AeolusP2
             this.Line_F1D.X1 = this.point_F_A.X;
             this.Line_F1D.X2 = this.point_F_A.X;
             this.Line_F1D.Y1 = this.point_F_A.Y;
-            this.TextFrpm.Text = ((double)this.PointToRPMUI(this.point_F_A) / 1.75).ToString("0") + " RPM";
+            this.TextFrpm.Text = (this.PointToRPMUI(this.point_F_A) / 1.75).ToString("0") + " RPM";
             this.Ellipse_1_Dg.Margin = new System.Windows.Thickness(this.point_1.X - 44.0, -58.0, 0.0, 0.0);
             this.Ellipse_1_Dl.X1 = this.point_1.X;
             this.Ellipse_1_Dl.X2 = this.point_1.X;
-            this.TextDpwm1.Text = ((double)this.PointToRPMUI(this.point_1) / 1.75).ToString("0") + " RPM";
+            this.TextDpwm1.Text = (this.PointToRPMUI(this.point_1) / 1.75).ToString("0") + " RPM";
             this.TextDt1.Text = this.PointToTEM(this.point_1).ToString("0");
             this.TextDtem1.Text = ((this.window.Temperature == 1) ? "°C" : "°F");
             this.Ellipse_2_Dg.Margin = new System.Windows.Thickness(this.point_2.X - 44.0, -58.0, 0.0, 0.0);
             this.Ellipse_2_Dl.X1 = this.point_2.X;
             this.Ellipse_2_Dl.X2 = this.point_2.X;
-            this.TextDpwm2.Text = ((double)this.PointToRPMUI(this.point_2) / 1.75).ToString("0") + " RPM";
+            this.TextDpwm2.Text = (this.PointToRPMUI(this.point_2) / 1.75).ToString("0") + " RPM";
             this.TextDt2.Text = this.PointToTEM(this.point_2).ToString("0");
             this.TextDtem2.Text = ((this.window.Temperature == 1) ? "°C" : "°F");
             this.Ellipse_3_Dg.Margin = new System.Windows.Thickness(this.point_3.X - 44.0, -58.0, 0.0, 0.0);
             this.Ellipse_3_Dl.X1 = this.point_3.X;
             this.Ellipse_3_Dl.X2 = this.point_3.X;
-            this.TextDpwm3.Text = ((double)this.PointToRPMUI(this.point_3) / 1.75).ToString("0") + " RPM";
+            this.TextDpwm3.Text = (this.PointToRPMUI(this.point_3) / 1.75).ToString("0") + " RPM";
             this.TextDt3.Text = this.PointToTEM(this.point_3).ToString("0");
             this.TextDtem3.Text = ((this.window.Temperature == 1) ? "°C" : "°F");
             this.Ellipse_4_Dg.Margin = new System.Windows.Thickness(this.point_4.X - 44.0, -58.0, 0.0, 0.0);
             this.Ellipse_4_Dl.X1 = this.point_4.X;
             this.Ellipse_4_Dl.X2 = this.point_4.X;
-            this.TextDpwm4.Text = ((double)this.PointToRPMUI(this.point_4) / 1.75).ToString("0") + " RPM";
+            this.TextDpwm4.Text = (this.PointToRPMUI(this.point_4) / 1.75).ToString("0") + " RPM";
             this.TextDt4.Text = this.PointToTEM(this.point_4).ToString("0");
             this.TextDtem4.Text = ((this.window.Temperature == 1) ? "°C" : "°F");
         }
@@ -1723,7 +1723,7 @@ namespace SELLANOR.Page.AeolusP2
                     this.Border_MBSyncBottom.Visibility = Visibility.Collapsed;
                     // Turning PWM off re-applies the current port to restore its highlights, then
                     // saves and sends.
-                    this.Set_UiState((int)this.BeforePort);
+                    this.Set_UiState(this.BeforePort);
                     this.SaveAndSend(6);
                     break;
             }
@@ -1735,7 +1735,7 @@ namespace SELLANOR.Page.AeolusP2
                     this.Grid_Graph.Visibility = Visibility.Collapsed;
                     this.StackPanel_GraphList.Visibility = Visibility.Hidden;
                     // rpm -1 updates only the mode icon and label, not the RPM text.
-                    this.SetHubPortData((int)this.BeforePort, 1, -1);
+                    this.SetHubPortData(this.BeforePort, 1, -1);
                     this.SaveAndSend(21);
                     return;
                 case 22:
@@ -1743,7 +1743,7 @@ namespace SELLANOR.Page.AeolusP2
                     this.Grid_Flat.Visibility = Visibility.Collapsed;
                     this.Grid_Graph.Visibility = Visibility.Visible;
                     this.StackPanel_GraphList.Visibility = Visibility.Visible;
-                    this.SetHubPortData((int)this.BeforePort, 2, -1);
+                    this.SetHubPortData(this.BeforePort, 2, -1);
                     this.SaveAndSend(22);
                     // Selects the stored sensor of the current port. That choice reaches
                     // SaveAndSend through SetCpu and is saved after mode 2 is recorded above.
@@ -1793,7 +1793,7 @@ namespace SELLANOR.Page.AeolusP2
         {
             // Same centring as FlatXY: Br (96) is half of Ellipse_F's 192-unit size, so the knob
             // lands centred on (X, Y).
-            this.Ellipse_F.Margin = new System.Windows.Thickness(X - (double)((float)this.Br), Y - (double)((float)this.Br), 0.0, 0.0);
+            this.Ellipse_F.Margin = new System.Windows.Thickness(X - this.Br, Y - this.Br, 0.0, 0.0);
             this.point_F_A.X = X;
             this.point_F_A.Y = Y;
             this.Line_F1.Y1 = Y;
