@@ -826,15 +826,15 @@ namespace SELLANOR.Page.ChioneVA
             MenuPump = 0;
             foreach (CPUID.SENSOR s in FanRPM)
             {
-                MenuItem_(s.sensorName, MenuPump, MenuItem_Fan, MenuItem_Click_VaFanSpeedMenu);
-                MenuItem_(s.sensorName, MenuPump, MenuItem_Pump, MenuItem_Click_VaPumpSpeedMenu);
+                AddMenuItem(s.sensorName, MenuPump, MenuItem_Fan, MenuItem_Click_VaFanSpeedMenu);
+                AddMenuItem(s.sensorName, MenuPump, MenuItem_Pump, MenuItem_Click_VaPumpSpeedMenu);
                 MenuFan++;
                 MenuPump++;
             }
             foreach (CPUID.SENSOR s in FanPWM)
             {
-                MenuItem_(s.sensorName, MenuPump, MenuItem_Pump, MenuItem_Click_VaPumpSpeedMenu);
-                MenuItem_(s.sensorName, MenuPump, MenuItem_Fan, MenuItem_Click_VaFanSpeedMenu);
+                AddMenuItem(s.sensorName, MenuPump, MenuItem_Pump, MenuItem_Click_VaPumpSpeedMenu);
+                AddMenuItem(s.sensorName, MenuPump, MenuItem_Fan, MenuItem_Click_VaFanSpeedMenu);
                 MenuFan++;
                 MenuPump++;
             }
@@ -2489,7 +2489,7 @@ namespace SELLANOR.Page.ChioneVA
         /// pulls the first entry up by 15. The "MenuItem_TXT" style must be found among the
         /// resources, or FindResource throws.
         /// </summary>
-        public void MenuItem_(string Name, int Item, MenuItem menuItem, RoutedEventHandler routed)
+        public void AddMenuItem(string Name, int Item, MenuItem menuItem, RoutedEventHandler routed)
         {
             this.Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Normal, new ThreadStart(
             delegate
