@@ -37,10 +37,10 @@ namespace SELLANOR.Page.ChioneVA
         /// Last digit bytes sent in a temperature report. The CPU and GPU paths share them, so a
         /// report is only sent when the shown value actually changes.
         /// </summary>
-        private byte TempH = (byte)0;
-        private byte TempL = (byte)0;
-        private byte TempLl = (byte)0;
-        private byte TempD = (byte)0;
+        private byte TempH = 0;
+        private byte TempL = 0;
+        private byte TempLl = 0;
+        private byte TempD = 0;
         private int FwH = 0;
         private int FwL = 0;
         private Thread ThreadFan;
@@ -66,11 +66,11 @@ namespace SELLANOR.Page.ChioneVA
         /// Flags packed into the 0x60 report by USB_60H_VA. A value of 1 means the matching
         /// checkbox is checked; the on-screen parts are shown when the flag is 0.
         /// </summary>
-        private byte StnLightOnOf_Fan = (byte)1;
-        private byte StnLightOnOf_Pum = (byte)1;
-        private byte StnLightOnOf_Whi = (byte)1;
-        private byte StnLightOnOf_Blu = (byte)1; 
-        private byte StnLightOnOf_Lig = (byte)1;
+        private byte StnLightOnOf_Fan = 1;
+        private byte StnLightOnOf_Pum = 1;
+        private byte StnLightOnOf_Whi = 1;
+        private byte StnLightOnOf_Blu = 1; 
+        private byte StnLightOnOf_Lig = 1;
         /// <summary>
         /// 0 shows the reading with one decimal place and lights the dot segment; 1 converts it to
         /// a whole number.
@@ -320,7 +320,7 @@ namespace SELLANOR.Page.ChioneVA
 
             // Report layout: a leading 0 byte, command 99 (0x63), three digit bytes, the dot byte,
             // then padding.
-            byte[] arr63H = { (byte)0, (byte)99, tempH, tempL, tempLl, tempD, (byte)0, (byte)0, (byte)0 };
+            byte[] arr63H = { 0, 99, tempH, tempL, tempLl, tempD, 0, 0, 0 };
             hid.USB_63H(arr63H);
         }
         /// <summary>
@@ -394,7 +394,7 @@ namespace SELLANOR.Page.ChioneVA
 
             TempD = tempD;
 
-            byte[] arr63H = { (byte)0, (byte)99, tempH, tempL, tempLl, tempD, (byte)0, (byte)0, (byte)0 };
+            byte[] arr63H = { 0, 99, tempH, tempL, tempLl, tempD, 0, 0, 0 };
             hid.USB_63H(arr63H);
             
         }
@@ -931,9 +931,9 @@ namespace SELLANOR.Page.ChioneVA
         {
             TextBoxVaFanSpeedInputNo.Text = user.c.FanSpeedRPM.ToString();
             TextBoxVaPumpSpeedInputNo.Text = user.c.PumpSpeedRPM.ToString();
-            byte[] arr62H = { (byte)0, (byte)0x62, (byte)0, (byte)0, 0, 0, 0, 0, 0 };
+            byte[] arr62H = { 0, 0x62, 0, 0, 0, 0, 0, 0, 0 };
             hid.USB_62H(arr62H);
-            byte[] arr61H = { (byte)0, (byte)0x61, (byte)0, (byte)0, 0, 0, 0, 0, 0 };
+            byte[] arr61H = { 0, 0x61, 0, 0, 0, 0, 0, 0, 0 };
             hid.USB_61H(arr61H);
         }
 
@@ -2194,7 +2194,7 @@ namespace SELLANOR.Page.ChioneVA
             // { 0xFF, 0xC0, 0, 0, 0 }.
             byte[] p = NoToByByte(tempFanValInt);
 
-            byte[] arr61H = { (byte)0, (byte)0x61, p[0], p[1], p[2], p[3], p[4], (byte)0, (byte)0 };
+            byte[] arr61H = { 0, 0x61, p[0], p[1], p[2], p[3], p[4], 0, 0 };
 
             hid.USB_61H(arr61H);
 
@@ -2236,7 +2236,7 @@ namespace SELLANOR.Page.ChioneVA
 
             byte[] p = NoToByByte(tempFanValInt);
 
-            byte[] arr61H = { (byte)0, (byte)0x62, p[0], p[1], p[2], p[3], p[4], (byte)0, (byte)0 };
+            byte[] arr61H = { 0, 0x62, p[0], p[1], p[2], p[3], p[4], 0, 0 };
 
             hid.USB_62H(arr61H);
         }
@@ -2498,15 +2498,15 @@ namespace SELLANOR.Page.ChioneVA
                 if (Item == 0)
                 {
                     menuItem.Items.Clear();
-                    menuItemCHIlD.Margin = new Thickness(0, (double)-15, 0, 0);
+                    menuItemCHIlD.Margin = new Thickness(0, -15, 0, 0);
                 }
                 menuItemCHIlD.Style = (Style)this.FindResource("MenuItem_TXT");
-                menuItemCHIlD.Width = (double)216;
-                menuItemCHIlD.Height = (double)34;
-                menuItemCHIlD.Header = (object)Name;
+                menuItemCHIlD.Width = 216;
+                menuItemCHIlD.Height = 34;
+                menuItemCHIlD.Header = Name;
                 // The handler decides whether a click selects the fan sensor or the pump sensor.
                 menuItemCHIlD.Click += routed;
-                menuItem.Items.Add((object)menuItemCHIlD);
+                menuItem.Items.Add(menuItemCHIlD);
             }));
 
         }
@@ -2663,7 +2663,7 @@ namespace SELLANOR.Page.ChioneVA
         /// </summary>
         public void USB_61H_VA(byte BYTE1, byte BYTE2, byte BYTE3, byte BYTE4, byte BYTE5)
         {
-            byte[] arr61H = { (byte)0, (byte)0x61, BYTE1, BYTE2, BYTE3, BYTE4, BYTE5, (byte)0, (byte)0 };
+            byte[] arr61H = { 0, 0x61, BYTE1, BYTE2, BYTE3, BYTE4, BYTE5, 0, 0 };
             hid.USB_61H(arr61H);
         }
 
@@ -2673,7 +2673,7 @@ namespace SELLANOR.Page.ChioneVA
         /// </summary>
         public void USB_60H_VA()
         {
-            byte[] arr60H = { (byte)0, (byte)0x60, (byte)0, StnLightOnOf_Fan, StnLightOnOf_Pum, StnLightOnOf_Whi, StnLightOnOf_Blu, StnLightOnOf_Lig, (byte)0 };
+            byte[] arr60H = { 0, 0x60, 0, StnLightOnOf_Fan, StnLightOnOf_Pum, StnLightOnOf_Whi, StnLightOnOf_Blu, StnLightOnOf_Lig, 0 };
             hid.USB_60H(arr60H);
         }
 
@@ -2682,7 +2682,7 @@ namespace SELLANOR.Page.ChioneVA
         /// </summary>
         public void USB_62H_VA(byte BYTE1, byte BYTE2, byte BYTE3, byte BYTE4, byte BYTE5)
         {
-            byte[] arr62H = { (byte)0, (byte)0x62, BYTE1, BYTE2, BYTE3, BYTE4, BYTE5, (byte)0, (byte)0 };
+            byte[] arr62H = { 0, 0x62, BYTE1, BYTE2, BYTE3, BYTE4, BYTE5, 0, 0 };
             hid.USB_62H(arr62H);
         }
 
