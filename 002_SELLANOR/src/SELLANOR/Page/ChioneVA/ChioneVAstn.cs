@@ -2236,9 +2236,9 @@ namespace SELLANOR.Page.ChioneVA
 
             byte[] p = NoToByByte(tempFanValInt);
 
-            byte[] arr61H = { 0, 0x62, p[0], p[1], p[2], p[3], p[4], 0, 0 };
+            byte[] arr62H = { 0, 0x62, p[0], p[1], p[2], p[3], p[4], 0, 0 };
 
-            hid.USB_62H(arr61H);
+            hid.USB_62H(arr62H);
         }
         /// <summary>
         /// Packs a 0..100 percent into five bar bytes, one step per five percent, with the most
