@@ -554,7 +554,7 @@ namespace SELLANOR.Page
             public bool Open()
             {
                
-                void rw()
+                void OpenStream()
                 {
 
                     rw_device = HidSharp.DeviceList.Local.GetHidDeviceOrNull(vendorID: _vid, productID: _pid);
@@ -576,7 +576,7 @@ namespace SELLANOR.Page
                         }
                     }
                 }
-                void de()
+                void OpenHandleByVidPid()
                 {
 
                     foreach (var device in HidSharp.DeviceList.Local.GetHidDevices())
@@ -612,19 +612,19 @@ namespace SELLANOR.Page
                    
 
                 }
-                void de2FileName()
+                void OpenHandleByFileName()
                 {
                    
                     _handle = CreateFile(_fileName, FileAccess.ReadWrite, FileShare.ReadWrite, (IntPtr)0,
                           FileMode.Open, EFileAttributes.Overlapped, (IntPtr)0);
 
                 }
-                rw();
+                OpenStream();
 
                 if (_fileName.Length == 0)
-                    de();
+                    OpenHandleByVidPid();
                 else
-                    de2FileName();
+                    OpenHandleByFileName();
 
                 Console.WriteLine("HidTransport64X Open");
                 Console.WriteLine($"_stream {_stream}");
