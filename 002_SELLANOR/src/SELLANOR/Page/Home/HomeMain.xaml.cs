@@ -306,7 +306,7 @@ namespace SELLANOR.Page.Home
             }));
         }
 
-        public void SetVe(int mod)
+        public void ApplySetting(int mod)
         {
             winmain = (Main)Application.Current.Properties["winmain"];
 

@@ -104,8 +104,8 @@ namespace SELLANOR.Page.Setting
             // Windows' startup approval rather than the saved file.
             winmain.AutoRun = nAutoRun;
 
-            // Each Set* call with view 0 writes the current value back through SetVe before it
-            // updates the control, so opening the page re-saves every setting.
+            // Each Set* call with view 0 writes the current value back through ApplySetting before
+            // it updates the control, so opening the page re-saves every setting.
             SetTem(winmain.Temperature, 0);
             SetAuto(winmain.AutoRun == 2, 0);
             SetMin(winmain.Minimize == 2, 0);
@@ -121,7 +121,7 @@ namespace SELLANOR.Page.Setting
         /// </summary>
         public void SetTem(int i, int view = -1)
         {
-            SetVe(i);
+            ApplySetting(i);
             if (view == -1) return;
             if (i == 1) RadioButtonTemC.IsChecked = true;
             if (i == 2) RadioButtonTemF.IsChecked = true;
@@ -136,7 +136,7 @@ namespace SELLANOR.Page.Setting
         }
         public void SetAuto(bool b, int view = -1)
         {
-            SetVe(b ? 10 : 11);
+            ApplySetting(b ? 10 : 11);
             if (view == -1) return;
             CheckBox_Auto.IsChecked = b;
         }
@@ -150,13 +150,13 @@ namespace SELLANOR.Page.Setting
         }
         public void SetMin(bool b, int view = -1)
         {
-            SetVe(b ? 20 : 21);
+            ApplySetting(b ? 20 : 21);
             if (view == -1) return;
             CheckBox_Min.IsChecked = b;
         }
         public void SetLog(bool b, int view = -1)
         {
-            SetVe(b ? 30 : 31);
+            ApplySetting(b ? 30 : 31);
             if (view == -1) return;
             CheckBox_Log.IsChecked = b;
         }
@@ -168,10 +168,10 @@ namespace SELLANOR.Page.Setting
         /// temperature unit, and the tens digit picks setting 2, 3 or 4. A units digit of 0 stores
         /// 2 (on) and 1 stores 1 (off). Unlisted codes do nothing.
         /// </summary>
-        public void SetVe(int mod)
+        public void ApplySetting(int mod)
         {
-            // Re-read on every call because SetVe can run from control clicks before InitUi has
-            // cached winmain.
+            // Re-read on every call because ApplySetting can run from control clicks before InitUi
+            // has cached winmain.
             winmain = (Main)Application.Current.Properties["winmain"];
 
             switch (mod)

@@ -178,8 +178,8 @@ namespace SELLANOR.Page.Setting
         }
 
         /// <summary>
-        /// mod matches the first argument SetVe passes. no is 1 for off and 2 for on, or 1 for C
-        /// and 2 for F. Unknown mod values still rewrite the file.
+        /// mod matches the first argument ApplySetting passes. no is 1 for off and 2 for on, or 1
+        /// for C and 2 for F. Unknown mod values still rewrite the file.
         /// </summary>
         public void HookSetting(int mod, int no)
         {
