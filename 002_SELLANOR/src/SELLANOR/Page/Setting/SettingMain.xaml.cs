@@ -65,13 +65,13 @@ namespace SELLANOR.Page.Setting
         }
         public void SetItem(int i, int view = -1)
         {
-            SetV(i);
+            ShowItemPage(i);
             if (view == -1) return;
             if (i == 1) RadioButton_Gen.IsChecked = true;
             if (i == 2) RadioButton_Ver.IsChecked = true;
             if (i == 3) RadioButton_VerOem.IsChecked = true;
         }
-        public void SetV(int mod)
+        public void ShowItemPage(int mod)
         {
             switch (mod)
             {
