@@ -164,7 +164,7 @@ namespace SELLANOR.Page.AtlasDigitalDisplay
         /// Restarts blinking and device polling after ExitControl. Only the flash timer is
         /// restarted; the temperature check timer is not recreated here.
         /// </summary>
-        public void Re()
+        public void Restart()
         {
             if (flashTimer == null)
             {

@@ -80,7 +80,7 @@ namespace SELLANOR.Page.AtlasDigitalDisplay2
             hid.B538_SetStop();
             clockTimer?.Stop();
         }
-        public void Re()//#1
+        public void Restart()//#1
         {
         }
 
