@@ -422,7 +422,7 @@ namespace SELLANOR.Page.AtlasDigitalDisplay
         /// </summary>
         private void CPUTemp_UpdateUISubscribe(byte digit3, byte digit4, byte digit5, byte digit6)
         {
-            if (hid.Covert_InitC == (byte)0)
+            if (hid.Covert_InitC == 0)
             {
                 // The value is stored before the visibility check so the alarm check still sees
                 // fresh readings while the control is hidden.

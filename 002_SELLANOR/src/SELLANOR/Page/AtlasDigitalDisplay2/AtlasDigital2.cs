@@ -381,7 +381,7 @@ namespace SELLANOR.Page.AtlasDigitalDisplay2
                     DefaultTemperatureThresholdF = (int)newThreshold;
                     // The Fahrenheit to Celsius conversion also truncates, so 195 °F gives 163 * 5
                     // / 9 = 90 °C, and converting back gives 194, not the 195 typed.
-                    DefaultTemperatureThreshold = (int)((DefaultTemperatureThresholdF - 32) * 5 / 9);
+                    DefaultTemperatureThreshold = (DefaultTemperatureThresholdF - 32) * 5 / 9;
                 }
                 // Only the Celsius value is stored on the device object; the Fahrenheit value is
                 // always rebuilt from it.

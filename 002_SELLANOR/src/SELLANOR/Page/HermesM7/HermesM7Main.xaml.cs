@@ -939,12 +939,12 @@ namespace SELLANOR.Page.HermesM7
                 {
                     if (HID == 1)
                     {
-                        hIDB541.USB_090B((float)Number, 1, TempN, 1);
+                        hIDB541.USB_090B(Number, 1, TempN, 1);
 
                     }
                     if (HID == 2)
                     {
-                        hIDB542.USB_090B((float)Number, 1, TempN, 1);
+                        hIDB542.USB_090B(Number, 1, TempN, 1);
 
                     }
 
@@ -953,12 +953,12 @@ namespace SELLANOR.Page.HermesM7
                 {
                     if (HID == 1)
                     {
-                        hIDB541.USB_090B((float)Number, 1, TempN, 2);
+                        hIDB541.USB_090B(Number, 1, TempN, 2);
 
                     }
                     if (HID == 2)
                     {
-                        hIDB542.USB_090B((float)Number, 1, TempN, 2);
+                        hIDB542.USB_090B(Number, 1, TempN, 2);
                     }
                 }
 
