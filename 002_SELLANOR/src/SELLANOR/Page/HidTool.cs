@@ -280,7 +280,7 @@ namespace SELLANOR.Page
                 Thread.Sleep(500);
 
                 
-                if (HidIntPtr != System.IntPtr.Zero && ((IntPtr)HidIntPtr).ToInt64() != -1)
+                if (HidIntPtr != System.IntPtr.Zero && HidIntPtr.ToInt64() != INVALID_HANDLE_VALUE)
                 {
                     if (!CloseHandle(HidIntPtr))
                     {
