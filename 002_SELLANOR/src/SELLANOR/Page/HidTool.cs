@@ -311,7 +311,6 @@ namespace SELLANOR.Page
 
             if (HidBool)
             {
-                IntPtr get = HidIntPtr;
                 HidD_SetFeature(HidIntPtr, data, data.Length);
             }
 
@@ -333,7 +332,6 @@ namespace SELLANOR.Page
                 int len = data.Length;
                 reback = new byte[len];
 
-                IntPtr get = HidIntPtr;
                 HidD_SetFeature(HidIntPtr, data, len);
 
                 HidD_GetFeature(HidIntPtr, reback, len);
@@ -362,7 +360,6 @@ namespace SELLANOR.Page
 
                 reback = new byte[len];
 
-                IntPtr get = HidIntPtr;
                 HidD_SetFeature(HidIntPtr, data, len);
                 HidD_GetFeature(HidIntPtr, data, len);
             }
@@ -373,7 +370,6 @@ namespace SELLANOR.Page
         }
         public void SetOutputReport(byte[] reportBuffer)
         {
-            IntPtr get = HidIntPtr;
             HidD_SetOutputReport(HidIntPtr, reportBuffer, (uint)reportBuffer.Length);
             return;
 
