@@ -8,7 +8,7 @@ using Xunit;
 namespace ProgramTests
 {
     /// <summary>
-    /// The Switch Utility's start rules: the StartupApproved check (Ch) and the ClassRegedit
+    /// The Switch Utility's start rules: the StartupApproved check (ReadAutoRunMode) and the ClassRegedit
     /// settings under HKCU.
     /// </summary>
     public class SwitchUtilityTests
@@ -19,7 +19,7 @@ namespace ProgramTests
         }
 
         [Fact]
-        public void Ch_ReadsTheFirstByteOfTheStartupApprovedEntry()
+        public void ReadAutoRunMode_ReadsTheFirstByteOfTheStartupApprovedEntry()
         {
             var crr = new ClassRegeditRun();
             void Approved(byte[] value)
@@ -36,10 +36,10 @@ namespace ProgramTests
             try
             {
                 Approved(null);
-                Assert.Equal(-1, crr.Ch());
+                Assert.Equal(-1, crr.ReadAutoRunMode());
 
                 Approved(new byte[] { 3, 0, 0, 0 });
-                Assert.Equal(3, crr.Ch());
+                Assert.Equal(3, crr.ReadAutoRunMode());
             }
             finally
             {

@@ -16,9 +16,9 @@ namespace ZENRILIN_Switch_Utility
             OEMManager.SetCurrent(OEMManager.OEMRegistry.GA);
             int i;
 
-            // Ch returns the first byte of this app's StartupApproved entry, or -1 when the entry
+            // ReadAutoRunMode returns the first byte of this app's StartupApproved entry, or -1 when the entry
             // is absent; 1 and 3 both lead to an immediate shutdown.
-            i = crr.Ch();
+            i = crr.ReadAutoRunMode();
             if(i == 1)
             {
                 Current.Shutdown();

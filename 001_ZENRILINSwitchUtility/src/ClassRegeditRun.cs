@@ -22,7 +22,7 @@ namespace ZENRILIN_Switch_Utility
         /// Returns -1 when no StartupApproved entry exists; otherwise returns the first byte of the
         /// binary value, which callers compare with 1 and 3.
         /// </summary>
-        public int Ch()
+        public int ReadAutoRunMode()
         {
             int R = -1;
 

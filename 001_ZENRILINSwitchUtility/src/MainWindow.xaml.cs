@@ -111,7 +111,7 @@ namespace ZENRILIN_Switch_Utility
 
             // Same StartupApproved check as in App.OnStartup; codes 1 and 3 close this window
             // without creating ProcessCmd.
-            i = crr.Ch();
+            i = crr.ReadAutoRunMode();
             Console.WriteLine($"appAllPath: i == {appAllPath} : {i}");
             if(i == 1)
             {
