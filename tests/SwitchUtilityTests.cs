@@ -24,7 +24,7 @@ namespace ProgramTests
             var crr = new ClassRegeditRun();
             void Approved(byte[] value)
             {
-                using (var key = Registry.CurrentUser.CreateSubKey(crr.pathTy))
+                using (var key = Registry.CurrentUser.CreateSubKey(crr.path_StartupApprovedRun))
                 {
                     if (value == null) key.DeleteValue(OEMManager.Current.SWITCH_NAME, false);
                     else key.SetValue(OEMManager.Current.SWITCH_NAME, value, RegistryValueKind.Binary);
@@ -32,7 +32,7 @@ namespace ProgramTests
             }
 
             object saved;
-            using (var key = Registry.CurrentUser.CreateSubKey(crr.pathTy)) saved = key.GetValue(OEMManager.Current.SWITCH_NAME);
+            using (var key = Registry.CurrentUser.CreateSubKey(crr.path_StartupApprovedRun)) saved = key.GetValue(OEMManager.Current.SWITCH_NAME);
             try
             {
                 Approved(null);

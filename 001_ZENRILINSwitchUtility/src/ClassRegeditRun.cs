@@ -10,11 +10,11 @@ namespace ZENRILIN_Switch_Utility
     public class ClassRegeditRun
     {
         public String path => @"SOFTWARE\Microsoft\Windows\CurrentVersion\Run";
-        public String pathTy = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Explorer\StartupApproved\Run";
+        public String path_StartupApprovedRun = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Explorer\StartupApproved\Run";
 
 
         Microsoft.Win32.RegistryKey Key;
-        Microsoft.Win32.RegistryKey KeyTy;
+        Microsoft.Win32.RegistryKey KeyStartupApproved;
 
         private string name => OEMManager.Current.SWITCH_NAME;
 
@@ -26,19 +26,19 @@ namespace ZENRILIN_Switch_Utility
         {
             int R = -1;
 
-            KeyTy = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(pathTy);
+            KeyStartupApproved = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(path_StartupApprovedRun);
 
             // The cast throws when the value exists but is not REG_BINARY.
-            byte[] Re = (byte[])KeyTy.GetValue(name);
+            byte[] Re = (byte[])KeyStartupApproved.GetValue(name);
             if (Re == null)
             {
-                // This early return skips KeyTy.Close, leaving the key to be released by the
+                // This early return skips KeyStartupApproved.Close, leaving the key to be released by the
                 // runtime.
                 return -1;
             }
             R = Re[0];
 
-            KeyTy.Close();
+            KeyStartupApproved.Close();
 
             return R;
         }

@@ -102,7 +102,7 @@ namespace SELLANOR.Class
             Key2.SetValue(name_ZENRILIN_Switch_Utility, MyMsg);
             Key2.Close();
         }
-        RegistryKey KeyTy;
+        RegistryKey KeyStartupApproved;
 
         /// <summary>
         /// 讀取「開機時自動啟動」設定狀態。
@@ -131,9 +131,9 @@ namespace SELLANOR.Class
 /// </summary>
 public int Ch0()
         {
-            KeyTy = Registry.LocalMachine.CreateSubKey(path_StartupApprovedRun);
+            KeyStartupApproved = Registry.LocalMachine.CreateSubKey(path_StartupApprovedRun);
 
-            byte[] MyMsg = (byte[])KeyTy.GetValue(name_ZENRILIN_Switch_Utility);
+            byte[] MyMsg = (byte[])KeyStartupApproved.GetValue(name_ZENRILIN_Switch_Utility);
             int rs = -1;
             if (MyMsg == null)
             {
@@ -141,7 +141,7 @@ public int Ch0()
             }
 
             rs = MyMsg[0];
-            KeyTy.Close();
+            KeyStartupApproved.Close();
             return rs;
 
         }
