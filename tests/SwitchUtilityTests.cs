@@ -53,7 +53,7 @@ namespace ProgramTests
             var reg = new ClassRegedit { path = @"Software\ProgramTests\" + Guid.NewGuid().ToString("N") };
             try
             {
-                Assert.False(reg.Chack("Minimize"));
+                Assert.False(reg.Check("Minimize"));
                 Assert.Equal(2, reg.Read("AutoRun"));
 
                 reg.Writer("AutoRun", 5);

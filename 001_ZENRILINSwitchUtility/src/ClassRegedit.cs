@@ -14,7 +14,7 @@ namespace ZENRILIN_Switch_Utility
         Microsoft.Win32.RegistryKey Key;
 
         /// <summary>
-        /// Overwrites all three defaults at once, so any stored value is reset whenever Chack finds
+        /// Overwrites all three defaults at once, so any stored value is reset whenever Check finds
         /// its name missing.
         /// </summary>
         public void Init()
@@ -30,7 +30,7 @@ namespace ZENRILIN_Switch_Utility
         /// Returns whether the value already existed; when it did not, every default is written, so
         /// a later read sees a value.
         /// </summary>
-        public bool Chack(string name = "AutoRun")
+        public bool Check(string name = "AutoRun")
         {
             bool Exist;
 
@@ -53,7 +53,7 @@ namespace ZENRILIN_Switch_Utility
         }
 
         /// <summary>
-        /// Returns 0 when the value is still absent after Chack, for example a name that Init does
+        /// Returns 0 when the value is still absent after Check, for example a name that Init does
         /// not write.
         /// </summary>
         public int Read(string name = "AutoRun")
@@ -61,7 +61,7 @@ namespace ZENRILIN_Switch_Utility
             int A = 0x00;
 
 
-            Chack(name);
+            Check(name);
 
             Key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(path, true);
             if (Key.GetValue(name) != null)

@@ -39,7 +39,7 @@ namespace ZENRILIN_Switch_Utility
         /// <summary>
         /// 测试用代码
         /// </summary>
-        public void Fand()
+        public void Find()
         {
             foreach (string pth1 in GetQuickFromFolder(systemStartPath, appAllPath))
             {
