@@ -77,10 +77,10 @@ namespace ProgramTests
             var temperature = new Class_Temperature();
             Assert.Equal(98, temperature.cTof(37));
 
-            // The drive bars: nothing is picked before Updata, nor past the last drive.
+            // The drive bars: nothing is picked before Update, nor past the last drive.
             var drives = new Class_DriveInfo();
             Assert.Null(drives.GetNo(0));
-            int count = drives.Updata();
+            int count = drives.Update();
             Assert.Equal(System.IO.DriveInfo.GetDrives().Length, count);
             Assert.Null(drives.GetNo(count));
             if (count > 0)

@@ -22,7 +22,7 @@ namespace SELLANOR.Class
         /// Call this before GetNo. The constructor leaves DrivesLength at 0, so until then GetNo
         /// returns null for every index.
         /// </summary>
-        public int Updata()
+        public int Update()
         {
             allDrives = DriveInfo.GetDrives();
 

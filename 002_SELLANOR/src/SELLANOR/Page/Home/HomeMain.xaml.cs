@@ -159,7 +159,7 @@ namespace SELLANOR.Page.Home
         public void DriveInit()
         {
             StackPanel_Drive.Children.Clear();
-            DriveInfoNo = DriveInfo.Updata();
+            DriveInfoNo = DriveInfo.Update();
 
             for (int i = 0; i < DriveInfoNo; i++)
             {
