@@ -129,7 +129,7 @@ namespace SELLANOR.Class
 /// Same read as ReadAutoRunMode, but through the default view. CreateSubKey also creates the key if
 /// it is missing.
 /// </summary>
-public int Ch0()
+public int ReadAutoRunMode0()
         {
             KeyStartupApproved = Registry.LocalMachine.CreateSubKey(path_StartupApprovedRun);
 
