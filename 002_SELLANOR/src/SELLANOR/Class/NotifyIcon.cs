@@ -80,22 +80,22 @@ namespace SELLANOR.Class
                 return;
             }
             // A minimized window is restored here. Otherwise the window is shown as if hidden.
-            if (MinToNor())
+            if (MinimizedToNormal())
             {
                 return;
             }
-            HIDToNor();
+            HiddenToNormal();
         }
         private void open_Click(object sender, EventArgs e)
         {
             if (this.startWindow != null)
                 this.startWindow.isScreenReopened = false;
 
-            if (MinToNor())
+            if (MinimizedToNormal())
             {
                 return;
             }
-            HIDToNor();
+            HiddenToNormal();
         }
         /// <summary>
         /// CloseWork runs before the icon is disposed and before the application shuts down.
@@ -113,7 +113,7 @@ namespace SELLANOR.Class
             System.Windows.Application.Current.Shutdown();
         }
 
-        private bool MinToNor()
+        private bool MinimizedToNormal()
         {
             if (this.startWindow == null) return false;
             // True only when the window was minimized; the return value tells the caller whether
@@ -136,7 +136,7 @@ namespace SELLANOR.Class
             }
             return isNormal;
         }
-        private bool HIDToNor()
+        private bool HiddenToNormal()
         {
             if (this.startWindow == null) return false;
             IntPtr startMainWindow = FindWindow(null, startWindow.Title);
