@@ -2014,7 +2014,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                         {
                             // The bundled image is sent before the firmware file so that the LCD
                             // shows it while the update runs.
-                            this.PlayBGResouse("pack://application:,,,/Update.jpg", nLCDDisplayWidth, nLCDDisplayHeight);
+                            this.PlayBGResource("pack://application:,,,/Update.jpg", nLCDDisplayWidth, nLCDDisplayHeight);
                             UpdateFirmwareFile(strClockBGImageFile);
                         }
                         else if (fileExtension == ".mp4")
@@ -2079,7 +2079,7 @@ namespace SELLANOR.Page.MainLCDDisplay
         /// <param name="filePath"></param>
         /// <param name="newWidth"></param>
         /// <param name="newHeight"></param>
-        private void PlayBGResouse(string filePath, int newWidth, int newHeight)
+        private void PlayBGResource(string filePath, int newWidth, int newHeight)
         {
             if (_messenger != null && _messenger.Status() == true)
             {

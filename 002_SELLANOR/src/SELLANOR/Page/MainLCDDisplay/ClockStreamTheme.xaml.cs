@@ -1787,7 +1787,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                 {
                     // The update image is shown through the background packet path before the
                     // firmware is sent.
-                    PlayBGResouse("pack://application:,,,/Update.jpg", nLCDDisplayWidth, nLCDDisplayHeight);
+                    PlayBGResource("pack://application:,,,/Update.jpg", nLCDDisplayWidth, nLCDDisplayHeight);
                     UpdateFirmwareFile(strClockBGImageFile);
                 }
                 else if (extension == ".mp4")
@@ -1826,7 +1826,7 @@ namespace SELLANOR.Page.MainLCDDisplay
         /// <summary>
         /// Only still images and mp4 are handled. Errors are swallowed.
         /// </summary>
-        private void PlayBGResouse(string filePath, int newWidth, int newHeight)
+        private void PlayBGResource(string filePath, int newWidth, int newHeight)
         {
             if (_messenger == null || !_messenger.Status())
                 return;

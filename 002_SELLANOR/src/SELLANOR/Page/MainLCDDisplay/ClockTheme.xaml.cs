@@ -1127,7 +1127,7 @@ namespace SELLANOR.Page.MainLCDDisplay
 
                     if (fileExtension == ".zip")
                     {
-                        this.PlayBGResouse("pack://application:,,,/Update.jpg", nLCDDisplayWidth, nLCDDisplayHeight);
+                        this.PlayBGResource("pack://application:,,,/Update.jpg", nLCDDisplayWidth, nLCDDisplayHeight);
                         this.UpdateFirmwareFile(this.strClockBGImageFile);
                         return;
                     }
@@ -1183,7 +1183,7 @@ namespace SELLANOR.Page.MainLCDDisplay
             {
             }
         }
-        private void PlayBGResouse(string filePath, int newWidth, int newHeight)
+        private void PlayBGResource(string filePath, int newWidth, int newHeight)
         {
             if (this._messenger == null || !this._messenger.Status())
             {

@@ -1409,7 +1409,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                         {
                             // The update picture is queued to the screen before the firmware
                             // transfer starts, so it is sent first.
-                            PlayBGResouse("pack://application:,,,/Update.jpg", nLCDDisplayWidth, nLCDDisplayHeight);
+                            PlayBGResource("pack://application:,,,/Update.jpg", nLCDDisplayWidth, nLCDDisplayHeight);
                             UpdateFirmwareFile(this.videoFilePath);
                             return;
                         }
@@ -1592,7 +1592,7 @@ namespace SELLANOR.Page.MainLCDDisplay
             }
             return false;
         }
-        private void PlayBGResouse(string filePath, int newWidth, int newHeight)
+        private void PlayBGResource(string filePath, int newWidth, int newHeight)
         {
             if (_messenger != null && _messenger.Status())
             {
