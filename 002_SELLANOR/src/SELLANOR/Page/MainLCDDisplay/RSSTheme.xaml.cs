@@ -374,7 +374,7 @@ namespace SELLANOR.Page.MainLCDDisplay
             // Both timers are stopped and dropped, so a later StartTheme creates them again from
             // the saved settings.
             stopRSSTimer();
-            stopRSSUpdteTimer();
+            stopRSSUpdateTimer();
         }
 
         public void StartTheme(DalsaVio.SerialMessenger messenger)
@@ -477,7 +477,7 @@ namespace SELLANOR.Page.MainLCDDisplay
             // Timers start only after the brushes above are set, because every tick draws with
             // them.
             startRSSTimer();
-            startRSSUpdteTimer();
+            startRSSUpdateTimer();
         }
 
         public void Messenger_DataReceived(int returncode, long lQueueSN, string ReceivedMessage)
@@ -547,8 +547,8 @@ namespace SELLANOR.Page.MainLCDDisplay
                     // headline waits a full interval after the immediate draw in LoadRssFeed.
                     startRSSTimer();
 
-                    stopRSSUpdteTimer();
-                    startRSSUpdteTimer();
+                    stopRSSUpdateTimer();
+                    startRSSUpdateTimer();
                 }
             }
         }
@@ -833,7 +833,7 @@ namespace SELLANOR.Page.MainLCDDisplay
             }
         }
 
-        private void startRSSUpdteTimer()
+        private void startRSSUpdateTimer()
         {
             if (RSSUpdateTimer == null)
             {
@@ -854,7 +854,7 @@ namespace SELLANOR.Page.MainLCDDisplay
             }
         }
 
-        private void stopRSSUpdteTimer()
+        private void stopRSSUpdateTimer()
         {
             if (RSSUpdateTimer != null)
             {
