@@ -1628,7 +1628,7 @@ namespace SELLANOR.Page.MainLCDDisplay
         }
         private void StartCreateEmptyImageThumbnailList(string folderPath, ObservableCollection<ImageData> imageCollection, Dictionary<string, ImageData> imageCache)
         {
-            var framimageCollectionesw = Stopwatch.StartNew();
+            var frameSw = Stopwatch.StartNew();
             GACommonMedia.EnsureDirectoryExists(folderPath);
             var files = new[] { "*.png", "*.jpg", "*.jpeg", "*.bmp" }
                     .SelectMany(ext => Directory.EnumerateFiles(folderPath, ext, SearchOption.TopDirectoryOnly))
@@ -1659,8 +1659,8 @@ namespace SELLANOR.Page.MainLCDDisplay
                     Console.WriteLine($"AuraLCDMain:StartCreateEmptyImageThumbnailList({currentCount}/{totalFiles}) Execution time: {ImgSw.ElapsedMilliseconds} Milliseconds");
                     currentCount++;
                 }
-                framimageCollectionesw.Stop();
-                Console.WriteLine($"AuraLCDMain:StartCreateEmptyImageThumbnailList({totalFiles}) Total execution time: {framimageCollectionesw.ElapsedMilliseconds} Milliseconds");
+                frameSw.Stop();
+                Console.WriteLine($"AuraLCDMain:StartCreateEmptyImageThumbnailList({totalFiles}) Total execution time: {frameSw.ElapsedMilliseconds} Milliseconds");
         }
         private void LoadImageFile2(string filePath, ImageData imageCacheItem, int maxDimension = 80)
         {

@@ -1098,7 +1098,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                     {
                         // 明確指定為 int 型別
                         int brightness = myFWInfo.Brightness; // 範圍 80
-                        int roate = myFWInfo.Degree;
+                        int degree = myFWInfo.Degree;
                         int nMode = myFWInfo.Mode;
                         int osd = myFWInfo.OsdState;
                         string os = myFWInfo.OS;
@@ -1158,8 +1158,8 @@ namespace SELLANOR.Page.MainLCDDisplay
                             settingsManager.SetDWordValue("Timeout", (int)value);
 
                         }
-                        RotateDirValue = roate;
-                        switch (roate)
+                        RotateDirValue = degree;
+                        switch (degree)
                         {
                             case 0:
                                 if (radioDegree1.IsChecked != true)
@@ -1184,7 +1184,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                         // 新增：套用實際亮度與方向
                         SetBrightnessRotate();
                         //option
-                        settingsManager.SetDWordValue("Degree", (int)roate);
+                        settingsManager.SetDWordValue("Degree", (int)degree);
                         settingsManager.SetDWordValue("Mode", (int)nMode);
                         //mode
                         ModeSetting = (int)nMode;

@@ -1023,17 +1023,17 @@ namespace SELLANOR.Page.MainLCDDisplay
         {
             if (!string.IsNullOrEmpty(colorString))
             {
-                var kk = new System.Windows.Media.SolidColorBrush((System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString(colorString));
+                var brush = new System.Windows.Media.SolidColorBrush((System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString(colorString));
 
                 foreach (var uiElement in uiElements)
                 {
                     if (uiElement is Control control) // 確保是 WPF 控制項
                     {
-                        control.Background = kk;
+                        control.Background = brush;
                     }
                     else if (uiElement is System.Windows.Controls.TextBlock textBlock)
                     {
-                        textBlock.Foreground = kk;
+                        textBlock.Foreground = brush;
                     }
                 }
             }
@@ -3373,7 +3373,7 @@ namespace SELLANOR.Page.MainLCDDisplay
             r.Tag = Pn;
             // Files whose path contains "Default_" are built-in backgrounds; they get the style
             // without a delete action.
-            bool i5 = Pn.IndexOf("Default_") == -1 ? false : true;
+            bool isDefault = Pn.IndexOf("Default_") == -1 ? false : true;
 
             // i == 1 wires single click to select and double click to select and apply at once.
             if (i == 1)
@@ -3385,7 +3385,7 @@ namespace SELLANOR.Page.MainLCDDisplay
             RadioButton R = new RadioButton();
             R.Style = (Style)FindResource("RadioButton-LCD-LISTImageDelete");
             R.Tag = Pn;
-            if (i5)
+            if (isDefault)
             {
                 R.Style = (Style)FindResource("RadioButton-LCD-LISTImageDeleteNull");
             }

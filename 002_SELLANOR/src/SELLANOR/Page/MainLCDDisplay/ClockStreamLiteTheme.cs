@@ -3151,13 +3151,13 @@ namespace SELLANOR.Page.MainLCDDisplay
 
                         dialog.DoneClicked += Dialog_DoneClicked;
 
-                        var parentWindowxx = Window.GetWindow(this);
-                        if (parentWindowxx != null)
+                        var parentWindow = Window.GetWindow(this);
+                        if (parentWindow != null)
                         {
-                            dialog.Owner = parentWindowxx;
+                            dialog.Owner = parentWindow;
                             dialog.WindowStartupLocation = WindowStartupLocation.Manual;
-                            dialog.Left = parentWindowxx.Left + (parentWindowxx.Width - dialog.Width) / 2;
-                            dialog.Top = parentWindowxx.Top + (parentWindowxx.Height - dialog.Height) / 2;
+                            dialog.Left = parentWindow.Left + (parentWindow.Width - dialog.Width) / 2;
+                            dialog.Top = parentWindow.Top + (parentWindow.Height - dialog.Height) / 2;
                         }
 
                         bool? result = dialog.ShowDialog();

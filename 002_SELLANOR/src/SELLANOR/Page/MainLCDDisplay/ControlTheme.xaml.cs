@@ -68,7 +68,7 @@ namespace SELLANOR.Page.MainLCDDisplay
 
         string strMainName = "";
 
-        int TT = 1;
+        int testVideoIndex = 1;
 
 
         long lCurrentQueueSN = 0;
@@ -1050,12 +1050,12 @@ namespace SELLANOR.Page.MainLCDDisplay
         {
             System.Collections.Generic.List<string> d = Directory.EnumerateFiles(@"C:\Users\demo_user\Desktop\LCDTest20231227\TestFile\video", "*.mp4", SearchOption.TopDirectoryOnly).ToList();
             System.Console.WriteLine(string.Format("0: Test4Button_Click() :Find:{0} : count: {1}", @"C:\Users\demo_user\Desktop\LCDTest20231227\TestFile\video", d.Count));
-            // TT cycles through the folder's files and wraps to 0 after the last one.
-            if (d.Count == TT)
+            // testVideoIndex cycles through the folder's files and wraps to 0 after the last one.
+            if (d.Count == testVideoIndex)
             {
-                TT = 0;
+                testVideoIndex = 0;
             }
-            string file = d[TT];
+            string file = d[testVideoIndex];
             MediaPlayer mp = new MediaPlayer();
             {
                 {
@@ -1110,8 +1110,8 @@ namespace SELLANOR.Page.MainLCDDisplay
                             try
                             {
                                 backgroundImage.Source = renderTargetBitmap;
-                                System.Console.WriteLine(string.Format("0: Test4Button_Click() :Get:{0}:{1}x{2}{3}", TT, videoWidth, videoHeight, file));
-                                TT++;
+                                System.Console.WriteLine(string.Format("0: Test4Button_Click() :Get:{0}:{1}x{2}{3}", testVideoIndex, videoWidth, videoHeight, file));
+                                testVideoIndex++;
                             }
                             finally
                             {

@@ -2087,7 +2087,7 @@ namespace SELLANOR.Page.MainLCDDisplay
             radioButton.Tag = Pn;
             // Files whose path contains "Default_" are bundled and show no delete icon. Deletion
             // is also refused for them.
-            bool IND = Pn.IndexOf("Default_") == -1 ? false : true;
+            bool isDefault = Pn.IndexOf("Default_") == -1 ? false : true;
             if (i == 1)
             {
                 radioButton.Click += RadioButton_Click_BkImg;
@@ -2097,7 +2097,7 @@ namespace SELLANOR.Page.MainLCDDisplay
             RadioButton radioButtond = new RadioButton();
             radioButtond.Style = (Style)(this.FindResource("RadioButton-LCD-LISTImageDelete"));
             radioButtond.Tag = Pn;
-            if (IND)
+            if (isDefault)
             {
                 radioButtond.Style = (Style)(this.FindResource("RadioButton-LCD-LISTImageDeleteNull"));
             }

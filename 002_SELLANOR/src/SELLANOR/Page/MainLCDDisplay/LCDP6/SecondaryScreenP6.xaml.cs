@@ -18,7 +18,7 @@ namespace SELLANOR.Page.MainLCDDisplay.LCDP6
         private Main winmain;
         private SerialMessenger messenger;
         private MultiVisualHostLCDP6 multiVisualHostLCDP6;
-        private MultiVisualHostLCDP6.InfoItem IsInfoItem;
+        private MultiVisualHostLCDP6.InfoItem selectedInfoItem;
         private string APP_PATH = AppDomain.CurrentDomain.SetupInformation.ApplicationBase;
         private string Mp4Path = "";
         private string ImgPath = "";
@@ -115,7 +115,7 @@ namespace SELLANOR.Page.MainLCDDisplay.LCDP6
             backgroundImage.Source = null;
         }
 
-        public void hookSetting(MultiVisualHostLCDP6.LayerItem no)
+        public void hookSetting(MultiVisualHostLCDP6.LayerItem layerItem)
         {
             void XYorder(double X, double Y)
             {
@@ -198,19 +198,19 @@ namespace SELLANOR.Page.MainLCDDisplay.LCDP6
                 FontFamily_Title.Text = Font;
             }
 
-            void InFontSize(double NameSize, double DataSiz, double UnitSize)
+            void InFontSize(double NameSize, double DataSize, double UnitSize)
             {
                 Size_Title.Text = NameSize.ToString();
-                Data_Title.Text = DataSiz.ToString();
+                Data_Title.Text = DataSize.ToString();
                 Unit_Title.Text = UnitSize.ToString();
             }
 
             // This is cleared before anything is loaded, because the loaders below set the text
             // boxes and their TextChanged handlers would otherwise write the new layer's values
             // into the previously selected item.
-            IsInfoItem = null;   // 先清空
+            selectedInfoItem = null;   // 先清空
 
-            if (no is MultiVisualHostLCDP6.InfoItem infoItem)
+            if (layerItem is MultiVisualHostLCDP6.InfoItem infoItem)
             {
                 XYorder(infoItem.X, infoItem.Y);
                 Information(infoItem);
@@ -222,7 +222,7 @@ namespace SELLANOR.Page.MainLCDDisplay.LCDP6
                 // This is assigned only after all fields are loaded, so the echoes from
                 // TextChanged reach no item; a layer that is not an InfoItem leaves nothing
                 // selected for editing.
-                IsInfoItem = infoItem;   // ✅ 這裡才指定
+                selectedInfoItem = infoItem;   // ✅ 這裡才指定
             }
         }
 
@@ -256,8 +256,8 @@ namespace SELLANOR.Page.MainLCDDisplay.LCDP6
 
         private void UpdateLayerX(double x)
         {
-            if (IsInfoItem == null) return;
-            IsInfoItem.X = x;
+            if (selectedInfoItem == null) return;
+            selectedInfoItem.X = x;
         }
 
         private void Y_order_PreviewTextInput(object sender, TextCompositionEventArgs e)
@@ -284,8 +284,8 @@ namespace SELLANOR.Page.MainLCDDisplay.LCDP6
 
         private void UpdateLayerY(double y)
         {
-            if (IsInfoItem == null) return;
-            IsInfoItem.Y = y;
+            if (selectedInfoItem == null) return;
+            selectedInfoItem.Y = y;
         }
 
         private void TextBoxText_TextChanged(object sender, TextChangedEventArgs e)
@@ -295,8 +295,8 @@ namespace SELLANOR.Page.MainLCDDisplay.LCDP6
 
         private void UpdateLayerText(string Text)
         {
-            if (IsInfoItem == null) return;
-            IsInfoItem.Text = Text;
+            if (selectedInfoItem == null) return;
+            selectedInfoItem.Text = Text;
         }
 
         private void ColorTextR_Title_PreviewTextInput(object sender, TextCompositionEventArgs e)
@@ -325,15 +325,15 @@ namespace SELLANOR.Page.MainLCDDisplay.LCDP6
             }
         }
 
-        private void UpdateLayerColorTextR(byte B)
+        private void UpdateLayerColorTextR(byte R)
         {
-            if (IsInfoItem == null) return;
+            if (selectedInfoItem == null) return;
             // The cast assumes the item's colour is a SolidColorBrush; alpha and the other two
             // channels are kept from the current colour.
-            Color srcColor = ((SolidColorBrush)IsInfoItem.color).Color;
+            Color srcColor = ((SolidColorBrush)selectedInfoItem.color).Color;
 
-            if (IsInfoItem != null)
-                IsInfoItem.color = new SolidColorBrush(Color.FromArgb(srcColor.A, B, srcColor.G, srcColor.B));
+            if (selectedInfoItem != null)
+                selectedInfoItem.color = new SolidColorBrush(Color.FromArgb(srcColor.A, R, srcColor.G, srcColor.B));
         }
 
         private void ColorTextG_Title_PreviewTextInput(object sender, TextCompositionEventArgs e)
@@ -360,10 +360,10 @@ namespace SELLANOR.Page.MainLCDDisplay.LCDP6
 
         private void UpdateLayerColorTextG(byte G)
         {
-            if (IsInfoItem == null) return;
-            Color srcColor = ((SolidColorBrush)IsInfoItem.color).Color;
-            if (IsInfoItem != null)
-                IsInfoItem.color = new SolidColorBrush(Color.FromArgb(srcColor.A, srcColor.R, G, srcColor.B));
+            if (selectedInfoItem == null) return;
+            Color srcColor = ((SolidColorBrush)selectedInfoItem.color).Color;
+            if (selectedInfoItem != null)
+                selectedInfoItem.color = new SolidColorBrush(Color.FromArgb(srcColor.A, srcColor.R, G, srcColor.B));
         }
 
         private void ColorTextB_Title_PreviewTextInput(object sender, TextCompositionEventArgs e)
@@ -390,11 +390,11 @@ namespace SELLANOR.Page.MainLCDDisplay.LCDP6
 
         private void UpdateLayerColorTextB(byte B)
         {
-            if (IsInfoItem == null) return;
-            Color srcColor = ((SolidColorBrush)IsInfoItem.color).Color;
+            if (selectedInfoItem == null) return;
+            Color srcColor = ((SolidColorBrush)selectedInfoItem.color).Color;
 
-            if (IsInfoItem != null)
-                IsInfoItem.color = new SolidColorBrush(Color.FromArgb(srcColor.A, srcColor.R, srcColor.G, B));
+            if (selectedInfoItem != null)
+                selectedInfoItem.color = new SolidColorBrush(Color.FromArgb(srcColor.A, srcColor.R, srcColor.G, B));
         }
 
         private void TextBlock_MouseDown_Title(object sender, MouseButtonEventArgs e)
@@ -420,8 +420,8 @@ namespace SELLANOR.Page.MainLCDDisplay.LCDP6
 
         private void UpdateLayerFont(string Font)
         {
-            if (IsInfoItem == null) return;
-            IsInfoItem.Font = Font;
+            if (selectedInfoItem == null) return;
+            selectedInfoItem.Font = Font;
         }
 
         private void Size_Title_PreviewTextInput(object sender, TextCompositionEventArgs e)
@@ -449,8 +449,8 @@ namespace SELLANOR.Page.MainLCDDisplay.LCDP6
 
         private void UpdateLayerFontSize(double i)
         {
-            if (IsInfoItem == null) return;
-            IsInfoItem.NameSize = i;
+            if (selectedInfoItem == null) return;
+            selectedInfoItem.NameSize = i;
         }
 
         private void Data_Title_PreviewTextInput(object sender, TextCompositionEventArgs e)
@@ -476,8 +476,8 @@ namespace SELLANOR.Page.MainLCDDisplay.LCDP6
 
         private void UpdateLayerFontSizeData(double i)
         {
-            if (IsInfoItem == null) return;
-            IsInfoItem.DataSize = i;
+            if (selectedInfoItem == null) return;
+            selectedInfoItem.DataSize = i;
         }
 
         private void Unit_Title_PreviewTextInput(object sender, TextCompositionEventArgs e)
@@ -503,8 +503,8 @@ namespace SELLANOR.Page.MainLCDDisplay.LCDP6
 
         private void UpdateLayerFontSizeUnit(double i)
         {
-            if (IsInfoItem == null) return;
-            IsInfoItem.UnitSize = i;
+            if (selectedInfoItem == null) return;
+            selectedInfoItem.UnitSize = i;
         }
 
         public void HookCPUidData(List<CPUID.SENSOR> sourceScrollViewer)
@@ -539,7 +539,7 @@ namespace SELLANOR.Page.MainLCDDisplay.LCDP6
         private void RadioButton_ClickInfor(object sender, RoutedEventArgs e)
         {
             // Without a selected InfoItem, a click only moves the radio check and binds nothing.
-            if (IsInfoItem == null) return;
+            if (selectedInfoItem == null) return;
 
             RadioButton rb = (RadioButton)sender;
             int tag0 = Convert.ToInt32(rb.Tag);
@@ -547,11 +547,11 @@ namespace SELLANOR.Page.MainLCDDisplay.LCDP6
             // The text is written to the item directly, so the TextBoxText box keeps showing its
             // previous value.
             UpdateLayerText(sensorItem.UiText + $" {sensorItem.deviceIndex} : {sensorItem.sensorIndex}");
-            IsInfoItem.Device = sensorItem.deviceIndex;
-            IsInfoItem.Sensor = sensorItem.sensorIndex;
-            IsInfoItem.DeviceName = sensorItem.deviceName;
-            IsInfoItem.SensorName = sensorItem.sensorName;
-            IsInfoItem.DeviceId = sensorItem.deviceNo;
+            selectedInfoItem.Device = sensorItem.deviceIndex;
+            selectedInfoItem.Sensor = sensorItem.sensorIndex;
+            selectedInfoItem.DeviceName = sensorItem.deviceName;
+            selectedInfoItem.SensorName = sensorItem.sensorName;
+            selectedInfoItem.DeviceId = sensorItem.deviceNo;
         }
 }
 }
