@@ -256,14 +256,14 @@ namespace SELLANOR.Page.MainLCDDisplay
             if(settingsManager != null)
             {
                 string resolution = GallaRo.DeviceResolutionMap.GetResolutionByPid(pid);
-                string resouceVideo = Path.Combine(GallaRo.AppLocalPaths.ResourceFolder, resolution, "Video");
-                string resouceImage = Path.Combine(GallaRo.AppLocalPaths.ResourceFolder, resolution, "Image");
+                string resourceVideo = Path.Combine(GallaRo.AppLocalPaths.ResourceFolder, resolution, "Video");
+                string resourceImage = Path.Combine(GallaRo.AppLocalPaths.ResourceFolder, resolution, "Image");
 
                 settingsManager.SetStringValue("Pid", pid);
                 settingsManager.SetStringValue("Config", GallaRo.AppLocalPaths.ConfigFolder);
                 settingsManager.SetStringValue("Log", GallaRo.AppLocalPaths.LogFolder);
-                settingsManager.SetStringValue("VideoPath", resouceVideo);
-                settingsManager.SetStringValue("ImagePath", resouceImage);
+                settingsManager.SetStringValue("VideoPath", resourceVideo);
+                settingsManager.SetStringValue("ImagePath", resourceImage);
             }
         }
 

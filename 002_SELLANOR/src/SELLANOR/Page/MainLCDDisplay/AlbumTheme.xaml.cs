@@ -66,9 +66,9 @@ namespace SELLANOR.Page.MainLCDDisplay
             InitializeComponent();
             strUSB_pid = szPID;
 
-            string szResulution = DeviceResolutionMap.GetResolutionByPid(strUSB_pid);
-            _VideoPath_now = Path.Combine(AppLocalPaths.ResourceFolder, szResulution, "video");
-            _ImagePath_now = Path.Combine(AppLocalPaths.ResourceFolder, szResulution, "image");
+            string szResolution = DeviceResolutionMap.GetResolutionByPid(strUSB_pid);
+            _VideoPath_now = Path.Combine(AppLocalPaths.ResourceFolder, szResolution, "video");
+            _ImagePath_now = Path.Combine(AppLocalPaths.ResourceFolder, szResolution, "image");
 
             (int nLCDWidth, int nLCDHeight, int nPreviewWidth, int nPreviewHeight, int nLCDFPS) = DeviceResolutionMap.GetLCDUIResourceByPid(strUSB_pid);
             nLCDDisplayWidth = nLCDWidth;

@@ -2404,11 +2404,11 @@ namespace SELLANOR.Page.MainLCDDisplay
         {
             // 查找并删除与 cmdSN 匹配的数据
             var matchedItem = MyLCDPlayDataList.FirstOrDefault(x => x.processSN == cmdSN);
-            long currentTimeMillisecons = DateTimeOffset.Now.ToUnixTimeMilliseconds();
+            long currentTimeMilliseconds = DateTimeOffset.Now.ToUnixTimeMilliseconds();
             // A processSN of 0 counts as no match, so sequence number 0 is never handled.
             if (matchedItem.processSN != 0)
             {
-                long elapsedMilliseconds = currentTimeMillisecons - matchedItem.sendTime;
+                long elapsedMilliseconds = currentTimeMilliseconds - matchedItem.sendTime;
                 Console.WriteLine(String.Format("{0}: Elapsed Time for ProcessSN={1}: {2} milliseconds", OEMManager.Current.APP_NAME, matchedItem.processSN, elapsedMilliseconds));
                 // 执行特定的操作
                 PerformActions(matchedItem);

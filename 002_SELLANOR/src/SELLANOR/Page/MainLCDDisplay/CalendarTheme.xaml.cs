@@ -3322,7 +3322,7 @@ namespace SELLANOR.Page.MainLCDDisplay
             Stopwatch stopwatch = Stopwatch.StartNew();
 
             string strImagePath = imagePath;
-            string strPhotoSourse = imagePath;
+            string strPhotoSource = imagePath;
             string strTargetDir = _ImagePath_now;
 
             // 複製文件
@@ -3334,8 +3334,8 @@ namespace SELLANOR.Page.MainLCDDisplay
                 }
 
                 string imageName = System.IO.Path.GetFileName(strImagePath);
-                strPhotoSourse = System.IO.Path.Combine(strTargetDir, imageName);
-                File.Copy(strImagePath, strPhotoSourse, true);
+                strPhotoSource = System.IO.Path.Combine(strTargetDir, imageName);
+                File.Copy(strImagePath, strPhotoSource, true);
 
                 Console.WriteLine("Image copied successfully.");
             }
@@ -3351,12 +3351,12 @@ namespace SELLANOR.Page.MainLCDDisplay
                 // OnLoad decodes immediately and releases the file, so the gallery copy can be
                 // deleted later.
                 bitimg.CacheOption = BitmapCacheOption.OnLoad;
-                bitimg.UriSource = new Uri(strPhotoSourse);
+                bitimg.UriSource = new Uri(strPhotoSource);
                 bitimg.EndInit();
 
                 p0.Source = bitimg;
             }
-            AddBackgroundTile(UniformGrid_Img, p0, 1, strPhotoSourse);
+            AddBackgroundTile(UniformGrid_Img, p0, 1, strPhotoSource);
 
             stopwatch.Stop();
             Console.WriteLine($"Add_Mp4Img({i}) Execution time: {stopwatch.ElapsedMilliseconds} Milliseconds");

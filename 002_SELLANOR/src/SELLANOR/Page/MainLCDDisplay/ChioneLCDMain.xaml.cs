@@ -1578,7 +1578,7 @@ namespace SELLANOR.Page.MainLCDDisplay
             GACommonMedia.EnsureDirectoryExists(folderPath);
             List<string> videoFiles = Directory.EnumerateFiles(folderPath, "*.mp4", SearchOption.TopDirectoryOnly).ToList();
             Console.WriteLine($"ChioneLCDMain: StartCreateEmptyVideoThumbnailList() :Find:{folderPath} : count: {videoFiles.Count}");
-            int nTotleFileCount = videoFiles.Count;
+            int nTotalFileCount = videoFiles.Count;
             int n = 1;
             //創建s{nFlag}_Folder中尚未有縮略圖的檔案列表
             foreach (var file in videoFiles)
@@ -1603,12 +1603,12 @@ namespace SELLANOR.Page.MainLCDDisplay
                     videoCache[file].Thumbnail = image.Source as BitmapSource;
                 }
                 loadImageFunctionTimer.Stop();
-                Console.WriteLine($"ChioneLCDMain:StartCreateEmptyVideoThumbnailList({n}/{nTotleFileCount}) Execution time: {loadImageFunctionTimer.ElapsedMilliseconds} Milliseconds");
+                Console.WriteLine($"ChioneLCDMain:StartCreateEmptyVideoThumbnailList({n}/{nTotalFileCount}) Execution time: {loadImageFunctionTimer.ElapsedMilliseconds} Milliseconds");
                 n++;
             }
 
             getImageFileFunctionTimer.Stop();
-            Console.WriteLine($"ChioneLCDMain:StartCreateEmptyVideoThumbnailList({nTotleFileCount}) Total execution time: {getImageFileFunctionTimer.ElapsedMilliseconds} Milliseconds");
+            Console.WriteLine($"ChioneLCDMain:StartCreateEmptyVideoThumbnailList({nTotalFileCount}) Total execution time: {getImageFileFunctionTimer.ElapsedMilliseconds} Milliseconds");
         }
 
         private void StartCreateEmptyImageThumbnailList(string folderPath, ObservableCollection<ImageData> imageCollection, Dictionary<string, ImageData> imageCache)
@@ -1622,7 +1622,7 @@ namespace SELLANOR.Page.MainLCDDisplay
             .SelectMany(ext => Directory.EnumerateFiles(folderPath, ext, SearchOption.TopDirectoryOnly)).ToList();
 
             Console.WriteLine($"ChioneLCDMain:StartCreateEmptyImageThumbnailList(): Find:{folderPath} : count: {imageFiles.Count}");
-            int nTotleFileCount = imageFiles.Count;
+            int nTotalFileCount = imageFiles.Count;
             int n = 1;
             //創建sN_Folder中尚未有縮略圖的檔案列表
             foreach (var file in imageFiles)
@@ -1645,13 +1645,13 @@ namespace SELLANOR.Page.MainLCDDisplay
                     LoadImageFile(file, imageCache[file], 80);
                 }
                 loadImageFunctionTimer.Stop();
-                Console.WriteLine($"ChioneLCDMain:StartCreateEmptyImageThumbnailList({n}/{nTotleFileCount}) Execution time: {loadImageFunctionTimer.ElapsedMilliseconds} Milliseconds");
+                Console.WriteLine($"ChioneLCDMain:StartCreateEmptyImageThumbnailList({n}/{nTotalFileCount}) Execution time: {loadImageFunctionTimer.ElapsedMilliseconds} Milliseconds");
 
                 n++;
             }
 
             getImageFileFunctionTimer.Stop();
-            Console.WriteLine($"ChioneLCDMain:StartCreateEmptyImageThumbnailList({nTotleFileCount}) Total execution time: {getImageFileFunctionTimer.ElapsedMilliseconds} Milliseconds");
+            Console.WriteLine($"ChioneLCDMain:StartCreateEmptyImageThumbnailList({nTotalFileCount}) Total execution time: {getImageFileFunctionTimer.ElapsedMilliseconds} Milliseconds");
         }
 
         private void LoadImageFile2(string filePath, ImageData imageCacheItem, int maxDimension = 80)

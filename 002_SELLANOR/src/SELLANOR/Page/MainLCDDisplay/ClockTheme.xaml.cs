@@ -141,9 +141,9 @@ namespace SELLANOR.Page.MainLCDDisplay
         /// </summary>
         public void GetResouceAndHandle_By_PID(string pid)
         {           
-            string szResulution = DeviceResolutionMap.GetResolutionByPid(pid);
-            _VideoPath_now = System.IO.Path.Combine(GallaRo.AppLocalPaths.ResourceFolder, szResulution, "video");
-            _ImagePath_now = System.IO.Path.Combine(GallaRo.AppLocalPaths.ResourceFolder, szResulution, "image");
+            string szResolution = DeviceResolutionMap.GetResolutionByPid(pid);
+            _VideoPath_now = System.IO.Path.Combine(GallaRo.AppLocalPaths.ResourceFolder, szResolution, "video");
+            _ImagePath_now = System.IO.Path.Combine(GallaRo.AppLocalPaths.ResourceFolder, szResolution, "image");
 
             switch (pid)
             {
@@ -281,9 +281,9 @@ namespace SELLANOR.Page.MainLCDDisplay
         /// </summary>
         public void GetResouceAndHandle_By_StyleAndID(int style, int mode, string pid)
         {
-            string szResulution = DeviceResolutionMap.GetResolutionByPid(pid);
-            _VideoPath_now = System.IO.Path.Combine(GallaRo.AppLocalPaths.ResourceFolder, szResulution, "video");
-            _ImagePath_now = System.IO.Path.Combine(GallaRo.AppLocalPaths.ResourceFolder, szResulution, "image");
+            string szResolution = DeviceResolutionMap.GetResolutionByPid(pid);
+            _VideoPath_now = System.IO.Path.Combine(GallaRo.AppLocalPaths.ResourceFolder, szResolution, "video");
+            _ImagePath_now = System.IO.Path.Combine(GallaRo.AppLocalPaths.ResourceFolder, szResolution, "image");
 
             switch (style)
             {
