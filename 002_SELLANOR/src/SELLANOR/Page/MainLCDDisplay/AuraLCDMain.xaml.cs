@@ -983,8 +983,8 @@ namespace SELLANOR.Page.MainLCDDisplay
                                     float FreeSpaceMB=0;
                                     if (Space != -1)
                                     {
-                                        FreeSpaceMB = (float)Space / 1024.0f;
-                                        settingsManager.SetDWordValue("HD Space", (int)Space);
+                                        FreeSpaceMB = Space / 1024.0f;
+                                        settingsManager.SetDWordValue("HD Space", Space);
                                     }
                                   
                                     int prevBrightness;
@@ -1063,8 +1063,8 @@ namespace SELLANOR.Page.MainLCDDisplay
                                     }
                                     SetBrightnessRotate();
 
-                                    settingsManager.SetDWordValue("Degree", (int)Degree);
-                                    settingsManager.SetDWordValue("Mode", (int)Mode);
+                                    settingsManager.SetDWordValue("Degree", Degree);
+                                    settingsManager.SetDWordValue("Mode", Mode);
                                     ModeSetting = Mode;
                                     HWTimePOS = ModeSetting & 0x0F;
                                     Console.WriteLine($"SELLANOR: Messenger_DataReceived() :Mode:{ModeSetting} , TimePOS: {HWTimePOS}");

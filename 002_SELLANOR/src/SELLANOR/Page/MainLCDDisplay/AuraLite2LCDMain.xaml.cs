@@ -1111,13 +1111,13 @@ namespace SELLANOR.Page.MainLCDDisplay
                         if (space != -1)
                         {
                             float sizeInKb = space / 1024f;
-                            settingsManager.SetDWordValue("HD Space", (int)space);
+                            settingsManager.SetDWordValue("HD Space", space);
                         }
 
                         if (brightness != -1)
                         {
-                            int value = (int)brightness;
-                            settingsManager.SetDWordValue("Brightness", (int)value);
+                            int value = brightness;
+                            settingsManager.SetDWordValue("Brightness", value);
                             _BrightnessSlider.Value = value;
                             _BrightnessValue.Text = value.ToString() + "%";
                             BrightnessSliderValue = value;
@@ -1125,8 +1125,8 @@ namespace SELLANOR.Page.MainLCDDisplay
                         // 獲取Logo設置
                         if (logo != -1)
                         {
-                            int value = (int)logo;
-                            settingsManager.SetDWordValue("Logo", (int)value);
+                            int value = logo;
+                            settingsManager.SetDWordValue("Logo", value);
 
 
                         }
@@ -1154,8 +1154,8 @@ namespace SELLANOR.Page.MainLCDDisplay
                         // 設定開機後稱號Logo秒數
                         if (logo != -1)
                         {
-                            int value = (int)Timeout;
-                            settingsManager.SetDWordValue("Timeout", (int)value);
+                            int value = Timeout;
+                            settingsManager.SetDWordValue("Timeout", value);
 
                         }
                         RotateDirValue = degree;
@@ -1184,10 +1184,10 @@ namespace SELLANOR.Page.MainLCDDisplay
                         // 新增：套用實際亮度與方向
                         SetBrightnessRotate();
                         //option
-                        settingsManager.SetDWordValue("Degree", (int)degree);
-                        settingsManager.SetDWordValue("Mode", (int)nMode);
+                        settingsManager.SetDWordValue("Degree", degree);
+                        settingsManager.SetDWordValue("Mode", nMode);
                         //mode
-                        ModeSetting = (int)nMode;
+                        ModeSetting = nMode;
                         HWTimePOS = (nMode & 0x0F);//HBTimePOSMask 0x0F
                         Console.WriteLine($"SELLANOR: Messenger_DataReceived() :Mode:{ModeSetting} , TimePOS: {HWTimePOS}");
                         // 更新 UI
@@ -1545,7 +1545,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                 {
                     lCurrentQueueSN = messenger.SendBrightness(value);
                     // 保留整數顯示
-                    _BrightnessValue.Text = ((int)value).ToString() + "%"; // % 符號
+                    _BrightnessValue.Text = value.ToString() + "%"; // % 符號
                 }
             }
         }

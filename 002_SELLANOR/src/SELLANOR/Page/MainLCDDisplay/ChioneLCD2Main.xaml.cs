@@ -956,7 +956,7 @@ namespace SELLANOR.Page.MainLCDDisplay
 
         private void Messenger_DataReceived(int returncode, long nQueueSN, string ReceivedMessage)
         {
-            if ((int)DebugMode == 65280)
+            if (DebugMode == 65280)
                 Console.WriteLine(string.Format("SELLANOR: Messenger_DataReceived returncode {0} nQueueSN {1} ReceivedMessage {2}", returncode, nQueueSN, ReceivedMessage));
 
             if (this.DataThemeA != null) this.DataThemeA.Messenger_DataReceived(returncode, nQueueSN, ReceivedMessage);
@@ -1050,7 +1050,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                                 }
                                 if (nBrightness != -1)
                                 {
-                                    int nValue = (int)nBrightness;
+                                    int nValue = nBrightness;
                                     settingsManager.SetDWordValue("Brightness", nValue);
                                     _BrightnessSlider.Value = nValue;
                                     _BrightnessValue.Text = nValue.ToString() + "%";
@@ -1058,7 +1058,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                                 }
                                 if (nLogo != -1)
                                 {
-                                    int nValue = (int)nLogo;
+                                    int nValue = nLogo;
                                     settingsManager.SetDWordValue("Logo", nValue);
                                 }
                                 StartupScreenMode = nLogo;
@@ -1078,7 +1078,7 @@ namespace SELLANOR.Page.MainLCDDisplay
 
                                 if (nLogo != -1)
                                 {
-                                    int nValue = (int)nTimeout;
+                                    int nValue = nTimeout;
                                     settingsManager.SetDWordValue("Timeout", nValue);
                                 }
 
@@ -1109,7 +1109,7 @@ namespace SELLANOR.Page.MainLCDDisplay
 
                                 settingsManager.SetDWordValue("Degree", nDegree);
                                 settingsManager.SetDWordValue("Mode", nMode);
-                                ModeSetting = (int)nMode;
+                                ModeSetting = nMode;
                                 HWTimePOS = ModeSetting & 0x0F;
                                 Console.WriteLine(string.Format("SELLANOR: Messenger_DataReceived() :Mode:{0} , TimePOS: {1}",
                                     ModeSetting, HWTimePOS));

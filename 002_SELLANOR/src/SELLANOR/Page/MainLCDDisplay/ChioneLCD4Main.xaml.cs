@@ -923,8 +923,8 @@ namespace SELLANOR.Page.MainLCDDisplay
 
                                 if (nSpace != -1)
                                 {
-                                    float HD_Space = ((int)nSpace) / 1024.0f;
-                                    settingsManager.SetDWordValue("HD Space", (int)nSpace);
+                                    float HD_Space = nSpace / 1024.0f;
+                                    settingsManager.SetDWordValue("HD Space", nSpace);
                                 }
 
                                 if (nBrightness != -1)

@@ -3247,7 +3247,7 @@ namespace SELLANOR.Page.MainLCDDisplay
             }
             // The grid's second child is the delete/lock button added by AddBackgroundTile after the image, so
             // the order there must be kept.
-            RadioButton myR = (RadioButton)(object)grid.Children[1];
+            RadioButton myR = (RadioButton)grid.Children[1];
             if (i == 1)
             {
                 R.IsChecked = false;

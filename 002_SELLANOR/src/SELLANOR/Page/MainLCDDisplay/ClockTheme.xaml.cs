@@ -517,7 +517,7 @@ namespace SELLANOR.Page.MainLCDDisplay
             if (settingsManager != null)
             {
                 this.strImageVideoFolder = settingsManager.GetStringValue("ImageVideoFolder");
-                nEnableERP = settingsManager.GetDWordValue("EnableERP") ?? (int)0;
+                nEnableERP = settingsManager.GetDWordValue("EnableERP") ?? 0;
                 this.strClockBGImageFile = settingsManager.GetStringValue("ClockBGImageFile");
                 if (!File.Exists(this.strClockBGImageFile))
                 {
@@ -525,19 +525,19 @@ namespace SELLANOR.Page.MainLCDDisplay
                     // wallpaper in the resolution folder.
                     this.strClockBGImageFile = System.IO.Path.Combine(this._ImagePath_now, "Default_wallpaper02.jpg");
                 }
-                nUseRoman = settingsManager.GetDWordValue("RomanNumber") ?? (int)0;
+                nUseRoman = settingsManager.GetDWordValue("RomanNumber") ?? 0;
                 if ((nUseRoman < 0) || (nUseRoman > 2))
                 {
-                    nUseRoman = (int)0;
+                    nUseRoman = 0;
                 }
-                this.nERP = settingsManager.GetDWordValue("ERP") ?? (int)0;
-                nBaseExtension = settingsManager.GetDWordValue("BaseExtension") ?? (int)0;
-                nClockNumberFontSize = settingsManager.GetDWordValue("FontSize") ?? (int)24;
+                this.nERP = settingsManager.GetDWordValue("ERP") ?? 0;
+                nBaseExtension = settingsManager.GetDWordValue("BaseExtension") ?? 0;
+                nClockNumberFontSize = settingsManager.GetDWordValue("FontSize") ?? 24;
                 if ((this.nClockNumberFontSize < 8) || (this.nClockNumberFontSize > 24))
                 {
                     this.nClockNumberFontSize = 24;
                 }
-                nCropMethod = settingsManager.GetDWordValue("CropMethod") ?? (int)1;
+                nCropMethod = settingsManager.GetDWordValue("CropMethod") ?? 1;
 
                 var (red, green, blue, alpha) = settingsManager.GetColorValue("Color_HourHand");
                 if (CheckColorValue(red, green, blue, alpha))

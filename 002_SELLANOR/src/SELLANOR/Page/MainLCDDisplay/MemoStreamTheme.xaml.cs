@@ -1337,7 +1337,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                 // Export size is the display resolution, but only the text box is rendered,
                 // without the background border.
                 RenderTargetBitmap renderBitmap = new RenderTargetBitmap(
-                    (int)nLCDDisplayWidth, (int)nLCDDisplayHeight,
+                    nLCDDisplayWidth, nLCDDisplayHeight,
                     96, 96, PixelFormats.Default); // Default is 96 DPI
 
                 // Render only the content of the RichTextBox
