@@ -1005,8 +1005,7 @@ namespace SELLANOR.Page.MainLCDDisplay
 
                                     if (logo != -1)
                                     {
-                                        int nLogo = logo;
-                                        settingsManager.SetDWordValue("Logo", nLogo);
+                                        settingsManager.SetDWordValue("Logo", logo);
                                     }
 
                                     StartupScreenMode = logo;

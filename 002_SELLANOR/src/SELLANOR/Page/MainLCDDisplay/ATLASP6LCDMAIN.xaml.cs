@@ -1099,8 +1099,7 @@ namespace SELLANOR.Page.MainLCDDisplay
 
                                 if (logo != -1)
                                 {
-                                    int nStartupScreen = logo;
-                                    settingsManager.SetDWordValue("Logo", nStartupScreen);
+                                    settingsManager.SetDWordValue("Logo", logo);
                                 }
                                 StartupScreenMode = logo;
                                 switch (StartupScreenMode)

@@ -990,8 +990,7 @@ public partial class AuraKKLCDMain : System.Windows.Controls.UserControl
 
                             if (nLogo != -1)
                             {
-                                int nValue = nLogo;
-                                settingsManager.SetDWordValue("Logo", nValue);
+                                settingsManager.SetDWordValue("Logo", nLogo);
                             }
 
                             StartupScreenMode = nLogo;
@@ -1008,8 +1007,7 @@ public partial class AuraKKLCDMain : System.Windows.Controls.UserControl
 
                             if (nLogo != -1)
                             {
-                                int nValue = nTimeout;
-                                settingsManager.SetDWordValue("Timeout", nValue);
+                                settingsManager.SetDWordValue("Timeout", nTimeout);
                             }
 
                             RotateDirValue = nDegree;

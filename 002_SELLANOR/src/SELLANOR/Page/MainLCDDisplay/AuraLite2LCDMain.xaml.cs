@@ -1125,8 +1125,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                         // 獲取Logo設置
                         if (logo != -1)
                         {
-                            int value = logo;
-                            settingsManager.SetDWordValue("Logo", value);
+                            settingsManager.SetDWordValue("Logo", logo);
 
 
                         }
@@ -1154,8 +1153,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                         // 設定開機後稱號Logo秒數
                         if (logo != -1)
                         {
-                            int value = Timeout;
-                            settingsManager.SetDWordValue("Timeout", value);
+                            settingsManager.SetDWordValue("Timeout", Timeout);
 
                         }
                         RotateDirValue = degree;

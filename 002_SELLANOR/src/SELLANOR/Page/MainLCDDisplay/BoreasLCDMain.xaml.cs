@@ -1483,8 +1483,7 @@ namespace SELLANOR.Page.MainLCDDisplay
 
 										if (Logo != -1)
 										{
-											int nValue = Logo;
-											settingsManager.SetDWordValue("Logo", nValue);
+											settingsManager.SetDWordValue("Logo", Logo);
 										}
 
 										StartupScreenMode = Logo;
@@ -1504,8 +1503,7 @@ namespace SELLANOR.Page.MainLCDDisplay
 
 										if (Logo != -1)
 										{
-											int nValue = Timeout;
-											settingsManager.SetDWordValue("Timeout", nValue);
+											settingsManager.SetDWordValue("Timeout", Timeout);
 										}
 
 

@@ -1058,8 +1058,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                                 }
                                 if (nLogo != -1)
                                 {
-                                    int nValue = nLogo;
-                                    settingsManager.SetDWordValue("Logo", nValue);
+                                    settingsManager.SetDWordValue("Logo", nLogo);
                                 }
                                 StartupScreenMode = nLogo;
                                 switch (StartupScreenMode)
@@ -1078,8 +1077,7 @@ namespace SELLANOR.Page.MainLCDDisplay
 
                                 if (nLogo != -1)
                                 {
-                                    int nValue = nTimeout;
-                                    settingsManager.SetDWordValue("Timeout", nValue);
+                                    settingsManager.SetDWordValue("Timeout", nTimeout);
                                 }
 
                                 RotateDirValue = nDegree;

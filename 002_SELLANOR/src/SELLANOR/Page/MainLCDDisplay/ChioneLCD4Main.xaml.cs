@@ -938,8 +938,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                                 }
                                 if (nLogo != -1)
                                 {
-                                    int Lvalue = nLogo;
-                                    settingsManager.SetDWordValue("Logo", Lvalue);
+                                    settingsManager.SetDWordValue("Logo", nLogo);
                                 }
                                 StartupScreenMode = nLogo;
                                 switch (StartupScreenMode)
@@ -955,8 +954,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                                 }
                                 if (nLogo != -1)
                                 {
-                                    int Lvalue = nTimeout;
-                                    settingsManager.SetDWordValue("Timeout", Lvalue);
+                                    settingsManager.SetDWordValue("Timeout", nTimeout);
                                 }
                                 RotateDirValue = nDegree;
                                 switch (nDegree)

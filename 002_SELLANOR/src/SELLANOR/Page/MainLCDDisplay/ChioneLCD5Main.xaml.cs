@@ -1016,8 +1016,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                                     // Logo: 1 default, 2 Custom
                                     if (logo != -1)
                                     {
-                                        int nLogo = logo;
-                                        settingsManager.SetDWordValue("Logo", nLogo);
+                                        settingsManager.SetDWordValue("Logo", logo);
                                     }
                                     StartupScreenMode = logo;
                                     switch (StartupScreenMode)

@@ -1021,8 +1021,7 @@ namespace SELLANOR.Page.MainLCDDisplay
 
                                 if (Logo != -1)
                                 {
-                                    int nValue = Logo;
-                                    settingsManager.SetDWordValue("Logo", nValue);
+                                    settingsManager.SetDWordValue("Logo", Logo);
                                 }
                                 StartupScreenMode = Logo;
                                 switch (StartupScreenMode)
@@ -1036,8 +1035,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                                 }
                                 if (Logo != -1)
                                 {
-                                    int nValue = Timeout;
-                                    settingsManager.SetDWordValue("Timeout", nValue);
+                                    settingsManager.SetDWordValue("Timeout", Timeout);
                                 }
 
                                 RotateDirValue = MachineRotation;

@@ -980,8 +980,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                                 }
                                 if (logo != -1)
                                 {
-                                    int num = logo;
-                                    if (this.settingsManager != null) this.settingsManager.SetDWordValue("Logo", num);
+                                    if (this.settingsManager != null) this.settingsManager.SetDWordValue("Logo", logo);
                                 }
 
                                 this.StartupScreenMode = logo;
