@@ -9,7 +9,7 @@ namespace SELLANOR.Class
         /// </summary>
         public int cTof(int c) //摄氏度转换华氏度
         {
-            return Convert.ToInt32((c * 9) / 5 + 32);
+            return (c * 9) / 5 + 32;
         }
     }
 }

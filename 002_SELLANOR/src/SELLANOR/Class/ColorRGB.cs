@@ -124,8 +124,8 @@ namespace SELLANOR.Class
         {
             double temp_Min = 0;
             double temp_delta;
-            double temp_Max = (double)Math.Max(Math.Max(rgb.R, rgb.G), rgb.B);
-            temp_Min = (double)(Math.Min(Math.Min(rgb.R, rgb.G), rgb.B));
+            double temp_Max = Math.Max(Math.Max(rgb.R, rgb.G), rgb.B);
+            temp_Min = Math.Min(Math.Min(rgb.R, rgb.G), rgb.B);
             temp_delta = temp_Max - temp_Min;
 
             double temp_S = 0;
@@ -181,9 +181,9 @@ namespace SELLANOR.Class
         public static HSL RGBToHSL(RGB rgb) //RGB 轉換爲 HSL
         {
             HSL hsl = new HSL();
-            float r = (float)rgb.R / 255.0f;
-            float g = (float)rgb.G / 255.0f;
-            float b = (float)rgb.B / 255.0f;
+            float r = rgb.R / 255.0f;
+            float g = rgb.G / 255.0f;
+            float b = rgb.B / 255.0f;
             float min = Math.Min(Math.Min(r, g), b);
             float max = Math.Max(Math.Max(r, g), b);
             float delta = max - min;

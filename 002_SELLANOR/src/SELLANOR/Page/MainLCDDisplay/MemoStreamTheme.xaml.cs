@@ -422,8 +422,8 @@ namespace SELLANOR.Page.MainLCDDisplay
 
             MemoTextColor = Colors.Black;
 
-            Color color = System.Windows.Media.Color.FromArgb(Convert.ToByte(255), Convert.ToByte(42), Convert.ToByte(42), Convert.ToByte(42));
-            Color colorFG = System.Windows.Media.Color.FromArgb(Convert.ToByte(255), Convert.ToByte(112), Convert.ToByte(112), Convert.ToByte(112));
+            Color color = System.Windows.Media.Color.FromArgb(255, 42, 42, 42);
+            Color colorFG = System.Windows.Media.Color.FromArgb(255, 112, 112, 112);
             cmbFontFamily.Background = new SolidColorBrush(color);
             cmbFontFamily.ItemsSource = Fonts.SystemFontFamilies.OrderBy(f => f.Source);
             cmbFontFamily.Foreground = new SolidColorBrush(colorFG);
@@ -1905,34 +1905,34 @@ namespace SELLANOR.Page.MainLCDDisplay
         {
             int i = Convert.ToInt32((sender as System.Windows.Controls.Button).Tag);
             // An unknown Tag leaves the colour white.
-            System.Windows.Media.Color c = System.Windows.Media.Color.FromArgb(Convert.ToByte(255), Convert.ToByte(255), Convert.ToByte(255), Convert.ToByte(255));
+            System.Windows.Media.Color c = System.Windows.Media.Color.FromArgb(255, 255, 255, 255);
 
             //#FFE66E,#A1EF9B,#FFAFDF,#D7AFFF,#9EDFFF,#E0E0E0,#767676,#000000
             switch (i)
             {
                 case 1:
-                    c = System.Windows.Media.Color.FromArgb(Convert.ToByte(255), Convert.ToByte(255), Convert.ToByte(230), Convert.ToByte(110));
+                    c = System.Windows.Media.Color.FromArgb(255, 255, 230, 110);
                     break;
                 case 2:
-                    c = System.Windows.Media.Color.FromArgb(Convert.ToByte(255), Convert.ToByte(161), Convert.ToByte(239), Convert.ToByte(155));
+                    c = System.Windows.Media.Color.FromArgb(255, 161, 239, 155);
                     break;
                 case 3:
-                    c = System.Windows.Media.Color.FromArgb(Convert.ToByte(255), Convert.ToByte(255), Convert.ToByte(175), Convert.ToByte(223));
+                    c = System.Windows.Media.Color.FromArgb(255, 255, 175, 223);
                     break;
                 case 4:
-                    c = System.Windows.Media.Color.FromArgb(Convert.ToByte(255), Convert.ToByte(215), Convert.ToByte(175), Convert.ToByte(255));
+                    c = System.Windows.Media.Color.FromArgb(255, 215, 175, 255);
                     break;
                 case 5:
-                    c = System.Windows.Media.Color.FromArgb(Convert.ToByte(255), Convert.ToByte(158), Convert.ToByte(223), Convert.ToByte(255));
+                    c = System.Windows.Media.Color.FromArgb(255, 158, 223, 255);
                     break;
                 case 6:
-                    c = System.Windows.Media.Color.FromArgb(Convert.ToByte(255), Convert.ToByte(224), Convert.ToByte(224), Convert.ToByte(224));
+                    c = System.Windows.Media.Color.FromArgb(255, 224, 224, 224);
                     break;
                 case 7:
-                    c = System.Windows.Media.Color.FromArgb(Convert.ToByte(255), Convert.ToByte(118), Convert.ToByte(118), Convert.ToByte(118));
+                    c = System.Windows.Media.Color.FromArgb(255, 118, 118, 118);
                     break;
                 case 8:
-                    c = System.Windows.Media.Color.FromArgb(Convert.ToByte(255), Convert.ToByte(0), Convert.ToByte(0), Convert.ToByte(0));
+                    c = System.Windows.Media.Color.FromArgb(255, 0, 0, 0);
                     break;
                 default:
                     break;
