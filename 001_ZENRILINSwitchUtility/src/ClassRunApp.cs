@@ -136,9 +136,8 @@ namespace ZENRILIN_Switch_Utility
                 shortcut.Save();
                 return true;
             }
-            catch (Exception exc)
+            catch (Exception)
             {
-                string message = exc.Message;
             }
             return false;
         }

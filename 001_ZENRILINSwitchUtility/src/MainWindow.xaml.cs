@@ -92,13 +92,11 @@ namespace ZENRILIN_Switch_Utility
                 settingsManager.SetStringValue("ProductVersion", productVersion);
             }
 
-            string str;
             IntPtr hwnd;
 
-            str = OEMManager.Current.APP_WINDOWSNAME;
             // Matching uses the exact window title, including the trailing space held in
             // APP_WINDOWSNAME.
-            hwnd = FindWindow(null, str);
+            hwnd = FindWindow(null, OEMManager.Current.APP_WINDOWSNAME);
             if (hwnd != IntPtr.Zero)
             {
                 // 1 is SW_SHOWNORMAL, which restores a minimized or hidden window.

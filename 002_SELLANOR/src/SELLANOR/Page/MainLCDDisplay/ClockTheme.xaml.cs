@@ -1111,8 +1111,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                 openFileDialog.InitialDirectory = strFile0; // 設置默認打開的文件夾
                 openFileDialog.Title = "Open background file(image/video)"; // 設置對話框標題
 
-                bool flag5 = openFileDialog.ShowDialog().GetValueOrDefault();
-                if (flag5)
+                if (openFileDialog.ShowDialog().GetValueOrDefault())
                 {
                     string fileExtension = System.IO.Path.GetExtension(openFileDialog.FileName).ToLower();
                     System.Uri uri = new System.Uri(openFileDialog.FileName);
