@@ -336,11 +336,11 @@ namespace SELLANOR.Page.MainLCDDisplay
 
         /// <summary>
         /// The reading picked in the list with its title text and colour, as Button_MouseDownInfor
-        /// gathers it for FillUsrData; dfc is the theme it came from.
+        /// gathers it for FillUsrData; owner is the theme it came from.
         /// </summary>
-        private struct sx
+        private struct InforSelection
         {
-            public DataStreamLiteTheme2 dfc;
+            public DataStreamLiteTheme2 owner;
             public string DriveName;
             public int Devices;
             public int Sensors;
@@ -352,7 +352,7 @@ namespace SELLANOR.Page.MainLCDDisplay
         /// user data; only the R, G and B bytes of the colour are kept, not alpha, and the Color
         /// string is left as it was.
         /// </summary>
-        void FillUsrData(UsrData usrData, ref sx infor)
+        void FillUsrData(UsrData usrData, ref InforSelection infor)
         {
             usrData.InforName = infor.DriveName;
             usrData.InforDEVICE = infor.Devices;

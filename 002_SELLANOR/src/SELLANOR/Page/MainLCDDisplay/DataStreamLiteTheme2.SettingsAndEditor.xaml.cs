@@ -52,25 +52,25 @@ namespace SELLANOR.Page.MainLCDDisplay
                 case 2:
                     if (DataTheme_No == 2) B1_Data1_4B.Visibility = Visibility.Visible;
                     if (DataTheme_No == 1) {
-                        B3(Data1_4ATexTitle, 16, new Thickness(0, -148, 0, 0), System.Windows.HorizontalAlignment.Center, System.Windows.VerticalAlignment.Center);
-                        B3(Data1_4ATexData, 64, new Thickness(0, 0, 0, 0), System.Windows.HorizontalAlignment.Center, System.Windows.VerticalAlignment.Center);
-                        B3(Data1_4ATexDataUnit, 16, new Thickness(0, 135, 0, 0), System.Windows.HorizontalAlignment.Center, System.Windows.VerticalAlignment.Center);
+                        SetTextLayout(Data1_4ATexTitle, 16, new Thickness(0, -148, 0, 0), System.Windows.HorizontalAlignment.Center, System.Windows.VerticalAlignment.Center);
+                        SetTextLayout(Data1_4ATexData, 64, new Thickness(0, 0, 0, 0), System.Windows.HorizontalAlignment.Center, System.Windows.VerticalAlignment.Center);
+                        SetTextLayout(Data1_4ATexDataUnit, 16, new Thickness(0, 135, 0, 0), System.Windows.HorizontalAlignment.Center, System.Windows.VerticalAlignment.Center);
 
-                        B3(Data1_4BTexTitle, 16, new Thickness(0, -148, 0, 0), System.Windows.HorizontalAlignment.Center, System.Windows.VerticalAlignment.Center);
-                        B3(Data1_4BTexData, 64, new Thickness(0, 0, 0, 0), System.Windows.HorizontalAlignment.Center, System.Windows.VerticalAlignment.Center);
-                        B3(Data1_4BTexDataUnit, 16, new Thickness(0, 135, 0, 0), System.Windows.HorizontalAlignment.Center, System.Windows.VerticalAlignment.Center);
+                        SetTextLayout(Data1_4BTexTitle, 16, new Thickness(0, -148, 0, 0), System.Windows.HorizontalAlignment.Center, System.Windows.VerticalAlignment.Center);
+                        SetTextLayout(Data1_4BTexData, 64, new Thickness(0, 0, 0, 0), System.Windows.HorizontalAlignment.Center, System.Windows.VerticalAlignment.Center);
+                        SetTextLayout(Data1_4BTexDataUnit, 16, new Thickness(0, 135, 0, 0), System.Windows.HorizontalAlignment.Center, System.Windows.VerticalAlignment.Center);
                     }
                     // Theme 2 uses the same positions as theme 1 but halves the value font (64 to
                     // 32) and shrinks the unit font (16 to 12).
                     if (DataTheme_No == 2)
                     {
-                        B3(Data1_4ATexTitle, 16, new Thickness(0, -148, 0, 0), System.Windows.HorizontalAlignment.Center, System.Windows.VerticalAlignment.Center);
-                        B3(Data1_4ATexData, 32, new Thickness(0, 0, 0, 0), System.Windows.HorizontalAlignment.Center, System.Windows.VerticalAlignment.Center);
-                        B3(Data1_4ATexDataUnit, 12, new Thickness(0, 135, 0, 0), System.Windows.HorizontalAlignment.Center, System.Windows.VerticalAlignment.Center);
+                        SetTextLayout(Data1_4ATexTitle, 16, new Thickness(0, -148, 0, 0), System.Windows.HorizontalAlignment.Center, System.Windows.VerticalAlignment.Center);
+                        SetTextLayout(Data1_4ATexData, 32, new Thickness(0, 0, 0, 0), System.Windows.HorizontalAlignment.Center, System.Windows.VerticalAlignment.Center);
+                        SetTextLayout(Data1_4ATexDataUnit, 12, new Thickness(0, 135, 0, 0), System.Windows.HorizontalAlignment.Center, System.Windows.VerticalAlignment.Center);
 
-                        B3(Data1_4BTexTitle, 16, new Thickness(0, -148, 0, 0), System.Windows.HorizontalAlignment.Center, System.Windows.VerticalAlignment.Center);
-                        B3(Data1_4BTexData, 32, new Thickness(0, 0, 0, 0), System.Windows.HorizontalAlignment.Center, System.Windows.VerticalAlignment.Center);
-                        B3(Data1_4BTexDataUnit, 12, new Thickness(0, 135, 0, 0), System.Windows.HorizontalAlignment.Center, System.Windows.VerticalAlignment.Center);
+                        SetTextLayout(Data1_4BTexTitle, 16, new Thickness(0, -148, 0, 0), System.Windows.HorizontalAlignment.Center, System.Windows.VerticalAlignment.Center);
+                        SetTextLayout(Data1_4BTexData, 32, new Thickness(0, 0, 0, 0), System.Windows.HorizontalAlignment.Center, System.Windows.VerticalAlignment.Center);
+                        SetTextLayout(Data1_4BTexDataUnit, 12, new Thickness(0, 135, 0, 0), System.Windows.HorizontalAlignment.Center, System.Windows.VerticalAlignment.Center);
                     }
                     break;
                 case 3:
@@ -81,17 +81,17 @@ namespace SELLANOR.Page.MainLCDDisplay
                     // style, the fonts and margins from the previous layout stay in place.
                     if (_Style == 8)
                     {
-                        B3(Data1_4ATexTitle, 16, new Thickness(14, 13, 0, 0), System.Windows.HorizontalAlignment.Left, System.Windows.VerticalAlignment.Top);
-                        B3(Data1_4ATexData, 32, new Thickness(14, 37, 0, 0), System.Windows.HorizontalAlignment.Left, System.Windows.VerticalAlignment.Top);
-                        B3(Data1_4ATexDataUnit, 16, new Thickness(168, 80, 0, 0), System.Windows.HorizontalAlignment.Left, System.Windows.VerticalAlignment.Top);
+                        SetTextLayout(Data1_4ATexTitle, 16, new Thickness(14, 13, 0, 0), System.Windows.HorizontalAlignment.Left, System.Windows.VerticalAlignment.Top);
+                        SetTextLayout(Data1_4ATexData, 32, new Thickness(14, 37, 0, 0), System.Windows.HorizontalAlignment.Left, System.Windows.VerticalAlignment.Top);
+                        SetTextLayout(Data1_4ATexDataUnit, 16, new Thickness(168, 80, 0, 0), System.Windows.HorizontalAlignment.Left, System.Windows.VerticalAlignment.Top);
 
-                        B3(Data1_4BTexTitle, 16, new Thickness(14, 13, 0, 0), System.Windows.HorizontalAlignment.Left, System.Windows.VerticalAlignment.Top);
-                        B3(Data1_4BTexData, 32, new Thickness(14, 37, 0, 0), System.Windows.HorizontalAlignment.Left, System.Windows.VerticalAlignment.Top);
-                        B3(Data1_4BTexDataUnit, 16, new Thickness(168, 80, 0, 0), System.Windows.HorizontalAlignment.Left, System.Windows.VerticalAlignment.Top);
+                        SetTextLayout(Data1_4BTexTitle, 16, new Thickness(14, 13, 0, 0), System.Windows.HorizontalAlignment.Left, System.Windows.VerticalAlignment.Top);
+                        SetTextLayout(Data1_4BTexData, 32, new Thickness(14, 37, 0, 0), System.Windows.HorizontalAlignment.Left, System.Windows.VerticalAlignment.Top);
+                        SetTextLayout(Data1_4BTexDataUnit, 16, new Thickness(168, 80, 0, 0), System.Windows.HorizontalAlignment.Left, System.Windows.VerticalAlignment.Top);
 
-                        B3(Data1_4CTexTitle, 16, new Thickness(14, 13, 0, 0), System.Windows.HorizontalAlignment.Left, System.Windows.VerticalAlignment.Top);
-                        B3(Data1_4CTexData, 32, new Thickness(14, 37, 0, 0), System.Windows.HorizontalAlignment.Left, System.Windows.VerticalAlignment.Top);
-                        B3(Data1_4CTexDataUnit, 16, new Thickness(168, 80, 0, 0), System.Windows.HorizontalAlignment.Left, System.Windows.VerticalAlignment.Top);
+                        SetTextLayout(Data1_4CTexTitle, 16, new Thickness(14, 13, 0, 0), System.Windows.HorizontalAlignment.Left, System.Windows.VerticalAlignment.Top);
+                        SetTextLayout(Data1_4CTexData, 32, new Thickness(14, 37, 0, 0), System.Windows.HorizontalAlignment.Left, System.Windows.VerticalAlignment.Top);
+                        SetTextLayout(Data1_4CTexDataUnit, 16, new Thickness(168, 80, 0, 0), System.Windows.HorizontalAlignment.Left, System.Windows.VerticalAlignment.Top);
                     }
                     break;
                 case 4:
@@ -99,21 +99,21 @@ namespace SELLANOR.Page.MainLCDDisplay
                     B1_Data1_4C.Visibility = Visibility.Visible;
                     B1_Data1_4D.Visibility = Visibility.Visible;
 
-                    B3(Data1_4ATexTitle, 16, new Thickness(14, 13, 0, 0), System.Windows.HorizontalAlignment.Left, System.Windows.VerticalAlignment.Top);
-                    B3(Data1_4ATexData, 32, new Thickness(14, 37, 0, 0), System.Windows.HorizontalAlignment.Left, System.Windows.VerticalAlignment.Top);
-                    B3(Data1_4ATexDataUnit, 12, new Thickness(168, 80, 0, 0), System.Windows.HorizontalAlignment.Left, System.Windows.VerticalAlignment.Top);
+                    SetTextLayout(Data1_4ATexTitle, 16, new Thickness(14, 13, 0, 0), System.Windows.HorizontalAlignment.Left, System.Windows.VerticalAlignment.Top);
+                    SetTextLayout(Data1_4ATexData, 32, new Thickness(14, 37, 0, 0), System.Windows.HorizontalAlignment.Left, System.Windows.VerticalAlignment.Top);
+                    SetTextLayout(Data1_4ATexDataUnit, 12, new Thickness(168, 80, 0, 0), System.Windows.HorizontalAlignment.Left, System.Windows.VerticalAlignment.Top);
 
-                    B3(Data1_4BTexTitle, 16, new Thickness(14, 13, 0, 0), System.Windows.HorizontalAlignment.Left, System.Windows.VerticalAlignment.Top);
-                    B3(Data1_4BTexData, 32, new Thickness(14, 37, 0, 0), System.Windows.HorizontalAlignment.Left, System.Windows.VerticalAlignment.Top);
-                    B3(Data1_4BTexDataUnit, 12, new Thickness(168, 80, 0, 0), System.Windows.HorizontalAlignment.Left, System.Windows.VerticalAlignment.Top);
+                    SetTextLayout(Data1_4BTexTitle, 16, new Thickness(14, 13, 0, 0), System.Windows.HorizontalAlignment.Left, System.Windows.VerticalAlignment.Top);
+                    SetTextLayout(Data1_4BTexData, 32, new Thickness(14, 37, 0, 0), System.Windows.HorizontalAlignment.Left, System.Windows.VerticalAlignment.Top);
+                    SetTextLayout(Data1_4BTexDataUnit, 12, new Thickness(168, 80, 0, 0), System.Windows.HorizontalAlignment.Left, System.Windows.VerticalAlignment.Top);
 
-                    B3(Data1_4CTexTitle, 16, new Thickness(14, 13, 0, 0), System.Windows.HorizontalAlignment.Left, System.Windows.VerticalAlignment.Top);
-                    B3(Data1_4CTexData, 32, new Thickness(14, 37, 0, 0), System.Windows.HorizontalAlignment.Left, System.Windows.VerticalAlignment.Top);
-                    B3(Data1_4CTexDataUnit, 12, new Thickness(168, 80, 0, 0), System.Windows.HorizontalAlignment.Left, System.Windows.VerticalAlignment.Top);
+                    SetTextLayout(Data1_4CTexTitle, 16, new Thickness(14, 13, 0, 0), System.Windows.HorizontalAlignment.Left, System.Windows.VerticalAlignment.Top);
+                    SetTextLayout(Data1_4CTexData, 32, new Thickness(14, 37, 0, 0), System.Windows.HorizontalAlignment.Left, System.Windows.VerticalAlignment.Top);
+                    SetTextLayout(Data1_4CTexDataUnit, 12, new Thickness(168, 80, 0, 0), System.Windows.HorizontalAlignment.Left, System.Windows.VerticalAlignment.Top);
 
-                    B3(Data1_4DTexTitle, 16, new Thickness(14, 13, 0, 0), System.Windows.HorizontalAlignment.Left, System.Windows.VerticalAlignment.Top);
-                    B3(Data1_4DTexData, 32, new Thickness(14, 37, 0, 0), System.Windows.HorizontalAlignment.Left, System.Windows.VerticalAlignment.Top);
-                    B3(Data1_4DTexDataUnit, 12, new Thickness(168, 80, 0, 0), System.Windows.HorizontalAlignment.Left, System.Windows.VerticalAlignment.Top);
+                    SetTextLayout(Data1_4DTexTitle, 16, new Thickness(14, 13, 0, 0), System.Windows.HorizontalAlignment.Left, System.Windows.VerticalAlignment.Top);
+                    SetTextLayout(Data1_4DTexData, 32, new Thickness(14, 37, 0, 0), System.Windows.HorizontalAlignment.Left, System.Windows.VerticalAlignment.Top);
+                    SetTextLayout(Data1_4DTexDataUnit, 12, new Thickness(168, 80, 0, 0), System.Windows.HorizontalAlignment.Left, System.Windows.VerticalAlignment.Top);
                     break;
             }
             // Auto-fit runs after all font sizes and margins are set, so it measures the final
@@ -121,7 +121,7 @@ namespace SELLANOR.Page.MainLCDDisplay
             AutoFitAllBlocks();
         }
 
-        private void B3(TextBlock Tb, double Fs, Thickness t, System.Windows.HorizontalAlignment hor, System.Windows.VerticalAlignment ver)
+        private void SetTextLayout(TextBlock Tb, double Fs, Thickness t, System.Windows.HorizontalAlignment hor, System.Windows.VerticalAlignment ver)
         {
             Tb.FontSize = Fs;
             Tb.Margin = t;
@@ -600,8 +600,8 @@ namespace SELLANOR.Page.MainLCDDisplay
         private void Button_MouseDownInfor(object sender, RoutedEventArgs e)
         {
             // sx is passed by ref, so changes FillUsrData makes to it are visible here afterwards.
-            sx sx;
-            sx.dfc = this;
+            InforSelection sx;
+            sx.owner = this;
             sx.DriveName = InformationUi_List[InformationUi_List_No].DriveName;
             sx.Devices = InformationUi_List[InformationUi_List_No].Devices;
             sx.Sensors = InformationUi_List[InformationUi_List_No].Sensors;

@@ -209,11 +209,11 @@ namespace SELLANOR.Page.MainLCDDisplay
 
         /// <summary>
         /// The reading picked in the list with its title text and colour, as Button_MouseDownInfor
-        /// gathers it for app; dix is the theme it came from.
+        /// gathers it for FillUsrData; owner is the theme it came from.
         /// </summary>
-        private struct ua
+        private struct InforSelection
         {
-            public DataStreamTheme2 dix;
+            public DataStreamTheme2 owner;
             public string DriveName;
             public int Devices;
             public int Sensors;
@@ -225,7 +225,7 @@ namespace SELLANOR.Page.MainLCDDisplay
         /// Copies the chosen sensor, title and brush colour into the slot. Only the RGB parts of
         /// the colour are kept, so alpha is dropped.
         /// </summary>
-        private void app(UsrData usrData, ref ua a)
+        private void FillUsrData(UsrData usrData, ref InforSelection a)
         {
             usrData.InforName = a.DriveName;
             usrData.InforDEVICE = a.Devices;

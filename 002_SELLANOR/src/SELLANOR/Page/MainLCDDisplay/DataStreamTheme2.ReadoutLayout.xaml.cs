@@ -55,36 +55,36 @@ namespace SELLANOR.Page.MainLCDDisplay
                     // them above and below the value inside the same block.
                     if (_Style == 1 || _Style == 3 || _Style == 7)
                     {
-                        B3(Data1_4ATexTitle, 24, new Thickness(0, -148, 0, 0), HorizontalAlignment.Center, VerticalAlignment.Center);
-                        B3(Data1_4ATexData, 72, new Thickness(0, 0, 0, 0), HorizontalAlignment.Center, VerticalAlignment.Center);
-                        B3(Data1_4ATexDataUnit, 24, new Thickness(0, 135, 0, 0), HorizontalAlignment.Center, VerticalAlignment.Center);
+                        SetTextLayout(Data1_4ATexTitle, 24, new Thickness(0, -148, 0, 0), HorizontalAlignment.Center, VerticalAlignment.Center);
+                        SetTextLayout(Data1_4ATexData, 72, new Thickness(0, 0, 0, 0), HorizontalAlignment.Center, VerticalAlignment.Center);
+                        SetTextLayout(Data1_4ATexDataUnit, 24, new Thickness(0, 135, 0, 0), HorizontalAlignment.Center, VerticalAlignment.Center);
 
-                        B3(Data1_4BTexTitle, 24, new Thickness(0, -148, 0, 0), HorizontalAlignment.Center, VerticalAlignment.Center);
-                        B3(Data1_4BTexData, 72, new Thickness(0, 0, 0, 0), HorizontalAlignment.Center, VerticalAlignment.Center);
-                        B3(Data1_4BTexDataUnit, 24, new Thickness(0, 135, 0, 0), HorizontalAlignment.Center, VerticalAlignment.Center);
+                        SetTextLayout(Data1_4BTexTitle, 24, new Thickness(0, -148, 0, 0), HorizontalAlignment.Center, VerticalAlignment.Center);
+                        SetTextLayout(Data1_4BTexData, 72, new Thickness(0, 0, 0, 0), HorizontalAlignment.Center, VerticalAlignment.Center);
+                        SetTextLayout(Data1_4BTexDataUnit, 24, new Thickness(0, 135, 0, 0), HorizontalAlignment.Center, VerticalAlignment.Center);
                     }
                     else if (_Style == 2)
                     {
-                        B3(Data1_4ATexTitle, 24, new Thickness(0, -148, 0, 0), HorizontalAlignment.Center, VerticalAlignment.Center);
-                        B3(Data1_4ATexData, 72, new Thickness(0, 0, 0, 0), HorizontalAlignment.Center, VerticalAlignment.Center);
-                        B3(Data1_4ATexDataUnit, 24, new Thickness(0, 135, 0, 0), HorizontalAlignment.Center, VerticalAlignment.Center);
+                        SetTextLayout(Data1_4ATexTitle, 24, new Thickness(0, -148, 0, 0), HorizontalAlignment.Center, VerticalAlignment.Center);
+                        SetTextLayout(Data1_4ATexData, 72, new Thickness(0, 0, 0, 0), HorizontalAlignment.Center, VerticalAlignment.Center);
+                        SetTextLayout(Data1_4ATexDataUnit, 24, new Thickness(0, 135, 0, 0), HorizontalAlignment.Center, VerticalAlignment.Center);
 
-                        B3(Data1_4BTexTitle, 24, new Thickness(0, -148, 0, 0), HorizontalAlignment.Center, VerticalAlignment.Center);
-                        B3(Data1_4BTexData, 72, new Thickness(0, 0, 0, 0), HorizontalAlignment.Center, VerticalAlignment.Center);
-                        B3(Data1_4BTexDataUnit, 24, new Thickness(0, 135, 0, 0), HorizontalAlignment.Center, VerticalAlignment.Center);
+                        SetTextLayout(Data1_4BTexTitle, 24, new Thickness(0, -148, 0, 0), HorizontalAlignment.Center, VerticalAlignment.Center);
+                        SetTextLayout(Data1_4BTexData, 72, new Thickness(0, 0, 0, 0), HorizontalAlignment.Center, VerticalAlignment.Center);
+                        SetTextLayout(Data1_4BTexDataUnit, 24, new Thickness(0, 135, 0, 0), HorizontalAlignment.Center, VerticalAlignment.Center);
                     }
                     else if (_Style == 8)
                     {
                         // Style 8 keeps the centred offsets but uses smaller text: 16 for title
                         // and unit and 64 for the value, against 24 and 72 in styles 1, 2, 3 and
                         // 7.
-                        B3(Data1_4ATexTitle, 16, new Thickness(0, -148, 0, 0), HorizontalAlignment.Center, VerticalAlignment.Center);
-                        B3(Data1_4ATexData, 64, new Thickness(0, 0, 0, 0), HorizontalAlignment.Center, VerticalAlignment.Center);
-                        B3(Data1_4ATexDataUnit, 16, new Thickness(0, 135, 0, 0), HorizontalAlignment.Center, VerticalAlignment.Center);
+                        SetTextLayout(Data1_4ATexTitle, 16, new Thickness(0, -148, 0, 0), HorizontalAlignment.Center, VerticalAlignment.Center);
+                        SetTextLayout(Data1_4ATexData, 64, new Thickness(0, 0, 0, 0), HorizontalAlignment.Center, VerticalAlignment.Center);
+                        SetTextLayout(Data1_4ATexDataUnit, 16, new Thickness(0, 135, 0, 0), HorizontalAlignment.Center, VerticalAlignment.Center);
 
-                        B3(Data1_4BTexTitle, 16, new Thickness(0, -148, 0, 0), HorizontalAlignment.Center, VerticalAlignment.Center);
-                        B3(Data1_4BTexData, 64, new Thickness(0, 0, 0, 0), HorizontalAlignment.Center, VerticalAlignment.Center);
-                        B3(Data1_4BTexDataUnit, 16, new Thickness(0, 135, 0, 0), HorizontalAlignment.Center, VerticalAlignment.Center);
+                        SetTextLayout(Data1_4BTexTitle, 16, new Thickness(0, -148, 0, 0), HorizontalAlignment.Center, VerticalAlignment.Center);
+                        SetTextLayout(Data1_4BTexData, 64, new Thickness(0, 0, 0, 0), HorizontalAlignment.Center, VerticalAlignment.Center);
+                        SetTextLayout(Data1_4BTexDataUnit, 16, new Thickness(0, 135, 0, 0), HorizontalAlignment.Center, VerticalAlignment.Center);
                     }
                     else if (_Style == 4)
                     {
@@ -92,25 +92,25 @@ namespace SELLANOR.Page.MainLCDDisplay
                         // absolute offsets inside the block: title at (14, 13), value at (14, 37),
                         // unit at (168, 80). Block A in this case is given zero margins for title
                         // and value.
-                        B3(Data1_4ATexTitle, 30, new Thickness(0, 0, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
-                        B3(Data1_4ATexData, 72, new Thickness(0, 0, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
-                        B3(Data1_4ATexDataUnit, 26, new Thickness(168, 80, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4ATexTitle, 30, new Thickness(0, 0, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4ATexData, 72, new Thickness(0, 0, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4ATexDataUnit, 26, new Thickness(168, 80, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
 
-                        B3(Data1_4BTexTitle, 30, new Thickness(14, 13, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
-                        B3(Data1_4BTexData, 72, new Thickness(14, 37, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
-                        B3(Data1_4BTexDataUnit, 26, new Thickness(168, 80, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4BTexTitle, 30, new Thickness(14, 13, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4BTexData, 72, new Thickness(14, 37, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4BTexDataUnit, 26, new Thickness(168, 80, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
                     }
                     else if (_Style == 5)
                     {
                         // Style 5 here is style 4 scaled by 1.6: 30 × 1.6 = 48, 72 × 1.6 = 115.2,
                         // 26 × 1.6 = 41.6. The margins are not scaled.
-                        B3(Data1_4ATexTitle, 48, new Thickness(0, 0, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
-                        B3(Data1_4ATexData, 115.2, new Thickness(0, 0, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
-                        B3(Data1_4ATexDataUnit, 41.6, new Thickness(168, 80, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4ATexTitle, 48, new Thickness(0, 0, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4ATexData, 115.2, new Thickness(0, 0, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4ATexDataUnit, 41.6, new Thickness(168, 80, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
 
-                        B3(Data1_4BTexTitle, 48, new Thickness(14, 13, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
-                        B3(Data1_4BTexData, 115.2, new Thickness(14, 37, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
-                        B3(Data1_4BTexDataUnit, 41.6, new Thickness(168, 80, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4BTexTitle, 48, new Thickness(14, 13, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4BTexData, 115.2, new Thickness(14, 37, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4BTexDataUnit, 41.6, new Thickness(168, 80, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
                     }
                     else if (_Style == 6)
                     {
@@ -118,13 +118,13 @@ namespace SELLANOR.Page.MainLCDDisplay
                         // 26 × 1.8 = 46.8. The literal 46.800000000000004 is the double result of
                         // 26 × 1.8 written out. Rounding it to 46.8 changes the size by far less
                         // than a pixel.
-                        B3(Data1_4ATexTitle, 54, new Thickness(0, 0, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
-                        B3(Data1_4ATexData, 129.6, new Thickness(0, 0, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
-                        B3(Data1_4ATexDataUnit, 46.800000000000004, new Thickness(168, 80, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4ATexTitle, 54, new Thickness(0, 0, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4ATexData, 129.6, new Thickness(0, 0, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4ATexDataUnit, 46.800000000000004, new Thickness(168, 80, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
 
-                        B3(Data1_4BTexTitle, 54, new Thickness(14, 13, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
-                        B3(Data1_4BTexData, 129.6, new Thickness(14, 37, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
-                        B3(Data1_4BTexDataUnit, 46.800000000000004, new Thickness(168, 80, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4BTexTitle, 54, new Thickness(14, 13, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4BTexData, 129.6, new Thickness(14, 37, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4BTexDataUnit, 46.800000000000004, new Thickness(168, 80, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
                     }
                     break;
 
@@ -135,68 +135,68 @@ namespace SELLANOR.Page.MainLCDDisplay
                     {
                         // For styles 1, 3 and 7 the value text here is 54 in block A and 64 in
                         // block B, so the two values are drawn at different sizes.
-                        B3(Data1_4ATexTitle, 16, new Thickness(0, -148, 0, 0), HorizontalAlignment.Center, VerticalAlignment.Center);
-                        B3(Data1_4ATexData, 54, new Thickness(0, 0, 0, 0), HorizontalAlignment.Center, VerticalAlignment.Center);
-                        B3(Data1_4ATexDataUnit, 16, new Thickness(0, 135, 0, 0), HorizontalAlignment.Center, VerticalAlignment.Center);
+                        SetTextLayout(Data1_4ATexTitle, 16, new Thickness(0, -148, 0, 0), HorizontalAlignment.Center, VerticalAlignment.Center);
+                        SetTextLayout(Data1_4ATexData, 54, new Thickness(0, 0, 0, 0), HorizontalAlignment.Center, VerticalAlignment.Center);
+                        SetTextLayout(Data1_4ATexDataUnit, 16, new Thickness(0, 135, 0, 0), HorizontalAlignment.Center, VerticalAlignment.Center);
 
-                        B3(Data1_4BTexTitle, 16, new Thickness(0, -148, 0, 0), HorizontalAlignment.Center, VerticalAlignment.Center);
-                        B3(Data1_4BTexData, 64, new Thickness(0, 0, 0, 0), HorizontalAlignment.Center, VerticalAlignment.Center);
-                        B3(Data1_4BTexDataUnit, 16, new Thickness(0, 135, 0, 0), HorizontalAlignment.Center, VerticalAlignment.Center);
+                        SetTextLayout(Data1_4BTexTitle, 16, new Thickness(0, -148, 0, 0), HorizontalAlignment.Center, VerticalAlignment.Center);
+                        SetTextLayout(Data1_4BTexData, 64, new Thickness(0, 0, 0, 0), HorizontalAlignment.Center, VerticalAlignment.Center);
+                        SetTextLayout(Data1_4BTexDataUnit, 16, new Thickness(0, 135, 0, 0), HorizontalAlignment.Center, VerticalAlignment.Center);
                     }
                     else if (_Style == 2)
                     {
-                        B3(Data1_4ATexTitle, 24, new Thickness(0, -148, 0, 0), HorizontalAlignment.Center, VerticalAlignment.Center);
-                        B3(Data1_4ATexData, 72, new Thickness(0, 0, 0, 0), HorizontalAlignment.Center, VerticalAlignment.Center);
-                        B3(Data1_4ATexDataUnit, 24, new Thickness(0, 135, 0, 0), HorizontalAlignment.Center, VerticalAlignment.Center);
+                        SetTextLayout(Data1_4ATexTitle, 24, new Thickness(0, -148, 0, 0), HorizontalAlignment.Center, VerticalAlignment.Center);
+                        SetTextLayout(Data1_4ATexData, 72, new Thickness(0, 0, 0, 0), HorizontalAlignment.Center, VerticalAlignment.Center);
+                        SetTextLayout(Data1_4ATexDataUnit, 24, new Thickness(0, 135, 0, 0), HorizontalAlignment.Center, VerticalAlignment.Center);
 
-                        B3(Data1_4BTexTitle, 24, new Thickness(0, -148, 0, 0), HorizontalAlignment.Center, VerticalAlignment.Center);
-                        B3(Data1_4BTexData, 72, new Thickness(0, 0, 0, 0), HorizontalAlignment.Center, VerticalAlignment.Center);
-                        B3(Data1_4BTexDataUnit, 24, new Thickness(0, 135, 0, 0), HorizontalAlignment.Center, VerticalAlignment.Center);
+                        SetTextLayout(Data1_4BTexTitle, 24, new Thickness(0, -148, 0, 0), HorizontalAlignment.Center, VerticalAlignment.Center);
+                        SetTextLayout(Data1_4BTexData, 72, new Thickness(0, 0, 0, 0), HorizontalAlignment.Center, VerticalAlignment.Center);
+                        SetTextLayout(Data1_4BTexDataUnit, 24, new Thickness(0, 135, 0, 0), HorizontalAlignment.Center, VerticalAlignment.Center);
                     }
                     else if (_Style == 8)
                     {
                         // Style 8 with two readouts halves the value size to 32 and drops the unit
                         // to 12. The centred offsets of -148 and 135 stay the same.
-                        B3(Data1_4ATexTitle, 16, new Thickness(0, -148, 0, 0), HorizontalAlignment.Center, VerticalAlignment.Center);
-                        B3(Data1_4ATexData, 32, new Thickness(0, 0, 0, 0), HorizontalAlignment.Center, VerticalAlignment.Center);
-                        B3(Data1_4ATexDataUnit, 12, new Thickness(0, 135, 0, 0), HorizontalAlignment.Center, VerticalAlignment.Center);
+                        SetTextLayout(Data1_4ATexTitle, 16, new Thickness(0, -148, 0, 0), HorizontalAlignment.Center, VerticalAlignment.Center);
+                        SetTextLayout(Data1_4ATexData, 32, new Thickness(0, 0, 0, 0), HorizontalAlignment.Center, VerticalAlignment.Center);
+                        SetTextLayout(Data1_4ATexDataUnit, 12, new Thickness(0, 135, 0, 0), HorizontalAlignment.Center, VerticalAlignment.Center);
 
-                        B3(Data1_4BTexTitle, 16, new Thickness(0, -148, 0, 0), HorizontalAlignment.Center, VerticalAlignment.Center);
-                        B3(Data1_4BTexData, 32, new Thickness(0, 0, 0, 0), HorizontalAlignment.Center, VerticalAlignment.Center);
-                        B3(Data1_4BTexDataUnit, 12, new Thickness(0, 135, 0, 0), HorizontalAlignment.Center, VerticalAlignment.Center);
+                        SetTextLayout(Data1_4BTexTitle, 16, new Thickness(0, -148, 0, 0), HorizontalAlignment.Center, VerticalAlignment.Center);
+                        SetTextLayout(Data1_4BTexData, 32, new Thickness(0, 0, 0, 0), HorizontalAlignment.Center, VerticalAlignment.Center);
+                        SetTextLayout(Data1_4BTexDataUnit, 12, new Thickness(0, 135, 0, 0), HorizontalAlignment.Center, VerticalAlignment.Center);
                     }
                     else if (_Style == 4)
                     {
-                        B3(Data1_4ATexTitle, 30, new Thickness(0, 0, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
-                        B3(Data1_4ATexData, 72, new Thickness(0, 0, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
-                        B3(Data1_4ATexDataUnit, 26, new Thickness(168, 80, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4ATexTitle, 30, new Thickness(0, 0, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4ATexData, 72, new Thickness(0, 0, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4ATexDataUnit, 26, new Thickness(168, 80, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
 
-                        B3(Data1_4BTexTitle, 30, new Thickness(14, 13, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
-                        B3(Data1_4BTexData, 72, new Thickness(14, 37, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
-                        B3(Data1_4BTexDataUnit, 26, new Thickness(168, 80, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4BTexTitle, 30, new Thickness(14, 13, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4BTexData, 72, new Thickness(14, 37, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4BTexDataUnit, 26, new Thickness(168, 80, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
                     }
                     else if (_Style == 5)
                     {
                         // In this case style 5 uses exactly the style 4 sizes, 30, 72 and 26,
                         // rather than a scaled set.
-                        B3(Data1_4ATexTitle, 30, new Thickness(0, 0, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
-                        B3(Data1_4ATexData, 72, new Thickness(0, 0, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
-                        B3(Data1_4ATexDataUnit, 26, new Thickness(168, 80, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4ATexTitle, 30, new Thickness(0, 0, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4ATexData, 72, new Thickness(0, 0, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4ATexDataUnit, 26, new Thickness(168, 80, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
 
-                        B3(Data1_4BTexTitle, 30, new Thickness(14, 13, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
-                        B3(Data1_4BTexData, 72, new Thickness(14, 37, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
-                        B3(Data1_4BTexDataUnit, 26, new Thickness(168, 80, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4BTexTitle, 30, new Thickness(14, 13, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4BTexData, 72, new Thickness(14, 37, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4BTexDataUnit, 26, new Thickness(168, 80, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
                     }
                     else if (_Style == 6)
                     {
                         // Style 6 repeats the one-readout sizes, that is 1.8 times 30, 72 and 26.
-                        B3(Data1_4ATexTitle, 54, new Thickness(0, 0, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
-                        B3(Data1_4ATexData, 129.6, new Thickness(0, 0, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
-                        B3(Data1_4ATexDataUnit, 46.800000000000004, new Thickness(168, 80, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4ATexTitle, 54, new Thickness(0, 0, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4ATexData, 129.6, new Thickness(0, 0, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4ATexDataUnit, 46.800000000000004, new Thickness(168, 80, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
 
-                        B3(Data1_4BTexTitle, 54, new Thickness(14, 13, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
-                        B3(Data1_4BTexData, 129.6, new Thickness(14, 37, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
-                        B3(Data1_4BTexDataUnit, 46.800000000000004, new Thickness(168, 80, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4BTexTitle, 54, new Thickness(14, 13, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4BTexData, 129.6, new Thickness(14, 37, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4BTexDataUnit, 46.800000000000004, new Thickness(168, 80, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
                     }
                     break;
 
@@ -212,94 +212,94 @@ namespace SELLANOR.Page.MainLCDDisplay
                         // Blocks A, B and C get identical values within a style, so a change to
                         // one readout's size must be repeated for the others or the blocks will
                         // not match.
-                        B3(Data1_4ATexTitle, 16, new Thickness(14, 13, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
-                        B3(Data1_4ATexData, 54, new Thickness(14, 37, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
-                        B3(Data1_4ATexDataUnit, 16, new Thickness(168, 80, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4ATexTitle, 16, new Thickness(14, 13, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4ATexData, 54, new Thickness(14, 37, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4ATexDataUnit, 16, new Thickness(168, 80, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
 
-                        B3(Data1_4BTexTitle, 16, new Thickness(14, 13, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
-                        B3(Data1_4BTexData, 54, new Thickness(14, 37, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
-                        B3(Data1_4BTexDataUnit, 16, new Thickness(168, 80, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4BTexTitle, 16, new Thickness(14, 13, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4BTexData, 54, new Thickness(14, 37, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4BTexDataUnit, 16, new Thickness(168, 80, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
 
-                        B3(Data1_4CTexTitle, 16, new Thickness(14, 13, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
-                        B3(Data1_4CTexData, 54, new Thickness(14, 37, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
-                        B3(Data1_4CTexDataUnit, 16, new Thickness(168, 80, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4CTexTitle, 16, new Thickness(14, 13, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4CTexData, 54, new Thickness(14, 37, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4CTexDataUnit, 16, new Thickness(168, 80, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
                     }
                     else if (_Style == 2)
                     {
-                        B3(Data1_4ATexTitle, 20, new Thickness(14, 13, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
-                        B3(Data1_4ATexData, 60, new Thickness(14, 37, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
-                        B3(Data1_4ATexDataUnit, 20, new Thickness(168, 80, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4ATexTitle, 20, new Thickness(14, 13, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4ATexData, 60, new Thickness(14, 37, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4ATexDataUnit, 20, new Thickness(168, 80, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
 
-                        B3(Data1_4BTexTitle, 20, new Thickness(14, 13, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
-                        B3(Data1_4BTexData, 60, new Thickness(14, 37, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
-                        B3(Data1_4BTexDataUnit, 20, new Thickness(168, 80, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4BTexTitle, 20, new Thickness(14, 13, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4BTexData, 60, new Thickness(14, 37, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4BTexDataUnit, 20, new Thickness(168, 80, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
 
-                        B3(Data1_4CTexTitle, 20, new Thickness(14, 13, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
-                        B3(Data1_4CTexData, 60, new Thickness(14, 37, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
-                        B3(Data1_4CTexDataUnit, 20, new Thickness(168, 80, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4CTexTitle, 20, new Thickness(14, 13, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4CTexData, 60, new Thickness(14, 37, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4CTexDataUnit, 20, new Thickness(168, 80, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
                     }
                     else if (_Style == 8)
                     {
-                        B3(Data1_4ATexTitle, 16, new Thickness(14, 13, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
-                        B3(Data1_4ATexData, 32, new Thickness(14, 37, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
-                        B3(Data1_4ATexDataUnit, 16, new Thickness(168, 80, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4ATexTitle, 16, new Thickness(14, 13, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4ATexData, 32, new Thickness(14, 37, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4ATexDataUnit, 16, new Thickness(168, 80, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
 
-                        B3(Data1_4BTexTitle, 16, new Thickness(14, 13, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
-                        B3(Data1_4BTexData, 32, new Thickness(14, 37, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
-                        B3(Data1_4BTexDataUnit, 16, new Thickness(168, 80, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4BTexTitle, 16, new Thickness(14, 13, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4BTexData, 32, new Thickness(14, 37, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4BTexDataUnit, 16, new Thickness(168, 80, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
 
-                        B3(Data1_4CTexTitle, 16, new Thickness(14, 13, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
-                        B3(Data1_4CTexData, 32, new Thickness(14, 37, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
-                        B3(Data1_4CTexDataUnit, 16, new Thickness(168, 80, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4CTexTitle, 16, new Thickness(14, 13, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4CTexData, 32, new Thickness(14, 37, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4CTexDataUnit, 16, new Thickness(168, 80, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
                     }
                     else if (_Style == 4)
                     {
                         // Style 4 with three readouts uses 26, 52 and 22 as the base that styles 5
                         // and 6 scale from below.
-                        B3(Data1_4ATexTitle, 26, new Thickness(14, 13, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
-                        B3(Data1_4ATexData, 52, new Thickness(14, 37, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
-                        B3(Data1_4ATexDataUnit, 22, new Thickness(168, 80, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4ATexTitle, 26, new Thickness(14, 13, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4ATexData, 52, new Thickness(14, 37, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4ATexDataUnit, 22, new Thickness(168, 80, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
 
-                        B3(Data1_4BTexTitle, 26, new Thickness(14, 13, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
-                        B3(Data1_4BTexData, 52, new Thickness(14, 37, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
-                        B3(Data1_4BTexDataUnit, 22, new Thickness(168, 80, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4BTexTitle, 26, new Thickness(14, 13, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4BTexData, 52, new Thickness(14, 37, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4BTexDataUnit, 22, new Thickness(168, 80, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
 
-                        B3(Data1_4CTexTitle, 26, new Thickness(14, 13, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
-                        B3(Data1_4CTexData, 52, new Thickness(14, 37, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
-                        B3(Data1_4CTexDataUnit, 22, new Thickness(168, 80, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4CTexTitle, 26, new Thickness(14, 13, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4CTexData, 52, new Thickness(14, 37, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4CTexDataUnit, 22, new Thickness(168, 80, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
                     }
                     else if (_Style == 5)
                     {
                         // Style 5 is the style 4 set scaled by 1.2: 26 × 1.2 = 31.2, 52 × 1.2 =
                         // 62.4, 22 × 1.2 = 26.4.
-                        B3(Data1_4ATexTitle, 31.2, new Thickness(14, 13, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
-                        B3(Data1_4ATexData, 62.4, new Thickness(14, 37, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
-                        B3(Data1_4ATexDataUnit, 26.4, new Thickness(168, 80, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4ATexTitle, 31.2, new Thickness(14, 13, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4ATexData, 62.4, new Thickness(14, 37, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4ATexDataUnit, 26.4, new Thickness(168, 80, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
 
-                        B3(Data1_4BTexTitle, 31.2, new Thickness(14, 13, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
-                        B3(Data1_4BTexData, 62.4, new Thickness(14, 37, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
-                        B3(Data1_4BTexDataUnit, 26.4, new Thickness(168, 80, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4BTexTitle, 31.2, new Thickness(14, 13, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4BTexData, 62.4, new Thickness(14, 37, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4BTexDataUnit, 26.4, new Thickness(168, 80, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
 
-                        B3(Data1_4CTexTitle, 31.2, new Thickness(14, 13, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
-                        B3(Data1_4CTexData, 62.4, new Thickness(14, 37, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
-                        B3(Data1_4CTexDataUnit, 26.4, new Thickness(168, 80, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4CTexTitle, 31.2, new Thickness(14, 13, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4CTexData, 62.4, new Thickness(14, 37, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4CTexDataUnit, 26.4, new Thickness(168, 80, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
                     }
                     else if (_Style == 6)
                     {
                         // Style 6 is the style 4 set scaled by 1.8: 26 × 1.8 = 46.8, 52 × 1.8 =
                         // 93.6, 22 × 1.8 = 39.6. The long literals are those products as computed
                         // in double.
-                        B3(Data1_4ATexTitle, 46.800000000000004, new Thickness(14, 13, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
-                        B3(Data1_4ATexData, 93.60000000000001, new Thickness(14, 37, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
-                        B3(Data1_4ATexDataUnit, 39.6, new Thickness(168, 80, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4ATexTitle, 46.800000000000004, new Thickness(14, 13, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4ATexData, 93.60000000000001, new Thickness(14, 37, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4ATexDataUnit, 39.6, new Thickness(168, 80, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
 
-                        B3(Data1_4BTexTitle, 46.800000000000004, new Thickness(14, 13, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
-                        B3(Data1_4BTexData, 93.60000000000001, new Thickness(14, 37, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
-                        B3(Data1_4BTexDataUnit, 39.6, new Thickness(168, 80, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4BTexTitle, 46.800000000000004, new Thickness(14, 13, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4BTexData, 93.60000000000001, new Thickness(14, 37, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4BTexDataUnit, 39.6, new Thickness(168, 80, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
 
-                        B3(Data1_4CTexTitle, 46.800000000000004, new Thickness(14, 13, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
-                        B3(Data1_4CTexData, 93.60000000000001, new Thickness(14, 37, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
-                        B3(Data1_4CTexDataUnit, 39.6, new Thickness(168, 80, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4CTexTitle, 46.800000000000004, new Thickness(14, 13, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4CTexData, 93.60000000000001, new Thickness(14, 37, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4CTexDataUnit, 39.6, new Thickness(168, 80, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
                     }
                     break;
 
@@ -312,116 +312,116 @@ namespace SELLANOR.Page.MainLCDDisplay
 
                     if (_Style == 1 || _Style == 3 || _Style == 7)
                     {
-                        B3(Data1_4ATexTitle, 16, new Thickness(14, 13, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
-                        B3(Data1_4ATexData, 54, new Thickness(14, 37, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
-                        B3(Data1_4ATexDataUnit, 16, new Thickness(168, 80, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4ATexTitle, 16, new Thickness(14, 13, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4ATexData, 54, new Thickness(14, 37, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4ATexDataUnit, 16, new Thickness(168, 80, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
 
-                        B3(Data1_4BTexTitle, 16, new Thickness(14, 13, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
-                        B3(Data1_4BTexData, 54, new Thickness(14, 37, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
-                        B3(Data1_4BTexDataUnit, 16, new Thickness(168, 80, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4BTexTitle, 16, new Thickness(14, 13, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4BTexData, 54, new Thickness(14, 37, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4BTexDataUnit, 16, new Thickness(168, 80, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
 
-                        B3(Data1_4CTexTitle, 16, new Thickness(14, 13, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
-                        B3(Data1_4CTexData, 54, new Thickness(14, 37, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
-                        B3(Data1_4CTexDataUnit, 16, new Thickness(168, 80, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4CTexTitle, 16, new Thickness(14, 13, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4CTexData, 54, new Thickness(14, 37, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4CTexDataUnit, 16, new Thickness(168, 80, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
 
-                        B3(Data1_4DTexTitle, 16, new Thickness(14, 13, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
-                        B3(Data1_4DTexData, 54, new Thickness(14, 37, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
-                        B3(Data1_4DTexDataUnit, 16, new Thickness(168, 80, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4DTexTitle, 16, new Thickness(14, 13, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4DTexData, 54, new Thickness(14, 37, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4DTexDataUnit, 16, new Thickness(168, 80, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
                     }
                     else if (_Style == 2)
                     {
-                        B3(Data1_4ATexTitle, 20, new Thickness(14, 13, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
-                        B3(Data1_4ATexData, 60, new Thickness(14, 37, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
-                        B3(Data1_4ATexDataUnit, 20, new Thickness(168, 80, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4ATexTitle, 20, new Thickness(14, 13, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4ATexData, 60, new Thickness(14, 37, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4ATexDataUnit, 20, new Thickness(168, 80, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
 
-                        B3(Data1_4BTexTitle, 20, new Thickness(14, 13, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
-                        B3(Data1_4BTexData, 60, new Thickness(14, 37, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
-                        B3(Data1_4BTexDataUnit, 20, new Thickness(168, 80, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4BTexTitle, 20, new Thickness(14, 13, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4BTexData, 60, new Thickness(14, 37, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4BTexDataUnit, 20, new Thickness(168, 80, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
 
-                        B3(Data1_4CTexTitle, 20, new Thickness(14, 13, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
-                        B3(Data1_4CTexData, 60, new Thickness(14, 37, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
-                        B3(Data1_4CTexDataUnit, 20, new Thickness(168, 80, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4CTexTitle, 20, new Thickness(14, 13, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4CTexData, 60, new Thickness(14, 37, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4CTexDataUnit, 20, new Thickness(168, 80, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
 
-                        B3(Data1_4DTexTitle, 20, new Thickness(14, 13, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
-                        B3(Data1_4DTexData, 60, new Thickness(14, 37, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
-                        B3(Data1_4DTexDataUnit, 20, new Thickness(168, 80, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4DTexTitle, 20, new Thickness(14, 13, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4DTexData, 60, new Thickness(14, 37, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4DTexDataUnit, 20, new Thickness(168, 80, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
                     }
                     else if (_Style == 8)
                     {
                         // Style 8 with four readouts keeps the smallest set of sizes: 16 for the
                         // title, 32 for the value and 12 for the unit.
-                        B3(Data1_4ATexTitle, 16, new Thickness(14, 13, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
-                        B3(Data1_4ATexData, 32, new Thickness(14, 37, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
-                        B3(Data1_4ATexDataUnit, 12, new Thickness(168, 80, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4ATexTitle, 16, new Thickness(14, 13, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4ATexData, 32, new Thickness(14, 37, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4ATexDataUnit, 12, new Thickness(168, 80, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
 
-                        B3(Data1_4BTexTitle, 16, new Thickness(14, 13, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
-                        B3(Data1_4BTexData, 32, new Thickness(14, 37, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
-                        B3(Data1_4BTexDataUnit, 12, new Thickness(168, 80, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4BTexTitle, 16, new Thickness(14, 13, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4BTexData, 32, new Thickness(14, 37, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4BTexDataUnit, 12, new Thickness(168, 80, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
 
-                        B3(Data1_4CTexTitle, 16, new Thickness(14, 13, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
-                        B3(Data1_4CTexData, 32, new Thickness(14, 37, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
-                        B3(Data1_4CTexDataUnit, 12, new Thickness(168, 80, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4CTexTitle, 16, new Thickness(14, 13, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4CTexData, 32, new Thickness(14, 37, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4CTexDataUnit, 12, new Thickness(168, 80, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
 
-                        B3(Data1_4DTexTitle, 16, new Thickness(14, 13, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
-                        B3(Data1_4DTexData, 32, new Thickness(14, 37, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
-                        B3(Data1_4DTexDataUnit, 12, new Thickness(168, 80, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4DTexTitle, 16, new Thickness(14, 13, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4DTexData, 32, new Thickness(14, 37, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4DTexDataUnit, 12, new Thickness(168, 80, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
                     }
                     else if (_Style == 4)
                     {
                         // Style 4 and style 5 share one set here: 32, 64, 32, with title and unit
                         // at the same size.
-                        B3(Data1_4ATexTitle, 32, new Thickness(14, 13, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
-                        B3(Data1_4ATexData, 64, new Thickness(14, 37, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
-                        B3(Data1_4ATexDataUnit, 32, new Thickness(168, 80, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4ATexTitle, 32, new Thickness(14, 13, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4ATexData, 64, new Thickness(14, 37, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4ATexDataUnit, 32, new Thickness(168, 80, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
 
-                        B3(Data1_4BTexTitle, 32, new Thickness(14, 13, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
-                        B3(Data1_4BTexData, 64, new Thickness(14, 37, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
-                        B3(Data1_4BTexDataUnit, 32, new Thickness(168, 80, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4BTexTitle, 32, new Thickness(14, 13, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4BTexData, 64, new Thickness(14, 37, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4BTexDataUnit, 32, new Thickness(168, 80, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
 
-                        B3(Data1_4CTexTitle, 32, new Thickness(14, 13, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
-                        B3(Data1_4CTexData, 64, new Thickness(14, 37, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
-                        B3(Data1_4CTexDataUnit, 32, new Thickness(168, 80, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4CTexTitle, 32, new Thickness(14, 13, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4CTexData, 64, new Thickness(14, 37, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4CTexDataUnit, 32, new Thickness(168, 80, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
 
-                        B3(Data1_4DTexTitle, 32, new Thickness(14, 13, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
-                        B3(Data1_4DTexData, 64, new Thickness(14, 37, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
-                        B3(Data1_4DTexDataUnit, 32, new Thickness(168, 80, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4DTexTitle, 32, new Thickness(14, 13, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4DTexData, 64, new Thickness(14, 37, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4DTexDataUnit, 32, new Thickness(168, 80, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
                     }
                     else if (_Style == 5)
                     {
-                        B3(Data1_4ATexTitle, 32, new Thickness(14, 13, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
-                        B3(Data1_4ATexData, 64, new Thickness(14, 37, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
-                        B3(Data1_4ATexDataUnit, 32, new Thickness(168, 80, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4ATexTitle, 32, new Thickness(14, 13, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4ATexData, 64, new Thickness(14, 37, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4ATexDataUnit, 32, new Thickness(168, 80, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
 
-                        B3(Data1_4BTexTitle, 32, new Thickness(14, 13, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
-                        B3(Data1_4BTexData, 64, new Thickness(14, 37, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
-                        B3(Data1_4BTexDataUnit, 32, new Thickness(168, 80, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4BTexTitle, 32, new Thickness(14, 13, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4BTexData, 64, new Thickness(14, 37, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4BTexDataUnit, 32, new Thickness(168, 80, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
 
-                        B3(Data1_4CTexTitle, 32, new Thickness(14, 13, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
-                        B3(Data1_4CTexData, 64, new Thickness(14, 37, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
-                        B3(Data1_4CTexDataUnit, 32, new Thickness(168, 80, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4CTexTitle, 32, new Thickness(14, 13, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4CTexData, 64, new Thickness(14, 37, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4CTexDataUnit, 32, new Thickness(168, 80, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
 
-                        B3(Data1_4DTexTitle, 32, new Thickness(14, 13, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
-                        B3(Data1_4DTexData, 64, new Thickness(14, 37, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
-                        B3(Data1_4DTexDataUnit, 32, new Thickness(168, 80, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4DTexTitle, 32, new Thickness(14, 13, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4DTexData, 64, new Thickness(14, 37, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4DTexDataUnit, 32, new Thickness(168, 80, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
                     }
                     else if (_Style == 6)
                     {
                         // Style 6 is exactly twice style 4 here: 64, 128, 64.
-                        B3(Data1_4ATexTitle, 64, new Thickness(14, 13, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
-                        B3(Data1_4ATexData, 128, new Thickness(14, 37, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
-                        B3(Data1_4ATexDataUnit, 64, new Thickness(168, 80, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4ATexTitle, 64, new Thickness(14, 13, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4ATexData, 128, new Thickness(14, 37, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4ATexDataUnit, 64, new Thickness(168, 80, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
 
-                        B3(Data1_4BTexTitle, 64, new Thickness(14, 13, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
-                        B3(Data1_4BTexData, 128, new Thickness(14, 37, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
-                        B3(Data1_4BTexDataUnit, 64, new Thickness(168, 80, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4BTexTitle, 64, new Thickness(14, 13, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4BTexData, 128, new Thickness(14, 37, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4BTexDataUnit, 64, new Thickness(168, 80, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
 
-                        B3(Data1_4CTexTitle, 64, new Thickness(14, 13, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
-                        B3(Data1_4CTexData, 128, new Thickness(14, 37, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
-                        B3(Data1_4CTexDataUnit, 64, new Thickness(168, 80, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4CTexTitle, 64, new Thickness(14, 13, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4CTexData, 128, new Thickness(14, 37, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4CTexDataUnit, 64, new Thickness(168, 80, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
 
-                        B3(Data1_4DTexTitle, 64, new Thickness(14, 13, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
-                        B3(Data1_4DTexData, 128, new Thickness(14, 37, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
-                        B3(Data1_4DTexDataUnit, 64, new Thickness(168, 80, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4DTexTitle, 64, new Thickness(14, 13, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4DTexData, 128, new Thickness(14, 37, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                        SetTextLayout(Data1_4DTexDataUnit, 64, new Thickness(168, 80, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
                     }
                     break;
             }

@@ -36,7 +36,7 @@ namespace SELLANOR.Page.MainLCDDisplay
         /// <summary>
         /// Applies the font size, margin and alignment to one label in a single call.
         /// </summary>
-        private void B3(TextBlock Tb, double Fs, Thickness t, HorizontalAlignment hor, VerticalAlignment ver)
+        private void SetTextLayout(TextBlock Tb, double Fs, Thickness t, HorizontalAlignment hor, VerticalAlignment ver)
         {
             Tb.FontSize = Fs;
             Tb.Margin = t;
@@ -704,14 +704,14 @@ namespace SELLANOR.Page.MainLCDDisplay
 
 
         /// <summary>
-        /// ua is a value type filled field by field and passed by ref. Only slot A clears its title
+        /// InforSelection is a value type filled field by field and passed by ref. Only slot A clears its title
         /// and takes the swatch colour before the apply step. All slots are then saved to the file,
         /// whichever slot changed.
         /// </summary>
         private void Button_MouseDownInfor(object sender, RoutedEventArgs e)
         {
-            ua u;
-            u.dix = this;
+            InforSelection u;
+            u.owner = this;
             u.DriveName = InformationUi_List[InformationUi_List_No].DriveName;
             u.Devices = InformationUi_List[InformationUi_List_No].Devices;
             u.Sensors = InformationUi_List[InformationUi_List_No].Sensors;
@@ -724,20 +724,20 @@ namespace SELLANOR.Page.MainLCDDisplay
                 usrDataSs.usrDataA.R = u.C.Color.R;
                 usrDataSs.usrDataA.G = u.C.Color.G;
                 usrDataSs.usrDataA.B = u.C.Color.B;
-                app(usrDataSs.usrDataA, ref u);
+                FillUsrData(usrDataSs.usrDataA, ref u);
             }
 
             if (LcdInfor == 2)
             {
-                app(usrDataSs.usrDataB, ref u);
+                FillUsrData(usrDataSs.usrDataB, ref u);
             }
             if (LcdInfor == 3)
             {
-                app(usrDataSs.usrDataC, ref u);
+                FillUsrData(usrDataSs.usrDataC, ref u);
             }
             if (LcdInfor == 4)
             {
-                app(usrDataSs.usrDataD, ref u);
+                FillUsrData(usrDataSs.usrDataD, ref u);
             }
 
             this.FileWrite(UsrFile, classDisplay);

@@ -186,53 +186,53 @@ namespace SELLANOR.Page.MainLCDDisplay
                             {
                                 // A 240-wide tile at left margin 120 sits centred in the 480-wide
                                 // area: 120 + 240 + 120 = 480.
-                                B1(B1_Data1_4A, 240, 200, new Thickness(120, 30, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
-                                B2(B2_Data1_4A, HorizontalAlignment.Center, VerticalAlignment.Center);
+                                SetGridLayout(B1_Data1_4A, 240, 200, new Thickness(120, 30, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                                SetGridAlignment(B2_Data1_4A, HorizontalAlignment.Center, VerticalAlignment.Center);
                                 // The title and unit are offset from the centred value inside the
                                 // 200-high tile, by -148 above and 135 below.
-                                B3(Data1_4ATexTitle, 24, new Thickness(0, -148, 0, 0), HorizontalAlignment.Center, VerticalAlignment.Center);
-                                B3(Data1_4ATexData, 72, new Thickness(0, 0, 0, 0), HorizontalAlignment.Center, VerticalAlignment.Center);
-                                B3(Data1_4ATexDataUnit, 24, new Thickness(0, 135, 0, 0), HorizontalAlignment.Center, VerticalAlignment.Center);
+                                SetTextLayout(Data1_4ATexTitle, 24, new Thickness(0, -148, 0, 0), HorizontalAlignment.Center, VerticalAlignment.Center);
+                                SetTextLayout(Data1_4ATexData, 72, new Thickness(0, 0, 0, 0), HorizontalAlignment.Center, VerticalAlignment.Center);
+                                SetTextLayout(Data1_4ATexDataUnit, 24, new Thickness(0, 135, 0, 0), HorizontalAlignment.Center, VerticalAlignment.Center);
 
-                                B1(B1_Data1_4C, 240, 200, new Thickness(120, 0, 0, 30), HorizontalAlignment.Left, VerticalAlignment.Bottom);
-                                B2(B2_Data1_4C, HorizontalAlignment.Center, VerticalAlignment.Center);
-                                B3(Data1_4CTexTitle, 24, new Thickness(0, -148, 0, 0), HorizontalAlignment.Center, VerticalAlignment.Center);
-                                B3(Data1_4CTexData, 72, new Thickness(0, 0, 0, 0), HorizontalAlignment.Center, VerticalAlignment.Center);
-                                B3(Data1_4CTexDataUnit, 24, new Thickness(0, 135, 0, 0), HorizontalAlignment.Center, VerticalAlignment.Center);
+                                SetGridLayout(B1_Data1_4C, 240, 200, new Thickness(120, 0, 0, 30), HorizontalAlignment.Left, VerticalAlignment.Bottom);
+                                SetGridAlignment(B2_Data1_4C, HorizontalAlignment.Center, VerticalAlignment.Center);
+                                SetTextLayout(Data1_4CTexTitle, 24, new Thickness(0, -148, 0, 0), HorizontalAlignment.Center, VerticalAlignment.Center);
+                                SetTextLayout(Data1_4CTexData, 72, new Thickness(0, 0, 0, 0), HorizontalAlignment.Center, VerticalAlignment.Center);
+                                SetTextLayout(Data1_4CTexDataUnit, 24, new Thickness(0, 135, 0, 0), HorizontalAlignment.Center, VerticalAlignment.Center);
                             }
                             if (_Style == 2)
                             {
                                 #region REAL 272
                                 // The 272-wide panel uses margin 16, so 16 + 240 = 256 fits inside
                                 // 272.
-                                B1(B1_Data1_4A, 240, 200, new Thickness(16, 30, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
-                                B2(B2_Data1_4A, HorizontalAlignment.Center, VerticalAlignment.Center);
-                                B3(Data1_4ATexTitle, 24, new Thickness(0, -148, 0, 0), HorizontalAlignment.Center, VerticalAlignment.Center);
-                                B3(Data1_4ATexData, 72, new Thickness(0, 0, 0, 0), HorizontalAlignment.Center, VerticalAlignment.Center);
-                                B3(Data1_4ATexDataUnit, 24, new Thickness(0, 135, 0, 0), HorizontalAlignment.Center, VerticalAlignment.Center);
+                                SetGridLayout(B1_Data1_4A, 240, 200, new Thickness(16, 30, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                                SetGridAlignment(B2_Data1_4A, HorizontalAlignment.Center, VerticalAlignment.Center);
+                                SetTextLayout(Data1_4ATexTitle, 24, new Thickness(0, -148, 0, 0), HorizontalAlignment.Center, VerticalAlignment.Center);
+                                SetTextLayout(Data1_4ATexData, 72, new Thickness(0, 0, 0, 0), HorizontalAlignment.Center, VerticalAlignment.Center);
+                                SetTextLayout(Data1_4ATexDataUnit, 24, new Thickness(0, 135, 0, 0), HorizontalAlignment.Center, VerticalAlignment.Center);
 
-                                B1(B1_Data1_4C, 240, 200, new Thickness(16, 0, 0, 30), HorizontalAlignment.Left, VerticalAlignment.Bottom);
-                                B2(B2_Data1_4C, HorizontalAlignment.Center, VerticalAlignment.Center);
-                                B3(Data1_4CTexTitle, 24, new Thickness(0, -148, 0, 0), HorizontalAlignment.Center, VerticalAlignment.Center);
-                                B3(Data1_4CTexData, 72, new Thickness(0, 0, 0, 0), HorizontalAlignment.Center, VerticalAlignment.Center);
-                                B3(Data1_4CTexDataUnit, 24, new Thickness(0, 135, 0, 0), HorizontalAlignment.Center, VerticalAlignment.Center);
+                                SetGridLayout(B1_Data1_4C, 240, 200, new Thickness(16, 0, 0, 30), HorizontalAlignment.Left, VerticalAlignment.Bottom);
+                                SetGridAlignment(B2_Data1_4C, HorizontalAlignment.Center, VerticalAlignment.Center);
+                                SetTextLayout(Data1_4CTexTitle, 24, new Thickness(0, -148, 0, 0), HorizontalAlignment.Center, VerticalAlignment.Center);
+                                SetTextLayout(Data1_4CTexData, 72, new Thickness(0, 0, 0, 0), HorizontalAlignment.Center, VerticalAlignment.Center);
+                                SetTextLayout(Data1_4CTexDataUnit, 24, new Thickness(0, 135, 0, 0), HorizontalAlignment.Center, VerticalAlignment.Center);
 
                                 #endregion
                             }
                             if (_Style == 4)
                             {
                                 #region switch
-                                B1(B1_Data1_4A, 240, 120, new Thickness(30, 38, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
-                                B2(B2_Data1_4A, HorizontalAlignment.Left, VerticalAlignment.Top);
-                                B3(Data1_4ATexTitle, 32, new Thickness(0, 0, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
-                                B3(Data1_4ATexData, 80, new Thickness(0, 0, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
-                                B3(Data1_4ATexDataUnit, 32, new Thickness(168, 80, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                                SetGridLayout(B1_Data1_4A, 240, 120, new Thickness(30, 38, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                                SetGridAlignment(B2_Data1_4A, HorizontalAlignment.Left, VerticalAlignment.Top);
+                                SetTextLayout(Data1_4ATexTitle, 32, new Thickness(0, 0, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                                SetTextLayout(Data1_4ATexData, 80, new Thickness(0, 0, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                                SetTextLayout(Data1_4ATexDataUnit, 32, new Thickness(168, 80, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
 
-                                B1(B1_Data1_4C, 240, 120, new Thickness(30, 324, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
-                                B2(B1_Data1_4C, HorizontalAlignment.Left, VerticalAlignment.Top);
-                                B3(Data1_4CTexTitle, 32, new Thickness(14, 13, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
-                                B3(Data1_4CTexData, 80, new Thickness(14, 37, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
-                                B3(Data1_4CTexDataUnit, 32, new Thickness(168, 80, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                                SetGridLayout(B1_Data1_4C, 240, 120, new Thickness(30, 324, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                                SetGridAlignment(B1_Data1_4C, HorizontalAlignment.Left, VerticalAlignment.Top);
+                                SetTextLayout(Data1_4CTexTitle, 32, new Thickness(14, 13, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                                SetTextLayout(Data1_4CTexData, 80, new Thickness(14, 37, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                                SetTextLayout(Data1_4CTexDataUnit, 32, new Thickness(168, 80, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
                                 B1_Data1_4C.Margin = new Thickness(30, 324, 0, 0);
                                 #endregion
                             }
@@ -247,45 +247,45 @@ namespace SELLANOR.Page.MainLCDDisplay
                             {
                                 // Three 120-high tiles are stacked at tops 38, 180 and 324. That
                                 // leaves gaps of 22 and 24 and ends at 444.
-                                B1(B1_Data1_4A, 240, 120, new Thickness(30, 38, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
-                                B2(B2_Data1_4A, HorizontalAlignment.Left, VerticalAlignment.Top);
-                                B3(Data1_4ATexTitle, 20, new Thickness(14, 13, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
-                                B3(Data1_4ATexData, 60, new Thickness(14, 37, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
-                                B3(Data1_4ATexDataUnit, 20, new Thickness(168, 80, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                                SetGridLayout(B1_Data1_4A, 240, 120, new Thickness(30, 38, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                                SetGridAlignment(B2_Data1_4A, HorizontalAlignment.Left, VerticalAlignment.Top);
+                                SetTextLayout(Data1_4ATexTitle, 20, new Thickness(14, 13, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                                SetTextLayout(Data1_4ATexData, 60, new Thickness(14, 37, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                                SetTextLayout(Data1_4ATexDataUnit, 20, new Thickness(168, 80, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
 
-                                B1(B1_Data1_4C, 240, 120, new Thickness(30, 180, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
-                                B2(B2_Data1_4C, HorizontalAlignment.Left, VerticalAlignment.Top);
-                                B3(Data1_4CTexTitle, 20, new Thickness(14, 13, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
-                                B3(Data1_4CTexData, 60, new Thickness(14, 37, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
-                                B3(Data1_4CTexDataUnit, 20, new Thickness(168, 80, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                                SetGridLayout(B1_Data1_4C, 240, 120, new Thickness(30, 180, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                                SetGridAlignment(B2_Data1_4C, HorizontalAlignment.Left, VerticalAlignment.Top);
+                                SetTextLayout(Data1_4CTexTitle, 20, new Thickness(14, 13, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                                SetTextLayout(Data1_4CTexData, 60, new Thickness(14, 37, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                                SetTextLayout(Data1_4CTexDataUnit, 20, new Thickness(168, 80, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
 
-                                B1(B1_Data1_4D, 240, 120, new Thickness(30, 324, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
-                                B2(B2_Data1_4D, HorizontalAlignment.Left, VerticalAlignment.Top);
-                                B3(Data1_4DTexTitle, 20, new Thickness(14, 13, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
-                                B3(Data1_4DTexData, 60, new Thickness(14, 37, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
-                                B3(Data1_4DTexDataUnit, 20, new Thickness(168, 80, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                                SetGridLayout(B1_Data1_4D, 240, 120, new Thickness(30, 324, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                                SetGridAlignment(B2_Data1_4D, HorizontalAlignment.Left, VerticalAlignment.Top);
+                                SetTextLayout(Data1_4DTexTitle, 20, new Thickness(14, 13, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                                SetTextLayout(Data1_4DTexData, 60, new Thickness(14, 37, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                                SetTextLayout(Data1_4DTexDataUnit, 20, new Thickness(168, 80, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
                             }
                             if (_Style == 2)
                             {
                                 // Style 2 centres the tiles horizontally and uses the same three
                                 // tops as the wider styles.
-                                B1(B1_Data1_4A, 240, 120, new Thickness(0, 38, 0, 0), HorizontalAlignment.Center, VerticalAlignment.Top);
-                                B2(B2_Data1_4A, HorizontalAlignment.Left, VerticalAlignment.Top);
-                                B3(Data1_4ATexTitle, 20, new Thickness(14, 13, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
-                                B3(Data1_4ATexData, 60, new Thickness(14, 37, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
-                                B3(Data1_4ATexDataUnit, 20, new Thickness(168, 80, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                                SetGridLayout(B1_Data1_4A, 240, 120, new Thickness(0, 38, 0, 0), HorizontalAlignment.Center, VerticalAlignment.Top);
+                                SetGridAlignment(B2_Data1_4A, HorizontalAlignment.Left, VerticalAlignment.Top);
+                                SetTextLayout(Data1_4ATexTitle, 20, new Thickness(14, 13, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                                SetTextLayout(Data1_4ATexData, 60, new Thickness(14, 37, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                                SetTextLayout(Data1_4ATexDataUnit, 20, new Thickness(168, 80, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
 
-                                B1(B1_Data1_4C, 240, 120, new Thickness(0, 180, 0, 0), HorizontalAlignment.Center, VerticalAlignment.Top);
-                                B2(B2_Data1_4C, HorizontalAlignment.Left, VerticalAlignment.Top);
-                                B3(Data1_4CTexTitle, 20, new Thickness(14, 13, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
-                                B3(Data1_4CTexData, 60, new Thickness(14, 37, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
-                                B3(Data1_4CTexDataUnit, 20, new Thickness(168, 80, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                                SetGridLayout(B1_Data1_4C, 240, 120, new Thickness(0, 180, 0, 0), HorizontalAlignment.Center, VerticalAlignment.Top);
+                                SetGridAlignment(B2_Data1_4C, HorizontalAlignment.Left, VerticalAlignment.Top);
+                                SetTextLayout(Data1_4CTexTitle, 20, new Thickness(14, 13, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                                SetTextLayout(Data1_4CTexData, 60, new Thickness(14, 37, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                                SetTextLayout(Data1_4CTexDataUnit, 20, new Thickness(168, 80, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
 
-                                B1(B1_Data1_4D, 240, 120, new Thickness(0, 324, 0, 0), HorizontalAlignment.Center, VerticalAlignment.Top);
-                                B2(B2_Data1_4D, HorizontalAlignment.Left, VerticalAlignment.Top);
-                                B3(Data1_4DTexTitle, 20, new Thickness(14, 13, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
-                                B3(Data1_4DTexData, 60, new Thickness(14, 37, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
-                                B3(Data1_4DTexDataUnit, 20, new Thickness(168, 80, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                                SetGridLayout(B1_Data1_4D, 240, 120, new Thickness(0, 324, 0, 0), HorizontalAlignment.Center, VerticalAlignment.Top);
+                                SetGridAlignment(B2_Data1_4D, HorizontalAlignment.Left, VerticalAlignment.Top);
+                                SetTextLayout(Data1_4DTexTitle, 20, new Thickness(14, 13, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                                SetTextLayout(Data1_4DTexData, 60, new Thickness(14, 37, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                                SetTextLayout(Data1_4DTexDataUnit, 20, new Thickness(168, 80, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
                             }
                             if (_Style == 4)
                             {
@@ -293,33 +293,33 @@ namespace SELLANOR.Page.MainLCDDisplay
                                 B1_Data1_4A.Width = 100;
                                 B1_Data1_4A.Height = 60;
 
-                                B2(B2_Data1_4A, HorizontalAlignment.Left, VerticalAlignment.Top);
-                                B3(Data1_4ATexTitle, 32, new Thickness(14, 13, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
-                                B3(Data1_4ATexData, 64, new Thickness(14, 37, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
-                                B3(Data1_4ATexDataUnit, 32, new Thickness(168, 80, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                                SetGridAlignment(B2_Data1_4A, HorizontalAlignment.Left, VerticalAlignment.Top);
+                                SetTextLayout(Data1_4ATexTitle, 32, new Thickness(14, 13, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                                SetTextLayout(Data1_4ATexData, 64, new Thickness(14, 37, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                                SetTextLayout(Data1_4ATexDataUnit, 32, new Thickness(168, 80, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
 
                                 B1_Data1_4C.Margin = new Thickness(180, 30, 0, 0);
                                 B1_Data1_4C.Width = 100;     
                                 B1_Data1_4C.Height = 60;
-                                B2(B2_Data1_4C, HorizontalAlignment.Left, VerticalAlignment.Top);
-                                B3(Data1_4CTexTitle, 32, new Thickness(14, 13, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
-                                B3(Data1_4CTexData,  64, new Thickness(14, 37, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
-                                B3(Data1_4CTexDataUnit, 32, new Thickness(168, 80, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                                SetGridAlignment(B2_Data1_4C, HorizontalAlignment.Left, VerticalAlignment.Top);
+                                SetTextLayout(Data1_4CTexTitle, 32, new Thickness(14, 13, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                                SetTextLayout(Data1_4CTexData,  64, new Thickness(14, 37, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                                SetTextLayout(Data1_4CTexDataUnit, 32, new Thickness(168, 80, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
 
                                 B1_Data1_4D.Margin = new Thickness(0, 0, 0, 0);
                                 B1_Data1_4D.Width = 100;
                                 B1_Data1_4D.Height = 60;
-                                B2(B2_Data1_4D, HorizontalAlignment.Left, VerticalAlignment.Top);
-                                B3(Data1_4DTexTitle, 32, new Thickness(14, 13, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
-                                B3(Data1_4DTexData, 64, new Thickness(14, 37, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
-                                B3(Data1_4DTexDataUnit, 32, new Thickness(168, 80, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                                SetGridAlignment(B2_Data1_4D, HorizontalAlignment.Left, VerticalAlignment.Top);
+                                SetTextLayout(Data1_4DTexTitle, 32, new Thickness(14, 13, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                                SetTextLayout(Data1_4DTexData, 64, new Thickness(14, 37, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
+                                SetTextLayout(Data1_4DTexDataUnit, 32, new Thickness(168, 80, 0, 0), HorizontalAlignment.Left, VerticalAlignment.Top);
                             }
                             #endregion
                             break;
                     }
                 }
                 // Sets the size, margin and alignment of a tile grid in one call.
-                void B1(Grid u, double w, double v, Thickness t, HorizontalAlignment hor, VerticalAlignment ver)
+                void SetGridLayout(Grid u, double w, double v, Thickness t, HorizontalAlignment hor, VerticalAlignment ver)
                 {
                     u.Width = w;
                     u.Height = v;
@@ -328,13 +328,13 @@ namespace SELLANOR.Page.MainLCDDisplay
                     u.VerticalAlignment = ver;
                 }
                 // Sets only the alignment of the inner grid of a tile.
-                void B2(Grid x, HorizontalAlignment hor, VerticalAlignment ver)
+                void SetGridAlignment(Grid x, HorizontalAlignment hor, VerticalAlignment ver)
                 {
                     x.HorizontalAlignment = hor;
                     x.VerticalAlignment = ver;
                 }
                 // Sets the font size, margin and alignment of one text line in a tile.
-                void B3(TextBlock Tb, double Fs, Thickness t, HorizontalAlignment hor, VerticalAlignment ver)
+                void SetTextLayout(TextBlock Tb, double Fs, Thickness t, HorizontalAlignment hor, VerticalAlignment ver)
                 {
                     Tb.FontSize = Fs;
                     Tb.Margin = t;
