@@ -195,7 +195,7 @@ namespace ProgramTests
             Assert.Equal(new[] { "B534", "B541" }, online.ListHIDPorts.Select(p => p.PID));
             var b541 = online.ListHIDPorts[1];
             Assert.Equal("path-b541", b541.DevicePath);
-            Assert.Equal((10, 5), (b541.FimwareVer_H, b541.FimwareVer_L));
+            Assert.Equal((10, 5), (b541.FirmwareVer_H, b541.FirmwareVer_L));
         }
     }
 }

@@ -15,8 +15,8 @@ public class HIDB541 : SELLANOR.Page.HidTool
     {
         UsbFileName = FileName;
         this.hookHidToMain = hookHidToMain;
-        FimwareVer_H = VerH;
-        FimwareVer_L = VerL;
+        FirmwareVer_H = VerH;
+        FirmwareVer_L = VerL;
         ReportId = reportId;
         CmdBattery = battery;
         HookId = hookId;

@@ -206,8 +206,8 @@ namespace SELLANOR.Page
 
         }
 
-        public int FimwareVer_H { get; set; }
-        public int FimwareVer_L { get; set; }
+        public int FirmwareVer_H { get; set; }
+        public int FirmwareVer_L { get; set; }
 
         public bool Create()
         {

@@ -1758,8 +1758,8 @@ namespace SELLANOR.Page
                 // device. The first match wins, and its path and firmware versions are returned.
                 if (pid.ToLower().Equals(device.PID.ToLower()))
                 {
-                    Console.WriteLine($"UsbOnline_HID {pid} {device.FimwareVer_H} {device.FimwareVer_L}");
-                    return (true, device.DevicePath, device.FimwareVer_H, device.FimwareVer_L);
+                    Console.WriteLine($"UsbOnline_HID {pid} {device.FirmwareVer_H} {device.FirmwareVer_L}");
+                    return (true, device.DevicePath, device.FirmwareVer_H, device.FirmwareVer_L);
                 }
             }
             // An absent device gives an empty path and version 0.0.

@@ -16,8 +16,8 @@ namespace SELLANOR.Usb
         {
             public string PID { get; set; }
             public string DevicePath { get; set; }
-            public int FimwareVer_H { get; set; }
-            public int FimwareVer_L { get; set; }
+            public int FirmwareVer_H { get; set; }
+            public int FirmwareVer_L { get; set; }
         }
 
         private readonly DeviceList _deviceList;
@@ -49,8 +49,8 @@ namespace SELLANOR.Usb
                 {
                     PID = pid,
                     DevicePath = device.DevicePath,
-                    FimwareVer_H = (device.ReleaseNumberBcd >> 8) & 0xFF,
-                    FimwareVer_L = device.ReleaseNumberBcd & 0xFF
+                    FirmwareVer_H = (device.ReleaseNumberBcd >> 8) & 0xFF,
+                    FirmwareVer_L = device.ReleaseNumberBcd & 0xFF
                 });
             }
             ListHIDPorts = found;

@@ -95,7 +95,7 @@ namespace SELLANOR.Page.HermesM7
                 // port wins if several share the product ID.
                 if (pid.ToLower().Equals(h.PID.ToLower()))
                 {
-                    return (true, h.DevicePath, h.FimwareVer_H, h.FimwareVer_L);
+                    return (true, h.DevicePath, h.FirmwareVer_H, h.FirmwareVer_L);
                 }
             }
             // An empty path and zero firmware versions mean the device was not found.

@@ -75,7 +75,7 @@ namespace SELLANOR.Page.MainLCDDisplay
         private double nRealLCDWidth = 480;
         private double nRealLCDHeight = 480;
         private double nProcessWidth = 480;
-        private double nProcessHeighy = 480;
+        private double nProcessHeight = 480;
         private double nFPS = 60.0f;
 
         int SwitchPeriodMinutes = 2;
@@ -88,7 +88,7 @@ namespace SELLANOR.Page.MainLCDDisplay
         /// shared objects and not copies. An unknown PID leaves strMainName and the collections as
         /// they were.
         /// </summary>
-        public void GetResouceAndHandle_By_PID(string pid)
+        public void GetResourceAndHandle_By_PID(string pid)
         {
             // The resource paths are set before the switch, so they are updated even for a PID the
             // switch does not recognise.
@@ -263,10 +263,10 @@ namespace SELLANOR.Page.MainLCDDisplay
         }
 
         /// <summary>
-        /// Does the same lookup as GetResouceAndHandle_By_PID but keyed on style number. Style 8
+        /// Does the same lookup as GetResourceAndHandle_By_PID but keyed on style number. Style 8
         /// also branches on the mode argument.
         /// </summary>
-        public void GetResouceAndHandle_By_StyleAndID(int style, int mode, string pid)
+        public void GetResourceAndHandle_By_StyleAndID(int style, int mode, string pid)
         {
             string resolution = DeviceResolutionMap.GetResolutionByPid(pid);
             _VideoPath_now = Path.Combine(AppLocalPaths.ResourceFolder, resolution, "video");
@@ -466,7 +466,7 @@ namespace SELLANOR.Page.MainLCDDisplay
 
             // Only the PID path is used at construction. _Style is used later to choose the
             // brightness/rotation target and the product title.
-            GetResouceAndHandle_By_PID(strUSB_pid);
+            GetResourceAndHandle_By_PID(strUSB_pid);
 
 
             // 設定 LCD 寬高           
@@ -476,7 +476,7 @@ namespace SELLANOR.Page.MainLCDDisplay
             nRealLCDWidth = (double)width;
             nRealLCDHeight = (double)height;
             nProcessWidth = (double)tileSize;
-            nProcessHeighy = (double)nProcessH;
+            nProcessHeight = (double)nProcessH;
             this.nFPS = (double)nFPS;
             SetLCDSize(nRealLCDWidth, nRealLCDHeight);
 

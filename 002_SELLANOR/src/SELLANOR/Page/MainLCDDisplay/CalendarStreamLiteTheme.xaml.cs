@@ -55,7 +55,7 @@ namespace SELLANOR.Page.MainLCDDisplay
         /// Handle resources by PID
         /// </summary>
         /// <param name="pid"></param>
-        public void GetResouceAndHandle_By_PID(string pid)
+        public void GetResourceAndHandle_By_PID(string pid)
         {
             string resolution = DeviceResolutionMap.GetResolutionByPid(pid);
 
@@ -199,7 +199,7 @@ namespace SELLANOR.Page.MainLCDDisplay
         /// <param name="style"></param>
         /// <param name="mode"></param>
         /// <param name="pid"></param>
-        public void GetResouceAndHandle_By_StyleAndID(int style, int mode, string pid)
+        public void GetResourceAndHandle_By_StyleAndID(int style, int mode, string pid)
         {
             string resolution = DeviceResolutionMap.GetResolutionByPid(pid);
 
@@ -407,7 +407,7 @@ namespace SELLANOR.Page.MainLCDDisplay
         private double nRealLCDWidth;
         private double nRealLCDHeight;
         private double nProcessWidth;
-        private double nProcessHeighy;
+        private double nProcessHeight;
         private double nFPS;
         private string strCalendarBGImageFile;
         private byte[] calendarOSDimageBuffer;
@@ -464,7 +464,7 @@ namespace SELLANOR.Page.MainLCDDisplay
 
             // Resolves the resource folders and the device main object for this PID before the
             // sizes are read.
-            GetResouceAndHandle_By_PID(strUSB_pid);
+            GetResourceAndHandle_By_PID(strUSB_pid);
 
             var (RealLCDWidth, RealLCDHeight, LCDWidth, LCDHeight, fps) = DeviceResolutionMap.GetLCDUIResourceByPid(strUSB_pid);
 
@@ -472,7 +472,7 @@ namespace SELLANOR.Page.MainLCDDisplay
             nRealLCDHeight = (double)RealLCDHeight;
 
             nProcessWidth = (double)LCDWidth;
-            nProcessHeighy = (double)LCDHeight;
+            nProcessHeight = (double)LCDHeight;
 
             nFPS = (double)fps;
             SetLCDSize(nRealLCDWidth, nRealLCDHeight);

@@ -106,7 +106,7 @@ namespace SELLANOR.Page.MainLCDDisplay
         public ObservableCollection<VideoData> _LcdUIVideoCollection_now = new ObservableCollection<VideoData>();
         public Dictionary<string, ImageData> _LcdUIImageCache_now = new Dictionary<string, ImageData>();
         public ObservableCollection<ImageData> _LcdUIImageCollection_now = new ObservableCollection<ImageData>();
-        public void GetResouceAndHandle_By_PID(string pid)
+        public void GetResourceAndHandle_By_PID(string pid)
         {
             string szLCDResolution = GallaRo.DeviceResolutionMap.GetResolutionByPid(pid);
             _VideoPath_now = Path.Combine(GallaRo.AppLocalPaths.ResourceFolder, szLCDResolution, "video");
@@ -265,7 +265,7 @@ namespace SELLANOR.Page.MainLCDDisplay
             }
         }
 
-        public void GetResouceAndHandle_By_StyleAndID(int style, int mode, string pid)
+        public void GetResourceAndHandle_By_StyleAndID(int style, int mode, string pid)
         {
             string szLCDResolution = GallaRo.DeviceResolutionMap.GetResolutionByPid(pid);
             _VideoPath_now = Path.Combine(GallaRo.AppLocalPaths.ResourceFolder, szLCDResolution, "video");
@@ -440,13 +440,13 @@ namespace SELLANOR.Page.MainLCDDisplay
             _Mode = mode;
 
             strUSB_pid = szPID;
-            GetResouceAndHandle_By_PID(strUSB_pid);
+            GetResourceAndHandle_By_PID(strUSB_pid);
             var resInfo = GallaRo.DeviceResolutionMap.GetLCDUIResourceByPid(strUSB_pid);
-            var (nRealLCDWidth, nRealLCDHeight, nProcessWidth, nProcessHeighy, nFPS) = resInfo;
+            var (nRealLCDWidth, nRealLCDHeight, nProcessWidth, nProcessHeight, nFPS) = resInfo;
             this.nRealLCDWidth = (double)nRealLCDWidth;
             this.nRealLCDHeight = (double)nRealLCDHeight;
             this.nProcessWidth = (double)nProcessWidth;
-            this.nProcessHeighy = (double)nProcessHeighy;
+            this.nProcessHeight = (double)nProcessHeight;
             this.nFPS = (double)nFPS;
 
             SetLCDSize(this.nRealLCDWidth, this.nRealLCDHeight);
@@ -640,7 +640,7 @@ namespace SELLANOR.Page.MainLCDDisplay
         double nRealLCDWidth;
         double nRealLCDHeight;
         double nProcessWidth;
-        double nProcessHeighy;
+        double nProcessHeight;
         double nFPS;
 
         public void LoadSettings()

@@ -91,7 +91,7 @@ namespace SELLANOR.Page.MainLCDDisplay
         private double nRealLCDWidth;
         private double nRealLCDHeight;
         private double nProcessWidth;
-        private double nProcessHeighy;
+        private double nProcessHeight;
         private double nFPS;
 
         /// <summary>
@@ -107,7 +107,7 @@ namespace SELLANOR.Page.MainLCDDisplay
         /// Selects resource folders by resolution and binds this page to the video list of the
         /// product window registered under the PID's name in Application.Current.Properties.
         /// </summary>
-        public void GetResouceAndHandle_By_PID(string pid)
+        public void GetResourceAndHandle_By_PID(string pid)
         {
             string szResolution = GallaRo.DeviceResolutionMap.GetResolutionByPid(pid);
             _VideoPath_now = System.IO.Path.Combine(GallaRo.AppLocalPaths.ResourceFolder, szResolution, "video");
@@ -279,10 +279,10 @@ namespace SELLANOR.Page.MainLCDDisplay
         }
 
         /// <summary>
-        /// Same binding as GetResouceAndHandle_By_PID but keyed on style; style 8 further splits on
+        /// Same binding as GetResourceAndHandle_By_PID but keyed on style; style 8 further splits on
         /// mode (1 or 2).
         /// </summary>
-        public void GetResouceAndHandle_By_StyleAndID(int style, int mode, string pid)
+        public void GetResourceAndHandle_By_StyleAndID(int style, int mode, string pid)
         {
             string szResolution = GallaRo.DeviceResolutionMap.GetResolutionByPid(pid);
             _VideoPath_now = System.IO.Path.Combine(GallaRo.AppLocalPaths.ResourceFolder, szResolution, "video");
@@ -513,13 +513,13 @@ namespace SELLANOR.Page.MainLCDDisplay
             _Mode = mode;
             strUSB_pid = szPID;
 
-            GetResouceAndHandle_By_PID(strUSB_pid);
+            GetResourceAndHandle_By_PID(strUSB_pid);
             //LCD Class Shape : try get `PID resource` --> `Stype resource` --> `OEM folder resource`
             var (rw, rh, pw, ph, fps) = GallaRo.DeviceResolutionMap.GetLCDUIResourceByPid(strUSB_pid);
             nRealLCDWidth = rw;
             nRealLCDHeight = rh;
             nProcessWidth = pw;
-            nProcessHeighy = ph;
+            nProcessHeight = ph;
             nFPS = fps;
 
             SetLCDSize(nRealLCDWidth, nRealLCDHeight);

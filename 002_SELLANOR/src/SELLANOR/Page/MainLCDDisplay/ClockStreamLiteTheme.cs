@@ -78,7 +78,7 @@ namespace SELLANOR.Page.MainLCDDisplay
         private double nRealLCDWidth;
         private double nRealLCDHeight;
         private double nProcessWidth;
-        private double nProcessHeighy;
+        private double nProcessHeight;
         private double nFPS;
 
         private int nEnableERP;
@@ -111,7 +111,7 @@ namespace SELLANOR.Page.MainLCDDisplay
         public Dictionary<string, ImageData> _LcdUIImageCache_now = new Dictionary<string, ImageData>();
         public ObservableCollection<ImageData> _LcdUIImageCollection_now = new ObservableCollection<ImageData>();
         string strMainName = "";
-        public void GetResouceAndHandle_By_PID(string pid)
+        public void GetResourceAndHandle_By_PID(string pid)
         {
             string res = GallaRo.DeviceResolutionMap.GetResolutionByPid(pid);
 
@@ -258,7 +258,7 @@ namespace SELLANOR.Page.MainLCDDisplay
             }
         }
         #endregion
-        public void GetResouceAndHandle_By_StyleAndID(int style, int mode, string pid)
+        public void GetResourceAndHandle_By_StyleAndID(int style, int mode, string pid)
         {
             string res = GallaRo.DeviceResolutionMap.GetResolutionByPid(pid);
 
@@ -422,7 +422,7 @@ namespace SELLANOR.Page.MainLCDDisplay
             strUSB_pid = szPID;
             // Resolution paths and the main page are resolved by PID first; _Mode then overrides
             // strMainName for modes 1 and 2.
-            GetResouceAndHandle_By_PID(strUSB_pid);
+            GetResourceAndHandle_By_PID(strUSB_pid);
             backgroundMediaViewer.MediaOpened += BackgroundMediaViewer_MediaOpened;
             switch (_Mode)
             {
@@ -446,7 +446,7 @@ namespace SELLANOR.Page.MainLCDDisplay
             nRealLCDWidth = lcdWidth;
             nRealLCDHeight = lcdHeight;
             nProcessWidth = processWidth;
-            nProcessHeighy = processHeight;
+            nProcessHeight = processHeight;
             nFPS = fps;
             SetLCDSize(nRealLCDWidth, nRealLCDHeight);
 

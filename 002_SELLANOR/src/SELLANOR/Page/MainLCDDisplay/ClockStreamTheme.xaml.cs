@@ -81,7 +81,7 @@ namespace SELLANOR.Page.MainLCDDisplay
         private double nRealLCDWidth;
         private double nRealLCDHeight;
         private double nProcessWidth;
-        private double nProcessHeighy;
+        private double nProcessHeight;
         private double nFPS;
         private int nEnableERP;
         private string strClockBGImageFile;
@@ -273,14 +273,14 @@ namespace SELLANOR.Page.MainLCDDisplay
             _Style = Style;
             _Mode = mode;
             strUSB_pid = szPID;
-            GetResouceAndHandle_By_PID(strUSB_pid);
+            GetResourceAndHandle_By_PID(strUSB_pid);
             backgroundMediaViewer.MediaOpened += BackgroundMediaViewer_MediaOpened;
 
             var (lcdWidth, lcdHeight, processWidth, processHeight, fps) = GallaRo.DeviceResolutionMap.GetLCDUIResourceByPid(strUSB_pid);
             nRealLCDWidth = lcdWidth;
             nRealLCDHeight = lcdHeight;
             nProcessWidth = processWidth;
-            nProcessHeighy = processHeight;
+            nProcessHeight = processHeight;
             nFPS = fps;
 
             SetLCDSize(nRealLCDWidth, nRealLCDHeight);
@@ -295,7 +295,7 @@ namespace SELLANOR.Page.MainLCDDisplay
         /// control to its device page's shared video list and cache, taken from Application
         /// properties. An unknown ID leaves the control's own empty collections in place.
         /// </summary>
-        public void GetResouceAndHandle_By_PID(string pid)
+        public void GetResourceAndHandle_By_PID(string pid)
         {
             string resolution = GallaRo.DeviceResolutionMap.GetResolutionByPid(pid);
             _VideoPath_now = System.IO.Path.Combine(GallaRo.AppLocalPaths.ResourceFolder, resolution, "video");
@@ -413,10 +413,10 @@ namespace SELLANOR.Page.MainLCDDisplay
         }
 
         /// <summary>
-        /// Same binding as GetResouceAndHandle_By_PID, but keyed by style. Style 8 also depends on
+        /// Same binding as GetResourceAndHandle_By_PID, but keyed by style. Style 8 also depends on
         /// mode, and any other mode leaves the collections unchanged.
         /// </summary>
-        public void GetResouceAndHandle_By_StyleAndID(int style, int mode, string pid)
+        public void GetResourceAndHandle_By_StyleAndID(int style, int mode, string pid)
         {
             string resolution = GallaRo.DeviceResolutionMap.GetResolutionByPid(pid);
             _VideoPath_now = System.IO.Path.Combine(GallaRo.AppLocalPaths.ResourceFolder, resolution, "video");
@@ -2446,7 +2446,7 @@ namespace SELLANOR.Page.MainLCDDisplay
             switch (_Style)
             {
                 // The cache is chosen by _Style, not by the device ID used in
-                // GetResouceAndHandle_By_PID.
+                // GetResourceAndHandle_By_PID.
                 case 2: videoCache = boreasLCDMain._LcdUIVideoCache; break;
                 case 3: videoCache = auraLCDMain._LcdUIVideoCache; break;
                 case 4: videoCache = atlasLCDMain._LcdUIVideoCache; break;

@@ -71,7 +71,7 @@ namespace SELLANOR.Page.MainLCDDisplay
         private double nRealLCDWidth = 0;
         private double nRealLCDHeight = 0;
         private double nProcessWidth = 0;
-        private double nProcessHeighy = 0;
+        private double nProcessHeight = 0;
         private double nFPS = 0;
         private int nEnableERP = 0;
         private string strClockBGImageFile;
@@ -139,7 +139,7 @@ namespace SELLANOR.Page.MainLCDDisplay
         /// each page. An unknown PID keeps the current collections and only updates the resource
         /// paths.
         /// </summary>
-        public void GetResouceAndHandle_By_PID(string pid)
+        public void GetResourceAndHandle_By_PID(string pid)
         {           
             string szResolution = DeviceResolutionMap.GetResolutionByPid(pid);
             _VideoPath_now = System.IO.Path.Combine(GallaRo.AppLocalPaths.ResourceFolder, szResolution, "video");
@@ -279,7 +279,7 @@ namespace SELLANOR.Page.MainLCDDisplay
         /// Same mapping keyed by style. For style 8, mode picks the device: 1 and 2 each select
         /// one, and any other mode leaves the collections unchanged.
         /// </summary>
-        public void GetResouceAndHandle_By_StyleAndID(int style, int mode, string pid)
+        public void GetResourceAndHandle_By_StyleAndID(int style, int mode, string pid)
         {
             string szResolution = DeviceResolutionMap.GetResolutionByPid(pid);
             _VideoPath_now = System.IO.Path.Combine(GallaRo.AppLocalPaths.ResourceFolder, szResolution, "video");
@@ -422,7 +422,7 @@ namespace SELLANOR.Page.MainLCDDisplay
         }
 
         /// <summary>
-        /// GetResouceAndHandle_By_PID must run before anything that reads _ImagePath_now or
+        /// GetResourceAndHandle_By_PID must run before anything that reads _ImagePath_now or
         /// _VideoPath_now. The size fields must be set before SetLCDSize and before the pack URIs,
         /// because those names embed nProcessWidth.
         /// </summary>
@@ -434,7 +434,7 @@ namespace SELLANOR.Page.MainLCDDisplay
             _Mode = mode;
 
             strUSB_pid = szPID;
-            GetResouceAndHandle_By_PID(strUSB_pid);
+            GetResourceAndHandle_By_PID(strUSB_pid);
             backgroundMediaViewer.MediaOpened += BackgroundMediaViewer_MediaOpened;
 
             (int nLCDWidth, int nLCDHeight, int nLCDProcessWidth, int nLCDProcessHeight, int nLCDFPS) = DeviceResolutionMap.GetLCDUIResourceByPid(strUSB_pid);
@@ -447,7 +447,7 @@ namespace SELLANOR.Page.MainLCDDisplay
             nRealLCDWidth = width;
             nRealLCDHeight = height;
             nProcessWidth = processWidth;
-            nProcessHeighy = processHeight;
+            nProcessHeight = processHeight;
             nFPS = fps;
             this.SetLCDSize(nRealLCDWidth, nRealLCDHeight);
             this.backgroundImage.Source = new BitmapImage(new Uri($"pack://application:,,,/Img/LCDDisplay/BG_Black{ nProcessWidth }.png"));

@@ -26,7 +26,7 @@ namespace SELLANOR.Page.MainLCDDisplay
         /// leaves the earlier collections in place, so a preview can keep showing another device's
         /// media.
         /// </summary>
-        public void GetResouceAndHandle_By_PID(string pid)
+        public void GetResourceAndHandle_By_PID(string pid)
         {
             string subFolder = DeviceResolutionMap.GetResolutionByPid(pid);
             _VideoPath_now = System.IO.Path.Combine(AppLocalPaths.ResourceFolder, subFolder, "video");
@@ -175,11 +175,11 @@ namespace SELLANOR.Page.MainLCDDisplay
 
 
         /// <summary>
-        /// This works like GetResouceAndHandle_By_PID, but the device page is chosen by style
+        /// This works like GetResourceAndHandle_By_PID, but the device page is chosen by style
         /// instead of pid. The pid is still used for the resource folder, so the style and the pid
         /// must describe the same device or the media paths and the page will not match.
         /// </summary>
-        public void GetResouceAndHandle_By_StyleAndID(int style, int mode, string pid)
+        public void GetResourceAndHandle_By_StyleAndID(int style, int mode, string pid)
         {
             string subFolder = DeviceResolutionMap.GetResolutionByPid(pid);
             _VideoPath_now = System.IO.Path.Combine(AppLocalPaths.ResourceFolder, subFolder, "video");
@@ -374,7 +374,7 @@ namespace SELLANOR.Page.MainLCDDisplay
             strUSB_pid = szPID;
 
             //根據型號，取得目前 Resouce、video、image Handle
-            GetResouceAndHandle_By_PID(strUSB_pid);
+            GetResourceAndHandle_By_PID(strUSB_pid);
             
             
             // Only width and height are used here. The preview size follows the pid's LCD

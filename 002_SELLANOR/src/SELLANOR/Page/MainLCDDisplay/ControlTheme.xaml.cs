@@ -102,7 +102,7 @@ namespace SELLANOR.Page.MainLCDDisplay
             this._Style = Style;
             this._Mode = mode;
             strUSB_pid = szPID;
-            GetResouceAndHandle_By_PID(strUSB_pid);
+            GetResourceAndHandle_By_PID(strUSB_pid);
             var (width, height, _, _, _) = GallaRo.DeviceResolutionMap.GetLCDUIResourceByPid(strUSB_pid);
             SetLCDSize(width, height);
 
@@ -114,7 +114,7 @@ namespace SELLANOR.Page.MainLCDDisplay
         /// LCD main object stored in Application.Current.Properties under the matching name. An
         /// unknown PID leaves the collections and main name unchanged.
         /// </summary>
-        public void GetResouceAndHandle_By_PID(string pid)
+        public void GetResourceAndHandle_By_PID(string pid)
         {
             var resolution = GallaRo.DeviceResolutionMap.GetResolutionByPid(pid);
             _VideoPath_now = System.IO.Path.Combine(GallaRo.AppLocalPaths.ResourceFolder, resolution, "video");
@@ -283,10 +283,10 @@ namespace SELLANOR.Page.MainLCDDisplay
             }
         }
         /// <summary>
-        /// Same binding as GetResouceAndHandle_By_PID, but chosen by LCD style and, for AuraLite,
+        /// Same binding as GetResourceAndHandle_By_PID, but chosen by LCD style and, for AuraLite,
         /// by mode.
         /// </summary>
-        public void GetResouceAndHandle_By_StyleAndID(int style, int mode, string pid)
+        public void GetResourceAndHandle_By_StyleAndID(int style, int mode, string pid)
         {
             var resolution = GallaRo.DeviceResolutionMap.GetResolutionByPid(pid);
             _VideoPath_now = System.IO.Path.Combine(GallaRo.AppLocalPaths.ResourceFolder, resolution, "video");

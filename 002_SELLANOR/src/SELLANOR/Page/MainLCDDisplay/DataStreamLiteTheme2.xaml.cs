@@ -24,7 +24,7 @@ namespace SELLANOR.Page.MainLCDDisplay
     public partial class DataStreamLiteTheme2 : System.Windows.Controls.UserControl
     {
         /// <summary>
-        /// Selects the resource lookup in GetResouceAndHandle_By_StyleAndID: values 1 to 9 each map
+        /// Selects the resource lookup in GetResourceAndHandle_By_StyleAndID: values 1 to 9 each map
         /// to one LCD main page, and any other value leaves the lookup unchanged.
         /// </summary>
         int _Style;
@@ -271,7 +271,7 @@ namespace SELLANOR.Page.MainLCDDisplay
         double nRealLCDWidth = 320;
         double nRealLCDHeight = 240;
         double nProcessWidth = 320;
-        double nProcessHeighy = 240;
+        double nProcessHeight = 240;
         double nFPS = 30;
         private System.Drawing.Graphics _desktopG = null;  // 常驻 Graphics
 
@@ -291,7 +291,7 @@ namespace SELLANOR.Page.MainLCDDisplay
 
             // Runs before the mode switch below. For modes 1 and 2 that switch can overwrite
             // strMainName, but it never replaces the media collections picked here.
-            GetResouceAndHandle_By_PID(strUSB_pid);
+            GetResourceAndHandle_By_PID(strUSB_pid);
 
             winmain = (Main)Application.Current.Properties["winmain"];
             // Registering here replaces any earlier instance, so the last constructed page is the
@@ -347,7 +347,7 @@ namespace SELLANOR.Page.MainLCDDisplay
         /// preview shares. An unknown pid still sets the folders, but keeps the current page name
         /// and collections.
         /// </summary>
-        public void GetResouceAndHandle_By_PID(string pid)
+        public void GetResourceAndHandle_By_PID(string pid)
         {
             // The folders are built even when the pid is unknown, from whatever resolution name
             // the map returns. For example, the result is ResourceFolder\<resolution>\video.
@@ -492,11 +492,11 @@ namespace SELLANOR.Page.MainLCDDisplay
 
 
         /// <summary>
-        /// Same lookup as GetResouceAndHandle_By_PID, keyed by style number instead of pid. It also
+        /// Same lookup as GetResourceAndHandle_By_PID, keyed by style number instead of pid. It also
         /// resets the user background to the default wallpaper inside the new resolution's image
         /// folder.
         /// </summary>
-        public void GetResouceAndHandle_By_StyleAndID(int style, int mode, string pid)
+        public void GetResourceAndHandle_By_StyleAndID(int style, int mode, string pid)
         {
             string resolution = DeviceResolutionMap.GetResolutionByPid(pid);
             _VideoPath_now = System.IO.Path.Combine(AppLocalPaths.ResourceFolder, resolution, "video");
@@ -747,7 +747,7 @@ namespace SELLANOR.Page.MainLCDDisplay
 
             DataTheme_No = Infor_No;
 
-            (nRealLCDWidth, nRealLCDHeight, nProcessWidth, nProcessHeighy, nFPS) = DeviceResolutionMap.GetLCDUIResourceByPid(strUSB_pid);
+            (nRealLCDWidth, nRealLCDHeight, nProcessWidth, nProcessHeight, nFPS) = DeviceResolutionMap.GetLCDUIResourceByPid(strUSB_pid);
 
 
             // Has to run before the images below, which use nProcessWidth to pick their files. For

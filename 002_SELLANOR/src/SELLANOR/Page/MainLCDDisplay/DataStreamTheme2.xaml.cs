@@ -66,7 +66,7 @@ namespace SELLANOR.Page.MainLCDDisplay
         double nRealLCDWidth;       //顯示裝置實際寬度
         double nRealLCDHeight;      //顯示裝置實際高度
         double nProcessWidth;       //伺服器運算影片大小切割寬度
-        double nProcessHeighy;      //伺服器運算影片大小切割高度
+        double nProcessHeight;      //伺服器運算影片大小切割高度
         double nFPS;                //當前運作的FPS數值
         
         GAVideoFileFun videoFileCam = new GAVideoFileFun();       // 用於表示《LCD》視訊播放器的類別
@@ -251,7 +251,7 @@ namespace SELLANOR.Page.MainLCDDisplay
         int _desktopCanvasW = 0;
         int _desktopCanvasH = 0;
         Graphics _desktopG;
-        public void GetResouceAndHandle_By_PID(string pid)
+        public void GetResourceAndHandle_By_PID(string pid)
         {
             // 新增：根據 Pid 取出 resource 資料夾名稱
             string resourceFolder = DeviceResolutionMap.GetResolutionByPid(pid);
@@ -379,7 +379,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                     break;
             }
         }
-        public void GetResouceAndHandle_By_StyleAndID(int style, int mode, string pid)
+        public void GetResourceAndHandle_By_StyleAndID(int style, int mode, string pid)
         {
             // 新增：根據 Pid 取出 resource 資料夾名稱
             string resourceFolder = DeviceResolutionMap.GetResolutionByPid(pid);
@@ -522,7 +522,7 @@ namespace SELLANOR.Page.MainLCDDisplay
             strUSB_pid = szPID;
             // Resources are resolved by pid rather than by style. This must happen before
             // StartTheme, which builds on the chosen folders.
-            GetResouceAndHandle_By_PID(strUSB_pid);
+            GetResourceAndHandle_By_PID(strUSB_pid);
             
             winmain = (Main)Application.Current.Properties["winmain"];
             // The page registers itself under a fixed key, replacing any earlier instance. Other
@@ -635,7 +635,7 @@ namespace SELLANOR.Page.MainLCDDisplay
             // The settings file name is rebuilt per device pid. The field initializer's name
             // applies only until the first StartTheme.
             UsrFile = Path.Combine(AppLocalPaths.ConfigFolder, strUSB_pid + "_DataTheme.zus");
-            (nRealLCDWidth, nRealLCDHeight, nProcessWidth, nProcessHeighy, nFPS) = DeviceResolutionMap.GetLCDUIResourceByPid(strUSB_pid);
+            (nRealLCDWidth, nRealLCDHeight, nProcessWidth, nProcessHeight, nFPS) = DeviceResolutionMap.GetLCDUIResourceByPid(strUSB_pid);
             // SetLCDSize must run before the background and media setup that follow, because those
             // read the preview and stream sizes it sets.
             SetLCDSize(nRealLCDWidth, nRealLCDHeight);

@@ -172,7 +172,7 @@ namespace SELLANOR.Page.MainLCDDisplay
         /// </summary>
         private bool bool_UpdateUiWithLocalizedStrings = true;
 
-        public void GetResouceAndHandle_By_PID(string pid)
+        public void GetResourceAndHandle_By_PID(string pid)
         {
             // The resolution string picked from the PID names the resource subfolder, so the video
             // and image paths change with every call, even for a PID the switch below does not
@@ -329,7 +329,7 @@ namespace SELLANOR.Page.MainLCDDisplay
         /// This method chooses the main page by a style number instead of by PID. Media folders
         /// still come from the PID, so style and PID can point at different screen models.
         /// </summary>
-        public void GetResouceAndHandle_By_StyleAndID(int style, int mode, string pid)
+        public void GetResourceAndHandle_By_StyleAndID(int style, int mode, string pid)
         {
             string resolution = DeviceResolutionMap.GetResolutionByPid(pid);
             _VideoPath_now = Path.Combine(AppLocalPaths.ResourceFolder, resolution, "video");
@@ -513,8 +513,8 @@ namespace SELLANOR.Page.MainLCDDisplay
             strUSB_pid = szPID;
 
             // Media lists are bound by PID here. Later callers can rebind them by style through
-            // GetResouceAndHandle_By_StyleAndID.
-            GetResouceAndHandle_By_PID(strUSB_pid);
+            // GetResourceAndHandle_By_StyleAndID.
+            GetResourceAndHandle_By_PID(strUSB_pid);
 
             // The main window must already be stored under "winmain" before this control is built.
             // If it is not, this field stays null.

@@ -189,7 +189,7 @@ namespace SELLANOR.Page.MainLCDDisplay
             // This must follow the assignment of strUSB_pid, because the lookup reads the PID
             // passed in here. An unknown PID leaves strMainName empty and the video collection and
             // cache as the empty instances created at field initialisation.
-            GetResouceAndHandle_By_PID(strUSB_pid);
+            GetResourceAndHandle_By_PID(strUSB_pid);
             winmain = (Main)System.Windows.Application.Current.Properties["winmain"];
 
             System.Windows.Application.Current.Properties["DataTheme2"] = this;
@@ -205,7 +205,7 @@ namespace SELLANOR.Page.MainLCDDisplay
         /// For an unmatched PID, strMainName and the collection fields keep whatever values they
         /// already had.
         /// </summary>
-        public void GetResouceAndHandle_By_PID(String pid)
+        public void GetResourceAndHandle_By_PID(String pid)
         {
             // The resolution string becomes a folder name, giving paths of the form
             // ResourceFolder\<resolution>\video and ResourceFolder\<resolution>\image.
@@ -341,7 +341,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                     }
                     break;
                 // B551 reaches the same controller as style 9 in
-                // GetResouceAndHandle_By_StyleAndID.
+                // GetResourceAndHandle_By_StyleAndID.
                 case "B551":
                     strMainName = "AIAuraLCDMain";
                     if (AIauraLCDMain == null)//Only first time get handle
@@ -358,11 +358,11 @@ namespace SELLANOR.Page.MainLCDDisplay
         }
 
         /// <summary>
-        /// Same lookup as GetResouceAndHandle_By_PID, but keyed by style number. The PID here only
+        /// Same lookup as GetResourceAndHandle_By_PID, but keyed by style number. The PID here only
         /// chooses the resolution folder. It also resets UsrBackPath to the default wallpaper
         /// inside the image folder for that resolution.
         /// </summary>
-        public void GetResouceAndHandle_By_StyleAndID(int style, int mode, String pid)
+        public void GetResourceAndHandle_By_StyleAndID(int style, int mode, String pid)
         {
             String szResolution = DeviceResolutionMap.GetResolutionByPid(pid);
             _VideoPath_now = System.IO.Path.Combine(GallaRo.AppLocalPaths.ResourceFolder, szResolution, "video");

@@ -41,7 +41,7 @@ namespace SELLANOR.Page.MainLCDDisplay
         private int nLCDJpegQuality = 50;
         private HIDB54E_B550 _messenger;
         private string strUSB_pid = "";
-        public void GetResouceAndHandle_By_PID(string pid)
+        public void GetResourceAndHandle_By_PID(string pid)
         {
             String szRESO = GallaRo.DeviceResolutionMap.GetResolutionByPid(pid);
             _VideoPath_now = System.IO.Path.Combine(GallaRo.AppLocalPaths.ResourceFolder, szRESO, @"video");
@@ -147,7 +147,7 @@ namespace SELLANOR.Page.MainLCDDisplay
                     break;
             }
         }
-        public void GetResouceAndHandle_By_StyleAndID(int style, int mode, string pid)
+        public void GetResourceAndHandle_By_StyleAndID(int style, int mode, string pid)
         {
             String szRESO = GallaRo.DeviceResolutionMap.GetResolutionByPid(pid);
             _VideoPath_now = System.IO.Path.Combine(GallaRo.AppLocalPaths.ResourceFolder, szRESO, @"video");
@@ -306,7 +306,7 @@ namespace SELLANOR.Page.MainLCDDisplay
             _Style = Style;
             _Mode = mode;
             strUSB_pid = szPID;
-            GetResouceAndHandle_By_PID(strUSB_pid);
+            GetResourceAndHandle_By_PID(strUSB_pid);
             richTextBoxEditor.AddHandler(DataObject.PastingEvent, new DataObjectPastingEventHandler(richTextBoxEditor_Pasting));
             (int width, int height, int speedBase, int speedFactor, int fps) = GallaRo.DeviceResolutionMap.GetLCDUIResourceByPid(strUSB_pid);
             double width_double = width;

@@ -39,7 +39,7 @@ namespace SELLANOR.Page.MainLCDDisplay
     /// </summary>
     public partial class MemoStreamTheme : UserControl
     {
-        public void GetResouceAndHandle_By_PID(string pid)
+        public void GetResourceAndHandle_By_PID(string pid)
         {
             // 使用 USB_PID 來決定資源路徑
             string resolution = DeviceResolutionMap.GetResolutionByPid(pid);
@@ -187,7 +187,7 @@ namespace SELLANOR.Page.MainLCDDisplay
 
 
 
-        public void GetResouceAndHandle_By_StyleAndID(int style, int mode, string pid)
+        public void GetResourceAndHandle_By_StyleAndID(int style, int mode, string pid)
         {
             // 使用 USB_PID 來決定資源路徑
             string resolution = DeviceResolutionMap.GetResolutionByPid(pid);
@@ -389,7 +389,7 @@ namespace SELLANOR.Page.MainLCDDisplay
             _Style = Style;
             _Mode = mode;
             strUSB_pid = szPID;
-            GetResouceAndHandle_By_PID(strUSB_pid);
+            GetResourceAndHandle_By_PID(strUSB_pid);
 
             // 啟用內部粘貼行為
             richTextBoxEditor.AddHandler(DataObject.PastingEvent, new DataObjectPastingEventHandler(richTextBoxEditor_Pasting));

@@ -88,7 +88,7 @@ namespace SELLANOR.Page.MainLCDDisplay
         /// Sets the resolution-specific resource folders. Given resolution R, videos are read from
         /// ResourceFolder\R\video and images from ResourceFolder\R\image.
         /// </summary>
-        public void GetResouceAndHandle_By_PID(string pid)
+        public void GetResourceAndHandle_By_PID(string pid)
         {
             string resolution = DeviceResolutionMap.GetResolutionByPid(pid);
             _VideoPath_now = Path.Combine(GallaRo.AppLocalPaths.ResourceFolder, resolution, "video");
@@ -200,13 +200,13 @@ namespace SELLANOR.Page.MainLCDDisplay
             }
         }
 
-        public void GetResouceAndHandle_By_StyleAndID(int style, int mode, string pid)
+        public void GetResourceAndHandle_By_StyleAndID(int style, int mode, string pid)
         {
             string resolution = DeviceResolutionMap.GetResolutionByPid(pid);
             _VideoPath_now = Path.Combine(GallaRo.AppLocalPaths.ResourceFolder, resolution, "video");
             _ImagePath_now = Path.Combine(GallaRo.AppLocalPaths.ResourceFolder, resolution, "image");
 
-            // Unlike GetResouceAndHandle_By_PID, this method selects the LCD main object by the
+            // Unlike GetResourceAndHandle_By_PID, this method selects the LCD main object by the
             // numeric style. Style 8 is split further by mode.
             switch (style)
             {
@@ -329,7 +329,7 @@ namespace SELLANOR.Page.MainLCDDisplay
 
             // This call must come before SetLCDSize and LoadSettings, because both depend on
             // _ImagePath_now and the handles it sets up.
-            GetResouceAndHandle_By_PID(strUSB_pid);
+            GetResourceAndHandle_By_PID(strUSB_pid);
 
             // Handle paste event
             richTextBoxEditor.AddHandler(DataObject.PastingEvent, new DataObjectPastingEventHandler(richTextBoxEditor_Pasting));

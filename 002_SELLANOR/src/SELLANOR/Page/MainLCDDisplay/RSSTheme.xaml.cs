@@ -58,7 +58,7 @@ namespace SELLANOR.Page.MainLCDDisplay
 
         private int currentIndex = 0;
         
-        public void GetResouceAndHandle_By_PID(string pid)
+        public void GetResourceAndHandle_By_PID(string pid)
         {
             string resolution = DeviceResolutionMap.GetResolutionByPid(pid);
 
@@ -182,7 +182,7 @@ namespace SELLANOR.Page.MainLCDDisplay
             }
         }
 
-        public void GetResouceAndHandle_By_StyleAndID(int style, int mode, string pid)
+        public void GetResourceAndHandle_By_StyleAndID(int style, int mode, string pid)
         {
             string resolution = DeviceResolutionMap.GetResolutionByPid(pid);
 
@@ -347,7 +347,7 @@ namespace SELLANOR.Page.MainLCDDisplay
             _Mode = mode;
             strUSB_pid = szPID;
 
-            GetResouceAndHandle_By_PID(strUSB_pid);
+            GetResourceAndHandle_By_PID(strUSB_pid);
 
             (int width, int height, int nPanelWidth, int nPanelHeight, int nDec) = DeviceResolutionMap.GetLCDUIResourceByPid(strUSB_pid);
 

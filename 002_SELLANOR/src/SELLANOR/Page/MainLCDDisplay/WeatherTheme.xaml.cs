@@ -63,7 +63,7 @@ namespace SELLANOR.Page.MainLCDDisplay
         /// Sets the video and image folders from the resolution name for this pid. The folders are
         /// built as ResourceFolder/&lt;res&gt;/video and ResourceFolder/&lt;res&gt;/image.
         /// </summary>
-        public void GetResouceAndHandle_By_PID(string pid)
+        public void GetResourceAndHandle_By_PID(string pid)
         {
             string res = GallaRo.DeviceResolutionMap.GetResolutionByPid(pid);
             _VideoPath_now = Path.Combine(GallaRo.AppLocalPaths.ResourceFolder, res, "video");
@@ -272,7 +272,7 @@ namespace SELLANOR.Page.MainLCDDisplay
         }
 
 
-        public void GetResouceAndHandle_By_StyleAndID(int style, int mode, string pid)
+        public void GetResourceAndHandle_By_StyleAndID(int style, int mode, string pid)
         {
             string res = GallaRo.DeviceResolutionMap.GetResolutionByPid(pid);
             _VideoPath_now = Path.Combine(GallaRo.AppLocalPaths.ResourceFolder, res, "video");
@@ -487,7 +487,7 @@ namespace SELLANOR.Page.MainLCDDisplay
 
             // Resources must be resolved before sizing, and both use the same pid. An empty pid
             // goes through the same lookups.
-            GetResouceAndHandle_By_PID(strUSB_pid);
+            GetResourceAndHandle_By_PID(strUSB_pid);
 
             (int width, int height, int a, int b, int c) = GallaRo.DeviceResolutionMap.GetLCDUIResourceByPid(strUSB_pid);
             double width2, height2;

@@ -84,7 +84,7 @@ namespace SELLANOR.Page.MainLCDDisplay
         /// *此函式的連動由來為我們不同產品的UI介面不一致，須傳遞個別產品的影格清單與快取清單
         /// </summary>
         /// <param name="pid">PID</param>
-        public void GetResouceAndHandle_By_PID(string pid)
+        public void GetResourceAndHandle_By_PID(string pid)
         {
             // 取得 目前 Reslution 為何。
             string strResolution = GallaRo.DeviceResolutionMap.GetResolutionByPid(pid);
@@ -248,7 +248,7 @@ namespace SELLANOR.Page.MainLCDDisplay
         /// <param name="style">Style</param>
         /// <param name="mode">Mode(Only Auran Lite)</param>
         /// <param name="pid">PID</param>
-        public void GetResouceAndHandle_By_StyleAndID(int style, int mode, string pid)
+        public void GetResourceAndHandle_By_StyleAndID(int style, int mode, string pid)
         {
             // 取得 目前 Reslution 為何。
             string strResolution = GallaRo.DeviceResolutionMap.GetResolutionByPid(pid);
@@ -458,7 +458,7 @@ namespace SELLANOR.Page.MainLCDDisplay
             strUSB_pid = szPID;
 
             //**依照PID判定對象是哪一台 並依此PID取得影格與快取
-            GetResouceAndHandle_By_PID(szPID);
+            GetResourceAndHandle_By_PID(szPID);
 
             // 設定背景大小
             var (screenW, screenH, w, h, r) = DeviceResolutionMap.GetLCDUIResourceByPid(strUSB_pid);

@@ -181,12 +181,12 @@ namespace SELLANOR.Page.Setting
                     {
                         // The hex text with no padding is what is shown. For example, H=1 and
                         // L=0x0A show as "1.A".
-                        SetVerHL("B541", winmain.hIDB541.FimwareVer_H, winmain.hIDB541.FimwareVer_L, winmain.hIDB541.FimwareVer_H.ToString("X") + "." + winmain.hIDB541.FimwareVer_L.ToString("X"));
+                        SetVerHL("B541", winmain.hIDB541.FirmwareVer_H, winmain.hIDB541.FirmwareVer_L, winmain.hIDB541.FirmwareVer_H.ToString("X") + "." + winmain.hIDB541.FirmwareVer_L.ToString("X"));
                     }
 
                     if (winmain.hIDB542 != null)
                     {
-                        SetVerHL("B542", winmain.hIDB542.FimwareVer_H, winmain.hIDB542.FimwareVer_L, winmain.hIDB542.FimwareVer_H.ToString("X") + "." + winmain.hIDB542.FimwareVer_L.ToString("X"));
+                        SetVerHL("B542", winmain.hIDB542.FirmwareVer_H, winmain.hIDB542.FirmwareVer_L, winmain.hIDB542.FirmwareVer_H.ToString("X") + "." + winmain.hIDB542.FirmwareVer_L.ToString("X"));
                     }
 
                     if (winmain.hIDB533 != null)
@@ -289,12 +289,12 @@ namespace SELLANOR.Page.Setting
 
                     if (winmain.hIDB541 != null)
                     {
-                        SetVerHL("B541", winmain.hIDB541.FimwareVer_H, winmain.hIDB541.FimwareVer_L, winmain.hIDB541.FimwareVer_H.ToString("X") + "." + winmain.hIDB541.FimwareVer_L.ToString("X"));
+                        SetVerHL("B541", winmain.hIDB541.FirmwareVer_H, winmain.hIDB541.FirmwareVer_L, winmain.hIDB541.FirmwareVer_H.ToString("X") + "." + winmain.hIDB541.FirmwareVer_L.ToString("X"));
                     }
 
                     if (winmain.hIDB542 != null)
                     {
-                        SetVerHL("B542", winmain.hIDB542.FimwareVer_H, winmain.hIDB542.FimwareVer_L, winmain.hIDB542.FimwareVer_H.ToString("X") + "." + winmain.hIDB542.FimwareVer_L.ToString("X"));
+                        SetVerHL("B542", winmain.hIDB542.FirmwareVer_H, winmain.hIDB542.FirmwareVer_L, winmain.hIDB542.FirmwareVer_H.ToString("X") + "." + winmain.hIDB542.FirmwareVer_L.ToString("X"));
                     }
 
                     if (winmain.hIDB533 != null)

@@ -215,7 +215,7 @@ namespace SELLANOR.Page.MainLCDDisplay.LCDP6
         /// the USB PID. For a PID with no case, only the folders and default wallpaper are set, and
         /// the previous cache is kept.
         /// </summary>
-        public void GetResouceAndHandle_By_PID(string pid)
+        public void GetResourceAndHandle_By_PID(string pid)
         {
             // The resolution string names the resource subfolder, so each panel size has its own
             // image and video folders.
@@ -336,10 +336,10 @@ namespace SELLANOR.Page.MainLCDDisplay.LCDP6
         }
 
         /// <summary>
-        /// Same lookup as GetResouceAndHandle_By_PID, but keyed by style number. Style 8 also
+        /// Same lookup as GetResourceAndHandle_By_PID, but keyed by style number. Style 8 also
         /// branches on the mode parameter.
         /// </summary>
-        public void GetResouceAndHandle_By_StyleAndID(int style, int mode, string pid)
+        public void GetResourceAndHandle_By_StyleAndID(int style, int mode, string pid)
         {
             string szResolution = GallaRo.DeviceResolutionMap.GetResolutionByPid(pid);
             _VideoPath_now = Path.Combine(AppLocalPaths.ResourceFolder, szResolution, "video");
@@ -461,7 +461,7 @@ namespace SELLANOR.Page.MainLCDDisplay.LCDP6
         }
 
         /// <summary>
-        /// The PID is stored before GetResouceAndHandle_By_PID runs, because that call and
+        /// The PID is stored before GetResourceAndHandle_By_PID runs, because that call and
         /// StartTheme both depend on it.
         /// </summary>
         public DataTheme_ToAa(SerialMessenger messenger, int Style, int mode = 0, string szPID = "")
@@ -472,7 +472,7 @@ namespace SELLANOR.Page.MainLCDDisplay.LCDP6
             _Mode = mode;
             strUSB_pid = szPID;
             Mp4Path = this.APP_PATH + @"\2240x1080\video\v20251222103921.mp4";
-            GetResouceAndHandle_By_PID(strUSB_pid);
+            GetResourceAndHandle_By_PID(strUSB_pid);
             backgroundMediaViewer.MediaOpened += BackgroundMediaViewer_MediaOpened;
 
             // This overrides whatever name the PID lookup chose, so strMainName starts out as
