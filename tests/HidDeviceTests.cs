@@ -32,6 +32,8 @@ namespace ProgramTests
             public readonly List<byte[]> Features = new List<byte[]>();
             public readonly Queue<byte[]> Replies = new Queue<byte[]>();
             public bool Closed;
+            /// <summary>Milliseconds before a write completes, as a real HID stream's does later.</summary>
+            public int WriteDelay;
 
             public bool Open() { return true; }
             public void Close() { Closed = true; }
@@ -51,7 +53,7 @@ namespace ProgramTests
             public Task<bool> Write(byte[] buffer)
             {
                 Written.Add((byte[])buffer.Clone());
-                return Task.FromResult(true);
+                return WriteDelay > 0 ? Task.Delay(WriteDelay).ContinueWith(_ => true) : Task.FromResult(true);
             }
 
             public bool SetFeature(byte[] buffer)
@@ -310,6 +312,21 @@ namespace ProgramTests
             {
                 hid.Stop();
             }
+        }
+
+        [Fact]
+        public async Task AuraLiteII_GetLiteHoldsThePanelsReplyOnceItEnds()
+        {
+            var hid = new HIDB54D();
+            var t = new TestHidTransport { WriteDelay = 50 };
+            hid.SetITransport(t);
+            // The panel answers: light on, version 1.05, GPU as the source.
+            t.Replies.Enqueue(Reply(65, (3, 1), (4, 1), (5, 5), (8, 1)));
+            await hid.GetLite();
+            Assert.Equal(new byte[] { 0, 0x3A, 0xB5, 0xFF }, t.Written.Single().Take(4));
+            Assert.Equal("1.05", hid.Ver);
+            Assert.False(hid.isLiteOff);
+            Assert.Equal(new byte[] { 0, 1, 0 }, new[] { hid.Cpu, hid.Gpu, hid.Fan });
         }
 
         /// <summary>A Helios P2 reply with its checksum byte.</summary>

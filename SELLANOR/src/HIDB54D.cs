@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Threading.Tasks;
 
 /// <summary>
 /// Panel driver with a different report header (0x3A 0xB5) and a checksum in byte 21. Notes persist
@@ -108,7 +109,7 @@ public class HIDB54D : SELLANOR.Page.HidTool
             await ITWrite(Buf);
     }
 
-    public async void GetLite()
+    public async Task GetLite()
     {
         byte[] Buf = new byte[65];
 

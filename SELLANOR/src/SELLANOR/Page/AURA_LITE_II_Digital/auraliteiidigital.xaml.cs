@@ -244,7 +244,7 @@ namespace SELLANOR.Page.AURA_LITE_II_Digital
             }
         }
 
-        private void StartClock()
+        private async void StartClock()
         {
             Init_CpuId();
             // Without sensor data nothing is restored and no timer starts, so the page keeps its
@@ -257,7 +257,7 @@ namespace SELLANOR.Page.AURA_LITE_II_Digital
             RadioButton rb = new RadioButton();
             if (hid._transport != null)
             {
-                hid.GetLite();
+                await hid.GetLite();
                 // The device's current mode wins when exactly one of Cpu, Gpu or Fan is set. Any
                 // other combination, such as Loop, falls back to the stored setting.
                 if (hid.Cpu == 0x1 && hid.Gpu == 0x0 && hid.Fan == 0x0) //CPU

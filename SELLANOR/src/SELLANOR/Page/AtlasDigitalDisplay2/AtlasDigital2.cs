@@ -511,9 +511,11 @@ namespace SELLANOR.Page.AtlasDigitalDisplay2
             }
 
             // The alarm compares against the Celsius threshold with Celsius readings, whatever
-            // unit is displayed; in OFF mode isAlarm keeps its previous value.
+            // unit is displayed; OFF mode shows no reading, so it clears the alarm.
             if (AlarmOnOf)
             {
+                if (BufferMod == 0)
+                    isAlarm = false;
                 if (BufferMod == 1)
                     isAlarm = (DefaultTemperatureThreshold <= num1);
                 if (BufferMod == 2)

@@ -213,6 +213,7 @@ namespace SELLANOR.Page.MainLCDDisplay
             using (FileStream tmpFs = File.OpenRead(file))
             {
                 BinaryFormatter binFormat = new BinaryFormatter();
+                binFormat.Binder = new AtlasLCDMain.RestrictedTypeBinder(typeof(T).Assembly);
                 try
                 {
                     return (binFormat.Deserialize(tmpFs) as T);

@@ -249,7 +249,7 @@ public partial class AtlasLCDMain : UserControl
     /// Accepts only types from one assembly plus a fixed set of primitive and framework value
     /// types. It rejects everything else before an instance is created.
     /// </summary>
-    private sealed class RestrictedTypeBinder : SerializationBinder
+    internal sealed class RestrictedTypeBinder : SerializationBinder
     {
         private readonly Assembly allowedAssembly;
 

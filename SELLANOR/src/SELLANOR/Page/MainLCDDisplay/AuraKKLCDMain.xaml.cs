@@ -253,6 +253,7 @@ public partial class AuraKKLCDMain : System.Windows.Controls.UserControl
         using (FileStream openFileStream = File.OpenRead(file))
         {
             BinaryFormatter deserializer = new BinaryFormatter();
+            deserializer.Binder = new AtlasLCDMain.RestrictedTypeBinder(typeof(T).Assembly);
             try
             {
                 data = deserializer.Deserialize(openFileStream) as T;

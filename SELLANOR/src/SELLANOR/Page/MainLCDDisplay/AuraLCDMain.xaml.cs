@@ -211,6 +211,7 @@ namespace SELLANOR.Page.MainLCDDisplay
             using (System.IO.FileStream fs = System.IO.File.OpenRead(file))
             {
                 BinaryFormatter formatter = new BinaryFormatter();
+                formatter.Binder = new AtlasLCDMain.RestrictedTypeBinder(typeof(T).Assembly);
                 try
                 {
                     return formatter.Deserialize(fs) as T;

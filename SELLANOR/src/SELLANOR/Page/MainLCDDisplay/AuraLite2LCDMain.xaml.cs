@@ -242,6 +242,7 @@ namespace SELLANOR.Page.MainLCDDisplay
             using (FileStream fileStream = File.OpenRead(file))
             {
                 BinaryFormatter formatter = new BinaryFormatter();
+                formatter.Binder = new AtlasLCDMain.RestrictedTypeBinder(typeof(T).Assembly);
                 try
                 {
                     // 反序列化並轉換為型別 T

@@ -263,6 +263,7 @@ namespace SELLANOR.Page.MainLCDDisplay
 			using (FileStream FS = File.OpenRead(@file))
 			{
 				var bf = new BinaryFormatter();
+				bf.Binder = new AtlasLCDMain.RestrictedTypeBinder(typeof(T).Assembly);
 
 				try
 				{

@@ -198,6 +198,7 @@ namespace SELLANOR.Page.MainLCDDisplay
         public T? FileRead<T>(String file) where T : class
         {
             BinaryFormatter formatter = new BinaryFormatter();
+            formatter.Binder = new AtlasLCDMain.RestrictedTypeBinder(typeof(T).Assembly);
 
             if (File.Exists(file) == false)
             {

@@ -227,6 +227,7 @@ namespace SELLANOR.Page.MainLCDDisplay
             using (FileStream filestream = File.OpenRead(file))
             {
                 BinaryFormatter formatter = new BinaryFormatter();
+                formatter.Binder = new AtlasLCDMain.RestrictedTypeBinder(typeof(T).Assembly);
                 try
                 {
                     return (formatter.Deserialize(filestream)) as T;

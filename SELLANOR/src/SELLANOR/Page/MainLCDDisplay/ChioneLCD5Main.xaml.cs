@@ -197,6 +197,7 @@ namespace SELLANOR.Page.MainLCDDisplay
             using (FileStream stream = File.OpenRead(file))
             {
                 var binxml = new BinaryFormatter();
+                binxml.Binder = new AtlasLCDMain.RestrictedTypeBinder(typeof(T).Assembly);
                 try
                 {
                     T Value = binxml.Deserialize(stream) as T;

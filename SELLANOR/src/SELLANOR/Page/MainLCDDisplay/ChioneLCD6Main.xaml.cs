@@ -239,6 +239,7 @@ namespace SELLANOR.Page.MainLCDDisplay
             using (var stream = System.IO.File.OpenRead(@file))
             {
                 var binFmt = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter();
+                binFmt.Binder = new AtlasLCDMain.RestrictedTypeBinder(typeof(T).Assembly);
                 try
                 {
                     return binFmt.Deserialize(stream) as T;

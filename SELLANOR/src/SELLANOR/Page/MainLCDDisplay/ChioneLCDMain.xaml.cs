@@ -183,6 +183,7 @@ namespace SELLANOR.Page.MainLCDDisplay
             using (FileStream stream = System.IO.File.OpenRead(@file))
             {
                 var binary = new BinaryFormatter();
+                binary.Binder = new AtlasLCDMain.RestrictedTypeBinder(typeof(T).Assembly);
                 try
                 {
                     T? returnValue = binary.Deserialize(stream) as T;

@@ -572,10 +572,9 @@ namespace SELLANOR.Page.MainLCDDisplay
         }
 
         /// <summary>
-        /// This routes the request by _Style to the matching device page, and does nothing if that
-        /// page is not registered. Styles without their own case, including ChioneLCD4 and the
-        /// common style, fall to the default, which targets ChioneLCDMain. This happens even when a
-        /// different page was loaded by pid.
+        /// This routes the request by _Style (and, for the common style, _Mode) to the matching
+        /// device page, and does nothing if that page is not registered. Styles without their own
+        /// case fall to the default, which targets ChioneLCDMain.
         /// </summary>
         void SetOpen_Brightness_Rotation(int i)
         {
@@ -641,6 +640,41 @@ namespace SELLANOR.Page.MainLCDDisplay
                         if (chioneLCD6Main != null)
                         {
                             chioneLCD6Main.Open_Brightness_Rotation_Waiting(i);
+                        }
+                        break;
+                    }
+
+                case (int)eDevieType.SysInfoStyleChioneLCD4:
+                    {
+                        if (chioneLCD4Main == null)
+                            chioneLCD4Main = (ChioneLCD4Main)System.Windows.Application.Current.Properties["ChioneLCD4Main"];
+                        if (chioneLCD4Main != null)
+                        {
+                            chioneLCD4Main.Open_Brightness_Rotation_Waiting(i);
+                        }
+                        break;
+                    }
+
+                case (int)eDevieType.SysInfoStyleChioLCD_Common:
+                    {
+                        // As in GetResourceAndHandle_By_StyleAndID, the mode picks the device page.
+                        if (_Mode == 1)
+                        {
+                            if (auraLite2LCDMain == null)
+                                auraLite2LCDMain = (AuraLite2LCDMain)System.Windows.Application.Current.Properties["AuraLite2LCDMain"];
+                            if (auraLite2LCDMain != null)
+                            {
+                                auraLite2LCDMain.Open_Brightness_Rotation_Waiting(i);
+                            }
+                        }
+                        else if (_Mode == 2)
+                        {
+                            if (auraKKLCDMain == null)
+                                auraKKLCDMain = (AuraKKLCDMain)System.Windows.Application.Current.Properties["AuraKKLCDMain"];
+                            if (auraKKLCDMain != null)
+                            {
+                                auraKKLCDMain.Open_Brightness_Rotation_Waiting(i);
+                            }
                         }
                         break;
                     }

@@ -297,6 +297,9 @@ namespace SELLANOR.Page.MainLCDDisplay
                 string filePath = button.Tag as string;
                 if (!String.IsNullOrEmpty(filePath) && System.IO.File.Exists(filePath))
                 {
+                    // UsrBackPath is set before the cache check, so cached and uncached clicks
+                    // both leave it pointing at the clicked file.
+                    UsrBackPath = filePath;
                     // Try to get cached image data
                     if (imageCache.TryGetValue(filePath, out ImageData imageCacheItem))
                     {
@@ -329,9 +332,6 @@ namespace SELLANOR.Page.MainLCDDisplay
                         //非常小圖片免等待轉換
                         var mgData = new FileInfo(filePath);
                         var fileSize = mgData.Length;
-                        // UsrBackPath is set before the size check, so both the small-file and
-                        // large-file branches leave it pointing at the clicked file.
-                        UsrBackPath = filePath;
                         // Files under 10 KB (10240 bytes) are shown by decoding the file directly
                         // instead of building a scaled thumbnail.
                         if (fileSize < 10 * 1024)

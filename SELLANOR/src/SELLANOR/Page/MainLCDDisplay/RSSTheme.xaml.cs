@@ -426,11 +426,6 @@ namespace SELLANOR.Page.MainLCDDisplay
                 strRSSSiteURLNow = settingsManager.GetStringValue("RSSSiteNowUrl");
                 strRSSSiteTileNow = settingsManager.GetStringValue("RSSSiteTitle");
 
-                if (!string.IsNullOrEmpty(strRSSSiteURLNow))
-                {
-                    LoadRssFeed(strRSSSiteTileNow, strRSSSiteURLNow);
-                }
-
                 // Missing values fall back to 60 minutes between reloads and 10 seconds between
                 // headlines. The stored key name is read as spelled, so renaming it would lose
                 // saved values.
@@ -463,6 +458,12 @@ namespace SELLANOR.Page.MainLCDDisplay
                     ? System.Drawing.Color.FromArgb(bgAlpha, bgRed, bgGreen, bgBlue)
                     : System.Drawing.Color.FromArgb(255, 0, 0, 0); // Default black
                 BrushBackground = ConvertToMediaBrush(new System.Drawing.SolidBrush(colorBackground));
+
+                // The feed is loaded after the colours, as LoadRssFeed draws its first headline.
+                if (!string.IsNullOrEmpty(strRSSSiteURLNow))
+                {
+                    LoadRssFeed(strRSSSiteTileNow, strRSSSiteURLNow);
+                }
             }
             // If the saved feed did not load or had no items, the Sites tab is shown and the
             // timers stay off, so nothing is pushed to the device.
